@@ -1,0 +1,28 @@
+using Microsoft.Xna.Framework;
+using Terminal.Service.Settings;
+using XNA.Controls;
+using XNA.Themes;
+using Terminal.Entities;
+namespace Terminal.Payment.UI
+{
+    /// <summary>
+    /// Background shade of a notification panel.
+    /// </summary>
+    public enum PanelBackground : byte
+    {
+        Dark,
+        Light,
+    }
+
+    /// <summary>
+    /// Icon shown on a notification panel.
+    /// </summary>
+    public enum PanelIcon : byte
+    {
+        Info,
+        Exlamation,
+        Percent,
+        Bonus,
+        Hrivna,
+    }
+}

@@ -1,0 +1,11 @@
+namespace Terminal.Providers.Hardware.BillValidator
+{
+    /// <summary>
+    /// RefreshingStatus is 0, so it is the default action.
+    /// </summary>
+    public enum ActionType
+    {
+        RefreshingStatus,
+        ReceivingBills
+    }
+}

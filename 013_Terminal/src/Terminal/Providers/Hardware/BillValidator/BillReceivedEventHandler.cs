@@ -1,0 +1,9 @@
+using Terminal.Entities.EventArgs;
+
+namespace Terminal.Providers.Hardware.BillValidator
+{
+    /// <summary>
+    /// Each notification carries exactly one bill-receiving message.
+    /// </summary>
+    public delegate void BillReceivedEventHandler(BillReceivingMessage aBillReceivingMessage);
+}

@@ -1,0 +1,13 @@
+namespace Terminal.Providers.Hardware.BillValidator
+{
+    /// <summary>
+    /// Values start at 1, so a zero byte selects no protocol.
+    /// </summary>
+    public enum ValidatorProtocol : byte
+    {
+        ID003 = 0x01,
+        CCNet = 0x02,
+        MEI = 0x03,
+        SOLVEREX = 0x04
+    }
+}

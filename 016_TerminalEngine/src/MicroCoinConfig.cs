@@ -1,0 +1,235 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Terminal.Entities;
+using Terminal.Providers.Hardware.CoinAcceptor;
+using Terminal.Service.Loging;
+
+namespace Terminal.Engine
+{
+	/// <summary>
+	/// Holds one static coin acceptor per process; the instance property reads and writes that same
+	/// static field.
+	/// </summary>
+	public class MicroCoinConfig
+	{
+		public CoinAcceptor CoinAcceptor
+		{
+			get
+			{
+				return MicroCoinConfig._coinAcceptor;
+			}
+			set
+			{
+				MicroCoinConfig._coinAcceptor = value;
+			}
+		}
+
+		/// <summary>
+		/// Disposes any previous device before searching, so only one device holds a port. Returns
+		/// null when none is found or the search throws.
+		/// </summary>
+		public static CoinAcceptor FindMicroCoin(string[] forbiddenPorts)
+		{
+			CoinAcceptor result;
+			try
+			{
+				// Kept so SecondInit can repeat the same search after the port is lost.
+				MicroCoinConfig._forbiddenPorts = forbiddenPorts;
+				if (MicroCoinConfig._coinAcceptor != null)
+				{
+					MicroCoinConfig._coinAcceptor.Dispose();
+				}
+				MicroCoinConfig._coinAcceptor = CoinAcceptor.Find(forbiddenPorts);
+				if (MicroCoinConfig._coinAcceptor != null)
+				{
+					MicroCoinConfig._coinAcceptor.ErrorMessageAccepted += MicroCoinConfig.Bv_ErrorMessageAccepted;
+					MicroCoinConfig._coinAcceptor.CoinAccepted += MicroCoinConfig.Bv_NotesAccepted;
+				}
+				result = MicroCoinConfig._coinAcceptor;
+			}
+			catch (Exception obj)
+			{
+				Logs.CoinAcceptor.Error(obj.ToString(), Array.Empty<object>());
+				result = null;
+			}
+			return result;
+		}
+
+		public static bool StartCoin()
+		{
+			bool result;
+			try
+			{
+				// On these pages intake is deliberately not started, yet success is reported.
+				if (InterfaceSettings.CurentPage == InterfacePage.MerchLoad || InterfaceSettings.CurentPage == InterfacePage.Menu)
+				{
+					result = true;
+				}
+				else
+				{
+					try
+					{
+						MicroCoinConfig._coinAcceptor.StartAccept();
+						Logs.CoinAcceptor.Info("Старт приема монет успешно", Array.Empty<object>());
+						result = true;
+					}
+					catch (Exception ex)
+					{
+						Logs.CoinAcceptor.Error(ex.ToString(), Array.Empty<object>());
+						// Only an IOException triggers rediscovery and one retry of StartAccept;
+						// other errors just return false.
+						if (ex is IOException)
+						{
+							Logs.CoinAcceptor.Error("Ошибка при старте монетоприемника, возможно отпадал порт" + ex.ToString(), Array.Empty<object>());
+							// The delegate is bound to the old device here, so the retry runs on
+							// that instance, not on the one SecondInit finds.
+							result = MicroCoinConfig.RestorationWorkCoinAcceptor(new Action(MicroCoinConfig._coinAcceptor.StartAccept));
+						}
+						else
+						{
+							result = false;
+						}
+					}
+				}
+			}
+			catch (Exception ex2)
+			{
+				Logs.CoinAcceptor.Error("Ошибка монетоприемника: " + ex2.ToString(), Array.Empty<object>());
+				result = false;
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Returns false when no device is present.
+		/// </summary>
+		public static bool StopCoin()
+		{
+			try
+			{
+				if (MicroCoinConfig._coinAcceptor != null)
+				{
+					MicroCoinConfig._coinAcceptor.StopAccept();
+					Logs.CoinAcceptor.Info("Остановка приема монет", Array.Empty<object>());
+					return true;
+				}
+			}
+			catch (Exception ex)
+			{
+				Logs.CoinAcceptor.Error("Ошибка монетоприемника: " + ex.ToString(), Array.Empty<object>());
+				if (ex is IOException)
+				{
+					Logs.CoinAcceptor.Error("Ошибка при остановки монетоприемника, возможно отпадал порт" + ex.ToString(), Array.Empty<object>());
+					// Passing null only reinitialises the device; no stop is sent to the new
+					// instance.
+					return MicroCoinConfig.RestorationWorkCoinAcceptor(null);
+				}
+				return false;
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// Rediscovers the device, then runs the optional action once. On failure the device is
+		/// cleared, so a later StartCoin throws and returns false.
+		/// </summary>
+		private static bool RestorationWorkCoinAcceptor(Action coinStartStop)
+		{
+			if (MicroCoinConfig.SecondInit())
+			{
+				try
+				{
+					if (coinStartStop != null)
+					{
+						coinStartStop();
+					}
+					Logs.CoinAcceptor.Info("Попытка восстонавления работы монетопримника прошла успешно", Array.Empty<object>());
+					return true;
+				}
+				catch (Exception ex)
+				{
+					Logs.CoinAcceptor.Error("После повторной успешной инициализации не удалось восстоновить корректную работу монетоприемника: " + ex.ToString(), Array.Empty<object>());
+					MicroCoinConfig._coinAcceptor = null;
+					return false;
+				}
+			}
+			return false;
+		}
+
+		private static bool SecondInit()
+		{
+			bool result = false;
+			try
+			{
+				// Cleared first so a failed search leaves no stale device behind.
+				MicroCoinConfig._coinAcceptor = null;
+				Logs.CoinAcceptor.Error("Попытка повторной инициализации", Array.Empty<object>());
+				MicroCoinConfig._coinAcceptor = CoinAcceptor.Find(MicroCoinConfig._forbiddenPorts);
+				if (MicroCoinConfig._coinAcceptor != null)
+				{
+					MicroCoinConfig._coinAcceptor.ErrorMessageAccepted += MicroCoinConfig.Bv_ErrorMessageAccepted;
+					MicroCoinConfig._coinAcceptor.CoinAccepted += MicroCoinConfig.Bv_NotesAccepted;
+					result = true;
+				}
+			}
+			catch (Exception ex)
+			{
+				Logs.CoinAcceptor.Error("Повторная попытка инициализации прошла неуспешно. Проверьте работоспособность монетоприемника: " + ex.ToString(), Array.Empty<object>());
+				result = false;
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Synchronized keeps coin events from concurrent device callbacks in order.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.Synchronized)]
+		private static void Bv_NotesAccepted(object sender, CoinAcceptorCoinEventArgs e)
+		{
+			byte coinCode = e.CoinCode;
+			string coinName = e.CoinName;
+			// The device reports minor units; 500 becomes 5.00.
+			decimal obj = e.CoinValue / 100m;
+			Logs.CoinAcceptor.Info(string.Format("Byte code: {0} -- {1} -- {2}", coinCode, coinName, obj), Array.Empty<object>());
+			if (MicroCoinConfig.ReceiveCoinEvent != null)
+			{
+				MicroCoinConfig.ReceiveCoinEvent(obj, MoneyType.Coin);
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.Synchronized)]
+		private static void Bv_ErrorMessageAccepted(object sender, CoinAcceptorErrorEventArgs e)
+		{
+			// Error byte 1 is treated as a rejected coin, not a device fault.
+			if (e.ErrorByte == 1)
+			{
+				if (MicroCoinConfig.RejectCoinEvent != null)
+				{
+					MicroCoinConfig.RejectCoinEvent(null, MoneyType.Coin);
+				}
+				Logs.CoinAcceptor.Info(e.ErrorMessage, Array.Empty<object>());
+				return;
+			}
+			if (MicroCoinConfig.ErrorCoinEvent != null)
+			{
+				MicroCoinConfig.ErrorCoinEvent(e.ErrorByte, e.ErrorMessage);
+			}
+			Logs.CoinAcceptor.Info("byte:{0}; message: {1}", new object[]
+			{
+				e.ErrorByte,
+				e.ErrorMessage
+			});
+		}
+
+		public static event Action<decimal, MoneyType> ReceiveCoinEvent;
+
+		public static event Action<string, MoneyType> RejectCoinEvent;
+
+		public static event Action<byte, string> ErrorCoinEvent;
+
+		private static CoinAcceptor _coinAcceptor;
+
+		private static string[] _forbiddenPorts;
+	}
+}

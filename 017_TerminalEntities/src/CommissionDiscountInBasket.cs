@@ -1,0 +1,10 @@
+namespace Terminal.Entities
+{
+  /// <summary>
+  /// Single integer commission value.
+  /// </summary>
+  public class CommissionDiscountInBasket
+  {
+    public int ComValue { get; set; }
+  }
+}

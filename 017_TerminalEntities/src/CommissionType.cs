@@ -1,0 +1,28 @@
+namespace Terminal.Entities
+{
+	/// <summary>
+	/// Numbered from 1, so 0 matches no commission type.
+	/// </summary>
+	public enum CommissionType
+	{
+		/// <summary>
+		/// Расчет комиссии для неавторизированного пользователя
+		/// </summary>
+		Standard = 1,
+
+		/// <summary>
+		/// Расчет комиссии для авторизированного пользователя
+		/// </summary>
+		Authorized = 2,
+
+		/// <summary>
+		/// Расчет комиссии для электронных денег
+		/// </summary>
+		Emoney = 3,
+
+		/// <summary>
+		/// Расчет комиссии для внесения остатка на заблокированном терминале
+		/// </summary>
+		Residue = 4
+	}
+}

@@ -1,0 +1,17 @@
+namespace Terminal.Entities
+{
+	 /// <summary>
+	 /// Picks the rule used to decide that two devices are the same.
+	 /// </summary>
+	 public enum DeviceComparator
+	 {
+		  /// <summary> На каком порту подключенно </summary>
+		  Port = 0,
+
+		  /// <summary> По производителю и модели </summary>
+		  Model = 1,
+
+		  /// <summary> Используя уникальный идентификатор устройства </summary>
+		  IMEI = 2
+	 }
+}

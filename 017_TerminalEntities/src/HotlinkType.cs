@@ -1,0 +1,25 @@
+namespace Terminal.Entities
+{
+    /// <summary>
+    /// Target of a hotlink. It is stored as a byte and starts at 1, so 0 is not a named kind.
+    /// </summary>
+    public enum HotlinkType : byte
+    {
+        /// <summary>
+        /// Ссылка на оператора
+        /// </summary>
+        Operator = 1,
+        /// <summary>
+        /// Ссылка на сервис
+        /// </summary>
+        Service = 2,
+        /// <summary>
+        /// Ссылка на оплату
+        /// </summary>
+        Item = 3,
+        /// <summary>
+        /// Ссылка на TemplateGroup
+        /// </summary>
+        TemplateGroup = 4
+    }
+}

@@ -1,0 +1,11 @@
+namespace Terminal.Entities
+{
+    /// <summary>
+    /// Enabled is 1 and Disabled is 0, so an uninitialised value reads as Disabled.
+    /// </summary>
+    public enum ItemStatus : byte
+    {
+        Enabled = 1,
+        Disabled = 0
+    }
+}

@@ -1,0 +1,10 @@
+namespace Terminal.Entities
+{
+	/// <summary>
+	/// Day is an int whose meaning is set by its users.
+	/// </summary>
+	public class LastClosedPosDay
+	{
+		public int Day { get; set; }
+	}
+}

@@ -1,0 +1,14 @@
+namespace Terminal.Entities
+{
+    /// <summary>
+    /// Questionnaire answer style. Smile is 0 and is the default.
+    /// </summary>
+    public enum QuestionnaireType : byte
+    {
+        Smile = 0,
+
+        Star = 1,
+
+        Boolean = 2,
+    }
+}

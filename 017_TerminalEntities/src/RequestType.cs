@@ -1,0 +1,16 @@
+namespace Terminal.Entities
+{
+    /// <summary>
+    /// Request kinds. They are sent as a byte, so at most 256 values fit.
+    /// </summary>
+    public enum RequestType : byte
+    {
+        Logs = 0,
+        Clicks = 1,
+        ListFiles = 2,
+        GetFile = 3,
+        GetFileInfo = 4,
+        File = 5,
+        CheckNewVersion = 6,
+    }
+}

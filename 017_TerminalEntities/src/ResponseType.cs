@@ -1,0 +1,12 @@
+namespace Terminal.Entities
+{
+    /// <summary>
+    /// Response result. Error is 0, so a zeroed value reads as an error.
+    /// </summary>
+    public enum ResponseType : byte
+    {
+        Error = 0,
+        Ok = 1,
+        Unavaliable = 2
+    }
+}

@@ -1,0 +1,15 @@
+namespace Terminal.Entities
+{
+    /// <summary>
+    /// Kind of wait shown on the Waiting page. None is 0.
+    /// </summary>
+    public enum WaitingType : byte
+    {
+        None = 0,
+        Verify = 1,
+        LoadItem = 2,
+        Pay = 3,
+        AuthUser = 4,
+        Residue = 5
+    }
+}

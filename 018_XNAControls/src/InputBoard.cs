@@ -1,0 +1,18 @@
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+
+namespace XNA.Controls
+{
+    /// <summary>
+    /// Base for on-screen keyboards that can limit which keys may be typed.
+    /// </summary>
+    public abstract class InputBoard : Control
+    {
+
+        /// <summary>
+        /// A null or empty list means every key is allowed.
+        /// </summary>
+        public abstract void EnableKeys(string[] symbols = null);
+    }
+}

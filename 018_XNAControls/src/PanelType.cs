@@ -1,0 +1,35 @@
+namespace XNA.Controls
+{
+	/// <summary>
+	/// Byte-backed shapes numbered 0 to 4 in declaration order. Top is 0 and is therefore the
+	/// default for an unassigned field. Insert new shapes at the end so the existing numbers stay
+	/// the same.
+	/// </summary>
+	public enum PanelType : byte
+	{
+		/// <summary>
+		/// Панель с закругленными верхними  углами - для использования в верхней части экрана пользователя
+		/// </summary>
+		Top,
+
+		/// <summary>
+		/// Панель с закругленными нижними углами - для использования в нижней части экрана пользователя
+		/// </summary>
+		Bottom,
+
+		/// <summary>
+		/// Панель со всеми закругленными краями. Без теней - используется в банере
+		/// </summary>
+		FullRounded,
+
+		/// <summary>
+		/// Панель с квадратными краями
+		/// </summary>
+		Rectangle,
+
+		/// <summary>
+		/// Панель используется для отображения списка оплаты
+		/// </summary>
+		ForPaymentList
+	}
+}

@@ -1,0 +1,13 @@
+namespace XNA.Themes
+{
+	/// <summary>
+	/// Byte-backed theme identifier. It has a single member, so every theme resolves to Standard.
+	/// </summary>
+	public enum ThemeName : byte
+	{
+		/// <summary>
+		/// Value 0, which is also the default for any ThemeName field.
+		/// </summary>
+		Standard
+	}
+}

@@ -1,0 +1,121 @@
+using System;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Terminal.Service.Loging;
+
+namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
+{
+    /// <summary>
+    /// Reply to a sale. It can be a lone ACK (6) or NAK (21), or a framed body with an optional
+    /// leading ACK.
+    /// </summary>
+    internal class ResponsePurchase : Response
+    {
+        public ResponsePurchase(byte[] response) : base(response)
+        {
+            if (response.Length == 0)
+            {
+                throw new BPOSProtocolException("Пришел пустой ответ");
+            }
+            this._isValid = false;
+            // A single byte is never parsed as a frame. Any byte other than ACK or NAK leaves the
+            // reply invalid.
+            if (response.Length == 1)
+            {
+                this.IsAck = (response[0] == 6);
+                this.IsNak = (response[0] == 21);
+                this._isValid = (this.IsAck || this.IsNak);
+                return;
+            }
+            if (response.Length > 1)
+            {
+                int index = (int)((this._response[0] == 6) ? 1 : 0);
+                this.Analysation(index);
+            }
+        }
+
+        public bool IsAck { get; private set; }
+
+        public bool IsNak { get; private set; }
+
+        public override bool IsValid()
+        {
+            return this._isValid;
+        }
+
+        private void Analysation(int index)
+        {
+            // Errors are logged, not thrown, so a bad start byte only leaves IsValid false.
+            try
+            {
+                if (this._countLiquidBytes > 1)
+                {
+                    if (this._response[index] == 2)
+                    {
+                        this._body = base.GetByteTelo();
+                        this._strBody = base.ConversionToString(this._body);
+                        string[] array = base.GetBlocksFromTelo(this._strBody);
+                        if (array.Length != 0)
+                        {
+                            string[] array2 = array;
+                            for (int i = 0; i < array2.Length; i++)
+                            {
+                                base.GetBlockInfo(array2[i]);
+                            }
+                            byte b = 0;
+                            ushort num = 3;
+                            while ((int)num < this._response.Length - 1)
+                            {
+                                b ^= this._response[(int)num];
+                                num += 1;
+                            }
+                            this._isValid = (b == this._response[this._response.Length - 1]);
+                        }
+                    }
+                    else if (this._response[index] == 21)
+                    {
+                        this.IsNak = true;
+                        this.IsAck = false;
+                        this._isValid = true;
+                    }
+                    else
+                    {
+                        throw new BPOSProtocolException("неккоректный начальный байт");
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Logs.PosTerminal.Error(e.ToString());
+            }
+        }
+
+        public override string ToString()
+        {
+            string text = this._strBody;
+            try
+            {
+                int num = text.LastIndexOf(';');
+                if (num != text.Length - 1)
+                {
+                    string text2 = text.Substring(0, num + 1);
+                    text = text2;
+                }
+                if (text.Contains("RESP"))
+                {
+                    int num2 = text.IndexOf("RESP");
+                    if (num2 != 0 && num2 > 0)
+                    {
+                        string text2 = text.Substring(num2);
+                        text = text2;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+            this._strBody = text;
+            return this._strBody;
+        }
+    }
+}
