@@ -67,6 +67,58 @@ namespace Terminal.Entities
 
 		  CoffeeCooker,
 
-		  NfcReader
+		  NfcReader,
+
+		  // Other names callers use for the sources above; each keeps that source's code.
+		  Terminal = Application,
+		  Client = Application,
+		  ClientTerminal = Application,
+		  Main = Application,
+		  Self = Application,
+		  SELF = Application,
+		  Этот = Application,
+		  Dealer = UI,
+		  Dealer2 = UI,
+		  POS_Terminal = Pos,
+		  CarWashing = Washing,
+		  HandlerModem = Modem,
+		  ModemWatchDog_Zte = Modem,
+		  Monitor = MonitoringServer,
+		  Monitoring = MonitoringServer,
+		  Processing = BillingServer,
+		  HardwareMonitor = Hardware,
+		  Reader = NfcReader,
+
+		  /// <summary>
+		  /// Sources added after NfcReader, with explicit codes so that nothing above moves.
+		  /// </summary>
+		  Assistant = 21,
+		  BP = 22,
+		  Central_Server = 23,
+		  ClientMonitoring = 24,
+		  Config = 25,
+		  ContractCheckNoRespond = 26,
+		  ControlPanel = 27,
+		  Controller = 28,
+		  DeviceAPI = 29,
+		  Engine = 30,
+		  Hal = 31,
+		  INSTANCE_KEY_00 = 32,
+		  INSTANCE_TASKS = 33,
+		  IPSCashTerminals = 34,
+		  Info = 35,
+		  LoadProcess = 36,
+		  Operator = 37,
+		  POINT = 38,
+		  Payment = 39,
+		  PriveNex = 40,
+		  Receipt = 41,
+		  Server = 42,
+		  Software = 43,
+		  System = 44,
+		  TerminalDriver = 45,
+		  TerminalNtz = 46,
+		  User = 47,
+		  Watchdog = 48,
 	 }
 }

@@ -9,6 +9,15 @@ namespace Terminal.Entities
 	 {
 		  // ######### 100 - COMMON EVENTS ##########
 		  // ###################################################
+		  // Codes below 90 that callers carry in their names.
+		  E007ValidatorIncorrectVersion = 7,
+		  E008ValidatorNoAnswer = 8,
+		  PHASE_09 = 9,
+		  ShowError18 = 18,
+		  E019ValidatorNotFound = 19,
+		  MessageWrongChannel32 = 32,
+		  TASKS_54 = 54,
+
 		  HardwareCpu = 90,
 
 		  /// <summary> Терминал присоединился к MQ серверу </summary>
@@ -16,6 +25,9 @@ namespace Terminal.Entities
 
 		  /// <summary> Приостановка отрисовки логотипа </summary>
 		  StopedDrawing = 98,
+
+		  /// <summary> Внесены деньги. ClientMQ считает признаком жизни (сбрасывает счётчик пинга) каждое событие с кодом выше этого </summary>
+		  AddMoney = 99,
 
 		  // ###################################################
 		  /// <summary> Получение ОС терминала </summary>
@@ -89,6 +101,50 @@ namespace Terminal.Entities
 		  CleaningLogs = 150,
 		  ImportantInfo = 160,
 
+		  // Other names callers use for the common events above; each keeps that event's code.
+		  A_111 = LogosMissing,
+		  A_117 = UserDeclinedUpdate,
+		  A_130 = StartImageLoading,
+		  A_132 = TouchScreenInfo,
+		  A_140 = NotCriticalError,
+		  A_150 = CleaningLogs,
+		  A_160 = ImportantInfo,
+		  H_103 = PrintSuccess,
+		  PrintReceipt = PrintSuccess,
+		  OsName = OS,
+		  VersionApp = SoftwareVersion,
+		  ConnectedAfterDisconnect = Connected,
+		  RefreshPrintStatistics = ResetPaper,
+		  RefreshBanknoteStatistics = ResetBanknoteStat,
+		  ShutdowunWithCorrectTime = TerminalShutdowned,
+		  ResolutionAndFPS = VGA,
+		  REQUEST_SENDED = SendEmail,
+		  TImeChangedPartialShutdown = TimeSync,
+		  NotWriteToHD = HdError,
+		  Banknote = ValidatorGetBanknote,
+		  BanknoteBuggy = ValidatorReturnBanknote,
+		  BillValidatorRejecting = ValidatorReturnBanknote,
+		  ACTIVE_INTERFACE = NetworkInterface,
+		  Frezze = StopedDrawing,
+		  Error = NotCriticalError,
+		  UnknownError = NotCriticalError,
+		  SystemErrors = NotCriticalError,
+		  Info = ImportantInfo,
+		  AttentionNotification = ImportantInfo,
+
+		  // New common events, in numbers of this group that were unused. Log and LogTrasactions bound
+		  // the log range that ClientMQ sends at once (Log <= code <= LogTrasactions), so nothing else
+		  // may take a number between them.
+		  Log = 122,
+		  LogTrasactions = 123,
+		  StartTransaction = 124,
+		  MoneyCollection = 125,
+		  Debug = 126,
+		  ConfigInformationMessage = 127,
+		  FilesDownloaded = 128,
+		  LoadProcess = 129,
+		  NodeStateChanged = 134,
+
 		  // ################################################
 		  // ########## 200 - VALIDATOR EVENTS ##############
 		  // ################################################
@@ -142,6 +198,63 @@ namespace Terminal.Entities
 		  /// <summary> Валидатор не принимает купюры </summary>
 		  ValidatorDoesNotAcceptMoney = 223,
 
+		  // Other names the validator drivers and callers use for the states above; each keeps that state's
+		  // code. A driver's connected state must equal ValidatorNormal, because BillValidator.Init treats
+		  // only that code as a working device.
+		  V_201 = ValidatorNormal,
+		  V_203 = ValidatorJam,
+		  V_204 = ValidatorJamStacker,
+		  V_205 = ValidatorFull,
+		  V_207 = ValidatorUnavailable,
+		  V_213 = ValidatorMotorError,
+		  V_214 = ValidatorMagnitDetectorError,
+		  V_216 = ValidatorOpticDetectorError,
+		  V_219 = ValidatorHardwareError,
+		  V_223 = ValidatorDoesNotAcceptMoney,
+		  ValidatorWasNormal = ValidatorNormal,
+		  WorkingBillValidator = ValidatorNormal,
+		  BillValidatorConnect = ValidatorNormal,
+		  Initializing = ValidatorNormal,
+		  HW_BRK_VALIDATOR = ValidatorNormal,
+		  ValidatorCasseteDetached = ValidatorStackerUnpluged,
+		  BillValidatorCassetteRemoved = ValidatorStackerUnpluged,
+		  ValidatorBanknoteIsJammed = ValidatorJam,
+		  BillValidatorIsJammed = ValidatorJam,
+		  Jammed = ValidatorJam,
+		  HW_JAMMED_VALIDATOR = ValidatorJam,
+		  ValidatorBanknoteIsJammedInCassette = ValidatorJamStacker,
+		  ValidatorCasseteFull = ValidatorFull,
+		  BillValidatorCassetteIsFull = ValidatorFull,
+		  HW_FULL_VALIDATOR = ValidatorFull,
+		  CoinNearlyFull = ValidatorFull,
+		  ValidatorHeadDetached = ValidatorHeadUnpluged,
+		  BillValidatorDispenserOff = ValidatorHeadUnpluged,
+		  ValidatorCouldNotBeFound = ValidatorUnavailable,
+		  BillValidatorFailed = ValidatorUnavailable,
+		  Failure = ValidatorUnavailable,
+		  HW_CONNECT_TYPE = ValidatorUnavailable,
+		  InitBillValidatorPortError = ValidatorUnavailable,
+		  InitBillValidatorPortNotOpen = ValidatorUnavailable,
+		  NotConnected = ValidatorNosignal,
+		  BillValidatorStackerOpen = CasseteOutOfPosition,
+		  CasseteIsOpen = CasseteOutOfPosition,
+		  CoinJammed = CasseteOutOfPosition,
+		  MalFunction = ValidatorMotorError,
+		  ValidatorMagneticChannelError = ValidatorMagnitDetectorError,
+		  ValidatorOpticError = ValidatorOpticDetectorError,
+		  ValidatorCasseteError = ValidatorStackerError,
+		  BillValidatorError = ValidatorHardwareError,
+		  BillValidatorChecksumFailed = ValidatorHardwareError,
+		  BillValidatorCommon = ValidatorHardwareError,
+		  BillValidatorInitializeError = ValidatorHardwareError,
+		  InitBillValidatorUnexpectedAnswer = ValidatorHardwareError,
+		  NonRecoverable = ValidatorHardwareError,
+		  HW_ERROR_TYPE = ValidatorHardwareError,
+		  ValidatorBlocked = ValidatorDoesNotAcceptMoney,
+
+		  // New validator event in an unused number of this group.
+		  BanknoteAcceptorState = 220,
+
 		  // ####################################################
 		  // ########## 260 - COIN ACCEPTOR EVENTS ##############
 		  // ####################################################
@@ -163,6 +276,25 @@ namespace Terminal.Entities
 
 		  /// <summary> Монетоприемник не запущен </summary>
 		  CoinAcceptorNoStart = 265,
+
+		  // Other names for the coin acceptor events above; each keeps that event's code.
+		  CoinAcceptorFound = CoinAcceptorInitialized,
+		  Coin = CoinAccepted,
+		  CoinBuggy = CoinRejected,
+		  CoinAcceptorRejecting = CoinRejected,
+		  CoinAcceptorBuggy = CoinAcceptorError,
+		  CoinAcceptorNotAccept = CoinAcceptorError,
+		  CoinAcceptorNotFound = CoinAcceptorNoStart,
+
+		  // QR payment events, with the codes carried in their names (they follow the coin acceptor run).
+		  Qr266 = 266,
+		  Qr267 = 267,
+		  Qr275 = 275,
+		  Qr276 = 276,
+		  Qr277 = 277,
+		  Qr278 = 278,
+		  Qr280 = 280,
+		  Qr283 = 283,
 
 		  // ####################################################
 		  // ########## 300 - PRINTER EVENTS ##############
@@ -205,6 +337,22 @@ namespace Terminal.Entities
 		  /// </summary>
 		  PrinterPaperJamed,
 
+		  // Other names for the printer events above; each keeps that event's code.
+		  Pr_302 = PrinterNoPaper,
+		  Pr_304 = PrinterPaperNearEnd,
+		  Pr_306 = PrinterUnexpectedError,
+		  Printer_ReadyToPrint = PrinterSuccess,
+		  PayoutFundsOverflow = PrinterSuccess,
+		  Printer_NoPaper = PrinterNoPaper,
+		  PrinterStatusOutOfPaper = PrinterNoPaper,
+		  Printer_NoSerial = PrinterInitError,
+		  PrinterStatusUnknown = PrinterUnexpectedError,
+		  EMPLOYEE_PRINTING_CANCELLED = PrintError,
+
+		  // New printer events, after PrinterPaperJamed = 312.
+		  Printer_ChequeToEmail = 313,
+		  SetIncorectSettings = 314,
+
 		  // ####################################################
 		  // ########## 400 - SERVER COMMAND EVENTS ##############
 		  // ####################################################
@@ -229,6 +377,20 @@ namespace Terminal.Entities
 
 		  /// <summary> Проведен пустой платеж </summary>
 		  EmptyPayments = 410,
+
+		  // Other name for a server event above.
+		  FailedCheckContract = CheckContractFailure,
+
+		  // New payment events, in unused numbers of this group.
+		  AskForReverseCheque = 406,
+		  ClosePersonalPayment = 407,
+		  DeletePersonalPayment = 408,
+		  PersonalCabinet_ConnectedPayment = 409,
+		  PersonalCabinet_PaymentsList = 411,
+		  MaxAmountCheckContract = 412,
+		  RegulMaxWaitLimitCheck = 413,
+		  PayerFirstInit = 414,
+		  PaymentProcessingError = 415,
 
 		  //####################################################
 		  // ########## 500 - TERMINAL COMMAND EVENTS ##############
@@ -259,6 +421,13 @@ namespace Terminal.Entities
 
 		  /// <summary> comm.update_status </summary>
 		  AdvertisingUpdateStatus,
+
+		  // Other names for the command events above; each keeps that event's code.
+		  SendAnswerCommand = Answer,
+		  UpdateAdvState = AdvertisingUpdateStatus,
+
+		  // New command event after the run that ends at 513.
+		  UpdateAdvStateError = 514,
 
 		  //####################################################
 		  // ########## 600 - USER INTERFACE COMMAND EVENTS ##############
@@ -360,6 +529,9 @@ namespace Terminal.Entities
 		  /// <summary> Состояние интерфейса: Сбой Тачскрина </summary>
 		  TouchScreenError,
 
+		  // Other name for TouchScreenError (699).
+		  TouchError = TouchScreenError,
+
 		  //####################################################
 		  // ########## 700 - POS EVENTS ##############
 		  // ####################################################
@@ -390,6 +562,19 @@ namespace Terminal.Entities
 		  /// <summary> Сигнал о транзакционной квитанции POSa </summary>
 		  PosTransReceipt,
 
+		  // Other names for the POS events above; each keeps that event's code.
+		  P_701 = PosInitialized,
+		  P_702 = PosNotInitialized,
+		  P_703 = PosNotConnectToHost,
+		  P_712 = PosTransReceipt,
+
+		  // New POS events, in unused numbers of this group (704 and 705 stay unused).
+		  StartPosPayment = 708,
+		  StopPosPayment = 709,
+		  PosPaymentError = 713,
+		  PosPaymentFailed = 714,
+		  NoChequeData = 715,
+
 		  //####################################################
 		  // ########## 720 - NfcReader ##############
 		  // ####################################################
@@ -401,6 +586,11 @@ namespace Terminal.Entities
 		  NfcCardDetected,
 		  NfcEmulatorDetected,
 		  NfcReaderUnableToOpen = 725,
+
+		  // Other names for the NFC reader events above; each keeps that event's code.
+		  NFCInitBeingPerformed = NfcReaderConnected,
+		  NFCInitNotBeingPerformed = NfcReaderUnableToOpen,
+		  EmvScanCardOk = NfcCardDetected,
 
 		  //####################################################
 		  // ########## 800 - WASHING MACHINE EVENTS ##############
@@ -414,6 +604,14 @@ namespace Terminal.Entities
 
 		  /// <summary> Состояние Washinga: генерирует ошибку </summary>
 		  WashingUnexpectedError,
+
+		  // Other names for the washing events above; each keeps that event's code. CarWashing reports
+		  // its device with the Coffee_found/Coffee_Not_connected/Coffee_fatal_error names.
+		  C_801 = WashingInitialized,
+		  C_802 = WashingNotInitialized,
+		  Coffee_found = WashingInitialized,
+		  Coffee_Not_connected = WashingNotInitialized,
+		  Coffee_fatal_error = WashingUnexpectedError,
 
 		  // ##################### 830 - Coffee Cooker #####################
 		  CoffeeCookerInitialized = 830,
@@ -430,6 +628,37 @@ namespace Terminal.Entities
 		  CoffeeCookerInfo,
 		  CoffeeCookerBusy,
 
+		  // Other names for the coffee cooker events above; each keeps that event's code. CoffeeCooker adds
+		  // (answer - 0x43) to Coffee_Status_CUPS_ERROR, so the error names follow 832..837 in the device order.
+		  // A cooker that answers "loading" is found as the old variant and reported as busy.
+		  Coff_830 = CoffeeCookerInitialized,
+		  Coff_831 = CoffeeCookerDoesNotResponce,
+		  Coff_832 = CoffeeCookerCupsError,
+		  Coff_833 = CoffeeCookerBucketError,
+		  Coff_834 = CoffeeCookerMissingWater,
+		  Coff_835 = CoffeeCookerOtherError,
+		  Coff_836 = CoffeeCookerAlarm,
+		  Coff_837 = CoffeeCookerTemperatureError,
+		  Coff_838 = CoffeeCookerInfo,
+		  Coff_839 = CoffeeCookerBusy,
+		  Coffee_Status_Ready = CoffeeCookerInitialized,
+		  CoffeeCookerDetected = CoffeeCookerInitialized,
+		  CoffeeDetectedSuccessfully = CoffeeCookerInitialized,
+		  CoffeeOk = CoffeeCookerInitialized,
+		  StatusOk = CoffeeCookerInitialized,
+		  CoffeeNotDetected = CoffeeCookerDoesNotResponce,
+		  Coffee_Status_CUPS_ERROR = CoffeeCookerCupsError,
+		  CoffeeStatus_ErrCups = CoffeeCookerCupsError,
+		  CoffeeStatus_FullCap = CoffeeCookerBucketError,
+		  CoffeeStatus_NoWater = CoffeeCookerMissingWater,
+		  Coffee_Status_OTHER_ERROR = CoffeeCookerOtherError,
+		  CoffeeStatus_Alarm = CoffeeCookerAlarm,
+		  CoffeeStatus_TempErr = CoffeeCookerTemperatureError,
+		  Coffee_Status_Lodading = CoffeeCookerBusy,
+		  CoffeeCookerDetectedOld = CoffeeCookerBusy,
+		  CoffeeIsBusy = CoffeeCookerBusy,
+		  CoffeeMachineIsBusy = CoffeeCookerBusy,
+
 		  // ####################################################
 		  // ########## 900 - HARDWARE EVENTS ##############
 		  // ####################################################
@@ -439,6 +668,17 @@ namespace Terminal.Entities
 
 		  /// <summary> Сигнал об активации срабатывания вачдога, подробности в types </summary>
 		  WatchdogActivation,
+
+		  // Other names for the hardware events above; each keeps that event's code.
+		  InformationAboutModem = HardwareModemState,
+		  ACT_WATCHDOG = WatchdogActivation,
+
+		  // New hardware and network events after WatchdogActivation = 902.
+		  BPSSDIsNotSupportTrim = 903,
+		  CON_SUCCESS = 904,
+		  ERROR_CONNECTION = 905,
+		  INTERNET_PROBLEM = 906,
+		  NETWORK_PROBLEM = INTERNET_PROBLEM,
 
 		  /// <summary> Ответ на "getEvent":["product/state"]) действие ответа </summary>
 		  DoorIsOpen = 1405,
@@ -450,6 +690,36 @@ namespace Terminal.Entities
 		  HardwareList = 1501,
 
 		  /// <summary> Ресурсы монитора </summary>
-		  HardwareResource
+		  HardwareResource,
+
+		  // Other names for the hardware list and resources; each keeps that event's code.
+		  S_1501 = HardwareList,
+		  Hardware = HardwareList,
+		  Resource = HardwareResource,
+		  ComputerBriefGeneralResources = HardwareResource,
+
+		  // Codes carried in the names. 600 is free: the UI events start at 601.
+		  HardwareParametrs600 = 600,
+		  Bug1001 = 1001,
+		  Bug = Bug1001,
+		  ReportBugIsCreated = Bug1001,
+		  CommandReceive2002 = 2002,
+		  ValidateCheck2003 = 2003,
+		  ValidateBanknote2004 = 2004,
+		  PayQrExpired2008 = 2008,
+		  IncassInceptionFailed2011 = 2011,
+		  IncassShouldStart2012 = 2012,
+		  FailCheckContract2056 = 2056,
+		  ModemState2501 = 2501,
+		  PrinterIsNotPrinting2505 = 2505,
+		  СardreaderKomplektIsOut2601 = 2601,
+		  CardreaderWasteboxIsFull2602 = 2602,
+		  SoftwareTerminalChanged3102 = 3102,
+		  SoftwareAgentChanged3103 = 3103,
+		  SoftwareApplicationChanged3109 = 3109,
+		  HardwareChanged3501 = 3501,
+		  HardwareReportSent3502 = 3502,
+		  TerminalCommandAnswerReceived3509 = 3509,
+		  DEPOSITING_7015 = 7015
 	 }
 }
