@@ -359,7 +359,7 @@ namespace WatchDog
                         
 						_runTerminalUI = true;
 						// TerminalUI receives this watchdog's process id as its argument.
-						exitCode = StartProcess("mono", "--debug TerminalUI.exe " + Process.GetCurrentProcess().Id.ToString());
+						exitCode = StartProcess("dotnet", "kiosk/TerminalUI.dll " + Process.GetCurrentProcess().Id.ToString());
 
                         Logs.Watchdog.Info("TerminalUI.exe завершилась с кодом {0}", exitCode);
 

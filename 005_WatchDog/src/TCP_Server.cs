@@ -15,19 +15,17 @@ namespace WatchDog
 	/// </summary>
 	public class TCP_Server
 	{
-		public const int Port = 1669;
-
 		public System.Timers.Timer TimerWaitEvent { get; }
 
 		public event Action AppDontReply;
 
 		readonly TcpListener _listener;
 
-		public TCP_Server(int port = Port)
+		public TCP_Server()
 		{
 			TimerWaitEvent = new System.Timers.Timer(1800000) { AutoReset = false };
 			TimerWaitEvent.Elapsed += (s, e) => AppDontReply?.Invoke();
-			_listener = new TcpListener(IPAddress.Loopback, port);
+			_listener = new TcpListener(IPAddress.Loopback, 1669);
 			_listener.Start();
 			new Thread(Listen) { IsBackground = true, Name = "TCP_Server" }.Start();
 		}
