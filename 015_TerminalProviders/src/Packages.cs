@@ -378,7 +378,7 @@ namespace Terminal.Providers
     {
         public Section[] Sections { get; set; }
         public Operator[] Operators { get; set; }
-        public Service[] Services { get; set; }
+        public Terminal.Entities.Service[] Services { get; set; }
 
         public Item[] Items { get; set; }
         public TemplateGroup[] Groups { get; set; }
