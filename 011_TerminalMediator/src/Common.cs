@@ -1251,9 +1251,9 @@ namespace Terminal.Mediator
             if(!String.IsNullOrEmpty(motherboardSerial) || !String.IsNullOrEmpty(serialV))
             {
                 // The key is the uppercase-or-lowercase hex MD5 of the UTF-16 bytes of the board
-                // serial followed by the validator serial, as HexEncoding produces it. Either part
+                // serial followed by the validator serial, as HexHelper produces it. Either part
                 // alone is enough, and changing either part changes the key.
-                AppConfig.ClientKey = HexEncoding.ToString(md.ComputeHash(Encoding.Unicode.GetBytes(motherboardSerial + serialV)));
+                AppConfig.ClientKey = HexHelper.ToString(md.ComputeHash(Encoding.Unicode.GetBytes(motherboardSerial + serialV)));
                 ApplicationConfig.Instance.Point.ClientKey = AppConfig.ClientKey;
                 // The point is stored only when login and password are set. Otherwise the new key
                 // lives only in memory.
@@ -1363,7 +1363,7 @@ namespace Terminal.Mediator
                     {
                         Dictionary<string, string> parameters = new Dictionary<string, string>();
                         parameters.Add("file", "advertising.tar.lzma");
-                        ClientMQ.AddAnyCommand(Providers.Network.CommandType.UpdateSoftware, parameters);
+                        ClientMQ.AddAnyCommand(Providers.Network.CommandType.SetupPatch, parameters);
                         
                         return;
                     }

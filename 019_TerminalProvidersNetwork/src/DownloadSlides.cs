@@ -1,5 +1,4 @@
 using Terminal.Entities;
-using Terminal.Providers.Network.Helper;
 using Terminal.Providers.Storage;
 using Terminal.Service.Loging;
 using Terminal.Service.Settings;

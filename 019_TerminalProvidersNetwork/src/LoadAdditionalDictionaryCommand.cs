@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Terminal.Entities;
-using Terminal.Providers.Network.Helper;
 using Terminal.Providers.Processing.Galmevo;
 using Terminal.Providers.Storage;
 using Terminal.Service.Loging;

@@ -13,7 +13,7 @@ namespace Terminal.Providers.Network
     {
         public uint CommandId { get; set; }
         public bool NeedLockScreen { get; }
-        public byte CommandType => (byte)Providers.Network.CommandType.LoadRecipientList;
+        public byte CommandType => (byte)Providers.Network.CommandType.LoadRecipientInfo;
         public CommandState State { get; set; }
         public void Execute()
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Terminal.Entities;
-using Terminal.Providers.Network.Helper;
 using Terminal.Providers.Processing.Galmevo;
 using Terminal.Providers.Storage;
 using Terminal.Service.Settings;

@@ -18,7 +18,7 @@ namespace Terminal.Providers.Network
         public static Func<string, bool> Print { get; set; }
         public static PaymentLogic_CreatorCheque CreateCheque { get; set; }
 
-        public byte CommandType => (byte)Providers.Network.CommandType.PrintCheck;
+        public byte CommandType => (byte)Providers.Network.CommandType.PrintCheque;
 
         public bool NeedLockScreen => true;
 

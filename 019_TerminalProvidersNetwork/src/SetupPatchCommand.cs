@@ -17,7 +17,7 @@ namespace Terminal.Providers.Network
         public uint CommandId { get; set; }
         public CommandState State { get; set; }
         public bool NeedLockScreen { get; }
-        public byte CommandType => (byte)Providers.Network.CommandType.SetPatch;
+        public byte CommandType => (byte)Providers.Network.CommandType.SetupPatch;
 
         public void Execute()
         {

@@ -49,6 +49,6 @@ namespace Terminal.Providers.Network
         public int Tryes { get; set; }
         public bool NeedRestart { get; set; }
         public bool NeedReboot { get; set; }
-        public byte CommandType => (byte)Providers.Network.CommandType.ServiceStart;
+        public byte CommandType => (byte)Providers.Network.CommandType.StartService;
     }
 }

@@ -13,7 +13,7 @@ namespace Terminal.Providers.Network
         public uint CommandId { get; set; }
         public CommandState State { get; set; }
         public bool NeedLockScreen => true;
-        public byte CommandType => (byte)Providers.Network.CommandType.ServiceStop;
+        public byte CommandType => (byte)Providers.Network.CommandType.StopService;
 
         public void Execute()
         {

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Terminal.Entities;
-using Terminal.Providers.Network.Helper;
 using Terminal.Providers.Storage;
 using Terminal.Service.Loging;
 using Terminal.Service.Settings;
@@ -101,7 +100,7 @@ namespace Terminal.Providers.Network
 
 
                 Logs.Updater.Info("Cкачали файл");
-                if (Helper.Helper.DecompressFromTarLzma(destPath + Path.DirectorySeparatorChar + fileName,
+                if (Helper.DecompressFromTarLzma(destPath + Path.DirectorySeparatorChar + fileName,
                         destPath))
                 {
                     File.Delete(destPath + Path.DirectorySeparatorChar + fileName);
@@ -144,7 +143,7 @@ namespace Terminal.Providers.Network
                             Type = ((CommandType)CommandType).ToString()
                         });
                         Thread.Sleep(2000);
-                        Helper.Helper.SystemCommand("mono",
+                        Helper.SystemCommand("mono",
                             destPath
                             + Path.DirectorySeparatorChar
                             + "Updater.exe "

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
 using Terminal.Entities;
-using Terminal.Providers.Network.Helper;
 using Terminal.Providers.Processing.Galmevo;
 using Terminal.Providers.Storage;
 using Terminal.Service.Loging;
@@ -36,7 +35,7 @@ namespace Terminal.Providers.Network
 
                 var upload = new Upload()
                 {
-                    Packet = Helper.Helper.CompressToLzma(Encoding.GetEncoding(1251).GetBytes(str.ToString())),
+                    Packet = Helper.CompressToLzma(Encoding.GetEncoding(1251).GetBytes(str.ToString())),
                     Point = ApplicationConfig.Instance.Point.Id,
                     CommandId = CommandId,
                     Date = Params["from"]

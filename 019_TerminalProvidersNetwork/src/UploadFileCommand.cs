@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Terminal.Entities;
-using Terminal.Providers.Network.Helper;
 using Terminal.Service.Settings;
 
 namespace Terminal.Providers.Network
@@ -58,7 +57,7 @@ namespace Terminal.Providers.Network
             }
             var upload = new Upload()
             {
-                Packet = Helper.Helper.CompressToLzma(listData.ToArray()),
+                Packet = Helper.CompressToLzma(listData.ToArray()),
                 Point = ApplicationConfig.Instance.Point.Id,
                 CommandId = CommandId
             };

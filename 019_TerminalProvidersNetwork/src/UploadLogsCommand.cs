@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using Terminal.Entities;
 using Terminal.Service.Loging;
 using Terminal.Service.Settings;
-using Terminal.Providers.Network.Helper;
 using Terminal.Providers.Processing.Galmevo;
 
 namespace Terminal.Providers.Network
@@ -76,7 +75,7 @@ namespace Terminal.Providers.Network
                         {
                             exist = true;
                             
-                            var d = Helper.Helper.DecompressFromTarLzma(buffer);
+                            var d = Helper.DecompressFromTarLzma(buffer);
                             file = Encoding.GetEncoding(1251).GetString(d);
                         }
                     }
@@ -133,7 +132,7 @@ namespace Terminal.Providers.Network
                     {
                         var upload = new Upload()
                         {
-                            Packet = Helper.Helper.CompressToLzma(Encoding.GetEncoding(1251).GetBytes(file)),
+                            Packet = Helper.CompressToLzma(Encoding.GetEncoding(1251).GetBytes(file)),
                             Point = ApplicationConfig.Instance.Point.Id,
                             Date = _dateTime.ToString("yyyy-MM-dd"),
                             CommandId = CommandId

@@ -231,7 +231,7 @@ namespace Terminal.Service.Settings
                             }, out _, true);
 
                         MD5 md = new MD5CryptoServiceProvider();
-                        Point.ClientKey = HexEncoding.ToString(md.ComputeHash(Encoding.Unicode.GetBytes(serial + terminalSerial)));                        
+                        Point.ClientKey = HexHelper.ToString(md.ComputeHash(Encoding.Unicode.GetBytes(serial + terminalSerial)));                        
                     }
                     catch (Providers.Storage.ObjectNotFoundException)
                     {
@@ -474,7 +474,7 @@ namespace Terminal.Service.Settings
             MD5 md = new MD5CryptoServiceProvider();
             try
             {
-                this.Point.ClientKey = HexEncoding.ToString(md.ComputeHash(Encoding.Unicode.GetBytes(TotalStorage.Instance.SettingsData.Load<ValidatorSettings>().Serial)));
+                this.Point.ClientKey = HexHelper.ToString(md.ComputeHash(Encoding.Unicode.GetBytes(TotalStorage.Instance.SettingsData.Load<ValidatorSettings>().Serial)));
             }
             catch
             {
