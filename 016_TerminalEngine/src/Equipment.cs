@@ -105,7 +105,7 @@ namespace Terminal.Engine
 
 
         /// <summary>
-        /// Asynchronous: the result arrives through HandlerMessage with TypeLoading.Validator, not
+        /// Asynchronous: the result arrives through HandlerMessage with TypeLoading.Validate, not
         /// as a return value.
         /// </summary>
         public void FindValidator(string[] bussyPort)
@@ -338,7 +338,8 @@ namespace Terminal.Engine
         public void GetSettings(TypeLoading type)
         {
             _thread = new Thread(Run) { IsBackground = true, Name = $"{Thread.CurrentThread.Name}/t_175" };
-            _thread.Start(type);
+            // The configurator asks for stored settings as Validator/Printer
+            _thread.Start(type == TypeLoading.Validator ? TypeLoading.ValidatorSet : type == TypeLoading.Printer ? TypeLoading.PrinterSet : type);
         }
         /// <summary>
         /// Runs one hardware operation on a background thread. The shared lock makes concurrent
@@ -356,11 +357,11 @@ namespace Terminal.Engine
                     {
                         case TypeLoading.ValidatorSet:
                             _validatorSettings = _validatorConfig.GetValidatorSettings();
-                            HandlerMessage?.Invoke(TypeLoading.ValidatorSet, _validatorSettings);
+                            HandlerMessage?.Invoke(TypeLoading.Validator, _validatorSettings);
                             break;
                         case TypeLoading.PrinterSet:
                             _printerSettings = _printerConfig.GetPrinterSettings();
-                            HandlerMessage?.Invoke(TypeLoading.PrinterSet, _printerSettings);
+                            HandlerMessage?.Invoke(TypeLoading.Printer, _printerSettings);
                             break;
                         case TypeLoading.Modem:
                             Modems = NetworkConfig.Instance.FindModem(_is2modems);
@@ -381,13 +382,11 @@ namespace Terminal.Engine
                             break;
                         case TypeLoading.BalanceModem:
                             var data = NetworkConfig.Instance.GetBalance();
-                            // Balance results are raised as TypeLoading.Modem, not BalanceModem,
-                            // so handlers tell them apart by payload.
-                            HandlerMessage?.Invoke(TypeLoading.Modem, data);
+                            HandlerMessage?.Invoke(TypeLoading.Balance, data);
                             break;
                         case TypeLoading.Validator:
                             _validator = _validatorConfig.FindBillValidator();
-                            HandlerMessage?.Invoke(TypeLoading.Validator, _validator);
+                            HandlerMessage?.Invoke(TypeLoading.Validate, _validator);
                             break;
                         case TypeLoading.StartReceiveBills:
                             var start = _validatorConfig.StartValidator();
@@ -419,11 +418,11 @@ namespace Terminal.Engine
                             if (_validator != null)
                                 ports.Add(_validator.Port);
                             _printer = PrinterConfig.FindPrinter(ports.ToArray());
-                            HandlerMessage?.Invoke(TypeLoading.Printer, _printer);
+                            HandlerMessage?.Invoke(TypeLoading.Print, _printer);
                             break;
                         case TypeLoading.Print:
                             var printResult = PrinterConfig.Print();
-                            HandlerMessage?.Invoke(TypeLoading.Print, printResult);
+                            HandlerMessage?.Invoke(TypeLoading.Other, printResult);
                             break;
                         // Saves the settings last loaded by ValidatorSet. They are null if none
                         // have been loaded yet.

@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Terminal.Entities;
+using Terminal.Logic.LifeCycle;
 using Terminal.ManagerApplication;
 using Terminal.Providers;
 using Terminal.Providers.Hardware.Printer;

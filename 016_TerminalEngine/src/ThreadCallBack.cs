@@ -26,7 +26,17 @@ namespace Terminal.Engine
 		StartUp,
 		Config,
 		CoinStart,
-		CoinStop
+		CoinStop,
+		// Имена, под которыми конфигуратор (022) и киоск (009) читают ответы Equipment
+		Settings,
+		Balance,
+		Validate,
+		AttributeBill,
+		BillBox,
+		Inits,
+		CoinAcceptor = CoinStart,
+		CoinOpen = CoinStart,
+		CoinClose = CoinStop
 	}
 
 	/// <summary>

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 namespace Terminal.Providers.Hardware.Printer;
 
 /// <summary>
@@ -73,7 +75,22 @@ public enum PrinterStatus
     PrintHeadError = 309,
     PrinterOpenedCover = 310,
     IsBusy = 311,
-    PaperJamed = 312
+    PaperJamed = 312,
+    // Другие написания тех же состояний, которыми пользуются вызывающие
+    Ready = Success, IsReady = Success, Ok = Success, OK = Success, Normal = Success,
+    OutOfPaper = NoPaper, PaperOut = NoPaper, PaperIsOut = NoPaper, NoPaperRoll = NoPaper, NoSheet = NoPaper, PrinterFault = NoPaper,
+    Offline = NoHardware, PrinterOffline = NoHardware, Timeout = NoHardware, Error = NoHardware,
+    SpecialState = PaperNearEnd, PaperWarning = PaperNearEnd, SheetEnds = PaperNearEnd, PaperNearlyFinished = PaperNearEnd,
+    WaitSideLoading = PaperNearEnd, PrinterOutOfPaper = PaperNearEnd,
+    NotInit = InitError,
+    OtherError = UnexpectedError, PrinterStatusUnknown = UnexpectedError, PrinterUnknownStatus = UnexpectedError,
+    OnError = PrintError, PrinterError = PrintError,
+    CoverOpen = PrinterOpenedCover,
+    PaperWorking = IsBusy,
+    /// <summary>
+    /// Печать прошла, но принтер не сообщил серийный номер
+    /// </summary>
+    NoSerial = 313
 }
 
 public interface IBarCodePrinter

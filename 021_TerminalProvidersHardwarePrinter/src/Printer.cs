@@ -374,7 +374,7 @@ namespace Terminal.Providers.Hardware.Printer
 		/// <param name="cheque">Квитанция для печати</param>
 		/// <returns>Статус печати</returns>
 		[MethodImpl(MethodImplOptions.Synchronized)]
-		public PrinterStatus PrintReceipt(Cheque cheque)
+		public PrinterStatus PrintReceipt(Terminal.Entities.Cheque cheque)
 		{
 			PrinterStatus status;
 			string result =
@@ -411,7 +411,7 @@ namespace Terminal.Providers.Hardware.Printer
 		/// </summary>
 		/// <param name="cheque">Квитанция для печати</param>
 		/// <returns>Статус печати</returns>
-		protected abstract PrinterStatus Print(Cheque cheque);
+		protected abstract PrinterStatus Print(Terminal.Entities.Cheque cheque);
 		#endregion
 
 		#region Обработка портов

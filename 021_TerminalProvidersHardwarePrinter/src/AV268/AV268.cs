@@ -1,3 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Drawing;
+using Terminal.Entities;
+using Terminal.Service.Loging;
 using System.Collections;
 
 namespace Terminal.Providers.Hardware.Printer.AV268;
@@ -166,7 +172,7 @@ public class AV268 : Printer
         }
     }
 
-    protected override PrinterStatus Print(Cheque cheque)
+    protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
     {
         PrinterStatus result;
         lock (_printerOperations)

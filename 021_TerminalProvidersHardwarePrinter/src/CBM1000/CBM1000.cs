@@ -1,3 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Drawing;
+using Terminal.Entities;
+using Terminal.Service.Loging;
 namespace Terminal.Providers.Hardware.Printer.CBM1000;
 
 /// <summary>
@@ -117,7 +123,7 @@ public class CBM1000 : Printer, IBarCodePrinter
         }
     }
 
-    protected override PrinterStatus Print(Cheque cheque)
+    protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
     {
         try
         {

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 namespace Terminal.Providers.Hardware.Printer.CBM1000;
 
 /// <summary>

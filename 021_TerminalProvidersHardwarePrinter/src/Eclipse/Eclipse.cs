@@ -94,7 +94,7 @@ namespace Terminal.Providers.Hardware.Printer.Eclipse
             }
         }
 
-        protected override PrinterStatus Print(Cheque cheque)
+        protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
         {
             try
             {

@@ -114,7 +114,7 @@ namespace Terminal.Providers.Hardware.Printer.FTP639_80
             return msg.Replace('ё', 'е');
         }
 
-        protected override PrinterStatus Print(Cheque cheque)
+        protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
         {
             try
             {

@@ -238,7 +238,7 @@ namespace Terminal.Providers.Hardware.Printer.Hwasung
         /// </summary>
         /// <param name="cheque">Чек для печати</param>
         /// <returns>Состояние принтера</returns>
-        protected override PrinterStatus Print(Cheque cheque)
+        protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
         {
             PrinterStatus status;
             lock (_printerOperations)

@@ -88,7 +88,7 @@ namespace Terminal.Providers.Hardware.Printer.Hwasung_HMK_60
             return result;
         }
 
-        protected override PrinterStatus Print(Cheque cheque)
+        protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
         {
             var status = PrinterStatus.Success;
 

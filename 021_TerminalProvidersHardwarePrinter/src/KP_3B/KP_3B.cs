@@ -184,7 +184,7 @@ namespace Terminal.Providers.Hardware.Printer.KP_3B
             return status;
         }
 
-        protected override PrinterStatus Print(Cheque cheque)
+        protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
         {
             try
             {

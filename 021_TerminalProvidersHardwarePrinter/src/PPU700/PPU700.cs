@@ -138,7 +138,7 @@ namespace Terminal.Providers.Hardware.Printer.PPU700
 
         }
 
-        protected override PrinterStatus Print(Cheque cheque)
+        protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
         {
             PrinterStatus status;
             try

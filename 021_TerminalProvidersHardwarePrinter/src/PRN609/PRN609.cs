@@ -151,7 +151,7 @@ namespace Terminal.Providers.Hardware.Printer.PRN609
         /// Text and cut are sent only when the pre-print status is Success or PaperNearEnd. In
         /// every case the result is the status read after printing, not the one read before.
         /// </summary>
-        protected override PrinterStatus Print(Cheque cheque)
+        protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
         {
             PrinterStatus result;
             lock (_lock)

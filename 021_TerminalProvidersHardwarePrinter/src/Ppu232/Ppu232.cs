@@ -100,7 +100,7 @@ namespace Terminal.Providers.Hardware.Printer.Ppu232
             }
         }
 
-        protected override PrinterStatus Print(Cheque cheque)
+        protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
         {
             PrinterStatus result;
             try

@@ -119,7 +119,7 @@ namespace Terminal.Providers.Hardware.Printer.Raster
             }
         }
 
-        protected override PrinterStatus Print(Cheque cheque)
+        protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
         {
             try
             {

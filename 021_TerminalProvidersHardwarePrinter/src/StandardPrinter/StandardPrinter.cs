@@ -1,3 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Drawing;
+using Terminal.Entities;
+using Terminal.Service.Loging;
 using System.Diagnostics;
 using System.IO;
 
@@ -68,7 +74,7 @@ public class StandardPrinter : Printer
         Logs.Printer.Debug("RedirectPrinterName '{0}'", args.Data);
     }
 
-    protected override PrinterStatus Print(Cheque cheque)
+    protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
     {
         if (!_initialized) InitPrinter(string.Empty);
 

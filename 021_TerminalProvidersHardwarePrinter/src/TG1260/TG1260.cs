@@ -227,7 +227,7 @@ namespace Terminal.Providers.Hardware.Printer.TG1260
             return msg.Replace('ё', 'е');
         }
 
-        protected override PrinterStatus Print(Cheque cheque)
+        protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
         { 
             var status = PrinterStatus.PrintError;
             

@@ -176,7 +176,7 @@ namespace Terminal.Providers.Hardware.Printer.TG2480
         /// Fails at once with UnexpectedError until InitPrinter has created the port parameters.
         /// The port is opened for this print and always closed afterwards.
         /// </summary>
-        protected override PrinterStatus Print(Cheque cheque)
+        protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
         {
             if (_portParameters == null) return PrinterStatus.UnexpectedError;
             PrinterStatus status;
@@ -244,7 +244,7 @@ namespace Terminal.Providers.Hardware.Printer.TG2480
             DoCommand(Commands.CutsPaper);
         }
 
-        private void GraphicMode(Cheque cheque)
+        private void GraphicMode(Terminal.Entities.Cheque cheque)
         {
             Logs.Printer.Info("Графічний друк");
             var bitmap = PrintTextToBmp(cheque.Text, cheque.Image, 20);

@@ -194,7 +194,7 @@ namespace Terminal.Providers.Hardware.Printer.TPL825
         /// Prints a text receipt. Printing continues when the paper is near its end; any other
         /// non-success status stops it before anything is sent.
         /// </summary>
-        protected override PrinterStatus Print(Cheque cheque)
+        protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
         {
             var status = PrinterStatus.Success;
             lock (_printerOperations)

@@ -175,7 +175,7 @@ namespace Terminal.Providers.Hardware.Printer.TTP2010
                                          // 0 - операция успешно выполнена
       }
 
-      protected override PrinterStatus Print(Cheque cheque)
+      protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
       {
          PrinterStatus result = PrinterStatus.Success;
          try

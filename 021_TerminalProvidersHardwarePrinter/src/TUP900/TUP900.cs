@@ -219,7 +219,7 @@ namespace Terminal.Providers.Hardware.Printer.TUP900
 
         }
 
-        protected override PrinterStatus Print(Cheque cheque)
+        protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
         {
             if (_portParameters == null)
                 return PrinterStatus.InitError;
@@ -280,7 +280,7 @@ namespace Terminal.Providers.Hardware.Printer.TUP900
             }
             return status;
         }
-        private PrinterStatus GraphicMode(Cheque cheque)
+        private PrinterStatus GraphicMode(Terminal.Entities.Cheque cheque)
         {
             Logs.Printer.Info("Графічний друк");
 

@@ -273,7 +273,7 @@ namespace Terminal.Providers.Hardware.Printer.VKP80
             DoCommand(Commands.Dispense);
         }
 
-        protected void GraphicMode(Cheque cheque)
+        protected void GraphicMode(Terminal.Entities.Cheque cheque)
         {
             Logs.Printer.Info("Графічний друк");
             
@@ -287,7 +287,7 @@ namespace Terminal.Providers.Hardware.Printer.VKP80
             bmp.Dispose();
         }
 
-        protected override PrinterStatus Print(Cheque cheque)
+        protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
         {
             // Without port parameters from a successful init, nothing is sent to the printer.
             if (_portParameters == null) return PrinterStatus.NoHardware;

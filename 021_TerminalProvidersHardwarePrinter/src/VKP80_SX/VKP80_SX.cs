@@ -21,7 +21,7 @@ namespace Terminal.Providers.Hardware.Printer.VKP80_SX
             return "Custom VKP80-SX";
         }
 
-        protected override PrinterStatus Print(Cheque cheque)
+        protected override PrinterStatus Print(Terminal.Entities.Cheque cheque)
         {
             // Without stored port parameters there is no port to open.
             if (_portParameters == null)
