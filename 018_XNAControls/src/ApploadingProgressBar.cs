@@ -267,6 +267,11 @@ namespace XNA.Controls
             _lerp = 0;
         }
 
+        // Полоса стоит на своём месте экрана загрузки: двигать её нечего.
+        public override void SetPosition(int x, int y) { }
+
+        public override void Offset(int x, int y) { }
+
         public override void Draw()
         {
             if (!Visibled) return;

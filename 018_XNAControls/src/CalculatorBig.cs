@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework.Graphics;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using XNA.Interfaces;
 using XNA.Themes;
 
 namespace XNA.Controls
@@ -14,7 +13,9 @@ namespace XNA.Controls
     public enum SelectedAmount
     {
         Credited = 0,
-        Total 
+        Total,
+        CreditedAmount = Credited,
+        TotalAmount = Total
     }
 
     /// <summary>

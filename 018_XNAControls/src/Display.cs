@@ -2,7 +2,7 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Terminal.Service.Loging.Logs;
+using static Terminal.Service.Loging.Logs;
 using Thread = System.Threading.Thread;
 
 namespace XNA.Controls

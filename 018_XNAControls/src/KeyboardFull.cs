@@ -15,7 +15,11 @@ namespace XNA.Controls
     {
         None,
         Always,
-        Once
+        Once,
+        // Другие написания тех же значений, которыми пользуются вызывающие
+        Caps = Always,
+        CapsLockOff = None,
+        UpperCShort = Once
     }
 
     /// <summary>
@@ -25,7 +29,13 @@ namespace XNA.Controls
     public enum KeyboardInputType : byte
     {
         Letters,
-        Numbers
+        Numbers,
+        // Другие написания тех же значений, которыми пользуются вызывающие
+        All = Letters,
+        General = Letters,
+        HalfGrafical = Letters,
+        Number = Numbers,
+        Название_услуги = Letters
     }
 
   

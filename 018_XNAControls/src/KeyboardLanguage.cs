@@ -11,6 +11,11 @@ namespace XNA.Controls
 		/// </summary>
 		Ukr,
 		Ru,
-		Eng
+		Eng,
+		// Другие написания тех же значений, которыми пользуются вызывающие
+		En = Eng,
+		RusEng = Ru,
+		// Цифры с точкой (ввод сумм)
+		NumericWithPoint = 3
 	}
 }

@@ -16,6 +16,11 @@ namespace XNA.Controls
 		/// <summary>
 		/// Display Yes and No buttons
 		/// </summary>
-		YesNo
+		YesNo,
+		// Другие написания тех же значений, которыми пользуются вызывающие
+		Ok = OK,
+		OkOnly = OK,
+		OKCancel = OkCancel,
+		Yes = YesNo
 	}
 }

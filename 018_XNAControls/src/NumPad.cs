@@ -35,12 +35,12 @@ namespace XNA.Controls
         /// </summary>
         public event Action<string, string> OnClick;
 
-        public NumPad(int x, int y, bool forPinPad, string[] additionalChars) : this(x, y, 485, 450, forPinPad, additionalChars)
+        public NumPad(int x, int y, bool forPinPad = false, string[] additionalChars = null) : this(x, y, 485, 450, forPinPad, additionalChars)
         {
 
         }
 
-        public NumPad(int x, int y, int width, int height, bool forPinPad, string[] additionalChars)
+        public NumPad(int x, int y, int width, int height, bool forPinPad = false, string[] additionalChars = null)
         {
             _forPinPad = forPinPad;
             Rect = new Rectangle(x, y, width, height);

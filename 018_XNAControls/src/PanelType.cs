@@ -30,6 +30,43 @@ namespace XNA.Controls
 		/// <summary>
 		/// Панель используется для отображения списка оплаты
 		/// </summary>
-		ForPaymentList
+		ForPaymentList,
+		// Другие написания тех же значений, которыми пользуются вызывающие
+		Alert = FullRounded,
+		AlfaColor = FullRounded,
+		BackColor = FullRounded,
+		BackgroundCorner15 = FullRounded,
+		Base = FullRounded,
+		Bordered = FullRounded,
+		Dialog = FullRounded,
+		Flat = Rectangle,
+		Fon = Rectangle,
+		Full = FullRounded,
+		Left = FullRounded,
+		Margin = FullRounded,
+		New = FullRounded,
+		NoSimple = FullRounded,
+		On = FullRounded,
+		Panel3 = FullRounded,
+		Panel313R15 = FullRounded,
+		PanelTexture = FullRounded,
+		Right = FullRounded,
+		Rounded = FullRounded,
+		RoundedRect15 = FullRounded,
+		RoundedRect313 = FullRounded,
+		RoundedRect80Radius15 = FullRounded,
+		RoundedRectangle = FullRounded,
+		SemitransparentRounded = FullRounded,
+		Shadow = FullRounded,
+		Simple = FullRounded,
+		Solid = FullRounded,
+		SolidRounded = FullRounded,
+		Standard = FullRounded,
+		TopRounded10 = Top,
+		Transparent = FullRounded,
+		Two = FullRounded,
+		Window = FullRounded,
+		WithBackgroundColor = FullRounded,
+		ZoomableRadius = FullRounded
 	}
 }

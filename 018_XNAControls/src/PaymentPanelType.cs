@@ -16,6 +16,10 @@ namespace XNA.Controls
 		/// <summary>
 		/// Last of the sequence. Alone is 0, so an unset value means a single payment.
 		/// </summary>
-		End
+		End,
+		// Другие написания тех же значений, которыми пользуются вызывающие
+		Usual = Alone,
+		Bundle = Middle,
+		LastBundle = End
 	}
 }

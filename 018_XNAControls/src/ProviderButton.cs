@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using XNA.Interfaces;
-using Terminal.Service.Loging.Logs;
-using Contexts.RDPwindow;
+using Terminal.Service.Loging;
 
 using Microsoft.Xna.Framework.Input;
 

@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework.Graphics;
 using System;
 using System.Collections.Generic;
 using XNA.Controls;
-using XNA.Interfaces;
 using XNA.Themes;
 
 namespace XNA.Controls

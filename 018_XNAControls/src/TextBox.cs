@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using System;
 using System.Threading;
-using XNA.Interfaces;
 
 namespace XNA.Controls
 {	

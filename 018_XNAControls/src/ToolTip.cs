@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Terminal.Service.Loging.Logs;
+using static Terminal.Service.Loging.Logs;
 
 namespace XNA.Controls
 {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Microsoft.Xna.Framework;
-using Terminal.Service.Loging.Logs;
+using static Terminal.Service.Loging.Logs;
 
 namespace XNA.Themes
 {

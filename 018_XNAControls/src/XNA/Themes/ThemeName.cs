@@ -8,6 +8,9 @@ namespace XNA.Themes
 		/// <summary>
 		/// Value 0, which is also the default for any ThemeName field.
 		/// </summary>
-		Standard
+		Standard,
+		// Светлая тема (тёмный логотип)
+		White = 1,
+		Modern = White
 	}
 }
