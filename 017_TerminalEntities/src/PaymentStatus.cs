@@ -273,7 +273,9 @@ namespace Terminal.Entities
         /// <summary>
         /// Pending states, negative like the other unfinished ones. Payments and baskets in Wait,
         /// UnprocessedTaxError or UnprocessedTechError are loaded again for deposit (PaymentStorage.Load),
-        /// so every state that means "still to be deposited" takes one of these three values.
+        /// so every state that means "still to be deposited" takes one of these three values:
+        /// GalmeVoStarted (a payment to complete later), Processing (a basket to send again) and
+        /// PackageReadyToSendToServer (a basket queued for the server) are Wait.
         /// </summary>
         Wait = -1,
         Depositing = Wait,
@@ -282,7 +284,7 @@ namespace Terminal.Entities
         UnprocessedTechError = -3,
         Redepositing = UnprocessedTechError,
         AcceptingMoney = -4,
-        Processing = -5,
+        Processing = Wait,
         Paying = -6,
         Fiscalization = -7,
         requestSend = -8,
@@ -302,7 +304,7 @@ namespace Terminal.Entities
         NotFullMoney = -31,
         UnacceptedState = -32,
         Remote = -33,
-        PackageReadyToSendToServer = -37,
+        PackageReadyToSendToServer = Wait,
         PaymentByEMoney = -38,
         #endregion
 
