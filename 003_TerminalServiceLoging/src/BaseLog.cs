@@ -32,6 +32,10 @@ namespace Terminal.Service.Loging
 
         static BaseLog()
         {
+#if NET
+            // .NET 10 knows code page 1251 only through this provider.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+#endif
             _encoding1251 = Encoding.GetEncoding(1251);
         }
 

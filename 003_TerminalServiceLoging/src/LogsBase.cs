@@ -55,7 +55,13 @@ namespace Terminal.Service.Loging
         PosTerminal,
         CoinAcceptor,
         Game,
-        Coffee
+        Coffee,
+
+        // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+        BillValidator = ValidatorPort,
+        Cleaner = 31,
+        Module = 32,
+        File = 64,
     }
 
     public class LogTypeDirectory

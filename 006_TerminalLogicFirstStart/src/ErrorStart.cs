@@ -9,6 +9,12 @@ namespace Terminal.Logic.FirstStart
         Keys,
         EllanoKey,
         NoFirst,
-        All
+        All,
+
+        // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+        Nothing = NoFirst,
+        NeedKeys = Keys,
+        NeedReq = Point,
+        NextBegin = All,
     }
 }

@@ -514,7 +514,11 @@ namespace Terminal.ManagerApplication
     public enum SyncType : int
     {
         restart = 0,
-        poweroff = 1
+        poweroff = 1,
+
+        // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+        Command = restart,
+        ByServer = poweroff,
     }
 
     public enum SpecialWindowHandles

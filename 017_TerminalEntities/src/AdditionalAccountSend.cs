@@ -12,7 +12,10 @@ namespace Terminal.Entities
 
 		Bonus,
 
-		FullName
+		FullName,
+
+		// Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+		Finance = Bonus,
 	}
 
 	/// <summary> Класс с описанием дополнительных аккаунтов </summary>

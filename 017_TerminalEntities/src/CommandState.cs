@@ -45,6 +45,28 @@ namespace Terminal.Entities
 		/// <summary>
 		/// Успешно
 		/// </summary>
-		Success = 100
+		Success = 100,
+
+		// Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+		Unknown = None,
+		Processing = Processed,
+		Working = Processed,
+		Running = Processed,
+		NeedTryAgayn = ErrorAndTryAgain,
+		Error = ErrorAndFinish,
+		Failed = ErrorAndFinish,
+		Faulted = ErrorAndFinish,
+		Remove = ErrorAndFinish,
+		Abort = TimeoutError,
+		DoneButNotEverything = PartialSuccess,
+		SuccessfullWithErrors = PartialSuccess,
+		Complete = Success,
+		Complite = Success,
+		Done = Success,
+		DoneSuccessful = Success,
+		Executed = Success,
+		Finished = Success,
+		Performed = Success,
+		Successfull = Success,
 	}
 }

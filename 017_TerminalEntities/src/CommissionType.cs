@@ -23,6 +23,17 @@ namespace Terminal.Entities
 		/// <summary>
 		/// Расчет комиссии для внесения остатка на заблокированном терминале
 		/// </summary>
-		Residue = 4
+		Residue = 4,
+
+		// Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+		Standart = Standard,
+		StandardFee = Standard,
+		Personal = Authorized,
+		PersonalCommission = Authorized,
+		PesonalFee = Authorized,
+		EmoneyFee = Emoney,
+		ResidueFee = Residue,
+		CashReceipt = 5,
+		WholeSumm = 6,
 	}
 }

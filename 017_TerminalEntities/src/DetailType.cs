@@ -14,6 +14,23 @@ namespace Terminal.Entities
 
 		ForSearch = 5,
 
-		Sportlife = 7
+		Sportlife = 7,
+
+		// Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+		Phone = Mobile,
+		PhoneNumber = Mobile,
+		Int = Mobile,
+		Card = BankingCard,
+		CardNumber = BankingCard,
+		Number = 8,
+		Ident = 9,
+		InternalCard = 10,
+		IMEI = 11,
+		MasterPass = 12,
+		Ticket = 13,
+		Regex = 14,
+		Secret = 15,
+		Entering_if_change_is_not_sufficient = 16,
+		Payment = 17,
 	}
 }

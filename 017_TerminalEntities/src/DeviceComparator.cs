@@ -12,6 +12,10 @@ namespace Terminal.Entities
 		  Model = 1,
 
 		  /// <summary> Используя уникальный идентификатор устройства </summary>
-		  IMEI = 2
+		  IMEI = 2,
+
+		  // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+		  TextValueFromPort = Model,
+		  SerialNumber = IMEI,
 	 }
 }

@@ -43,7 +43,7 @@ namespace Terminal.Entities {
         }
 
         public static string ReverseString(this String input) {
-            return new string(input.ToCharArray().Reverse().ToArray());
+            return new string(Enumerable.Reverse(input.ToCharArray()).ToArray()); // C# 14 would bind array.Reverse() to the in-place Span one
         }
 
         /// <summary>

@@ -15,6 +15,13 @@ namespace Terminal.Entities
 		/// <summary>
 		/// 36х36
 		/// </summary>
-		Small = 0x01
+		Small = 0x01,
+
+		// Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+		Standard = Default,
+		small = Small,
+		Font9x17 = Small,
+		Size09 = Small,
+		Middle = 0x02,
 	}
 }

@@ -22,5 +22,11 @@ namespace Terminal.Entities
         HardDisk = 11,
 
         Memory = 12,
+
+        // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+        Validator = BillError,
+        Motherboard = MotherBoard,
+        consoleInfo = MotherBoard,
+        Disk = HardDisk,
     }
 }

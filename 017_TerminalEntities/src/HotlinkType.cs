@@ -20,6 +20,13 @@ namespace Terminal.Entities
         /// <summary>
         /// Ссылка на TemplateGroup
         /// </summary>
-        TemplateGroup = 4
+        TemplateGroup = 4,
+
+        // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+        Group = TemplateGroup,
+        UnionOperator = 5,
+        Animation = 6,
+        Payment = 7,
+        Tariff = 8,
     }
 }

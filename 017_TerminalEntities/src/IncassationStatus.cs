@@ -17,5 +17,18 @@ namespace Terminal.Entities
         /// Инкассация готова к отправке, но ещё не отправлена
         /// </summary>
         ReadyToSend = 2,
+
+        // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+        Open = Current,
+        New = Current,
+        Completed = Closed,
+        Success = Closed,
+        Ok = Closed,
+        Finished = ReadyToSend,
+        Ready = ReadyToSend,
+        Failed = ReadyToSend,
+        RequestSend = 3,
+        Printed = 4,
+        Moved = 5,
     }
 }

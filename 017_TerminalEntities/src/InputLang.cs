@@ -7,6 +7,13 @@ namespace Terminal.Entities
     {
         UA = 0,
         RU = 1,
-        EN = 2
+        EN = 2,
+
+        // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+        Ukrain = UA,
+        Rus = RU,
+        Eng = EN,
+        Any = 3,
+        OnlyNumeric = 4,
     }
 }

@@ -6,6 +6,11 @@ namespace Terminal.Entities
     public enum ItemStatus : byte
     {
         Enabled = 1,
-        Disabled = 0
+        Disabled = 0,
+
+        // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+        Active = Enabled,
+        Block = Disabled,
+        Blocked = Disabled,
     }
 }

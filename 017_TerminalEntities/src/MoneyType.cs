@@ -8,5 +8,12 @@ namespace Terminal.Entities
         Note = 1,
 
         Coin = 2,
+
+        // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+        Banknote = Note,
+        Банкнота = Note,
+        Cash = Note,
+        Монета = Coin,
+        Electron = 3,
     }
 }

@@ -24,5 +24,28 @@ namespace Terminal.Entities
         /// Все
         /// </summary>
         All = 10,
+
+        // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+        none = None,
+        Unknown = None,
+        Undefined = None,
+        Cash = Bill,
+        cash = Bill,
+        OnlyCash = Bill,
+        Cashless = Card,
+        noncash = Card,
+        POS = Card,
+        Pos = Card,
+        OnlyPos = Card,
+        Any = All,
+        Common = All,
+        doesntmatter = All,
+        EMoney = 11,
+        Mobile = 12,
+        Msisdn = Mobile,
+        Qiwi = 13,
+        UsualOrEmoney = 14,
+        telegraphBonus = 15,
+        NotPermitted = 16,
     }
 }

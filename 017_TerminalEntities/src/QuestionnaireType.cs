@@ -10,5 +10,9 @@ namespace Terminal.Entities
         Star = 1,
 
         Boolean = 2,
+
+        // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+        Valuation = Star,
+        Consent = Boolean,
     }
 }

@@ -12,5 +12,8 @@ namespace Terminal.Entities
         GetFileInfo = 4,
         File = 5,
         CheckNewVersion = 6,
+
+        // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+        VerifyUpdate = CheckNewVersion,
     }
 }

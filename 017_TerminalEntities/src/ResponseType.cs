@@ -7,6 +7,11 @@ namespace Terminal.Entities
     {
         Error = 0,
         Ok = 1,
-        Unavaliable = 2
+        Unavaliable = 2,
+
+        // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+        Success = Ok,
+        Successfully = Ok,
+        NotNecessaryUpdate = 3,
     }
 }

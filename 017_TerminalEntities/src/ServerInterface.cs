@@ -13,5 +13,12 @@ namespace Terminal.Entities
         /// Тестовый сервер
         /// </summary>
         Testing = 2,
+
+        // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+        Default = Working,
+        System = Working,
+        Test = Testing,
+        Dev = Testing,
+        NotWork = Testing,
     }
 }

@@ -20,6 +20,11 @@ namespace Terminal.Entities
         /// <summary>
         /// Для входов в СМ
         /// </summary>
-        MenuSistema
+        MenuSistema,
+
+        // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+        Bill = Validator,
+        Banknote = Validator,
+        Print = Printer,
     }
 }

@@ -16,6 +16,14 @@ namespace Terminal.Entities
         /// <summary>
         /// Печатать один раз в начале работы, кнопки "Назад" не будет
         /// </summary>
-        Once = 2
+        Once = 2,
+
+        // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+        Default = None,
+        Normal = None,
+        Standart = None,
+        Classic = None,
+        Manual = 3,
+        OneTapOneSymbol = 4,
     }
 }

@@ -10,6 +10,15 @@ namespace Terminal.Entities
         LoadItem = 2,
         Pay = 3,
         AuthUser = 4,
-        Residue = 5
+        Residue = 5,
+
+        // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+        Default = None,
+        ItemLoading = LoadItem,
+        WaitResultPayment = Pay,
+        InfinityWithCancelButton = 6,
+        InfinityWithoutCancelButton = 7,
+        WithImage = 8,
+        WithoutImage = 9,
     }
 }

@@ -7,5 +7,8 @@ namespace Terminal.Entities
     {
         Sound = 0,
         Serial = 1,
+
+        // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
+        sound = Sound,
     }
 }
