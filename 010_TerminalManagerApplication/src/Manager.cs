@@ -51,13 +51,13 @@ namespace Terminal.ManagerApplication
         /// process restart itself is left to whatever handles RestartHandler. With no subscriber,
         /// nothing restarts.
         /// </summary>
-        public static void Restart(int exitCode)
+        public static void Restart(int forceReboot = 0)
         {
             Logs.Debug.Info("Перезапуск программы из " + Environment.StackTrace);
             RestartOrRebootAccepted = true;
             WriteDisconnectTime();
             if (RestartHandler != null)
-                RestartHandler(exitCode);
+                RestartHandler(forceReboot);
         }
 
         static Action _rebootDelegate;
@@ -185,7 +185,7 @@ namespace Terminal.ManagerApplication
             return restTime;
         }
       
-        public static void SynchronizeTime(DateTime time, SyncType syncType, Action<EventCreator, EventType, object> sendError = null)
+        public static void SynchronizeTime(DateTime time, SyncType syncType = SyncType.restart, Action<EventCreator, EventType, object> sendError = null)
         {
             // A power-off while hibernation is enabled skips the clock sync entirely and sleeps
             // for only MinutesBeforePowerOn minutes.
