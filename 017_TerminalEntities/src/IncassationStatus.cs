@@ -27,8 +27,8 @@ namespace Terminal.Entities
         Finished = ReadyToSend,
         Ready = ReadyToSend,
         Failed = ReadyToSend,
-        RequestSend = 3,
-        Printed = 4,
-        Moved = 5,
+        RequestSend = ReadyToSend,
+        Printed = ReadyToSend,
+        Moved = Closed,
     }
 }
