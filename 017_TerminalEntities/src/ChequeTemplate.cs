@@ -9,6 +9,8 @@ namespace Terminal.Entities
 
 		  public string Language { get; set; }
 
+		  public bool IsEnabled { get; set; }
+
 		  public string[] Template { get; set; }
 
 		  public ChequeDefaultsForTarget[] Default { get; set; }

@@ -51,7 +51,7 @@ namespace Terminal.Entities
         /// <param name="type">- Тип задачи.</param>
         /// <param name="identificator">Детерминирован идентификатор дял уникалищации задач разных типов</param>
         /// <returns></returns>
-        public static DepositionTask CreateObject<T>(object classObject, string nameFunction, object[] param, TaskType type, string identificator)
+        public static DepositionTask CreateObject<T>(object classObject, string nameFunction, object[] param, TaskType type = TaskType.Other, string identificator = "")
         {
             // Every created deferred task is logged as a warning with its object and method name.
             Logs.Main.Warning("Отложеная задача. Класс: {0}, метод: {1}",

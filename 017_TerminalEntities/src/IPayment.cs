@@ -60,7 +60,7 @@ namespace Terminal.Entities
         /// <param name="encashmentId">Идентификатор инкассации</param>
         /// <param name="lastPayment">Последний платеж (с сохранением и печатью)</param>
         /// <param name="discount">Скидка платежа</param>
-        bool DistributeMoney(ref decimal amount, bool emoney, ulong encashmentId, bool lastPayment, int discount = 0);
+        bool DistributeMoney(ref decimal amount, bool emoney, ulong encashmentId, bool lastPayment = false, int discount = 0);
         /// <summary>
         /// Калькуляция суммы резидент и изменяет эту сумму
         /// </summary>

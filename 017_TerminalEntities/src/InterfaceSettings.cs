@@ -27,7 +27,7 @@ namespace Terminal.Entities
 		/// time.
 		/// </summary>
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-		public static void SetCurentPage(InterfacePage page, object obj = null)
+		public static void SetCurentPage(InterfacePage page = InterfacePage.MainMenuScreen, object obj = null)
 		{
 			// Printing a cheque twice in a row is ignored. The check may block for about one
 			// second while a pending switch to PrintCheque completes.

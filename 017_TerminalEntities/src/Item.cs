@@ -56,7 +56,7 @@ namespace Terminal.Entities
         /// <summary>
         /// Null when the language is missing, an empty string when its text is null.
         /// </summary>
-        public string Name(string lang)
+        public string Name(string lang = "UA")
         {
             var v = Names.FirstOrDefault(x => x.Language == lang);
             if (v == null)

@@ -23,6 +23,6 @@ namespace Terminal.Entities
         Ethernet = Lan,
         WIFI = WiFi,
         Hilink = HiLink,
-        WiFiDongle = HiLink,
+        WiFiDongle = Gsm_CDMA_Modem,
     }
 }

@@ -247,7 +247,7 @@ namespace Terminal.Entities {
         /// <summary> Разделит сумму которая приходит на пополнения комиссии и исходя из сумм выбрать соответствующую
         /// Если осталась после выбора определенного яблока сдача, используется эта функция для распределения чужой суммы в определенный платеж </summary>
 
-        public bool DistributeMoney(ref decimal amount, bool emoney, ulong encashmentId, bool lastPayment, int discount = 0) {
+        public bool DistributeMoney(ref decimal amount, bool emoney, ulong encashmentId, bool lastPayment = false, int discount = 0) {
             // Returns false at once when no money is left; amount stays as it was.
             if (amount <= decimal.Zero) return false;
             // A Residue payment always ignores the basket discount when the fee is chosen.

@@ -268,7 +268,7 @@ namespace Terminal.Entities
 		  /// passed true. For example, with amount 150 and payments wanting 100 and 80, the first
 		  /// takes 100 and the second gets the remaining 50.
 		  /// </summary>
-		  public bool DistributeMoney( ref decimal amount, bool emoney, ulong encashmentId, bool lastPayment, int discount = 0 )
+		  public bool DistributeMoney( ref decimal amount, bool emoney, ulong encashmentId, bool lastPayment = false, int discount = 0 )
 		  {
 				// With no money left, a bundle that still wants a positive sum reports failure. A
 				// bundle with DesiredAmount 0 goes on and may distribute 0.
@@ -303,7 +303,7 @@ namespace Terminal.Entities
 		  /// Получить комиссию для желаемой суммы платежа
 		  /// </summary>
 		  /// <returns>Комиссия</returns>
-		  public decimal GetCommisionAmountForDesiredAmount( bool emoney )
+		  public decimal GetCommisionAmountForDesiredAmount( bool emoney = false )
 		  {
 				decimal c = 0;
 				for ( short i = 0; i < Payments.Length; i++ )
