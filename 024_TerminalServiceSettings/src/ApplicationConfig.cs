@@ -419,7 +419,7 @@ namespace Terminal.Service.Settings
                 Thread.CurrentThread.SetName("t_219");
 
             Logs.Main.Debug("Инициализируем справочник хотлинков");
-            Hotlink[] hotlinks = TotalStorage.Instance.HotlinkData.Load();
+            Hotlink[] hotlinks = TotalStorage.Instance.HotlinkData.Load().ToArray();
 
             this.Hotlinks1 = new Hotlinks(hotlinks);
         }
@@ -430,7 +430,7 @@ namespace Terminal.Service.Settings
                 Thread.CurrentThread.SetName("t_215");
 
             Logs.Main.Debug("Инициализируем справочник комиссий");
-            Commission[] commissions = TotalStorage.Instance.CommissionData.Load();
+            Commission[] commissions = TotalStorage.Instance.CommissionData.Load().ToArray();
 
             CommissionsLogic.Instance.Init(commissions);
 
