@@ -114,5 +114,14 @@ namespace Terminal.Providers.Storage
             else query = "UPDATE Settings SET `Value` = @param0 WHERE `Key` = 'ClientKey'";
             _databaseProvider.UpdateInsertQuery(query, new string[] {"@param0"}, new object[] {clientKey});
         }
+
+        public void Store(Content data) { throw new NotImplementedException("Method AdvertisingDataStorage.Store(Content data) does not implemented"); }
+        public void Store(Content data, long ident) { throw new NotImplementedException("Method AdvertisingDataStorage.Store(Content data, long ident) does not implemented"); }
+        public IEnumerable<Content> Load() { throw new NotImplementedException("Method AdvertisingDataStorage.Load does not implemented"); }
+        public IEnumerable<long> LoadKeys() { throw new NotImplementedException("Method AdvertisingDataStorage.LoadKeys does not implemented"); }
+        public Content Load(long ident) { throw new NotImplementedException("Method AdvertisingDataStorage.Load(long ident) does not implemented"); }
+        public void Remove(Content data) { throw new NotImplementedException("Method AdvertisingDataStorage.Remove(Content data) does not implemented"); }
+        public void Remove(long ident) { throw new NotImplementedException("Method AdvertisingDataStorage.Remove(long ident) does not implemented"); }
+        public Content GetLast() { throw new NotImplementedException("Method AdvertisingDataStorage.GetLast does not implemented"); }
     }
 }

@@ -268,7 +268,7 @@ namespace Terminal.Providers.Storage
 						@event.Value = JsonConvert.DeserializeObject<ModemState[]>(@event.Value.ToString());
 						break;
 					case EventType.HardwareChanged3501:
-						@event.Value = JsonConvert.DeserializeObject<Hardware>(@event.Value.ToString());
+						@event.Value = JsonConvert.DeserializeObject<Entities.Hardware>(@event.Value.ToString());
 						break;
 					case EventType.HardwareReportSent3502:
 						@event.Value = JsonConvert.DeserializeObject<HardwareResource>(@event.Value.ToString());

@@ -39,6 +39,13 @@ namespace Terminal.Providers.Storage
 			return list;
 		}
 
+		public void Store(HardwareEvent data)
+		{
+			long result = this._databaseProvider.UpdateInsertQuery("INSERT INTO HardwareEvents (Date, Type, Value) VALUES (@param0, @param1, @param2)",
+				new[] { "@param0", "@param1", "@param2" }, new object[] { data.Date ?? "", (byte)data.Type, data.Value ?? "" });
+			Logs.DataBase.Info("В таблицу <HardwareEvents> добавлено {0} записей", result);
+		}
+
 		public void Remove(HardwareType type)
 		{
 			// Deletes every event of the given type, not only one.

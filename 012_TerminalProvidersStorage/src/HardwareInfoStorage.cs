@@ -42,6 +42,28 @@ namespace Terminal.Providers.Storage
 			return list;
 		}
 
+		public IEnumerable<HardwareInfo> Load(HardwareType type)
+		{
+			return LoadAll().Where(x => x.Type == type).ToList();
+		}
+
+		/// <summary>
+		/// Последняя сохраненная запись этого типа (пусто, если записей нет)
+		/// </summary>
+		public IEnumerable<HardwareInfo> LoadLast(HardwareType type)
+		{
+			return Load(type).Reverse().Take(1).ToList();
+		}
+
+		public void Store(HardwareInfo data)
+		{
+			// Текстовые столбцы не должны быть NULL: LoadAll читает их прямым приведением к string
+			long result = this._databaseProvider.UpdateInsertQuery("INSERT INTO Hardwareinfo (Date, Manufacturer, Type, Value, Model, Serial) VALUES (@param0, @param1, @param2, @param3, @param4, @param5)",
+				new[] { "@param0", "@param1", "@param2", "@param3", "@param4", "@param5" },
+				new object[] { data.Date ?? "", data.Manufacturer ?? "", (byte)data.Type, data.Value ?? "", data.Model ?? "", data.Serial ?? "" });
+			Logs.DataBase.Info("В таблицу <Hardwareinfo> добавлено {0} записей", result);
+		}
+
 		public void RemoveAll()
 		{
 			long result = this._databaseProvider.DeleteQuery("DELETE FROM Hardwareinfo ");

@@ -230,7 +230,7 @@ namespace Terminal.Providers.Storage
             // A missing basket throws instead of returning null. The basket returned here has no
             // Payments filled in.
             if (table.Rows.Count == 0)
-                throw new Service.Loging.ObjectNotFoundException("Корзина платежей " + ident + " не найдена");
+                throw new ObjectNotFoundException("Корзина платежей " + ident + " не найдена");
             
             string body = table.Rows[0][1].ToString();
             var retBasket = JsonConvert.DeserializeObject<PaymentsInBasket>(body);

@@ -115,5 +115,11 @@ namespace Terminal.Providers.Storage
             if (insRes > 0)
                 Terminal.Service.Loging.Logs.DataBase.Info($"В таблице PosMerchant вставлено {insRes} записей");
         }
+
+        public void Store(PosMerchant data, int ident) { throw new NotImplementedException("Method PosMerchantDataStorage.Store(PosMerchant data, int ident) does not implemented"); }
+        public IEnumerable<int> LoadKeys() { throw new NotImplementedException("Method PosMerchantDataStorage.LoadKeys does not implemented"); }
+        public PosMerchant Load(int ident) { throw new NotImplementedException("Method PosMerchantDataStorage.Load(int ident) does not implemented"); }
+        public void Remove(int ident) { throw new NotImplementedException("Method PosMerchantDataStorage.Remove(int ident) does not implemented"); }
+        public PosMerchant GetLast() { throw new NotImplementedException("Method PosMerchantDataStorage.GetLast does not implemented"); }
     }
 }

@@ -91,7 +91,7 @@ namespace Terminal.Providers.Storage
             throw exep;
         }
 
-        public int UpdateInsert(string sql, SqliteParameter[] sqliteParameters = null)
+        public int UpdateInsert(string sql, params SqliteParameter[] sqliteParameters)
         {
             var rows = 0;
             SqliteConnection connect = null;

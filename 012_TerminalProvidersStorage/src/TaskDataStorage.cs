@@ -32,8 +32,8 @@ namespace Terminal.Providers.Storage
 		
 		public void Store(DepositionTask task)
 		{
-			// Сериализация объекта задачи в массив байт
-			var formatter = new BinaryFormatter();
+			// Сериализация объекта задачи в массив байт (метод задачи пишется через MethodReference)
+			var formatter = new BinaryFormatter { SurrogateSelector = MethodReference.Selector };
 			Stream stream = new MemoryStream();
 			formatter.Serialize(stream, task);
 

@@ -11,7 +11,7 @@ namespace Terminal.Providers.Storage
     /// Single process-wide owner of the four SQLite files and of every storage bound to them; it
     /// also routes database faults to the bug-report and malformed-database callbacks.
     /// </summary>
-    public class TotalStorage
+    public partial class TotalStorage
     {
         #region Public Properties
 
@@ -125,6 +125,7 @@ namespace Terminal.Providers.Storage
         {
             // Built once in the static constructor, so Instance exists before any member is used.
             Instance = new TotalStorage();
+            Instance.SeedSettings();
         }
 
         // Получение директорий для создания нужных файлов
@@ -136,6 +137,9 @@ namespace Terminal.Providers.Storage
                 // it is /opt/app/bin.
                 var split = Assembly.GetExecutingAssembly().Location.Split(Path.DirectorySeparatorChar);
                 WorkDir = string.Join(Path.DirectorySeparatorChar.ToString(), split, 0, split.Length - 1);
+
+                _newSettings = !File.Exists(Directory.GetParent(Environment.CurrentDirectory).FullName + "/Data/Settings.sqlite");
+                CreateFromSchema(Directory.GetParent(Environment.CurrentDirectory).FullName + "/Data");
 
                 // Создаем провайдер взаимодействия с БД
                 _dataBasePayments = new SQLiteDbProvider("Uri=file:" + Directory.GetParent(Environment.CurrentDirectory).FullName + @"/Data/Payments.sqlite; Pooling=true; Max Pool Size=50");

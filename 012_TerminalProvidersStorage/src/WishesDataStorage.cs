@@ -233,5 +233,7 @@ namespace Terminal.Providers.Storage
             long insertResult = _databaseProvider.DeleteQuery(query);
             Terminal.Service.Loging.Logs.DataBase.Info($"Из таблицы <Wishes> удалено {insertResult} записей");
         }
+
+        public Wish GetLast() { throw new NotImplementedException("Method WishesDataStorage.GetLast does not implemented"); }
     }
 }
