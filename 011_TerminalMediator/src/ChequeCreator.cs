@@ -8,6 +8,7 @@ using Terminal.Providers;
 using Terminal.Providers.Network;
 using Terminal.Service.Loging;
 using Terminal.Service.Settings;
+using Cheque = Terminal.Entities.Cheque;
 
 namespace Terminal.Mediator
 {
