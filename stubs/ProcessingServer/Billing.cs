@@ -1,0 +1,291 @@
+// Stand-in for the processing centre: the billing commands BillingProtocol posts (contract in PROTOCOL.md).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace ProcessingServer
+{
+    public sealed partial class Server
+    {
+        const int ActionOk = 10, DataIsActual = 11, AuthError = -95, UserAuthError = -96, ContractNotFound = -35,
+            InvalidArgument = -93, UnknownCommand = -100, DataNotFound = -50;
+
+        // Loaders answered from one key of data.json: Command -> (data key, answer field, hashed)
+        static readonly Dictionary<string, (string Key, string Field, bool Hashed)> Lists = new Dictionary<string, (string, string, bool)>
+        {
+            ["LoadTemplates"] = ("Templates", "Templates", false), ["LoadHotlinks"] = ("Hotlinks", "Hotlinks", false),
+            ["LoadCommissionSettings"] = ("CommissionSettings", "Collection", false), ["LoadItemsTags"] = ("ItemsTags", "ItemsTags", true),
+            ["LoadPaymentPurpose"] = ("PaymentPurpose", "PaymentPurpose", true), ["LoadWishes"] = ("Wishes", "Wishes", true),
+            ["LoadPaymentSystems"] = ("PaymentSystems", "PaymentSystems", false), ["LoadScreensavers"] = ("Screensavers", "Screensavers", false),
+            ["LoadPromo"] = ("Promo", "Promo", false), ["AdvContent"] = ("Adv", "Adv", false), ["LoadLocalization"] = ("Localizations", "Localizations", true),
+            ["TermsOfService"] = ("TermsOfService", "Pages", true), ["DownloadSettings"] = ("Settings", "Settings", false),
+            ["TechnicianAction"] = ("TechnicianActions", "TechnicianActions", false), ["EncashmentMessage"] = ("SupportMessages", "Messages", false),
+            ["GetOtherEncashment"] = ("OtherEncashments", "Tickets", false),
+        };
+        // Loaders whose answer is the fields of one object of data.json
+        static readonly Dictionary<string, string> Objects = new Dictionary<string, string>
+        {
+            ["LoadPosMerchant"] = "PosMerchant", ["LoadChequeTemplates"] = "ChequeTemplates", ["LoadParkingTariff"] = "ParkingTariff",
+        };
+        // Sent data the server only records
+        static readonly HashSet<string> Recorded = new HashSet<string>
+        {
+            "CurrentItems", "PointHardware", "SaveSettings", "PosLog", "TerminalWarning", "Notification", "QuestionnaireResult",
+            "SaveSupportStatistic", "StatusEncashmentMessage", "AdvertisingStatistics", "SendAdditionalAccounts", "DeleteRequisites",
+            "UserRequisite", "SavePersonProfile", "PreAuthSMS",
+        };
+
+        JsonNode Data(string key) { lock (dataLock) return data[key]?.DeepClone(); }
+
+        static string Hash(JsonNode node) => Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(node?.ToJsonString() ?? ""))).ToLower();
+
+        static void Spread(JsonObject answer, JsonNode source)
+        {
+            if (source is JsonObject o) foreach (var kv in o.ToList()) answer[kv.Key] = kv.Value?.DeepClone();
+        }
+
+        JsonObject Point(JsonObject rq) => (Data("Points") as JsonArray)?.OfType<JsonObject>().FirstOrDefault(p =>
+            (string)p["Login"] == (string)rq["Login"] && (string)p["Password"] == (string)rq["Password"]
+            && (string.IsNullOrEmpty((string)p["ClientKey"]) || (string)p["ClientKey"] == (string)rq["ClientKey"]));
+
+        JsonObject Item(long id) => (Data("Dictionary")?["Items"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(i => (long)i["Id"] == id);
+
+        string Billing(string json)
+        {
+            JsonObject rq;
+            try { rq = JsonNode.Parse(json).AsObject(); }
+            catch (Exception) { return new JsonObject { ["Result"] = InvalidArgument }.ToJsonString(); }
+            string command = (string)rq["Command"];
+            var answer = new JsonObject { ["Result"] = ActionOk, ["Time"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") };
+            var point = Point(rq);
+            if (point == null) answer["Result"] = AuthError;
+            else answer["Result"] = Answer(command, rq, point, answer);
+            return answer.ToJsonString();
+        }
+
+        int Answer(string command, JsonObject rq, JsonObject point, JsonObject a)
+        {
+            rq["PointId"] = point["Id"]?.DeepClone();
+            if (Lists.TryGetValue(command, out var list))
+            {
+                if (command == "TechnicianAction" && rq["TechnicianActions"] is JsonArray sent && sent.Count > 0) Record(command, rq);
+                var value = Data(list.Key) ?? new JsonArray();
+                if (list.Hashed)
+                {
+                    if ((string)rq["Hash"] == Hash(value)) return DataIsActual;
+                    a["Hash"] = Hash(value);
+                }
+                a[list.Field] = value;
+                return ActionOk;
+            }
+            if (Objects.TryGetValue(command, out var key))
+            {
+                Spread(a, Data(key));
+                return ActionOk;
+            }
+            if (Recorded.Contains(command))
+            {
+                Record(command, rq);
+                return ActionOk;
+            }
+            switch (command)
+            {
+                case "DownloadKeys":
+                    var keys = Keys((string)point["Login"]);
+                    a["PrivateKey"] = keys.Private;
+                    a["PublicKey"] = keys.Public;
+                    return ActionOk;
+                case "LoadPointInformation":
+                    Spread(a, point);
+                    a.Remove("Login"); a.Remove("Password"); a.Remove("ClientKey");
+                    return ActionOk;
+                case "LoadDictionary":
+                    if (rq["DictionaryId"] != null && (int)rq["DictionaryId"] != 0)
+                    {
+                        var dict = (Data("AdditionalDictionaries") as JsonArray)?.OfType<JsonObject>().FirstOrDefault(d => (int)d["DictionaryId"] == (int)rq["DictionaryId"]);
+                        if (dict == null) return DataNotFound;
+                        if ((string)rq["Hash"] == Hash(dict)) return DataIsActual;
+                        Spread(a, dict);
+                        a["Hash"] = Hash(dict);
+                        return ActionOk;
+                    }
+                    var dictionary = Data("Dictionary");
+                    if ((string)rq["Hash"] == Hash(dictionary)) return DataIsActual;
+                    Spread(a, dictionary);
+                    a["Hash"] = Hash(dictionary);
+                    return ActionOk;
+                case "LoadCommission":
+                    var commissions = new JsonArray((Data("Commissions") as JsonArray ?? new JsonArray()).OfType<JsonObject>()
+                        .Where(c => (int?)c["CommissionType"] == ((int?)rq["CommissionType"] ?? 0)).Select(c => (JsonNode)c.DeepClone()).ToArray());
+                    if ((string)rq["Hash"] == Hash(commissions)) return DataIsActual;
+                    a["Commissions"] = commissions;
+                    a["Hash"] = Hash(commissions);
+                    return ActionOk;
+                case "LoadRecipient":
+                    var wanted = (rq["Items"] as JsonArray)?.Select(x => (long)x).ToList();
+                    a["Recipients"] = new JsonArray((Data("Recipients") as JsonArray ?? new JsonArray()).OfType<JsonObject>()
+                        .Where(r => wanted == null || wanted.Contains((long)r["ItemId"])).Select(r => (JsonNode)r.DeepClone()).ToArray());
+                    a["Hash"] = Hash(a["Recipients"]);
+                    return ActionOk;
+                case "LoadItem":
+                    var item = Item((long)rq["ItemId"]);
+                    if (item == null) return DataNotFound;
+                    a["Item"] = item;
+                    return ActionOk;
+                case "CashierAuth":
+                    var cashier = (Data("Cashiers") as JsonArray)?.OfType<JsonObject>()
+                        .FirstOrDefault(c => (string)c["Login"] == (string)rq["CashierLogin"] && (string)c["Password"] == (string)rq["CashierPassword"]);
+                    a["ResultAuth"] = cashier == null ? UserAuthError : ActionOk;
+                    if (cashier != null) { a["CashierId"] = cashier["CashierId"]?.DeepClone(); a["FullName"] = cashier["FullName"]?.DeepClone(); a["Login"] = cashier["Login"]?.DeepClone(); }
+                    return ActionOk;
+                case "PreVerify":
+                    var pre = Item((long)rq["ItemId"]);
+                    if (pre == null) return ContractNotFound;
+                    a["PayMethodAvailable"] = pre["PayMethodAvailable"]?.DeepClone() ?? 1;
+                    return ActionOk;
+                case "Verify":
+                case "VerifyPackage":
+                    return Verify(command, rq, a);
+                case "PrePayment":
+                    var unknown = (rq["ChequeIdsList"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Where(c => Cheque((string)c["ChequeId"]?.ToString()) == null).ToList();
+                    a["Status"] = unknown.Any() ? ContractNotFound : ActionOk;
+                    return ActionOk;
+                case "Pay":
+                    return Pay(rq, a);
+                case "PayBasket":
+                    var prints = new JsonArray();
+                    foreach (var payment in (rq["Payments"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                    {
+                        var one = new JsonObject();
+                        payment["Login"] = rq["Login"]?.DeepClone(); payment["PointId"] = rq["PointId"]?.DeepClone();
+                        Pay(payment, one);
+                        prints.Add(one);
+                    }
+                    a["Prints"] = prints;
+                    return ActionOk;
+                case "Check":
+                case "FindPayment":
+                    var paid = Records.LastOrDefault(r => (string)r["Kind"] == "Pay" && r["Body"]["ChequeId"]?.ToString() == rq["ChequeId"]?.ToString());
+                    if (paid == null) return DataNotFound;
+                    a["Status"] = ActionOk; a["ChequeId"] = rq["ChequeId"]?.DeepClone(); a["PaymentId"] = paid["Body"]["PaymentId"]?.DeepClone();
+                    a["AcquiringStatus"] = 20; a["Cheque"] = paid["Body"].DeepClone();
+                    return ActionOk;
+                case "Encashment":
+                case "PosEncashment":
+                    Record(command, rq);
+                    return ActionOk;
+                case "EncashmentApproval":
+                    a["EncashmentId"] = NewId();
+                    a["Nominals"] = rq["Nominals"]?.DeepClone() ?? new JsonArray();
+                    return ActionOk;
+                case "Balance":
+                    decimal total = Records.Where(r => (string)r["Kind"] == "Pay" && r["Body"]["PointId"]?.ToString() == point["Id"]?.ToString())
+                        .Sum(r => (decimal?)r["Body"]["PayAmount"] ?? 0);
+                    decimal overdraft = (decimal?)point["Overdraft"] ?? 0;
+                    a["TotalBalance"] = ((decimal?)point["Balance"] ?? 0) - total; a["CurrentBalance"] = a["TotalBalance"]?.DeepClone(); a["Overdraft"] = overdraft;
+                    return ActionOk;
+                case "Game":
+                    Record(command, rq);
+                    var games = Records.Where(r => (string)r["Kind"] == "Game").Select(r => r["Body"]).ToList();
+                    a["Rating"] = new JsonArray(new JsonObject { ["Unit"] = "Sistema", ["MaxScore"] = games.Max(g => (int?)g["Score"] ?? 0), ["GameTime"] = games.Min(g => (int?)g["GameTime"] ?? 0) });
+                    a["PlaceRatingSistema"] = games.Count(g => ((int?)g["Score"] ?? 0) > ((int?)rq["Score"] ?? 0)) + 1;
+                    a["PlaceRatingPoint"] = a["PlaceRatingSistema"]?.DeepClone();
+                    return ActionOk;
+                case "PreAuth":
+                    a["Session"] = NewId(); a["Key"] = rq["Account"]?.DeepClone(); a["Value"] = ((string)rq["Account"])?.Length > 4 ? "***" + ((string)rq["Account"]).Substring(((string)rq["Account"]).Length - 4) : null;
+                    return ActionOk;
+                case "Auth":
+                    a["Session"] = rq["Session"]?.DeepClone();
+                    a["PersonalPayment"] = new JsonArray();
+                    return ActionOk;
+                case "PayerIdentConfirmRequest":
+                    a["ConfirmCode"] = (NewId() % 10000).ToString("0000"); a["ConfirmCodeTimeExpireSeconds"] = 300;
+                    return ActionOk;
+                case "LinkMasterPassWallet":
+                    a["Cards"] = new JsonArray();
+                    return ActionOk;
+                case "EMoneyDebit":
+                    Record(command, rq);
+                    a["EMoneyPaymentId"] = (int?)rq["EMoneyPaymentId"] is int id && id != 0 ? id : (int)(NewId() % int.MaxValue);
+                    return ActionOk;
+                case "monoPushIdentification":
+                    a["MaxPayAmount"] = Item(Cheque(rq["ChequeId"]?.ToString())?["ItemId"] is JsonNode n ? (long)n : 0)?["MaxAmount"]?.DeepClone() ?? 0;
+                    a["ConfirmCode"] = (NewId() % 10000).ToString("0000");
+                    return ActionOk;
+                case "DiiaIdentification":
+                    a["DiiaId"] = (ulong?)rq["DiiaId"] is ulong d && d != 0 ? d : (ulong)NewId();
+                    a["Deeplink"] = $"http://127.0.0.1:{Port}/diia/{a["DiiaId"]}";
+                    return ActionOk;
+                case "FindRecipientInfo":
+                case "GetTalon":
+                case "GetNfcPanByToken":
+                    return DataNotFound;
+            }
+            return UnknownCommand;
+        }
+
+        // An account is known when data.json lists it for that item (Accounts[] {ItemId, Account, Name, Debt}).
+        int Verify(string command, JsonObject rq, JsonObject a)
+        {
+            long itemId = (long?)rq["ItemId"] ?? 0;
+            var item = Item(itemId);
+            string account = (rq["Accounts"] as JsonArray)?.FirstOrDefault()?.ToString();
+            var known = (Data("Accounts") as JsonArray)?.OfType<JsonObject>().FirstOrDefault(x => (long)x["ItemId"] == itemId && (string)x["Account"] == account);
+            if (item == null || known == null) return ContractNotFound;
+            string chequeId = NewId().ToString();
+            Record("Verify", new JsonObject { ["ChequeId"] = chequeId, ["ItemId"] = itemId, ["Account"] = account, ["PointId"] = rq["PointId"]?.DeepClone() });
+            a["Status"] = ActionOk;
+            a["ChequeId"] = chequeId;
+            a["Display"] = new JsonObject { ["Name"] = known["Name"]?.DeepClone(), ["Debt"] = known["Debt"]?.DeepClone() };
+            a["Commissions"] = new JsonArray((Data("Commissions") as JsonArray ?? new JsonArray()).OfType<JsonObject>()
+                .Where(c => (long?)c["ItemId"] == itemId).Select(c => (JsonNode)c.DeepClone()).ToArray());
+            a["NonAuthLimit"] = item["MaxAmount"]?.DeepClone();
+            if (command == "VerifyPackage") { a["Account"] = new JsonArray(known.DeepClone()); a["Items"] = new JsonArray(item); }
+            return ActionOk;
+        }
+
+        JsonObject Cheque(string chequeId) => chequeId == null ? null : Records.LastOrDefault(r => (string)r["Kind"] == "Verify" && (string)r["Body"]["ChequeId"] == chequeId)?["Body"] as JsonObject;
+
+        // Records the payment with the account of the Verify that gave its ChequeId and the amount sent.
+        int Pay(JsonObject rq, JsonObject a)
+        {
+            var cheque = Cheque(rq["ChequeId"]?.ToString());
+            if (cheque == null) return ContractNotFound;
+            long paymentId = NewId();
+            Record("Pay", new JsonObject
+            {
+                ["ChequeId"] = rq["ChequeId"]?.ToString(), ["PaymentId"] = paymentId, ["ItemId"] = cheque["ItemId"]?.DeepClone(), ["Account"] = cheque["Account"]?.DeepClone(),
+                ["PayAmount"] = rq["PayAmount"]?.DeepClone(), ["CommissionAmount"] = rq["CommissionAmount"]?.DeepClone(), ["PaymentType"] = rq["PaymentType"]?.DeepClone(),
+                ["EncashmentGuid"] = rq["EncashmentGuid"]?.DeepClone(), ["PointId"] = rq["PointId"]?.DeepClone(),
+            });
+            a["Status"] = ActionOk; a["ChequeId"] = rq["ChequeId"]?.DeepClone(); a["PaymentId"] = paymentId;
+            a["Print"] = new JsonArray(new JsonObject { ["Text"] = "Рахунок", ["Value"] = cheque["Account"]?.DeepClone() },
+                new JsonObject { ["Text"] = "Сума", ["Value"] = rq["PayAmount"]?.ToString() });
+            return ActionOk;
+        }
+
+        // RSA key pair of a registered point, made once and kept in keys/<login>.xml beside the data file.
+        (string Private, string Public) Keys(string login)
+        {
+            string dir = Path.Combine(Dir, "keys");
+            string file = Path.Combine(dir, login + ".xml");
+            lock (dataLock)
+            {
+                if (!File.Exists(file))
+                {
+                    Directory.CreateDirectory(dir);
+                    using (var rsa = RSA.Create(2048)) File.WriteAllText(file, rsa.ToXmlString(true));
+                }
+                using (var rsa = RSA.Create())
+                {
+                    rsa.FromXmlString(File.ReadAllText(file));
+                    return (rsa.ToXmlString(true), rsa.ToXmlString(false));
+                }
+            }
+        }
+    }
+}
