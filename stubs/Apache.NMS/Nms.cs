@@ -71,7 +71,8 @@ namespace Apache.NMS
     public class NMSConnectionFactory : IConnectionFactory
     {
         readonly Uri uri;
-        public NMSConnectionFactory(Uri uri) { this.uri = uri; }
+        // "activemq:tcp://host:port?options": the broker's address is the inner URI
+        public NMSConnectionFactory(Uri uri) { this.uri = uri.Scheme == "activemq" ? new Uri(uri.OriginalString.Substring(9)) : uri; }
         public IConnection CreateConnection() => new StompConnection(uri.Host, uri.Port);
     }
 
