@@ -35,7 +35,7 @@ namespace Terminal.Providers.Network
                 {
                     if (!files.Contains(file))
                     {
-                        Helper.Helper helper = new Helper.Helper(ApplicationConfig.Instance.IP, ApplicationConfig.Instance.NetworkSettings.UsedServer);
+                        Helper helper = new Helper(ApplicationConfig.Instance.IP, ApplicationConfig.Instance.NetworkSettings.UsedServer);
                         helper.LoadProcessOnChanged += Helper_LoadProcessOnChanged;
                         int percent = helper.GetFile(file, ApplicationConfig.Instance.SsDir, true, false);
 

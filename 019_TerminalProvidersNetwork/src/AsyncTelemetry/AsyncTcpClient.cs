@@ -453,7 +453,7 @@ namespace Terminal.Providers.Network.AsyncTelemetry
         /// arrived within 45 seconds.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public bool Send(byte[] buff, ulong id)
+        public bool Send(byte[] buff, ulong id = 0)
         {
             if (!Connected)
             {
