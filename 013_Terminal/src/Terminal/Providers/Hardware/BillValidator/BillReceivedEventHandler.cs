@@ -1,4 +1,3 @@
-using Terminal.Entities.EventArgs;
 
 namespace Terminal.Providers.Hardware.BillValidator
 {

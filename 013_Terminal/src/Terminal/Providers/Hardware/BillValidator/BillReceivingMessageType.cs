@@ -9,6 +9,7 @@ namespace Terminal.Providers.Hardware.BillValidator
         UNEXCEPTED_ERROR,
         UnknowFaceValue,
         ReCalculationRest,
-        BillAccept
+        BillAccept,
+        BillStacked = BillAccept
     }
 }

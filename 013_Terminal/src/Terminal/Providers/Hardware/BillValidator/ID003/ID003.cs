@@ -13,7 +13,7 @@ namespace Terminal.Providers.Hardware.BillValidator.ID003
 	/// <summary>
 	/// Купюроприемник, работающий по протоколу ID 003
 	/// </summary>
-	public class ID003 : Entities.BillValidator
+	public class ID003 : BillValidator
 	{
 		#region Fields
 

@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Stubs.Devices;
+using Terminal.Providers.Hardware.CoinAcceptor;
+using Xunit;
+
+namespace Terminal.Tests
+{
+    /// <summary>
+    /// Drivers against device stand-ins on pseudo-terminals. The drivers accept only ports that
+    /// SerialPort.GetPortNames lists, so each job runs on a thread with its own mount namespace in
+    /// which the stand-in's pty is bind-mounted over /dev/ttyS0 (nothing changes outside it).
+    /// </summary>
+    [Collection("serial ports")]
+    public class HardwareTests
+    {
+        [DllImport("libc", SetLastError = true)] private static extern int unshare(int flags);
+        [DllImport("libc", SetLastError = true)] private static extern int mount(string source, string target, string type, ulong flags, IntPtr data);
+
+        static HardwareTests()
+        {
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        }
+
+        private static void OnTtyS0(PtyDevice device, Action job)
+        {
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    if (unshare(0x20000) != 0 || mount(null, "/", null, 0x4000 | 0x40000, IntPtr.Zero) != 0 ||
+                        mount(device.SlavePath, "/dev/ttyS0", null, 0x1000, IntPtr.Zero) != 0)
+                        throw new InvalidOperationException("mount namespace: errno " + Marshal.GetLastWin32Error());
+                    job();
+                }
+                catch (Exception e) { error = e; }
+            });
+            thread.Start();
+            thread.Join();
+            if (error != null)
+                throw new Exception(error.Message, error);
+        }
+
+        [Fact]
+        public void CoinIsCreditedThroughCoinAcceptor()
+        {
+            using var device = new CcTalkCoinAcceptor();
+            var coins = new BlockingCollection<CoinAcceptorCoinEventArgs>();
+            var errors = new BlockingCollection<CoinAcceptorErrorEventArgs>();
+            OnTtyS0(device, () =>
+            {
+                using var coinAcceptor = CoinAcceptor.Find(new string[0]);
+                Assert.True(coinAcceptor.IsInitialized);
+                Assert.Equal(DeviceCategory.CoinAcceptor, coinAcceptor.DeviceCategory);
+                coinAcceptor.CoinAccepted += (s, e) => coins.Add(e);
+                coinAcceptor.ErrorMessageAccepted += (s, e) => errors.Add(e);
+
+                coinAcceptor.StartAccept();
+                device.InsertCoin(7);
+                Assert.True(coins.TryTake(out var coin, 3000));
+                coinAcceptor.StopAccept();
+                device.InsertCoin(4);
+                coinAcceptor.StartAccept();
+                Assert.True(errors.TryTake(out var error, 3000));
+                coinAcceptor.StopAccept();
+
+                Assert.Equal("UA10.A", coin.CoinName);
+                Assert.Equal(1000, coin.CoinValue);
+                Assert.Equal(2, error.ErrorByte);
+                Assert.Equal(0, coins.Count);
+            });
+        }
+
+        [Fact]
+        public void CcTalkFrameSumsToZero()
+        {
+            Assert.Equal(new byte[] { 2, 0, 1, 254, 255 }, CoinAcceptor.CreateFrame(254));
+            var frame = CoinAcceptor.CreateFrame(231, 0xFF, 0x7F);
+            Assert.Equal(0, (frame[0] + frame[1] + frame[2] + frame[3] + frame[4] + frame[5] + frame[6]) % 256);
+        }
+    }
+}
