@@ -141,9 +141,11 @@ namespace Terminal.Providers.Hardware.Modem
                 // если чтение не успело пройти, но завершилось по таймауту
                 if (rad.IsAlive)
                 {
-                    // Thread.Abort only works on .NET Framework; a blocked Read may not unwind at
-                    // once, and the port can be left with a pending read.
+                    // Thread.Abort only works on .NET Framework; on .NET the reader is left to end on
+                    // the port's ReadTimeout.
+#if NETFRAMEWORK
                     rad.Abort();
+#endif
                     throw new TimeoutException();
                 }
 
@@ -989,7 +991,9 @@ namespace Terminal.Providers.Hardware.Modem
                     rad.Join(15000);
                     if (rad.IsAlive)
                     {
+#if NETFRAMEWORK
                         rad.Abort();
+#endif
                         continue;
                     }
 

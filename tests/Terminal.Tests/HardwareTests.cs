@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Stubs.Devices;
+using Terminal.Providers.Hardware.BillValidator.CCNet;
 using Terminal.Providers.Hardware.CoinAcceptor;
 using Xunit;
 
@@ -80,6 +81,18 @@ namespace Terminal.Tests
             Assert.Equal(new byte[] { 2, 0, 1, 254, 255 }, CoinAcceptor.CreateFrame(254));
             var frame = CoinAcceptor.CreateFrame(231, 0xFF, 0x7F);
             Assert.Equal(0, (frame[0] + frame[1] + frame[2] + frame[3] + frame[4] + frame[5] + frame[6]) % 256);
+        }
+
+        [Fact]
+        public void CcNetFramesCarryTheirLengthAndCrc()
+        {
+            Assert.Equal(new byte[] { 0x02, 0x03, 0x06, 0x00, 0xC2, 0x82 }, Utils.CreateResponse(ResponseType.ACK));
+            Assert.Equal(new byte[] { 0x02, 0x03, 0x06, 0xFF, 0xBA, 0x8D }, Utils.CreateResponse(ResponseType.NAK));
+            var idling = new byte[] { 0x02, 0x03, 0x06, 0x14, 0x67, 0xD4 };
+            Assert.True(Utils.CheckCRC(idling));
+            idling[3] = 0x15;
+            Assert.False(Utils.CheckCRC(idling));
+            Assert.False(Utils.CheckCRC(new byte[] { 0x02, 0x03, 0x07, 0x14, 0x67, 0xD4 }));
         }
     }
 }
