@@ -939,7 +939,7 @@ namespace Terminal.Providers.Hardware.Modem
                     string a = null;
                     // The script prints the touch-screen device path; GetGT saves it so that port
                     // is skipped below and never sent AT commands.
-                    Helper.SystemCommand("sh", "get_gts_port.sh", "/home/scripts", true, false, GetGT, ref a, true);
+                    Helper.SystemCommand("sh", "get_gts_port.sh", "/home/scripts", true, false, GetGT, out a, true);
                     Thread.Sleep(1000);
                 }
 

@@ -438,12 +438,12 @@ namespace Terminal.Providers.Hardware.BillValidator
             }
 
             // Output lines go to GetPorts, which appends to the static ports list.
-            Helper.SystemCommand("/bin/bash", "-c \"dmesg | grep tty\"", null, true, false, new DataReceivedEventHandler(GetPorts), ref output, true);
+            Helper.SystemCommand("/bin/bash", "-c \"dmesg | grep tty\"", null, true, false, new DataReceivedEventHandler(GetPorts), out output, true);
 
 
             if (File.Exists("/home/scripts/get_gts_port.sh"))
             {
-                Helper.SystemCommand("sh", "get_gts_port.sh", "/home/scripts/", true, false, new DataReceivedEventHandler(GetGT), ref output, true);
+                Helper.SystemCommand("sh", "get_gts_port.sh", "/home/scripts/", true, false, new DataReceivedEventHandler(GetGT), out output, true);
             }
 
             // Gives the output handlers above time to finish adding to the list before it is
