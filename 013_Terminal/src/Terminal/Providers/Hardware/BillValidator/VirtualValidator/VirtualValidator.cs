@@ -37,13 +37,33 @@ namespace Terminal.Providers.Hardware.BillValidator.VirtualValidator
             }
         }
 
+        private BillReceivedEventHandler _billStacking;
+        private Func<BillAccept, string, bool> _billValidating;
+
         public override bool StartReceiveBills(BillReceivedEventHandler aBillReceiveEventHandler, Func<BillAccept, string, bool> aBillValidatingEventHandler, BillErrorsEventHandler aBillErrorsEventHandler)
         {
+            _billStacking = aBillReceiveEventHandler;
+            _billValidating = aBillValidatingEventHandler;
             return true;
         }
 
         public override bool StopReceiveBills()
         {
+            _billStacking = null;
+            _billValidating = null;
+            return true;
+        }
+
+        /// <summary>
+        /// Вставленная в эмулятор купюра проходит тот же путь, что у настоящего: программа решает
+        /// в депонировании, принятая укладывается. Пока прием не запущен, купюра не принимается.
+        /// </summary>
+        public bool InsertBill(int faceValue)
+        {
+            var stacking = _billStacking;
+            if (stacking == null || _billValidating == null || !_billValidating(BillAccept.BankNote(faceValue), string.Empty))
+                return false;
+            stacking(BillAccept.BankNote(faceValue));
             return true;
         }
 
