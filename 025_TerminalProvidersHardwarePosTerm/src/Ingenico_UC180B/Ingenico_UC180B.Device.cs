@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using Terminal.Entities;
 using Terminal.Service.Loging;
+using Terminal.Providers.Hardware.PosTerminal.External;
 
 namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
 {
