@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Terminal.Providers.Hardware.PosTerminal;
 using Terminal.Providers.Hardware.PosTerminal.VirtualPos;
+using Terminal.Providers.Hardware.Printer;
 using Xunit;
 
 namespace Terminal.Tests
@@ -24,6 +25,28 @@ namespace Terminal.Tests
             Assert.Contains("amount^52300", result);
             Assert.Contains("receipt^" + receipt, result);
             Assert.False(File.Exists("virtualPay"));
+        }
+
+        // The drivers' command tables are internal: reach them by name
+        static byte[] Command(string driver, string name, params object[] args) =>
+            (byte[])typeof(BarCodeTextPosition).Assembly.GetType("Terminal.Providers.Hardware.Printer." + driver + ".Commands")
+                .GetMethod(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)
+                .Invoke(null, args);
+
+        [Fact]
+        public void Code128SetCPacksDigitPairsAndDropsAnOddLastDigit()
+        {
+            byte[] expected = { 0x1D, 0x6B, 0x49, 0x05, 0x7B, 0x43, 12, 34, 56 };
+            Assert.Equal(expected, Command("CBM1000", "PrintBarCodeInCode128TypeC", "123456"));
+            Assert.Equal(expected, Command("CBM1000", "PrintBarCodeInCode128TypeC", "1234567"));
+            Assert.Equal(new byte[] { 0x1B, 0x6B, 0x48, 0x04, 0x69, 12, 34, 56 }, Command("PRN609", "PrintBarCodeInCode128TypeC", "123456"));
+        }
+
+        [Fact]
+        public void Prn609SpeedOutsideTheThreeAllowedBecomesTheMaximum()
+        {
+            Assert.Equal(new byte[] { 0x27, 0x6E + 0x4B }, Command("PRN609", "SetMaxSpeed", (byte)0x4B));
+            Assert.Equal(new byte[] { 0x27, 0x6E + 0x64 }, Command("PRN609", "SetMaxSpeed", (byte)0x10));
         }
     }
 }
