@@ -62,6 +62,9 @@ namespace XNA.Controls
 
         }
 
+        // Кнопка без своей картинки (рисуются её дочерние контролы)
+        public Button(int x, int y, int width, int height) : this(x, y, width, height, "TransparentPixel") { }
+
         public Button(int x, int y, int width, int height, Rectangle region)
         {
             // A width or height of 0 takes that size from the atlas region.

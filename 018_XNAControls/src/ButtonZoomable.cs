@@ -118,7 +118,7 @@ namespace XNA.Controls
 
         public event Action<Control> OnClickSync;
 
-        public ButtonZoomable(int x, int y, int width, int height, ButtonZoomableRadius radius)
+        public ButtonZoomable(int x, int y, int width, int height, ButtonZoomableRadius radius = ButtonZoomableRadius.RoundedRect15)
         {
             Rect = new Rectangle(x, y, width, height);
             _radius = radius;

@@ -1,3 +1,4 @@
+using System;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -14,5 +15,10 @@ namespace XNA.Controls
         /// A null or empty list means every key is allowed.
         /// </summary>
         public abstract void EnableKeys(string[] symbols = null);
+
+        // Нажатие клавиши: (имя, текст). Клавиатуры переопределяют.
+        public virtual event Action<string, string> OnClick;
+
+        public virtual KeyboardLanguage Language { get; set; }
     }
 }

@@ -133,7 +133,7 @@ namespace XNA.Controls
         /// Ukrainian reuses the Russian page by rewriting three keys in place. Case comes from
         /// _capsLock, because the text itself is the only casing state.
         /// </summary>
-        public KeyboardLanguage Language
+        public override KeyboardLanguage Language
         {
             get { return _language; }
             set
@@ -223,7 +223,7 @@ namespace XNA.Controls
 
         #endregion
 
-        public event Action<string, string> OnClick;
+        public override event Action<string, string> OnClick;
 
         #region Constructors
 

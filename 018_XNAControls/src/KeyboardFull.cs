@@ -353,7 +353,7 @@ namespace XNA.Controls
             }
         }
 
-        public KeyboardLanguage Language {
+        public override KeyboardLanguage Language {
             get { return _language; }
             set
             {
@@ -443,7 +443,7 @@ namespace XNA.Controls
             }
         }
 
-        public event Action<string, string> OnClick;
+        public override event Action<string, string> OnClick;
 
         /// <summary>
         /// additionalChar fills the extra key at the end of the number row in both letter layouts;

@@ -46,6 +46,11 @@ namespace XNA.Controls
             _messageBoxes = new ConcurrentDictionary<int, MessageBox>();
         }
 
+        // Без обработчика ответа: только сообщение (и закрытие по таймауту)
+        public static void Show(string title, string text, MessageBoxButtons buttons = MessageBoxButtons.OK, int timeout = 0) => Show(title, text, buttons, null, timeout);
+
+        public static bool ShowModal(string title, string text, MessageBoxButtons buttons = MessageBoxButtons.OK, int timeout = 0) => ShowModal(title, text, buttons, null, timeout);
+
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Show(string title, string text, MessageBoxButtons buttons, Action<byte> callback, int timeWaiting = 0)
         {

@@ -33,7 +33,7 @@ namespace XNA.Controls
         /// <summary>
         /// Событие кнопки нажатия <c>string</c> - уникальное имя компонента, инициировавшего событие. <c>string</c> - команда
         /// </summary>
-        public event Action<string, string> OnClick;
+        public override event Action<string, string> OnClick;
 
         public NumPad(int x, int y, bool forPinPad = false, string[] additionalChars = null) : this(x, y, 485, 450, forPinPad, additionalChars)
         {
