@@ -13,7 +13,6 @@ using Terminal.Providers.Security;
 using Terminal.Providers.Storage;
 using Terminal.Service.Loging;
 using XNA.Controls;
-using XNA.Controls.Events;
 using XNA.Themes;
 using Timer = System.Timers.Timer;
 

@@ -24,7 +24,6 @@ using Terminal.Logic.Payments;
 using Terminal.Mediator;
 using Terminal.Providers;
 using Terminal.Providers.Hardware.BillValidator;
-using Terminal.Providers.Hardware.CoinAcceptor;
 using Terminal.Providers.Hardware.Modem;
 using Terminal.Providers.Hardware.Printer;
 using Terminal.Providers.Hardware.PosTerminal;

@@ -280,6 +280,11 @@ namespace Terminal.Payment.UI
             }
             return _result;
         }
+        // Диалог стоит на своём месте экрана: двигать его нечего.
+        public override void SetPosition(int x, int y) { }
+
+        public override void Offset(int x, int y) { }
+
         public override bool ClickInControl()
         {
             if (!Visibled || !Enabled) return false;

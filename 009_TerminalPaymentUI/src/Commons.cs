@@ -1945,7 +1945,7 @@ namespace Terminal.Payment.UI
 			int count = 200;
 
 			var hw = new Hardware();
-			hw.Screen = (byte)System.Windows.Forms.Screen.AllScreens.Length;
+			hw.Screen = (byte)Microsoft.Xna.Framework.Graphics.GraphicsAdapter.Adapters.Count;
 			try
 			{
 				var fs = GettingHardwareInfo.Instance.GetFreeSpace().Trim();

@@ -1,7 +1,5 @@
 using Microsoft.Xna.Framework.Graphics;
 using Terminal.Entities;
-using Terminal.Logic.Payments.ScenarioVariables;
-using Terminal.Providers.Hardware.Invoker;
 using Terminal.Service.Settings;
 using XNA.Controls;
 using XNA.Themes;
@@ -9,9 +7,10 @@ using Terminal.Logic.LifeCycle;
 using Terminal.Providers;
 using Terminal.Engine;
 
-namespace Terminal.Payment.UI
+namespace XNA.Controls
 {
-    public sealed partial class Display
+    // Вторая часть контрола XNA.Controls.Display (018/Display.cs)
+    public partial class Display
     {
 
     }

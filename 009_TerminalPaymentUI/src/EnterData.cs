@@ -14,7 +14,6 @@ using Terminal.Logic.Payments;
 using Terminal.ManagerApplication;
 using Terminal.Mediator;
 using Terminal.Providers;
-using Terminal.Providers.Hardware.CoinAcceptor;
 using Terminal.Providers.Network;
 using Terminal.Providers.Processing.Galmevo;
 using Terminal.Providers.Storage;

@@ -14,7 +14,6 @@ namespace Terminal.Payment.UI
     using Terminal.Providers.Processing.Galmevo;
     using Terminal.Providers.Storage;
     using Terminal.Entities;
-    using Terminal.Entities.Item;
 
     /// <summary>
     /// Данные для оплаты.

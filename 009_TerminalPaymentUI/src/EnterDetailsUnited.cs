@@ -5,12 +5,10 @@ using System.Text.RegularExpressions;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Terminal.Entities;
-using Terminal.Entities.Item;
 using Terminal.Logic.Payments;
 using Terminal.Service.Loging;
 using Terminal.Service.Settings;
 using XNA.Controls;
-using XNA.Shared;
 using XNA.Themes;
 
 namespace Terminal.Payment.UI

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Terminal.Entities;
 using Terminal.Payment.UI;
-using Terminal.Service.Loging.Logs;
+using static Terminal.Service.Loging.Logs;
 using XNA.Controls;
 using XNA.Themes;
 

@@ -288,6 +288,11 @@ namespace Terminal.Payment.UI
 		/// <summary>
 		/// Forwards the click to every child button. It always returns false, whatever was hit.
 		/// </summary>
+		// Диалог стоит на своём месте экрана: двигать его нечего.
+		public override void SetPosition(int x, int y) { }
+
+		public override void Offset(int x, int y) { }
+
 		public override bool ClickInControl()
 		{
 			if(!Visibled) return false;

@@ -4,7 +4,6 @@ using Terminal.Engine;
 using Terminal.Entities;
 using Terminal.Logic.Payments;
 using Terminal.Service.Settings;
-using Terminal.Service.Settings.Payment;
 using XNA.Controls;
 using XNA.Themes;
 using Terminal.Logic.LifeCycle;

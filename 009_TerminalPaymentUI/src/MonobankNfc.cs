@@ -2,7 +2,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Newtonsoft.Json.Linq;
 using Terminal.Entities;
-using Terminal.GameWcfService;
 using Terminal.Mediator;
 using Terminal.Service.Loging;
 using Terminal.Service.Settings;

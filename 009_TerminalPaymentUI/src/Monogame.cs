@@ -12,7 +12,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Terminal.Engine;
 using Terminal.Entities;
-using Terminal.GameWcfService;
 using Terminal.Logic.LifeCycle;
 using Terminal.Logic.Payments;
 using Terminal.ManagerApplication;

@@ -15,7 +15,6 @@ using Terminal.Providers.Network;
 using Terminal.Providers.Processing.Galmevo;
 using Terminal.Service.Loging;
 using XNA.Controls;
-using XNA.Controls.Draw;
 using XNA.Themes;
 using Control = XNA.Controls.Control;
 

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using XNA.Controls;
 using Terminal.Entities;
-using Terminal.Entities.PaymentInterface;
 using Terminal.Service.Loging;
 using Terminal.Service.Settings;
 using Terminal.Providers.Processing.Galmevo;

@@ -11,7 +11,7 @@ namespace XNA.Controls
     /// Rounded text field that keeps a string, a cursor index into it and a computed draw position;
     /// edits and layout run under _lockingObject so text, font and position change together.
     /// </summary>
-    public class Display : Control, ITextEditor
+    public partial class Display : Control, ITextEditor
     {
         protected string _text;
         protected Vector2 _posText;

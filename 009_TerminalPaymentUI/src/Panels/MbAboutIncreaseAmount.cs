@@ -5,9 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Terminal.Service.Loging;
 using XNA.Controls;
-using XNA.Controls.FilterAndSearch;
 using XNA.Themes;
-using XNA.Tools;
 
 namespace Terminal.Payment.UI.Panels
 {

@@ -1,6 +1,5 @@
 using Pango;
 using Cairo;
-using SWF = System.Windows.Forms;
 namespace PangoExtention
 {
     public static class PangoTextFormatter
@@ -9,7 +8,7 @@ namespace PangoExtention
         /// Создает графический поток, в котором будет прорисован текст любой сложности 
         /// с учетом переноса строк и центирования по левому/правому краю/по центру
         /// </summary>
-        public static byte[] WriteTextToPNG(string text, string font, ref int width, ref int height, Alignment alignment)
+        public static byte[] WriteTextToPNG(string text, string font, ref int width, ref int height, Alignment alignment = Alignment.Left)
         {
             int bpp = 4; //Bytes Per Pixel
 
@@ -18,7 +17,7 @@ namespace PangoExtention
             using (ImageSurface surf = new ImageSurface(Format.Argb32, width, height))
             {
 
-                using (Context gfx = new Context(surf))
+                using (Cairo.Context gfx = new Cairo.Context(surf))
                 {
                     gfx.Save();
                     using (Pango.Layout pangoLayout = Pango.CairoHelper.CreateLayout(gfx))

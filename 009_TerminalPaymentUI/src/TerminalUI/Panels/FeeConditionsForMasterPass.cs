@@ -5,7 +5,6 @@ using System.Linq;
 using Terminal.Entities;
 using Terminal.Payment.UI;
 using XNA.Controls;
-using XNA.Controls.Tablet;
 using XNA.Themes;
 
 namespace TerminalUI.Panels

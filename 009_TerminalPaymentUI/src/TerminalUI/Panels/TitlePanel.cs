@@ -12,11 +12,10 @@ using XNA.Themes;
 using Terminal.Logic.Payments;
 using Terminal.Payment.UI.Panels;
 using System.Threading;
-using XNA.Controls.Models;
 using Terminal.Providers.Network;
 using Terminal.Service.Settings;
 using Terminal.Service.Loging;
-using Terminal.Service.Loging.Logs;
+using static Terminal.Service.Loging.Logs;
 using Terminal.Providers.Storage;
 
 namespace TerminalUI.Panels
