@@ -1,0 +1,23 @@
+using System;
+using XNA.Themes;
+using Xunit;
+
+namespace Terminal.Tests
+{
+    public class UiTests
+    {
+        // The kiosk's theme (Content/Themes/theme1.bin) must give a colour for every purpose the
+        // screens ask for, aliases included: a missing key throws while the screens are built.
+        [Fact]
+        public void ShippedThemeColoursEveryPurpose()
+        {
+            var theme = Theme.Instance;
+            Assert.NotNull(theme);
+            foreach (ButtonPurpose p in Enum.GetValues(typeof(ButtonPurpose)))
+                Assert.NotEqual(theme.GetUsualButtonBg(p), theme.GetUsualButtonText(p));
+            foreach (LabelPurpose p in Enum.GetValues(typeof(LabelPurpose)))
+                Assert.NotEqual(0, theme.GetLabelColor(p).A);
+            Assert.NotEqual(theme.BgColorBottomLayer, theme.GetLabelColor(LabelPurpose.AppLoadingLabel));
+        }
+    }
+}
