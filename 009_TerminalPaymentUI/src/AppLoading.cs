@@ -878,13 +878,13 @@ namespace Terminal.Payment.UI
                 Loading_Proccess("Ініціалізація принтера");
 
                 // The printer is initialised on its own thread with a 100 s limit. If it is still
-                // running after that, the thread is aborted and the failure is reported.
+                // running after that, the failure is reported and the background thread is left
+                // to end with the program (.NET 10 has no Thread.Abort).
                 var _printer = new Thread(new ThreadStart(InitPrinter)) { IsBackground = true, Name = Thread.CurrentThread.Name + "/t_95" };
                 _printer.Start();
                 _printer.Join(100 * 1000);
                 if (_printer.IsAlive)
                 {
-                    _printer.Abort();
                     Loading_Proccess("Не ініціювали принтер за таймаутом. Можливо принтер чи порт несправні");
                 }
                 // Items of type 24 are removed from the dictionaries unless an initialised printer

@@ -27,6 +27,8 @@ namespace Terminal.Payment.UI
         [STAThread]
         private static int Main(string[] args)
         {
+            // Логи пишутся в cp1251: на .NET 10 кодовую страницу регистрируем до первой записи.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             Logs.Main.Info("СТАРТ ПЛАТЕЖНОЙ ПРОГРАММЫ");
 
             Thread.CurrentThread.SetName("Main");
