@@ -25,6 +25,7 @@ using Terminal.Service.Settings;
 using XNA.Controls;
 using XNA.Themes;
 using Timer = System.Timers.Timer;
+using Point = Terminal.Entities.Point;
 
 namespace Terminal.Payment.UI
 {
@@ -482,7 +483,7 @@ namespace Terminal.Payment.UI
             XNA.Controls.ApploadingProgressBar.Instance.LeftValue = XNA.Controls.ApploadingProgressBar.Instance.LeftMax;
             XNA.Controls.ApploadingProgressBar.Instance.RightValue = XNA.Controls.ApploadingProgressBar.Instance.RightMax;
             Loading_Proccess("Перезапуск програми");
-            XNA.Controls.ApploadingProgressBar.Instance.StartAnimation();
+            XNA.Controls.ApploadingProgressBar.Instance.StartAnimation(false);
             var label3 = new Label(10, 5, Theme.Instance.GetLabelColor(LabelPurpose.Error3Info), Fonts.OpenSans16);
             _listBox.Add(label3);
             _restartWill = true;
@@ -510,7 +511,7 @@ namespace Terminal.Payment.UI
             {
                 XNA.Controls.ApploadingProgressBar.Instance.LeftValue = XNA.Controls.ApploadingProgressBar.Instance.LeftMax;
                 XNA.Controls.ApploadingProgressBar.Instance.RightValue = XNA.Controls.ApploadingProgressBar.Instance.RightMax;
-                XNA.Controls.ApploadingProgressBar.Instance.StartAnimation();
+                XNA.Controls.ApploadingProgressBar.Instance.StartAnimation(true);
                 Thread.Sleep(1000 * 2);
                 _sync = () => InterfaceSettings.SetCurentPage(InterfacePage.MenuWindow);
             }

@@ -182,7 +182,7 @@ namespace Terminal.Payment.UI
             if (_inputType == InputType.Eng)
             {
                 var tmp = new KeyboardBig(550);
-                tmp.Language = _inputType;
+                tmp.Language = KeyboardLanguage.Eng;
                 tmp.OnClick += KeyBoard_OnClick;
                 _keyboard = tmp;
 

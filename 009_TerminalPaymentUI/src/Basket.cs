@@ -297,7 +297,7 @@ namespace Terminal.Payment.UI
                             // last selected, not necessarily the item of this payment.
                             var detail = GetDetailForPanel(PaymentProvider.Item, payment.Requisites);
 
-                            p.UpdateButtonDetails(detail);
+                            p.UpdateButtonDetails(new[] { detail }, null, null, false);
                         }
 
                         ((Control) p).Tag = payment;
@@ -487,7 +487,7 @@ namespace Terminal.Payment.UI
             if (_activePanel == null)
             {
                 var panel = new PaymentPanel(0, 0, item.Id, item.Image, urls, interval, item.Name("UA"), item.Name("RU"), item.Name("EN"),
-                                             details, paymentPanelType, checkId, allowToEdit);
+                                             new[] { details }, null, item.Types, paymentPanelType, checkId, false) { DisableEditDetails = !allowToEdit };
                 panel.OnChangeRequisites += OnChangeRequisites;
                 panel.OnShowDetails += OnShowDetails;
                 panel.OnCheckChanged += OnCheckChangedPanel;
@@ -505,7 +505,8 @@ namespace Terminal.Payment.UI
             }
             else
             {
-                _activePanel.SetData(item.Id, item.Image, urls, interval, item.Name("UA"), item.Name("RU"), item.Name("EN"), details, paymentPanelType, checkId, allowToEdit);
+                _activePanel.SetData(item.Id, item.Image, urls, interval, item.Name("UA"), item.Name("RU"), item.Name("EN"), new[] { details }, null, item.Types, paymentPanelType, checkId, false);
+                _activePanel.DisableEditDetails = !allowToEdit;
                 return _activePanel;
             }
         }

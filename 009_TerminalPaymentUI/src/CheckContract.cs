@@ -1829,7 +1829,7 @@ namespace Terminal.Payment.UI
                 if (PaymentLogicBasket.Residue == 0 || _actionForAutopay != null)
                 {
                     _actionForAutopay?.Invoke(true);
-                    Commons.PayBasket(fromAuto: true);
+                    Commons.PayBasket(true);
                 }
                 else
                     InterfaceSettings.SetCurentPage(InterfacePage.PopUpPayBasket, true);

@@ -3716,7 +3716,7 @@ namespace Terminal.Payment.UI
 		/// every language. Languages without a value fall back to the DefaultLang entry, which must
 		/// then be present.
 		/// </summary>
-		internal static bool TryAddToLang(string key, IEnumerable<Localization> localization, bool removePrevious)
+		internal static bool TryAddToLang(string key, IEnumerable<Localization> localization, bool removePrevious = false)
 		{
 			if (localization == null || !localization.Any()) return ControlUtils.KeyExists(key);
 
@@ -3968,12 +3968,12 @@ namespace Terminal.Payment.UI
 			InterfaceSettings.SetCurentPage(targetPage, null);
 		}
 
-		internal static void StartAuthByPhone(Action actionForSuccess, Action actionForCancel,
-		                                      Action<ChequeIdsLimit[]> actionForChangedLimits = null)
+		internal static void StartAuthByPhone(Action actionForSuccess, Action actionForCancel = null,
+		                                      Action<ChequeIdsLimit[]> onLimitsChanged = null)
 		{
 			if (((!PaymentLogicBasket.IsOpenedBasket || String.IsNullOrEmpty(PaymentLogicBasket.GetBasket().PayerIdent)) && !PersonalPaymentLogic.IsOpenedSession && String.IsNullOrEmpty(PaymentProvider.CurrentPayment.PayerIdent)))
 			{
-				if (PayerAuthorization.Instance.Show(true, GetPhoneNumber(), actionForChangedLimits)) actionForSuccess?.Invoke();
+				if (PayerAuthorization.Instance.Show(true, GetPhoneNumber(), onLimitsChanged)) actionForSuccess?.Invoke();
 				else actionForCancel?.Invoke();
 			}
 			else if (PaymentLogicBasket.IsOpenedBasket && String.IsNullOrEmpty(PaymentLogicBasket.GetBasket().PayerIdent))
@@ -4119,7 +4119,7 @@ namespace Terminal.Payment.UI
 			}
 		}
 
-		internal static string[] GetCurrentChequeIds(bool forAuth)
+		internal static string[] GetCurrentChequeIds(bool forAuth = false)
 		{
 			if (PaymentLogicBasket.IsOpenedBasket)
 			{

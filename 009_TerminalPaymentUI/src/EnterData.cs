@@ -21,6 +21,8 @@ using Terminal.Service.Loging;
 using Terminal.Service.Settings;
 using XNA.Controls;
 using XNA.Themes;
+using Point = Microsoft.Xna.Framework.Point;
+using Keys = Microsoft.Xna.Framework.Input.Keys;
 
 namespace Terminal.Payment.UI
 {
@@ -1166,19 +1168,19 @@ namespace Terminal.Payment.UI
                                             {
                                                 InputType = KeyboardInputType.HalfGrafical
                                             };
-                                            _keyboard.Language = _currentInputField.InputLang;
+                                            _keyboard.Language = (KeyboardLanguage)_currentInputField.InputLang;
                                             _keyboard.OnClick += KeyBoard_OnClick;
 
-                                            (_keyboard as KeyboardFull).CapsLock = _currentInputField.TypingStyle;
+                                            (_keyboard as KeyboardFull).CapsLock = (KeyboardCapsLock)_currentInputField.TypingStyle;
                                             if (_currentInputField.AdditionalChars != null && _currentInputField.AdditionalChars.Length > 0)
                                                 (_keyboard as KeyboardFull).AdditionalSymbol = _currentInputField.AdditionalChars[0];
                                         }
                                         else
                                         {
                                             _keyboard = new KeyboardBig(430);
-                                            _keyboard.Language = _currentInputField.InputLang;
+                                            _keyboard.Language = (KeyboardLanguage)_currentInputField.InputLang;
                                             _keyboard.OnClick += KeyBoard_OnClick;
-                                            (_keyboard as KeyboardBig).CapsLock = _currentInputField.TypingStyle;
+                                            (_keyboard as KeyboardBig).CapsLock = (KeyboardCapsLock)_currentInputField.TypingStyle;
                                         }
                                     }
                                     else if (_currentInputField.KeyboardType == InputType.Number)
@@ -1308,9 +1310,9 @@ namespace Terminal.Payment.UI
                                     InputType = KeyboardInputType.HalfGrafical
                                 };
                                 _keyboard.OnClick += KeyBoard_OnClick;
-                                _keyboard.Language = _currentInputField.InputLang;
+                                _keyboard.Language = (KeyboardLanguage)_currentInputField.InputLang;
 
-                                (_keyboard as KeyboardFull).CapsLock = _currentInputField.TypingStyle;
+                                (_keyboard as KeyboardFull).CapsLock = (KeyboardCapsLock)_currentInputField.TypingStyle;
                                 if (_currentInputField.AdditionalChars != null && _currentInputField.AdditionalChars.Length > 0)
                                     (_keyboard as KeyboardFull).AdditionalSymbol = _currentInputField.AdditionalChars[0];
                             }
@@ -1318,8 +1320,8 @@ namespace Terminal.Payment.UI
                             {
                                 _keyboard = new KeyboardBig(430);
                                 _keyboard.OnClick += KeyBoard_OnClick;
-                                _keyboard.Language = _currentInputField.InputLang;
-                                (_keyboard as KeyboardBig).CapsLock = _currentInputField.TypingStyle;
+                                _keyboard.Language = (KeyboardLanguage)_currentInputField.InputLang;
+                                (_keyboard as KeyboardBig).CapsLock = (KeyboardCapsLock)_currentInputField.TypingStyle;
                             }
 
                             _display.EnableMoving = _display.UseCursor = string.IsNullOrEmpty(_mask);

@@ -496,8 +496,8 @@ namespace Terminal.Payment.UI
                         // result is written back to this display through the callback.
                         if (PaymentProvider.Item.InputFields.Count() < 4)
                         {
-                            this._keyboard.Language = inputField.InputLang;
-                            this._keyboard.CapsLock = inputField.TypingStyle;
+                            this._keyboard.Language = (KeyboardLanguage)inputField.InputLang;
+                            this._keyboard.CapsLock = (KeyboardCapsLock)inputField.TypingStyle;
                             this._keyboard.InputType = KeyboardInputType.Название_услуги;
 
                             this._inputPanel = this._keyboard;
@@ -516,8 +516,8 @@ namespace Terminal.Payment.UI
                     {
                         if (PaymentProvider.Item.InputFields.Count() < 4)
                         {
-                            this._keyboardFull.Language = inputField.InputLang;
-                            this._keyboardFull.CapsLock = inputField.TypingStyle;
+                            this._keyboardFull.Language = (KeyboardLanguage)inputField.InputLang;
+                            this._keyboardFull.CapsLock = (KeyboardCapsLock)inputField.TypingStyle;
                             this._keyboardFull.InputType = KeyboardInputType.Название_услуги;
                             if (inputField.AdditionalChars != null && inputField.AdditionalChars.Length > 0)
                                 this._keyboardFull.AdditionalSymbol = inputField.AdditionalChars[0];

@@ -28,6 +28,7 @@ using XNA.Themes;
 using static Terminal.Entities.Extentions;
 using static XNA.Controls.Fonts;
 using Color = Microsoft.Xna.Framework.Color;
+using Keys = Microsoft.Xna.Framework.Input.Keys;
 
 namespace Terminal.Payment.UI
 {

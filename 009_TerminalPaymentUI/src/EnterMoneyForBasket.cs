@@ -28,6 +28,7 @@ using XNA.Themes;
 using Terminal.Logic.LifeCycle;
 using Terminal.GameAlfaBank;
 using Terminal.Common;
+using Keys = Microsoft.Xna.Framework.Input.Keys;
 
 namespace Terminal.Payment.UI
 {

@@ -24,6 +24,7 @@ using Terminal.Service.Settings;
 using XNA.Controls;
 using XNA.Themes;
 using Label = XNA.Controls.Label;
+using Keys = Microsoft.Xna.Framework.Input.Keys;
 
 namespace Terminal.Payment.UI
 {

@@ -208,7 +208,7 @@ namespace Terminal.Payment.UI
                     _labelResult.SetSpecialFormatter((arg) =>
                     {
                         Vector2 textSize = default;
-                        string text = ControlHelper.TextCentering(arg, _labelResult.Font, ref textSize);
+                        string text = ControlHelper.TextCentering(arg, _labelResult.Font, out textSize);
                         _labelResult.SetPosition((GraphicInstance.Window.Width - (int)textSize.X) / 2, 350);
                         return text;
                     });
@@ -229,7 +229,7 @@ namespace Terminal.Payment.UI
                     string[] textLines = textInfo.Split('\n');
                     if (textLines.Length > 4)
                         textInfo = string.Join("\n", textLines, 0, 4) + "...";
-                    textInfo = ControlHelper.TextCentering(textInfo, _labelResult.Font, ref textSize);
+                    textInfo = ControlHelper.TextCentering(textInfo, _labelResult.Font, out textSize);
                 }
                 else
                 {
@@ -241,7 +241,7 @@ namespace Terminal.Payment.UI
                         maxWidth = labelY / 2;
                     if (maxWidth < 1000) maxWidth = 1000;
                     textInfo = ControlHelper.TextBlockLeftAlign(AnswerMessage, maxWidth, _labelResult.Font);
-                    textInfo = ControlHelper.TextCentering(textInfo, _labelResult.Font, ref textSize);
+                    textInfo = ControlHelper.TextCentering(textInfo, _labelResult.Font, out textSize);
                 }
 
                 // A server message is centred on both axes, while the fixed texts above keep their
@@ -267,7 +267,7 @@ namespace Terminal.Payment.UI
                     _labelResult.SetSpecialFormatter((arg) =>
                     {
                         Vector2 textSize = default;
-                        string text = ControlHelper.TextCentering(arg, _labelResult.Font, ref textSize);
+                        string text = ControlHelper.TextCentering(arg, _labelResult.Font, out textSize);
                         _labelResult.SetPosition((GraphicInstance.Window.Width - (int)textSize.X) / 2, 350);
                         return text;
                     });

@@ -166,7 +166,7 @@ namespace Terminal.Payment.UI
                 _action = action;
                 if (maxLength == 0) maxLength = 255;
                 _display.MaxLength = maxLength;
-                _style = style;
+                _style = (KeyboardCapsLock)style;
                 _mask = mask;
                 // Dictionary suggestions are used only for fields without a mask. With a mask, the
                 // reference list is dropped and the typed text is what gets submitted.
@@ -236,8 +236,8 @@ namespace Terminal.Payment.UI
                         _keyboard.UnlockInputType();
                         break;
                 }
-                _keyboard.CapsLock = style;
-                _keyboard.Language = lang;
+                _keyboard.CapsLock = (KeyboardCapsLock)style;
+                _keyboard.Language = (KeyboardLanguage)lang;
                 #endregion
             }
 
@@ -464,8 +464,8 @@ namespace Terminal.Payment.UI
                     bool flag = false;
                     for (int i = 1; i < tags.Length; i++)
                     {
-                        int num1 = tags[i - 1].MinIndexOf(val, ref item1);
-                        int num2 = tags[i].MinIndexOf(val, ref item2);
+                        int num1 = tags[i - 1].MinIndexOf(val, out item1);
+                        int num2 = tags[i].MinIndexOf(val, out item2);
                         if (num1 > num2 || (num1 == num2 && string.CompareOrdinal(item2, item1) < 0))
                         {
                             DictionaryRecord temp = tags[i - 1];

@@ -67,7 +67,7 @@ namespace Terminal.Payment.UI
                 Vector2 textLength = Vector2.Zero;
                 // TextCentering may rewrite a multi-line string and reports the widest line's size
                 // through textLength, which is then used to centre the block.
-                s = ControlHelper.TextCentering(s, labelDescription.Font, ref textLength);
+                s = ControlHelper.TextCentering(s, labelDescription.Font, out textLength);
                 labelDescription.SetPosition((1280 - (int)textLength.X) / 2, 260);
                 return s;
             });

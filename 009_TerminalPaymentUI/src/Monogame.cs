@@ -25,6 +25,8 @@ using Terminal.Providers.Storage;
 using Terminal.Service.Loging;
 using Terminal.Service.Settings;
 using XNA.Controls;
+using Point = Microsoft.Xna.Framework.Point;
+using Keys = Microsoft.Xna.Framework.Input.Keys;
 
 namespace Terminal.Payment.UI
 {

@@ -75,7 +75,7 @@ namespace Terminal.Payment.UI
           if (parameters.ContainsKey("privateDescription"))
           {
             _privateText = parameters["privateDescription"].ToString();
-            _privateText = ControlHelper.TextCentering(_privateText, Fonts.OpenSansBold26, ref textBlockSize);
+            _privateText = ControlHelper.TextCentering(_privateText, Fonts.OpenSansBold26, out textBlockSize);
             _xPrivateText = (int)(GraphicInstance.Window.Width - textBlockSize.X) / 2;
             _rectLabelDestForPrivateDescription = ControlHelper.SpliteRect313Destination(new Rectangle((int)(GraphicInstance.Window.Width - textBlockSize.X) / 2 - 30,
               480, (int)textBlockSize.X + 60, (int)textBlockSize.Y + 40), 10);
@@ -115,7 +115,7 @@ namespace Terminal.Payment.UI
 
       _label.SetSpecialFormatter((arg) =>
       {
-        string formattedText = ControlHelper.TextCentering(arg, _label.Font, ref textBlockSize);
+        string formattedText = ControlHelper.TextCentering(arg, _label.Font, out textBlockSize);
         // Centred on a fixed 1280-pixel width; for example, a 600-pixel-wide block starts at x =
         // (1280 - 600) / 2 = 340.
         _xPublicText = (1280 - (int)textBlockSize.X) / 2;

@@ -17,6 +17,7 @@ using Terminal.Service.Loging;
 using XNA.Controls;
 using XNA.Themes;
 using Control = XNA.Controls.Control;
+using static XNA.Controls.Control;
 
 namespace Terminal.Payment.UI
 {

@@ -202,12 +202,12 @@ namespace Terminal.Payment.UI
                 if (dist > 1500)
                 {
                     _labelText = new Label(0, 315, _textColor, Fonts.OpenSansSemiBold22);
-                    _labelText.SetText(ControlHelper.TextCentering(ControlHelper.TextBlockLeftAlign(Requests[_currentRequestsIndex].Question, 1080, Fonts.OpenSansSemiBold22), Fonts.OpenSansSemiBold22, ref size));
+                    _labelText.SetText(ControlHelper.TextCentering(ControlHelper.TextBlockLeftAlign(Requests[_currentRequestsIndex].Question, 1080, Fonts.OpenSansSemiBold22), Fonts.OpenSansSemiBold22, out size));
                 }
                 else if (dist > 700)
                 {
                     _labelText = new Label(0, 315, _textColor, Fonts.OpenSansSemiBold26);
-                    _labelText.SetText(ControlHelper.TextCentering(ControlHelper.TextBlockLeftAlign(Requests[_currentRequestsIndex].Question, 1080, Fonts.OpenSansSemiBold26), Fonts.OpenSansSemiBold26, ref size));
+                    _labelText.SetText(ControlHelper.TextCentering(ControlHelper.TextBlockLeftAlign(Requests[_currentRequestsIndex].Question, 1080, Fonts.OpenSansSemiBold26), Fonts.OpenSansSemiBold26, out size));
                 }
                 else
                 {

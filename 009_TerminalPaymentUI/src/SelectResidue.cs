@@ -304,7 +304,7 @@ namespace Terminal.Payment.UI
             this.labelDescription.SetSpecialFormatter((arg) =>
             {
                 Vector2 vector22 = default(Vector2);
-                string result = ControlHelper.TextCentering(arg, Fonts.OpenSans18, ref vector22);
+                string result = ControlHelper.TextCentering(arg, Fonts.OpenSans18, out vector22);
                 this.labelDescription.SetPosition((1280 - (int)vector22.X) / 2, 200);
                 return result;
             });

@@ -905,7 +905,7 @@ namespace Terminal.Payment.UI
                         {
                             FontWrapper fw = ControlHelper.GetFontWrapper(l2.Font);
                             SpriteFont newFont = null;
-                            ControlHelper.GetMatchedFont(l2.GetTextValue(), fw.Size, widthPanel, fw.Style, ref newFont);
+                            ControlHelper.GetMatchedFont(l2.GetTextValue(), fw.Size, widthPanel, fw.Style, out newFont);
                             l2.Font = newFont;
                         }
                         panel = new Label(0, l2.Rect.Y + l2.Rect.Height, Theme.Instance.GetLabelColor(LabelPurpose.LabelTextboxNormalText), Fonts.OpenSans15);
@@ -931,7 +931,7 @@ namespace Terminal.Payment.UI
                 {
                     FontWrapper fw = ControlHelper.GetFontWrapper(l2.Font);
                     SpriteFont newFont = null;
-                    ControlHelper.GetMatchedFont(l2.GetTextValue(), fw.Size, widthPanel, fw.Style, ref newFont);
+                    ControlHelper.GetMatchedFont(l2.GetTextValue(), fw.Size, widthPanel, fw.Style, out newFont);
                     l2.Font = newFont;
                 }
                 // The texture height covers l2, the extra info label if any, and the rendered
@@ -1149,7 +1149,7 @@ namespace Terminal.Payment.UI
                 {
                     SpriteFont labelFont = Fonts.OpenSansSemiBold14;
                     Vector2 position = Vector2.Zero;
-                    string textFromServer = ControlHelper.TextCentering(ControlHelper.TextBlockLeftAlign(PaymentProvider.CurrentPayment.DisplayData["QrCodeTitle"], 310, labelFont), labelFont, ref position);
+                    string textFromServer = ControlHelper.TextCentering(ControlHelper.TextBlockLeftAlign(PaymentProvider.CurrentPayment.DisplayData["QrCodeTitle"], 310, labelFont), labelFont, out position);
                     labelForQrCode = new Label(xCenter - (int)position.X / 2, 640, Theme.Instance.GetLabelColor(LabelPurpose.LabelTextboxNormalText), labelFont);
                     labelForQrCode.SetText(textFromServer);
                     // A title taller than 30 px, i.e. more than one line, shrinks the QR code to 3

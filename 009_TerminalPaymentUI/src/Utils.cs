@@ -61,7 +61,7 @@ namespace Terminal.Payment.UI
 			var font=Fonts.OpenSansBold24;
 			// TextCentering measures into size. The centred x then becomes (window width - text
 			// width)/2.
-			text=ControlHelper.TextCentering(text,font,ref size);
+			text=ControlHelper.TextCentering(text,font,out size);
 			bg.DrawString(text,
 				font,Theme.Instance.GetLabelColor(LabelPurpose.OfferingItemName),
 				new Vector2((GraphicInstance.Window.Width-size.X)/2,290));
@@ -69,7 +69,7 @@ namespace Terminal.Payment.UI
 			text="Номери технічної підтримки:";
 			var font1=Fonts.OpenSansBold18;
 			var font2=Fonts.OpenSans20;
-			text=ControlHelper.TextCentering(text,font1,ref size);
+			text=ControlHelper.TextCentering(text,font1,out size);
 			bg.DrawString(text,font1,
 				Theme.Instance.GetLabelColor(LabelPurpose.WarningTitle),
 				new Vector2((GraphicInstance.Window.Width-size.X)/2,430));
@@ -94,7 +94,7 @@ namespace Terminal.Payment.UI
 			var offsetY=482;
 			if(phones.Length>0)
 			{
-				text=ControlHelper.TextCentering(phones.ToString(),font2,ref size);
+				text=ControlHelper.TextCentering(phones.ToString(),font2,out size);
 				bg.DrawString(text,font2,
 					Theme.Instance.GetLabelColor(LabelPurpose.OfferingItemName),
 					new Vector2((GraphicInstance.Window.Width-size.X)/2,offsetY));
@@ -107,13 +107,13 @@ namespace Terminal.Payment.UI
 				text="Viber:";
 				// The return value is ignored here. The call is only used to measure single-line
 				// text into size.
-				ControlHelper.TextCentering(text,font1,ref size);
+				ControlHelper.TextCentering(text,font1,out size);
 				bg.DrawString(text,font1,
 					Theme.Instance.GetLabelColor(LabelPurpose.WarningTitle),
 					new Vector2((GraphicInstance.Window.Width-size.X)/2,offsetY));
 				offsetY+=(int)size.Y+15;
 
-				ControlHelper.TextCentering(ApplicationConfig.Instance.Point.Viber,font2,ref size);
+				ControlHelper.TextCentering(ApplicationConfig.Instance.Point.Viber,font2,out size);
 				bg.DrawString(ApplicationConfig.Instance.Point.Viber,font2,
 					Theme.Instance.GetLabelColor(LabelPurpose.OfferingItemName),
 					new Vector2((GraphicInstance.Window.Width-size.X)/2,offsetY));
@@ -121,14 +121,14 @@ namespace Terminal.Payment.UI
 			}
 
 			text="Електронна пошта:";
-			ControlHelper.TextCentering(text,font1,ref size);
+			ControlHelper.TextCentering(text,font1,out size);
 			bg.DrawString(text,font1,
 				Theme.Instance.GetLabelColor(LabelPurpose.WarningTitle),
 				new Vector2((GraphicInstance.Window.Width-size.X)/2,offsetY));
 			offsetY+=(int)size.Y+15;
 
 			text="support@service-desk.example";
-			ControlHelper.TextCentering(text,font2,ref size);
+			ControlHelper.TextCentering(text,font2,out size);
 			bg.DrawString(text,font2,
 				Theme.Instance.GetLabelColor(LabelPurpose.OfferingItemName),
 				new Vector2((GraphicInstance.Window.Width-size.X)/2,offsetY));

@@ -11,11 +11,14 @@ namespace XNA.Controls
         private readonly Texture2D _texture;
         private readonly Rectangle _source;
 
+        private float _zoom = 1f;
+
         public Color Color = Color.White;
+        public SpriteEffects SpriteEffects { get; set; }
         /// <summary>Угол поворота в градусах вокруг центра картинки.</summary>
         public float Angle { get; set; }
 
-        public Image(int x, int y, Texture2D texture, Rectangle source) : this(x, y, source.Width, source.Height, texture, source) { }
+        public Image(int x, int y, Texture2D textureAtlas, Rectangle rect) : this(x, y, rect.Width, rect.Height, textureAtlas, rect) { }
 
         public Image(int x, int y, int width, int height, Texture2D texture, Rectangle source)
         {
@@ -26,13 +29,18 @@ namespace XNA.Controls
 
         public Vector2 GetPosition() => new Vector2(Rect.X, Rect.Y);
 
-        public override void SetPosition(int x, int y)
-        {
-            Rect.X = x;
-            Rect.Y = y;
-        }
+        /// <summary>Масштаб рисования относительно центра (1 - исходный размер).</summary>
+        public void Zoom(float zoom) => _zoom = zoom;
 
-        public override void Offset(int x, int y) => Rect.Offset(x, y);
+        // Вложенные контролы двигаются вместе с картинкой.
+        public override void SetPosition(int x, int y) => Offset(x - Rect.X, y - Rect.Y);
+
+        public override void Offset(int x, int y)
+        {
+            Rect.Offset(x, y);
+            for (int i = 0; i < Controls.Count; i++)
+                Controls[i].Offset(x, y);
+        }
 
         public override Control Clone()
         {
@@ -43,15 +51,14 @@ namespace XNA.Controls
 
         public override void Draw(SpriteBatch spriteBatch)
         {
-            if (!Visibled || _texture == null) return;
-            if (Angle == 0)
-                spriteBatch.Draw(_texture, Rect, _source, Color);
-            else
+            if (!Visibled) return;
+            if (_texture != null)
             {
                 var origin = new Vector2(_source.Width / 2f, _source.Height / 2f);
-                var dest = new Rectangle(Rect.X + Rect.Width / 2, Rect.Y + Rect.Height / 2, Rect.Width, Rect.Height);
-                spriteBatch.Draw(_texture, dest, _source, Color, MathHelper.ToRadians(Angle), origin, SpriteEffects.None, 0);
+                var dest = new Rectangle(Rect.X + Rect.Width / 2, Rect.Y + Rect.Height / 2, (int)(Rect.Width * _zoom), (int)(Rect.Height * _zoom));
+                spriteBatch.Draw(_texture, dest, _source, Color, MathHelper.ToRadians(Angle), origin, SpriteEffects, 0);
             }
+            base.Draw(spriteBatch);
         }
     }
 }

@@ -48,6 +48,8 @@ namespace XNA.Controls {
         public event Action<PaymentPanel> OnRequestToSetAmount;
 
         public event Action<bool> OnCheckChanged;
+        // Нажатие на реквизиты, когда их нельзя менять (DisableEditDetails): показать подробности.
+        public event Action<PaymentPanel> OnShowDetails;
         public static Texture2D _label0fee;
         public string TotalAmount { get; set; }
 
@@ -420,7 +422,9 @@ namespace XNA.Controls {
             if (_isHighlightedForLimit) {
                 _isHighlightedForLimit = false;
                 _buttonAmount.UsualBackColor = _mainButtonsColor;
-            } else if(ItemId > 0)
+            } else if (DisableEditDetails)
+                OnShowDetails?.Invoke(this);
+            else if(ItemId > 0)
                 OnChangeRequisites?.Invoke(this);
         }
 
@@ -474,7 +478,7 @@ namespace XNA.Controls {
                 for (byte i = 0; i < Controls.Count; i++)
                     Controls[i].ClickInControl();
             
-                if(!DisableEditDetails)
+                if(!DisableEditDetails || OnShowDetails != null)
                     _buttonRequisites.ClickInControl();
 
                 // When the parent allows moving, pressing the logo drags the row and ends the

@@ -51,6 +51,8 @@ namespace XNA.Themes
         public Color TextColorDisplay { get; }
         public Color TitleBg { get; }
         public Color ToolTipBg { get; }
+        public Color FrameForPoint { get; }
+        public Color BgColorPanelPhoneNumber { get; }
 
         public static Theme Instance { get; }
 
@@ -130,6 +132,8 @@ namespace XNA.Themes
             TextColorDisplay = theme.TextColorDisplay;
             TitleBg = theme.TitleBg;
             ToolTipBg = theme.ToolTipBg;
+            FrameForPoint = theme.FrameForPoint;
+            BgColorPanelPhoneNumber = theme.BgColorPanelPhoneNumber;
             // These dictionaries come straight from the JSON; a missing section leaves the field
             // null, and the getters below then throw.
             _buttonsBackgrounds = theme.ButtonsBg;
@@ -142,7 +146,7 @@ namespace XNA.Themes
         /// Throws KeyNotFoundException if the theme file has no entry for the purpose, and
         /// NullReferenceException if ButtonsBg itself was absent.
         /// </summary>
-        public Color GetUsualButtonBg(ButtonPurpose buttonPurpose)
+        public Color GetUsualButtonBg(ButtonPurpose buttonPurpose = ButtonPurpose.Forward)
         {
             return _buttonsBackgrounds[buttonPurpose].UsualColor;
         }
@@ -157,7 +161,7 @@ namespace XNA.Themes
             return _buttonsBackgrounds[buttonPurpose].DisabledColor;
         }
 
-        public Color GetUsualButtonText(ButtonPurpose buttonPurpose)
+        public Color GetUsualButtonText(ButtonPurpose buttonPurpose = ButtonPurpose.Forward)
         {
             return _buttonsText[buttonPurpose].UsualColor;
         }
@@ -225,6 +229,8 @@ namespace XNA.Themes
             public Color TextColorDisplay { get; set; }
             public Color TitleBg { get; set; }
             public Color ToolTipBg { get; set; }
+            public Color FrameForPoint { get; set; }
+            public Color BgColorPanelPhoneNumber { get; set; }
             public Dictionary<ButtonPurpose, ButtonColorState> ButtonsBg { get; set; }
             public Dictionary<ButtonPurpose, ButtonColorState> ButtonsText { get; set; }
             public Dictionary<LabelPurpose, Color> LabelsColor { get; set; }
