@@ -178,7 +178,7 @@ namespace Terminal.Payment.UI
                 heightSummaryBlock += widthSpace;
 
                 //  instruction
-                if (!string.IsNullOrEmpty(additionalAccount.Text))
+                if (additionalAccount.Text?.Length > 0)
                 {
                     int hInst = 0;
                     // The account index is part of the key, so two accounts with the same ID still

@@ -36,6 +36,7 @@ using Terminal.Service.Loging;
 using Terminal.Service.Settings;
 
 using MessageBox = XNA.Controls.MessageBox;
+using Cheque = Terminal.Entities.Cheque;
 
 namespace Terminal.Payment.UI
 {

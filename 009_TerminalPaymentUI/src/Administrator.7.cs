@@ -47,11 +47,11 @@ namespace Terminal.Payment.UI
                         if (Directory.GetFiles(dirs[i]).Length == 0) Directory.Delete(dirs[i], true);
                         else
                         {
-                            Label label = new Label(0, 10, _textColor, Fonts.OpenSans16);
+                            Label labelDir = new Label(0, 10, _textColor, Fonts.OpenSans16);
                             // The list shows only the last path segment, which the rollback and
                             // delete handlers use again as the folder name under BackUp.
-                            label.SetText(dirs[i].Split('/').Last());
-                            listBoxVersions.Add(label);
+                            labelDir.SetText(dirs[i].Split('/').Last());
+                            listBoxVersions.Add(labelDir);
                         }
                     }
                 }

@@ -442,7 +442,7 @@ namespace Terminal.Payment.UI
             if (string.IsNullOrEmpty(textKey)) return null;
 
             heightInstruction = 0;
-            List<string> keys = ControlUtils.GetAllValuesByKey(textKey);
+            var keys = ControlUtils.GetAllValuesByKey(textKey);
 
             // The height is taken from the tallest of the texts stored under this key, so the
             // label fits any of them.

@@ -44,6 +44,7 @@ using Terminal.Service.Settings;
 using Color = System.Drawing.Color;
 using Rectangle = System.Drawing.Rectangle;
 using Point = Microsoft.Xna.Framework.Point;
+using Cheque = Terminal.Entities.Cheque;
 
 namespace Terminal.Payment.UI
 {
@@ -3026,7 +3027,7 @@ namespace Terminal.Payment.UI
 		/// <param name="detail">Реквизит</param>
 		/// <param name="mask">Маска</param>
 		/// <returns></returns>
-		internal static string CoverByMask(string detail, string mask)
+		internal static string CoverByMask(this string detail, string mask)
 		{
 			byte j = 0;
 			byte i = 0;

@@ -377,7 +377,7 @@ namespace Terminal.Payment.UI
                         // Convert.ToUInt32 throws on a non-numeric cheque, and the finally block
                         // still closes the preloader.
                         if (_pack is null)
-                            diiaLink = Commons.GetDiiaLink(Convert.ToUInt32(PaymentProvider.CurrentPayment.Cheque));
+                            diiaLink = Commons.GetDiiaLink(new[] { Convert.ToUInt32(PaymentProvider.CurrentPayment.Cheque) });
                         else
                         {
                             List<uint> list = new();

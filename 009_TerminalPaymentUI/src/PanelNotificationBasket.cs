@@ -12,6 +12,8 @@ namespace Terminal.Payment.UI
     {
         Dark,
         Light,
+        // Другое написание (вызывающие): тёмная панель
+        Default = Dark,
     }
 
     /// <summary>
@@ -24,5 +26,7 @@ namespace Terminal.Payment.UI
         Percent,
         Bonus,
         Hrivna,
+        // Другое написание (вызывающие): значок информации
+        Default = Info,
     }
 }

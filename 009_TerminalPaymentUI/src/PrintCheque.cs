@@ -21,9 +21,11 @@ using Terminal.Service.Loging;
 using Terminal.Service.Settings;
 using XNA.Controls;
 using XNA.Themes;
+using Cheque = Terminal.Entities.Cheque;
 
 namespace Terminal.Payment.UI
 {
+    using Payment = Terminal.Entities.Payment;
     internal class PrintCheque : Screen
     {
         #region Fields

@@ -18,6 +18,7 @@ using XNA.Controls;
 using XNA.Themes;
 using Control = XNA.Controls.Control;
 using static XNA.Controls.Control;
+using Cheque = Terminal.Entities.Cheque;
 
 namespace Terminal.Payment.UI
 {
@@ -193,7 +194,7 @@ namespace Terminal.Payment.UI
 
     private void StartAdditionalPanel(Control control)
     {
-      GlobalInputWithDisplay.ActivateFullKeyboard(SendToMail, lang: InputLang.EN, hint: "~ел. пошта");
+      GlobalInputWithDisplay.ActivateFullKeyboard(SendToMail, string.Empty, null, "~ел. пошта", InputType.Email, TypingStyles.None, InputLang.EN);
     }
 
     

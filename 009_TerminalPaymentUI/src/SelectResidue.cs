@@ -295,7 +295,7 @@ namespace Terminal.Payment.UI
             Vector2 vector2 = default(Vector2);
             ControlHelper.TextCentering(ControlUtils.GetTextForLangAndKey(
                ControlUtils.GlobalLang,
-               "~Платіж на вибраний сервіс доданий, але ще залишилися кошти.\nВиберіть ще сервіс для решти"), Fonts.OpenSans18, ref vector2);
+               "~Платіж на вибраний сервіс доданий, але ще залишилися кошти.\nВиберіть ще сервіс для решти"), Fonts.OpenSans18, out vector2);
 
             this.labelDescription = new Label((1280 - (int)vector2.X) / 2, 200,
                 (Color)Theme.Instance.GetLabelColor(LabelPurpose.BlackButtonInactive), Fonts.OpenSans18);

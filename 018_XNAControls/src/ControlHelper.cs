@@ -9,7 +9,7 @@ using System.Text;
 
 namespace XNA.Controls
 {
-    public class ControlHelper
+    public static class ControlHelper
     {
         private static readonly List<FontWrapper> _fontWrappersPlane;
         private static readonly List<FontWrapper> _fontWrappersBold;
@@ -126,7 +126,7 @@ namespace XNA.Controls
         /// <summary>
         /// Form text block
         /// </summary>
-        public static string TextBlockLeftAlign(string source, int maxLength, SpriteFont font)
+        public static string TextBlockLeftAlign(this string source, int maxLength, SpriteFont font)
         {
             var resultText = new StringBuilder(1000);
             var lines = source.Split('\n');

@@ -113,7 +113,7 @@ namespace XNA.Controls
             return GetTextForLangAndKey(DefaultLang, key);
         }
 
-        public static string GetTextForKeyAndCurrentLang(string key)
+        public static string GetTextForKeyAndCurrentLang(this string key)
         {
             return GetTextForLangAndKey(GlobalLang, key);
         }
