@@ -44,6 +44,7 @@ using Terminal.Service.Settings;
 using Color = System.Drawing.Color;
 using Rectangle = System.Drawing.Rectangle;
 using Point = Microsoft.Xna.Framework.Point;
+using Cheque = Terminal.Entities.Cheque;
 
 namespace Terminal.Payment.UI
 {
@@ -1945,7 +1946,7 @@ namespace Terminal.Payment.UI
 			int count = 200;
 
 			var hw = new Hardware();
-			hw.Screen = (byte)System.Windows.Forms.Screen.AllScreens.Length;
+			hw.Screen = (byte)Microsoft.Xna.Framework.Graphics.GraphicsAdapter.Adapters.Count;
 			try
 			{
 				var fs = GettingHardwareInfo.Instance.GetFreeSpace().Trim();
@@ -3026,7 +3027,7 @@ namespace Terminal.Payment.UI
 		/// <param name="detail">Реквизит</param>
 		/// <param name="mask">Маска</param>
 		/// <returns></returns>
-		internal static string CoverByMask(string detail, string mask)
+		internal static string CoverByMask(this string detail, string mask)
 		{
 			byte j = 0;
 			byte i = 0;
@@ -3716,7 +3717,7 @@ namespace Terminal.Payment.UI
 		/// every language. Languages without a value fall back to the DefaultLang entry, which must
 		/// then be present.
 		/// </summary>
-		internal static bool TryAddToLang(string key, IEnumerable<Localization> localization, bool removePrevious)
+		internal static bool TryAddToLang(string key, IEnumerable<Localization> localization, bool removePrevious = false)
 		{
 			if (localization == null || !localization.Any()) return ControlUtils.KeyExists(key);
 
@@ -3968,12 +3969,12 @@ namespace Terminal.Payment.UI
 			InterfaceSettings.SetCurentPage(targetPage, null);
 		}
 
-		internal static void StartAuthByPhone(Action actionForSuccess, Action actionForCancel,
-		                                      Action<ChequeIdsLimit[]> actionForChangedLimits = null)
+		internal static void StartAuthByPhone(Action actionForSuccess, Action actionForCancel = null,
+		                                      Action<ChequeIdsLimit[]> onLimitsChanged = null)
 		{
 			if (((!PaymentLogicBasket.IsOpenedBasket || String.IsNullOrEmpty(PaymentLogicBasket.GetBasket().PayerIdent)) && !PersonalPaymentLogic.IsOpenedSession && String.IsNullOrEmpty(PaymentProvider.CurrentPayment.PayerIdent)))
 			{
-				if (PayerAuthorization.Instance.Show(true, GetPhoneNumber(), actionForChangedLimits)) actionForSuccess?.Invoke();
+				if (PayerAuthorization.Instance.Show(true, GetPhoneNumber(), onLimitsChanged)) actionForSuccess?.Invoke();
 				else actionForCancel?.Invoke();
 			}
 			else if (PaymentLogicBasket.IsOpenedBasket && String.IsNullOrEmpty(PaymentLogicBasket.GetBasket().PayerIdent))
@@ -4119,7 +4120,7 @@ namespace Terminal.Payment.UI
 			}
 		}
 
-		internal static string[] GetCurrentChequeIds(bool forAuth)
+		internal static string[] GetCurrentChequeIds(bool forAuth = false)
 		{
 			if (PaymentLogicBasket.IsOpenedBasket)
 			{

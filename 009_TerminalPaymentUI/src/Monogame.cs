@@ -12,7 +12,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Terminal.Engine;
 using Terminal.Entities;
-using Terminal.GameWcfService;
 using Terminal.Logic.LifeCycle;
 using Terminal.Logic.Payments;
 using Terminal.ManagerApplication;
@@ -26,6 +25,8 @@ using Terminal.Providers.Storage;
 using Terminal.Service.Loging;
 using Terminal.Service.Settings;
 using XNA.Controls;
+using Point = Microsoft.Xna.Framework.Point;
+using Keys = Microsoft.Xna.Framework.Input.Keys;
 
 namespace Terminal.Payment.UI
 {
