@@ -24,7 +24,6 @@ using Terminal.Logic.Payments;
 using Terminal.Mediator;
 using Terminal.Providers;
 using Terminal.Providers.Hardware.BillValidator;
-using Terminal.Providers.Hardware.CoinAcceptor;
 using Terminal.Providers.Hardware.Modem;
 using Terminal.Providers.Hardware.Printer;
 using Terminal.Providers.Hardware.PosTerminal;
@@ -37,6 +36,7 @@ using Terminal.Service.Loging;
 using Terminal.Service.Settings;
 
 using MessageBox = XNA.Controls.MessageBox;
+using Cheque = Terminal.Entities.Cheque;
 
 namespace Terminal.Payment.UI
 {

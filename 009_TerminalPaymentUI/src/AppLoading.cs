@@ -14,10 +14,8 @@ using Terminal.Engine;
 using Terminal.Entities;
 using Terminal.Mediator;
 using Terminal.ManagerApplication;
-using Terminal.Payment.UI.Properties;
 using Terminal.Provider.Hardware.Monitoring;
 using Terminal.Providers;
-using Terminal.Providers.Hardware.CoinAcceptor;
 using Terminal.Providers.Hardware.Printer;
 using Terminal.Providers.Network;
 using Terminal.Providers.Processing.Galmevo;
@@ -27,6 +25,7 @@ using Terminal.Service.Settings;
 using XNA.Controls;
 using XNA.Themes;
 using Timer = System.Timers.Timer;
+using Point = Terminal.Entities.Point;
 
 namespace Terminal.Payment.UI
 {
@@ -484,7 +483,7 @@ namespace Terminal.Payment.UI
             XNA.Controls.ApploadingProgressBar.Instance.LeftValue = XNA.Controls.ApploadingProgressBar.Instance.LeftMax;
             XNA.Controls.ApploadingProgressBar.Instance.RightValue = XNA.Controls.ApploadingProgressBar.Instance.RightMax;
             Loading_Proccess("Перезапуск програми");
-            XNA.Controls.ApploadingProgressBar.Instance.StartAnimation();
+            XNA.Controls.ApploadingProgressBar.Instance.StartAnimation(false);
             var label3 = new Label(10, 5, Theme.Instance.GetLabelColor(LabelPurpose.Error3Info), Fonts.OpenSans16);
             _listBox.Add(label3);
             _restartWill = true;
@@ -512,7 +511,7 @@ namespace Terminal.Payment.UI
             {
                 XNA.Controls.ApploadingProgressBar.Instance.LeftValue = XNA.Controls.ApploadingProgressBar.Instance.LeftMax;
                 XNA.Controls.ApploadingProgressBar.Instance.RightValue = XNA.Controls.ApploadingProgressBar.Instance.RightMax;
-                XNA.Controls.ApploadingProgressBar.Instance.StartAnimation();
+                XNA.Controls.ApploadingProgressBar.Instance.StartAnimation(true);
                 Thread.Sleep(1000 * 2);
                 _sync = () => InterfaceSettings.SetCurentPage(InterfacePage.MenuWindow);
             }
@@ -880,13 +879,13 @@ namespace Terminal.Payment.UI
                 Loading_Proccess("Ініціалізація принтера");
 
                 // The printer is initialised on its own thread with a 100 s limit. If it is still
-                // running after that, the thread is aborted and the failure is reported.
+                // running after that, the failure is reported and the background thread is left
+                // to end with the program (.NET 10 has no Thread.Abort).
                 var _printer = new Thread(new ThreadStart(InitPrinter)) { IsBackground = true, Name = Thread.CurrentThread.Name + "/t_95" };
                 _printer.Start();
                 _printer.Join(100 * 1000);
                 if (_printer.IsAlive)
                 {
-                    _printer.Abort();
                     Loading_Proccess("Не ініціювали принтер за таймаутом. Можливо принтер чи порт несправні");
                 }
                 // Items of type 24 are removed from the dictionaries unless an initialised printer

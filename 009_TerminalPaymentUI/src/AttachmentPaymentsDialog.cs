@@ -294,6 +294,11 @@ namespace Terminal.Payment.UI
             return _result;
         }
 
+        // Диалог стоит на своём месте экрана: двигать его нечего.
+        public override void SetPosition(int x, int y) { }
+
+        public override void Offset(int x, int y) { }
+
         public override bool ClickInControl()
         {
             // While the on-screen keyboard is open it takes the click and the dialog controls do
@@ -437,7 +442,7 @@ namespace Terminal.Payment.UI
             if (string.IsNullOrEmpty(textKey)) return null;
 
             heightInstruction = 0;
-            List<string> keys = ControlUtils.GetAllValuesByKey(textKey);
+            var keys = ControlUtils.GetAllValuesByKey(textKey);
 
             // The height is taken from the tallest of the texts stored under this key, so the
             // label fits any of them.

@@ -5,12 +5,10 @@ using System.Text.RegularExpressions;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Terminal.Entities;
-using Terminal.Entities.Item;
 using Terminal.Logic.Payments;
 using Terminal.Service.Loging;
 using Terminal.Service.Settings;
 using XNA.Controls;
-using XNA.Shared;
 using XNA.Themes;
 
 namespace Terminal.Payment.UI
@@ -498,8 +496,8 @@ namespace Terminal.Payment.UI
                         // result is written back to this display through the callback.
                         if (PaymentProvider.Item.InputFields.Count() < 4)
                         {
-                            this._keyboard.Language = inputField.InputLang;
-                            this._keyboard.CapsLock = inputField.TypingStyle;
+                            this._keyboard.Language = (KeyboardLanguage)inputField.InputLang;
+                            this._keyboard.CapsLock = (KeyboardCapsLock)inputField.TypingStyle;
                             this._keyboard.InputType = KeyboardInputType.Название_услуги;
 
                             this._inputPanel = this._keyboard;
@@ -518,8 +516,8 @@ namespace Terminal.Payment.UI
                     {
                         if (PaymentProvider.Item.InputFields.Count() < 4)
                         {
-                            this._keyboardFull.Language = inputField.InputLang;
-                            this._keyboardFull.CapsLock = inputField.TypingStyle;
+                            this._keyboardFull.Language = (KeyboardLanguage)inputField.InputLang;
+                            this._keyboardFull.CapsLock = (KeyboardCapsLock)inputField.TypingStyle;
                             this._keyboardFull.InputType = KeyboardInputType.Название_услуги;
                             if (inputField.AdditionalChars != null && inputField.AdditionalChars.Length > 0)
                                 this._keyboardFull.AdditionalSymbol = inputField.AdditionalChars[0];
