@@ -26,7 +26,7 @@ namespace Terminal.Entities
 		  /// <summary> Приостановка отрисовки логотипа </summary>
 		  StopedDrawing = 98,
 
-		  /// <summary> Внесены деньги. ClientMQ считает признаком жизни (сбрасывает счётчик пинга) каждое событие с кодом выше этого </summary>
+		  /// <summary> ClientMQ resets its ping counter after every event with a code above this one, so almost every event counts as a sign of life. </summary>
 		  AddMoney = 99,
 
 		  // ###################################################
