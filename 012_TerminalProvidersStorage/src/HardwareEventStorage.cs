@@ -10,7 +10,7 @@ using System.Security.Cryptography;
 namespace Terminal.Providers.Storage
 {
     /// <summary>
-    /// Reads recorded hardware events and deletes them by hardware type.
+    /// Stores and reads recorded hardware events and deletes them by hardware type.
     /// </summary>
     public class HardwareEventStorage
     {

@@ -9,7 +9,7 @@ using System.Data;
 namespace Terminal.Providers.Storage
 {
     /// <summary>
-    /// Reads and clears the table of recorded hardware details.
+    /// Stores, reads and clears the table of recorded hardware details.
     /// </summary>
     public class HardwareInfoStorage
     {
