@@ -208,8 +208,8 @@ namespace Terminal.Engine
                                     "sh",
                                     "ingenico_nfc.sh " + name,
                                     "/home/scripts",
-                                    output: true,
-                                    error: false,
+                                    true,
+                                    false,
                                     (sender, args) =>
                                     {
                                         if (!string.IsNullOrEmpty(args.Data))
