@@ -141,9 +141,11 @@ namespace Terminal.Providers.Hardware.Modem
                 // если чтение не успело пройти, но завершилось по таймауту
                 if (rad.IsAlive)
                 {
-                    // Thread.Abort only works on .NET Framework; a blocked Read may not unwind at
-                    // once, and the port can be left with a pending read.
+                    // Thread.Abort only works on .NET Framework; on .NET the reader is left to end on
+                    // the port's ReadTimeout.
+#if NETFRAMEWORK
                     rad.Abort();
+#endif
                     throw new TimeoutException();
                 }
 
@@ -937,7 +939,7 @@ namespace Terminal.Providers.Hardware.Modem
                     string a = null;
                     // The script prints the touch-screen device path; GetGT saves it so that port
                     // is skipped below and never sent AT commands.
-                    Helper.SystemCommand("sh", "get_gts_port.sh", "/home/scripts", true, false, GetGT, ref a, true);
+                    Helper.SystemCommand("sh", "get_gts_port.sh", "/home/scripts", true, false, GetGT, out a, true);
                     Thread.Sleep(1000);
                 }
 
@@ -989,7 +991,9 @@ namespace Terminal.Providers.Hardware.Modem
                     rad.Join(15000);
                     if (rad.IsAlive)
                     {
+#if NETFRAMEWORK
                         rad.Abort();
+#endif
                         continue;
                     }
 
