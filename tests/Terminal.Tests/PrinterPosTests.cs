@@ -4,12 +4,15 @@ using System.Threading.Tasks;
 using Terminal.Providers.Hardware.PosTerminal;
 using Terminal.Providers.Hardware.PosTerminal.VirtualPos;
 using Terminal.Providers.Hardware.Printer;
+using Terminal.Entities;
 using Xunit;
 
 namespace Terminal.Tests
 {
     public class PrinterPosTests
     {
+        public PrinterPosTests() => System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+
         [Fact]
         public void CardPaymentThroughVirtualPosIsApprovedWhenTheCardIsPresented()
         {
@@ -47,6 +50,30 @@ namespace Terminal.Tests
         {
             Assert.Equal(new byte[] { 0x27, 0x6E + 0x4B }, Command("PRN609", "SetMaxSpeed", (byte)0x4B));
             Assert.Equal(new byte[] { 0x27, 0x6E + 0x64 }, Command("PRN609", "SetMaxSpeed", (byte)0x10));
+        }
+
+        [Fact]
+        public void ClubCardUidIsReadThroughAcs122u()
+        {
+            PCSC.VirtualReader.CardUid = null;
+            Assert.True(Acs122u.Instance.Init(out string name));
+            Assert.Equal(PCSC.VirtualReader.Name, name);
+            var got = new TaskCompletionSource<string>();
+            Acs122u.Instance.OnCardReceived += (uid, isCredit) => got.TrySetResult(uid);
+            InterfaceSettings.CurentPage = InterfacePage.SportLife;
+            Acs122u.Instance.BeginReadSportLife();
+            PCSC.VirtualReader.CardUid = new byte[] { 0x04, 0xA2, 0x3B, 0x91 };
+            try
+            {
+                Assert.True(got.Task.Wait(5000));
+                Assert.Equal("04A23B91", got.Task.Result);
+            }
+            finally
+            {
+                InterfaceSettings.CurentPage = InterfacePage.AppLoading;
+                Acs122u.Instance.Dispose();
+                PCSC.VirtualReader.CardUid = null;
+            }
         }
     }
 }
