@@ -635,7 +635,7 @@ namespace Terminal.Payment.UI
             // Going back returns to the numeric keyboard page when the provider's Types list
             // contains 7, and to the main fields page otherwise. The exact-amount state is reset
             // first.
-            InterfaceSettings.SetCurentPage(PaymentProvider.Item.Types.Contains(7) ? InterfacePage.PaymentNumericKeyboard :  InterfacePage.PaymentMainFields);
+            InterfaceSettings.SetCurentPage(PaymentProvider.Item.Types.Contains((short)7) ? InterfacePage.PaymentNumericKeyboard :  InterfacePage.PaymentMainFields);
         }
 
         private void ButtonPayClick(MyControls.Control control)
@@ -698,7 +698,7 @@ namespace Terminal.Payment.UI
             PaymentProvider.PaymentLogic = new PaymentLogic(PaymentProvider.CurrentPayment);
             // Providers whose Types list contains 3 go through the waiting page and ask about the
             // exact amount. All others start the bill validator at once.
-            if (PaymentProvider.Item.Types.Contains(3))
+            if (PaymentProvider.Item.Types.Contains((short)3))
             {
                 InterfaceSettings.SetCurentPage(InterfacePage.PaymentWaiting);
                 // The short pause comes after switching to the waiting page and before the

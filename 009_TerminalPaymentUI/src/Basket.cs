@@ -1629,7 +1629,7 @@ namespace Terminal.Payment.UI
 
                 // Item type 4 is excluded here; that is also where GetDetailForPanel returns the
                 // item name.
-                if (!item.Types.Contains(4))
+                if (!item.Types.Contains((short)4))
                 {
                     if (payment.AdditionalIdents == null)
                         payment.AdditionalIdents = new List<string>();
@@ -2381,7 +2381,7 @@ namespace Terminal.Payment.UI
         {
             string detailReserve = null;
 
-            if (item.Types.Contains(4))
+            if (item.Types.Contains((short)4))
                 return item.Name("UA");
 
             List<string> listDetail = new List<string>();

@@ -1750,7 +1750,7 @@ namespace Terminal.Payment.UI
 		/// </summary>
 		internal static bool IsWashing(short[] types)
 		{
-			return types.Contains(17) || types.Contains(18) || types.Contains(19) || types.Contains(20);
+			return types.Contains((short)17) || types.Contains((short)18) || types.Contains((short)19) || types.Contains((short)20);
 		}
 
 		/// <summary>
@@ -1765,10 +1765,10 @@ namespace Terminal.Payment.UI
 			{
 				int washType = 0;
 
-				if (types.Contains(17)) washType = 17;
-				else if (types.Contains(18)) washType = 18;
-				else if (types.Contains(19)) washType = 19;
-				else if (types.Contains(20)) washType = 20;
+				if (types.Contains((short)17)) washType = 17;
+				else if (types.Contains((short)18)) washType = 18;
+				else if (types.Contains((short)19)) washType = 19;
+				else if (types.Contains((short)20)) washType = 20;
 
 				var res = Equipment.Instance.Washing.StartWash((short)washType);
 				ClientMQ.Instance.Send(EventCreator.CarWashing, res,
@@ -3409,7 +3409,7 @@ namespace Terminal.Payment.UI
 									var res = EventType.Coff_835;
 									try
 									{
-										if (item.Types.Contains(25))
+										if (item.Types.Contains((short)25))
 										{
 											res = Equipment.Instance.CoffeeCooker.CookCoffee(byte.Parse(hardwareTask.Commands[0], NumberStyles.Integer),
 											                                                 byte.Parse(hardwareTask.Commands[1],
@@ -3492,7 +3492,7 @@ namespace Terminal.Payment.UI
 						MessageBox.ShowModal(SharedElements.MessageBoxTitle, diiaStatus.Description, MessageBoxButtons.OK, null, 10000);
 						if (InterfaceSettings.CurentPage == InterfacePage.Authorization)
 						{
-							if(PaymentProvider.Item.Types.Contains(2) && !PaymentProvider.Item.Types.Contains(4)) InterfaceSettings.SetCurentPage(InterfacePage.EnterDataForPay, null);
+							if(PaymentProvider.Item.Types.Contains((short)2) && !PaymentProvider.Item.Types.Contains((short)4)) InterfaceSettings.SetCurentPage(InterfacePage.EnterDataForPay, null);
 							else InterfaceSettings.SetCurentPage(InterfacePage.Advertisement, null);
 						}
 					}
@@ -3956,11 +3956,11 @@ namespace Terminal.Payment.UI
 			// done.
 			if (CurentTime < 2 || CurentTime > 9999999) return;
 			var targetPage = InterfacePage.EnterDataForPay;
-			if (PaymentProvider.Item.Types.Contains(7))
+			if (PaymentProvider.Item.Types.Contains((short)7))
 				targetPage = InterfacePage.EnterEmailForGetCheque;
-			else if(PaymentProvider.Item.Types.Contains(10))
+			else if(PaymentProvider.Item.Types.Contains((short)10))
 				targetPage = InterfacePage.EnterDataForCash;
-			else if (PaymentProvider.Item.Types.Contains(4))
+			else if (PaymentProvider.Item.Types.Contains((short)4))
 			{
 				if(PaymentLogicBasket.IsOpenedBasket) PaymentLogicBasket.CloseBasket(false);
 				targetPage = InterfacePage.Advertisement;
@@ -4143,7 +4143,7 @@ namespace Terminal.Payment.UI
 			return new string[0];
 		}
 
-		internal static (string, string) GetAuthData()
+		internal static (string SocialLogin, string SocialToken) GetAuthData()
 		{
 			if (PaymentLogicBasket.IsOpenedBasket)
 				return (PaymentLogicBasket.GetBasket().PayerIdent, PaymentLogicBasket.GetBasket().ConfirmCode);

@@ -132,7 +132,7 @@ namespace Terminal.Payment.UI
             this._title = new Label(30, startY, Theme.Instance.GetLabelColor(LabelPurpose.Title), font);
             this._title.SetText(title);
 
-            if (PaymentProvider.Item.Types.Contains(ItemType.Parking) || PaymentProvider.Item.Types.Contains(ItemType.ParkingMdl))
+            if (PaymentProvider.Item.Types.Contains((short)ItemType.Parking) || PaymentProvider.Item.Types.Contains((short)ItemType.ParkingMdl))
             {
                 this._isParking = true;
                 this._tariffPrice.SetText("~{0} грн./год", ApplicationConfig.Instance.Point.Price);
@@ -713,7 +713,7 @@ namespace Terminal.Payment.UI
                 }
 
                 // Only ItemType.Parking copies the selector value into Tag; ParkingMdl does not.
-                if (inputField.KeyboardType == InputType.NumberSelector && PaymentProvider.Item.Types.Contains(ItemType.Parking))
+                if (inputField.KeyboardType == InputType.NumberSelector && PaymentProvider.Item.Types.Contains((short)ItemType.Parking))
                     PaymentProvider.CurrentPayment.Tag = _displays[i].Text;
 
 

@@ -500,11 +500,11 @@ namespace Terminal.Payment.UI
             _moneyPaid_in = false;
 
             // Items of type 9 do not allow switching to the exact-amount calculator.
-            _buttonExactAmt.Enabled = !PaymentProvider.Item.Types.Contains(9);
+            _buttonExactAmt.Enabled = !PaymentProvider.Item.Types.Contains((short)9);
 
             // Items of type 12 open the calculator automatically after a short delay on a
             // background task, only when no exact total is set yet.
-            if (PaymentProvider.Item.Types.Contains(12) && CalcExactlyAmount.TotalAmount == 0)
+            if (PaymentProvider.Item.Types.Contains((short)12) && CalcExactlyAmount.TotalAmount == 0)
             {
                 string threadName = Thread.CurrentThread.Name;
                 Task.Run(() =>
@@ -1189,10 +1189,10 @@ namespace Terminal.Payment.UI
             {
                 InterfaceSettings.SetCurentPage(InterfacePage.Basket);
             }
-            else if (PaymentProvider.Item.Types.Contains(2) && !PaymentProvider.Item.Types.Contains(4))
+            else if (PaymentProvider.Item.Types.Contains((short)2) && !PaymentProvider.Item.Types.Contains((short)4))
             {
                 PaymentProvider.CurrentPayment.Cheque = null;
-                if (PaymentProvider.Item.Types.Contains(9))
+                if (PaymentProvider.Item.Types.Contains((short)9))
                     InterfaceSettings.SetCurentPage(InterfacePage.EnterAccountNumber);
                 else
                 {

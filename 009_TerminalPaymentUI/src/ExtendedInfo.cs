@@ -172,19 +172,19 @@ namespace Terminal.Payment.UI
             }
             // The type codes are checked in this order, so an item with several types follows the
             // first branch that matches.
-            if(PaymentProvider.Item.Types.Contains(4))
+            if(PaymentProvider.Item.Types.Contains((short)4))
             {
                 SharedElements.UpdateLabelProviderDescription();
                 var checkContract = new CheckContract(null);
                 checkContract.SendData(0);
             }
             //monobank
-            else if (PaymentProvider.Item.Types.Contains(7))
+            else if (PaymentProvider.Item.Types.Contains((short)7))
             {
                 EnterData.Instance.ShowMonobankOffer();
                 InterfaceSettings.SetCurentPage(InterfacePage.MonoOfferScreen);
             }
-            else if (PaymentProvider.Item.Types.Contains(10) || PaymentProvider.Item.Types.Contains(9))
+            else if (PaymentProvider.Item.Types.Contains((short)10) || PaymentProvider.Item.Types.Contains((short)9))
             {
                 InterfaceSettings.SetCurentPage(InterfacePage.GasScreen);               
             }
