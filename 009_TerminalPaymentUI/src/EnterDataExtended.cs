@@ -864,7 +864,7 @@ namespace Terminal.Payment.UI
 
         private void ErrorDictionaryLoading()
         {
-            MessageBox.ShowModal(SharedElements.MessageBoxTitle, "~Помилка завантаження довідників", MessageBoxButtons.OK, timeoutMessageBox: 10000);
+            MessageBox.ShowModal(SharedElements.MessageBoxTitle, "~Помилка завантаження довідників", MessageBoxButtons.OK, timeout: 10000);
             // A load failure sends the user back to the provider list. The list-page handler then
             // clears the fields.
             InterfaceSettings.SetCurentPage(InterfacePage.List);

@@ -49,7 +49,7 @@ namespace XNA.Controls
         // Без обработчика ответа: только сообщение (и закрытие по таймауту)
         public static void Show(string title, string text, MessageBoxButtons buttons = MessageBoxButtons.OK, int timeout = 0, params object[] arguments) => Show(title, text, buttons, null, timeout, arguments.Length == 0 ? null : arguments);
 
-        public static bool ShowModal(string title, string text, MessageBoxButtons buttons = MessageBoxButtons.OK, int timeoutMessageBox = 0) => ShowModal(title, text, buttons, null, timeoutMessageBox);
+        public static bool ShowModal(string title, string text, MessageBoxButtons buttons = MessageBoxButtons.OK, int timeout = 0) => ShowModal(title, text, buttons, null, timeout);
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Show(string title, string text, MessageBoxButtons buttons, Action<byte> callback, int timeWaiting = 0)

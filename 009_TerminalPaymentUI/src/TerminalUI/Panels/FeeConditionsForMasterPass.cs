@@ -111,7 +111,7 @@ namespace TerminalUI.Panels
 
                 // Must run before the rules label below, whose text resolves the fee text this
                 // builds.
-                Payment.UI.SharedElements.BuildFeeTextForPanel();
+                Terminal.Payment.UI.SharedElements.BuildFeeTextForPanel();
 
                 label = new Label(40 + Rect.X, 100 + Rect.Y, Theme.Instance.GetLabelColor(LabelPurpose.SimpleBG), Fonts.OpenSans18);
                 label.SetText("~~feeRules");
