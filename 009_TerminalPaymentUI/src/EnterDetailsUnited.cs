@@ -339,7 +339,7 @@ namespace Terminal.Payment.UI
                 // including when the language changes.
                 label.SetSpecialFormatter((arg) => 
                 {
-                    var text = TextHelper.TextCentering(arg, Fonts.OpenSans16, out var size);
+                    var text = ControlHelper.TextCentering(arg, Fonts.OpenSans16, out var size);
                     label.SetPosition(panel.Rect.X + (panelWidth - (int)size.X) / 2, panel.Rect.Y + 30 - (int)(size.Y / 2));
                     return text;
                 });

@@ -19,6 +19,7 @@ using XNA.Controls;
 using XNA.Themes;
 using static XNA.Controls.ControlHelper;
 using Image = XNA.Controls.Image;
+using static XNA.Controls.ControlHelper;
 
 namespace Terminal.Payment.UI
 {

@@ -30,4 +30,12 @@ namespace XNA.Controls
     {
         IconClose
     }
+
+    /// <summary>
+    /// Имена контролов (используются через nameof).
+    /// </summary>
+    public enum ControlNames
+    {
+        Close
+    }
 }
