@@ -10,6 +10,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Terminal.Service.Loging;
+using static Terminal.Entities.Extentions;
 
 namespace XNA.Controls
 {

@@ -8,6 +8,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Terminal.Service.Loging;
 using XNA.Themes;
+using static Terminal.Entities.Extentions;
 
 namespace XNA.Controls {
 

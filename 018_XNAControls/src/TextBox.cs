@@ -3,6 +3,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using System;
 using System.Threading;
+using static Terminal.Entities.Extentions;
 
 namespace XNA.Controls
 {	

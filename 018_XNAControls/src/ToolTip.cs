@@ -4,6 +4,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using static Terminal.Service.Loging.Logs;
+using static Terminal.Entities.Extentions;
 
 namespace XNA.Controls
 {
@@ -238,18 +239,6 @@ namespace XNA.Controls
                 spriteBatch.Draw(LoaderTextureFont.Atlas, _rectDestinations[i], LoaderTextureFont.RoundedRect313Radius10[i], _backgroundColorCalculated);
             spriteBatch.Draw(LoaderTextureFont.Atlas, _arrowDestination, _arrowSource, _backgroundColorCalculated, 0, Vector2.Zero, 1f, _arrowEffects, 0f);
             spriteBatch.DrawString(Font, _text, _textPosition, _textColorCalculated);
-        }
-    }
-    public static class Extensions
-    {
-        /// <summary>
-        /// Renames only threads still carrying the default pool name, so an already named thread
-        /// keeps its name.
-        /// </summary>
-        internal static void SetName(this Thread thread, string newName)
-        {
-            if (thread.Name == "Thread Pool Worker")
-                thread.Name = newName;
         }
     }
 }
