@@ -113,7 +113,7 @@ namespace Terminal.Providers.Network
 
                 string chequeNumberComission = string.Empty;
                 string hash;
-                lResult = Print(CreateCheque(payment, out chequeNumberComission, "UA", out hash).Text);
+                lResult = Print(CreateCheque(payment, ref chequeNumberComission, "UA", out hash).Text);
             }
 
             RuntimeMessage = lResult ? "Друк успішний" : "Була спроба друку чека";

@@ -32,13 +32,26 @@ namespace ProcessingServer
         [ProtoMember(3)] public string Message { get; set; }
     }
 
+    /// <summary>An event as ClientMQ sends it (Terminal.Entities.Event's wire tags; Value travels in Buff).</summary>
+    [ProtoContract]
+    public class TerminalEvent
+    {
+        [ProtoMember(1)] public ulong ID { get; set; }
+        [ProtoMember(2)] public EventCreator Creator { get; set; }
+        [ProtoMember(3)] public EventType Type { get; set; }
+        [ProtoMember(4)] public string Date { get; set; }
+        [ProtoMember(5)] public byte[] Buff { get; set; }
+        [ProtoMember(6)] public ushort PointId { get; set; }
+        [ProtoMember(7)] public ushort MemberId { get; set; }
+    }
+
     public sealed partial class Server
     {
         TcpListener monitor, updater;
         readonly List<NetworkStream> terminals = new List<NetworkStream>();
         readonly ConcurrentQueue<CommandExecuter> pending = new ConcurrentQueue<CommandExecuter>();
         /// <summary>Events received over Monitor1 (each was acked).</summary>
-        public ConcurrentQueue<Event> Events { get; } = new ConcurrentQueue<Event>();
+        public ConcurrentQueue<TerminalEvent> Events { get; } = new ConcurrentQueue<TerminalEvent>();
         /// <summary>Ids of pushed commands the terminal confirmed (CommandAck).</summary>
         public ConcurrentQueue<uint> Delivered { get; } = new ConcurrentQueue<uint>();
         /// <summary>Answers (CommandAnswer events) to the commands this server pushed, in arrival order.</summary>
@@ -72,7 +85,7 @@ namespace ProcessingServer
             {
                 TcpClient client;
                 try { client = listener.AcceptTcpClient(); } catch (Exception) { return; }
-                new Thread(() => { try { serve(client); } catch (Exception) { } finally { client.Close(); } }) { IsBackground = true }.Start();
+                new Thread(() => { try { serve(client); } catch (Exception e) { Console.Error.WriteLine(e); } finally { client.Close(); } }) { IsBackground = true }.Start();
             }
         }
 
@@ -168,7 +181,7 @@ namespace ProcessingServer
                         Delivered.Enqueue((uint)Unproto<Answer>(message.Data).Id);
                     else if (message.Type == 0)
                     {
-                        var ev = Unproto<Event>(message.Data);
+                        var ev = Unproto<TerminalEvent>(message.Data);
                         Events.Enqueue(ev);
                         Record("Event", new JsonObject { ["ID"] = ev.ID, ["Type"] = (int)ev.Type, ["Date"] = ev.Date, ["PointId"] = ev.PointId });
                         TryAnswer(ev);
@@ -183,7 +196,7 @@ namespace ProcessingServer
         }
 
         // A CommandAnswer event (its Buff is the protobuf CommandAnswer) for a command this server pushed.
-        void TryAnswer(Event ev)
+        void TryAnswer(TerminalEvent ev)
         {
             if (ev.Buff == null) return;
             CommandAnswer answer;

@@ -311,9 +311,8 @@ namespace Terminal.Providers.Network.AsyncTelemetry
             try
             {
                 _receivingBuffer = new byte[_receivingBufferSize];
-                var result = _socket.BeginReceive(_receivingBuffer, 0, _receivingBufferSize, SocketFlags.None, ReceiveCallback, null);
-                if (result != null && result.CompletedSynchronously)
-                    ReceiveCallback(result);
+                // ReceiveCallback is invoked by BeginReceive itself, also when it completes synchronously.
+                _socket.BeginReceive(_receivingBuffer, 0, _receivingBufferSize, SocketFlags.None, ReceiveCallback, null);
             }
             catch (SocketException e)
             {
@@ -362,8 +361,8 @@ namespace Terminal.Providers.Network.AsyncTelemetry
                     _listReceivedBytes.AddRange(buffer);
                     // A frame is 0xFF 0xFF, a 2 byte length in machine byte order, then the
                     // payload. For example FF FF 05 00 followed by 5 bytes holds a 5 byte protobuf
-                    // Message.
-                    if (_listReceivedBytes[0] == 0xFF && _listReceivedBytes[1] == 0xFF)
+                    // Message. One read may bring several frames (a command and an ack): each complete one is handled.
+                    while (_listReceivedBytes.Count >= 4 && _listReceivedBytes[0] == 0xFF && _listReceivedBytes[1] == 0xFF)
                     {
                         ushort length = BitConverter.ToUInt16(new byte[] { _listReceivedBytes[2], _listReceivedBytes[3] }, 0);
                         // Lengths of 1024 or more are rejected and the buffered bytes are thrown
@@ -375,7 +374,7 @@ namespace Terminal.Providers.Network.AsyncTelemetry
                                 buffer = new byte[length];
                                 Array.Copy(_listReceivedBytes.ToArray(), 4, buffer, 0, length);
                                 // Removes only the frame just consumed. Bytes of a following frame
-                                // stay at the head of the list for the next read.
+                                // stay at the head of the list for the next pass.
                                 if (length == (_listReceivedBytes.Count - 4))
                                     _listReceivedBytes.Clear();
                                 else _listReceivedBytes.RemoveRange(0, length + 4);
@@ -385,7 +384,7 @@ namespace Terminal.Providers.Network.AsyncTelemetry
                                 // The frame is incomplete, so the bytes are kept and the next read
                                 // adds to them.
                                 Logs.Networking.Debug($"Заявлена довжина пакету менше за реальну довжину");
-                                return;
+                                break;
                             }
                             var receivedData = ProtobufConvertor.Deserialize<Message>(buffer);
                             if (receivedData != null)
@@ -421,7 +420,7 @@ namespace Terminal.Providers.Network.AsyncTelemetry
                             _listReceivedBytes.Clear();
                         }
                     }
-                    else
+                    if (_listReceivedBytes.Count > 1 && (_listReceivedBytes[0] != 0xFF || _listReceivedBytes[1] != 0xFF))
                     {
                         Logs.AMQ.Debug($"Початок пакету від сервера не валідний");
                         _listReceivedBytes.Clear();
