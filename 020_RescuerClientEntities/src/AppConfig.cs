@@ -243,7 +243,7 @@ namespace Rescuer.Client.Entities
             {
                 // Any parsable non-zero count counts as a match; output that is not a number is
                 // ignored.
-                if (!string.IsNullOrEmpty(args.Data) && args.Data != "0" && int.TryParse(args.Data, out _)) exists = true;
+                if (!string.IsNullOrEmpty(args.Data) && args.Data != "0" && int.TryParse(args.Data, out int _)) exists = true;
             }, out _, true);
 
             return exists;
