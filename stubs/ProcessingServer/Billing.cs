@@ -35,7 +35,7 @@ namespace ProcessingServer
         static readonly HashSet<string> Recorded = new HashSet<string>
         {
             "CurrentItems", "PointHardware", "SaveSettings", "PosLog", "TerminalWarning", "Notification", "QuestionnaireResult",
-            "SaveSupportStatistic", "StatusEncashmentMessage", "AdvertisingStatistics", "SendAdditionalAccounts", "DeleteRequisites",
+            "SaveSupportStatistic", "StatusEncashmentMessage", "ScreensaversLog", "SendAdditionalAccounts", "DeleteRequisites",
             "UserRequisite", "SavePersonProfile", "PreAuthSMS",
         };
 
@@ -72,7 +72,11 @@ namespace ProcessingServer
             rq["PointId"] = point["Id"]?.DeepClone();
             if (Lists.TryGetValue(command, out var list))
             {
-                if (command == "TechnicianAction" && rq["TechnicianActions"] is JsonArray sent && sent.Count > 0) Record(command, rq);
+                if (command == "TechnicianAction" && rq["TechnicianActions"] is JsonArray sent && sent.Count > 0)
+                {
+                    Record(command, rq);
+                    lock (dataLock) foreach (var action in sent) ((JsonArray)(data["TechnicianActions"] ??= new JsonArray())).Add(action?.DeepClone());
+                }
                 var value = Data(list.Key) ?? new JsonArray();
                 if (list.Hashed)
                 {
