@@ -57,10 +57,10 @@ namespace Terminal.Provider.Hardware.Monitoring
                         TraceEvent.SendProcess("Запуск підтримки інтернету в з'єднаному стані");
                         SupportConnection.OnInternetConnection += SupportConnection_OnInternetConnection;
                         new SupportConnection(
-                            ipAdressForPing: network.IPAdressForPing,
-                            ppp: network.UsedConnection == null ? "missing" : network.UsedConnection.NameConnection,
-                            usingUsername: network.UsedConnection == null ? "missing" : network.UsedConnection.Username,
-                            usingPassword: network.UsedConnection == null ? "missing" : network.UsedConnection.Password);
+                            hostNames: network.IPAdressForPing,
+                            nameConnnect: network.UsedConnection == null ? "missing" : network.UsedConnection.NameConnection,
+                            loginConnect: network.UsedConnection == null ? "missing" : network.UsedConnection.Username,
+                            passwordConnect: network.UsedConnection == null ? "missing" : network.UsedConnection.Password);
 
                         _callBackProgress(1);
                     }

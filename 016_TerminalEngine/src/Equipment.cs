@@ -20,6 +20,7 @@ using Terminal.Providers.Hardware.Printer;
 using Terminal.Providers.Network;
 using Terminal.Service.Loging;
 using Terminal.Service.Settings;
+using NetworkInterface = System.Net.NetworkInformation.NetworkInterface;
 
 namespace Terminal.Engine
 {

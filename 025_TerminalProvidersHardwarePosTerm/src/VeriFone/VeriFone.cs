@@ -92,7 +92,7 @@ namespace Terminal.Providers.Hardware.PosTerminal.VeriFone
                     {
                         lsusbShowPos = true;
                     }
-                }, ref commandOutput, true);
+                }, out commandOutput, true);
 
                 Logs.PosTerminal.Warning("Нет портов");
                 if (lsusbShowPos)
