@@ -6,6 +6,14 @@ namespace Terminal.Engine
 	public enum ConnectionStates : int
 	{
 		On,
-		Off
+		Off,
+		// Другие написания «соединение есть», которыми пользуются вызывающие
+		Connected = On,
+		Success = On,
+		Full = On,
+		/// <summary>
+		/// Идёт удалённое управление терминалом
+		/// </summary>
+		RemoteControl = 2
 	}
 }
