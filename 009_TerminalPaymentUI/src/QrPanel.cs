@@ -13,6 +13,7 @@ using XNA.Controls;
 using Image = XNA.Controls.Image;
 using Color = Microsoft.Xna.Framework.Color;
 using Rectangle = Microsoft.Xna.Framework.Rectangle;
+using static Terminal.Entities.Extentions;
 
 namespace Terminal.Payment.UI
 {

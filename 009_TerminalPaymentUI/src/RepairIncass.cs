@@ -13,7 +13,6 @@ namespace Terminal.Payment.UI
     using Providers.Storage;
     using Service.Loging;
     using Service.Settings;
-    using XNA.CommonEntities;
     using XNA.Controls;
     using XNA.Themes;
 
