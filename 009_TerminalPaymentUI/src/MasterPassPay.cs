@@ -17,9 +17,7 @@ using Terminal.Providers.Processing.Galmevo;
 using Terminal.Service.Loging;
 using XNA.Controls;
 using XNA.Themes;
-using static XNA.Controls.ControlHelper;
 using Image = XNA.Controls.Image;
-using static XNA.Controls.ControlHelper;
 
 namespace Terminal.Payment.UI
 {
@@ -94,7 +92,7 @@ namespace Terminal.Payment.UI
             _labelSelectCard.SetText("~Виберіть карту");
 
             _labelInstructionToCard = new Label(15, 107, Color.Gray, Fonts.OpenSans14);
-            _labelInstructionToCard.SetSpecialFormatter(arg => TextBlockLeftAlign(arg, 300, _labelInstructionToCard.Font));
+            _labelInstructionToCard.SetSpecialFormatter(arg => ControlHelper.TextBlockLeftAlign(arg, 300, _labelInstructionToCard.Font));
             _labelInstructionToCard.SetText("~Виберіть карту зі списку нижче");
 
             var arrow = SharedElements.Arrow;
