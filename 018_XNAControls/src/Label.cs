@@ -84,12 +84,8 @@ namespace XNA.Controls
             _lerpStart = GraphicInstance.TotalMilliseconds - (uint)(start * durationMs);
         }
 
-        public override void SetPosition(int x, int y)
-        {
-            MaxRect = new Rectangle(x, y, MaxRect.Width, MaxRect.Height);
-            Rect.X = x;
-            Rect.Y = y;
-        }
+        // Вложенные контролы (значки рядом с текстом) двигаются вместе с меткой.
+        public override void SetPosition(int x, int y) => Offset(x - Rect.X, y - Rect.Y);
 
         public override void Offset(int x, int y)
         {
@@ -97,6 +93,8 @@ namespace XNA.Controls
             m.Offset(x, y);
             MaxRect = m;
             Rect.Offset(x, y);
+            for (int i = 0; i < Controls.Count; i++)
+                Controls[i].Offset(x, y);
         }
 
         public override Control Clone()
@@ -108,7 +106,9 @@ namespace XNA.Controls
 
         public override void Draw(SpriteBatch spriteBatch)
         {
-            if (!Visibled || _font == null || _text.Length == 0) return;
+            if (!Visibled) return;
+            base.Draw(spriteBatch);
+            if (_font == null || _text.Length == 0) return;
             var color = Color;
             if (_lerpDuration > 0)
             {
