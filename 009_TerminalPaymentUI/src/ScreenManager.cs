@@ -163,7 +163,7 @@ namespace Terminal.Payment.UI
                 // Main menu is refused when the cassette status is not 212 or the validator is
                 // flagged bad, but only if no notes sit in an open basket and there is no POS
                 // terminal. A card-only terminal keeps working without the validator.
-                if (((Equipment.Instance.Validator != null && Equipment.Instance.Validator.GetCassetteStatus() != 212) || Commons.IsBadStatusValidator) &&
+                if (((Equipment.Instance.Validator != null && (int)Equipment.Instance.Validator.GetCassetteStatus() != 212) || Commons.IsBadStatusValidator) &&
                     (!PaymentLogicBasket.IsOpenedBasket || PaymentLogicBasket.GetBasket().Nominals.Count == 0) &&
                     Equipment.Instance.PosTerminal == null) {
                     Logs.BillValidator.Debug("Об'єкт валідатора створений: " + (Equipment.Instance.Validator != null ? "ТАК" : "НІ"));
@@ -191,7 +191,7 @@ namespace Terminal.Payment.UI
 
                 // The full-cassette check applies only to the first switch after AppLoading. Later
                 // returns to the menu rely on the cassette check above.
-                if (Commons.LastValidatorStatus == 205 && ActiveScreen is AppLoading && Equipment.Instance.PosTerminal == null) {
+                if ((int)Commons.LastValidatorStatus == 205 && ActiveScreen is AppLoading && Equipment.Instance.PosTerminal == null) {
                     var dict = new Dictionary<string, object>(1) {
                         {"privateDescription", "Касета валідатора переповнена"}
                     };
