@@ -27,8 +27,8 @@ namespace Terminal.Payment.UI
     }
 
     /// <summary>
-    /// Способ подтверждения номера плательщика (authType в BillingProtocol.GetPayerConfirmCode;
-    /// 0 - код в SMS, 1 - звонок).
+    /// Способ подтверждения номера плательщика (authType в BillingProtocol.GetPayerConfirmCode):
+    /// повторный код звонком.
     /// </summary>
     internal enum PayerIdentConfirmMethod
     {
