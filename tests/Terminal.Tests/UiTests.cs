@@ -19,5 +19,16 @@ namespace Terminal.Tests
                 Assert.NotEqual(0, theme.GetLabelColor(p).A);
             Assert.NotEqual(theme.BgColorBottomLayer, theme.GetLabelColor(LabelPurpose.AppLoadingLabel));
         }
+
+        // Pango markup (the QR panel's server text) is laid out through GtkSharp's Cairo/Pango on .NET 10.
+        [Fact]
+        public void PangoMarkupIsDrawnIntoThePixelBuffer()
+        {
+            int width = 300, height = 100;
+            byte[] data = PangoExtention.PangoTextFormatter.WriteTextToPNG("<b>Сума</b> 100 грн", "Sans 17", ref width, ref height);
+            Assert.Equal(300 * 100 * 4, data.Length);
+            Assert.InRange(width, 1, 300);
+            Assert.Contains(data, b => b != 0);
+        }
     }
 }

@@ -4,6 +4,17 @@ namespace PangoExtention
 {
     public static class PangoTextFormatter
     {
+        // На .NET 10 нет dllmap (*.dll.config) из Mono: Windows-имена библиотек GTK# ("libcairo-2.dll",
+        // "libpango-1.0-0.dll", ...) сводятся к Linux-именам ("libcairo.so.2", "libpango-1.0.so.0", ...).
+        static PangoTextFormatter()
+        {
+            System.Runtime.InteropServices.DllImportResolver resolver = (name, assembly, path) =>
+                System.Runtime.InteropServices.NativeLibrary.Load(name.Replace("-0.dll", ".so.0").Replace("-2.dll", ".so.2"), assembly, path);
+            System.Runtime.InteropServices.NativeLibrary.SetDllImportResolver(typeof(ImageSurface).Assembly, resolver);
+            System.Runtime.InteropServices.NativeLibrary.SetDllImportResolver(typeof(Pango.Layout).Assembly, resolver);
+            System.Runtime.InteropServices.NativeLibrary.SetDllImportResolver(typeof(GLib.Object).Assembly, resolver);
+        }
+
         /// <summary>
         /// Создает графический поток, в котором будет прорисован текст любой сложности 
         /// с учетом переноса строк и центирования по левому/правому краю/по центру
