@@ -9,7 +9,6 @@ using Microsoft.Xna.Framework.Input;
 using Newtonsoft.Json;
 using Terminal.Engine;
 using Terminal.Entities;
-using Terminal.Entities.Functions;
 using Terminal.Logic.LifeCycle;
 using Terminal.Logic.Payments;
 using Terminal.Mediator;

@@ -7,12 +7,9 @@ namespace Terminal.Payment.UI
     using Microsoft.Xna.Framework;
     using XNA.Themes;
     using Entities;
-    using Entities.CustomScriptFunctions;
     using Service.Loging;
-    using Service.Loging.RequestExceptionLogging;
     using Service.Settings;
     using Logic.Payments;
-    using PaymentProviders;
 
     /// <summary>
     ///     Окно выбора сервиса для зачисления сдачи.
