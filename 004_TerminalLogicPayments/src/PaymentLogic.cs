@@ -268,7 +268,7 @@ namespace Terminal.Logic.Payments
         /// <param name="payerIdent"></param>
         /// <param name="confirmCode">Код для подтверждения платежа</param>
         /// <returns>результат проверки реквизитов</returns>
-        public CheckIdentAgregateAnswer CheckDetails(Payment payment, string[] checkIds, bool deposited = false,
+        public CheckIdentAgregateAnswer CheckDetails(Payment payment, string[] checkIds = null, bool deposited = false,
             int recipientInfoId = 0, string fundsType = null, string payerIdent = null, string confirmCode = null)
         {
             CheckIdentAgregateAnswer answer = new CheckIdentAgregateAnswer();

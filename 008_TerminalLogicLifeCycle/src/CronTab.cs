@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
-using System.Windows.Forms;
 using Mono.Unix.Native;
 using Terminal.Entities;
 using Terminal.Logic.Payments;
@@ -74,7 +73,7 @@ namespace Terminal.Logic.LifeCycle
             _protocolJson = new BillingProtocol();
             // Drops any stale disk-check record so the first write check starts from fresh data.
             TotalStorage.Instance.SettingsData.Remove("CheckHD");
-            _bounds = Screen.AllScreens.ElementAt(0).Bounds;
+            _bounds = ScreenBounds();
             if (ApplicationConfig.Instance.PosSettings.UsePosTerminal)
             {
                 if (string.IsNullOrEmpty(ApplicationConfig.Instance.PosSettings.ClosingPosEncashmentTime))
@@ -106,6 +105,22 @@ namespace Terminal.Logic.LifeCycle
             _timerStat.Start();
         }
         
+        // Границы первого экрана по строке xrandr "current 1920 x 1080, ..." (без Windows.Forms);
+        // 1280x1024, если xrandr ничего не дал.
+        private static Rectangle ScreenBounds()
+        {
+            var bounds = new Rectangle(0, 0, 1280, 1024);
+            Helper.SystemCommand("xrandr", null, null, true, false, (sender, e) =>
+            {
+                if (e.Data != null && e.Data.Contains(" current "))
+                {
+                    var size = e.Data.Substring(e.Data.IndexOf("current")).Split(',')[0].Split(' ');
+                    bounds = new Rectangle(0, 0, int.Parse(size[1]), int.Parse(size[3]));
+                }
+            }, out _);
+            return bounds;
+        }
+
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             try
@@ -216,7 +231,7 @@ namespace Terminal.Logic.LifeCycle
                     });
                     if (OnChangeResolution != null)
                     {
-                        Rectangle boundsNew = Screen.AllScreens.ElementAt(0).Bounds;
+                        Rectangle boundsNew = ScreenBounds();
                         // Both width and height must change; a change in only one dimension is
                         // ignored.
                         if (boundsNew.Width != _bounds.Width && boundsNew.Height != _bounds.Height)

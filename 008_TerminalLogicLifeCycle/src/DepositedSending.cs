@@ -14,7 +14,7 @@ using Terminal.Providers.Storage;
 using Terminal.Logic.Payments;
 using Terminal.Service.Loging;
 using Terminal.Service.Settings;
-using Terminal.GameWcfService;
+using GameWcfService;
 
 namespace Terminal.Logic.LifeCycle
 {
@@ -133,7 +133,7 @@ namespace Terminal.Logic.LifeCycle
         }
         #endregion
 
-        public bool CreateBasketWithExactlyAmount(Payment paymentWithExactlyAmount, ushort itemId, string requisite)
+        public bool CreateBasketWithExactlyAmount(Payment paymentWithExactlyAmount, ushort itemId = (ushort)ItemType.Монетное_казино, string requisite = null)
         {
             // A payment that carries a bundle is handled by the bundle overload instead.
             if (paymentWithExactlyAmount.PaymentsBundle != null) return CreateBasketWithExactlyAmount(paymentWithExactlyAmount.PaymentsBundle, itemId, requisite);
@@ -176,7 +176,7 @@ namespace Terminal.Logic.LifeCycle
                         // InvalidOperationException from the commission lookup is taken to mean
                         // the leftover cannot be credited, so the whole leftover becomes
                         // commission and nothing is paid.
-                        comm = CommissionsLogic.Instance.GetBestCommission(totalMoney, minAmount, basket.Payments[1].ConvertToPayment(basket));
+                        comm = CommissionsLogic.Instance.GetBestCommission(0, minAmount, basket.Payments[1].ConvertToPayment(basket), false, totalMoney, null);
                         basket.Payments[1].PayAmount = comm.CurrentEnrolment;
                         basket.Payments[1].CommissionAmount = comm.CurrentAmount;
                     }
@@ -247,7 +247,7 @@ namespace Terminal.Logic.LifeCycle
                         try
                         {
                             var minAmount = ApplicationConfig.Instance.Dictionaries.GetItem(itemId).MinAmount;
-                            Commission comm = CommissionsLogic.Instance.GetBestCommission(totalMoney, minAmount, payment);
+                            Commission comm = CommissionsLogic.Instance.GetBestCommission(0, minAmount, payment, false, totalMoney, null);
                             payment.AmountToCredited = comm.CurrentEnrolment;
                             payment.CommissionAmount = comm.CurrentAmount;
                         }

@@ -97,7 +97,7 @@ namespace Terminal.Logic.LifeCycle
                         FinanceBlocked = false;
 
                         if (Terminal.Entities.InterfaceSettings.CurentPage == InterfacePage.BlackOut)
-                            Terminal.Entities.InterfaceSettings.SetCurentPage(InterfacePage.MainPage);
+                            Terminal.Entities.InterfaceSettings.SetCurentPage(InterfacePage.MainMenu);
 
                         // First reading or a rising balance only records the value, keeping the
                         // current interval.
