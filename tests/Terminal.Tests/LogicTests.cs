@@ -1,0 +1,61 @@
+using System;
+using Terminal.Entities;
+using Xunit;
+
+namespace Terminal.Tests
+{
+    // 004/008: rules the payment and life-cycle logic rest on.
+    public class LogicTests
+    {
+        const ushort Item = 7;
+        static readonly long Noon = TimeSpan.FromHours(12).Ticks;
+
+        public LogicTests()
+        {
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            // Two ranges of one item: 2 flat below 100, 1% (at least 3) from 100 up.
+            CommissionsLogic.Instance.Init(new[]
+            {
+                Tarif(0, 100, abs: 2, percent: 0, min: 0),
+                Tarif(100, 0, abs: 0, percent: 1, min: 3),
+            });
+        }
+
+        static Commission Tarif(decimal from, decimal to, decimal abs, decimal percent, decimal min) => new Commission
+        {
+            ItemId = Item, FromAmount = from, ToAmount = to, AbsoluteAmount = abs, Percent = percent, MinAmount = min,
+            CommissionType = CommissionType.Standard, FromTime = DateTime.MinValue, ToTime = DateTime.MinValue.AddDays(1).AddTicks(-1),
+        };
+
+        [Fact]
+        public void CommissionIsTakenFromTheRangeTheAmountFallsIn()
+        {
+            var low = CommissionsLogic.Instance.GetCommission(Item, 50, Noon, PaymentType.Simple, false, null);
+            Assert.Equal((2m, 48m), (low.CurrentAmount, low.CurrentEnrolment));
+            // 100 opens the upper range: 1% is 1, raised to its minimum 3.
+            var edge = CommissionsLogic.Instance.GetCommission(Item, 100, Noon, PaymentType.Simple, false, null);
+            Assert.Equal((3m, 97m), (edge.CurrentAmount, edge.CurrentEnrolment));
+            // Reverse: crediting 200 needs 202 in the low range, above its end, so the upper range gives 203.
+            var reverse = CommissionsLogic.Instance.GetCommissionReverse(Item, 200, Noon, PaymentType.Simple, false, null);
+            Assert.Equal((3m, 203m), (reverse.CurrentAmount, reverse.BringedAmount));
+        }
+
+        [Fact]
+        public void BasketMoneyGoesInOrderAndTheLastPaymentTakesTheRest()
+        {
+            PaymentReduced Wants(decimal sum) => new PaymentReduced { ItemId = Item, DesiredAmount = sum };
+            var basket = new PaymentsBundle { Payments = new[] { Wants(50), Wants(30) } };
+
+            decimal inserted = 100;
+            Assert.True(basket.DistributeMoney(ref inserted, false, 1, true));
+            Assert.Equal((50m, 2m), (basket.Payments[0].PayAmount, basket.Payments[0].CommissionAmount));
+            Assert.Equal((46m, 2m), (basket.Payments[1].PayAmount, basket.Payments[1].CommissionAmount));
+            Assert.Equal(0m, inserted);
+
+            // Not enough for the second payment: it takes what is left and the basket reports the shortage.
+            inserted = 60;
+            Assert.False(basket.DistributeMoney(ref inserted, false, 1, true));
+            Assert.Equal(6m, basket.Payments[1].PayAmount);
+        }
+    }
+}
