@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Terminal.Config.UserControls;
 using Terminal.Entities;
+using Point = System.Drawing.Point;
 using Terminal.Providers;
 using Terminal.Service.Loging;
 using Terminal.Service.Settings;

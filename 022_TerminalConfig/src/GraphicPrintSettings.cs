@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Terminal.Config.UserControls;
 using Terminal.Entities;
+using Point = System.Drawing.Point;
 using Terminal.Service.Loging;
 
 namespace Terminal.Config
