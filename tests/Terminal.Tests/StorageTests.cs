@@ -38,6 +38,9 @@ namespace Terminal.Tests
             foreach (var dir in new[] { "schema", "seed" })
                 if (!Directory.Exists(Path.Combine(program, dir)))
                     CopyDirectory(Path.Combine(source, "012_TerminalProvidersStorage", dir), Path.Combine(program, dir));
+            // ApplicationConfig reads the version from <work folder>/TerminalUI.exe, the kiosk's name in the work folder
+            if (!File.Exists(Path.Combine(program, "TerminalUI.exe")))
+                File.Copy(Path.Combine(program, "TerminalUI.dll"), Path.Combine(program, "TerminalUI.exe"));
             Environment.CurrentDirectory = program;
             RuntimeHelpers.RunClassConstructor(typeof(TotalStorage).TypeHandle);
             return root;
