@@ -8,6 +8,12 @@ namespace Terminal.Providers.Storage
         None = 0,
         Success = 1,
         ErrorAndTryAgain = 2,
-        ErrorAndFinish = 3
+        ErrorAndFinish = 3,
+        // Другие написания, которыми пользуются очереди (008, 019)
+        Processed = Success,
+        WellDone = Success,
+        Repeat = ErrorAndTryAgain,
+        PostPoned = ErrorAndTryAgain,
+        Idle = None
     }
 }
