@@ -4,6 +4,7 @@ using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using Terminal.Entities;
+using Terminal.Service.Settings;
 using Terminal.Service.Loging;
 using Xunit;
 
@@ -42,6 +43,27 @@ namespace Terminal.Tests
                 Assert.Equal("http://127.0.0.1", loaded["ConnectionPlan1"].Domain);
                 Assert.Equal(8080, loaded["ConnectionPlan1"].Port);
             }
+        }
+
+        [Fact]
+        public void ApplicationConfigInitLoadsTheSeededSettingsAndAddresses()
+        {
+            // The test runs in its output folder as a program runs in its own (Data is its sibling); TotalStorage
+            // builds the databases there from 012's schema and seed, taken from the folder of Terminal.Shared.dll.
+            string bin = AppContext.BaseDirectory, source = bin;
+            while (!Directory.Exists(Path.Combine(source, "012_TerminalProvidersStorage")))
+                source = Path.GetDirectoryName(source);
+            foreach (var dir in new[] { "schema", "seed" })
+                foreach (var file in Directory.GetFiles(Path.Combine(source, "012_TerminalProvidersStorage", dir)))
+                    File.Copy(file, Path.Combine(Directory.CreateDirectory(Path.Combine(bin, dir)).FullName, Path.GetFileName(file)), true);
+            // Init reads the kiosk's version from TerminalUI.exe in the work folder.
+            File.Copy(Path.Combine(bin, "TerminalUI.dll"), Path.Combine(Environment.CurrentDirectory, "TerminalUI.exe"), true);
+
+            ApplicationConfig.Instance.Init();
+
+            Assert.Equal("point1", ApplicationConfig.Instance.Point.Login);
+            Assert.Equal(ServerInterface.Working, ApplicationConfig.Instance.NetworkSettings.UsedServer);
+            Assert.Equal("http://127.0.0.1:8090/", ApplicationConfig.Instance.IP["Billing1"].Domain);
         }
     }
 }
