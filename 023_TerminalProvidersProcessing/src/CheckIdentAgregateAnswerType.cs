@@ -14,6 +14,27 @@ namespace Terminal.Providers.Processing
         ContracNotFound = 2,
         ContractDenyPay = 3,
         NoCard = 4,
-        TransactionLimited = 5
+        TransactionLimited = 5,
+        // Другие написания тех же ответов
+        OK = Ok,
+        RegissterSuccess = Ok,
+        VerifiedSuccess = Ok,
+        Timeout = TimeoutException,
+        Unavailable = ServiceUnavalible,
+        TEMPORARY_UNAVAILABLE = ServiceUnavalible,
+        NotFound = ContracNotFound,
+        Lock = ContractDenyPay,
+        // Ответы, которых нет выше
+        Cancel = 6,
+        Choice = 7,
+        MultiCurrency = 8,
+        ErrorPreRegul = 9,
+        Error = 10,
+        UnknownError = 11,
+        VerifiedUnSuccess = 12,
+        VerifiedDublicate = 13,
+        WithoutCheckId = 14,
+        CorrectAnketa = 15,
+        BindingError = 16
     }
 }

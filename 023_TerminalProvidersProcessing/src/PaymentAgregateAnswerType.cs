@@ -11,7 +11,16 @@ namespace Terminal.Providers.Processing
         /// CheckIdentAgregateAnswerType.
         /// </summary>
         ErrorConnect = 2,
-        ServiceUnavalible = 3
-        
+        ServiceUnavalible = 3,
+        // Другое написание Ok
+        Success = Ok,
+        // Ответы, которых нет выше
+        Busy = 4,
+        Cancel = 5,
+        Fail = 6,
+        IsNotSteel = 7,
+        NoCredited = 8,
+        Pending = 9,
+        Wait = 10
     }
 }

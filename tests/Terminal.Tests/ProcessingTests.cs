@@ -1,35 +1,135 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.ServiceModel;
+using System.Text.Json.Nodes;
 using GameWcfService;
+using Terminal.Entities;
+using Terminal.Providers.Processing;
+using Terminal.Providers.Processing.Galmevo;
+using Terminal.Providers.Storage;
+using Terminal.Service.Settings;
 using Xunit;
+using KeysSettings = Terminal.Service.Settings.KeysSettings;
 
 namespace Terminal.Tests
 {
-    public class ProcessingTests
+    using Payment = Terminal.Entities.Payment;
+
+    /// <summary>
+    /// Обмен с процессингом против stand-in сервера (stubs/ProcessingServer), запущенного в процессе теста
+    /// </summary>
+    [Collection("Processing")]
+    public class ProcessingTests : IDisposable
     {
-        [Fact]
-        public void GameResultPostedToWcfHostReachesHandler()
+        const int Port = 18090;
+        readonly ProcessingServer.Server _server;
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "processing-" + Guid.NewGuid().ToString("N"));
+
+        public ProcessingTests()
         {
-            var host = new ServiceHost(typeof(WcfService), new Uri[0]);
-            host.AddServiceEndpoint(typeof(IWcfService), new BasicHttpBinding(), new Uri("http://127.0.0.1:10136"));
-            int got = 0;
-            Func<int, int, int, GameCurrency[], GameResultResponce> handler = (s, score, t, c) =>
-            {
-                got = score;
-                return new GameResultResponce { Result = 10, Description = "ok", Rating = new[] { new GameRating { Unit = "Point", MaxScore = 7 } } };
-            };
-            WcfService.OnStatisticGotten += handler;
-            host.Open();
-            try
-            {
-                var client = new ChannelFactory<IWcfService>(new BasicHttpBinding(), new EndpointAddress("http://127.0.0.1:10136")).CreateChannel();
-                GameResultResponce r = client.SendStatistic(1, 42, 30, new[] { new GameCurrency() });
-                Assert.Equal(42, got);
-                Assert.Equal("ok", r.Description);
-                Assert.Equal(7u, r.Rating[0].MaxScore);
-                client.Hide();
-            }
-            finally { host.Close(); WcfService.OnStatisticGotten -= handler; }
+            Directory.CreateDirectory(_dir);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), Path.Combine(_dir, "data.json"));
+            _server = ProcessingServer.Server.Start(Port, Path.Combine(_dir, "data.json"));
+            var config = ApplicationConfig.Instance;
+            config.IP = new Dictionary<string, IP_address> { { BillingProtocol.BillingKey, new IP_address { Domain = $"http://127.0.0.1:{Port}/" } } };
+            config.Point = new Point { Login = "point1", Password = "point1pass" };
+            Terminal.Providers.AppConfig.Login = "point1";
+            Terminal.Providers.AppConfig.Password = "point1pass";
+        }
+
+        public void Dispose()
+        {
+            _server.Dispose();
+            Directory.Delete(_dir, true);
+        }
+
+        JsonObject Recorded(string kind) => _server.Records.LastOrDefault(r => (string)r["Kind"] == kind)?["Body"] as JsonObject;
+
+        [Fact]
+        public void RegisteredPointDownloadsItsKeys()
+        {
+            typeof(ApplicationConfig).GetProperty("Keys").SetValue(ApplicationConfig.Instance, new KeysSettings { Path = _dir + "/settings/", PrivateName = "private.key", PublicName = "public.key" });
+            ApplicationConfig.Instance.NetworkSettings = new NetworkSettings { UsedServer = ServerInterface.System };
+
+            new BillingProtocol().LoadKeys();
+
+            Assert.Contains("<D>", File.ReadAllText(_dir + "/settings/private.key"));
+            Assert.DoesNotContain("<D>", File.ReadAllText(_dir + "/settings/public.key"));
+        }
+
+        [Fact]
+        public void UnknownPointGetsNoKeysButAuthError()
+        {
+            typeof(ApplicationConfig).GetProperty("Keys").SetValue(ApplicationConfig.Instance, new KeysSettings { Path = _dir + "/settings/", PrivateName = "private.key", PublicName = "public.key" });
+            ApplicationConfig.Instance.NetworkSettings = new NetworkSettings { UsedServer = ServerInterface.System };
+            ApplicationConfig.Instance.Point.Password = "wrong";
+
+            var e = Assert.Throws<ObjectNotFoundException>(() => new BillingProtocol().LoadKeys());
+            Assert.Equal(PaymentStatus.AuthError, e.Status);
+            Assert.False(File.Exists(_dir + "/settings/private.key"));
+        }
+
+        [Fact]
+        public void DictionariesLoad()
+        {
+            var billing = new BillingProtocol();
+            Dictionary dictionary = billing.LoadDictionary();
+            Commission[] commissions = billing.LoadCommission(CommissionType.Standard, out PaymentStatus status, out string hash).ToArray();
+
+            Assert.Equal("Поповнення рахунку", dictionary.Items.Single().Name("UA"));
+            Assert.Equal(PaymentStatus.ActionOk, status);
+            Assert.NotNull(commissions);
+            Assert.NotNull(hash);
+        }
+
+        [Fact]
+        public void VerifiedAccountIsPaidAndRecorded()
+        {
+            var billing = new BillingProtocol();
+            var payment = new Payment { ItemId = 1, AdditionalIdents = new List<string> { "0501234567" }, AmountToCredited = 100, Nominals = new List<MoneyNominalForPay>() };
+
+            billing.CheckContract(payment, 0, null, 0, null, null, null);
+            billing.PayDirect(payment);
+
+            Assert.Equal(PaymentStatus.ActionOk, payment.Status);
+            JsonObject paid = Recorded("Pay");
+            Assert.Equal(payment.Cheque, (string)paid["ChequeId"]);
+            Assert.Equal("0501234567", (string)paid["Account"]);
+            Assert.Equal(100m, (decimal)paid["PayAmount"]);
+        }
+
+        [Fact]
+        public void UnknownAccountIsNotFound()
+        {
+            var payment = new Payment { ItemId = 1, AdditionalIdents = new List<string> { "000" } };
+            var e = Assert.Throws<PaymentProtocolException>(() => new BillingProtocol().CheckContract(payment, 0, null, 0, null, null, null));
+            Assert.Equal(PaymentStatus.ErrorCheckIdentifierNotFound, e.Status);
+        }
+
+        [Fact]
+        public void EncashmentIsSent()
+        {
+            var encashment = new Incassation { Uid = 77, CashierId = 7 };
+            encashment.Nominals.Add(new Incassation.MoneyNominalForEncashment(100, MoneyType.Banknote) { Count = 3 });
+
+            Assert.Equal(PaymentStatus.ActionOk, new BillingProtocol().Incassation(encashment));
+            JsonObject sent = Recorded("Encashment");
+            Assert.Equal(77UL, (ulong)sent["EncashmentGuid"]);
+            Assert.Equal(3, (int)sent["Nominals"][0]["Count"]);
+        }
+
+        [Fact]
+        public void WithoutConnectionLoadersThrowAndPaymentWaits()
+        {
+            ApplicationConfig.Instance.IP[BillingProtocol.BillingKey].Domain = "http://127.0.0.1:1/";
+            var billing = new BillingProtocol();
+            var payment = new Payment { Cheque = "5", Nominals = new List<MoneyNominalForPay>() };
+
+            Assert.Contains("Не удалось", Assert.Throws<ObjectNotFoundException>(() => billing.LoadDictionary()).Message);
+            Assert.Equal(PaymentStatus.ConnectionRefused, billing.PayDirect(payment).Status);
+            Assert.False(BillingProtocol.NetworkConnected);
         }
     }
 }
