@@ -131,5 +131,26 @@ namespace Terminal.Tests
             Assert.Equal(PaymentStatus.ConnectionRefused, billing.PayDirect(payment).Status);
             Assert.False(BillingProtocol.NetworkConnected);
         }
+
+        [Fact]
+        public void GameResultPostedToWcfHostReachesProcessing()
+        {
+            // GameController's host and handler (GameController itself waits for 008 DepositedSending)
+            var host = new ServiceHost(typeof(WcfService), new Uri[0]);
+            host.AddServiceEndpoint(typeof(IWcfService), new BasicHttpBinding(), new Uri("http://127.0.0.1:10136"));
+            Func<int, int, int, GameCurrency[], GameResultResponce> handler = (s, score, t, c) => new BillingProtocol().SendGameResult(new uint[] { 5 }, s, score, t, c);
+            WcfService.OnStatisticGotten += handler;
+            host.Open();
+            try
+            {
+                var client = new ChannelFactory<IWcfService>(new BasicHttpBinding(), new EndpointAddress("http://127.0.0.1:10136")).CreateChannel();
+                GameResultResponce result = client.SendStatistic(1, 42, 30, new GameCurrency[0]);
+
+                Assert.Equal(PaymentStatus.Done, (PaymentStatus)result.Result);
+                Assert.Equal(42, (int)Recorded("Game")["Score"]);
+                Assert.Equal(1u, result.PlaceRatingSistema);
+            }
+            finally { host.Close(); WcfService.OnStatisticGotten -= handler; }
+        }
     }
 }
