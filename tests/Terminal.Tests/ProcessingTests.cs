@@ -23,7 +23,7 @@ namespace Terminal.Tests
     [Collection("Processing")]
     public class ProcessingTests : IDisposable
     {
-        const int Port = 18090;
+        readonly int Port;
         readonly ProcessingServer.Server _server;
         readonly string _dir = Path.Combine(Path.GetTempPath(), "processing-" + Guid.NewGuid().ToString("N"));
 
@@ -31,12 +31,26 @@ namespace Terminal.Tests
         {
             Directory.CreateDirectory(_dir);
             File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), Path.Combine(_dir, "data.json"));
-            _server = ProcessingServer.Server.Start(Port, Path.Combine(_dir, "data.json"));
+            // Free ports: every worktree on this machine runs these tests at the same time
+            for (int attempt = 0; _server == null; attempt++)
+            {
+                try { _server = ProcessingServer.Server.Start(Port = FreePort(), Path.Combine(_dir, "data.json")); }
+                catch (Exception) when (attempt < 5) { }
+            }
             var config = ApplicationConfig.Instance;
             config.IP = new Dictionary<string, IP_address> { { BillingProtocol.BillingKey, new IP_address { Domain = $"http://127.0.0.1:{Port}/" } } };
             config.Point = new Point { Login = "point1", Password = "point1pass" };
             Terminal.Providers.AppConfig.Login = "point1";
             Terminal.Providers.AppConfig.Password = "point1pass";
+        }
+
+        static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public void Dispose()
@@ -136,14 +150,15 @@ namespace Terminal.Tests
         public void GameResultPostedToWcfHostReachesProcessing()
         {
             // GameController's host and handler (GameController itself waits for 008 DepositedSending)
+            string address = $"http://127.0.0.1:{FreePort()}";
             var host = new ServiceHost(typeof(WcfService), new Uri[0]);
-            host.AddServiceEndpoint(typeof(IWcfService), new BasicHttpBinding(), new Uri("http://127.0.0.1:10136"));
+            host.AddServiceEndpoint(typeof(IWcfService), new BasicHttpBinding(), new Uri(address));
             Func<int, int, int, GameCurrency[], GameResultResponce> handler = (s, score, t, c) => new BillingProtocol().SendGameResult(new uint[] { 5 }, s, score, t, c);
             WcfService.OnStatisticGotten += handler;
             host.Open();
             try
             {
-                var client = new ChannelFactory<IWcfService>(new BasicHttpBinding(), new EndpointAddress("http://127.0.0.1:10136")).CreateChannel();
+                var client = new ChannelFactory<IWcfService>(new BasicHttpBinding(), new EndpointAddress(address)).CreateChannel();
                 GameResultResponce result = client.SendStatistic(1, 42, 30, new GameCurrency[0]);
 
                 Assert.Equal(PaymentStatus.Done, (PaymentStatus)result.Result);
