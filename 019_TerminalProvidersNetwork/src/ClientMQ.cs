@@ -588,7 +588,7 @@ namespace Terminal.Providers.Network
                             Logs.Main.Warning("Перезагружаем терминал из-за проблем с железом");
                             Manager.Reboot();
                         }
-                        return QueueItemState.Processed;
+                        return QueueItemState.Success;
                     }
                 }
                 catch (ThreadAbortException e1)
@@ -599,7 +599,7 @@ namespace Terminal.Providers.Network
                 {
                     Logs.AppError.Warning(e1.ToString());
                 }
-                return QueueItemState.Idle;
+                return QueueItemState.ErrorAndTryAgain;
             }
         }
     }
@@ -646,7 +646,7 @@ namespace Terminal.Providers.Network
                             Manager.Reboot();
                         }
 
-                        return QueueItemState.Processed;
+                        return QueueItemState.Success;
                     }
                 }
                 catch (ThreadAbortException e1)
@@ -657,7 +657,7 @@ namespace Terminal.Providers.Network
                 {
                     Logs.AppError.Warning(e1.ToString());
                 }
-                return QueueItemState.Idle;
+                return QueueItemState.ErrorAndTryAgain;
             }
         }
     }
