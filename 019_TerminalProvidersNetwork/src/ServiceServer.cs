@@ -105,14 +105,14 @@ namespace Terminal.Providers.Network
             http.Headers["sign"] = EnCrypt(request + query);
             long fileLoaded = 0;
 
-            if (File.Exists(destDirectory + @"\" + fileName))
+            if (File.Exists(destDirectory + Path.DirectorySeparatorChar + fileName))
             {
                 if (asBase64 == false)
                 {
-                    var fileSize = new FileInfo(destDirectory + @"\" + fileName).Length;
+                    var fileSize = new FileInfo(destDirectory + Path.DirectorySeparatorChar + fileName).Length;
                     if (fileSize == fileLength)
                     {
-                        File.Delete(destDirectory + @"\" + fileName);
+                        File.Delete(destDirectory + Path.DirectorySeparatorChar + fileName);
                     }
                     else
                     {
@@ -122,7 +122,7 @@ namespace Terminal.Providers.Network
                     }
                 }
                 else
-                    File.Delete(destDirectory + @"\" + fileName);
+                    File.Delete(destDirectory + Path.DirectorySeparatorChar + fileName);
             }
             var downloading = false;
             var poseTimer = new Timer(60000);
@@ -243,7 +243,7 @@ namespace Terminal.Providers.Network
                                     return ("контрольна сума не зійшлася", -1);
                                 }
                                 Logs.Updater.Info($"Контрольна сума Base64 {fileName} зійшлася");
-                                File.WriteAllBytes(destDirectory + @"\" + response.Headers["file_name"], assemblyFile);
+                                File.WriteAllBytes(destDirectory + Path.DirectorySeparatorChar + response.Headers["file_name"], assemblyFile);
                                 Logs.Updater.Info($"Записали байти в файл {response.Headers["file_name"]}");
                                 return (fileName, 100);
                             }
@@ -286,9 +286,9 @@ namespace Terminal.Providers.Network
                 poseTimer.Stop();
                 if (downloading) CommonDownloadProcess?.Invoke("done", 0 ,0 ,0);
             }
-            if (File.Exists(destDirectory + @"\" + fileName))
+            if (File.Exists(destDirectory + Path.DirectorySeparatorChar + fileName))
             {
-                return (fileName, new FileInfo(destDirectory + @"\" + fileName).Length * 100 / fileLength);
+                return (fileName, new FileInfo(destDirectory + Path.DirectorySeparatorChar + fileName).Length * 100 / fileLength);
             }
 
             return (fileName, fileLoaded * 100 / fileLength);
@@ -357,11 +357,11 @@ namespace Terminal.Providers.Network
             http.Headers["sign"] = EnCrypt(request + query);
             long fileLoaded = 0;
 
-            if (File.Exists(destDirectory + @"\" + downloadFileName))
+            if (File.Exists(destDirectory + Path.DirectorySeparatorChar + downloadFileName))
             {
                 if (asBase64 == false)
                 {
-                    var fileSize = new FileInfo(destDirectory + @"\" + downloadFileName).Length;
+                    var fileSize = new FileInfo(destDirectory + Path.DirectorySeparatorChar + downloadFileName).Length;
                     if (fileSize < fileLength)
                     {
                         Logs.Updater.Info($"Вже є недозавантажений файл {downloadFileName}. Буде його дозавантаження");
@@ -369,10 +369,10 @@ namespace Terminal.Providers.Network
                         http.AddRange(fileLoaded);
                     }
                     else
-                        File.Delete(destDirectory + @"\" + downloadFileName);
+                        File.Delete(destDirectory + Path.DirectorySeparatorChar + downloadFileName);
                 }
                 else
-                    File.Delete(destDirectory + @"\" + downloadFileName);
+                    File.Delete(destDirectory + Path.DirectorySeparatorChar + downloadFileName);
             }
 
             var downloading = false;
@@ -390,7 +390,7 @@ namespace Terminal.Providers.Network
                         {
                             CommonDownloadProcess?.Invoke("start", 0, 0, (int)response.ContentLength / 1000);
                             downloading = true;
-                            var downloadingName = destDirectory + @"\" + response.Headers["file_name"];
+                            var downloadingName = destDirectory + Path.DirectorySeparatorChar + response.Headers["file_name"];
                             using (var fs = new FileStream(downloadingName, fileLoaded > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write))
                             {
                                 poseTimer.Elapsed += (sender, e) => LoadProcessOnChanged?.Invoke($"Завантажено {fs.Length} байтів з {fileLength}");
@@ -491,7 +491,7 @@ namespace Terminal.Providers.Network
                                     throw new Exception("контрольна сума не зійшлася");
                                 }
                                 Logs.Updater.Info($"Контрольна сума Base64 {downloadFileName} зійшлася");
-                                File.WriteAllBytes(destDirectory + @"\" + response.Headers["file_name"], assemblyFile);
+                                File.WriteAllBytes(destDirectory + Path.DirectorySeparatorChar + response.Headers["file_name"], assemblyFile);
                                 Logs.Updater.Info($"Записали байти в файл {response.Headers["file_name"]}");
                                 return 100;
                             }
@@ -534,9 +534,9 @@ namespace Terminal.Providers.Network
                 poseTimer.Stop();
                 if (downloading) CommonDownloadProcess?.Invoke("done", 0 ,0 ,0);
             }
-            if (File.Exists(destDirectory + @"\" + downloadFileName))
+            if (File.Exists(destDirectory + Path.DirectorySeparatorChar + downloadFileName))
             {
-                return new FileInfo(destDirectory + @"\" + downloadFileName).Length * 100 / fileLength;
+                return new FileInfo(destDirectory + Path.DirectorySeparatorChar + downloadFileName).Length * 100 / fileLength;
             }
             else
                 return 0;
