@@ -4,7 +4,10 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Stubs.Devices;
 using Terminal.Providers.Hardware.BillValidator.CCNet;
+using Terminal.Engine;
+using MoneyType = Terminal.Entities.MoneyType;
 using Terminal.Providers.Hardware.CoinAcceptor;
+using Terminal.Providers.Hardware.Modem;
 using Xunit;
 
 namespace Terminal.Tests
@@ -46,33 +49,48 @@ namespace Terminal.Tests
         }
 
         [Fact]
-        public void CoinIsCreditedThroughCoinAcceptor()
+        public void CoinIsCreditedThroughMicroCoinConfig()
         {
             using var device = new CcTalkCoinAcceptor();
-            var coins = new BlockingCollection<CoinAcceptorCoinEventArgs>();
-            var errors = new BlockingCollection<CoinAcceptorErrorEventArgs>();
-            OnTtyS0(device, () =>
+            var credited = new BlockingCollection<decimal>();
+            var errors = new BlockingCollection<byte>();
+            Action<decimal, MoneyType> onCoin = (amount, type) => credited.Add(amount);
+            Action<byte, string> onError = (code, text) => errors.Add(code);
+            MicroCoinConfig.ReceiveCoinEvent += onCoin;
+            MicroCoinConfig.ErrorCoinEvent += onError;
+            try
             {
-                using var coinAcceptor = CoinAcceptor.Find(new string[0]);
-                Assert.True(coinAcceptor.IsInitialized);
-                Assert.Equal(DeviceCategory.CoinAcceptor, coinAcceptor.DeviceCategory);
-                coinAcceptor.CoinAccepted += (s, e) => coins.Add(e);
-                coinAcceptor.ErrorMessageAccepted += (s, e) => errors.Add(e);
+                OnTtyS0(device, () =>
+                {
+                    using var coinAcceptor = MicroCoinConfig.FindMicroCoin(new string[0]);
+                    Assert.True(coinAcceptor.IsInitialized);
+                    Assert.True(MicroCoinConfig.StartCoin());
+                    device.InsertCoin(7);
+                    Assert.True(credited.TryTake(out var amount, 5000));
+                    Assert.True(MicroCoinConfig.StopCoin());
+                    device.InsertCoin(4);
+                    Assert.True(MicroCoinConfig.StartCoin());
+                    Assert.True(errors.TryTake(out var error, 5000));
+                    MicroCoinConfig.StopCoin();
 
-                coinAcceptor.StartAccept();
-                device.InsertCoin(7);
-                Assert.True(coins.TryTake(out var coin, 3000));
-                coinAcceptor.StopAccept();
-                device.InsertCoin(4);
-                coinAcceptor.StartAccept();
-                Assert.True(errors.TryTake(out var error, 3000));
-                coinAcceptor.StopAccept();
+                    Assert.Equal(10m, amount);
+                    Assert.Equal(2, error);
+                    Assert.Equal(0, credited.Count);
+                });
+            }
+            finally
+            {
+                MicroCoinConfig.ReceiveCoinEvent -= onCoin;
+                MicroCoinConfig.ErrorCoinEvent -= onError;
+            }
+        }
 
-                Assert.Equal("UA10.A", coin.CoinName);
-                Assert.Equal(1000, coin.CoinValue);
-                Assert.Equal(2, error.ErrorByte);
-                Assert.Equal(0, coins.Count);
-            });
+        [Fact]
+        public void ModemReadsTheBalanceByUssd()
+        {
+            using var device = new AtModem { Balance = 25.5m };
+            OnTtyS0(device, () => Assert.Equal("25.50", Modem.Find(false)[0].GetBalance()));
+            Assert.Contains("+CUSD=1,*101#,15", device.Commands);
         }
 
         [Fact]

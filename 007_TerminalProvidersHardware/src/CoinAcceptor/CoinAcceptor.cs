@@ -100,7 +100,7 @@ namespace Terminal.Providers.Hardware.CoinAcceptor
 
         private bool Init()
         {
-            _serialPort = new SerialPort(Port, BaudRate, Parity.None, 8, StopBits.One) { ReadTimeout = 300, WriteTimeout = 300 };
+            _serialPort = new SerialPort(Port, BaudRate, Parity.None, 8, StopBits.One) { ReadTimeout = 1000, WriteTimeout = 1000 };
             _serialPort.Open();
 
             if (Transact(HeaderSimplePoll) == null)
