@@ -262,7 +262,7 @@ namespace Terminal.Payment.UI {
 			// in Content/Themes is compared with it, and a match disables that button.
 			// ReadAllBytes throws if theme.bin is absent.
 			var md5 = new MD5CryptoServiceProvider();
-			var hash = HexEncoding.ToString(md5.ComputeHash(File.ReadAllBytes($"{ApplicationConfig.Instance.WorkDir}/theme.bin")));
+			var hash = Terminal.Providers.HexHelper.ToString(md5.ComputeHash(File.ReadAllBytes($"{ApplicationConfig.Instance.WorkDir}/theme.bin")));
 			var files = Directory.GetFiles(ApplicationConfig.Instance.WorkDir + "/Content/Themes");
 			var butThemes = new ButtonZoomable[files.Length];
 			// Button width fills the 525-pixel panel with 30-pixel gaps on both sides and between
@@ -285,7 +285,7 @@ namespace Terminal.Payment.UI {
 				butThemes[i].OnClickAsync += BgOnChangeSelected;
 				butThemes[i].Unit = "AdminTab";
 				butThemes[i].Controls.Add(img);
-				var thisHash = HexEncoding.ToString(md5.ComputeHash(File.ReadAllBytes(files[i])));
+				var thisHash = Terminal.Providers.HexHelper.ToString(md5.ComputeHash(File.ReadAllBytes(files[i])));
 				if (thisHash == hash) {
 					butThemes[i].Enabled = false;
 				}

@@ -18,6 +18,7 @@ using Terminal.Service.Loging;
 using XNA.Controls;
 using XNA.Themes;
 using Image = XNA.Controls.Image;
+using static XNA.Controls.ControlHelper;
 
 namespace Terminal.Payment.UI
 {

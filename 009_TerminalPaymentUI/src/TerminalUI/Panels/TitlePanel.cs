@@ -305,7 +305,7 @@ namespace TerminalUI.Panels
 				// These subscriptions are made only when a processing call-centre number is
 				// configured. Without one, download progress and basket closing are not tracked
 				// here.
-				ServiceServer.Instance.CommonDownloadProcess += DownloadingProcess;
+				ServiceServer.CommonDownloadProcess += DownloadingProcess;
 
 
 				// When the basket closes, the cart button is disabled and re-enabled 3 s later on
