@@ -1,5 +1,8 @@
 using System;
+using System.Linq;
 using Terminal.Entities;
+using Terminal.Logic.LifeCycle;
+using Terminal.Providers.Storage;
 using Xunit;
 
 namespace Terminal.Tests
@@ -56,6 +59,27 @@ namespace Terminal.Tests
             inserted = 60;
             Assert.False(basket.DistributeMoney(ref inserted, false, 1, true));
             Assert.Equal(6m, basket.Payments[1].PayAmount);
+        }
+
+        [Fact]
+        public void StrongEncashmentListsTheWaitingPaymentsWithThoseOfWaitingBaskets()
+        {
+            // Payments.sqlite is built by TotalStorage beside the test's work folder from 012's schema.
+            ulong group = (ulong)DateTime.Now.Ticks;
+            void Store(string cheque, PaymentStatus status, ulong groupId) => TotalStorage.Instance.PaymentsData.Store(
+                new Entities.Payment { Cheque = cheque + group, Status = status, GroupId = groupId, ItemId = Item, Created = DateTime.Now });
+            Store("single", PaymentStatus.Wait, 0);
+            Store("done", PaymentStatus.Success, 0);
+            Store("inBasket1", PaymentStatus.Wait, group);
+            Store("inBasket2", PaymentStatus.Wait, group);
+            TotalStorage.Instance.PaymentsGroupData.Store(new PaymentsInBasket(0)
+            { PackageId = group, Status = PaymentStatus.Wait, CreatedDT = DateTime.Now, Time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") });
+
+            var cheques = new CheckStrongIncass().GetWaitingPayments().Select(p => p.Cheque).ToList();
+            Assert.Contains("single" + group, cheques);
+            Assert.Contains("inBasket1" + group, cheques);
+            Assert.Contains("inBasket2" + group, cheques);
+            Assert.DoesNotContain("done" + group, cheques);
         }
     }
 }
