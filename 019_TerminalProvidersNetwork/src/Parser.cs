@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Terminal.Entities;
 using Terminal.Service.Loging;
 
@@ -16,8 +17,11 @@ namespace Terminal.Providers.Network
             try
             {
                 Executer = executer;
+                // Several CommandType names share a value (other spellings); the class bears one of them.
                 ident = Executer.CommandType + "Command";
-                var type = AssemblyHelper.GetTypeByName(ident);
+                var type = AssemblyHelper.GetTypeByName(ident) ?? Enum.GetNames(typeof(CommandType))
+                    .Where(n => Enum.Parse(typeof(CommandType), n).Equals(Executer.CommandType))
+                    .Select(n => AssemblyHelper.GetTypeByName(n + "Command")).FirstOrDefault(t => t != null);
                 command = Activator.CreateInstance(type) as ICommand;
                 command.CommandId = Executer.CommandId;
                 if (Executer.Params != null && Executer.Params.Count > 0)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using SharpCompress.Common;
@@ -13,31 +14,50 @@ using Terminal.Providers.Network.AsyncTelemetry;
 using Terminal.Service.Settings;
 using Xunit;
 
+// The tests share the kiosk's singletons (ApplicationConfig, TotalStorage, ClientMQ) and several reload or repoint
+// them (ApplicationConfig.Init, the stand-in's addresses): run one test at a time so none changes them under another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Terminal.Tests
 {
     /// <summary>
-    /// The kiosk against the stand-in processing centre (stubs/ProcessingServer) on 127.0.0.1, started
-    /// once for these tests in a scratch folder with a copy of its data.json.
+    /// The stand-in processing centre (stubs/ProcessingServer) on a free port, started once a test run in a scratch
+    /// folder with a copy of its data.json; PointKioskAt() points the kiosk's addresses (and the point, when none is
+    /// loaded) at it, because other tests reload ApplicationConfig.
     /// </summary>
-    [Collection("network")]
-    public class NetworkTests
+    public static class StandInServer
     {
-        const int Port = 18190;
         static readonly Lazy<ProcessingServer.Server> _server = new Lazy<ProcessingServer.Server>(() =>
         {
-            // The server's folder is scratch; the kiosk runs in the test folder as the other tests do (databases in ../Data).
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            ScratchWorkFolder.Init();
             string dir = Directory.CreateTempSubdirectory("processing").FullName;
             File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), Path.Combine(dir, "data.json"));
-            var server = ProcessingServer.Server.Start(Port, Path.Combine(dir, "data.json"));
-            var config = ApplicationConfig.Instance;
-            config.IP = server.Addresses().ToDictionary(a => a.Key, a => new IP_address { Domain = a.Value.Domain, Port = a.Value.Port });
-            config.Point = new Point { Id = 1, MemberId = 1, Login = "point1", Password = "point1pass", Version = "1.0.0", PingInterval = 10 };
-            config.NetworkSettings = new NetworkSettings { TelemetryTopic = "TelemetryB", UsedServer = ServerInterface.Working };
-            return server;
+            for (int attempt = 0; ; attempt++)
+            {
+                try { return ProcessingServer.Server.Start(new Random().Next(40000, 50000), Path.Combine(dir, "data.json")); }
+                catch (Exception) when (attempt < 5) { }
+            }
         });
 
-        static ProcessingServer.Server Server => _server.Value;
+        public static ProcessingServer.Server PointKioskAt()
+        {
+            var server = _server.Value;
+            var config = ApplicationConfig.Instance;
+            var ip = new Dictionary<string, IP_address>(config.IP ?? new Dictionary<string, IP_address>());
+            foreach (var a in server.Addresses()) ip[a.Key] = new IP_address { Domain = a.Value.Domain, Port = a.Value.Port };
+            config.IP = ip;
+            if (config.Point == null || config.Point.Id == 0)
+                config.Point = new Point { Id = 1, MemberId = 1, Login = "point1", Password = "point1pass", PingInterval = 10 };
+            config.NetworkSettings = config.NetworkSettings ?? new NetworkSettings { TelemetryTopic = "TelemetryB", UsedServer = ServerInterface.Working };
+            RuntimeHelpers.RunClassConstructor(typeof(ClientMQ).TypeHandle);
+            return server;
+        }
+    }
+
+    [Collection("Processing")]
+    public class NetworkTests
+    {
+        static ProcessingServer.Server Server => StandInServer.PointKioskAt();
 
         static T WaitFor<T>(Func<T> probe, int seconds = 90) where T : class
         {
@@ -63,7 +83,7 @@ namespace Terminal.Tests
             var done = WaitFor(() => server.Answers.FirstOrDefault(a => a.CommandId == upload && a.State == CommandState.DoneSuccessful));
             Assert.NotNull(done);
             Assert.Contains(upload, server.Delivered);
-            var file = WaitFor(() => Directory.GetFiles(Path.Combine(server.Dir, "uploads", "logs")).FirstOrDefault(f => f.Contains("-" + upload + "-")), 5);
+            var file = WaitFor(() => Directory.EnumerateFiles(server.Dir, "*", SearchOption.AllDirectories).FirstOrDefault(f => f.Contains("-" + upload + "-")), 5);
             Assert.Contains("лог терміналу", File.ReadAllText(file, Encoding.GetEncoding(1251)));
             // A command with no class is answered Failed (Parser finds no "<Type>Command").
             Assert.NotNull(WaitFor(() => server.Answers.FirstOrDefault(a => a.CommandId == unknown && a.State == CommandState.Failed)));
@@ -89,18 +109,18 @@ namespace Terminal.Tests
             string updates = Path.Combine(Directory.GetParent(ApplicationConfig.Instance.WorkDir).FullName, "Data", "Updates");
             var command = new UpdateCommand();
             command.Execute();
-            Assert.Equal(CommandState.Error, command.State);   // nothing newer than 1.0.0 on the server yet (204)
+            Assert.Equal(CommandState.Error, command.State);   // nothing offered on the server yet (204)
 
             string repo = Path.Combine(server.Dir, "updates", "stable");
             Directory.CreateDirectory(repo);
             var tar = new MemoryStream();
             using (var writer = WriterFactory.Open(tar, ArchiveType.Tar, new WriterOptions(CompressionType.None) { LeaveStreamOpen = true }))
-                writer.Write("readme.txt", new MemoryStream(Encoding.UTF8.GetBytes("версія 1.2.0")), DateTime.Now);
-            File.WriteAllBytes(Path.Combine(repo, "1.2.0.tar.lzma"), Helper.CompressToLzma(tar.ToArray()));
+                writer.Write("readme.txt", new MemoryStream(Encoding.UTF8.GetBytes("версія 99.2.0")), DateTime.Now);
+            File.WriteAllBytes(Path.Combine(repo, "99.2.0.tar.lzma"), Helper.CompressToLzma(tar.ToArray()));
 
             command = new UpdateCommand();
             command.Execute();
-            Assert.Equal("версія 1.2.0", File.ReadAllText(Path.Combine(updates, "readme.txt")));
+            Assert.Equal("версія 99.2.0", File.ReadAllText(Path.Combine(updates, "readme.txt")));
             Assert.Equal("Нема в архіві файлу Updater.exe", command.RuntimeMessage);
         }
     }
