@@ -264,7 +264,7 @@ namespace Terminal.Logic.LifeCycle
                     {
                         Dictionary<string, string> _params = new Dictionary<string, string>(1);
                         _params.Add("lock", "false");
-                        ClientMQ.AddAnyCommand(CommandType.Disable, _params);
+                        ClientMQ.AddAnyCommand(CommandType.StopService, _params);
                     }
                 }
 
@@ -304,7 +304,7 @@ namespace Terminal.Logic.LifeCycle
                     // again.
                     _usePosTerminal = false;
                     Logs.PosTerminal.Info("Запускаем команду на закрытие дня для Pos-терминала");
-                    ClientMQ.AddAnyCommand(CommandType.EncashSoftware, null);
+                    ClientMQ.AddAnyCommand(CommandType.CloseDayForPos, null);
                     new Thread(delegate ()
                     {
                         // Re-enabled after three minutes, after the window has passed, so the next

@@ -81,7 +81,7 @@ namespace Terminal.Logic.LifeCycle
                         parameters.Add("date", _balance.Time);
                         parameters.Add("current", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
-                        ClientMQ.AddAnyCommand(CommandType.SetTime, parameters);
+                        ClientMQ.AddAnyCommand(CommandType.SynchronizeTime, parameters);
                     }
                     else
                         OnDateVerified?.Invoke();

@@ -116,7 +116,7 @@ namespace Terminal.Payment.UI
                 {
                     // Installing only queues a download command; the download runs in the
                     // background and the screen is not blocked.
-                    ClientMQ.AddAnyCommand(CommandType.DownloadNewVersion, null);
+                    ClientMQ.AddAnyCommand(CommandType.Update, null);
                     MessageBox.Show(SharedElements.MessageBoxTitle, "Команда оновлення створена. Завантаження оновлення відбувається без блокування програми", MessageBoxButtons.Ok, null, 10000);
                 }
             };

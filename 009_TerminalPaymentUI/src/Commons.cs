@@ -2339,7 +2339,7 @@ namespace Terminal.Payment.UI
                         if (!list.ContainsKey(dictionaryIds[i].ToString())) list.Add(dictionaryIds[i].ToString(), dictionaryTables[i]);
                     }
                     if (list.Count > 0)
-                        ClientMQ.AddAnyCommand(CommandType.GetDictionary, list);
+                        ClientMQ.AddAnyCommand(CommandType.LoadAdditionalDictionary, list);
                 }
                 catch (Exception e)
                 {

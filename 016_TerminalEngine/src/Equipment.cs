@@ -259,7 +259,7 @@ namespace Terminal.Engine
                             Thread.CurrentThread.SetName($"{threadName}/t_51");
                             Thread.Sleep(180000);
                             var parameters = new Dictionary<string, string>();
-                            ClientMQ.AddAnyCommand(CommandType.UpdatePosSettings, parameters);
+                            ClientMQ.AddAnyCommand(CommandType.LoadCliche, parameters);
                         }
                         catch (Exception ex)
                         {

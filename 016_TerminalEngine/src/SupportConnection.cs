@@ -732,7 +732,7 @@ namespace Terminal.Engine
             {
                 _settingsDataStorage.Store(problem);
                 Logs.Networking.Info("Выключаем комп для сброса модема");
-                ClientMQ.AddAnyCommand(CommandType.ShutDown);
+                ClientMQ.AddAnyCommand(CommandType.Shutdown);
             }
             else
             {

@@ -59,14 +59,5 @@ namespace Terminal.Providers.Network
         LoadChequeTemplate = 51,
         LoadLanguages = 52,
         DownloadFile = 53,
-
-        // Другие имена тех же команд, под которыми их ставят в очередь
-        Disable = StopService,
-        DownloadNewVersion = Update,
-        ShutDown = Shutdown,
-        GetDictionary = LoadAdditionalDictionary,
-        SetTime = SynchronizeTime,
-        UpdatePosSettings = LoadCliche,
-        EncashSoftware = CloseDayForPos,
     }
 }
