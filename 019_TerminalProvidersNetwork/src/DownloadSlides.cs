@@ -14,7 +14,7 @@ namespace Terminal.Providers.Network
     public static class DownloadSlides
     {
         private static ulong _commandId;
-        public static void Run(ulong commandId)
+        public static void Run(ulong commandId = 0)
         {
             _commandId = commandId;
             bool flag = true;
