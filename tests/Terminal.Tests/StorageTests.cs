@@ -9,48 +9,34 @@ using Xunit;
 namespace Terminal.Tests
 {
     /// <summary>
-    /// The work folder the programs run in, made fresh once a test run: the test output folder is the Program
-    /// folder (TotalStorage.WorkDir and the current folder, as for the Mono programs) and Root is its parent,
-    /// whose Data gets the databases that TotalStorage builds from 012's schema (and the seed settings) at its
-    /// first use, as the programs do. Call ScratchWorkFolder.Init() before the first use of TotalStorage or
-    /// ApplicationConfig.
+    /// The work folder the programs run in: the test output folder is the Program folder (TotalStorage.WorkDir
+    /// and the current folder, as for the Mono programs) and Root is its parent. Its Data (and ReserveCopies) are
+    /// made fresh before any test runs; TotalStorage builds the databases there at its first use from 012's schema
+    /// and seed (copied beside the program by 012's Storage.targets), as the programs do. Call
+    /// ScratchWorkFolder.Init() before the first use of TotalStorage or ApplicationConfig.
     /// </summary>
     public static class ScratchWorkFolder
     {
-        static readonly Lazy<string> _root = new Lazy<string>(Create);
+        static readonly string Program = Path.GetDirectoryName(typeof(TotalStorage).Assembly.Location);
 
-        public static string Root => _root.Value;
+        public static string Root { get; } = Path.GetDirectoryName(Program);
 
-        public static string Init() => Root;
-
-        static string Create()
+        [ModuleInitializer]
+        internal static void Fresh()
         {
-            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
-            var program = Path.GetDirectoryName(typeof(TotalStorage).Assembly.Location);
-            var root = Path.GetDirectoryName(program);
-            foreach (var dir in new[] { Path.Combine(root, "Data"), Path.Combine(program, "ReserveCopies") })
+            foreach (var dir in new[] { Path.Combine(Root, "Data"), Path.Combine(Program, "ReserveCopies") })
                 if (Directory.Exists(dir))
                     Directory.Delete(dir, true);
-            // schema/ and seed/ come with the build (012's Storage.targets); from the sources if the build has none
-            var source = program;
-            while (!Directory.Exists(Path.Combine(source, "012_TerminalProvidersStorage")))
-                source = Path.GetDirectoryName(source);
-            foreach (var dir in new[] { "schema", "seed" })
-                if (!Directory.Exists(Path.Combine(program, dir)))
-                    CopyDirectory(Path.Combine(source, "012_TerminalProvidersStorage", dir), Path.Combine(program, dir));
             // ApplicationConfig reads the version from <work folder>/TerminalUI.exe, the kiosk's name in the work folder
-            if (!File.Exists(Path.Combine(program, "TerminalUI.exe")))
-                File.Copy(Path.Combine(program, "TerminalUI.dll"), Path.Combine(program, "TerminalUI.exe"));
-            Environment.CurrentDirectory = program;
-            RuntimeHelpers.RunClassConstructor(typeof(TotalStorage).TypeHandle);
-            return root;
+            File.Copy(Path.Combine(Program, "TerminalUI.dll"), Path.Combine(Program, "TerminalUI.exe"), true);
         }
 
-        static void CopyDirectory(string from, string to)
+        public static string Init()
         {
-            Directory.CreateDirectory(to);
-            foreach (var file in Directory.GetFiles(from))
-                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            Environment.CurrentDirectory = Program;
+            RuntimeHelpers.RunClassConstructor(typeof(TotalStorage).TypeHandle);
+            return Root;
         }
     }
 
