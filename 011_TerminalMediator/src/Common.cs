@@ -263,7 +263,7 @@ namespace Terminal.Mediator
                                     // A failed close is remembered for the receipt check below
                                     // only if the merchant still has encashments with status New.
                                     // Otherwise the failure is dropped without a message.
-                                    if (Engine.Equipment.Instance.PosTerminal.CloseDay(operatingParameters, ApplicationConfig.Instance.PosMerchants[i].Cliche, ref backStr))
+                                    if (Engine.Equipment.Instance.PosTerminal.CloseDay(operatingParameters, ApplicationConfig.Instance.PosMerchants[i].Cliche, out backStr))
                                     {
                                         merchContains.Add(ApplicationConfig.Instance.PosMerchants[i].Cliche);
                                         Logs.PosTerminal.Info(string.Format("Закрыли день для клише {0}", ApplicationConfig.Instance.PosMerchants[i].Cliche));
@@ -547,7 +547,7 @@ namespace Terminal.Mediator
                         {
                             List<string> operatingParameters = new List<string>(10);
                             string backStr = null;
-                            if (Engine.Equipment.Instance.PosTerminal.CloseDay(operatingParameters, profile, ref backStr))
+                            if (Engine.Equipment.Instance.PosTerminal.CloseDay(operatingParameters, profile, out backStr))
                             {
                                 Logs.PosTerminal.Info($"Закрыли день для клише {profile}");
                                 string day_data = operatingParameters.SingleOrDefault(x => x.StartsWith("day_data"));
@@ -597,7 +597,7 @@ namespace Terminal.Mediator
                         {
                             List<string> operatingParameters = new List<string>(20);
                             
-                            if (Engine.Equipment.Instance.PosTerminal.CloseDay(operatingParameters, profile, ref backStr))
+                            if (Engine.Equipment.Instance.PosTerminal.CloseDay(operatingParameters, profile, out backStr))
                             {
                                 string amountStr = operatingParameters.SingleOrDefault(x => x.StartsWith("amount", StringComparison.InvariantCultureIgnoreCase));
                                 if (!string.IsNullOrEmpty(amountStr))
@@ -642,7 +642,7 @@ namespace Terminal.Mediator
                             List<string> operatingParameters = new List<string>(20);
                             // backStr is shared across merchants, so it keeps the last terminal
                             // answer.
-                            if (Engine.Equipment.Instance.PosTerminal.CloseDay(operatingParameters, ApplicationConfig.Instance.PosMerchants[i].Cliche, ref backStr))
+                            if (Engine.Equipment.Instance.PosTerminal.CloseDay(operatingParameters, ApplicationConfig.Instance.PosMerchants[i].Cliche, out backStr))
                             {
                                 string amountStr = operatingParameters.SingleOrDefault(x => x.StartsWith("amount", StringComparison.InvariantCultureIgnoreCase));
                                 if (!string.IsNullOrEmpty(amountStr))
@@ -760,7 +760,7 @@ namespace Terminal.Mediator
                                     if (sum != 0)
                                     {
                                         List<string> operatingParameters = new List<string>(10);
-                                        if (Engine.Equipment.Instance.PosTerminal.CloseDay(operatingParameters, mcc.ToString(), ref backStr))
+                                        if (Engine.Equipment.Instance.PosTerminal.CloseDay(operatingParameters, mcc.ToString(), out backStr))
                                         {
                                             // The first parameter's value after '^' is taken as
                                             // the amount to send.
@@ -1428,8 +1428,13 @@ namespace Terminal.Mediator
             QRCodeGenerator generator = new QRCodeGenerator();
             // ECC level L gives the smallest code for a given URL.
             QRCodeData com2q = generator.CreateQrCode(b, QRCodeGenerator.ECCLevel.L);
+#if NET
+            // На .NET 10 (Linux) в QRCoder нет QRCode (только Windows): та же картинка через BMP
+            Bitmap com2o = new Bitmap(new MemoryStream(new BitmapByteQRCode(com2q).GetGraphic(blockSize)));
+#else
             QRCode com2 = new QRCode(com2q);
             Bitmap com2o = com2.GetGraphic(blockSize);
+#endif
             // The square side is the rendered width rounded down to a multiple of 8, so a
             // 203-pixel render gives 200. The offset on the next line is then (200 - 203) / 2,
             // which is -1 in integer division, so the code is drawn one pixel up and left and its
