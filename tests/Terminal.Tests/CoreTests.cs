@@ -1,9 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using Terminal.Entities;
+using Terminal.Service.Settings;
 using Terminal.Service.Loging;
 using Xunit;
 
@@ -25,23 +24,24 @@ namespace Terminal.Tests
         }
 
         [Fact]
-        public void WrapperIpBodyRoundTripsThroughBinaryFormatter()
+        public void ApplicationConfigInitLoadsTheSeededSettingsAndAddresses()
         {
-            // The WrapperIP setting as ApplicationConfig.LoadIpWrapper reads it: Base64 of a BinaryFormatter dictionary.
-            var ip = new Dictionary<string, IP_address> { { "ConnectionPlan1", new IP_address { Domain = "http://127.0.0.1", Port = 8080 } } };
-            var wrapper = new WrapperIP();
-            using (var stream = new MemoryStream())
-            {
-                new BinaryFormatter().Serialize(stream, ip);
-                wrapper.Body = Convert.ToBase64String(stream.ToArray());
-            }
+            // The test runs in its output folder as a program runs in its own (Data is its sibling); TotalStorage
+            // builds the databases there from 012's schema and seed, taken from the folder of Terminal.Shared.dll.
+            string bin = AppContext.BaseDirectory, source = bin;
+            while (!Directory.Exists(Path.Combine(source, "012_TerminalProvidersStorage")))
+                source = Path.GetDirectoryName(source);
+            foreach (var dir in new[] { "schema", "seed" })
+                foreach (var file in Directory.GetFiles(Path.Combine(source, "012_TerminalProvidersStorage", dir)))
+                    File.Copy(file, Path.Combine(Directory.CreateDirectory(Path.Combine(bin, dir)).FullName, Path.GetFileName(file)), true);
+            // Init reads the kiosk's version from TerminalUI.exe in the work folder.
+            File.Copy(Path.Combine(bin, "TerminalUI.dll"), Path.Combine(Environment.CurrentDirectory, "TerminalUI.exe"), true);
 
-            using (var stream = new MemoryStream(Convert.FromBase64String(wrapper.Body)))
-            {
-                var loaded = (Dictionary<string, IP_address>)new BinaryFormatter().Deserialize(stream);
-                Assert.Equal("http://127.0.0.1", loaded["ConnectionPlan1"].Domain);
-                Assert.Equal(8080, loaded["ConnectionPlan1"].Port);
-            }
+            ApplicationConfig.Instance.Init();
+
+            Assert.Equal("point1", ApplicationConfig.Instance.Point.Login);
+            Assert.Equal(ServerInterface.Working, ApplicationConfig.Instance.NetworkSettings.UsedServer);
+            Assert.Equal("http://127.0.0.1:8090/", ApplicationConfig.Instance.IP["Billing1"].Domain);
         }
     }
 }
