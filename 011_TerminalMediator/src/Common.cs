@@ -931,7 +931,7 @@ namespace Terminal.Mediator
                 else
                 {
                     Logs.AMQ.Debug("платеж не в составе корзины");
-                    CommissionsLogic.Instance.SetActualCommissions(pay.Type, pay.Commissions, pay.AcquiringCommissions, justLoad: true, itemId: pay.ItemId);
+                    CommissionsLogic.Instance.SetActualCommissions(pay.Type, pay.Commissions, pay.AcquiringCommissions, true, pay.ItemId);
                     // The early status checks apply only to payments that already have an
                     // encashment. The same checks repeat after the terminal confirms a debit.
                     if (pay.PosEncashmentGuid != 0)
@@ -1010,7 +1010,7 @@ namespace Terminal.Mediator
                 try
                 {
                     bool status = Engine.Equipment.Instance.PosTerminal.GetOperationStatus(parametres, receipt,
-                        billType: 1);
+                        1);
                     return status;
                 }
                 catch (TimeoutException)

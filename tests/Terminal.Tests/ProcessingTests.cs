@@ -20,6 +20,12 @@ namespace Terminal.Tests
     /// <summary>
     /// Обмен с процессингом против stand-in сервера (stubs/ProcessingServer), запущенного в процессе теста
     /// </summary>
+    /// <summary>
+    /// Тесты меняют общий ApplicationConfig.Instance (адрес процессинга, точка): идут одни, после остальных
+    /// </summary>
+    [CollectionDefinition("Processing", DisableParallelization = true)]
+    public class ProcessingCollection { }
+
     [Collection("Processing")]
     public class ProcessingTests : IDisposable
     {

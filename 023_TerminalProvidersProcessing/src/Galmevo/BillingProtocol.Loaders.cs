@@ -154,6 +154,11 @@ namespace Terminal.Providers.Processing.Galmevo
 			return Load<AdditionalDictionaryWhole>(new LoadAdditionalDictionaryRequest(id, hash, parentKey), PaymentStatus.ExistingDataIsActual);
 		}
 
+		public LanguagePackage[] LoadLocalizations()
+		{
+			return Load<LocalizationsResponce>(new LoadLocalizationsRequest(null)).Localizations;
+		}
+
 		public Item LoadItem(long id)
 		{
 			return Load<ItemPackage>(new LoadItemRequest(id)).Item;
