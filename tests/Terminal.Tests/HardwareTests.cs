@@ -3,6 +3,8 @@ using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Stubs.Devices;
+using Terminal.Providers.Hardware.BillValidator;
+using Terminal.Providers.Hardware.BillValidator.VirtualValidator;
 using Terminal.Providers.Hardware.BillValidator.CCNet;
 using Terminal.Engine;
 using MoneyType = Terminal.Entities.MoneyType;
@@ -46,6 +48,55 @@ namespace Terminal.Tests
             thread.Join();
             if (error != null)
                 throw new Exception(error.Message, error);
+        }
+
+        [Fact]
+        public void VirtualValidatorIsFoundStartedAndCreditsANote()
+        {
+            var validator = (VirtualValidator)BillValidator.Find(new[] { "/dev/ttyS0" }, typeof(VirtualValidator));
+            var credited = new BlockingCollection<int>();
+            Assert.False(validator.InsertBill(20));
+            Assert.True(validator.StartReceiveBills(m => credited.Add(((BillAccept)m).FaceValue), (b, r) => b.FaceValue <= 100, null));
+            Assert.True(validator.InsertBill(20));
+            Assert.False(validator.InsertBill(200));
+            Assert.Equal(20, credited.Take());
+            Assert.Equal(0, credited.Count);
+        }
+
+        [Fact]
+        public void CcNetValidatorStacksANote()
+        {
+            using var device = new CcNetValidator();
+            var stacked = new BlockingCollection<BillReceivingMessage>();
+            OnTtyS0(device, () =>
+            {
+                using var validator = new CCNet();
+                Assert.Equal(Terminal.Entities.EventType.V_201, validator.Init("/dev/ttyS0", new[] { 1, 2, 5, 10, 20, 50, 100, 200, 500 }, false));
+                Assert.True(validator.StartReceiveBills(m => stacked.Add(m), (b, r) => b.FaceValue > 0, null));
+                device.InsertNote(5);
+                Assert.True(stacked.TryTake(out var message, 10000));
+                Assert.Equal(BillReceivingMessageType.BillStacked, message.MessageType);
+                Assert.Equal(50, ((BillAccept)message).FaceValue);
+                Assert.Equal(new byte[] { 5 }, device.Cassette);
+                validator.StopReceiveBills();
+            });
+        }
+
+        [Fact]
+        public void CassetteStatusIsReportedOnlyWhenItChanges()
+        {
+            var validator = new CCNet();
+            var changes = new BlockingCollection<(CasseteStatus, CasseteStatus)>();
+            validator.CasseteStatusChangedEvent += (current, previous) => changes.Add((current, previous));
+            validator.Status.ChangeCassetteStatus(CasseteStatus.OutOfPosition);
+            validator.Status.ChangeCassetteStatus(CasseteStatus.Full);
+            validator.Status.ChangeCassetteStatus(CasseteStatus.Full);
+            validator.Status.ChangeCassetteStatus(CasseteStatus.InPosition);
+            Assert.Equal(CasseteStatus.InPosition, validator.GetCassetteStatus());
+            var seen = new[] { changes.Take(), changes.Take(), changes.Take() };
+            Assert.Contains((CasseteStatus.Full, CasseteStatus.OutOfPosition), seen);
+            Assert.Contains((CasseteStatus.InPosition, CasseteStatus.Full), seen);
+            Assert.False(changes.TryTake(out _, 500));
         }
 
         [Fact]
