@@ -148,7 +148,7 @@ namespace Terminal.Payment.UI
             ClientMQ.Instance.Send(EventCreator.DeviceAPI, EventType.PrinterStatusUnknown, "при друкуванні");
             break;
           default:
-            ClientMQ.Instance.Send(EventCreator.DeviceAPI, pStatus, null);
+            ClientMQ.Instance.Send(EventCreator.DeviceAPI, (EventType)pStatus, null);
             break;
         }
 

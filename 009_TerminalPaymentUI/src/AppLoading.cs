@@ -1002,7 +1002,7 @@ namespace Terminal.Payment.UI
                         {
                             Equipment.Instance.Printer = _printer;
                             PrintChequeCommand.Print = Commons.PrintByCommand;
-                            ClientMQ.Instance.Send(EventCreator.Printer, result);
+                            ClientMQ.Instance.Send(EventCreator.Printer, (EventType)result);
                             Loading_Proccess("Ініціювали принтер");
                             return;
                         }

@@ -1851,7 +1851,7 @@ namespace Terminal.Payment.UI
 					p.UpdateSettings(printerSettings.PrintSettings);
 					Equipment.Instance.Printer = p;
 					PrintChequeCommand.Print = PrintByCommand;
-					ClientMQ.Instance.Send(EventCreator.Printer, code2, null);
+					ClientMQ.Instance.Send(EventCreator.Printer, (EventType)code2, null);
 					initialized = true;
 				}
 				else
@@ -1885,7 +1885,7 @@ namespace Terminal.Payment.UI
 			}
 			else
 			{
-				ClientMQ.Instance.Send(EventCreator.Printer, status, message);
+				ClientMQ.Instance.Send(EventCreator.Printer, (EventType)status, message);
 			}
 
 			if(status != PrinterStatus.SpecialState && !printerIsReady)

@@ -857,7 +857,7 @@ namespace Terminal.Payment.UI
 	        int currProgress = _nextProgress;
 
 	        // Надо ли принять деньги, решает только PaymentLogic
-	        decimal[] dec = PaymentLogicBasket.AddMoneyCash(nominal, moneyType, ref _nextProgress);
+	        decimal[] dec = PaymentLogicBasket.AddMoneyCash(nominal, moneyType, out _nextProgress);
 
             // Вначале шлем сообщение о факте пополнения суммы
 	        EventType evtp = EventType.Qr275;

@@ -1085,7 +1085,7 @@ namespace Terminal.Payment.UI
                                     ClientMQ.Instance.Send(EventCreator.Printer, EventType.Printer_NoSerial, "при друкуванні");
                                     break;
                                 default:
-                                    ClientMQ.Instance.Send(EventCreator.Printer, status, "помилка при друкуванні чека");
+                                    ClientMQ.Instance.Send(EventCreator.Printer, (EventType)status, "помилка при друкуванні чека");
                                     break;
                             }
 
@@ -1183,8 +1183,8 @@ namespace Terminal.Payment.UI
         /// </summary>
         private void StartAdditionalPanel(Control control)
         {
-            GlobalInputWithDisplay.ActivateFullKeyboard(SendToMail, PersonalPaymentLogic.Email, description: "~ел. пошта",
-                inputType: InputType.Email, inputLang: InputLang.Eng, maxSymbols: 255);
+            GlobalInputWithDisplay.ActivateFullKeyboard(SendToMail, PersonalPaymentLogic.Email, null, "~ел. пошта",
+                InputType.Email, TypingStyles.None, InputLang.Eng, maxLength: 255);
         }
         /// <summary>
         /// Бинд на нижнюю панель с полной клавиатурой.
