@@ -3078,7 +3078,7 @@ namespace Terminal.Payment.UI
             }
             else if(((Control) panel).Tag is PaymentsBundle)
             {
-                IPayment temp = (((Control) panel).Tag as PaymentsBundle).ConvertToPayment(PaymentLogicBasket.GetBasket());
+                var temp = (((Control) panel).Tag as PaymentsBundle).ConvertToPayment(PaymentLogicBasket.GetBasket());
                 PaymentProvider.CurrentPayment.Cheque = temp.Cheque;
 
                 CommissionsLogic.Instance.SetActualCommissions(PaymentLogic.GetPaymentType(), 
