@@ -7,7 +7,12 @@ using Xunit;
 
 namespace Terminal.Tests
 {
+    // Run alone: these tests set the shared commission rules (the jobs also the shared address dictionary).
+    [CollectionDefinition(nameof(LogicTests), DisableParallelization = true)]
+    public class LogicAlone { }
+
     // 004/008: rules the payment and life-cycle logic rest on.
+    [Collection(nameof(LogicTests))]
     public class LogicTests
     {
         const ushort Item = 7;
@@ -15,7 +20,7 @@ namespace Terminal.Tests
 
         public LogicTests()
         {
-            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            ScratchWorkFolder.Init();
             // Two ranges of one item: 2 flat below 100, 1% (at least 3) from 100 up.
             CommissionsLogic.Instance.Init(new[]
             {
@@ -64,22 +69,20 @@ namespace Terminal.Tests
         [Fact]
         public void StrongEncashmentListsTheWaitingPaymentsWithThoseOfWaitingBaskets()
         {
-            // Payments.sqlite is built by TotalStorage beside the test's work folder from 012's schema.
             ulong group = (ulong)DateTime.Now.Ticks;
-            void Store(string cheque, PaymentStatus status, ulong groupId) => TotalStorage.Instance.PaymentsData.Store(
-                new Entities.Payment { Cheque = cheque + group, Status = status, GroupId = groupId, ItemId = Item, Created = DateTime.Now });
-            Store("single", PaymentStatus.Wait, 0);
-            Store("done", PaymentStatus.Success, 0);
-            Store("inBasket1", PaymentStatus.Wait, group);
-            Store("inBasket2", PaymentStatus.Wait, group);
-            TotalStorage.Instance.PaymentsGroupData.Store(new PaymentsInBasket(0)
-            { PackageId = group, Status = PaymentStatus.Wait, CreatedDT = DateTime.Now, Time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") });
+            var stored = new[] { PaymentStatus.Wait, PaymentStatus.Success, PaymentStatus.Wait, PaymentStatus.Wait }.Select((status, i) =>
+                new Entities.Payment { Cheque = (group * 10 + (ulong)i).ToString(), Status = status, GroupId = i < 2 ? 0 : group, ItemId = Item, Created = DateTime.Now }).ToArray();
+            var basket = new PaymentsInBasket(0) { PackageId = group, Status = PaymentStatus.Wait, CreatedDT = DateTime.Now, Time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") };
+            foreach (var p in stored) TotalStorage.Instance.PaymentsData.Store(p);
+            TotalStorage.Instance.PaymentsGroupData.Store(basket);
 
             var cheques = new CheckStrongIncass().GetWaitingPayments().Select(p => p.Cheque).ToList();
-            Assert.Contains("single" + group, cheques);
-            Assert.Contains("inBasket1" + group, cheques);
-            Assert.Contains("inBasket2" + group, cheques);
-            Assert.DoesNotContain("done" + group, cheques);
+            Assert.Equal(new[] { true, false, true, true }, stored.Select(p => cheques.Contains(p.Cheque)));
+
+            // Closed again, so no queue of deposited payments takes them up later.
+            foreach (var p in stored) { p.Status = PaymentStatus.Success; TotalStorage.Instance.PaymentsData.Store(p); }
+            basket.Status = PaymentStatus.Success;
+            TotalStorage.Instance.PaymentsGroupData.Store(basket, group);
         }
     }
 }

@@ -1,0 +1,121 @@
+#if LOGIC_JOBS // 004/008 jobs: compiled once PaymentLogic and the queues are in the build (enum members named in the logic report); then drop this line and the last
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Terminal.Entities;
+using Terminal.Logic.LifeCycle;
+using Terminal.Logic.Payments;
+using Terminal.Providers.Processing;
+using Terminal.Providers.Processing.Galmevo;
+using Terminal.Providers.Storage;
+using Terminal.Service.Settings;
+using Xunit;
+
+namespace Terminal.Tests
+{
+    // 004/008 jobs as the kiosk runs them, against the stand-in processing server on a free port.
+    [Collection(nameof(LogicTests))]
+    public class LogicJobTests : IDisposable
+    {
+        readonly ProcessingServer.Server _server;
+
+        public LogicJobTests()
+        {
+            ScratchWorkFolder.Init();
+            string bin = AppContext.BaseDirectory;
+            // The server's data with the point's balance below its minimum, so the dealer-balance check blocks payments.
+            string data = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "logic-jobs")).FullName, "data.json");
+            File.WriteAllText(data, File.ReadAllText(Path.Combine(bin, "data.json")).Replace("\"Balance\": 10000", "\"Balance\": -1"));
+            _server = ProcessingServer.Server.Start(new Random().Next(30000, 40000), data);
+            ApplicationConfig.Instance.Init();
+            PointAt(_server.Port);
+            // The dictionary as the kiosk's loader takes it from the server.
+            ApplicationConfig.Instance.Dictionaries.Dictionary = new BillingProtocol().LoadDictionary();
+        }
+
+        public void Dispose()
+        {
+            ApplicationConfig.Instance.Init();
+            _server.Dispose();
+        }
+
+        void PointAt(int port)
+        {
+            foreach (var a in _server.Addresses())
+                ApplicationConfig.Instance.IP[a.Key] = new IP_address { Domain = a.Value.Domain.Replace(":" + _server.Port, ":" + port), Port = port };
+        }
+
+        // The kiosk's steps for one payment: check the account, take the commission rules it brought, insert a note.
+        static PaymentLogic Checked(decimal note)
+        {
+            var logic = new PaymentLogic();
+            var answer = logic.CheckDetails(new Entities.Payment { ItemId = 1, Created = DateTime.Now, AdditionalIdents = { "0501234567" } });
+            Assert.Equal(CheckIdentAgregateAnswerType.RegissterSuccess, answer.Answer);
+            var payment = logic.GetCurrentPayment();
+            CommissionsLogic.Instance.SetActualCommissions(PaymentLogic.GetPaymentType(), payment.Commissions, null, false, payment.ItemId);
+            logic.AddMoneyCash(note, MoneyType.Cash);
+            return logic;
+        }
+
+        bool ServerGot(string kind, string field, string value) => _server.Records.Any(r => (string)r["Kind"] == kind && r["Body"][field]?.ToString() == value);
+        bool ServerPaid(string cheque) => ServerGot("Pay", "ChequeId", cheque);
+        static void WaitFor(Func<bool> done) { for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(200); }
+
+        [Fact]
+        public void CheckedPaymentGetsItsCommissionAndIsPaid()
+        {
+            var logic = Checked(100);
+            var payment = logic.GetCurrentPayment();
+            // The server's rule for item 1: 1.5%, at least 1.
+            Assert.Equal((1.5m, 98.5m), (payment.CommissionAmount, payment.AmountToCredited));
+
+            logic.Pay();
+            Assert.True(ServerPaid(payment.Cheque));
+            Assert.Equal(PaymentStatus.ActionOk, TotalStorage.Instance.PaymentsData.LoadByCheque(payment.Cheque).Status);
+        }
+
+        [Fact]
+        public void PaymentTheServerCannotTakeIsDepositedAndSentLater()
+        {
+            var logic = Checked(50);
+            var cheque = logic.GetCurrentPayment().Cheque;
+            PointAt(1); // nothing listens there
+            logic.Pay();
+            PointAt(_server.Port);
+            Assert.Equal(PaymentStatus.GalmeVoStarted, TotalStorage.Instance.PaymentsData.LoadByCheque(cheque).Status);
+
+            ExecuteDepositedPayments.Instance.Enqueue(logic.GetCurrentPayment());
+            WaitFor(() => ServerPaid(cheque));
+            Assert.True(ServerPaid(cheque));
+        }
+
+        [Fact]
+        public void EncashmentIsSentAndOnFailureDepositedAndSentLater()
+        {
+            var logic = new PaymentLogic();
+            var sent = logic.CurrentMoneyEncashment;
+            Assert.Equal(PaymentStatus.ActionOk, logic.SendMoneyIncassation(new User { CashierId = 7 }));
+            Assert.True(ServerGot("Encashment", "EncashmentGuid", sent.Uid.ToString()));
+
+            var failed = logic.CurrentMoneyEncashment;
+            PointAt(1);
+            Assert.NotEqual(PaymentStatus.ActionOk, logic.SendMoneyIncassation(new User { CashierId = 7 }));
+            PointAt(_server.Port);
+            // As the administrator screen does with an encashment the server did not take.
+            ExecuteDepositionIncassation.Instance.Enqueue(failed);
+            WaitFor(() => ServerGot("Encashment", "EncashmentGuid", failed.Uid.ToString()));
+            Assert.True(ServerGot("Encashment", "EncashmentGuid", failed.Uid.ToString()));
+        }
+
+        [Fact]
+        public void DealerBalanceBelowItsMinimumBlocksPayments()
+        {
+            bool blocked = false;
+            VerifyBalance.BlockPayments += () => blocked = true;
+            VerifyBalance.BeginVerify();
+            Assert.True(blocked);
+        }
+    }
+}
+#endif
