@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Keys = System.Windows.Forms.Keys;
 
 using Terminal.Config.UserControls;
 using Terminal.Engine;
@@ -661,7 +662,7 @@ namespace Terminal.Config
                     if (values == null || values.Length == 0)
                     {
                         string usbPort = null, sportPort = null;
-                        Providers.Hardware.Modem.Modem.FindQualcomModem(ref usbPort, ref sportPort);
+                        Providers.Hardware.Modem.Modem.FindQualcomModem(out usbPort, out sportPort);
 
                         if (!String.IsNullOrEmpty(usbPort))
                         {

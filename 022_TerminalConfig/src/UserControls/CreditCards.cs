@@ -124,7 +124,7 @@ namespace Terminal.Config.UserControls
             try
             {
                 string result = string.Empty;
-                bool success = await System.Threading.Tasks.Task.Run(() => Acs122u.Instance.Init(ref result));
+                bool success = await System.Threading.Tasks.Task.Run(() => Acs122u.Instance.Init(out result));
 
                 if (success)
                 {

@@ -90,7 +90,7 @@ namespace Terminal.Config.UserControls
                         byte lost = 0;
                         // One address per pass. After a failure the next pass tries the next
                         // address, so with three addresses the third failure returns to the first.
-                        bool result = Helper.PingNative(ipAdresses[_indexIP % ipAdresses.Length], 5, ref time, ref lost);
+                        bool result = Helper.PingNative(ipAdresses[_indexIP % ipAdresses.Length], 5, out time, out lost);
                         if (!result)
                         {
                             Invoke(invoker, 2, "Состояние интер.: ВЫКЛ.", "");
@@ -1086,7 +1086,7 @@ namespace Terminal.Config.UserControls
                 // shown and is not looked up again.
                 if (!(labelProcess.Text.Split('.').Length == 4))
                 {
-                    string address = SupportConnection.GetActiveInternetInterface()[0];
+                    string address = SupportConnection.GetActiveInternetInterface().IP;
                     if (address != null)
                     {
                         if (address.Split('.').Length == 4)
