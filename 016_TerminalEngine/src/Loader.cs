@@ -225,7 +225,7 @@ namespace Terminal.Engine
 
                             if (dictionary.Services.Count() > 0)
                             {
-                                Service[] services = dictionary.Services.ToArray();
+                                Entities.Service[] services = dictionary.Services.ToArray();
                                 for (int s = 0;s < services.Length;s++)
                                 {
                                     if (string.IsNullOrEmpty(services[s].Name("UA")))
@@ -387,7 +387,7 @@ namespace Terminal.Engine
             {
                 try
                 {
-                    data = _paymentProtocolJson.LoadItemsTagForSearch(ref info, ref hash);
+                    data = _paymentProtocolJson.LoadItemsTagForSearch(out info, out hash);
                 }
                 catch (Exception exception)
                 {
@@ -530,7 +530,7 @@ namespace Terminal.Engine
             {
                 // Only an ObjectNotFoundException is turned into the ua/ru/eng reason texts. Other
                 // exceptions propagate to the caller.
-                commission = _paymentProtocolJson.LoadCommission(commissionType, ref info, ref hash).ToArray();
+                commission = _paymentProtocolJson.LoadCommission(commissionType, out info, out hash).ToArray();
             }
             catch (ObjectNotFoundException exp)
             {
@@ -944,7 +944,7 @@ namespace Terminal.Engine
             {
                 try
                 {
-                    pp = _paymentProtocolJson.LoadPaymentPurpose(ref info, ref hash);
+                    pp = _paymentProtocolJson.LoadPaymentPurpose(out info, out hash);
                     if (info == PaymentStatus.NoChanges)
                     {
                         break;
@@ -1254,7 +1254,7 @@ namespace Terminal.Engine
         {
             // It waits 30 s before checking the slides on disk.
             Thread.Sleep(30000);
-            DownloadSlides.Run();
+            DownloadSlides.Run(0); // не по команде сервера
         }
 
         public void DeleteDictionary()
@@ -1361,7 +1361,7 @@ namespace Terminal.Engine
                 {
                     // If GetTime finds no time for today, no timer is created here, and the
                     // fallback below takes over.
-                    if (ApplicationConfig.Instance.Point.ShutSchedule.GetTime(DateTime.Now.DayOfWeek, ref timeCustomCustomSchedule))
+                    if (ApplicationConfig.Instance.Point.ShutSchedule.GetTime(DateTime.Now.DayOfWeek, out timeCustomCustomSchedule))
                     {
                         if (timeCustomCustomSchedule < DateTime.Now.TimeOfDay)
                         {

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Terminal.Providers.Hardware.PosTerminal;
 using Terminal.Providers.Hardware.PosTerminal.VirtualPos;
 using Terminal.Providers.Hardware.Printer;
+using Terminal.Providers.Hardware.Printer.StandardPrinter;
 using Terminal.Entities;
 using Xunit;
 
@@ -29,6 +30,35 @@ namespace Terminal.Tests
             Assert.Contains("receipt^" + receipt, result);
             Assert.False(File.Exists("virtualPay"));
         }
+
+        // Needs a running cupsd with "FileDevice Yes" (see README): the test adds a queue whose device is a file
+        [Fact]
+        public void ChequeIsPrintedThroughStandardPrinterToCups()
+        {
+            ScratchWorkFolder.Init(); // PrintReceipt counts the cheque in TotalStorage
+            var dir = Directory.CreateTempSubdirectory("kiosk-print").FullName;
+            File.WriteAllText(Path.Combine(dir, "kiosk.ppd"), string.Join("\n", "*PPD-Adobe: \"4.3\"", "*FormatVersion: \"4.3\"",
+                "*FileVersion: \"1.0\"", "*LanguageVersion: English", "*LanguageEncoding: ISOLatin1", "*PCFileName: \"KIOSK.PPD\"",
+                "*Manufacturer: \"Kiosk\"", "*Product: \"(Kiosk)\"", "*ModelName: \"Kiosk\"", "*ShortNickName: \"Kiosk\"",
+                "*NickName: \"Kiosk\"", "*cupsFilter: \"text/plain 0 gziptoany\"", ""));
+            Run("lpadmin", $"-p kiosk -E -v file://{dir}/receipt.txt -P {dir}/kiosk.ppd");
+            Run("lpadmin", "-d kiosk");
+            try
+            {
+                var printer = new StandardPrinter();
+                Assert.Equal(PrinterStatus.Success, printer.Init("kiosk", FontSize.Small, 0));
+                var text = "Оплата мобільного зв'язку\nРахунок: 0671234567\nСума: 50.00 грн\nКвитанція № 17";
+
+                Assert.Equal(PrinterStatus.Success, printer.PrintReceipt(new Cheque { Text = text }));
+                Assert.Contains("Сума: 50.00 грн", File.ReadAllText(Path.Combine(dir, "receipt.txt")));
+            }
+            finally
+            {
+                Run("lpadmin", "-x kiosk");
+            }
+        }
+
+        static void Run(string file, string args) => System.Diagnostics.Process.Start(file, args).WaitForExit();
 
         // The drivers' command tables are internal: reach them by name
         static byte[] Command(string driver, string name, params object[] args) =>
