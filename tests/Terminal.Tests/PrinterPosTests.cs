@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading;
 using System.IO;
 using System.Threading.Tasks;
 using Terminal.Providers.Hardware.PosTerminal;
@@ -104,6 +105,46 @@ namespace Terminal.Tests
                 Acs122u.Instance.Dispose();
                 PCSC.VirtualReader.CardUid = null;
             }
+        }
+    }
+}
+
+namespace Terminal.Tests
+{
+    using System;
+    using System.Linq;
+    using Terminal.Entities;
+    using Terminal.Provider.Hardware.Monitoring;
+    using Terminal.Providers.Processing.Galmevo;
+    using Terminal.Providers.Storage;
+    using Terminal.Service.Settings;
+
+    [Collection("Processing")]
+    public class HardwareListTests
+    {
+        [Fact]
+        public void HardwareListIsCollectedStoredAndSentToProcessing()
+        {
+            ScratchWorkFolder.Init();
+            var dir = Directory.CreateTempSubdirectory("processing").FullName;
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), Path.Combine(dir, "data.json"));
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            using var server = ProcessingServer.Server.Start(port, Path.Combine(dir, "data.json"));
+            ApplicationConfig.Instance.IP = new Dictionary<string, IP_address> { { BillingProtocol.BillingKey, new IP_address { Domain = $"http://127.0.0.1:{port}/" } } };
+            ApplicationConfig.Instance.Point = new Point { Login = "point1", Password = "point1pass" };
+            Terminal.Providers.AppConfig.Login = "point1";
+            Terminal.Providers.AppConfig.Password = "point1pass";
+
+            Assert.NotNull(GettingHardwareInfo.Instance); // the survey starts 10 s after the first use
+            for (int i = 0; i < 60 && server.Records.Count(r => (string)r["Kind"] == "PointHardware") < 2; i++)
+                Thread.Sleep(500);
+
+            Assert.Equal(2, server.Records.Count(r => (string)r["Kind"] == "PointHardware"));
+            Assert.NotEmpty(TotalStorage.Instance.HardwareInfo.Load(HardwareType.Disk));
+            Assert.NotEmpty(TotalStorage.Instance.HardwareInfo.Load(HardwareType.Motherboard));
         }
     }
 }
