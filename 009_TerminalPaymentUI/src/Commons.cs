@@ -1851,7 +1851,7 @@ namespace Terminal.Payment.UI
 					p.UpdateSettings(printerSettings.PrintSettings);
 					Equipment.Instance.Printer = p;
 					PrintChequeCommand.Print = PrintByCommand;
-					ClientMQ.Instance.Send(EventCreator.Printer, code2, null);
+					ClientMQ.Instance.Send(EventCreator.Printer, (EventType)code2, null);
 					initialized = true;
 				}
 				else
@@ -1885,7 +1885,7 @@ namespace Terminal.Payment.UI
 			}
 			else
 			{
-				ClientMQ.Instance.Send(EventCreator.Printer, status, message);
+				ClientMQ.Instance.Send(EventCreator.Printer, (EventType)status, message);
 			}
 
 			if(status != PrinterStatus.SpecialState && !printerIsReady)
@@ -2339,7 +2339,7 @@ namespace Terminal.Payment.UI
                         if (!list.ContainsKey(dictionaryIds[i].ToString())) list.Add(dictionaryIds[i].ToString(), dictionaryTables[i]);
                     }
                     if (list.Count > 0)
-                        ClientMQ.AddAnyCommand(CommandType.GetDictionary, list);
+                        ClientMQ.AddAnyCommand(CommandType.LoadAdditionalDictionary, list);
                 }
                 catch (Exception e)
                 {
