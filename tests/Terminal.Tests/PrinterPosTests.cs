@@ -6,7 +6,9 @@ using Terminal.Providers.Hardware.PosTerminal;
 using Terminal.Providers.Hardware.PosTerminal.VirtualPos;
 using Terminal.Providers.Hardware.Printer;
 using Terminal.Providers.Hardware.Printer.StandardPrinter;
+using Terminal.Engine;
 using Terminal.Entities;
+using Terminal.Service.Settings;
 using Xunit;
 
 namespace Terminal.Tests
@@ -18,8 +20,11 @@ namespace Terminal.Tests
         [Fact]
         public void CardPaymentThroughVirtualPosIsApprovedWhenTheCardIsPresented()
         {
-            IPos pos = new VirtualPos();
-            Assert.True(pos.Init(out _, "profile", 60000, Path.GetTempPath()));
+            ScratchWorkFolder.Init();
+            ApplicationConfig.Instance.PosSettings = new PosSettings { UsePosTerminal = true, Protocol = "VirtualPos" };
+            Assert.True(Equipment.Instance.InitPosTeminal(out _, "cliche"));
+            IPos pos = Equipment.Instance.PosTerminal;
+            Assert.IsType<VirtualPos>(pos);
             string receipt = null;
             pos.OnTransReceiptGotten += r => receipt = r;
             // the "card" is presented a second after the payment starts
@@ -60,6 +65,27 @@ namespace Terminal.Tests
         }
 
         static void Run(string file, string args) => System.Diagnostics.Process.Start(file, args).WaitForExit();
+
+        // The configurator asks Equipment for the stored settings as TypeLoading.Printer and reads the answer under that name
+        [Fact]
+        public void StoredPrinterSettingsComeBackUnderTheNameTheConfiguratorAsksWith()
+        {
+            ScratchWorkFolder.Init();
+            var got = new TaskCompletionSource<(TypeLoading, object)>();
+            ThreadCallBack handler = (type, values) => got.TrySetResult((type, values?[0]));
+            Equipment.Instance.HandlerMessage += handler;
+            try
+            {
+                Equipment.Instance.GetSettings(TypeLoading.Printer);
+                Assert.True(got.Task.Wait(10000));
+                Assert.Equal(TypeLoading.Printer, got.Task.Result.Item1);
+                Assert.Equal("StandardPrinter", Assert.IsType<PrinterSettings>(got.Task.Result.Item2).Name);
+            }
+            finally
+            {
+                Equipment.Instance.HandlerMessage -= handler;
+            }
+        }
 
         // The drivers' command tables are internal: reach them by name
         static byte[] Command(string driver, string name, params object[] args) =>
