@@ -1,4 +1,3 @@
-#if LOGIC_JOBS // 004/008 jobs: compiled once PaymentLogic and the queues are in the build (enum members named in the logic report); then drop this line and the last
 using System;
 using System.IO;
 using System.Linq;
@@ -118,4 +117,3 @@ namespace Terminal.Tests
         }
     }
 }
-#endif
