@@ -115,5 +115,25 @@ namespace Terminal.Tests
             VerifyBalance.BeginVerify();
             Assert.True(blocked);
         }
+
+        [Fact]
+        public void BasketOfTwoCheckedPaymentsIsPaidWithTheMoneyDistributed()
+        {
+            PaymentLogicBasket.OpenBasket();
+            PaymentLogicBasket.GetBasket().Payments = new[] { 30m, 20m }.Select(sum =>
+            {
+                Assert.Equal(CheckIdentAgregateAnswerType.RegissterSuccess, PaymentLogicBasket.Check(
+                    new Entities.Payment { ItemId = 1, Created = DateTime.Now, AdditionalIdents = { "0501234567" } }, null).Answer);
+                var payment = PaymentLogicBasket.LastPayment;
+                payment.DesiredAmount = sum;
+                return (IPayment)payment;
+            }).ToArray();
+            PaymentLogicBasket.AddMoneyCash(100, MoneyType.Cash, out _);
+
+            Assert.Equal(PaymentAgregateAnswerType.Success, PaymentLogicBasket.Pay().Answer);
+            // The first payment gets its 30 and the fee (at least 1); the last one takes the rest of the 100.
+            var paid = _server.Records.Where(r => (string)r["Kind"] == "Pay").TakeLast(2).Select(r => ((decimal)r["Body"]["PayAmount"], (decimal)r["Body"]["CommissionAmount"]));
+            Assert.Equal(new[] { (30m, 1m), (67.96m, 1.04m) }, paid);
+        }
     }
 }
