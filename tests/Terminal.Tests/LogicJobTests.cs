@@ -135,5 +135,31 @@ namespace Terminal.Tests
             var paid = _server.Records.Where(r => (string)r["Kind"] == "Pay").TakeLast(2).Select(r => ((decimal)r["Body"]["PayAmount"], (decimal)r["Body"]["CommissionAmount"]));
             Assert.Equal(new[] { (30m, 1m), (67.96m, 1.04m) }, paid);
         }
+
+        [Fact]
+        public void FailingBillTaskIsDroppedOnItsTenthTryAndADepositIsKept()
+        {
+            var tasks = TotalStorage.Instance.TaskData;
+            var queue = ExecuteDepositionTask.Instance; // its start-up load of stored tasks is done before these are stored
+            Thread.Sleep(500);
+            int Count(TaskType type) => tasks.CountByType(type);
+            int bills = Count(TaskType.CheckBill), deposits = Count(TaskType.DepositToProvider);
+            DepositionTask Queued(TaskType type)
+            {
+                // StorageTaskTarget.Send fails for any text but "queued"; the task has failed nine times before.
+                var task = DepositionTask.CreateObject<StorageTaskTarget>(new StorageTaskTarget(), "Send", new object[] { "fails " + type }, type);
+                queue.Enqueue(task);
+                for (int i = 0; i < 9; i++) tasks.UpdateTries(task.Id); // within the queue's 2 s pause before a try
+                return task;
+            }
+            Queued(TaskType.CheckBill);
+            var deposit = Queued(TaskType.DepositToProvider);
+            WaitFor(() => Count(TaskType.CheckBill) == bills);
+            Assert.Equal((bills, deposits + 1), (Count(TaskType.CheckBill), Count(TaskType.DepositToProvider)));
+
+            deposit._params[0] = "queued"; // the next try succeeds and the task leaves the queue
+            WaitFor(() => Count(TaskType.DepositToProvider) == deposits);
+            Assert.Equal(deposits, Count(TaskType.DepositToProvider));
+        }
     }
 }
