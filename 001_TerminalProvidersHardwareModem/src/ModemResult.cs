@@ -44,6 +44,11 @@ namespace Terminal.Providers.Hardware.Modem
         /// <summary>
         /// Нет сигнала
         /// </summary>
-        NoSignal
+        NoSignal,
+
+        /// <summary>
+        /// Модем без слота для сим-карты
+        /// </summary>
+        ModemWithoutSim
     }
 }
