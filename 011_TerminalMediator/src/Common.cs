@@ -1304,7 +1304,7 @@ namespace Terminal.Mediator
             Item file = ApplicationConfig.Instance.Dictionaries.GetItem(itemId);
             if (file == null)
             {
-                Providers.Network.NetworkCommons.SendBug(new NullReferenceException("Item " + itemId + " відсутній на терміналі"));
+                Providers.Network.NetworkCommons.SendBug(new NullReferenceException("Item " + itemId + " відсутній на терміналі"), true);
                 return details;
             }
             // Masking applies only when some field mask has '?'. Otherwise the method returns

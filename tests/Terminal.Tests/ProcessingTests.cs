@@ -5,7 +5,9 @@ using System.Linq;
 using System.ServiceModel;
 using System.Text.Json.Nodes;
 using GameWcfService;
+using System.Threading;
 using Terminal.Entities;
+using Terminal.Mediator;
 using Terminal.Providers.Processing;
 using Terminal.Providers.Processing.Galmevo;
 using Terminal.Providers.Storage;
@@ -155,23 +157,19 @@ namespace Terminal.Tests
         [Fact]
         public void GameResultPostedToWcfHostReachesProcessing()
         {
-            // GameController's host and handler (GameController itself waits for 008 DepositedSending)
-            string address = $"http://127.0.0.1:{FreePort()}";
-            var host = new ServiceHost(typeof(WcfService), new Uri[0]);
-            host.AddServiceEndpoint(typeof(IWcfService), new BasicHttpBinding(), new Uri(address));
-            Func<int, int, int, GameCurrency[], GameResultResponce> handler = (s, score, t, c) => new BillingProtocol().SendGameResult(new uint[] { 5 }, s, score, t, c);
-            WcfService.OnStatisticGotten += handler;
-            host.Open();
-            try
+            for (int attempt = 0; ; attempt++)
             {
-                var client = new ChannelFactory<IWcfService>(new BasicHttpBinding(), new EndpointAddress(address)).CreateChannel();
-                GameResultResponce result = client.SendStatistic(1, 42, 30, new GameCurrency[0]);
-
-                Assert.Equal(PaymentStatus.Done, (PaymentStatus)result.Result);
-                Assert.Equal(42, (int)Recorded("Game")["Score"]);
-                Assert.Equal(1u, result.PlaceRatingSistema);
+                // 127.0.0.1:10135 is the game's fixed address: a test run of another worktree may hold it a moment
+                try { GameController.Instance.StartWcfHost(); break; }
+                catch (System.Net.HttpListenerException) when (attempt < 20) { Thread.Sleep(500); }
             }
-            finally { host.Close(); WcfService.OnStatisticGotten -= handler; }
+            var client = new ChannelFactory<IWcfService>(new BasicHttpBinding(), new EndpointAddress("http://127.0.0.1:10135")).CreateChannel();
+
+            GameResultResponce result = client.SendStatistic(1, 42, 30, new GameCurrency[0]);
+
+            Assert.Equal(PaymentStatus.Done, (PaymentStatus)result.Result);
+            Assert.Equal(42, (int)Recorded("Game")["Score"]);
+            Assert.Equal(1u, result.PlaceRatingSistema);
         }
     }
 }
