@@ -1,10 +1,14 @@
 using System.Collections.Generic;
+using System.Threading;
 using System.IO;
 using System.Threading.Tasks;
 using Terminal.Providers.Hardware.PosTerminal;
 using Terminal.Providers.Hardware.PosTerminal.VirtualPos;
 using Terminal.Providers.Hardware.Printer;
+using Terminal.Providers.Hardware.Printer.StandardPrinter;
+using Terminal.Engine;
 using Terminal.Entities;
+using Terminal.Service.Settings;
 using Xunit;
 
 namespace Terminal.Tests
@@ -16,8 +20,11 @@ namespace Terminal.Tests
         [Fact]
         public void CardPaymentThroughVirtualPosIsApprovedWhenTheCardIsPresented()
         {
-            IPos pos = new VirtualPos();
-            Assert.True(pos.Init(out _, "profile", 60000, Path.GetTempPath()));
+            ScratchWorkFolder.Init();
+            ApplicationConfig.Instance.PosSettings = new PosSettings { UsePosTerminal = true, Protocol = "VirtualPos" };
+            Assert.True(Equipment.Instance.InitPosTeminal(out _, "cliche"));
+            IPos pos = Equipment.Instance.PosTerminal;
+            Assert.IsType<VirtualPos>(pos);
             string receipt = null;
             pos.OnTransReceiptGotten += r => receipt = r;
             // the "card" is presented a second after the payment starts
@@ -28,6 +35,56 @@ namespace Terminal.Tests
             Assert.Contains("amount^52300", result);
             Assert.Contains("receipt^" + receipt, result);
             Assert.False(File.Exists("virtualPay"));
+        }
+
+        // Needs a running cupsd with "FileDevice Yes" (see README): the test adds a queue whose device is a file
+        [Fact]
+        public void ChequeIsPrintedThroughStandardPrinterToCups()
+        {
+            ScratchWorkFolder.Init(); // PrintReceipt counts the cheque in TotalStorage
+            var dir = Directory.CreateTempSubdirectory("kiosk-print").FullName;
+            File.WriteAllText(Path.Combine(dir, "kiosk.ppd"), string.Join("\n", "*PPD-Adobe: \"4.3\"", "*FormatVersion: \"4.3\"",
+                "*FileVersion: \"1.0\"", "*LanguageVersion: English", "*LanguageEncoding: ISOLatin1", "*PCFileName: \"KIOSK.PPD\"",
+                "*Manufacturer: \"Kiosk\"", "*Product: \"(Kiosk)\"", "*ModelName: \"Kiosk\"", "*ShortNickName: \"Kiosk\"",
+                "*NickName: \"Kiosk\"", "*cupsFilter: \"text/plain 0 gziptoany\"", ""));
+            Run("lpadmin", $"-p kiosk -E -v file://{dir}/receipt.txt -P {dir}/kiosk.ppd");
+            Run("lpadmin", "-d kiosk");
+            try
+            {
+                var printer = new StandardPrinter();
+                Assert.Equal(PrinterStatus.Success, printer.Init("kiosk", FontSize.Small, 0));
+                var text = "Оплата мобільного зв'язку\nРахунок: 0671234567\nСума: 50.00 грн\nКвитанція № 17";
+
+                Assert.Equal(PrinterStatus.Success, printer.PrintReceipt(new Cheque { Text = text }));
+                Assert.Contains("Сума: 50.00 грн", File.ReadAllText(Path.Combine(dir, "receipt.txt")));
+            }
+            finally
+            {
+                Run("lpadmin", "-x kiosk");
+            }
+        }
+
+        static void Run(string file, string args) => System.Diagnostics.Process.Start(file, args).WaitForExit();
+
+        // The configurator asks Equipment for the stored settings as TypeLoading.Printer and reads the answer under that name
+        [Fact]
+        public void StoredPrinterSettingsComeBackUnderTheNameTheConfiguratorAsksWith()
+        {
+            ScratchWorkFolder.Init();
+            var got = new TaskCompletionSource<(TypeLoading, object)>();
+            ThreadCallBack handler = (type, values) => got.TrySetResult((type, values?[0]));
+            Equipment.Instance.HandlerMessage += handler;
+            try
+            {
+                Equipment.Instance.GetSettings(TypeLoading.Printer);
+                Assert.True(got.Task.Wait(10000));
+                Assert.Equal(TypeLoading.Printer, got.Task.Result.Item1);
+                Assert.Equal("StandardPrinter", Assert.IsType<PrinterSettings>(got.Task.Result.Item2).Name);
+            }
+            finally
+            {
+                Equipment.Instance.HandlerMessage -= handler;
+            }
         }
 
         // The drivers' command tables are internal: reach them by name
@@ -74,6 +131,46 @@ namespace Terminal.Tests
                 Acs122u.Instance.Dispose();
                 PCSC.VirtualReader.CardUid = null;
             }
+        }
+    }
+}
+
+namespace Terminal.Tests
+{
+    using System;
+    using System.Linq;
+    using Terminal.Entities;
+    using Terminal.Provider.Hardware.Monitoring;
+    using Terminal.Providers.Processing.Galmevo;
+    using Terminal.Providers.Storage;
+    using Terminal.Service.Settings;
+
+    [Collection("Processing")]
+    public class HardwareListTests
+    {
+        [Fact]
+        public void HardwareListIsCollectedStoredAndSentToProcessing()
+        {
+            ScratchWorkFolder.Init();
+            var dir = Directory.CreateTempSubdirectory("processing").FullName;
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), Path.Combine(dir, "data.json"));
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            using var server = ProcessingServer.Server.Start(port, Path.Combine(dir, "data.json"));
+            ApplicationConfig.Instance.IP = new Dictionary<string, IP_address> { { BillingProtocol.BillingKey, new IP_address { Domain = $"http://127.0.0.1:{port}/" } } };
+            ApplicationConfig.Instance.Point = new Point { Login = "point1", Password = "point1pass" };
+            Terminal.Providers.AppConfig.Login = "point1";
+            Terminal.Providers.AppConfig.Password = "point1pass";
+
+            Assert.NotNull(GettingHardwareInfo.Instance); // the survey starts 10 s after the first use
+            for (int i = 0; i < 60 && server.Records.Count(r => (string)r["Kind"] == "PointHardware") < 2; i++)
+                Thread.Sleep(500);
+
+            Assert.Equal(2, server.Records.Count(r => (string)r["Kind"] == "PointHardware"));
+            Assert.NotEmpty(TotalStorage.Instance.HardwareInfo.Load(HardwareType.Disk));
+            Assert.NotEmpty(TotalStorage.Instance.HardwareInfo.Load(HardwareType.Motherboard));
         }
     }
 }
