@@ -1254,7 +1254,7 @@ namespace Terminal.Engine
         {
             // It waits 30 s before checking the slides on disk.
             Thread.Sleep(30000);
-            DownloadSlides.Run(0); // не по команде сервера
+            DownloadSlides.Run();
         }
 
         public void DeleteDictionary()
