@@ -112,13 +112,15 @@ namespace Terminal.Tests
         [Fact]
         public void ClubCardUidIsReadThroughAcs122u()
         {
+            ScratchWorkFolder.Init();
             PCSC.VirtualReader.CardUid = null;
-            Assert.True(Acs122u.Instance.Init(out string name));
-            Assert.Equal(PCSC.VirtualReader.Name, name);
+            Assert.True(Equipment.Instance.InitNfcReader());
+            var reader = Equipment.Instance.NfcReader;
+            Assert.Equal(PCSC.VirtualReader.Name, reader.Name);
             var got = new TaskCompletionSource<string>();
-            Acs122u.Instance.OnCardReceived += (uid, isCredit) => got.TrySetResult(uid);
+            reader.OnCardReceived += (uid, isCredit) => got.TrySetResult(uid);
             InterfaceSettings.CurentPage = InterfacePage.SportLife;
-            Acs122u.Instance.BeginReadSportLife();
+            reader.BeginReadSportLife();
             PCSC.VirtualReader.CardUid = new byte[] { 0x04, 0xA2, 0x3B, 0x91 };
             try
             {
@@ -128,7 +130,7 @@ namespace Terminal.Tests
             finally
             {
                 InterfaceSettings.CurentPage = InterfacePage.AppLoading;
-                Acs122u.Instance.Dispose();
+                reader.Dispose();
                 PCSC.VirtualReader.CardUid = null;
             }
         }
