@@ -137,7 +137,7 @@ namespace Terminal.Payment.UI {
 									ClientMQ.Instance.Send(EventCreator.Info, EventType.PayoutFundsOverflow, null);
 									break;
 								default:
-									ClientMQ.Instance.Send(EventCreator.Hal, result, null);
+									ClientMQ.Instance.Send(EventCreator.Hal, (EventType)result, null);
 									break;
 							}
 						}

@@ -17,9 +17,7 @@ using XNA.Controls;
 using XNA.Themes;
 using Control = XNA.Controls.Control;
 using Label = XNA.Controls.Label;
-using Monitor = Terminal.Logic.LifeCycle.Monitor;
 using Panel = XNA.Controls.Panel;
-using Stats = Terminal.Provider.Hardware.Monitoring.Stats;
 
 namespace Terminal.Payment.UI
 {

@@ -1532,7 +1532,7 @@ namespace Terminal.Payment.UI
 				var res = false;
 				try
 				{
-					res = Equipment.Instance.InitPosTeminal(ref msg, ApplicationConfig.Instance.PosMerchants[0].Cliche);
+					res = Equipment.Instance.InitPosTeminal(out msg, ApplicationConfig.Instance.PosMerchants[0].Cliche);
 				}
 				catch (InvalidOperationException e)
 				{
@@ -1575,7 +1575,7 @@ namespace Terminal.Payment.UI
 							try
 							{
 								System.Threading.Tasks.Task.Delay(900000).Wait();
-								if (Equipment.Instance.InitPosTeminal(ref retryMessage, ApplicationConfig.Instance.PosMerchants[0].Cliche))
+								if (Equipment.Instance.InitPosTeminal(out retryMessage, ApplicationConfig.Instance.PosMerchants[0].Cliche))
 								{
 									Equipment.Instance.PosTerminal.OnTransReceiptGotten += PosTerminal_OnTransReceiptGotten;
 									ClientMQ.Instance.Send(EventCreator.POS_Terminal, EventType.P_701,

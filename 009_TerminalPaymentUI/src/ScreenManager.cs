@@ -316,7 +316,7 @@ namespace Terminal.Payment.UI
                     VerifyBalance.FinanceBlocked = false;
                     ApplicationConfig.Instance.Point.Locked = false;
                     TotalStorage.Instance.SettingsData.Store(ApplicationConfig.Instance.Point);
-                    if (Commons.IsBadStatusValidator || (Equipment.Instance.Validator != null && Equipment.Instance.Validator.GetCassetteStatus() != 212))
+                    if (Commons.IsBadStatusValidator || (Equipment.Instance.Validator != null && (int)Equipment.Instance.Validator.GetCassetteStatus() != 212))
                         InterfaceSettings.SetCurentPage(ApplicationConfig.Instance.OtherSettings.UseStrongIncass ? InterfacePage.StartMaintenanceCassette : InterfacePage.IncasseteValidator, null);
                     else InterfaceSettings.SetCurentPage(InterfacePage.MainMenu, null);
                     break;
