@@ -32,7 +32,7 @@ namespace Terminal.Logic.Payments
         /// <param name="fundsType">Тип расчетов. Выбирается поставщиком услуг. Возможные варианты: «storage» - без фискализации, «ps» - с фискализацией.</param>
         /// <param name="payerIdent">Идентификатор плательщика. Этот параметр может использоваться для определения номера телефона плательщика, который выполнит оплату уже после печати чека.
         /// Параметр не обязателен и решение о необходимости его передачи оставляется на усмотрение поставщика</param>
-        CheckIdentAgregateAnswer CheckDetails(Payment payment, string[] checkIds = null, bool deposited = false, int recipientInfoId = 0, string fundsType = null, string payerIdent = null, string confirmCode = null);
+        CheckIdentAgregateAnswer CheckDetails(Payment payment, string[] checkIds = null, Terminal.Providers.PrePaymentData[] paymentDatas = null, bool deposited = false, int recipientInfoId = 0, string fundsType = null, string payerIdent = null, string confirmCode = null, string userMail = null, string userGuid = null);
 
         /// <summary>
         /// Выполняет оплату услуги

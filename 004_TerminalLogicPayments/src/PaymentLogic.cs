@@ -268,8 +268,8 @@ namespace Terminal.Logic.Payments
         /// <param name="payerIdent"></param>
         /// <param name="confirmCode">Код для подтверждения платежа</param>
         /// <returns>результат проверки реквизитов</returns>
-        public CheckIdentAgregateAnswer CheckDetails(Payment payment, string[] checkIds = null, bool deposited = false,
-            int recipientInfoId = 0, string fundsType = null, string payerIdent = null, string confirmCode = null)
+        public CheckIdentAgregateAnswer CheckDetails(Payment payment, string[] checkIds = null, Terminal.Providers.PrePaymentData[] paymentDatas = null, bool deposited = false,
+            int recipientInfoId = 0, string fundsType = null, string payerIdent = null, string confirmCode = null, string userMail = null, string userGuid = null)
         {
             CheckIdentAgregateAnswer answer = new CheckIdentAgregateAnswer();
             // Requisites may be checked only before any money is taken. A payment that already

@@ -41,9 +41,9 @@ namespace Terminal.Logic.Payments
 
         public static decimal NeccessaryAmount { get; set; }
 
-        public static CheckIdentAgregateAnswer Check(Payment payment, string[] chequeIds, int recipientInfoId = 0, string fundsType = null, string payerIdent = null, string confirmCode = null)
+        public static CheckIdentAgregateAnswer Check(Payment payment, string[] chequeIds, Terminal.Providers.PrePaymentData[] paymentDatas = null, int recipientInfoId = 0, string fundsType = null, string payerIdent = null, string confirmCode = null, string userMail = null, string userGuid = null)
         {
-            CheckIdentAgregateAnswer cp = _paymentLogic.CheckDetails(payment, chequeIds, false, recipientInfoId, fundsType, payerIdent, confirmCode);
+            CheckIdentAgregateAnswer cp = _paymentLogic.CheckDetails(payment, chequeIds, paymentDatas, false, recipientInfoId, fundsType, payerIdent, confirmCode, userMail, userGuid);
             return cp;
         }
 

@@ -425,7 +425,7 @@ namespace Terminal.Payment.UI
                                 }
                             }
                             var error = string.Empty;
-                            var cheque = ChequeCreator.Instance.CreateChequeOrdinary(payment, ref error, "UA", ref chequeAddition);
+                            var cheque = ChequeCreator.Instance.CreateChequeOrdinary(payment, ref error, "UA", out chequeAddition);
                             FillCheque(Commons.FormatCheque(cheque.Text));
                         }
                     }
@@ -490,7 +490,7 @@ namespace Terminal.Payment.UI
                                 payment.Created,
                                 ref error,
                                 "UA",
-                                ref chequeAddition);
+                                out chequeAddition);
                             FillCheque(Commons.FormatCheque(cheque.Text));
                         }
                     }

@@ -97,7 +97,7 @@ namespace Terminal.Payment.UI {
 								summsText = string.Empty;
 
 								if (ApplicationConfig.Instance.Dictionaries.GetItem(payment.ItemId) != null)
-									fullChequeText = ChequeCreator.Instance.CreateChequeOrdinary(payment, out summsText, "UA", out double _).Text;
+									fullChequeText = ChequeCreator.Instance.CreateChequeOrdinary(payment, ref summsText, "UA", out string _).Text;
 								else
 									return;
 

@@ -2248,11 +2248,11 @@ namespace Terminal.Payment.UI
 		{
 			if (onlyCreateTask)
 			{
-				TotalStorage.Instance.TaskData.Store(DepositionTask.CreateObject(DepositedSending.Instance,
+				TotalStorage.Instance.TaskData.Store(DepositionTask.CreateObject<DepositedSending>(DepositedSending.Instance,
 				                                                                 "DepositedSendSettings", new object[]{}, TaskType.Normal));
 			}
 			else if (!DepositedSending.Instance.DepositedSendSettings())
-				TotalStorage.Instance.TaskData.Store(DepositionTask.CreateObject(DepositedSending.Instance,
+				TotalStorage.Instance.TaskData.Store(DepositionTask.CreateObject<DepositedSending>(DepositedSending.Instance,
 				                                                                 "DepositedSendSettings", new object[] { }, TaskType.Normal));
 		}
 

@@ -1325,7 +1325,7 @@ namespace Terminal.Payment.UI
                         if (paymentStatus == PaymentStatus.Fiscalized) return;
                     }
 
-                    var task = DepositionTask.CreateObject(DepositedSending.Instance, "DepositedSendingGameResult",
+                    var task = DepositionTask.CreateObject<DepositedSending>(DepositedSending.Instance, "DepositedSendingGameResult",
                         new object[] { _chequesId, status, 0, 0, null }, TaskType.FreeTypeMethod, string.Empty);
                     TotalStorage.Instance.TaskData.Store(task);
                     ExecuteDepositionTask.Instance.Enqueue(task);

@@ -44,7 +44,7 @@ namespace Terminal.Mediator
         /// <summary>
         /// Событиe на возникновение ошибки в терминале
         /// </summary>
-        public void OnBugReportHandler(byte type, string message, string stackTrace, UInt32 guid)
+        public void OnBugReportHandler(byte type, string message, string stackTrace, UInt32 guid = 0)
         {
             BugReport bagReport = new BugReport(type, message, stackTrace, guid);
             // Only a live support connection tries to send now; any other state goes straight to

@@ -72,7 +72,7 @@ namespace Terminal.Entities
         /// </summary>
         /// <param name="emoney">Для информации о платеже с eMoney</param>
         /// <returns> Массив комиссий в которых первый елемент является комиссией провайдера, который использует нашы терминал, третий терминала, второй является комиссией провайдера который работает не с нашим терминалом  </returns>
-        decimal[] CalculateAmount(bool emoney, int discount = 0);
+        decimal[] CalculateAmount(bool emoney = false, int discount = 0);
         /// <summary>
         /// Тип платежа
         /// </summary>

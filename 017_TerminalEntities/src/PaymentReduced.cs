@@ -321,7 +321,7 @@ namespace Terminal.Entities {
         /// Same as the version above but with no money limit; a payment with neither PayAmount nor
         /// DesiredAmount gives [0, 0].
         /// </summary>
-        public decimal[] CalculateAmount(bool emoney, int discount = 0) {
+        public decimal[] CalculateAmount(bool emoney = false, int discount = 0) {
             decimal[] result = new decimal[2];
 
             if (PayAmount == 0) {

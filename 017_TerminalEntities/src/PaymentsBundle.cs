@@ -395,7 +395,7 @@ namespace Terminal.Entities
 		  /// <param name= "emoney"> Номинал 0 (электронные деньги)? </param>
 		  /// <param name= "discount"> Скидка </param>
 		  /// <returns> Суммы меняются </returns>
-		  public decimal[] CalculateAmount( bool emoney, int discount = 0 )
+		  public decimal[] CalculateAmount( bool emoney = false, int discount = 0 )
 		  {
 				// res[0] is the amount credited and res[1] is the commission, summed over all
 				// payments.

@@ -213,7 +213,7 @@ namespace Terminal.Providers.Network
             }
         }
 
-        public static void SendBug(Exception exception, bool duplicateInLog, string message = null)
+        public static void SendBug(Exception exception, bool duplicateInLog = false, string message = null)
         {
             var bug = new Bug
             {

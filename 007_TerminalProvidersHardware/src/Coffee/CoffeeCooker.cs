@@ -252,7 +252,7 @@ namespace Terminal.Providers.Hardware.Coffee
         /// With ignoreIsBusy false it takes and releases the lock itself. Callers that already hold
         /// the lock must pass true, or they deadlock.
         /// </summary>
-        public EventType GetStatus(bool ignoreIsBusy)
+        public EventType GetStatus(bool ignoreIsBusy = false)
         {
             try
             {

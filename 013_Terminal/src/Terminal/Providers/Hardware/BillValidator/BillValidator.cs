@@ -217,7 +217,7 @@ namespace Terminal.Providers.Hardware.BillValidator
         /// Unavailable, not found and hardware error close the shared port. Any exception maps to
         /// ValidatorCouldNotBeFound.
         /// </summary>
-        public EventType Init(string aBillPort, int[] anAllowedBills, bool forSearch)
+        public EventType Init(string aBillPort, int[] anAllowedBills, bool forSearch = false)
         {
             if (!SerialPort.GetPortNames().Contains(aBillPort))
             {

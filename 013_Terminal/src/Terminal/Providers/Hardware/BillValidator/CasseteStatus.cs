@@ -12,6 +12,7 @@ namespace Terminal.Providers.Hardware.BillValidator
         InPosition = 0xD4,
         OutOfPosition = 0xD1,
         Undefined = 0xD0,
-        Full = 0xCD
+        Full = 0xCD,
+        Ok = InPosition
     }
 }
