@@ -22,6 +22,8 @@ namespace Terminal.Providers.Storage
             _databaseProvider = dbProvider;
         }
 
+        private bool _reportingMissingCast;
+
         public IEnumerable<Event> Load()
         {
 			string sqlLoadEvents = "SELECT * FROM Event";
@@ -289,9 +291,19 @@ namespace Terminal.Providers.Storage
 							Date = DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
 							Value = bug
 						};
-						// Stores through the Bug1001 branch, which runs Load again; that Load can
-						// reach this point again for other events.
-						this.Store(bugEvent);
+						// Stores through the Bug1001 branch, which runs Load again; that Load
+						// meets the same event, so it does not report it a second time.
+						if (_reportingMissingCast)
+							break;
+						_reportingMissingCast = true;
+						try
+						{
+							this.Store(bugEvent);
+						}
+						finally
+						{
+							_reportingMissingCast = false;
+						}
 						break;
 				}
 			}

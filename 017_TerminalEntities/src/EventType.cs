@@ -423,7 +423,7 @@ namespace Terminal.Entities
 		  AdvertisingUpdateStatus,
 
 		  // Other names for the command events above; each keeps that event's code.
-		  SendAnswerCommand = Answer,
+		  SendAnswerCommand = TerminalCommandAnswerReceived3509,
 		  UpdateAdvState = AdvertisingUpdateStatus,
 
 		  // New command event after the run that ends at 513.

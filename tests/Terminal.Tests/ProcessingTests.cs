@@ -46,7 +46,7 @@ namespace Terminal.Tests
                 catch (Exception) when (attempt < 5) { }
             }
             var config = ApplicationConfig.Instance;
-            config.IP = new Dictionary<string, IP_address> { { BillingProtocol.BillingKey, new IP_address { Domain = $"http://127.0.0.1:{Port}/" } } };
+            config.IP = new Dictionary<string, IP_address> { { BillingProtocol.BillingKey, new IP_address { Domain = $"http://127.0.0.1:{Port}/" } }, { "MQ", new IP_address { Domain = "127.0.0.1", Port = 61613 } } };
             config.Point = new Point { Login = "point1", Password = "point1pass" };
             Terminal.Providers.AppConfig.Login = "point1";
             Terminal.Providers.AppConfig.Password = "point1pass";

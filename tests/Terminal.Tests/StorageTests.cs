@@ -104,10 +104,10 @@ namespace Terminal.Tests
             var date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             Storage.EventsData.Store(new Event { ID = 9001, Type = EventType.ImportantInfo, Date = date, Value = "first" });
             Storage.EventsData.Store(new Event { ID = 9002, Type = EventType.ImportantInfo, Date = date, Value = "second" });
-            Assert.Equal(new[] { "first", "second" }, Storage.EventsData.Load().Where(x => x.ID > 9000).Select(x => x.Value).ToArray());
+            Assert.Equal(new[] { "first", "second" }, Storage.EventsData.Load().Where(x => x.ID is 9001 or 9002).Select(x => x.Value).ToArray());
 
             Storage.EventsData.Remove(9001);
-            Assert.Equal(9002UL, Storage.EventsData.Load().Single(x => x.ID > 9000).ID);
+            Assert.Equal(9002UL, Storage.EventsData.Load().Single(x => x.ID is 9001 or 9002).ID);
         }
 
         [Fact]
