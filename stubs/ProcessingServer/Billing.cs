@@ -246,7 +246,7 @@ namespace ProcessingServer
             a["ChequeId"] = chequeId;
             a["Display"] = new JsonObject { ["Name"] = known["Name"]?.DeepClone(), ["Debt"] = known["Debt"]?.DeepClone() };
             a["Commissions"] = new JsonArray((Data("Commissions") as JsonArray ?? new JsonArray()).OfType<JsonObject>()
-                .Where(c => (long?)c["ItemId"] == itemId).Select(c => (JsonNode)c.DeepClone()).ToArray());
+                .Where(c => (long?)c["ItemId"] == itemId && (int?)c["CommissionType"] == 1).Select(c => (JsonNode)c.DeepClone()).ToArray());   // the Standard rules
             a["NonAuthLimit"] = item["MaxAmount"]?.DeepClone();
             if (command == "VerifyPackage") { a["Account"] = new JsonArray(known.DeepClone()); a["Items"] = new JsonArray(item); }
             return ActionOk;

@@ -90,7 +90,7 @@ namespace ProcessingServer
         }
 
         /// <summary>
-        /// Queues a command for the terminal, e.g. "ItemChangeState id=5 status=1" (type by CommandType name or number,
+        /// Queues a command for the terminal, e.g. "ItemChangeState type=3 id=1 enable=0" (type by CommandType name or number,
         /// then key=value parameters); it is sent at once to a connected terminal, else when one connects. Returns its id.
         /// </summary>
         public uint PushCommand(string line)

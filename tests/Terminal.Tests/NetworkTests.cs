@@ -5,12 +5,16 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using SharpCompress.Common;
 using SharpCompress.Writers;
+using Terminal.Engine;
 using Terminal.Entities;
+using Terminal.ManagerApplication;
 using Terminal.Providers;
 using Terminal.Providers.Network;
 using Terminal.Providers.Network.AsyncTelemetry;
+using Terminal.Providers.Storage;
 using Terminal.Service.Settings;
 using Xunit;
 
@@ -70,23 +74,45 @@ namespace Terminal.Tests
         }
 
         [Fact]
-        public void CommandPushedOverTelemetryIsParsedExecutedAndAnswered()
+        public void CommandsPushedOverTelemetryAreParsedExecutedAndAnswered()
         {
+            ApplicationConfig.Instance.Init();
             var server = Server;
             string logs = Path.Combine(ApplicationConfig.Instance.WorkDir, "Logs", "NetTest");
             Directory.CreateDirectory(logs);
             File.WriteAllText(Path.Combine(logs, DateTime.Now.ToString("yyyyMMdd") + ".log"), "[10:00:00] лог терміналу\n", Encoding.GetEncoding(1251));
+            // As at start: the loader puts the dictionary in storage, the settings read it from there; the kiosk idles on its main menu.
+            Loader.Instance.LoadDictionary(out _, out Task stored);
+            stored.Wait();
+            ApplicationConfig.Instance.Dictionaries.Dictionary.Items = TotalStorage.Instance.ItemsData.Load();
+            InterfaceSettings.CurentPage = InterfacePage.Main;
+            int restarts = 0;
+            Manager.RestartHandler += _ => restarts++;
+            Func<uint, CommandState, CommandAnswer> answered = (id, state) => WaitFor(() => server.Answers.FirstOrDefault(a => a.CommandId == id && a.State == state));
+
             uint upload = server.PushCommand("UploadLogs type=NetTest from=" + DateTime.Now.ToString("yyyy-MM-dd") + " to=" + DateTime.Now.ToString("yyyy-MM-dd"));
             uint unknown = server.PushCommand("CleanLogs");
+            uint state = server.PushCommand("ItemChangeState type=3 id=1 enable=0");
             Assert.NotNull(ClientMQ.Instance);
 
-            var done = WaitFor(() => server.Answers.FirstOrDefault(a => a.CommandId == upload && a.State == CommandState.DoneSuccessful));
-            Assert.NotNull(done);
+            Assert.NotNull(answered(upload, CommandState.DoneSuccessful));
             Assert.Contains(upload, server.Delivered);
             var file = WaitFor(() => Directory.EnumerateFiles(server.Dir, "*", SearchOption.AllDirectories).FirstOrDefault(f => f.Contains("-" + upload + "-")), 5);
             Assert.Contains("лог терміналу", File.ReadAllText(file, Encoding.GetEncoding(1251)));
             // A command with no class is answered Failed (Parser finds no "<Type>Command").
-            Assert.NotNull(WaitFor(() => server.Answers.FirstOrDefault(a => a.CommandId == unknown && a.State == CommandState.Failed)));
+            Assert.NotNull(answered(unknown, CommandState.Failed));
+            Assert.NotNull(answered(state, CommandState.Done));
+            Assert.Equal(ItemStatus.Disabled, TotalStorage.Instance.ItemsData.Load().Single().Status);
+
+            // Both ask for a restart: commands that do not lock the screen are skipped after them, so they come last.
+            uint restart = server.PushCommand("Restart");
+            uint load = server.PushCommand("LoadOperators types=16");
+            Assert.NotNull(answered(restart, CommandState.Executed));
+            Assert.NotNull(answered(load, CommandState.Successfull));
+            Assert.Equal(ItemStatus.Enabled, TotalStorage.Instance.ItemsData.Load().Single().Status);
+            var storage = TotalStorage.Instance;
+            Assert.Equal((1, 1, 1), (storage.CommissionData.Count(CommissionType.Personal), storage.HotlinkData.Count(), storage.TemplateData.Count()));
+            Assert.NotNull(WaitFor(() => restarts > 0 ? "" : null, 30));
         }
 
         [Fact]

@@ -102,7 +102,7 @@ namespace Terminal.Tests
 
             Assert.Equal("Поповнення рахунку", dictionary.Items.Single().Name("UA"));
             Assert.Equal(PaymentStatus.ActionOk, status);
-            Assert.NotNull(commissions);
+            Assert.Equal(CommissionType.Standard, commissions.Single().CommissionType);
             Assert.NotNull(hash);
         }
 
@@ -145,13 +145,43 @@ namespace Terminal.Tests
         [Fact]
         public void WithoutConnectionLoadersThrowAndPaymentWaits()
         {
-            ApplicationConfig.Instance.IP[BillingProtocol.BillingKey].Domain = "http://127.0.0.1:1/";
+            foreach (string key in new[] { BillingProtocol.BillingKey, "CheckNetwork", "ConnectionPlan1" })
+                ApplicationConfig.Instance.IP[key] = new IP_address { Domain = "http://127.0.0.1:1/" };
             var billing = new BillingProtocol();
             var payment = new Payment { Cheque = "5", Nominals = new List<MoneyNominalForPay>() };
 
             Assert.Contains("Не удалось", Assert.Throws<ObjectNotFoundException>(() => billing.LoadDictionary()).Message);
             Assert.Equal(PaymentStatus.ConnectionRefused, billing.PayDirect(payment).Status);
             Assert.False(BillingProtocol.NetworkConnected);
+            Assert.False(BillingProtocol.PingAlternative());
+            Assert.False(BillingProtocol.UpdateConfigUrl(false));
+        }
+
+        [Fact]
+        public void ConnectionPlanGivesTheAddressesKeptForTheNextStart()
+        {
+            ScratchWorkFolder.Init();
+            var seeded = TotalStorage.Instance.SettingsData.Load<WrapperIP>();
+            ApplicationConfig.Instance.IP = new Dictionary<string, IP_address> { { "ConnectionPlan1", new IP_address { Domain = $"http://127.0.0.1:{Port}/connection-plan" } } };
+            try
+            {
+                Assert.True(BillingProtocol.UpdateConfigUrl(false));
+                ApplicationConfig.Instance.Init();
+                Assert.Equal($"http://127.0.0.1:{Port}/", ApplicationConfig.Instance.IP[BillingProtocol.BillingKey].Domain);
+                Assert.True(BillingProtocol.PingAlternative());
+            }
+            finally { TotalStorage.Instance.SettingsData.Store(seeded); }   // the seeded addresses, which other tests read
+        }
+
+        [Fact]
+        public void AdvertisingShowsAreSentAndRecorded()
+        {
+            var statistics = new AdvertisingStatistics("point1", "point1pass", null) { Time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") };
+            statistics.Add(new AdvertisingEntires(5));
+            statistics.ScreensaversLog[0].Add("10:00:00", "10:00:30");
+
+            Assert.Equal(PaymentStatus.Success, new BillingProtocol().SendStatisticsAdvertising(statistics.ToString()));
+            Assert.Equal("10:00:30", (string)Recorded("ScreensaversLog")["ScreensaversLog"][0]["Times"][0]["To"]);
         }
 
         [Fact]
