@@ -213,14 +213,14 @@ namespace Terminal.Engine
             };
 
             thread.Start();
-            // This waits at most 6 seconds. On timeout the thread is aborted and false is
+            // This waits at most 6 seconds. On timeout the thread is interrupted and false is
             // returned.
             thread.Join(6000);
 
             if (thread.IsAlive)
             {
                 Logs.BillValidator.Warning("Превышено время ожидания переключения купюроприемника");
-                thread.Abort();
+                thread.Interrupt();
                 return false;
             }
             else

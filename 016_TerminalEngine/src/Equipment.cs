@@ -391,7 +391,8 @@ namespace Terminal.Engine
                             break;
                         case TypeLoading.StartReceiveBills:
                             var start = _validatorConfig.StartValidator();
-                            HandlerMessage?.Invoke(TypeLoading.StartReceiveBills, start);
+                            // The kiosk (009 Monogame.HandlerMessage) reads the start result as Validator
+                            HandlerMessage?.Invoke(TypeLoading.Validator, start);
                             // Coins start only if bill acceptance started. Stop, below, always
                             // stops an initialized acceptor regardless of the bill result.
                             if (CoinAcceptor != null && CoinAcceptor.IsInitialized && start)

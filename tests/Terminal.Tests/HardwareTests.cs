@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Reflection;
+using System.Threading.Tasks;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Stubs.Devices;
@@ -10,6 +12,9 @@ using Terminal.Engine;
 using MoneyType = Terminal.Entities.MoneyType;
 using Terminal.Providers.Hardware.CoinAcceptor;
 using Terminal.Providers.Hardware.Modem;
+using Terminal.Providers.Storage;
+using Terminal.Service.Settings;
+using ValidatorSettings = Terminal.Entities.ValidatorSettings;
 using Xunit;
 
 namespace Terminal.Tests
@@ -50,17 +55,43 @@ namespace Terminal.Tests
                 throw new Exception(error.Message, error);
         }
 
+        // As the kiosk does it: Commons.InitValidator creates the validator its settings name, EnterMoney starts
+        // intake through Equipment and is credited through BillValidatorConfig's events
         [Fact]
-        public void VirtualValidatorIsFoundStartedAndCreditsANote()
+        public void ConfiguredVirtualValidatorIsStartedAndCreditsANoteThroughBillValidatorConfig()
         {
-            var validator = (VirtualValidator)BillValidator.Find(new[] { "/dev/ttyS0" }, typeof(VirtualValidator));
-            var credited = new BlockingCollection<int>();
-            Assert.False(validator.InsertBill(20));
-            Assert.True(validator.StartReceiveBills(m => credited.Add(((BillAccept)m).FaceValue), (b, r) => b.FaceValue <= 100, null));
-            Assert.True(validator.InsertBill(20));
-            Assert.False(validator.InsertBill(200));
-            Assert.Equal(20, credited.Take());
-            Assert.Equal(0, credited.Count);
+            ScratchWorkFolder.Init();
+            ApplicationConfig.Instance.Init();
+            TotalStorage.Instance.SettingsData.Store(new ValidatorSettings { Protocol = "VirtualValidator", Port = "/dev/ttyS0" });
+            Assert.True((bool)typeof(Terminal.Payment.UI.Commons).GetMethod("InitValidator", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null }));
+            var validator = Assert.IsType<VirtualValidator>(Equipment.Instance.Validator);
+            var started = new TaskCompletionSource<object>();
+            var credited = new BlockingCollection<decimal>();
+            ThreadCallBack onStart = (type, values) => { if (type == TypeLoading.Validator) started.TrySetResult(values[0]); };
+            Action<decimal, MoneyType> onNote = (amount, type) => credited.Add(amount);
+            Func<decimal, MoneyType, bool> escrow = (amount, type) => amount <= 100;
+            Equipment.Instance.HandlerMessage += onStart;
+            BillValidatorConfig.ReceiveBanknote += onNote;
+            BillValidatorConfig.DefinedBanknote += escrow;
+            try
+            {
+                Assert.False(validator.InsertBill(20));
+                Equipment.Instance.StartValidator();
+                Assert.True(started.Task.Wait(10000));
+                Assert.Equal(true, started.Task.Result);
+                Assert.True(validator.InsertBill(20));
+                Assert.False(validator.InsertBill(200));
+                Assert.True(credited.TryTake(out var amount, 5000));
+                Assert.Equal(20m, amount);
+                Assert.False(credited.TryTake(out _, 500));
+            }
+            finally
+            {
+                Equipment.Instance.HandlerMessage -= onStart;
+                BillValidatorConfig.ReceiveBanknote -= onNote;
+                BillValidatorConfig.DefinedBanknote -= escrow;
+                Equipment.Instance.StopValidator();
+            }
         }
 
         [Fact]
