@@ -11,7 +11,6 @@ using Terminal.Providers.Hardware.BillValidator.CCNet;
 using Terminal.Engine;
 using MoneyType = Terminal.Entities.MoneyType;
 using Terminal.Providers.Hardware.CoinAcceptor;
-using Terminal.Providers.Hardware.Modem;
 using Terminal.Providers.Storage;
 using Terminal.Service.Settings;
 using ValidatorSettings = Terminal.Entities.ValidatorSettings;
@@ -167,11 +166,31 @@ namespace Terminal.Tests
             }
         }
 
+        // As the configurator's Network tab asks: find the modems, then their balance, both answered through HandlerMessage
         [Fact]
-        public void ModemReadsTheBalanceByUssd()
+        public void ModemBalanceIsReadByUssdThroughEquipment()
         {
             using var device = new AtModem { Balance = 25.5m };
-            OnTtyS0(device, () => Assert.Equal("25.50", Modem.Find(false)[0].GetBalance()));
+            var replies = new BlockingCollection<(TypeLoading, object)>();
+            ThreadCallBack onReply = (type, values) => replies.Add((type, values?[0]));
+            Equipment.Instance.HandlerMessage += onReply;
+            try
+            {
+                OnTtyS0(device, () =>
+                {
+                    Equipment.Instance.FindModems(false);
+                    Assert.True(replies.TryTake(out var found, 60000));
+                    Assert.Equal(TypeLoading.Modem, found.Item1);
+                    Equipment.Instance.GetModemBalance();
+                    Assert.True(replies.TryTake(out var balance, 30000));
+                    Assert.Equal((TypeLoading.Balance, (object)"25.50"), balance);
+                });
+            }
+            finally
+            {
+                Equipment.Instance.HandlerMessage -= onReply;
+                Equipment.Instance.Modems = null;
+            }
             Assert.Contains("+CUSD=1,*101#,15", device.Commands);
         }
 

@@ -52,6 +52,7 @@ namespace Terminal.Tests
             try
             {
                 var printer = new StandardPrinter();
+                printer.UpdateSettings(Terminal.Providers.Storage.TotalStorage.Instance.SettingsData.Load<PrinterSettings>().PrintSettings); // as AppLoading.InitPrinter
                 Assert.Equal(PrinterStatus.Success, printer.Init("kiosk", FontSize.Small, 0));
                 var text = "Оплата мобільного зв'язку\nРахунок: 0671234567\nСума: 50.00 грн\nКвитанція № 17";
 
