@@ -442,7 +442,9 @@ namespace Terminal.ManagerApplication
             thread.Start();
             thread.Join(5000);
             if (thread.IsAlive)
+#if NETFRAMEWORK
                 thread.Abort();
+#endif
         }
 
         /// <summary>

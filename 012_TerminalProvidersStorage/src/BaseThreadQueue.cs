@@ -162,7 +162,9 @@ namespace Terminal.Providers.Storage
                     // The worker gets up to 5 seconds to finish its current step before it is
                     // aborted; it may be sleeping for up to 180 seconds between retries.
                     _workerThread.Join(5000);
+#if NETFRAMEWORK
                     _workerThread.Abort();
+#endif
                 }
             }
         }
@@ -224,10 +226,13 @@ namespace Terminal.Providers.Storage
                         if (thread.IsAlive)
                         {
                             Logs.Main.Info("Возвращаем елемент {0} в очередь", typeof(T).Name);
-                            // The item is queued again before the abort, so it is retried at the
+                            // The item is queued again before the abort (.NET Framework only; on .NET the thread is
+                            // left to end on its own), so it is retried at the
                             // back of the queue even if DoWork had partly completed.
                             _queue.Enqueue(item);
+#if NETFRAMEWORK
                             thread.Abort();
+#endif
                             shouldRepeat = false;
                         }
                         else if (itemState == QueueItemState.ErrorAndTryAgain)
@@ -244,7 +249,9 @@ namespace Terminal.Providers.Storage
                         {
                             Logs.Main.Info("Возвращаем елемент {0} в очередь", typeof(T).Name);
                             _queue.Enqueue(item);
+#if NETFRAMEWORK
                             thread.Abort();
+#endif
                             shouldRepeat = false;
                         }
                         else if (itemState == QueueItemState.ErrorAndTryAgain)
