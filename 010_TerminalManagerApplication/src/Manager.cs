@@ -441,8 +441,8 @@ namespace Terminal.ManagerApplication
             };
             thread.Start();
             thread.Join(5000);
-            if (thread.IsAlive)
 #if NETFRAMEWORK
+            if (thread.IsAlive)
                 thread.Abort();
 #endif
         }
