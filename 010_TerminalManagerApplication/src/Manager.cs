@@ -417,7 +417,7 @@ namespace Terminal.ManagerApplication
 
         /// <summary>
         /// The disconnect time is stored only when no LastDisconnect record can be loaded, so the
-        /// earliest disconnect is kept. The write gets 5 seconds before the thread is aborted, so a
+        /// earliest disconnect is kept. The write gets 5 seconds before the thread is aborted (.NET Framework only), so a
         /// stuck storage layer cannot delay a restart or reboot.
         /// </summary>
         private static void WriteDisconnectTime()
