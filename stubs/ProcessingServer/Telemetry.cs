@@ -1,5 +1,6 @@
 // Stand-in for the processing centre: the telemetry socket Monitor1 (frames as AsyncTcpClient writes them:
-// FF FF <uint16 length> <protobuf Message{Type, Data}>) and the Updater1 socket (JSON Request -> Response, then close).
+// FF FF <uint16 length> <protobuf Message{Type, Data}>), commands also over MQ (the broker's CommandR topic of the point),
+// and the Updater1 socket (JSON Request -> Response, then close).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -11,6 +12,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading;
+using Apache.NMS;
 using ProtoBuf;
 using Terminal.Entities;
 using Terminal.Providers.Network;
@@ -95,6 +97,38 @@ namespace ProcessingServer
         /// </summary>
         public uint PushCommand(string line)
         {
+            var command = NewCommand(line);
+            pending.Enqueue(command);
+            FlushCommands();
+            return command.CommandId;
+        }
+
+        /// <summary>
+        /// Publishes a command the way ClientMQ takes it from the broker (the MQ address): JSON CommandExecuter on the
+        /// topic CommandR.{MemberId}.{Id} of the first point of data.json. The terminal answers it over Monitor1.
+        /// </summary>
+        public uint PushCommandOverMq(string line)
+        {
+            var command = NewCommand(line);
+            var point = (Data("Points") as JsonArray)[0];
+            var mq = Addresses()["MQ"];
+            using (var connection = new NMSConnectionFactory(new Uri($"activemq:tcp://{mq.Domain}:{mq.Port}")).CreateConnection())
+            {
+                connection.Start();
+                var session = connection.CreateSession();
+                var producer = session.CreateProducer(session.GetTopic($"CommandR.{point["MemberId"]}.{point["Id"]}"));
+                var message = producer.CreateTextMessage();
+                message.Text = command.ToString();
+                producer.Send(message, MsgDeliveryMode.Persistent, MsgPriority.Normal, TimeSpan.FromMinutes(5));
+            }
+            return command.CommandId;
+        }
+
+        /// <summary>A line of commands.txt or --command: "mq " before it sends it over MQ, else over Monitor1.</summary>
+        public uint Push(string line) => line.StartsWith("mq ") ? PushCommandOverMq(line.Substring(3)) : PushCommand(line);
+
+        CommandExecuter NewCommand(string line)
+        {
             var parts = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             var command = new CommandExecuter
             {
@@ -103,10 +137,8 @@ namespace ProcessingServer
                 Params = parts.Skip(1).Select(p => p.Split(new[] { '=' }, 2)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : ""),
             };
             pushed[command.CommandId] = command;
-            pending.Enqueue(command);
             Record("Command", JsonNode.Parse(command.ToString()).AsObject());
-            FlushCommands();
-            return command.CommandId;
+            return command;
         }
 
         void FlushCommands()
@@ -131,7 +163,7 @@ namespace ProcessingServer
                     if (!File.Exists(CommandsFile)) continue;
                     string[] lines = File.ReadAllLines(CommandsFile);
                     File.Delete(CommandsFile);
-                    foreach (var l in lines.Where(l => l.Trim().Length > 0)) PushCommand(l.Trim());
+                    foreach (var l in lines.Where(l => l.Trim().Length > 0)) Push(l.Trim());
                 }
                 catch (Exception e) { Console.Error.WriteLine(e.Message); }
             }

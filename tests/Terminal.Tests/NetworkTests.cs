@@ -25,8 +25,8 @@ using Xunit;
 namespace Terminal.Tests
 {
     /// <summary>
-    /// The stand-in processing centre (stubs/ProcessingServer) on a free port, started once a test run in a scratch
-    /// folder with a copy of its data.json; PointKioskAt() points the kiosk's addresses (and the point, when none is
+    /// The stand-in processing centre (stubs/ProcessingServer) with its MQ broker on a free port, started once a test run
+    /// in a scratch folder with a copy of its data.json; PointKioskAt() points the kiosk's addresses (and the point, when none is
     /// loaded) at it, because other tests reload ApplicationConfig.
     /// </summary>
     public static class StandInServer
@@ -36,11 +36,14 @@ namespace Terminal.Tests
             ScratchWorkFolder.Init();
             string dir = Directory.CreateTempSubdirectory("processing").FullName;
             File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), Path.Combine(dir, "data.json"));
-            for (int attempt = 0; ; attempt++)
+            ProcessingServer.Server server = null;
+            for (int attempt = 0; server == null; attempt++)
             {
-                try { return ProcessingServer.Server.Start(new Random().Next(40000, 50000), Path.Combine(dir, "data.json")); }
+                try { server = ProcessingServer.Server.Start(new Random().Next(40000, 50000), Path.Combine(dir, "data.json")); }
                 catch (Exception) when (attempt < 5) { }
             }
+            server.StartBroker(server.Port + 4);   // its own MQ broker: kiosks and other test runs on this machine use :61613
+            return server;
         });
 
         public static ProcessingServer.Server PointKioskAt()
@@ -113,6 +116,21 @@ namespace Terminal.Tests
             var storage = TotalStorage.Instance;
             Assert.Equal((1, 1, 1), (storage.CommissionData.Count(CommissionType.Personal), storage.HotlinkData.Count(), storage.TemplateData.Count()));
             Assert.NotNull(WaitFor(() => restarts > 0 ? "" : null, 30));
+        }
+
+        [Fact]
+        public void CommandPublishedOverMqIsParsedAndAnswered()
+        {
+            var server = Server;
+            Assert.NotNull(ClientMQ.Instance);
+            // The kiosk takes its command topic at its first MQ connect, some 80 s after it starts; a topic keeps nothing before.
+            var sent = new List<uint>();
+            Assert.NotNull(WaitFor(() =>
+            {
+                sent.Add(server.PushCommandOverMq("ItemChangeState type=3 id=1 enable=1"));
+                Thread.Sleep(10000);
+                return server.Answers.FirstOrDefault(a => sent.Contains(a.CommandId) && a.State == CommandState.Processing);
+            }, 150));
         }
 
         [Fact]
