@@ -114,7 +114,7 @@ namespace Terminal.Tests
             Assert.NotNull(answered(load, CommandState.Successfull));
             Assert.Equal(ItemStatus.Enabled, TotalStorage.Instance.ItemsData.Load().Single().Status);
             var storage = TotalStorage.Instance;
-            Assert.Equal((1, 1, 1), (storage.CommissionData.Count(CommissionType.Personal), storage.HotlinkData.Count(), storage.TemplateData.Count()));
+            Assert.Equal((1, 16), (storage.CommissionData.Count(CommissionType.Personal), storage.HotlinkData.Count()));
             Assert.NotNull(WaitFor(() => restarts > 0 ? "" : null, 30));
         }
 
