@@ -175,10 +175,13 @@ namespace Terminal.Providers.Processing.Galmevo
 			return status;
 		}
 
+		/// <summary>
+		/// Баланс дилера и время сервера; null - нет связи (VerifyBalance тогда ничего не проверяет)
+		/// </summary>
 		public Balance CheckBallance()
 		{
 			PaymentStatus status;
-			return Exchange<Balance>(new BaseRequest("Balance"), out status) ?? new Balance() { Result = status };
+			return Exchange<Balance>(new BaseRequest("Balance"), out status);
 		}
 
 		/// <summary>
