@@ -269,6 +269,7 @@ namespace Terminal.Logic.Payments
                 case PaymentStatus.UnknownProvider:
                 case PaymentStatus.Paying:
                 case PaymentStatus.Timeout:
+                case PaymentStatus.NoConnection: // PayBasket без ответа процессинга
                     // Every uncertain server state is stored as Processing, so the basket is sent
                     // again later and not refunded.
                     pay.Answer = PaymentAgregateAnswerType.Pending;

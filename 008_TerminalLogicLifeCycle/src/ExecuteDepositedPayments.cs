@@ -99,8 +99,10 @@ namespace Terminal.Logic.LifeCycle
                     result = PaymentStatus.Error;
                     break;
                 // Connectivity and server-side failures leave result as Unknown, so the item is
-                // repeated.
+                // repeated. PayDirect reports a request without an answer as ConnectionRefused or SocketTimeout.
                 case PaymentStatus.NoConnection:
+                case PaymentStatus.ConnectionRefused:
+                case PaymentStatus.SocketTimeout:
                 case PaymentStatus.Fatal:
                 case PaymentStatus.BadRequest:
                 case PaymentStatus.TechnicalBreaks:

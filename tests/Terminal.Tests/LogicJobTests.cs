@@ -35,6 +35,7 @@ namespace Terminal.Tests
 
         public void Dispose()
         {
+            PaymentLogicBasket.ResetBasket(); // as the kiosk does after a basket
             ApplicationConfig.Instance.Init();
             _server.Dispose();
         }
@@ -53,9 +54,13 @@ namespace Terminal.Tests
             Assert.Equal(CheckIdentAgregateAnswerType.RegissterSuccess, answer.Answer);
             var payment = logic.GetCurrentPayment();
             CommissionsLogic.Instance.SetActualCommissions(PaymentLogic.GetPaymentType(), payment.Commissions, null, false, payment.ItemId);
-            logic.AddMoneyCash(note, MoneyType.Cash);
+            if (note > 0) logic.AddMoneyCash(note, MoneyType.Cash);
             return logic;
         }
+
+        // A private step of a life-cycle class, run as its timer or queue runs it.
+        static object Run<T>(T target, string method, params object[] args) =>
+            typeof(T).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(target, args);
 
         bool ServerGot(string kind, string field, string value) => _server.Records.Any(r => (string)r["Kind"] == kind && r["Body"][field]?.ToString() == value);
         bool ServerPaid(string cheque) => ServerGot("Pay", "ChequeId", cheque);
@@ -90,6 +95,78 @@ namespace Terminal.Tests
         }
 
         [Fact]
+        public void DepositedPaymentWithoutAnswerStaysToBeSentAgain()
+        {
+            var logic = Checked(50);
+            var payment = logic.GetCurrentPayment();
+            PointAt(1);
+            logic.Pay();
+            Assert.Equal(QueueItemState.Repeat, Run(ExecuteDepositedPayments.Instance, "DoWork", payment));
+            Assert.Equal(PaymentStatus.GalmeVoStarted, TotalStorage.Instance.PaymentsData.LoadByCheque(payment.Cheque).Status);
+
+            PointAt(_server.Port);
+            Assert.Equal(QueueItemState.Processed, Run(ExecuteDepositedPayments.Instance, "DoWork", payment));
+            Assert.True(ServerPaid(payment.Cheque));
+        }
+
+        [Fact]
+        public void PersonalCabinetListIsLoadedAndItsPaymentPaidInTheSession()
+        {
+            // The session PreAuth gives for the phone (GetPreAuthResult: the stand-in fails on its numeric Account yet).
+            PersonalPaymentLogic.Session = 7001;
+            PersonalPaymentLogic.Ident = 380501234567;
+            var package = PersonalPaymentLogic.GetPayments(7001, "1234");
+            Assert.Equal((PaymentStatus.Success, 7001UL), (package.Result, package.Session));
+            PersonalPaymentLogic.OpenSession(package);
+            try
+            {
+                var logic = Checked(20);
+                logic.Pay();
+                Assert.True(ServerGot("Pay", "PaymentType", ((int)PaymentType.CloseSessionPay).ToString()));
+            }
+            finally
+            {
+                PersonalPaymentLogic.CloseSession();
+            }
+        }
+
+        [Fact]
+        public void PosEncashmentIsSentAndOnFailureDepositedAndSentLater()
+        {
+            const byte mcc = 5;
+            // A card payment adds its amount to the merchant's POS encashment, in hundredths.
+            var logic = new PaymentLogic(Checked(0).GetCurrentPayment());
+            logic.AddMoney(25.5m, mcc, true);
+            var sent = logic.CurrentPosEncashment(mcc);
+            Assert.Equal(2550u, sent.Amount);
+            // As the day closing does it: the encashment goes to the server, or to the queue when it does not.
+            Assert.Equal(PaymentStatus.Executed, PaymentLogic.SendPosEncashment(mcc, sent.Amount, "0"));
+            Assert.True(ServerGot("PosEncashment", "PosEncashmentGuid", sent.Id.ToString()));
+
+            var failed = logic.CurrentPosEncashment(mcc);
+            Assert.NotEqual(sent.Id, failed.Id);
+            PointAt(1);
+            Assert.NotEqual(PaymentStatus.Executed, PaymentLogic.SendPosEncashment(mcc, 0, "0"));
+            PointAt(_server.Port);
+            ExecuteDepositedPosEncashment.Instance.Enqueue(failed);
+            WaitFor(() => ServerGot("PosEncashment", "PosEncashmentGuid", failed.Id.ToString()));
+            Assert.True(ServerGot("PosEncashment", "PosEncashmentGuid", failed.Id.ToString()));
+        }
+
+        [Fact]
+        public void HourlyTickSendsTheAdvertisingShowsAndClearsThem()
+        {
+            var shows = TotalStorage.Instance.ShowAdvertisingData;
+            TotalStorage.Instance.ScreenSaverData.Add(new AdvertisingShowsSchedule("2026-01-03 10:00:00", "2026-01-03 10:00:30", 41));
+            // The minute counter at 5 past the hour, as the kiosk's 60 s timer reaches it.
+            typeof(CronTab).GetField("_minute", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(CronTab.Instance, 4);
+            Run(CronTab.Instance, "Timer_Elapsed", null, null);
+
+            Assert.Contains(_server.Records, r => (string)r["Kind"] == "ScreensaversLog" && (uint)r["Body"]["ScreensaversLog"][0]["Id"] == 41);
+            Assert.Equal(0, shows.CountAllShows());
+        }
+
+        [Fact]
         public void EncashmentIsSentAndOnFailureDepositedAndSentLater()
         {
             var logic = new PaymentLogic();
@@ -116,11 +193,11 @@ namespace Terminal.Tests
             Assert.True(blocked);
         }
 
-        [Fact]
-        public void BasketOfTwoCheckedPaymentsIsPaidWithTheMoneyDistributed()
+        // The kiosk's basket: each payment checked, then the notes inserted.
+        static PaymentsInBasket Basket(decimal note, params decimal[] sums)
         {
             PaymentLogicBasket.OpenBasket();
-            PaymentLogicBasket.GetBasket().Payments = new[] { 30m, 20m }.Select(sum =>
+            PaymentLogicBasket.GetBasket().Payments = sums.Select(sum =>
             {
                 Assert.Equal(CheckIdentAgregateAnswerType.RegissterSuccess, PaymentLogicBasket.Check(
                     new Entities.Payment { ItemId = 1, Created = DateTime.Now, AdditionalIdents = { "0501234567" } }, null).Answer);
@@ -128,7 +205,29 @@ namespace Terminal.Tests
                 payment.DesiredAmount = sum;
                 return (IPayment)payment;
             }).ToArray();
-            PaymentLogicBasket.AddMoneyCash(100, MoneyType.Cash, out _);
+            PaymentLogicBasket.AddMoneyCash(note, MoneyType.Cash, out _);
+            return PaymentLogicBasket.GetBasket();
+        }
+
+        [Fact]
+        public void BasketWithoutConnectionIsPendingAndSentLater()
+        {
+            var basket = Basket(50, 40);
+            PointAt(1);
+            Assert.Equal(PaymentAgregateAnswerType.Pending, PaymentLogicBasket.Pay().Answer);
+            PointAt(_server.Port);
+            Assert.Contains(TotalStorage.Instance.PaymentsGroupData.Load(), b => b.PackageId == basket.PackageId && b.Status == PaymentStatus.Processing);
+
+            ExecuteDepositedPaymentsBasket.Instance.Enqueue(basket);
+            var cheque = ((PaymentReduced)basket.Payments[0]).ChequeId;
+            WaitFor(() => ServerPaid(cheque));
+            Assert.True(ServerPaid(cheque));
+        }
+
+        [Fact]
+        public void BasketOfTwoCheckedPaymentsIsPaidWithTheMoneyDistributed()
+        {
+            Basket(100, 30, 20);
 
             Assert.Equal(PaymentAgregateAnswerType.Success, PaymentLogicBasket.Pay().Answer);
             // The first payment gets its 30 and the fee (at least 1); the last one takes the rest of the 100.
