@@ -513,9 +513,9 @@ namespace Terminal.Logic.Payments
             IsPaymentClosed = true;
             switch (_currentPayment.Status)
             {
-                // Unfinished or transport-error outcomes are reported to the user as success. The
-                // status is normalised to GalmeVoStarted, which marks the payment as still to be
-                // completed.
+                // Unfinished or transport-error outcomes are answered NoCredited, so the caller
+                // queues the payment for deposit. The status is normalised to GalmeVoStarted,
+                // which marks the payment as still to be completed.
                 case PaymentStatus.RegulHalf:
                 case PaymentStatus.GalmeVoStarted:
                 case PaymentStatus.ServiceError:
@@ -523,8 +523,11 @@ namespace Terminal.Logic.Payments
                 case PaymentStatus.SystemError:
                 case PaymentStatus.OperatorError:
                 case PaymentStatus.SocketTimeout:
-                    answer.Answer = PaymentAgregateAnswerType.Success;
+                    answer.Answer = PaymentAgregateAnswerType.NoCredited;
                     _currentPayment.Status = PaymentStatus.GalmeVoStarted;
+                    break;
+                case PaymentStatus.ActionOk: // платеж проведен
+                    answer.Answer = PaymentAgregateAnswerType.Success;
                     break;
                 case PaymentStatus.LargeAmount:
                 case PaymentStatus.SecondAttempt:

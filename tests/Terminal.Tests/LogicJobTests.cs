@@ -74,7 +74,7 @@ namespace Terminal.Tests
             // The server's rule for item 1: 1.5%, at least 1.
             Assert.Equal((1.5m, 98.5m), (payment.CommissionAmount, payment.AmountToCredited));
 
-            logic.Pay();
+            Assert.Equal(PaymentAgregateAnswerType.Success, logic.Pay().Answer);
             Assert.True(ServerPaid(payment.Cheque));
             Assert.Equal(PaymentStatus.ActionOk, TotalStorage.Instance.PaymentsData.LoadByCheque(payment.Cheque).Status);
         }
@@ -85,10 +85,12 @@ namespace Terminal.Tests
             var logic = Checked(50);
             var cheque = logic.GetCurrentPayment().Cheque;
             PointAt(1); // nothing listens there
-            logic.Pay();
+            var answer = logic.Pay().Answer;
             PointAt(_server.Port);
             Assert.Equal(PaymentStatus.GalmeVoStarted, TotalStorage.Instance.PaymentsData.LoadByCheque(cheque).Status);
 
+            // As the kiosk does with a payment not credited.
+            Assert.Equal(PaymentAgregateAnswerType.NoCredited, answer);
             ExecuteDepositedPayments.Instance.Enqueue(logic.GetCurrentPayment());
             WaitFor(() => ServerPaid(cheque));
             Assert.True(ServerPaid(cheque));
