@@ -303,6 +303,7 @@ namespace Terminal.Payment.UI
                     _actionNext?.Invoke(true);
                 }
                 catch (ThreadAbortException) { }
+                catch (ThreadInterruptedException) { }
                 catch (Exception exp)
                 {
                     Logs.AppError.Warning(exp.ToString());
@@ -318,9 +319,8 @@ namespace Terminal.Payment.UI
         /// </summary>
         internal override void Remove(InterfacePage nextPage)
         {
-            // Stops polling when leaving the page; ThreadAbortException is swallowed inside the
-            // thread.
-            _threadRequest.Abort();
+            // Stops polling when leaving the page (Thread.Abort is gone on .NET: the next sleep ends it).
+            _threadRequest.Interrupt();
         }
 
         #endregion
@@ -339,7 +339,7 @@ namespace Terminal.Payment.UI
             }
             else
             {
-                _threadRequest.Abort();
+                _threadRequest.Interrupt();
                 _actionNext?.Invoke(false);
             }
         }

@@ -1,0 +1,91 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Terminal.Entities;
+using Terminal.Logic.Payments;
+using Terminal.Mediator;
+using Terminal.Providers.Processing.Galmevo;
+using Terminal.Service.Settings;
+using Xunit;
+
+namespace Terminal.Tests
+{
+    // 009 service screens (cabinet and payer authorisation, encashment, game) through the code they call,
+    // against the stand-in processing server on a free port.
+    [Collection("Processing")]
+    public class ServiceScreenTests : IDisposable
+    {
+        readonly ProcessingServer.Server _server;
+
+        public ServiceScreenTests()
+        {
+            ScratchWorkFolder.Init();
+            string data = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "service-screens")).FullName, "data.json");
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), data, true);
+            _server = ProcessingServer.Server.Start(new Random().Next(40000, 50000), data);
+            ApplicationConfig.Instance.Init();
+            foreach (var a in _server.Addresses())
+                ApplicationConfig.Instance.IP[a.Key] = new IP_address { Domain = a.Value.Domain, Port = a.Value.Port };
+        }
+
+        public void Dispose()
+        {
+            ApplicationConfig.Instance.Init();
+            _server.Dispose();
+        }
+
+        bool ServerGot(string kind, string field, string value) => _server.Records.Any(r => (string)r["Kind"] == kind && r["Body"][field]?.ToString() == value);
+
+        // Payer authorisation by call (PayerAuthorization.CallAgain): the server gives a code and how long it holds.
+        [Fact]
+        public void PayerGetsAConfirmationCodeByCall()
+        {
+            var answer = new BillingProtocol().GetPayerConfirmCode("380501234567", 1, new[] { "5" });
+            Assert.Equal(PaymentStatus.Ok, answer.Result);
+            Assert.Matches("^[0-9]{4}$", answer.ConfirmCode);
+            Assert.True(answer.ConfirmCodeTimeExpireSeconds > 0);
+        }
+
+        // Encashment (SendIncass -> Administrator.SendEncashment): the cashier logs in at the server, billing's copy
+        // of the open encashment agrees with the terminal's, and the encashment goes out under that cashier.
+        [Fact]
+        public void CashierLogsInAndTheEncashmentIsSentUnderHisId()
+        {
+            var billing = new BillingProtocol();
+            User cashier = billing.CashierAuth(new User { Login = "cashier", Password = "1234" });
+            Assert.Equal(7, cashier.CashierId);
+
+            var logic = new PaymentLogic();
+            var open = logic.CurrentMoneyEncashment;
+            Assert.True(open.IsEquals(billing.GetIncassFromBilling(open, cashier.CashierId).Nominals.ToList()));
+            Assert.Equal(PaymentStatus.galmeVoCompleted, logic.SendMoneyIncassation(cashier));
+            Assert.True(ServerGot("Encashment", "EncashmentGuid", open.Uid.ToString()));
+            Assert.True(ServerGot("Encashment", "CashierId", "7"));
+        }
+
+        // Game page: GameController starts the game from <work>/Game under Mono (here the stand-in of stubs/Game); the
+        // game reports through the WCF host and its result reaches processing.
+        [Fact]
+        public void GameStartedByTheKioskPostsItsResultToProcessing()
+        {
+            string repo = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(repo, "Terminal.sln"))) repo = Path.GetDirectoryName(repo);
+            string game = Directory.CreateDirectory(Path.Combine(Directory.GetParent(ApplicationConfig.Instance.WorkDir).FullName, "Game")).FullName;
+            File.Copy(Path.Combine(repo, "work", "Game", "SisGame.exe"), Path.Combine(game, "SisGame.exe"), true);
+            bool loaded = false;
+            GameController.Instance.OnGameLoaded += () => loaded = true;
+            for (int attempt = 0; ; attempt++)
+            {
+                // 127.0.0.1:10135 is the game's fixed address: a test run of another worktree may hold it a moment
+                try { GameController.Instance.StartWcfHost(); break; }
+                catch (System.Net.HttpListenerException) when (attempt < 20) { Thread.Sleep(500); }
+            }
+
+            GameController.Instance.StartGame(null, new uint[] { 5 }, 100, 60, 200, 30);
+
+            Assert.True(loaded);
+            Assert.True(ServerGot("Game", "SessionStatus", "1"));
+        }
+    }
+}
