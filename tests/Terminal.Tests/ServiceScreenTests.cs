@@ -59,7 +59,8 @@ namespace Terminal.Tests
             var logic = new PaymentLogic();
             var open = logic.CurrentMoneyEncashment;
             Assert.True(open.IsEquals(billing.GetIncassFromBilling(open, cashier.CashierId).Nominals.ToList()));
-            Assert.Equal(PaymentStatus.galmeVoCompleted, logic.SendMoneyIncassation(cashier));
+            // the status Administrator.SendEncashment reports as sent
+            Assert.Equal(PaymentStatus.Delivered, logic.SendMoneyIncassation(cashier));
             Assert.True(ServerGot("Encashment", "EncashmentGuid", open.Uid.ToString()));
             Assert.True(ServerGot("Encashment", "CashierId", "7"));
         }
