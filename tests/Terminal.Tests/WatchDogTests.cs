@@ -1,6 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
+using NetworkInterface = System.Net.NetworkInformation.NetworkInterface;
+using System.Reflection;
 using System.Threading;
 using Terminal.Entities;
 using WatchDog;
@@ -43,13 +47,44 @@ namespace Terminal.Tests
             File.WriteAllText(Path.Combine(updates, "settings.txt"), "new");
             Directory.CreateDirectory(Path.Combine(updates, "Content"));
             File.WriteAllText(Path.Combine(updates, "Content/theme.json"), "{}");
+            File.WriteAllText(Path.Combine(updates, "setup.sh"), "echo ran > ../../Program/setup.log");
 
+            // Program holds no WatchDog.exe, so the restart step starts nothing (CI runs as root)
             var p = Process.Start(new ProcessStartInfo("mono", "Updater.exe 1.2.3") { WorkingDirectory = updates });
             Assert.True(p.WaitForExit(60000));
 
             Assert.Equal("new", File.ReadAllText(Path.Combine(program, "settings.txt")));
             Assert.Equal("old", File.ReadAllText(Path.Combine(root, "Data/BackUp/1.2.3/settings.txt")));
             Assert.True(File.Exists(Path.Combine(program, "Content/theme.json")));
+            Assert.True(File.Exists(Path.Combine(program, "setup.log")) && !File.Exists(Path.Combine(updates, "setup.sh")));
+        }
+    }
+
+    /// <summary>WatchDog writes Traffics with the sqlite3 tool, so nothing else may hold Settings.sqlite meanwhile.</summary>
+    [CollectionDefinition("sqlite3", DisableParallelization = true), Collection("sqlite3")]
+    public class WatchDogTrafficTests
+    {
+        static string Sql(string sql)
+        {
+            var start = new ProcessStartInfo("sqlite3") { ArgumentList = { "../Data/Settings.sqlite", sql }, RedirectStandardOutput = true };
+            using var p = Process.Start(start);
+            return p.StandardOutput.ReadToEnd().Trim();
+        }
+
+        [Fact]
+        public void SaveWritesTheInterfaceCountersToTraffics()
+        {
+            ScratchWorkFolder.Init();
+            var accounting = new InternetTrafficAccounting();
+            // stand-in for the modem's interface (ppp0 or enx...): an interface this machine has
+            string name = NetworkInterface.GetAllNetworkInterfaces().First(x => x.NetworkInterfaceType != NetworkInterfaceType.Loopback && x.OperationalStatus == OperationalStatus.Up).Name;
+            typeof(InternetTrafficAccounting).GetField("_nameEthernet", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(accounting, name);
+            string before = Sql("SELECT count(*) FROM Traffics");
+
+            accounting.Save();
+
+            Assert.Equal(int.Parse(before) + 1, int.Parse(Sql("SELECT count(*) FROM Traffics")));
+            Assert.Equal("1|" + DateTime.Now.ToString("yyyy-MM-dd"), Sql("SELECT Input > 0, Date FROM Traffics ORDER BY Id DESC LIMIT 1"));
         }
     }
 }
