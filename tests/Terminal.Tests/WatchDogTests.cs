@@ -39,10 +39,7 @@ namespace Terminal.Tests
             string root = Directory.CreateTempSubdirectory("updater").FullName;
             string updates = Directory.CreateDirectory(Path.Combine(root, "Data/Updates")).FullName;
             string program = Directory.CreateDirectory(Path.Combine(root, "Program")).FullName;
-            foreach (var dll in Directory.GetFiles(build, "*.dll"))
-                File.Copy(dll, Path.Combine(program, Path.GetFileName(dll)));
-            foreach (var f in new[] { "Updater.exe", "Terminal.Shared.dll", "Newtonsoft.Json.dll" })
-                File.Copy(Path.Combine(build, f), Path.Combine(updates, f));
+            File.Copy(Path.Combine(build, "Updater.exe"), Path.Combine(updates, "Updater.exe"));
             File.WriteAllText(Path.Combine(program, "settings.txt"), "old");
             File.WriteAllText(Path.Combine(updates, "settings.txt"), "new");
             Directory.CreateDirectory(Path.Combine(updates, "Content"));
