@@ -97,7 +97,7 @@ namespace Terminal.Entities
         {
             // identificator, nameFucntion and classObject must not be null, or this throws; XOR
             // means equal parts cancel, so two equal values contribute nothing.
-            var id = type.GetHashCode() ^ identificator.GetHashCode() ^ nameFucntion.GetHashCode() ^ classObject.ToString().GetHashCode();
+            var id = type.GetHashCode() ^ StableHash(identificator) ^ StableHash(nameFucntion) ^ StableHash(classObject.ToString());
             // param must not be null; null elements are skipped, and long arrays are hashed by
             // content instead of by reference.
             foreach (var par in param)
@@ -111,12 +111,15 @@ namespace Terminal.Entities
                         id ^= it.GetHashCode();
                 }
                 else
-                    id ^= par.GetHashCode();
+                    id ^= par is string s ? StableHash(s) : par.GetHashCode();
             }
             
             // The signed hash is reinterpreted as uint, so negative values map above 2147483647
             // and the Id never exceeds uint range.
             return (uint)id;
         }
+
+        // string.GetHashCode differs per process on .NET, and the Id must stay the same after a restart.
+        private static int StableHash(string s) { int h = 0; foreach (char c in s) h = h * 31 + c; return h; }
     }
 }

@@ -13,12 +13,12 @@ namespace Terminal.Entities
         Residue = 5,
 
         // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
-        Default = None,
         ItemLoading = LoadItem,
         WaitResultPayment = Pay,
         InfinityWithCancelButton = 6,
         InfinityWithoutCancelButton = 7,
         WithImage = 8,
+        Default = WithImage,
         WithoutImage = 9,
     }
 }
