@@ -18,9 +18,10 @@ namespace Terminal.Providers.Processing
         Busy = 4,
         Cancel = 5,
         Fail = 6,
-        IsNotSteel = 7,
-        NoCredited = 8,
         Pending = 9,
-        Wait = 10
+        // Другие написания Pending: платеж не зачислен и ставится в очередь на досылку
+        IsNotSteel = Pending,
+        NoCredited = Pending,
+        Wait = Pending
     }
 }
