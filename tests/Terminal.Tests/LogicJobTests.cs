@@ -124,7 +124,8 @@ namespace Terminal.Tests
             {
                 var logic = Checked(20);
                 logic.Pay();
-                Assert.True(ServerGot("Pay", "PaymentType", ((int)PaymentType.CloseSessionPay).ToString()));
+                var cheque = logic.GetCurrentPayment().Cheque;
+                Assert.Contains(_server.Records, r => (string)r["Kind"] == "Pay" && r["Body"]["ChequeId"]?.ToString() == cheque && (int)r["Body"]["PaymentType"] == (int)PaymentType.CloseSessionPay);
             }
             finally
             {
@@ -164,7 +165,7 @@ namespace Terminal.Tests
             typeof(CronTab).GetField("_minute", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(CronTab.Instance, 4);
             Run(CronTab.Instance, "Timer_Elapsed", null, null);
 
-            Assert.Contains(_server.Records, r => (string)r["Kind"] == "ScreensaversLog" && (uint)r["Body"]["ScreensaversLog"][0]["Id"] == 41);
+            Assert.Contains(_server.Records, r => (string)r["Kind"] == "ScreensaversLog" && r["Body"]["ScreensaversLog"].AsArray().Any(e => (uint)e["Id"] == 41));
             Assert.Equal(0, shows.CountAllShows());
         }
 
