@@ -213,6 +213,18 @@ namespace Terminal.Tests
         }
 
         [Fact]
+        public void DealerBalanceBackAboveItsMinimumLiftsTheBlock()
+        {
+            using var funded = ProcessingServer.Server.Start(new Random().Next(40000, 50000), Path.Combine(AppContext.BaseDirectory, "data.json"));
+            PointAt(funded.Port);
+            VerifyBalance.FinanceBlocked = true;
+            InterfaceSettings.CurentPage = InterfacePage.BlackOut;
+            VerifyBalance.BeginVerify();
+            // The kiosk leaves the blackout page for the main menu.
+            Assert.Equal((false, InterfacePage.MainMenu), (VerifyBalance.FinanceBlocked, InterfaceSettings.InitializingPage));
+        }
+
+        [Fact]
         public void BasketWithoutConnectionIsPendingAndSentLater()
         {
             var basket = Basket(50, 40);
