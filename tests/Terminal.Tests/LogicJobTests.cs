@@ -229,11 +229,11 @@ namespace Terminal.Tests
         {
             var basket = Basket(50, 40);
             PointAt(1);
-            Assert.Equal(PaymentAgregateAnswerType.Pending, PaymentLogicBasket.Pay().Answer);
+            Assert.Equal(PaymentAgregateAnswerType.NoCredited, PaymentLogicBasket.Pay().Answer);
             PointAt(_server.Port);
             Assert.Contains(TotalStorage.Instance.PaymentsGroupData.Load(), b => b.PackageId == basket.PackageId && b.Status == PaymentStatus.Processing);
 
-            ExecuteDepositedPaymentsBasket.Instance.Enqueue(basket);
+            ExecuteDepositedPaymentsBasket.Instance.Enqueue(basket); // as the kiosk does with a basket not credited
             var cheque = ((PaymentReduced)basket.Payments[0]).ChequeId;
             WaitFor(() => ServerPaid(cheque));
             Assert.True(ServerPaid(cheque));
