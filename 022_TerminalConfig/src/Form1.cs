@@ -713,6 +713,13 @@ namespace Terminal.Config
                     network1.Balance(values);
                     break;
                 case TypeLoading.Validator:
+                    // Equipment replies the start of bill acceptance as Validator too (the name the
+                    // kiosk reads), with whether bills are accepted.
+                    if (values != null && values[0] is bool)
+                    {
+                        validator1.State((bool)values[0]);
+                        break;
+                    }
                     // Stored validator settings lead to a direct init. Without them, every port
                     // except the modem ports is scanned.
                     if (values != null && values[0] != null)
@@ -836,9 +843,9 @@ namespace Terminal.Config
                     break;
                 #endregion
                 // The value is parsed with bool.Parse, so it must be the text "True" or "False".
-                // Any other text throws.
-                case TypeLoading.AttributeBill:
-                case TypeLoading.BillBox:
+                // Any other text throws. Equipment reports whether bills are still accepted after
+                // the stop.
+                case TypeLoading.StopReceiveBills:
                     if (values != null && values[0] != null)
                         validator1.State(bool.Parse(values[0].ToString()));
                     break;

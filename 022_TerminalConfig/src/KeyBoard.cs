@@ -40,7 +40,7 @@ namespace Terminal.Config
             ClientSize = new Size(1000, 520);
             Font = new Font("Arial", 18F);
             textBox = maskType == KeyBoardMaskType.TimeEuropean
-                ? new MaskedTextBox("00:00") { Text = text }
+                ? new MaskedTextBox("00:00") { Text = string.IsNullOrEmpty(text) ? text : text.PadLeft(5, '0') }
                 : (TextBoxBase)new TextBox { Text = text };
             textBox.SetBounds(10, 10, 980, 40);
             Controls.Add(textBox);
@@ -55,9 +55,9 @@ namespace Terminal.Config
                 x += button.Width + 5;
                 if (x > 920) { x = 10; y += 65; }
             }
-            AddButton(Properties.Resources.Shift, x, y, (s, e) => _shift = !_shift);
-            AddButton(Properties.Resources.Backspace, x + 75, y, (s, e) => Erase(1));
-            AddButton(Properties.Resources.BackspaceLong, x + 150, y, (s, e) => Erase(textBox.Text.Length));
+            AddButton(Properties.Resources.Shift, 390, 450, (s, e) => _shift = !_shift);
+            AddButton(Properties.Resources.Backspace, 465, 450, (s, e) => Erase(1));
+            AddButton(Properties.Resources.BackspaceLong, 540, 450, (s, e) => Erase(textBox.Text.Length));
 
             var ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
             ok.SetBounds(10, 450, 200, 60);

@@ -47,9 +47,9 @@ namespace Terminal.Config.UserControls
             Value = 0;
         }
 
-        protected override void OnResize(EventArgs e)
+        protected override void OnLayout(LayoutEventArgs e)
         {
-            base.OnResize(e);
+            base.OnLayout(e);
             PlaceButtons();
         }
 

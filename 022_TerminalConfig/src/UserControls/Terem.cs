@@ -1,11 +1,12 @@
 using System.Windows.Forms;
 using Terminal.Entities;
+using Terminal.Providers.Storage;
 using Terminal.Service.Settings;
 
 namespace Terminal.Config.UserControls
 {
     /// <summary>
-    /// Вкладка "Терминал": реквизиты точки, полученные при регистрации.
+    /// Вкладка "Терминал": реквизиты точки, полученные при регистрации, и расписание автовыключения.
     /// </summary>
     public class Terem : UserControl
     {
@@ -21,7 +22,19 @@ namespace Terminal.Config.UserControls
         public Terem()
         {
             labelPoint = new Label { Dock = DockStyle.Fill, Font = new System.Drawing.Font("Arial", 16F) };
-            Controls.Add(labelPoint);
+            var butShutdown = new Button { Text = "Расписание выключения", Dock = DockStyle.Bottom, Height = 60 };
+            butShutdown.Click += (s, e) =>
+            {
+                if (PointSettings == null)
+                    return;
+                using (var dialog = new AutoShutdown())
+                {
+                    dialog.SetTime(PointSettings.ShutSchedule);
+                    if (dialog.ShowDialog() == DialogResult.OK)
+                        PointSettings.ShutSchedule = dialog.GetSchedule();
+                }
+            };
+            Controls.AddRange(new Control[] { labelPoint, butShutdown });
         }
 
         public void FillSettings()
@@ -34,10 +47,13 @@ namespace Terminal.Config.UserControls
         }
 
         /// <summary>
-        /// Реквизиты меняются только сервером, сохранять нечего
+        /// Реквизиты меняются только сервером; сохраняется расписание. После сброса реквизитов
+        /// (PointSettings = null) точка не записывается заново
         /// </summary>
         public bool SaveSettings()
         {
+            if (PointSettings != null)
+                TotalStorage.Instance.SettingsData.Store(PointSettings);
             return true;
         }
     }

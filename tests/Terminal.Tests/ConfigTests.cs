@@ -1,0 +1,132 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace Terminal.Tests
+{
+    /// <summary>
+    /// The configurator (Windows Forms on Mono) started as the README starts it, from a scratch work folder,
+    /// on an Xvfb display of its own. Mono makes every control an X window named by its text, so the tests
+    /// press buttons by their text with xdotool and read what the program stored with sqlite3.
+    /// </summary>
+    public class ConfigTests : IDisposable
+    {
+        readonly string _program = Directory.CreateTempSubdirectory("config").FullName + "/Program";
+        readonly Process _xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1280x1024x24") { RedirectStandardOutput = true });
+        readonly string _display;
+        Process _config;
+
+        public ConfigTests()
+        {
+            string build = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../work/Program"));
+            foreach (var dir in new[] { "", "schema", "seed" })
+            {
+                Directory.CreateDirectory(Path.Combine(_program, dir));
+                foreach (var file in Directory.GetFiles(Path.Combine(build, dir)))
+                    File.Copy(file, Path.Combine(_program, dir, Path.GetFileName(file)));
+            }
+            _display = ":" + _xvfb.StandardOutput.ReadLine();
+        }
+
+        public void Dispose()
+        {
+            if (_config != null && !_config.HasExited)
+                _config.Kill();
+            _xvfb.Kill();
+        }
+
+        void Start(string args)
+        {
+            var info = new ProcessStartInfo("mono", "Terminal.Config.exe " + args) { WorkingDirectory = _program };
+            info.Environment["DISPLAY"] = _display;
+            info.Environment["MONO_IOMAP"] = "all";
+            _config = Process.Start(info);
+        }
+
+        string Run(string file, params string[] args)
+        {
+            var info = new ProcessStartInfo(file) { RedirectStandardOutput = true };
+            foreach (var arg in args)
+                info.ArgumentList.Add(arg);
+            info.Environment["DISPLAY"] = _display;
+            using var process = Process.Start(info);
+            var output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return output.Trim();
+        }
+
+        string Find(string text) => Run("bash", "-c", "for w in $(xdotool search --onlyvisible --name .); do echo \"$w $(xdotool getwindowname $w)\"; done")
+            .Split('\n').Select(line => line.Split(' ', 2)).FirstOrDefault(w => w.Length == 2 && w[1] == text)?[0];
+
+        string Wait(string text)
+        {
+            for (int i = 0; i < 240; i++, Thread.Sleep(500))
+                if (Find(text) is string window)
+                    return window;
+            throw new TimeoutException("no window \"" + text + "\"");
+        }
+
+        void Click(string text) => Run("xdotool", "mousemove", "--window", Wait(text), "5", "5", "click", "1");
+
+        void Type(string window, string text)
+        {
+            Run("xdotool", "windowfocus", Wait(window));
+            Thread.Sleep(500);
+            Run("xdotool", "type", text);
+        }
+
+        void Key(string keys)
+        {
+            Run("xdotool", "windowfocus", Wait("Configurator"));
+            Thread.Sleep(500);
+            Run("xdotool", "key", keys);
+        }
+
+        string Sql(string sql) => Run("sqlite3", Path.Combine(_program, "../Data/Settings.sqlite"), sql);
+
+        [Fact]
+        public void LoginRefusesAWrongPasswordAndTheDebugModeButtonExitsWith41()
+        {
+            Start("");
+            Type("АВТОРИЗАЦИЯ", "9999");
+            Click("Войти");
+            Click("OK"); // "Неверный пароль"
+            Type("АВТОРИЗАЦИЯ", "1234"); // the seeded point's ConfigPassword
+            Click("Войти");
+            Wait("ГОТОВО"); // the device search has ended
+            Click("OK");
+            Click("Режим отладки");
+            Assert.True(_config.WaitForExit(30000));
+            Assert.Equal(41, _config.ExitCode);
+        }
+
+        [Fact]
+        public void ValidatorTestAcceptStartsAndStopsThenSaveStoresTheSettingsAndQueuesTheirSending()
+        {
+            Start("ok nodebug");
+            Wait("ГОТОВО");
+            Click("OK");
+            // the loading log takes the keyboard; F4 opens the bill validator tab (the seeded VirtualValidator)
+            Run("xdotool", "mousemove", "--window", Wait("Ход загрузки"), "50", "50", "click", "1");
+            Key("F4");
+            Click("Запуск");
+            Click("Стоп");
+            Wait("Запуск");
+
+            Key("ctrl+s");
+            // without a CUPS queue the printer page asks whether to save anyway
+            for (int i = 0; i < 60 && !_config.WaitForExit(1000); i++)
+                if (Find("Yes") is string yes)
+                    Run("xdotool", "mousemove", "--window", yes, "5", "5", "click", "1");
+            Assert.True(_config.HasExited);
+            Assert.Equal(0, _config.ExitCode);
+            Assert.Equal("CoinSettings", Sql("select Key from Settings where Key = 'CoinSettings'"));
+            var task = Encoding.UTF8.GetString(Convert.FromBase64String(Sql("select Body from Task")));
+            Assert.Contains("DepositedSendSettings", task);
+        }
+    }
+}
