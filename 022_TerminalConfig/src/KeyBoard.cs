@@ -40,7 +40,7 @@ namespace Terminal.Config
             ClientSize = new Size(1000, 520);
             Font = new Font("Arial", 18F);
             textBox = maskType == KeyBoardMaskType.TimeEuropean
-                ? new MaskedTextBox("00:00") { Text = string.IsNullOrEmpty(text) ? text : text.PadLeft(5, '0') }
+                ? new MaskedTextBox("00:00") { Text = string.IsNullOrEmpty(text) ? text : text.PadLeft(5, '0'), TextMaskFormat = MaskFormat.ExcludePromptAndLiterals }
                 : (TextBoxBase)new TextBox { Text = text };
             textBox.SetBounds(10, 10, 980, 40);
             Controls.Add(textBox);
@@ -68,8 +68,13 @@ namespace Terminal.Config
             CancelButton = cancel;
         }
 
+        /// <summary>
+        /// Время отдаётся как ЧЧ:ММ, пустое поле - пустой строкой
+        /// </summary>
         public string GetText()
         {
+            if (textBox is MaskedTextBox masked && masked.Text.Length > 0)
+                masked.TextMaskFormat = MaskFormat.IncludeLiterals;
             return textBox.Text;
         }
 
@@ -81,18 +86,17 @@ namespace Terminal.Config
             Controls.Add(button);
         }
 
+        /// <summary>
+        /// Клавиши пишут и стирают в конце текста (у поля времени - только цифры, маска ставит двоеточие)
+        /// </summary>
         private void Type(char key)
         {
-            textBox.SelectedText = (_shift ? char.ToUpper(key) : char.ToLower(key)).ToString();
-            textBox.Focus();
+            textBox.Text += (_shift ? char.ToUpper(key) : char.ToLower(key)).ToString();
         }
 
         private void Erase(int count)
         {
-            int start = Math.Max(0, textBox.SelectionStart - count);
-            textBox.Text = textBox.Text.Remove(start, textBox.SelectionStart - start);
-            textBox.SelectionStart = start;
-            textBox.Focus();
+            textBox.Text = textBox.Text.Substring(0, Math.Max(0, textBox.Text.Length - count));
         }
     }
 }
