@@ -12,6 +12,9 @@ using Xunit;
 
 namespace Terminal.Tests
 {
+    /// <summary>Run alone: TCP_Server must hear no other test's pings, and WatchDog writes Traffics with the sqlite3
+    /// tool while nothing else may hold Settings.sqlite.</summary>
+    [CollectionDefinition(nameof(WatchDogTests), DisableParallelization = true), Collection(nameof(WatchDogTests))]
     public class WatchDogTests
     {
         [Fact]
@@ -55,12 +58,7 @@ namespace Terminal.Tests
             Assert.True(File.Exists(Path.Combine(program, "Content/theme.json")));
             Assert.True(File.Exists(Path.Combine(program, "setup.log")) && !File.Exists(Path.Combine(updates, "setup.sh")));
         }
-    }
 
-    /// <summary>WatchDog writes Traffics with the sqlite3 tool, so nothing else may hold Settings.sqlite meanwhile.</summary>
-    [CollectionDefinition("sqlite3", DisableParallelization = true), Collection("sqlite3")]
-    public class WatchDogTrafficTests
-    {
         static string Sql(string sql)
         {
             var start = new ProcessStartInfo("sqlite3") { ArgumentList = { "../Data/Settings.sqlite", sql }, RedirectStandardOutput = true };
