@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+// Тесты (tests/Terminal.Tests) проверяют логику экранов напрямую
+[assembly: InternalsVisibleTo("Terminal.Tests")]

@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using Terminal.Engine;
+using Terminal.Entities;
+using Terminal.Logic.Payments;
+using Terminal.Mediator;
+using Terminal.Payment.UI;
+using Terminal.Providers;
+using Terminal.Providers.Processing;
+using Terminal.Providers.Processing.Galmevo;
+using Terminal.Service.Settings;
+using Xunit;
+
+namespace Terminal.Tests
+{
+    // 009 payment screens: the logic each screen calls (CheckContract -> PaymentLogic, Commons, 011 ChequeCreator),
+    // against the stand-in processing server on a free port. Shares ApplicationConfig with the logic tests.
+    [Collection(nameof(LogicTests))]
+    public class PaymentScreenTests : IDisposable
+    {
+        readonly ProcessingServer.Server _server;
+
+        public PaymentScreenTests()
+        {
+            ScratchWorkFolder.Init();
+            _server = ProcessingServer.Server.Start(new Random().Next(40000, 50000), Path.Combine(AppContext.BaseDirectory, "data.json"));
+            ApplicationConfig.Instance.Init();
+            foreach (var a in _server.Addresses())
+                ApplicationConfig.Instance.IP[a.Key] = new IP_address { Domain = a.Value.Domain, Port = a.Value.Port };
+            ApplicationConfig.Instance.Dictionaries.Dictionary = new BillingProtocol().LoadDictionary();
+        }
+
+        public void Dispose()
+        {
+            ApplicationConfig.Instance.Init();
+            _server.Dispose();
+        }
+
+        // CheckContract.RunCheckOrdinaryPayment: the check as the screen sends it (no basket, no cheque ids yet)
+        static (CheckIdentAgregateAnswer, PaymentLogic) Check(string account)
+        {
+            var logic = new PaymentLogic();
+            var payment = new Entities.Payment { ItemId = 1, Created = DateTime.Now, AdditionalIdents = { account } };
+            return (logic.CheckDetails(payment, Commons.GetCurrentChequeIds(), null, false, 0, Commons.FundsType), logic);
+        }
+
+        // Job 2: an account the server refuses is no success, so CheckContract opens ErrorVerify (not the money page)
+        [Fact]
+        public void RefusedAccountLeadsToTheErrorPage()
+        {
+            var (answer, logic) = Check("0509999999");
+            Assert.NotEqual(CheckIdentAgregateAnswerType.VerifiedSuccess, answer.Answer);
+            Assert.Equal(PaymentStatus.ErrorCheckIdentifierNotFound, logic.GetCurrentPayment().Status);
+        }
+
+        // Job 3: checked account, a note, Pay; the result page (PrintCheque) makes the cheque with ChequeCreator
+        [Fact]
+        public void PaidPaymentGetsItsCheque()
+        {
+            var (answer, logic) = Check("0501234567");
+            Assert.Equal(CheckIdentAgregateAnswerType.VerifiedSuccess, answer.Answer);
+            var payment = logic.GetCurrentPayment();
+            CommissionsLogic.Instance.SetActualCommissions(PaymentLogic.GetPaymentType(), payment.Commissions, payment.AcquiringCommissions, false, payment.ItemId);
+            logic.AddMoneyCash(50, MoneyType.Cash);
+            logic.Pay();
+            Assert.Equal(PaymentStatus.ActionOk, logic.GetCurrentPayment().Status);
+
+            ApplicationConfig.Instance.ChequeTemplate = new ChequeTemplates { Templates = new[] { new ChequeTemplate { Language = "UA", Targets = new DataForPrint[0],
+                Default = new ChequeDefaultsForTarget[0], Template = new[] { "Квитанція № {ChequeId}", "{ItemName}", "Рахунок: {Account}", "Сума: {PayAmount} грн", "Комісія: {CommissionAmount} грн" } } } };
+            string wish = null;
+            var cheque = ChequeCreator.Instance.CreateChequeOrdinary(logic.GetCurrentPayment(), ref wish, "UA", out _);
+            Assert.Contains("Квитанція № " + payment.Cheque, cheque.Text);
+            Assert.Contains("Рахунок: 0501234567", cheque.Text);
+            Assert.Contains($"Сума: {49m:0.00} грн", cheque.Text);
+        }
+
+        // Job 4: ChoicePayPanel's card way, Commons.PayViaPos, through the seeded VirtualPos; the card is shown after a second
+        [Fact]
+        public void CardPaymentThroughVirtualPosFillsThePaymentsPosData()
+        {
+            ApplicationConfig.Instance.PosSettings = new PosSettings { UsePosTerminal = true, Protocol = "VirtualPos" };
+            Assert.True(Equipment.Instance.InitPosTeminal(out _, "cliche"));
+            Task.Delay(1000).ContinueWith(_ => File.WriteAllText("virtualPay", ""));
+            var pos = new Dictionary<string, object>();
+
+            Assert.True(Commons.PayViaPos(123.45m, pos, out _, "profile", "log", "17"));
+            Assert.Equal(12345, pos["Amount"]);
+            Assert.Equal(980, pos["Currency"]);
+            Assert.True(pos.ContainsKey("TransactionId") && pos.ContainsKey("Card"));
+        }
+    }
+}
