@@ -22,7 +22,7 @@ namespace Terminal.Payment.UI.Panels
         private const int TOP_MARGIN = 20;
 
         private byte _page;
-        private readonly byte _pages;
+        private byte _pages;
         private Action _action;
         private readonly Color _textColor;
         private readonly Color _titleColor;
@@ -41,6 +41,8 @@ namespace Terminal.Payment.UI.Panels
             {
                 _offerPages = value;
                 AddAdditionalPageIfExist();
+                // Pages loaded after start (Commons.CheckAdditional) bring their own count
+                _pages = (byte)(_offerPages.Length - 1);
             }
         }
 
