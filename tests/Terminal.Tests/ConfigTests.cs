@@ -11,8 +11,11 @@ namespace Terminal.Tests
     /// <summary>
     /// The configurator (Windows Forms on Mono) started as the README starts it, from a scratch work folder,
     /// on an Xvfb display of its own. Mono makes every control an X window named by its text, so the tests
-    /// press buttons by their text with xdotool and read what the program stored with sqlite3.
+    /// press buttons by their text with xdotool and read what the program stored with sqlite3. Alone: its start
+    /// inits the seeded CUPS printer, which clears the print queue (lprm) under the printer test.
     /// </summary>
+    [CollectionDefinition(nameof(ConfigTests), DisableParallelization = true)]
+    [Collection(nameof(ConfigTests))]
     public class ConfigTests : IDisposable
     {
         readonly string _program = Directory.CreateTempSubdirectory("config").FullName + "/Program";
@@ -35,8 +38,12 @@ namespace Terminal.Tests
         public void Dispose()
         {
             if (_config != null && !_config.HasExited)
+            {
                 _config.Kill();
+                _config.WaitForExit();
+            }
             _xvfb.Kill();
+            Directory.Delete(Path.GetDirectoryName(_program), true);
         }
 
         void Start(string args)
