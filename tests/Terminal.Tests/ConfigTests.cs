@@ -93,6 +93,15 @@ namespace Terminal.Tests
             Run("xdotool", "key", keys);
         }
 
+        void StartLoaded()
+        {
+            Start("ok nodebug");
+            Wait("ГОТОВО"); // the device search has ended
+            Click("OK");
+            // the loading log takes the keyboard
+            Run("xdotool", "mousemove", "--window", Wait("Ход загрузки"), "50", "50", "click", "1");
+        }
+
         string Sql(string sql) => Run("sqlite3", Path.Combine(_program, "../Data/Settings.sqlite"), sql);
 
         [Fact]
@@ -114,12 +123,8 @@ namespace Terminal.Tests
         [Fact]
         public void ValidatorTestAcceptStartsAndStopsThenSaveStoresTheSettingsAndQueuesTheirSending()
         {
-            Start("ok nodebug");
-            Wait("ГОТОВО");
-            Click("OK");
-            // the loading log takes the keyboard; F4 opens the bill validator tab (the seeded VirtualValidator)
-            Run("xdotool", "mousemove", "--window", Wait("Ход загрузки"), "50", "50", "click", "1");
-            Key("F4");
+            StartLoaded();
+            Key("F4"); // the bill validator tab (the seeded VirtualValidator)
             Click("Запуск");
             Click("Стоп");
             Wait("Запуск");
@@ -134,6 +139,31 @@ namespace Terminal.Tests
             Assert.Equal("CoinSettings", Sql("select Key from Settings where Key = 'CoinSettings'"));
             var task = Encoding.UTF8.GetString(Convert.FromBase64String(Sql("select Body from Task")));
             Assert.Contains("DepositedSendSettings", task);
+        }
+
+        // Needs a running cupsd with "FileDevice Yes" (see README): the test cheque goes to the default queue
+        [Fact]
+        public void PrinterTabPrintsTheTestChequeThroughTheCupsDriver()
+        {
+            var dir = Path.GetDirectoryName(_program);
+            File.WriteAllText(dir + "/raw.ppd", "*PPD-Adobe: \"4.3\"\n*FormatVersion: \"4.3\"\n*FileVersion: \"1.0\"\n*LanguageVersion: English\n" +
+                "*LanguageEncoding: ISOLatin1\n*PCFileName: \"RAW.PPD\"\n*Manufacturer: \"Raw\"\n*Product: \"(Raw)\"\n*ModelName: \"Raw\"\n" +
+                "*ShortNickName: \"Raw\"\n*NickName: \"Raw\"\n*cupsFilter: \"text/plain 0 gziptoany\"\n");
+            Run("lpadmin", "-p", "config", "-E", "-v", $"file://{dir}/cheque.txt", "-P", dir + "/raw.ppd");
+            Run("lpadmin", "-d", "config");
+            try
+            {
+                StartLoaded();
+                Key("F5");
+                Click("Печать"); // "Печать через драйвер" is ticked for the seeded StandardPrinter
+                for (int i = 0; i < 60 && !(File.Exists(dir + "/cheque.txt") && File.ReadAllText(dir + "/cheque.txt").Contains("Ще не вмерла")); i++)
+                    Thread.Sleep(500);
+                Assert.Contains("Ще не вмерла", File.ReadAllText(dir + "/cheque.txt"));
+            }
+            finally
+            {
+                Run("lpadmin", "-x", "config");
+            }
         }
     }
 }
