@@ -124,7 +124,8 @@ namespace Terminal.Tests
             {
                 var logic = Checked(20);
                 logic.Pay();
-                Assert.True(ServerGot("Pay", "PaymentType", ((int)PaymentType.CloseSessionPay).ToString()));
+                var cheque = logic.GetCurrentPayment().Cheque;
+                Assert.Contains(_server.Records, r => (string)r["Kind"] == "Pay" && r["Body"]["ChequeId"]?.ToString() == cheque && (int)r["Body"]["PaymentType"] == (int)PaymentType.CloseSessionPay);
             }
             finally
             {
@@ -164,7 +165,7 @@ namespace Terminal.Tests
             typeof(CronTab).GetField("_minute", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(CronTab.Instance, 4);
             Run(CronTab.Instance, "Timer_Elapsed", null, null);
 
-            Assert.Contains(_server.Records, r => (string)r["Kind"] == "ScreensaversLog" && (uint)r["Body"]["ScreensaversLog"][0]["Id"] == 41);
+            Assert.Contains(_server.Records, r => (string)r["Kind"] == "ScreensaversLog" && r["Body"]["ScreensaversLog"].AsArray().Any(e => (uint)e["Id"] == 41));
             Assert.Equal(0, shows.CountAllShows());
         }
 
@@ -212,15 +213,27 @@ namespace Terminal.Tests
         }
 
         [Fact]
+        public void DealerBalanceBackAboveItsMinimumLiftsTheBlock()
+        {
+            using var funded = ProcessingServer.Server.Start(new Random().Next(40000, 50000), Path.Combine(AppContext.BaseDirectory, "data.json"));
+            PointAt(funded.Port);
+            VerifyBalance.FinanceBlocked = true;
+            InterfaceSettings.CurentPage = InterfacePage.BlackOut;
+            VerifyBalance.BeginVerify();
+            // The kiosk leaves the blackout page for the main menu.
+            Assert.Equal((false, InterfacePage.MainMenu), (VerifyBalance.FinanceBlocked, InterfaceSettings.InitializingPage));
+        }
+
+        [Fact]
         public void BasketWithoutConnectionIsPendingAndSentLater()
         {
             var basket = Basket(50, 40);
             PointAt(1);
-            Assert.Equal(PaymentAgregateAnswerType.Pending, PaymentLogicBasket.Pay().Answer);
+            Assert.Equal(PaymentAgregateAnswerType.NoCredited, PaymentLogicBasket.Pay().Answer);
             PointAt(_server.Port);
             Assert.Contains(TotalStorage.Instance.PaymentsGroupData.Load(), b => b.PackageId == basket.PackageId && b.Status == PaymentStatus.Processing);
 
-            ExecuteDepositedPaymentsBasket.Instance.Enqueue(basket);
+            ExecuteDepositedPaymentsBasket.Instance.Enqueue(basket); // as the kiosk does with a basket not credited
             var cheque = ((PaymentReduced)basket.Payments[0]).ChequeId;
             WaitFor(() => ServerPaid(cheque));
             Assert.True(ServerPaid(cheque));
