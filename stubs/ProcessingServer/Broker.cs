@@ -12,14 +12,20 @@ namespace ProcessingServer
     {
         const string ActiveMqHome = "/usr/share/activemq";
         Process broker;
-        int mqPort = 61613;
 
-        /// <summary>Starts the broker on 127.0.0.1:port and waits until it takes connections; the MQ address then names it.</summary>
-        public void StartBroker(int port)
+        /// <summary>Port of the MQ address the server hands out (connection plan, Addresses) and of the broker it starts.</summary>
+        public int MqPort { get; set; } = 61613;
+
+        /// <summary>Starts the broker on 127.0.0.1:MqPort (once) and waits until it takes connections.</summary>
+        public void StartBroker()
         {
-            var start = new ProcessStartInfo("java")
+            if (broker != null) return;
+            int port = MqPort;
+            // The shell ends the broker when this process is gone, also when it is killed without ProcessExit (a test host).
+            var start = new ProcessStartInfo("sh")
             {
-                ArgumentList = { "-Dactivemq.base=" + Path.Combine(Dir, "activemq"), "-Dactivemq.home=" + ActiveMqHome, "-Dstomp.port=" + port,
+                ArgumentList = { "-c", "java \"$@\" & j=$!; while kill -0 " + Environment.ProcessId + " 2>/dev/null && kill -0 $j 2>/dev/null; do sleep 1; done; kill $j",
+                    "sh", "-Dactivemq.base=" + Path.Combine(Dir, "activemq"), "-Dactivemq.home=" + ActiveMqHome, "-Dstomp.port=" + port,
                     "-jar", ActiveMqHome + "/bin/activemq.jar", "start", "xbean:file:" + Path.Combine(AppContext.BaseDirectory, "activemq.xml") },
                 RedirectStandardOutput = true, RedirectStandardError = true,
             };
@@ -30,7 +36,6 @@ namespace ProcessingServer
             for (var until = DateTime.Now.AddSeconds(60); ; Thread.Sleep(500))
                 try { using (new TcpClient("127.0.0.1", port)) break; }
                 catch (SocketException) when (DateTime.Now < until && !broker.HasExited) { }
-            mqPort = port;
         }
 
         void StopBroker()

@@ -24,7 +24,7 @@ namespace ProcessingServer
             string data = args.Length > 1 && !args[1].StartsWith("--") ? args[1] : Path.Combine(AppContext.BaseDirectory, "data.json");
             using (var server = Server.Start(port, data))
             {
-                if (args.Contains("--mq")) server.StartBroker(61613);
+                if (args.Contains("--mq")) server.StartBroker();
                 for (int i = 0; i < args.Length - 1; i++)
                     if (args[i] == "--command") server.Push(args[i + 1]);
                 Console.WriteLine($"Processing stand-in on http://127.0.0.1:{port}/ (Monitor1 :{port + 1}, Updater1 :{port + 2}), data {data}");

@@ -125,7 +125,7 @@ namespace ProcessingServer
             {
                 ["Billing1"] = (url + "/", Port), ["HttpUpdater"] = (url, Port), ["ConnectionPlan1"] = (url + "/connection-plan", Port),
                 ["CheckNetwork"] = (url + "/check-network", Port), ["Monitor1"] = ("127.0.0.1", Port + 1), ["Updater1"] = ("127.0.0.1", Port + 2),
-                ["MQ"] = ("127.0.0.1", mqPort), ["ResquerServer"] = ("127.0.0.1", Port + 3), ["ResquerHost"] = ("127.0.0.1", Port + 3),
+                ["MQ"] = ("127.0.0.1", MqPort), ["ResquerServer"] = ("127.0.0.1", Port + 3), ["ResquerHost"] = ("127.0.0.1", Port + 3),
             };
         }
 

@@ -25,8 +25,8 @@ using Xunit;
 namespace Terminal.Tests
 {
     /// <summary>
-    /// The stand-in processing centre (stubs/ProcessingServer) with its MQ broker on a free port, started once a test run
-    /// in a scratch folder with a copy of its data.json; PointKioskAt() points the kiosk's addresses (and the point, when none is
+    /// The stand-in processing centre (stubs/ProcessingServer) on a free port, started once a test run in a scratch
+    /// folder with a copy of its data.json; PointKioskAt() points the kiosk's addresses (and the point, when none is
     /// loaded) at it, because other tests reload ApplicationConfig.
     /// </summary>
     public static class StandInServer
@@ -42,7 +42,7 @@ namespace Terminal.Tests
                 try { server = ProcessingServer.Server.Start(new Random().Next(40000, 50000), Path.Combine(dir, "data.json")); }
                 catch (Exception) when (attempt < 5) { }
             }
-            server.StartBroker(server.Port + 4);   // its own MQ broker: kiosks and other test runs on this machine use :61613
+            server.MqPort = server.Port + 4;   // its own MQ broker (the MQ test starts it): kiosks and other runs here use :61613
             return server;
         });
 
@@ -122,8 +122,9 @@ namespace Terminal.Tests
         public void CommandPublishedOverMqIsParsedAndAnswered()
         {
             var server = Server;
+            server.StartBroker();
             Assert.NotNull(ClientMQ.Instance);
-            // The kiosk takes its command topic at its first MQ connect, some 80 s after it starts; a topic keeps nothing before.
+            // The kiosk takes its command topic when it connects to the broker (it tries every 80 s); a topic keeps nothing before.
             var sent = new List<uint>();
             Assert.NotNull(WaitFor(() =>
             {
