@@ -138,7 +138,7 @@ namespace ProcessingServer
                 case "LoadItem":
                     var item = Item((long)rq["ItemId"]);
                     if (item == null) return DataNotFound;
-                    a["Item"] = item;
+                    a["Item"] = item.DeepClone();
                     return ActionOk;
                 case "CashierAuth":
                     var cashier = (Data("Cashiers") as JsonArray)?.OfType<JsonObject>()
@@ -200,7 +200,8 @@ namespace ProcessingServer
                     a["PlaceRatingPoint"] = a["PlaceRatingSistema"]?.DeepClone();
                     return ActionOk;
                 case "PreAuth":
-                    a["Session"] = NewId(); a["Key"] = rq["Account"]?.DeepClone(); a["Value"] = ((string)rq["Account"])?.Length > 4 ? "***" + ((string)rq["Account"]).Substring(((string)rq["Account"]).Length - 4) : null;
+                    string acc = rq["Account"]?.ToString();
+                    a["Session"] = NewId(); a["Key"] = rq["Account"]?.DeepClone(); a["Value"] = acc?.Length > 4 ? "***" + acc.Substring(acc.Length - 4) : null;
                     return ActionOk;
                 case "Auth":
                     a["Session"] = rq["Session"]?.DeepClone();

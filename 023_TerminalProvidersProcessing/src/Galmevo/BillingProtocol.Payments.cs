@@ -178,7 +178,7 @@ namespace Terminal.Providers.Processing.Galmevo
 		public Balance CheckBallance()
 		{
 			PaymentStatus status;
-			return Exchange<Balance>(new BaseRequest("Balance"), out status) ?? new Balance() { Result = status };
+			return Exchange<Balance>(new BaseRequest("Balance"), out status);
 		}
 
 		/// <summary>

@@ -74,16 +74,23 @@ namespace Terminal.Providers.Processing.Galmevo
 		}
 
 		/// <summary>
-		/// Авторизация кассира; нет связи - тот же пользователь с Result = статус связи
+		/// Авторизация кассира; отказ или нет связи - исключение с кодом причины
 		/// </summary>
 		public User CashierAuth(User user)
 		{
 			PaymentStatus status;
 			var answer = Exchange<User>(new AuthRequest(user.Login, user.Password), out status);
+			// SendIncass и Administrator разбирают отказ по тексту исключения
 			if (answer == null)
+				throw new System.Exception("connectFailured");
+			switch (status == PaymentStatus.ActionOk ? answer.ResultAuth : status)
 			{
-				user.Result = status;
-				return user;
+				case PaymentStatus.ActionOk: break;
+				case PaymentStatus.AuthError: case PaymentStatus.UserAuthError: throw new System.Exception("authError");
+				case PaymentStatus.AccessDeniedForCashierAuth: throw new System.Exception("permissionDenied");
+				case PaymentStatus.InvalidArgument: case PaymentStatus.MissingArgument: throw new System.Exception("invalid argument");
+				case PaymentStatus.InternalError: case PaymentStatus.DataBaseError: throw new System.Exception("problemWithServer");
+				default: throw new System.Exception("unknownProblemm");
 			}
 			answer.Login = user.Login;
 			answer.Password = user.Password;
