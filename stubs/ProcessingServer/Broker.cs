@@ -21,10 +21,11 @@ namespace ProcessingServer
         {
             if (broker != null) return;
             int port = MqPort;
-            // The shell ends the broker when this process is gone, also when it is killed without ProcessExit (a test host).
+            // The shell becomes the broker (exec); a watcher beside it ends the broker when this process is gone, also when
+            // it is killed without ProcessExit (a test host).
             var start = new ProcessStartInfo("sh")
             {
-                ArgumentList = { "-c", "java \"$@\" & j=$!; while kill -0 " + Environment.ProcessId + " 2>/dev/null && kill -0 $j 2>/dev/null; do sleep 1; done; kill $j",
+                ArgumentList = { "-c", "(while kill -0 " + Environment.ProcessId + " 2>/dev/null && kill -0 $$ 2>/dev/null; do sleep 1; done; kill $$ 2>/dev/null) & exec java \"$@\"",
                     "sh", "-Dactivemq.base=" + Path.Combine(Dir, "activemq"), "-Dactivemq.home=" + ActiveMqHome, "-Dstomp.port=" + port,
                     "-jar", ActiveMqHome + "/bin/activemq.jar", "start", "xbean:file:" + Path.Combine(AppContext.BaseDirectory, "activemq.xml") },
                 RedirectStandardOutput = true, RedirectStandardError = true,
