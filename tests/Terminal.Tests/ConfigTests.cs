@@ -11,8 +11,8 @@ namespace Terminal.Tests
     /// <summary>
     /// The configurator (Windows Forms on Mono) started as the README starts it, from a scratch work folder,
     /// on an Xvfb display of its own. Mono makes every control an X window named by its text, so the tests
-    /// press buttons by their text with xdotool and read what the program stored with sqlite3. Alone: its start
-    /// inits the seeded CUPS printer, which clears the print queue (lprm) under the printer test.
+    /// press buttons by their text with xdotool and read what the program stored with sqlite3. Alone: its test print
+    /// clears the CUPS queue and spool (lprm) under the printer test.
     /// </summary>
     [CollectionDefinition(nameof(ConfigTests), DisableParallelization = true)]
     [Collection(nameof(ConfigTests))]
@@ -51,6 +51,7 @@ namespace Terminal.Tests
             var info = new ProcessStartInfo("mono", "Terminal.Config.exe " + args) { WorkingDirectory = _program };
             info.Environment["DISPLAY"] = _display;
             info.Environment["MONO_IOMAP"] = "all";
+            info.Environment["LPDEST"] = "config"; // lp prints to the test's queue whatever the default is
             _config = Process.Start(info);
         }
 
@@ -141,7 +142,7 @@ namespace Terminal.Tests
             Assert.Contains("DepositedSendSettings", task);
         }
 
-        // Needs a running cupsd with "FileDevice Yes" (see README): the test cheque goes to the default queue
+        // Needs a running cupsd with "FileDevice Yes" (see README): the test cheque goes to a queue with a file device
         [Fact]
         public void PrinterTabPrintsTheTestChequeThroughTheCupsDriver()
         {
@@ -150,7 +151,6 @@ namespace Terminal.Tests
                 "*LanguageEncoding: ISOLatin1\n*PCFileName: \"RAW.PPD\"\n*Manufacturer: \"Raw\"\n*Product: \"(Raw)\"\n*ModelName: \"Raw\"\n" +
                 "*ShortNickName: \"Raw\"\n*NickName: \"Raw\"\n*cupsFilter: \"text/plain 0 gziptoany\"\n");
             Run("lpadmin", "-p", "config", "-E", "-v", $"file://{dir}/cheque.txt", "-P", dir + "/raw.ppd");
-            Run("lpadmin", "-d", "config");
             try
             {
                 StartLoaded();
