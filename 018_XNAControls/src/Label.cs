@@ -58,9 +58,10 @@ namespace XNA.Controls
 
         private void Refresh()
         {
-            string text = _formatter != null ? _formatter(_key)
-                : _key.StartsWith("~", StringComparison.Ordinal) ? ControlUtils.GetTextForLangAndKey(ControlUtils.GlobalLang, _key) : _key;
-            _text = _args.Length > 0 ? FormatText(text ?? string.Empty, _args) : text ?? string.Empty;
+            // The formatter gets the text as shown (translated, arguments put in): callers measure it.
+            string text = _key.StartsWith("~", StringComparison.Ordinal) ? ControlUtils.GetTextForLangAndKey(ControlUtils.GlobalLang, _key) : _key;
+            if (_args.Length > 0) text = FormatText(text ?? string.Empty, _args);
+            _text = (_formatter != null ? _formatter(text) : text) ?? string.Empty;
             var size = Measure();
             Rect.Width = (int)size.X;
             Rect.Height = (int)size.Y;

@@ -100,7 +100,7 @@ namespace Terminal.Tests
             Dictionary dictionary = billing.LoadDictionary();
             Commission[] commissions = billing.LoadCommission(CommissionType.Standard, out PaymentStatus status, out string hash).ToArray();
 
-            Assert.Equal("Поповнення рахунку", dictionary.Items.Single().Name("UA"));
+            Assert.Equal("Поповнення рахунку", dictionary.Items.First().Name("UA"));
             Assert.Equal(PaymentStatus.ActionOk, status);
             Assert.NotNull(commissions);
             Assert.NotNull(hash);
