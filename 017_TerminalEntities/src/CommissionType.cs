@@ -33,7 +33,7 @@ namespace Terminal.Entities
 		PesonalFee = Authorized,
 		EmoneyFee = Emoney,
 		ResidueFee = Residue,
-		CashReceipt = 5,
+		CashReceipt = Residue,
 		WholeSumm = 6,
 	}
 }
