@@ -29,7 +29,7 @@ namespace Terminal.Tests
             foreach (var dir in new[] { "", "schema", "seed" })
             {
                 Directory.CreateDirectory(Path.Combine(_program, dir));
-                foreach (var file in Directory.GetFiles(Path.Combine(build, dir)))
+                foreach (var file in Directory.GetFiles(Path.Combine(build, dir)).Where(f => new FileInfo(f).LinkTarget == null))
                     File.Copy(file, Path.Combine(_program, dir, Path.GetFileName(file)));
             }
             _display = ":" + _xvfb.StandardOutput.ReadLine();
