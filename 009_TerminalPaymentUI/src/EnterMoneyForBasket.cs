@@ -510,7 +510,8 @@ namespace Terminal.Payment.UI
                 try
                 {
                     Thread.CurrentThread.SetName(threadName + "/t_108");
-                    ReceiveMoney(nominal, MoneyType.Coin);
+                    // Клавиши эмулируют купюры виртуального валидатора (как в EnterMoney): монет таких номиналов нет
+                    ReceiveMoney(nominal, MoneyType.Banknote);
                 }
                 catch
                 {
