@@ -21,6 +21,7 @@ namespace Terminal.Logic.LifeCycle
     [Serializable]
     public class DepositedSending
     {
+        [field: NonSerialized]
         public event Action<byte, string, string, uint> OnPosUnforeseenError;
 
         public static DepositedSending Instance { get; }

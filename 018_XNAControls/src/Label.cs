@@ -58,6 +58,16 @@ namespace XNA.Controls
 
         private void Refresh()
         {
+            // A formatter may set Font, whose setter calls Refresh again
+            if (_refreshing) return;
+            _refreshing = true;
+            try { RefreshText(); } finally { _refreshing = false; }
+        }
+
+        private bool _refreshing;
+
+        private void RefreshText()
+        {
             // The formatter gets the text as shown (translated, arguments put in): callers measure it.
             string text = _key.StartsWith("~", StringComparison.Ordinal) ? ControlUtils.GetTextForLangAndKey(ControlUtils.GlobalLang, _key) : _key;
             if (_args.Length > 0) text = FormatText(text ?? string.Empty, _args);

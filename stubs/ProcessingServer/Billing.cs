@@ -176,7 +176,9 @@ namespace ProcessingServer
                     var paid = Records.LastOrDefault(r => (string)r["Kind"] == "Pay" && r["Body"]["ChequeId"]?.ToString() == rq["ChequeId"]?.ToString());
                     if (paid == null) return DataNotFound;
                     a["Status"] = ActionOk; a["ChequeId"] = rq["ChequeId"]?.DeepClone(); a["PaymentId"] = paid["Body"]["PaymentId"]?.DeepClone();
-                    a["AcquiringStatus"] = 20; a["Cheque"] = paid["Body"].DeepClone();
+                    a["AcquiringStatus"] = 20;
+                    // FindPayment: the cheque as the text the kiosk shows and prints again
+                    a["Cheque"] = command == "FindPayment" ? (JsonNode)$"Квитанція № {rq["ChequeId"]}\nРахунок: {paid["Body"]["Account"]}\nСума: {paid["Body"]["PayAmount"]} грн\nКомісія: {paid["Body"]["CommissionAmount"]} грн" : paid["Body"].DeepClone();
                     return ActionOk;
                 case "Encashment":
                 case "PosEncashment":
@@ -240,7 +242,7 @@ namespace ProcessingServer
             var item = Item(itemId);
             string account = (rq["Accounts"] as JsonArray)?.FirstOrDefault()?.ToString();
             var known = (Data("Accounts") as JsonArray)?.OfType<JsonObject>().FirstOrDefault(x => (long)x["ItemId"] == itemId && (string)x["Account"] == account);
-            if (item == null || known == null) return ContractNotFound;
+            if (item == null || known == null) { a["AnswerMessage"] = "Рахунок не знайдено"; return ContractNotFound; }
             string chequeId = NewId().ToString();
             Record("Verify", new JsonObject { ["ChequeId"] = chequeId, ["ItemId"] = itemId, ["Account"] = account, ["PointId"] = rq["PointId"]?.DeepClone() });
             a["Status"] = ActionOk;

@@ -34,6 +34,8 @@ namespace Terminal.Providers.Processing.Galmevo
 				throw new PaymentProtocolException("Нет связи с процессингом: " + status, PaymentStatus.SocketTimeout);
 			if (status == PaymentStatus.AuthError || status == PaymentStatus.WrongSignature)
 				throw new UnauthorizedAccessException("Процессинг не авторизовал точку: " + status);
+			// ErrorVerify shows the server's text from the payment
+			payment.AnswerMessage = answer.AnswerMessage;
 			if (status == PaymentStatus.ContractNotFound || status == PaymentStatus.ContractDenyPay || status == PaymentStatus.ItemNotFound)
 				throw new PaymentProtocolException(answer.AnswerMessage ?? status.ToString(), PaymentStatus.ErrorCheckIdentifierNotFound);
 			if (status != PaymentStatus.ActionOk)

@@ -621,7 +621,7 @@ namespace TerminalUI.Panels
 		}
 		private void ToPrintCheque(Control btn)
 		{
-			InterfaceSettings.SetCurentPage(InterfacePage.PrintCheque, null);
+			InterfaceSettings.SetCurentPage(InterfacePage.PrintLaterCheque, null);
 		}
 		private void ToEnterAcount(Control control)
 		{			
