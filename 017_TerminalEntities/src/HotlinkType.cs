@@ -24,7 +24,7 @@ namespace Terminal.Entities
 
         // Names the callers use: another spelling gets the value of that member, a new meaning a new number.
         Group = TemplateGroup,
-        UnionOperator = 5,
+        UnionOperator = TemplateGroup,
         Animation = 6,
         Payment = 7,
         Tariff = 8,
