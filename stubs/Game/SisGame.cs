@@ -3,8 +3,7 @@
 // http://127.0.0.1:10135, SOAP 1.1 as BasicHttpBinding sends it) with the two operations of the contract:
 // Hide() once it is loaded, SendStatistic(status, score, gameTime, currencies) when it is over.
 // Arguments as GameController gives them: [touch=<device>] pointMaxScore pointMinTime networkMaxScore
-// networkMinTime width height. Built by Game.csproj (net48); the file is also compiled into Stubs.dll,
-// where it is an unused internal class.
+// networkMinTime width height. Built by Game.csproj (net48, in Terminal.sln) into work/Game/.
 using System;
 using System.Diagnostics;
 using System.Globalization;
