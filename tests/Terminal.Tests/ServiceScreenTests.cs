@@ -37,6 +37,20 @@ namespace Terminal.Tests
 
         bool ServerGot(string kind, string field, string value) => _server.Records.Any(r => (string)r["Kind"] == kind && r["Body"][field]?.ToString() == value);
 
+        // Personal cabinet (AuthorizationAPI.PersonalCabinet): the phone gets a session, the code opens it.
+        [Fact]
+        public void PhoneLoginOpensThePersonalCabinet()
+        {
+            PreAuthResult session = PersonalPaymentLogic.GetPreAuthResult(380501234567);
+            Assert.Equal(PaymentStatus.Success, session.Result);
+
+            PersonalPaymentPackage payments = PersonalPaymentLogic.GetPayments(session.Session, "1234");
+            Assert.Equal(PaymentStatus.Success, payments.Result);
+            PersonalPaymentLogic.OpenSession(payments);
+            Assert.True(PersonalPaymentLogic.IsOpenedSession);
+            PersonalPaymentLogic.CloseSession();
+        }
+
         // Payer authorisation by call (PayerAuthorization.CallAgain): the server gives a code and how long it holds.
         [Fact]
         public void PayerGetsAConfirmationCodeByCall()
@@ -63,6 +77,14 @@ namespace Terminal.Tests
             Assert.Equal(PaymentStatus.Delivered, logic.SendMoneyIncassation(cashier));
             Assert.True(ServerGot("Encashment", "EncashmentGuid", open.Uid.ToString()));
             Assert.True(ServerGot("Encashment", "CashierId", "7"));
+        }
+
+        // SendIncass and Administrator show the refusal by the exception's text and keep the login form.
+        [Fact]
+        public void WrongCashierPasswordIsRefused()
+        {
+            var refused = Assert.ThrowsAny<Exception>(() => new BillingProtocol().CashierAuth(new User { Login = "cashier", Password = "0000" }));
+            Assert.Equal("authError", refused.Message);
         }
 
         // Game page: GameController starts the game from <work>/Game under Mono (here the stand-in of stubs/Game); the
