@@ -234,6 +234,7 @@ namespace Terminal.Entities
         galmeVoCompleted = ActionOk,
         Paid = ActionOk,
         Delivered = ActionOk,
+        Fiscalized = ActionOk,
         NoChanges = ExistingDataIsActual,
         Accepted = TransactionAccepted,
         Waiting = TransactionAccepted,
@@ -382,7 +383,6 @@ namespace Terminal.Entities
         Payment = 57,
         NoAnswerErroneusResponseButPaymentSuccess = 58,
         SpecialInquiryStatus = 59,
-        Fiscalized = 60,
         #endregion
     }
 }

@@ -211,6 +211,8 @@ namespace ProcessingServer
                     return ActionOk;
                 case "PayerIdentConfirmRequest":
                     a["ConfirmCode"] = (NewId() % 10000).ToString("0000"); a["ConfirmCodeTimeExpireSeconds"] = 300;
+                    // the "call" to the payer: records.jsonl shows the code a person types in
+                    Record("PayerCall", new JsonObject { ["PayerIdent"] = rq["PayerIdent"]?.DeepClone(), ["ConfirmCode"] = a["ConfirmCode"]?.DeepClone() });
                     return ActionOk;
                 case "LinkMasterPassWallet":
                     a["Cards"] = new JsonArray();
@@ -226,6 +228,7 @@ namespace ProcessingServer
                 case "DiiaIdentification":
                     a["DiiaId"] = (ulong?)rq["DiiaId"] is ulong d && d != 0 ? d : (ulong)NewId();
                     a["Deeplink"] = $"http://127.0.0.1:{Port}/diia/{a["DiiaId"]}";
+                    a["SessionLifetime"] = 120;
                     return ActionOk;
                 case "FindRecipientInfo":
                 case "GetTalon":
@@ -251,7 +254,9 @@ namespace ProcessingServer
             a["Commissions"] = new JsonArray((Data("Commissions") as JsonArray ?? new JsonArray()).OfType<JsonObject>()
                 .Where(c => (long?)c["ItemId"] == itemId && (int?)c["CommissionType"] == 1).Select(c => (JsonNode)c.DeepClone()).ToArray());   // the Standard rules
             a["NonAuthLimit"] = item["MaxAmount"]?.DeepClone();
-            if (command == "VerifyPackage") { a["Account"] = new JsonArray(known.DeepClone()); a["Items"] = new JsonArray(item); }
+            // the game and the questionnaire the item offers after payment
+            a["Game"] = item["Game"]?.DeepClone(); a["Questionnaire"] = item["Questionnaire"]?.DeepClone();
+            if (command == "VerifyPackage") { a["Account"] = new JsonArray(known.DeepClone()); a["Items"] = new JsonArray(item.DeepClone()); }
             return ActionOk;
         }
 
