@@ -598,6 +598,7 @@ namespace Terminal.Providers
         public bool Auth { get; set; }
         public decimal NonAuthLimit { get; set; }
         public string PayerPhone { get; set; }
+        public string PushProvider { get; set; }
     }
 
     /// <summary>

@@ -12,7 +12,7 @@ namespace ProcessingServer
     public sealed partial class Server
     {
         const int ActionOk = 10, DataIsActual = 11, AuthError = -95, UserAuthError = -96, ContractNotFound = -35,
-            InvalidArgument = -93, UnknownCommand = -100, DataNotFound = -50;
+            InvalidArgument = -93, UnknownCommand = -100, DataNotFound = -50, PushConfirmed = -23;
 
         // Loaders answered from one key of data.json: Command -> (data key, answer field, hashed)
         static readonly Dictionary<string, (string Key, string Field, bool Hashed)> Lists = new Dictionary<string, (string, string, bool)>
@@ -224,7 +224,7 @@ namespace ProcessingServer
                 case "monoPushIdentification":
                     a["MaxPayAmount"] = Item(Cheque(rq["ChequeId"]?.ToString())?["ItemId"] is JsonNode n ? (long)n : 0)?["MaxAmount"]?.DeepClone() ?? 0;
                     a["ConfirmCode"] = (NewId() % 10000).ToString("0000");
-                    return ActionOk;
+                    return PushConfirmed;   // the payer confirmed the bank's push (PaymentStatus.NoFed)
                 case "DiiaIdentification":
                     a["DiiaId"] = (ulong?)rq["DiiaId"] is ulong d && d != 0 ? d : (ulong)NewId();
                     a["Deeplink"] = $"http://127.0.0.1:{Port}/diia/{a["DiiaId"]}";
@@ -254,6 +254,8 @@ namespace ProcessingServer
             a["Commissions"] = new JsonArray((Data("Commissions") as JsonArray ?? new JsonArray()).OfType<JsonObject>()
                 .Where(c => (long?)c["ItemId"] == itemId && (int?)c["CommissionType"] == 1).Select(c => (JsonNode)c.DeepClone()).ToArray());   // the Standard rules
             a["NonAuthLimit"] = item["MaxAmount"]?.DeepClone();
+            // an account with PayerPhone and PushProvider is confirmed by a push of the payer's bank
+            a["PayerPhone"] = known["PayerPhone"]?.DeepClone(); a["PushProvider"] = known["PushProvider"]?.DeepClone();
             // the game and the questionnaire the item offers after payment
             a["Game"] = item["Game"]?.DeepClone(); a["Questionnaire"] = item["Questionnaire"]?.DeepClone();
             if (command == "VerifyPackage") { a["Account"] = new JsonArray(known.DeepClone()); a["Items"] = new JsonArray(item.DeepClone()); }

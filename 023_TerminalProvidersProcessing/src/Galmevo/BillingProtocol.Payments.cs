@@ -53,6 +53,7 @@ namespace Terminal.Providers.Processing.Galmevo
 			payment.NeedAuth = answer.Auth;
 			payment.NonAuthLimit = answer.NonAuthLimit;
 			payment.UserPhoneNumber = answer.PayerPhone;
+			payment.PushProvider = answer.PushProvider;
 			if (answer.AdditionalAccounts != null)
 				payment.AdditionalAccountsGet = answer.AdditionalAccounts.ToList();
 			KeepVerifyExtras(answer.Notifications, answer.Game, answer.Questionnaire, answer.ChequeId);
