@@ -105,14 +105,14 @@ namespace Terminal.Tests
             // A command with no class is answered Failed (Parser finds no "<Type>Command").
             Assert.NotNull(answered(unknown, CommandState.Failed));
             Assert.NotNull(answered(state, CommandState.Done));
-            Assert.Equal(ItemStatus.Disabled, TotalStorage.Instance.ItemsData.Load().Single().Status);
+            Assert.Equal(ItemStatus.Disabled, TotalStorage.Instance.ItemsData.Load().Single(i => i.Id == 1).Status);
 
             // Both ask for a restart: commands that do not lock the screen are skipped after them, so they come last.
             uint restart = server.PushCommand("Restart");
             uint load = server.PushCommand("LoadOperators types=16");
             Assert.NotNull(answered(restart, CommandState.Executed));
             Assert.NotNull(answered(load, CommandState.Successfull));
-            Assert.Equal(ItemStatus.Enabled, TotalStorage.Instance.ItemsData.Load().Single().Status);
+            Assert.Equal(ItemStatus.Enabled, TotalStorage.Instance.ItemsData.Load().Single(i => i.Id == 1).Status);
             var storage = TotalStorage.Instance;
             Assert.Equal((1, 16), (storage.CommissionData.Count(CommissionType.Personal), storage.HotlinkData.Count()));
             Assert.NotNull(WaitFor(() => restarts > 0 ? "" : null, 30));
