@@ -177,6 +177,9 @@ namespace Terminal.Providers.Processing.Galmevo
 			return status;
 		}
 
+		/// <summary>
+		/// Баланс дилера и время сервера; null - нет связи (VerifyBalance тогда ничего не проверяет)
+		/// </summary>
 		public Balance CheckBallance()
 		{
 			PaymentStatus status;
