@@ -216,7 +216,7 @@ namespace Terminal.Providers.Storage
         {
             // Quotes are doubled so that a file name containing an apostrophe stays inside the
             // string literal.
-            var sql = "DELETE FROM Slides WHERE FileName = '" + fileName?.Replace("'", "''") + "'";
+            var sql = "DELETE FROM Slides WHERE Image = '" + fileName?.Replace("'", "''") + "'";
             DeleteQuery(sql);
         }
 

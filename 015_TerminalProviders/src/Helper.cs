@@ -256,8 +256,10 @@ namespace Terminal.Providers
                 return 100;
             try
             {
-                var url = _ip["HttpUpdater"].Domain + (asBase64 ? "/download/file-base64" : "/download/file") + "?file_name=" + Uri.EscapeDataString(fileName) + "&request_type=80";
-                var request = (HttpWebRequest)WebRequest.Create(url);
+                string urlPath = asBase64 ? "/download/file-base64" : "/download/file", query = "?file_name=" + Uri.EscapeDataString(fileName) + "&request_type=80";
+                var request = (HttpWebRequest)WebRequest.Create(_ip["HttpUpdater"].Domain + urlPath + query);
+                // signed as ServiceServer signs its requests to the same server
+                request.Headers["sign"] = Terminal.Providers.Network.ServiceServer.EnCrypt(urlPath + query);
                 request.Timeout = 60000;
                 using (var response = (HttpWebResponse)request.GetResponse())
                 using (var stream = response.GetResponseStream())
