@@ -204,10 +204,17 @@ namespace ProcessingServer
                 case "PreAuth":
                     string acc = rq["Account"]?.ToString();
                     a["Session"] = NewId(); a["Key"] = rq["Account"]?.DeepClone(); a["Value"] = acc?.Length > 4 ? "***" + acc.Substring(acc.Length - 4) : null;
+                    Record("PreAuth", new JsonObject { ["Session"] = a["Session"]?.DeepClone(), ["Account"] = acc });
                     return ActionOk;
                 case "Auth":
+                    // the requisites the session's user saved (UserRequisite), less the deleted ones
                     a["Session"] = rq["Session"]?.DeepClone();
-                    a["PersonalPayment"] = new JsonArray();
+                    string ident = Records.LastOrDefault(r => (string)r["Kind"] == "PreAuth" && r["Body"]["Session"]?.ToString() == rq["Session"]?.ToString())?["Body"]["Account"]?.ToString();
+                    var deleted = Records.Where(r => (string)r["Kind"] == "DeleteRequisites").SelectMany(r => (r["Body"]["RequisiteIds"] as JsonArray ?? new JsonArray()).Select(x => x?.ToString())).ToHashSet();
+                    a["PersonalPayment"] = new JsonArray(Records.Where(r => (string)r["Kind"] == "UserRequisite" && ident != null && r["Body"]["Ident"]?.ToString() == ident)
+                        .Select(r => r["Body"]["ChequeId"]?.ToString()).Where(id => !deleted.Contains(id)).Distinct().Select(id => (Id: id, Verify: Cheque(id))).Where(x => x.Verify != null)
+                        .Select(x => (JsonNode)new JsonObject { ["Id"] = int.Parse(x.Id), ["ItemId"] = x.Verify["ItemId"]?.DeepClone(),
+                            ["ItemName"] = Item((long)x.Verify["ItemId"])?["Names"]?[0]?["Value"]?.DeepClone(), ["Requisites"] = new JsonArray(x.Verify["Account"]?.DeepClone()) }).ToArray());
                     return ActionOk;
                 case "PayerIdentConfirmRequest":
                     a["ConfirmCode"] = (NewId() % 10000).ToString("0000"); a["ConfirmCodeTimeExpireSeconds"] = 300;

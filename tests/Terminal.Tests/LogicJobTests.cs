@@ -114,11 +114,15 @@ namespace Terminal.Tests
         [Fact]
         public void PersonalCabinetListIsLoadedAndItsPaymentPaidInTheSession()
         {
-            // The session PreAuth gives for the phone (GetPreAuthResult: the stand-in fails on its numeric Account yet).
-            PersonalPaymentLogic.Session = 7001;
+            // A checked account the user saved is listed in the session PreAuth opens for the phone.
+            string saved = Checked(0).GetCurrentPayment().Cheque;
+            Assert.True(new BillingProtocol().AddPayment(saved, 380501234567));
+            var session = PersonalPaymentLogic.GetPreAuthResult(380501234567).Session;
+            PersonalPaymentLogic.Session = session;
             PersonalPaymentLogic.Ident = 380501234567;
-            var package = PersonalPaymentLogic.GetPayments(7001, "1234");
-            Assert.Equal((PaymentStatus.Success, 7001UL), (package.Result, package.Session));
+            var package = PersonalPaymentLogic.GetPayments(session, "1234");
+            Assert.Equal((PaymentStatus.Success, session), (package.Result, package.Session));
+            Assert.Equal((saved, "0501234567"), (package.PersonalPayment.Single().Id.ToString(), package.PersonalPayment.Single().Requisites.Single()));
             PersonalPaymentLogic.OpenSession(package);
             try
             {
