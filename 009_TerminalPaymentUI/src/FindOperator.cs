@@ -223,7 +223,10 @@ namespace Terminal.Payment.UI
 		private void KeyboardClick(string text)
 		{
 		    _buttonNext.Visibled = _buttonPrev.Visibled = false;
+			// Thread.Abort only works on .NET Framework; on .NET the older search ends on its own.
+#if NETFRAMEWORK
 			if (_findThread != null && _findThread.IsAlive) _findThread.Abort();
+#endif
 			Thread.Sleep(100);
 			// Each key press aborts any running search and starts a new one, so only the latest
 			// text is searched; the 100 ms pause gives the aborted thread time to unwind before

@@ -404,7 +404,10 @@ namespace Terminal.Payment.UI
                     // Only one search runs at a time. An older search that is still running is
                     // aborted before a new thread starts, and the ThreadAbortException this raises
                     // is caught and logged in FindElementsInDictionary.
+                    // (Thread.Abort only works on .NET Framework; on .NET the older search ends on its own.)
+#if NETFRAMEWORK
                     if (_threadFindInDictionary != null && _threadFindInDictionary.IsAlive) _threadFindInDictionary.Abort();
+#endif
                     _threadFindInDictionary = new Thread(FindElementsInDictionary)
                     {
                         IsBackground = true,
