@@ -262,7 +262,7 @@ namespace ProcessingServer
                 .Where(c => (long?)c["ItemId"] == itemId && (int?)c["CommissionType"] == 1).Select(c => (JsonNode)c.DeepClone()).ToArray());   // the Standard rules
             a["NonAuthLimit"] = item["MaxAmount"]?.DeepClone();
             // an account with PayerPhone and PushProvider is confirmed by a push of the payer's bank
-            a["PayerPhone"] = known["PayerPhone"]?.DeepClone(); a["PushProvider"] = known["PushProvider"]?.DeepClone();
+            a["PayerPhone"] = known["PayerPhone"]?.DeepClone(); a["PushProvider"] = known["PushProvider"]?.DeepClone(); a["Auth"] = (bool?)known["Auth"] ?? false;   // Auth: the payer must confirm (CheckContract opens the push page only then)
             // the game and the questionnaire the item offers after payment
             a["Game"] = item["Game"]?.DeepClone(); a["Questionnaire"] = item["Questionnaire"]?.DeepClone();
             if (command == "VerifyPackage") { a["Account"] = new JsonArray(known.DeepClone()); a["Items"] = new JsonArray(item.DeepClone()); }
