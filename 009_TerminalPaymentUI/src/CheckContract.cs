@@ -1832,7 +1832,7 @@ namespace Terminal.Payment.UI
                     Commons.PayBasket(true);
                 }
                 else
-                    InterfaceSettings.SetCurentPage(InterfacePage.PopUpPayBasket, true);
+                    InterfaceSettings.SetCurentPage(InterfacePage.SelectResidue, true);
             }
         }
 

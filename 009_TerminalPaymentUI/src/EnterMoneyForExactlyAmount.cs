@@ -1012,7 +1012,7 @@ namespace Terminal.Payment.UI
                 PaymentLogicBasket.AppendResidue(CheckContract.GetPaymentForCancel());
 
                 CalcExactlyAmount.Reset();
-                InterfaceSettings.SetCurentPage(InterfacePage.BasketManager, null);
+                InterfaceSettings.SetCurentPage(InterfacePage.SelectResidue, null);
             }
             else //pay exact amount
             {
