@@ -2086,10 +2086,11 @@ namespace Terminal.Payment.UI
 
                             Thread thread = null;
                             _qrPanel = SharedElements.CreateQrCodePanel(diyaData.Description);
+                            // closing the panel ends the polling in its wait (Thread.Abort throws on .NET)
                             _qrPanel.OnClosed += () =>
                             {
                                 if (thread != null && thread.IsAlive)
-                                    thread.Abort();
+                                    thread.Interrupt();
 
                                 if (Commons.SessionTime > 0)
                                     Commons.SessionTime = 45;

@@ -1336,12 +1336,12 @@ namespace Terminal.Payment.UI
                                         thread.SetName(threadName + "/t_184");
 
                                         _qrPanel = SharedElements.CreateQrCodePanel(diiaLink.Description);
-                                        // Closing the QR panel aborts the polling thread; the
-                                        // ThreadAbortException below is caught for that reason.
+                                        // Closing the QR panel interrupts the polling thread (Thread.Abort
+                                        // throws on .NET); the exception in its wait is caught below.
                                         _qrPanel.OnClosed += () =>
                                         {
                                             if (thread != null && thread.IsAlive)
-                                                thread.Abort();
+                                                thread.Interrupt();
                                         };
                                         _qrPanel.Show(diiaLink.Deeplink, diiaLink.SessionLifetime * 1000);
 
