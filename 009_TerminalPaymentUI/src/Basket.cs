@@ -1734,10 +1734,10 @@ namespace Terminal.Payment.UI
                 else if ((CalcExactlyAmount.CreditedAmount > 0))
                 {
                     ScreenManager.PreviousPage = InterfacePage.WaitForBillStacking;
-                    InterfaceSettings.SetCurentPage(InterfacePage.CardForWriting, null);
+                    InterfaceSettings.SetCurentPage(InterfacePage.EnterMoneyForExactlyAmount, null);
                 }
                 else
-                    InterfaceSettings.SetCurentPage(InterfacePage.WaitForBillStacking, null);
+                    InterfaceSettings.SetCurentPage(InterfacePage.EnterMoney, null);
             }
             else 
             {
@@ -3325,7 +3325,7 @@ namespace Terminal.Payment.UI
 
             CalculateCountPayments();
 
-            if (nextPage != InterfacePage.WaitForBillStacking && nextPage != InterfacePage.CardForWriting)
+            if (nextPage != InterfacePage.EnterMoney && nextPage != InterfacePage.EnterMoneyForExactlyAmount)
                 SharedElements.DeleteQrCodeImage();
 
             GlobalInputWithDisplay.Reset();
