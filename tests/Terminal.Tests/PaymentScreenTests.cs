@@ -76,6 +76,20 @@ namespace Terminal.Tests
             Assert.Contains($"Сума: {49m:0.00} грн", cheque.Text);
         }
 
+        // Job 7, bank push: an account that asks the payer's confirmation carries his phone and bank (CheckContract opens
+        // BankAuthorization), and the bank's answer NoFed is what BankAuthorization takes as confirmed
+        [Fact]
+        public void PushConfirmedAccountOpensTheBankPageAndIsConfirmed()
+        {
+            var (answer, logic) = Check("0507654321");
+            var payment = logic.GetCurrentPayment();
+            Assert.Equal(CheckIdentAgregateAnswerType.VerifiedSuccess, answer.Answer);
+            Assert.True(payment.NeedAuth);
+            Assert.Equal("Monobank", payment.PushProvider);
+            Assert.False(string.IsNullOrEmpty(payment.UserPhoneNumber));
+            Assert.Equal(PaymentStatus.NoFed, new BillingProtocol().GetMonoPushStatus(payment.Cheque).Result);
+        }
+
         // Job 4: ChoicePayPanel's card way, Commons.PayViaPos, through the seeded VirtualPos; the card is shown after a second
         [Fact]
         public void CardPaymentThroughVirtualPosFillsThePaymentsPosData()
