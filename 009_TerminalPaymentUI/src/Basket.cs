@@ -1734,10 +1734,10 @@ namespace Terminal.Payment.UI
                 else if ((CalcExactlyAmount.CreditedAmount > 0))
                 {
                     ScreenManager.PreviousPage = InterfacePage.WaitForBillStacking;
-                    InterfaceSettings.SetCurentPage(InterfacePage.EnterMoneyForExactlyAmount, null);
+                    InterfaceSettings.SetCurentPage(InterfacePage.CardForWriting, null);
                 }
                 else
-                    InterfaceSettings.SetCurentPage(InterfacePage.EnterMoney, null);
+                    InterfaceSettings.SetCurentPage(InterfacePage.WaitForBillStacking, null);
             }
             else 
             {
@@ -3325,7 +3325,7 @@ namespace Terminal.Payment.UI
 
             CalculateCountPayments();
 
-            if (nextPage != InterfacePage.EnterMoney && nextPage != InterfacePage.EnterMoneyForExactlyAmount)
+            if (nextPage != InterfacePage.WaitForBillStacking && nextPage != InterfacePage.CardForWriting)
                 SharedElements.DeleteQrCodeImage();
 
             GlobalInputWithDisplay.Reset();

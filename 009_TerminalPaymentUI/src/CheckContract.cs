@@ -1832,7 +1832,7 @@ namespace Terminal.Payment.UI
                     Commons.PayBasket(true);
                 }
                 else
-                    InterfaceSettings.SetCurentPage(InterfacePage.SelectResidue, true);
+                    InterfaceSettings.SetCurentPage(InterfacePage.PopUpPayBasket, true);
             }
         }
 

@@ -1170,7 +1170,7 @@ namespace Terminal.Payment.UI
                 }
                 Commons.SessionTime = 60;
                 PaymentLogicBasket.AppendResidue(CheckContract.GetPaymentForCancel());
-                InterfaceSettings.SetCurentPage(InterfacePage.SelectResidue);
+                InterfaceSettings.SetCurentPage(InterfacePage.AcceptedPayment);
             }
             else
                 Commons.PayOrdinaryPayment(true);

@@ -931,7 +931,7 @@ namespace Terminal.Payment.UI
 	                    }
 	                }
 	                PaymentLogicBasket.AppendResidue(CheckContract.GetPaymentForCancel());
-	                InterfaceSettings.SetCurentPage(Terminal.Entities.InterfacePage.SelectResidue);
+	                InterfaceSettings.SetCurentPage(Terminal.Entities.InterfacePage.MoneyIsReady);
 
 	                return true;
 	            }

@@ -1012,7 +1012,7 @@ namespace Terminal.Payment.UI
                 PaymentLogicBasket.AppendResidue(CheckContract.GetPaymentForCancel());
 
                 CalcExactlyAmount.Reset();
-                InterfaceSettings.SetCurentPage(InterfacePage.SelectResidue, null);
+                InterfaceSettings.SetCurentPage(InterfacePage.BasketManager, null);
             }
             else //pay exact amount
             {
