@@ -138,6 +138,13 @@ namespace XNA.Controls
             get { return _language; }
             set
             {
+                // NumericWithPoint opens the numbers page over the English letters.
+                if (value == KeyboardLanguage.NumericWithPoint)
+                {
+                    if (_inputLetters)
+                        ButtonClick("numbers");
+                    value = KeyboardLanguage.Eng;
+                }
                 // The displayed text changes, but the dictionary keys stay "ъ", "ы", "э". Clicks
                 // report the displayed letter, while EnableKeys still matches the Russian names.
                 if (value == KeyboardLanguage.Ukr)

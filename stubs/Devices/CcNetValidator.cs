@@ -1,7 +1,8 @@
 // Stand-in for a CashCode bill validator speaking CCNet (frames 02 03 LNG CMD data CRC16/0x8408)
 // on a pseudo-terminal. It walks the POLL states of a real one: power-up, initialize, disabled,
 // idling; InsertNote(code) draws a note in, holds it in escrow until STACK or RETURN, then
-// reports it stacked or returned.
+// reports it stacked or returned. While CassetteRemoved is set every POLL answers 0x42 (drop cassette
+// out of position); put back, the validator initialises again.
 #if NET
 using System.Collections.Generic;
 using System.Linq;
@@ -22,6 +23,22 @@ namespace Stubs.Devices
 
         /// <summary>Notes stacked into the cassette, by bill code.</summary>
         public List<byte> Cassette { get; } = new List<byte>();
+
+        private bool _cassetteRemoved;
+
+        public bool CassetteRemoved
+        {
+            get => _cassetteRemoved;
+            set
+            {
+                lock (this)
+                {
+                    if (_cassetteRemoved && !value)
+                        _state = new byte[] { 0x13 };
+                    _cassetteRemoved = value;
+                }
+            }
+        }
 
         public void InsertNote(byte code)
         {
@@ -117,6 +134,8 @@ namespace Stubs.Devices
                     }
                     return table;
                 case 0x33: // POLL
+                    if (CassetteRemoved)
+                        return new byte[] { 0x42 };
                     var status = _state;
                     if (status[0] == 0x13)
                         _state = new byte[] { 0x19 };

@@ -112,6 +112,28 @@ namespace Terminal.Tests
             });
         }
 
+        // The kiosk starts encashment when the validator reports its cassette out of position (Commons.CasseteStatusChanged)
+        // and takes money again once it is back
+        [Fact]
+        public void CcNetValidatorReportsTheCassetteRemoved()
+        {
+            using var device = new CcNetValidator();
+            var changes = new BlockingCollection<CasseteStatus>();
+            OnTtyS0(device, () =>
+            {
+                using var validator = new CCNet();
+                validator.CasseteStatusChangedEvent += (current, previous) => changes.Add(current);
+                Assert.Equal(Terminal.Entities.EventType.V_201, validator.Init("/dev/ttyS0", new[] { 1, 2, 5, 10, 20, 50, 100, 200, 500 }, false));
+                device.CassetteRemoved = true;
+                CasseteStatus status;
+                do Assert.True(changes.TryTake(out status, 10000));
+                while (status != CasseteStatus.OutOfPosition);
+                device.CassetteRemoved = false;
+                Assert.True(changes.TryTake(out status, 10000));
+                Assert.Equal(CasseteStatus.InPosition, status);
+            });
+        }
+
         [Fact]
         public void CassetteStatusIsReportedOnlyWhenItChanges()
         {
