@@ -900,13 +900,13 @@ namespace Terminal.Payment.UI
         }
 
         /// <summary>
-        /// Each key press stops the pending recalculation thread, so only the last keystroke's
-        /// value is worked out, after its one-second delay.
+        /// Each key press stops the pending recalculation thread in its one-second wait
+        /// (Thread.Abort throws on .NET), so only the last keystroke's value is worked out.
         /// </summary>
         private void ClickCalc(string unit, string command)
         {
             if (_threadUpdateCalculatorDisplays != null && _threadUpdateCalculatorDisplays.IsAlive)
-                _threadUpdateCalculatorDisplays.Abort();
+                _threadUpdateCalculatorDisplays.Interrupt();
 
             if (_bundle == null)
                 CalculationReducedPayment(command);
@@ -1106,7 +1106,7 @@ namespace Terminal.Payment.UI
                             _calculator.UpdateResult(total.ToString(ApplicationConfig.Instance.Culture), 
                                 enteredAmount.ToString(ApplicationConfig.Instance.Culture), fee.ToString(ApplicationConfig.Instance.Culture), false);
                         }
-                        catch (ThreadAbortException)
+                        catch (ThreadInterruptedException)
                         {
                         }
                         catch (Exception e)
@@ -1336,7 +1336,7 @@ namespace Terminal.Payment.UI
                                         enteredAmount.ToString(ApplicationConfig.Instance.Culture), fee.ToString(ApplicationConfig.Instance.Culture), false);
                                 }
                             }
-                            catch (ThreadAbortException)
+                            catch (ThreadInterruptedException)
                             {
                             }
                             catch (Exception e)

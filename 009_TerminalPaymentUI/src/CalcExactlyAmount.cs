@@ -183,9 +183,9 @@ namespace Terminal.Payment.UI
 
         private static void ClickCalc(String unit, String command)
         {
-            // Aborting the pending recalculation makes each key restart the one-second delay, so
-            // stale results never overwrite newer input.
-            if (_threadUpdateCalculatorDisplays != null && _threadUpdateCalculatorDisplays.IsAlive) _threadUpdateCalculatorDisplays.Abort();
+            // Interrupting the pending recalculation in its wait (Thread.Abort throws on .NET) makes
+            // each key restart the one-second delay, so stale results never overwrite newer input.
+            if (_threadUpdateCalculatorDisplays != null && _threadUpdateCalculatorDisplays.IsAlive) _threadUpdateCalculatorDisplays.Interrupt();
 
             if (PaymentProvider.CurrentPayment.PaymentsBundle == null)
                 CalculationReducedPayment(command);
@@ -196,7 +196,7 @@ namespace Terminal.Payment.UI
         /// <summary>
         /// Bundle mode. The edited text goes to one display at once, "*" placeholders go into the
         /// others, and a background thread recalculates after a one-second pause. Each keypress
-        /// aborts the pending thread, so only the last input within that second is worked out.
+        /// interrupts the pending thread, so only the last input within that second is worked out.
         /// </summary>
         private static void CalculationBundle(String command)
         {
@@ -239,7 +239,7 @@ namespace Terminal.Payment.UI
                         try
                         {
                             // This one-second pause is the debounce window. A keypress inside it
-                            // aborts this thread through ClickCalc before any work is done.
+                            // interrupts this thread through ClickCalc before any work is done.
                             Thread.Sleep(1000);
                             Logs.Payments.Debug("Число credited перед парсингом {0}", updatedText);
 
@@ -378,7 +378,7 @@ namespace Terminal.Payment.UI
                             // the bundle.
                             _calculator.UpdateResult(total.ToString(ApplicationConfig.Instance.Culture), enteredAmount.ToString(ApplicationConfig.Instance.Culture), fee.ToString(ApplicationConfig.Instance.Culture), false);
                         }
-                        catch (ThreadAbortException)
+                        catch (ThreadInterruptedException)
                         {
                         }
                         catch (Exception ex)
@@ -551,7 +551,7 @@ namespace Terminal.Payment.UI
                                     _calculator.UpdateResult(enteredAmount.ToString(ApplicationConfig.Instance.Culture), enteredAmount.ToString(ApplicationConfig.Instance.Culture), fee.ToString(ApplicationConfig.Instance.Culture), false);
                                 }
                             }
-                            catch (ThreadAbortException)
+                            catch (ThreadInterruptedException)
                             {
                             }
                             catch (Exception ex)

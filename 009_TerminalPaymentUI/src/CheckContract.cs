@@ -801,13 +801,13 @@ namespace Terminal.Payment.UI
             }
             else
             {
-                // A check that came back later than the limit aborts this worker thread, so none
-                // of its result reaches the screen. The ThreadAbortException is raised here, after
-                // the result has arrived.
+                // A check that came back later than the limit ends this worker thread, so none
+                // of its result reaches the screen: both callers return right after this call
+                // (Thread.Abort throws on .NET).
                 if (Math.Abs((DateTime.Now - start).TotalMilliseconds) > time)
                 {
                     Logs.Payments.Warning("Платіж з реквізитами " + requis + " перевірявся більше таймаута");
-                    Thread.CurrentThread.Abort();
+                    return;
                 }
 
                 PaymentProvider.CheckAnswer = new CheckIdentAgregateAnswer();
@@ -1484,12 +1484,12 @@ namespace Terminal.Payment.UI
                 PersonalPaymentLogic.Ident,
                 paymentDatas, recipientInfoId, count, fundsType, user1, token1);
 
-            // This applies the same late-answer rule as the void overload. The thread is aborted
-            // and nothing is returned to the caller.
+            // This applies the same late-answer rule as the void overload. The exception unwinds
+            // the caller (as Thread.Abort did; it throws on .NET) and nothing is returned to it.
             if (Math.Abs((DateTime.Now - start).TotalMilliseconds) > time)
             {
                 Logs.Payments.Warning("Платіж з реквізитами " + requis + " перевірявся більше таймаута");
-                Thread.CurrentThread.Abort();
+                throw new TimeoutException("Платіж з реквізитами " + requis + " перевірявся більше таймаута");
             }
 
             switch (pack.Result)

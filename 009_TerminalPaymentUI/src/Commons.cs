@@ -2175,8 +2175,8 @@ namespace Terminal.Payment.UI
 			    ApplicationConfig.Instance.OtherSettings.LogsCleaning.Period)
 			{
 				// Log cleanup starts after a 1-minute delay and runs under a configured timeout in
-				// minutes; on timeout the thread is aborted and the A_150 event reports the
-				// interruption.
+				// minutes; on timeout the thread is aborted (on .NET, where Thread.Abort throws, it
+				// is left to finish in the background) and the A_150 event reports the timeout.
 				Thread.Sleep(60000);
 				Logs.Main.Info("Запускаем чистку логов");
 				var result = string.Empty;
@@ -2189,7 +2189,9 @@ namespace Terminal.Payment.UI
 				task.Join(TimeSpan.FromMinutes(ApplicationConfig.Instance.OtherSettings.LogsCleaning.Timeout));
 				if (task.IsAlive)
 				{
+#if NETFRAMEWORK
 					task.Abort();
+#endif
 					result = "Чищення логів було перервано за таймаутом";
 				}
 
@@ -4055,7 +4057,10 @@ namespace Terminal.Payment.UI
 			if (requestThread.IsAlive)
 			{
 				isError = true;
+				// Thread.Abort throws on .NET: there the request ends on its own by its own timeouts.
+#if NETFRAMEWORK
 				requestThread.Abort();
+#endif
 			}
 			if (isError)
 			{

@@ -1253,8 +1253,9 @@ namespace Terminal.Payment.UI
                         {
                             // Waits up to 12 × 100 ms = 1.2 s for the validator-start thread from
                             // ModeWayPayment, which sleeps 1000 ms first. If that thread is still
-                            // alive it is aborted, so the bill validator does not come up while
-                            // the card terminal is in use. The loop stops at the first live thread
+                            // alive it is aborted on .NET Framework (Thread.Abort throws on .NET,
+                            // where it ends on its own: it sees PosActived, set above, and does not
+                            // start the bill validator). The loop stops at the first live thread
                             // found.
                             for (byte i = 0; i < 12; i++)
                             {
@@ -1262,7 +1263,9 @@ namespace Terminal.Payment.UI
                                 {
                                     try
                                     {
+#if NETFRAMEWORK
                                         _startingValidatorThread.Abort();
+#endif
                                     }
                                     catch (Exception e)
                                     {
@@ -1906,7 +1909,7 @@ namespace Terminal.Payment.UI
                       PaymentProvider.CurrentPayment.ConfirmCode != null))
             {
                 // The validator starts 1 s later on a separate thread and only if no card payment
-                // has begun. MoveToPos aborts this thread if it is still waiting.
+                // has begun (MoveToPos sets PosActived, and on .NET Framework aborts this thread).
                 _startingValidatorThread = new Thread(() =>
                 {
                     Thread.Sleep(1000);

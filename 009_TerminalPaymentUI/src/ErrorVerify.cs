@@ -404,11 +404,11 @@ namespace Terminal.Payment.UI
                                 _qrPanel = SharedElements.CreateQrCodePanel(diiaLink.Description);
                                 _qrPanel.OnClosed += () =>
                                 {
-                                    // Closing the panel from the poll thread also raises this
-                                    // handler; the IsAlive check keeps the abort to a thread that
-                                    // is still polling.
+                                    // Closing the panel ends the polling in its wait (Thread.Abort
+                                    // throws on .NET); the IsAlive check keeps the interrupt to a
+                                    // thread that is still polling.
                                     if (thread is not null && thread.IsAlive)
-                                        thread.Abort();
+                                        thread.Interrupt();
                                     // After the panel closes the active session falls back to a 45
                                     // second timeout; an idle session (SessionTime zero or less)
                                     // is left untouched.
@@ -428,7 +428,7 @@ namespace Terminal.Payment.UI
                                     thread = Thread.CurrentThread;
                                     thread.Name = threadName + "/t_116";
                                     // The poll runs on a pool thread; capturing it lets OnClosed
-                                    // abort the wait when the customer closes the QR panel, so no
+                                    // interrupt the wait when the customer closes the QR panel, so no
                                     // stale approval navigates away afterwards.
                                     try
                                     {
