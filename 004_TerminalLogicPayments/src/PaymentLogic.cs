@@ -284,13 +284,18 @@ namespace Terminal.Logic.Payments
                 return answer;
             }
 
-            // A second check started while one is running aborts the calling thread. _checking is
-            // volatile so that the flag set by one thread is seen by another. The finally block
-            // below clears it on every exit from the try.
+            // A second check started while one is running aborts the calling thread (.NET 10 has no
+            // Thread.Abort: the ThreadAbortException is thrown, which the check screen's threads
+            // take quietly). _checking is volatile so that the flag set by one thread is seen by
+            // another. The finally block below clears it on every exit from the try.
             if (_checking)
             {
                 Logs.AppError.Error("Наслоение проверки номера");
+#if NETFRAMEWORK
                 Thread.CurrentThread.Abort();
+#else
+                throw (ThreadAbortException)Activator.CreateInstance(typeof(ThreadAbortException), true);
+#endif
             }
             try
             {
@@ -367,9 +372,10 @@ namespace Terminal.Logic.Payments
                     catch (TimeoutException)
                     {
                         Logs.Payments.Warning($"Платіж з реквізитами {checkString} перевірявся більше таймаута");
-                        // Aborting here raises ThreadAbortException inside this try, so the
-                        // ThreadAbortException handler below also runs for a timeout.
-                        Thread.CurrentThread.Abort();
+                        // The late answer is not used: the check ends as timed out (it aborted
+                        // its thread, which .NET 10 cannot do).
+                        answer.Answer = CheckIdentAgregateAnswerType.Timeout;
+                        return answer;
                     }
                     catch (UnauthorizedAccessException ex)
                     {

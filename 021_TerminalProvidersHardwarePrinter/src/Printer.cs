@@ -526,7 +526,8 @@ namespace Terminal.Providers.Hardware.Printer
 		protected virtual void Dispose(bool disposing)
 		{
 			// Closing runs on a separate thread with a 6 s limit, because closing a port can
-			// block. When it hangs, an event is sent and the thread is aborted.
+			// block. When it hangs, an event is sent and the thread is aborted (on .NET 10, which
+			// has no Thread.Abort, it is left to end on its own).
 			var th = new Thread(new ThreadStart(() =>
 			{
 				try
@@ -576,7 +577,9 @@ namespace Terminal.Providers.Hardware.Printer
 				if (th.IsAlive)
 				{
 					ClientMQ.Instance.Send(EventCreator.POINT, EventType.EMPLOYEE_PRINTING_CANCELLED, "порт завис при закритті");
+#if NETFRAMEWORK
 					th.Abort();
+#endif
 				}
 			}
 			catch (Exception) { }
@@ -1585,7 +1588,9 @@ namespace Terminal.Providers.Hardware.Printer
                         th.Join(5000);
                         if (th.IsAlive)
                         {
+#if NETFRAMEWORK
                             th.Abort();
+#endif
                             Logs.Printer.Warning("Порт завис при зчитуванні");
                         }
 
@@ -1616,8 +1621,8 @@ namespace Terminal.Providers.Hardware.Printer
         protected void WritePort(Byte[] msg)
 		{
 			// A serial write runs synchronously with the port's WriteTimeout. A USB write gets a
-			// thread limited to 5 s, and a hung write is aborted and logged instead of thrown, so
-			// the caller cannot tell that the data was lost.
+			// thread limited to 5 s, and a hung write is aborted (on .NET 10 left to end on its own)
+			// and logged instead of thrown, so the caller cannot tell that the data was lost.
 			switch (_currentPortType)
 			{
 				case PortType.Serial:
@@ -1643,7 +1648,9 @@ namespace Terminal.Providers.Hardware.Printer
 					th.Join(5000);
 					if (th.IsAlive)
 					{
+#if NETFRAMEWORK
 						th.Abort();
+#endif
 						Logs.Printer.Warning(
 							"Порт завис при спробі записати команду [" + msg.ToHexString(0, 200) + "]");
 					}
