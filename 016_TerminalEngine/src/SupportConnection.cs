@@ -785,9 +785,10 @@ namespace Terminal.Engine
             foreach (var item in interfaces)
             {
                 var ipProp = item.GetIPProperties();
-                // An interface counts as up only if it has an IPv4 anycast address, not by its
-                // OperationalStatus.
-                var address = ipProp.AnycastAddresses.FirstOrDefault(x => x.Address.AddressFamily == AddressFamily.InterNetwork);
+                // An interface counts as up only if it has an IPv4 address, not by its
+                // OperationalStatus (UnicastAddresses: AnycastAddresses throws on .NET for Linux,
+                // on Mono both list the interface's addresses).
+                var address = ipProp.UnicastAddresses.FirstOrDefault(x => x.Address.AddressFamily == AddressFamily.InterNetwork);
                 if (address != null && address.Address != null)
                     upInterfaces.Add(item);
 
@@ -807,7 +808,7 @@ namespace Terminal.Engine
                     if (upInterface == null) upInterface = upInterfaces[0];
                 }
                 var ipProp = upInterface.GetIPProperties();
-                activeIP = ipProp.AnycastAddresses.FirstOrDefault(x => x.Address.AddressFamily == AddressFamily.InterNetwork).Address.ToString();
+                activeIP = ipProp.UnicastAddresses.FirstOrDefault(x => x.Address.AddressFamily == AddressFamily.InterNetwork).Address.ToString();
                 mtu = ipProp.GetIPv4Properties().Mtu.ToString();
                 name = upInterface.Name;
                 Logs.Networking.Info("В качестве активного выбран " + name);

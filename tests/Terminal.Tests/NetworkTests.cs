@@ -134,6 +134,15 @@ namespace Terminal.Tests
             }, 150));
         }
 
+        // The connection report (CON_SUCCESS) and the interface statistics take the active interface's IPv4 address
+        [Fact]
+        public void ActiveInternetInterfaceGivesItsIPv4Address()
+        {
+            bool anyUp = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().Any(x => x.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Ethernet &&
+                x.GetIPProperties().UnicastAddresses.Any(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork));
+            Assert.Equal(anyUp, SupportConnection.GetActiveInternetInterface().IP != null);
+        }
+
         [Fact]
         public void EventReachesServerAndIsAcknowledged()
         {
