@@ -388,13 +388,14 @@ namespace Terminal.Providers.Hardware.Modem
                 }
                 int bReceivedLen = 0;
                 var sb = new StringBuilder();
+                bool timedOut = false;
 
 
                 // Reads on a worker thread until a chunk containing "+CUSD:" arrives; a marker
                 // split across two reads is never seen, and the wait then runs until the timeout.
                 Thread thread = new Thread(() =>
                 {
-                    while (true)
+                    while (!timedOut)
                     {
                         Thread.Sleep(1000);
 
@@ -402,6 +403,7 @@ namespace Terminal.Providers.Hardware.Modem
                         {
                             while (_port.BytesToRead == 0)
                             {
+                                if (timedOut) return;
                                 Thread.Sleep(500);
                             }
 
@@ -431,13 +433,17 @@ namespace Terminal.Providers.Hardware.Modem
                 thread.IsBackground = true;
                 thread.Start();
 
-                // Waits at most 10 seconds in total; after that the worker is aborted and an empty
-                // string is returned through the TimeoutException handler.
+                // Waits at most 10 seconds in total; after that the worker is stopped (aborted on .NET
+                // Framework, on .NET it ends at its next check of timedOut) and an empty string is
+                // returned through the TimeoutException handler.
                 thread.Join(10000);
 
                 if (thread.IsAlive)
                 {
+                    timedOut = true;
+#if NETFRAMEWORK
                     thread.Abort();
+#endif
                     throw new TimeoutException();
                 }
 

@@ -236,13 +236,14 @@ namespace Terminal.Providers.Network
                      t.Start();
                      bool abort=false;
                      // Timeout zero means no timeout of the command's own; the else branch uses a
-                     // fixed 600000 ms (10 minutes).
+                     // fixed 600000 ms (10 minutes). A command still running then is interrupted at its
+                     // next wait or sleep, and its thread's catch marks it Faulted.
                      if (command.Timeout > TimeSpan.FromSeconds(0))
                      {
                          if (t.Join(command.Timeout)) Logs.AMQ.Info("Команда завершилась");
                          if (t.IsAlive)
                          {
-                             t.Abort();
+                             t.Interrupt();
                              abort=true;
                              Logs.AMQ.Info("Команда прервана по таймауту");
                          }
@@ -257,7 +258,7 @@ namespace Terminal.Providers.Network
                          if (t.Join(600000)) Logs.AMQ.Info("Команда завершилась");
                          if (t.IsAlive)
                          {
-                             t.Abort();
+                             t.Interrupt();
                              abort = true;
                              Logs.AMQ.Info("Команда прервана по таймауту");
                          }

@@ -204,8 +204,9 @@ namespace Terminal.Providers.Network.AsyncTelemetry
             _connecting = false;
         }
         /// <summary>
-        /// Runs one connect attempt on a separate thread and aborts it after 60 seconds, so a hung
-        /// Connect cannot stall the retry loop.
+        /// Runs one connect attempt on a separate thread and gives it up after 60 seconds, so a hung
+        /// Connect cannot stall the retry loop (aborted on .NET Framework; on .NET it is left to end,
+        /// and the next attempt closes its socket).
         /// </summary>
         private bool ConnectNow()
         {
@@ -269,14 +270,17 @@ namespace Terminal.Providers.Network.AsyncTelemetry
             s.Join(60000);
             if (s.IsAlive)
             {
+#if NETFRAMEWORK
                 s.Abort();
+#endif
                 result = false;
             }
             return result;
         }
         /// <summary>
-        /// Clears any partly received frame and aborts the threads blocked in Send or Receive so
-        /// that they do not keep using the closed socket.
+        /// Clears any partly received frame and, on .NET Framework, aborts the threads blocked in Send
+        /// or Receive so that they do not keep using the closed socket (on .NET Send's waits end by
+        /// their 45 second limits or Connect's release).
         /// </summary>
         private void Disconnect()
         {
@@ -289,12 +293,14 @@ namespace Terminal.Providers.Network.AsyncTelemetry
                 _socket.Dispose();
             }
             catch (Exception) { }
+#if NETFRAMEWORK
             try
             {
                 if (_sendingThread != null && _sendingThread.IsAlive) _sendingThread.Abort();
                 if (_receivingThread != null && _receivingThread.IsAlive) _receivingThread.Abort();
             }
             catch (Exception) { }
+#endif
             _socket = null;
         }
 

@@ -860,17 +860,17 @@ namespace Terminal.Providers.Hardware.BillValidator.ID003
 				validatorThreadStop = true;
 				if (!validatorThread.Join(2000))
 				{
-					// Thread.Abort is the last resort after a two-second join. If the thread still
-					// has not ended after five more seconds, the reference is dropped anyway and
-					// false is returned.
-					validatorThread.Abort();
+					// Interrupting is the last resort after a two-second join (a paused or sleeping
+					// listener ends through its catch). If the thread still has not ended after
+					// five more seconds, the reference is dropped anyway and false is returned.
+					validatorThread.Interrupt();
 					if (!validatorThread.Join(5000))
 					{
 						validatorThread = null;
 						return false; //Нечего не сделать ...
 					}
 
-					Logs.BillValidator.Info("Инициализация: поток приема купюр прерван по команде Abort.");
+					Logs.BillValidator.Info("Инициализация: поток приема купюр прерван по команде Interrupt.");
 				}
 				validatorThread = null;
 			}
