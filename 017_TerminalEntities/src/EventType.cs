@@ -235,7 +235,7 @@ namespace Terminal.Entities
 		  HW_CONNECT_TYPE = ValidatorUnavailable,
 		  InitBillValidatorPortError = ValidatorUnavailable,
 		  InitBillValidatorPortNotOpen = ValidatorUnavailable,
-		  NotConnected = ValidatorNosignal,
+		  NotConnected = ValidatorUnavailable,
 		  BillValidatorStackerOpen = CasseteOutOfPosition,
 		  CasseteIsOpen = CasseteOutOfPosition,
 		  CoinJammed = CasseteOutOfPosition,

@@ -216,6 +216,31 @@ namespace Terminal.Tests
             Assert.Contains("+CUSD=1,*101#,15", device.Commands);
         }
 
+        private class Unanswering : PtyDevice { protected override void Received(byte[] data) { } }
+
+        // The configurator's "Найти" on the validator tab: every protocol is tried on a port where nothing answers
+        [Fact]
+        public void ValidatorSearchFindsNoneWhereNothingAnswers()
+        {
+            using var device = new Unanswering();
+            var found = new TaskCompletionSource<object>();
+            ThreadCallBack onFound = (type, values) => { if (type == TypeLoading.Validate) found.TrySetResult(values[0]); };
+            Equipment.Instance.HandlerMessage += onFound;
+            try
+            {
+                OnTtyS0(device, () =>
+                {
+                    Equipment.Instance.FindValidator(new string[0]);
+                    Assert.True(found.Task.Wait(180000));
+                });
+            }
+            finally
+            {
+                Equipment.Instance.HandlerMessage -= onFound;
+            }
+            Assert.Null(found.Task.Result);
+        }
+
         [Fact]
         public void CcTalkFrameSumsToZero()
         {
