@@ -3572,6 +3572,9 @@ namespace Terminal.Payment.UI
 						           switch (detailType)
 						           {
 							           case DetailType.MasterPass:
+							           case DetailType.Payment:
+							           case DetailType.Card:
+							           case DetailType.InternalCard:
 								           Equipment.Instance.NfcReader.BeginReadCard();
 								           break;
 							           case DetailType.Ticket:

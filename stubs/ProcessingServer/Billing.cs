@@ -239,8 +239,15 @@ namespace ProcessingServer
                     return ActionOk;
                 case "FindRecipientInfo":
                 case "GetTalon":
-                case "GetNfcPanByToken":
                     return DataNotFound;
+                case "GetNfcPanByToken":
+                    // the tapped card's token -> its PAN (NfcTokens), and the item whose CardsBins hold the PAN's first digits
+                    var nfc = (Data("NfcTokens") as JsonArray)?.OfType<JsonObject>().FirstOrDefault(t => (string)t["Token"] == (string)rq["Nfc"]?["Token"]);
+                    if (nfc == null) return DataNotFound;
+                    a["Pan"] = nfc["Pan"]?.DeepClone();
+                    a["ItemId"] = (Data("Dictionary")?["Items"] as JsonArray)?.OfType<JsonObject>()
+                        .FirstOrDefault(i => (i["CardsBins"] as JsonArray)?.Any(b => ((string)nfc["Pan"]).StartsWith((string)b)) == true)?["Id"]?.DeepClone();
+                    return ActionOk;
             }
             return UnknownCommand;
         }

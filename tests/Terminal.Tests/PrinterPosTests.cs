@@ -135,6 +135,32 @@ namespace Terminal.Tests
                 PCSC.VirtualReader.CardUid = null;
             }
         }
+
+        // A bank card put on the reader while the main menu shows: the menu's call starts the bank-card read
+        // and the handler subscribed to OnCardReceived gets the card's number (the token it converts)
+        [Fact]
+        public void CardOnTheReaderIsReadFromTheMainMenusCallToItsHandler()
+        {
+            ScratchWorkFolder.Init();
+            Assert.True(Equipment.Instance.InitNfcReader());
+            var got = new TaskCompletionSource<string>();
+            System.Action<string, bool> handler = (pan, isCard) => got.TrySetResult(pan);
+            Equipment.Instance.NfcReader.OnCardReceived += handler;
+            InterfaceSettings.CurentPage = InterfacePage.MainMenu;
+            File.WriteAllText(PCSC.VirtualReader.CardFile, "5375414100000008");
+            try
+            {
+                Terminal.Payment.UI.Commons.StartNfcReader(DetailType.Payment);
+                Assert.True(got.Task.Wait(5000));
+                Assert.Equal("5375414100000008", got.Task.Result);
+            }
+            finally
+            {
+                Equipment.Instance.NfcReader.OnCardReceived -= handler;
+                InterfaceSettings.CurentPage = InterfacePage.AppLoading;
+                File.Delete(PCSC.VirtualReader.CardFile);
+            }
+        }
     }
 }
 
