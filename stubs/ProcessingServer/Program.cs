@@ -6,7 +6,7 @@
 //         there on the topic CommandR.<member>.<point>
 //   TCP   :port+2 Updater1 (JSON Request VerifyUpdate -> Response)
 // Its data (points, dictionary, commissions, cashiers, accounts...) is read from data.json beside it; what it is
-// sent is appended to records.jsonl in the same folder; update packages are taken from updates/<repository>/.
+// sent is appended to records.jsonl in the same folder (read back at start); update packages are taken from updates/<repository>/.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

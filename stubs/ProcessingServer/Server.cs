@@ -32,6 +32,9 @@ namespace ProcessingServer
             Port = port;
             Dir = Path.GetDirectoryName(Path.GetFullPath(dataFile));
             data = JsonNode.Parse(File.ReadAllText(dataFile)).AsObject();
+            // what it was sent before a restart (checks, payments...) still stands
+            if (File.Exists(RecordsFile))
+                foreach (string line in File.ReadAllLines(RecordsFile)) Records.Enqueue(JsonNode.Parse(line).AsObject());
             http.Prefixes.Add($"http://127.0.0.1:{port}/");
             http.Start();
             new Thread(HttpLoop) { IsBackground = true, Name = "http" }.Start();

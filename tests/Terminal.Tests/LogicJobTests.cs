@@ -24,7 +24,7 @@ namespace Terminal.Tests
             ScratchWorkFolder.Init();
             string bin = AppContext.BaseDirectory;
             // The server's data with the point's balance below its minimum, so the dealer-balance check blocks payments.
-            string data = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "logic-jobs")).FullName, "data.json");
+            string data = Path.Combine(Directory.CreateTempSubdirectory("logic-jobs").FullName, "data.json");
             File.WriteAllText(data, File.ReadAllText(Path.Combine(bin, "data.json")).Replace("\"Balance\": 10000", "\"Balance\": -1"));
             _server = ProcessingServer.Server.Start(new Random().Next(30000, 40000), data);
             ApplicationConfig.Instance.Init();
@@ -109,6 +109,19 @@ namespace Terminal.Tests
             PointAt(_server.Port);
             Assert.Equal(QueueItemState.Processed, Run(ExecuteDepositedPayments.Instance, "DoWork", payment));
             Assert.True(ServerPaid(payment.Cheque));
+        }
+
+        [Fact]
+        public void DepositedPaymentIsTakenByTheServerStartedAgain()
+        {
+            var logic = Checked(50);
+            var payment = logic.GetCurrentPayment();
+            _server.Dispose(); // the server goes down after the check and comes back on the same data file
+            Assert.Equal(PaymentAgregateAnswerType.NoCredited, logic.Pay().Answer);
+            using var again = ProcessingServer.Server.Start(new Random().Next(30000, 40000), Path.Combine(_server.Dir, "data.json"));
+            PointAt(again.Port);
+            Run(ExecuteDepositedPayments.Instance, "DoWork", payment);
+            Assert.Contains(again.Records, r => (string)r["Kind"] == "Pay" && r["Body"]["ChequeId"]?.ToString() == payment.Cheque);
         }
 
         [Fact]

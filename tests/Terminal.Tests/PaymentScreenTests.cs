@@ -28,7 +28,9 @@ namespace Terminal.Tests
         public PaymentScreenTests()
         {
             ScratchWorkFolder.Init();
-            _server = ProcessingServer.Server.Start(new Random().Next(40000, 50000), Path.Combine(AppContext.BaseDirectory, "data.json"));
+            string data = Path.Combine(Directory.CreateTempSubdirectory("payment-screens").FullName, "data.json");
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), data);
+            _server = ProcessingServer.Server.Start(new Random().Next(40000, 50000), data);
             ApplicationConfig.Instance.Init();
             foreach (var a in _server.Addresses())
                 ApplicationConfig.Instance.IP[a.Key] = new IP_address { Domain = a.Value.Domain, Port = a.Value.Port };

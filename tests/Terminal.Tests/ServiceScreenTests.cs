@@ -21,7 +21,7 @@ namespace Terminal.Tests
         public ServiceScreenTests()
         {
             ScratchWorkFolder.Init();
-            string data = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "service-screens")).FullName, "data.json");
+            string data = Path.Combine(Directory.CreateTempSubdirectory("service-screens").FullName, "data.json");
             File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), data, true);
             _server = ProcessingServer.Server.Start(new Random().Next(40000, 50000), data);
             ApplicationConfig.Instance.Init();
