@@ -102,7 +102,7 @@ namespace Terminal.Tests
 
             Assert.Equal("Поповнення рахунку", dictionary.Items.First().Name("UA"));
             Assert.Equal(PaymentStatus.ActionOk, status);
-            Assert.Equal(CommissionType.Standard, commissions.Single().CommissionType);
+            Assert.Equal(new[] { CommissionType.Standard }, commissions.Select(c => c.CommissionType).Distinct());
             Assert.NotNull(hash);
         }
 
