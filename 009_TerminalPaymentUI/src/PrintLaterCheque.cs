@@ -372,14 +372,17 @@ namespace Terminal.Payment.UI
 
       switch (printerStatus)
       {
+        case PrinterStatus.IsReady:
+        case PrinterStatus.WaitSideLoading:
+        case PrinterStatus.NoSerial:
         case PrinterStatus.PaperIsOut:
         case PrinterStatus.OnError:
         case PrinterStatus.Offline:
           Commons.SendPrinterStatus(printerStatus, "при друкуванні");
           break;
         default:
-          // For any status other than the three failure ones the printer is reinitialised and the
-          // receipt printed again, this time without the image.
+          // For any status other than the printed and the three failure ones the printer is
+          // reinitialised and the receipt printed again, this time without the image.
           if (Commons.InitPrinter())
           {
             if (string.IsNullOrEmpty(_parkingTicket))
