@@ -212,7 +212,6 @@ namespace Terminal.Entities
         Encashment = Administrator,
         ServiceMenu = Administrator,
         Service = Administrator,
-        ServiceEntrance = Administrator,
         SettingsWellcome = Administrator,
         EnterPassword2 = Administrator,
         StartMaintenanceCassette = Administrator,
@@ -333,5 +332,6 @@ namespace Terminal.Entities
         MoneyBackBill = 52,
         QrPayment = 53,
         MobileRefill = 54,
+        ServiceEntrance = 55,   // not Administrator: BillValidatorConfig starts no intake here, and RepairIncass (an Administrator screen) takes notes
     }
 }

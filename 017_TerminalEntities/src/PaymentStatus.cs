@@ -235,6 +235,7 @@ namespace Terminal.Entities
         Paid = ActionOk,
         Delivered = ActionOk,
         Fiscalized = ActionOk,
+        Start = requestSend,   // a payment holding notes not yet sent (PaymentLogic.AddMoneyCash): RepairIncass sends it on exit
         NoChanges = ExistingDataIsActual,
         Accepted = TransactionAccepted,
         Waiting = TransactionAccepted,
@@ -294,7 +295,6 @@ namespace Terminal.Entities
         regulCompletedRegStarted = -12,
         regulCompletedRegNotAccepted = -13,
         ReadyToPayCash = -14,
-        Start = -15,
         NotStatus = -16,
         Empty = -17,
         NotPayment = -18,

@@ -19,6 +19,7 @@ namespace Terminal.Providers.Processing
         OK = Ok,
         RegissterSuccess = Ok,
         VerifiedSuccess = Ok,
+        CorrectAnketa = Ok,
         Timeout = TimeoutException,
         Unavailable = ServiceUnavalible,
         TEMPORARY_UNAVAILABLE = ServiceUnavalible,
@@ -34,7 +35,6 @@ namespace Terminal.Providers.Processing
         VerifiedUnSuccess = 12,
         VerifiedDublicate = 13,
         WithoutCheckId = 14,
-        CorrectAnketa = 15,
         BindingError = 16
     }
 }

@@ -123,8 +123,10 @@ namespace ProcessingServer
                     a["Hash"] = Hash(dictionary);
                     return ActionOk;
                 case "LoadCommission":
+                    // the change rules (Residue, 4) bring the whole-sum rules (WholeSumm, 6) SelectResidue reads: the kiosk asks for no other type
+                    int type = (int?)rq["CommissionType"] ?? 0;
                     var commissions = new JsonArray((Data("Commissions") as JsonArray ?? new JsonArray()).OfType<JsonObject>()
-                        .Where(c => (int?)c["CommissionType"] == ((int?)rq["CommissionType"] ?? 0)).Select(c => (JsonNode)c.DeepClone()).ToArray());
+                        .Where(c => (int?)c["CommissionType"] == type || type == 4 && (int?)c["CommissionType"] == 6).Select(c => (JsonNode)c.DeepClone()).ToArray());
                     if ((string)rq["Hash"] == Hash(commissions)) return DataIsActual;
                     a["Commissions"] = commissions;
                     a["Hash"] = Hash(commissions);
@@ -174,7 +176,8 @@ namespace ProcessingServer
                 case "Check":
                 case "FindPayment":
                     var paid = Records.LastOrDefault(r => (string)r["Kind"] == "Pay" && r["Body"]["ChequeId"]?.ToString() == rq["ChequeId"]?.ToString());
-                    if (paid == null) return DataNotFound;
+                    // a cheque never paid: FindPayment's readers (the admin list, PrintChequeCommand) take IncorrectParameters as "not found"
+                    if (paid == null) return command == "FindPayment" ? InvalidArgument : DataNotFound;
                     a["Status"] = ActionOk; a["ChequeId"] = rq["ChequeId"]?.DeepClone(); a["PaymentId"] = paid["Body"]["PaymentId"]?.DeepClone();
                     a["AcquiringStatus"] = 20;
                     // FindPayment: the cheque as the text the kiosk shows and prints again

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -106,6 +107,28 @@ namespace Terminal.Tests
             Assert.Equal(12345, pos["Amount"]);
             Assert.Equal(980, pos["Currency"]);
             Assert.True(pos.ContainsKey("TransactionId") && pos.ContainsKey("Card"));
+        }
+
+        // Administrator's payments list asks GetRemoteCheque for a local cheque: one checked but never paid must come
+        // back as the "not found" it reads (IncorrectParameters: "Не вдалось отримати квитанцію"), not as a cheque to format
+        [Fact]
+        public void UnpaidChequeIsReadAsNotFoundByTheAdminList()
+        {
+            var (answer, logic) = Check("0501234567");
+            Assert.Equal(CheckIdentAgregateAnswerType.VerifiedSuccess, answer.Answer);
+            Assert.Equal(ResultCode.IncorrectParameters, new BillingProtocol().GetRemoteCheque("1", logic.GetCurrentPayment().Cheque).Result);
+        }
+
+        // SelectResidue's cards for 11 notes of 500 on item 1: the whole-sum tariff (WholeSumm, loaded with the change
+        // rules) that fits the 500 left, and the ChangeItems range that covers what it leaves, naming items the dictionary holds
+        [Fact]
+        public void ChangeOf500HasItsWholeSumTariffAndCards()
+        {
+            var whole = new BillingProtocol().LoadCommission(CommissionType.Residue, out _, out _)
+                .First(x => x.CommissionType == CommissionType.WholeSumm && x.FromAmount <= 500 && (x.ToAmount == 0 || x.ToAmount > 500));
+            decimal left = 500 - 500 * whole.Percent / 100 - whole.AbsoluteAmount;
+            var cards = ApplicationConfig.Instance.Dictionaries.Dictionary.ChangeItems.Single(x => x.FromPayAmount <= left && (x.ToPayAmount == 0 || x.ToPayAmount > left));
+            Assert.All(cards.Items, card => Assert.NotNull(ApplicationConfig.Instance.Dictionaries.GetItem(card.Id)));
         }
 
         // Adding a payment to an open basket with the pay-method choice starts the check twice (EnterData.AskPaymentMethodMode).

@@ -79,6 +79,21 @@ namespace Terminal.Tests
             Assert.True(ServerGot("Encashment", "CashierId", "7"));
         }
 
+        // RepairIncass ("Відправити зайві гроші"): its payment to item 1617 is checked as the screen waits for it (CorrectAnketa),
+        // the notes taken leave it in Start, and the exit sends it.
+        [Fact]
+        public void SurplusMoneyIsCheckedTakenAndSent()
+        {
+            var logic = new PaymentLogic();
+            var payment = new Entities.Payment { Created = DateTime.Now, ItemId = 1617, Type = PaymentType.ForPayment };
+            payment.AdditionalIdents.Add("");
+            Assert.Equal(Providers.Processing.CheckIdentAgregateAnswerType.CorrectAnketa, logic.CheckDetails(payment, null, null, true).Answer);
+            logic.AddMoneyCash(100, MoneyType.Note, false);
+            Assert.Equal(PaymentStatus.Start, logic.GetCurrentPayment().Status);
+            logic.Pay();
+            Assert.True(ServerGot("Pay", "ItemId", "1617"));
+        }
+
         // SendIncass and Administrator show the refusal by the exception's text and keep the login form.
         [Fact]
         public void WrongCashierPasswordIsRefused()
