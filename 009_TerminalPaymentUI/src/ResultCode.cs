@@ -7,7 +7,7 @@ namespace Terminal.Payment.UI
     /// </summary>
     internal static class ResultCode
     {
-        internal const PaymentStatus IncorrectParameters = PaymentStatus.InvalidArgument;
+        internal const PaymentStatus IncorrectParameters = PaymentStatus.Error;   // PrintLaterCheque's "платіж не знайдений"
     }
 
     internal static class states

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -108,6 +109,16 @@ namespace Terminal.Tests
             Assert.Equal(12345, pos["Amount"]);
             Assert.Equal(980, pos["Currency"]);
             Assert.True(pos.ContainsKey("TransactionId") && pos.ContainsKey("Card"));
+        }
+
+        // Administrator's payments list asks GetRemoteCheque for a local cheque: one checked but never paid must come
+        // back as the "not found" it reads (IncorrectParameters: "Не вдалось отримати квитанцію"), not as a cheque to format
+        [Fact]
+        public void UnpaidChequeIsReadAsNotFoundByTheAdminList()
+        {
+            var (answer, logic) = Check("0501234567");
+            Assert.Equal(CheckIdentAgregateAnswerType.VerifiedSuccess, answer.Answer);
+            Assert.Equal(ResultCode.IncorrectParameters, new BillingProtocol().GetRemoteCheque("1", logic.GetCurrentPayment().Cheque).Result);
         }
 
         // Adding a payment to an open basket with the pay-method choice starts the check twice (EnterData.AskPaymentMethodMode).
