@@ -193,6 +193,9 @@ namespace Terminal.Payment.API
 
                         SetPaymentsInPersonalCabinet(userNumber);
 
+                        // The page switch runs on the next drawn frame and closes every message box
+                        // (ScreenManager.ActivateScreenByName), so it must be done before the modal opens.
+                        InterfaceSettings.IsCurrentPageTheSame(InterfacePage.ProcessingOFun);
                         MessageBox.ShowModal(SharedElements.MessageBoxTitle, "~Платіж успішно додано");
                         return true;
                         #endregion
