@@ -234,7 +234,7 @@ namespace Terminal.Entities
         Wait = Waiting,
         ProcessingOFun = Waiting,
         PaymentWaiting = Waiting,
-        FinishPartOfPayment = Waiting,
+        FinishPartOfPayment = Authorization,
         LoadingPay = Waiting,
         WaitingPayment = Waiting,
         Error = ErrorVerify,
