@@ -16,21 +16,20 @@ namespace Terminal.Tests
             Assert.Equal(InterfacePage.MainMenu, InterfacePage.MenuWindow);
         }
 
-        // ScreenManager neither draws nor updates the global keyboard on ServiceMenu (the system menu): the admin page
-        // (registered as ControlMenu) types its technician comments on that keyboard, so it must not share the number.
+        // Page names stand for the pages their callers mean. ScreenManager neither draws nor updates the global keyboard
+        // on ServiceMenu (the system menu): the admin page (registered as ControlMenu) types its technician comments on it.
+        // TitlePanel.ChangeScreen hides the title buttons on the pages it lists: SendIncass, opened on a cassette removal
+        // as WelcomeToEncashment, and the admin page it opens as SettingsWellcome. A balance block on the idle menu
+        // (VerifyBalance_BlockPayments) opens SettingItemPrice, the finance-block page the menu opens as CommunicationOffline,
+        // not the admin page. After the add-to-cabinet offer (Authorization) the payment goes on to its result.
         [Fact]
-        public void AdminPageIsNotTheServiceMenuWithoutKeyboard()
+        public void PageNamesStandForThePagesTheirCallersMean()
         {
             Assert.NotEqual(InterfacePage.ServiceMenu, InterfacePage.ControlMenu);
-        }
-
-        // TitlePanel.ChangeScreen hides the main menu's title buttons on the pages it lists: SendIncass, opened on a
-        // cassette removal as WelcomeToEncashment, and the admin page it opens as SettingsWellcome are two of them.
-        [Fact]
-        public void TitlePanelHidesItsButtonsOnTheEncashmentAndAdminPages()
-        {
             Assert.Equal(InterfacePage.IdentificationFunds, InterfacePage.WelcomeToEncashment);
             Assert.Equal(InterfacePage.RegisterCard, InterfacePage.SettingsWellcome);
+            Assert.Equal(InterfacePage.CommunicationOffline, InterfacePage.SettingItemPrice);
+            Assert.Equal(InterfacePage.Authorization, InterfacePage.FinishPartOfPayment);
         }
 
         // ClientMQ sends every code from Log to LogTrasactions at once, so no other event may sit between them.
