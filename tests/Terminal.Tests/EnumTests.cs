@@ -16,8 +16,9 @@ namespace Terminal.Tests
             Assert.Equal(InterfacePage.MainMenu, InterfacePage.MenuWindow);
         }
 
-        // Page names stand for the pages their callers mean. ScreenManager neither draws nor updates the global keyboard
-        // on ServiceMenu (the system menu): the admin page (registered as ControlMenu) types its technician comments on it.
+        // Page names stand for the pages their callers mean. ScreenManager's ServiceMenu is the loading page: a locked
+        // point still loads, and no keyboard or panel is drawn before the fonts are in; the admin page (ControlMenu)
+        // types its technician comments on the global keyboard.
         // TitlePanel.ChangeScreen hides the title buttons on the pages it lists: SendIncass, opened on a cassette removal
         // as WelcomeToEncashment, and the admin page it opens as SettingsWellcome. A balance block on the idle menu
         // (VerifyBalance_BlockPayments) opens SettingItemPrice, the finance-block page the menu opens as CommunicationOffline,
@@ -25,7 +26,7 @@ namespace Terminal.Tests
         [Fact]
         public void PageNamesStandForThePagesTheirCallersMean()
         {
-            Assert.NotEqual(InterfacePage.ServiceMenu, InterfacePage.ControlMenu);
+            Assert.Equal(InterfacePage.AppLoading, InterfacePage.ServiceMenu);
             Assert.Equal(InterfacePage.IdentificationFunds, InterfacePage.WelcomeToEncashment);
             Assert.Equal(InterfacePage.RegisterCard, InterfacePage.SettingsWellcome);
             Assert.Equal(InterfacePage.CommunicationOffline, InterfacePage.SettingItemPrice);
