@@ -12,7 +12,7 @@ namespace ProcessingServer
     public sealed partial class Server
     {
         const int ActionOk = 10, DataIsActual = 11, AuthError = -95, UserAuthError = -96, ContractNotFound = -35,
-            InvalidArgument = -93, UnknownError = -200, UnknownCommand = -100, DataNotFound = -50, PushConfirmed = -23;
+            InvalidArgument = -93, UnknownError = -200, UnknownCommand = -100, DataNotFound = -50, PushConfirmed = -23, DiiaPending = -21;
 
         // Loaders answered from one key of data.json: Command -> (data key, answer field, hashed)
         static readonly Dictionary<string, (string Key, string Field, bool Hashed)> Lists = new Dictionary<string, (string, string, bool)>
@@ -236,9 +236,27 @@ namespace ProcessingServer
                     a["ConfirmCode"] = (NewId() % 10000).ToString("0000");
                     return PushConfirmed;   // the payer confirmed the bank's push (PaymentStatus.NoFed)
                 case "DiiaIdentification":
-                    a["DiiaId"] = (ulong?)rq["DiiaId"] is ulong d && d != 0 ? d : (ulong)NewId();
-                    a["Deeplink"] = $"http://127.0.0.1:{Port}/diia/{a["DiiaId"]}";
-                    a["SessionLifetime"] = 120;
+                    if ((ulong?)rq["DiiaId"] is not ulong d || d == 0)
+                    {
+                        a["DiiaId"] = NewId();
+                        a["Deeplink"] = $"http://127.0.0.1:{Port}/diia/{a["DiiaId"]}";
+                        a["SessionLifetime"] = 120;
+                        Record("DiiaLink", new JsonObject { ["DiiaId"] = a["DiiaId"]?.DeepClone(), ["Cheques"] = rq["Cheques"]?.DeepClone() });
+                        return ActionOk;
+                    }
+                    // the status: the payer confirms in the app on his phone, here a file virtualDiia beside the data file (taken);
+                    // till then DataHasNotYetBeenEntered (the kiosk asks again), then data.json's Diia for the link's cheques
+                    var link = Records.LastOrDefault(r => (string)r["Kind"] == "DiiaLink" && r["Body"]["DiiaId"]?.ToString() == d.ToString())?["Body"];
+                    if (link == null) return DataNotFound;
+                    a["DiiaId"] = d;
+                    string confirmed = Path.Combine(Dir, "virtualDiia");
+                    if (!File.Exists(confirmed)) return DiiaPending;
+                    File.Delete(confirmed);
+                    var diia = Data("Diia");
+                    a["Description"] = diia?["Description"]?.DeepClone();
+                    a["Cheques"] = new JsonArray((link["Cheques"] as JsonArray ?? new JsonArray()).Select(c => (JsonNode)new JsonObject { ["ChequeId"] = c?.DeepClone(),
+                        ["MinPayAmount"] = Item(Cheque(c?.ToString())?["ItemId"] is JsonNode i ? (long)i : 0)?["MinAmount"]?.DeepClone(),
+                        ["MaxPayAmount"] = diia?["MaxPayAmount"]?.DeepClone(), ["DayMaxPayAmount"] = diia?["DayMaxPayAmount"]?.DeepClone() }).ToArray());
                     return ActionOk;
                 case "FindRecipientInfo":
                 case "GetTalon":
