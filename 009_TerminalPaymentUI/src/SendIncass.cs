@@ -131,6 +131,8 @@ namespace Terminal.Payment.UI
                 UseCursor = true,
                 UseResetButton = true
             };
+            // the clear button empties the asterisks: the typed password goes with them
+            _displays[1].OnClickReset += _ => _stringBuffer.Clear();
             return true;
         }
 
