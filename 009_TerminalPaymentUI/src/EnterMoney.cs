@@ -1357,7 +1357,7 @@ namespace Terminal.Payment.UI
                                         {
                                             if (diiaStatus.Cheques != null && diiaStatus.Cheques.Any())
                                             {
-                                                DiiaStatus.PaymentProperties cheque = diiaStatus.Cheques.FirstOrDefault(x => (long)x.ChequeId == PaymentProvider.CurrentPayment.ItemId);
+                                                DiiaStatus.PaymentProperties cheque = diiaStatus.Cheques.FirstOrDefault(x => x.ChequeId.ToString() == PaymentProvider.CurrentPayment.Cheque);
                                                 if (cheque != null)
                                                 {
                                                     // Diia data may only widen the limits: the maximum
@@ -1478,10 +1478,10 @@ namespace Terminal.Payment.UI
                 else
                     PaymentProvider.CurrentPayment.DisplayData.Add("DayMaxPayAmount", paymentProperties.DayMaxPayAmount.ToCurrencyString().Replace(',', '.'));
 
-                // The client info list box is replaced through a deferred action run in Draw,
-                // keeping its position in the control list; this throws if no list box was added.
-                int index = _controls.IndexOf(_controls.First(x => x is ListBoxTexture));
-                _actionCreateTextureBox = () => _controls[index] = SharedElements.CreateInfoAboutClient();
+                // The client info list box (added by Initialize only for the items that show it) is
+                // replaced through a deferred action run in Draw, keeping its position in the control list.
+                int index = _controls.FindIndex(x => x is ListBoxTexture);
+                if (index >= 0) _actionCreateTextureBox = () => _controls[index] = SharedElements.CreateInfoAboutClient();
             }
 
             Panel panelInfo = PanelsHelper.CreatePanel(
@@ -1492,7 +1492,9 @@ namespace Terminal.Payment.UI
                 OpenSansBold16,
                 OpenSansBold13,
                 500,
-                111);
+                111,
+                _minAmount,
+                _maxAmount);
 
             panelInfo.WithShadow = true;
 
