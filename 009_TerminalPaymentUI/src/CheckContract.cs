@@ -1954,6 +1954,9 @@ namespace Terminal.Payment.UI
             // sign-in.
             if (PaymentProvider.CurrentPayment.NonAuthLimit > 0 && !Commons.IsAuthorized())
             {
+                // The switch to the waiting page runs on the next drawn frame and closes this choice
+                // (ScreenManager.ActivateScreenByName), so it must be done before the choice opens.
+                InterfaceSettings.IsCurrentPageTheSame(InterfacePage.Waiting);
                 MbAboutChargingAmount.Instance.Show(PaymentProvider.CurrentPayment.NonAuthLimit, (() =>
                     {
                         choosedWithoutAuth = true;
