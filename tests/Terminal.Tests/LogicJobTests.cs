@@ -26,7 +26,7 @@ namespace Terminal.Tests
             // The server's data with the point's balance below its minimum, so the dealer-balance check blocks payments.
             string data = Path.Combine(Directory.CreateTempSubdirectory("logic-jobs").FullName, "data.json");
             File.WriteAllText(data, File.ReadAllText(Path.Combine(bin, "data.json")).Replace("\"Balance\": 10000", "\"Balance\": -1"));
-            _server = ProcessingServer.Server.Start(new Random().Next(30000, 40000), data);
+            _server = ScratchWorkFolder.StartServer(data);
             ApplicationConfig.Instance.Init();
             PointAt(_server.Port);
             // The dictionary as the kiosk's loader takes it from the server.
@@ -118,7 +118,7 @@ namespace Terminal.Tests
             var payment = logic.GetCurrentPayment();
             _server.Dispose(); // the server goes down after the check and comes back on the same data file
             Assert.Equal(PaymentAgregateAnswerType.NoCredited, logic.Pay().Answer);
-            using var again = ProcessingServer.Server.Start(new Random().Next(30000, 40000), Path.Combine(_server.Dir, "data.json"));
+            using var again = ScratchWorkFolder.StartServer(Path.Combine(_server.Dir, "data.json"));
             PointAt(again.Port);
             Run(ExecuteDepositedPayments.Instance, "DoWork", payment);
             Assert.Contains(again.Records, r => (string)r["Kind"] == "Pay" && r["Body"]["ChequeId"]?.ToString() == payment.Cheque);
@@ -232,7 +232,7 @@ namespace Terminal.Tests
         [Fact]
         public void DealerBalanceBackAboveItsMinimumLiftsTheBlock()
         {
-            using var funded = ProcessingServer.Server.Start(new Random().Next(40000, 50000), Path.Combine(AppContext.BaseDirectory, "data.json"));
+            using var funded = ScratchWorkFolder.StartServer(Path.Combine(AppContext.BaseDirectory, "data.json"));
             PointAt(funded.Port);
             VerifyBalance.FinanceBlocked = true;
             InterfaceSettings.CurentPage = InterfacePage.BlackOut;

@@ -36,12 +36,7 @@ namespace Terminal.Tests
             ScratchWorkFolder.Init();
             string dir = Directory.CreateTempSubdirectory("processing").FullName;
             File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), Path.Combine(dir, "data.json"));
-            ProcessingServer.Server server = null;
-            for (int attempt = 0; server == null; attempt++)
-            {
-                try { server = ProcessingServer.Server.Start(new Random().Next(40000, 50000), Path.Combine(dir, "data.json")); }
-                catch (Exception) when (attempt < 5) { }
-            }
+            var server = ScratchWorkFolder.StartServer(Path.Combine(dir, "data.json"));
             server.MqPort = server.Port + 4;   // its own MQ broker (the MQ test starts it): kiosks and other runs here use :61613
             return server;
         });

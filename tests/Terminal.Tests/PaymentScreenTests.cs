@@ -31,7 +31,7 @@ namespace Terminal.Tests
             ScratchWorkFolder.Init();
             string data = Path.Combine(Directory.CreateTempSubdirectory("payment-screens").FullName, "data.json");
             File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), data);
-            _server = ProcessingServer.Server.Start(new Random().Next(40000, 50000), data);
+            _server = ScratchWorkFolder.StartServer(data);
             ApplicationConfig.Instance.Init();
             foreach (var a in _server.Addresses())
                 ApplicationConfig.Instance.IP[a.Key] = new IP_address { Domain = a.Value.Domain, Port = a.Value.Port };

@@ -183,12 +183,8 @@ namespace Terminal.Tests
             ScratchWorkFolder.Init();
             var dir = Directory.CreateTempSubdirectory("processing").FullName;
             File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), Path.Combine(dir, "data.json"));
-            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            using var server = ProcessingServer.Server.Start(port, Path.Combine(dir, "data.json"));
-            ApplicationConfig.Instance.IP = new Dictionary<string, IP_address> { { BillingProtocol.BillingKey, new IP_address { Domain = $"http://127.0.0.1:{port}/" } }, { "MQ", new IP_address { Domain = "127.0.0.1", Port = 61613 } } };
+            using var server = ScratchWorkFolder.StartServer(Path.Combine(dir, "data.json"));
+            ApplicationConfig.Instance.IP = new Dictionary<string, IP_address> { { BillingProtocol.BillingKey, new IP_address { Domain = $"http://127.0.0.1:{server.Port}/" } }, { "MQ", new IP_address { Domain = "127.0.0.1", Port = 61613 } } };
             ApplicationConfig.Instance.Point = new Point { Login = "point1", Password = "point1pass" };
             Terminal.Providers.AppConfig.Login = "point1";
             Terminal.Providers.AppConfig.Password = "point1pass";

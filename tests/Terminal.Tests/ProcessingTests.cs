@@ -31,7 +31,6 @@ namespace Terminal.Tests
     [Collection("Processing")]
     public class ProcessingTests : IDisposable
     {
-        readonly int Port;
         readonly ProcessingServer.Server _server;
         readonly string _dir = Path.Combine(Path.GetTempPath(), "processing-" + Guid.NewGuid().ToString("N"));
 
@@ -39,26 +38,12 @@ namespace Terminal.Tests
         {
             Directory.CreateDirectory(_dir);
             File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), Path.Combine(_dir, "data.json"));
-            // Free ports: every worktree on this machine runs these tests at the same time
-            for (int attempt = 0; _server == null; attempt++)
-            {
-                try { _server = ProcessingServer.Server.Start(Port = FreePort(), Path.Combine(_dir, "data.json")); }
-                catch (Exception) when (attempt < 5) { }
-            }
+            _server = ScratchWorkFolder.StartServer(Path.Combine(_dir, "data.json"));
             var config = ApplicationConfig.Instance;
-            config.IP = new Dictionary<string, IP_address> { { BillingProtocol.BillingKey, new IP_address { Domain = $"http://127.0.0.1:{Port}/" } }, { "MQ", new IP_address { Domain = "127.0.0.1", Port = 61613 } } };
+            config.IP = new Dictionary<string, IP_address> { { BillingProtocol.BillingKey, new IP_address { Domain = $"http://127.0.0.1:{_server.Port}/" } }, { "MQ", new IP_address { Domain = "127.0.0.1", Port = 61613 } } };
             config.Point = new Point { Login = "point1", Password = "point1pass" };
             Terminal.Providers.AppConfig.Login = "point1";
             Terminal.Providers.AppConfig.Password = "point1pass";
-        }
-
-        static int FreePort()
-        {
-            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         public void Dispose()
@@ -162,12 +147,12 @@ namespace Terminal.Tests
         {
             ScratchWorkFolder.Init();
             var seeded = TotalStorage.Instance.SettingsData.Load<WrapperIP>();
-            ApplicationConfig.Instance.IP = new Dictionary<string, IP_address> { { "ConnectionPlan1", new IP_address { Domain = $"http://127.0.0.1:{Port}/connection-plan" } } };
+            ApplicationConfig.Instance.IP = new Dictionary<string, IP_address> { { "ConnectionPlan1", new IP_address { Domain = $"http://127.0.0.1:{_server.Port}/connection-plan" } } };
             try
             {
                 Assert.True(BillingProtocol.UpdateConfigUrl(false));
                 ApplicationConfig.Instance.Init();
-                Assert.Equal($"http://127.0.0.1:{Port}/", ApplicationConfig.Instance.IP[BillingProtocol.BillingKey].Domain);
+                Assert.Equal($"http://127.0.0.1:{_server.Port}/", ApplicationConfig.Instance.IP[BillingProtocol.BillingKey].Domain);
                 Assert.True(BillingProtocol.PingAlternative());
             }
             finally { TotalStorage.Instance.SettingsData.Store(seeded); }   // the seeded addresses, which other tests read

@@ -23,7 +23,7 @@ namespace Terminal.Tests
             ScratchWorkFolder.Init();
             string data = Path.Combine(Directory.CreateTempSubdirectory("service-screens").FullName, "data.json");
             File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), data, true);
-            _server = ProcessingServer.Server.Start(new Random().Next(40000, 50000), data);
+            _server = ScratchWorkFolder.StartServer(data);
             ApplicationConfig.Instance.Init();
             foreach (var a in _server.Addresses())
                 ApplicationConfig.Instance.IP[a.Key] = new IP_address { Domain = a.Value.Domain, Port = a.Value.Port };

@@ -38,6 +38,15 @@ namespace Terminal.Tests
             RuntimeHelpers.RunClassConstructor(typeof(TotalStorage).TypeHandle);
             return Root;
         }
+
+        // The stand-in server on its four ports from a random one below the ephemeral range (32768 up, where the kiosk's
+        // own connections take their ports), tried again where another run or test holds one
+        public static ProcessingServer.Server StartServer(string dataFile)
+        {
+            for (int attempt = 0; ; attempt++)
+                try { return ProcessingServer.Server.Start(new Random().Next(10000, 32700), dataFile); }
+                catch (Exception) when (attempt < 5) { }
+        }
     }
 
     [Serializable]

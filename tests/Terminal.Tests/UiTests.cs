@@ -49,7 +49,7 @@ namespace Terminal.Tests
             ScratchWorkFolder.Init();
             string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ui-start-" + Guid.NewGuid().ToString("N"))).FullName;
             File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), Path.Combine(dir, "data.json"));
-            using var server = ProcessingServer.Server.Start(new Random().Next(50000, 60000), Path.Combine(dir, "data.json"));
+            using var server = ScratchWorkFolder.StartServer(Path.Combine(dir, "data.json"));
             var offlineCauses = new List<string>();
             bool success = false;
             var seeded = TotalStorage.Instance.SettingsData.Load<WrapperIP>();
