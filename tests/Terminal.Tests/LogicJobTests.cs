@@ -232,7 +232,7 @@ namespace Terminal.Tests
         [Fact]
         public void DealerBalanceBackAboveItsMinimumLiftsTheBlock()
         {
-            using var funded = ScratchWorkFolder.StartServer(Path.Combine(AppContext.BaseDirectory, "data.json"));
+            using var funded = ScratchWorkFolder.StartServer();
             PointAt(funded.Port);
             VerifyBalance.FinanceBlocked = true;
             InterfaceSettings.CurentPage = InterfacePage.BlackOut;

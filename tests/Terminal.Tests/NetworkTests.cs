@@ -34,9 +34,7 @@ namespace Terminal.Tests
         static readonly Lazy<ProcessingServer.Server> _server = new Lazy<ProcessingServer.Server>(() =>
         {
             ScratchWorkFolder.Init();
-            string dir = Directory.CreateTempSubdirectory("processing").FullName;
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), Path.Combine(dir, "data.json"));
-            var server = ScratchWorkFolder.StartServer(Path.Combine(dir, "data.json"));
+            var server = ScratchWorkFolder.StartServer();
             server.MqPort = server.Port + 4;   // its own MQ broker (the MQ test starts it): kiosks and other runs here use :61613
             return server;
         });

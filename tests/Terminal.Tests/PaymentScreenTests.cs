@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -29,9 +28,7 @@ namespace Terminal.Tests
         public PaymentScreenTests()
         {
             ScratchWorkFolder.Init();
-            string data = Path.Combine(Directory.CreateTempSubdirectory("payment-screens").FullName, "data.json");
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), data);
-            _server = ScratchWorkFolder.StartServer(data);
+            _server = ScratchWorkFolder.StartServer();
             ApplicationConfig.Instance.Init();
             foreach (var a in _server.Addresses())
                 ApplicationConfig.Instance.IP[a.Key] = new IP_address { Domain = a.Value.Domain, Port = a.Value.Port };

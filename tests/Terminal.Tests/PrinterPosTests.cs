@@ -181,9 +181,7 @@ namespace Terminal.Tests
         public void HardwareListIsCollectedStoredAndSentToProcessing()
         {
             ScratchWorkFolder.Init();
-            var dir = Directory.CreateTempSubdirectory("processing").FullName;
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), Path.Combine(dir, "data.json"));
-            using var server = ScratchWorkFolder.StartServer(Path.Combine(dir, "data.json"));
+            using var server = ScratchWorkFolder.StartServer();
             ApplicationConfig.Instance.IP = new Dictionary<string, IP_address> { { BillingProtocol.BillingKey, new IP_address { Domain = $"http://127.0.0.1:{server.Port}/" } }, { "MQ", new IP_address { Domain = "127.0.0.1", Port = 61613 } } };
             ApplicationConfig.Instance.Point = new Point { Login = "point1", Password = "point1pass" };
             Terminal.Providers.AppConfig.Login = "point1";

@@ -21,9 +21,7 @@ namespace Terminal.Tests
         public ServiceScreenTests()
         {
             ScratchWorkFolder.Init();
-            string data = Path.Combine(Directory.CreateTempSubdirectory("service-screens").FullName, "data.json");
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), data, true);
-            _server = ScratchWorkFolder.StartServer(data);
+            _server = ScratchWorkFolder.StartServer();
             ApplicationConfig.Instance.Init();
             foreach (var a in _server.Addresses())
                 ApplicationConfig.Instance.IP[a.Key] = new IP_address { Domain = a.Value.Domain, Port = a.Value.Port };

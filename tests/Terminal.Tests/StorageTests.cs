@@ -40,9 +40,12 @@ namespace Terminal.Tests
         }
 
         // The stand-in server on its four ports from a random one below the ephemeral range (32768 up, where the kiosk's
-        // own connections take their ports), tried again where another run or test holds one
-        public static ProcessingServer.Server StartServer(string dataFile)
+        // own connections take their ports), tried again where another run or test holds one. Without a data file it
+        // takes a fresh copy of the shipped one: its records (read back at start) begin empty.
+        public static ProcessingServer.Server StartServer(string dataFile = null)
         {
+            if (dataFile == null)
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), dataFile = Path.Combine(Directory.CreateTempSubdirectory("stand-in").FullName, "data.json"));
             for (int attempt = 0; ; attempt++)
                 try { return ProcessingServer.Server.Start(new Random().Next(10000, 32700), dataFile); }
                 catch (Exception) when (attempt < 5) { }

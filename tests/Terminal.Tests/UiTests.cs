@@ -47,9 +47,7 @@ namespace Terminal.Tests
         public void StartGetsKeysAndDictionariesFromTheServerAndSucceeds()
         {
             ScratchWorkFolder.Init();
-            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ui-start-" + Guid.NewGuid().ToString("N"))).FullName;
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), Path.Combine(dir, "data.json"));
-            using var server = ScratchWorkFolder.StartServer(Path.Combine(dir, "data.json"));
+            using var server = ScratchWorkFolder.StartServer();
             var offlineCauses = new List<string>();
             bool success = false;
             var seeded = TotalStorage.Instance.SettingsData.Load<WrapperIP>();
