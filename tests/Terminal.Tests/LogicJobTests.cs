@@ -2,9 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Terminal.Engine;
 using Terminal.Entities;
 using Terminal.Logic.LifeCycle;
 using Terminal.Logic.Payments;
+using Terminal.Mediator;
 using Terminal.Providers.Processing;
 using Terminal.Providers.Processing.Galmevo;
 using Terminal.Providers.Storage;
@@ -148,6 +150,17 @@ namespace Terminal.Tests
             {
                 PersonalPaymentLogic.CloseSession();
             }
+        }
+
+        [Fact]
+        public void WishesLoadedAtStartAreTakenByTheCheque()
+        {
+            // As StartUp does with printing of wishes on: the server's set is stored, more than six count as full.
+            ApplicationConfig.Instance.OtherSettings.PrintWishes = true;
+            Assert.True(Loader.Instance.LoadWishes());
+            // Common reads the stored wishes when the kiosk first uses it; the cheque takes the next one.
+            var common = (Common)Activator.CreateInstance(typeof(Common), true);
+            Assert.Equal(Environment.NewLine + "Гарного вам дня!", common.GetWish());
         }
 
         [Fact]
