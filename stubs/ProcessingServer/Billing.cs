@@ -13,6 +13,7 @@ namespace ProcessingServer
     {
         const int ActionOk = 10, DataIsActual = 11, AuthError = -95, UserAuthError = -96, ContractNotFound = -35,
             InvalidArgument = -93, UnknownError = -200, UnknownCommand = -100, DataNotFound = -50, PushConfirmed = -23, DiiaPending = -21;
+        const int InvalidPassword = -95, LimitInputOfConfirmCodeInvalid = -421, ConfirmCodeTries = 3;
 
         // Loaders answered from one key of data.json: Command -> (data key, answer field, hashed)
         static readonly Dictionary<string, (string Key, string Field, bool Hashed)> Lists = new Dictionary<string, (string, string, bool)>
@@ -36,7 +37,7 @@ namespace ProcessingServer
         {
             "CurrentItems", "PointHardware", "SaveSettings", "PosLog", "TerminalWarning", "Notification", "QuestionnaireResult",
             "SaveSupportStatistic", "StatusEncashmentMessage", "ScreensaversLog", "SendAdditionalAccounts", "DeleteRequisites",
-            "UserRequisite", "SavePersonProfile", "PreAuthSMS",
+            "UserRequisite", "SavePersonProfile",
         };
 
         JsonNode Data(string key) { lock (dataLock) return data[key]?.DeepClone(); }
@@ -207,12 +208,26 @@ namespace ProcessingServer
                 case "PreAuth":
                     string acc = rq["Account"]?.ToString();
                     a["Session"] = NewId(); a["Key"] = rq["Account"]?.DeepClone(); a["Value"] = acc?.Length > 4 ? "***" + acc.Substring(acc.Length - 4) : null;
-                    Record("PreAuth", new JsonObject { ["Session"] = a["Session"]?.DeepClone(), ["Account"] = acc });
+                    // the session's code, sent to the phone: records.jsonl shows the code a person types in
+                    Record("PreAuth", new JsonObject { ["Session"] = a["Session"]?.DeepClone(), ["Account"] = acc, ["ConfirmationCode"] = (NewId() % 10000).ToString("0000") });
+                    return ActionOk;
+                case "PreAuthSMS":
+                    // the session's code again, by SMS
+                    Record("PreAuthSMS", new JsonObject { ["Session"] = rq["Session"]?.DeepClone(), ["ConfirmationCode"] = PreAuthOf(rq)?["ConfirmationCode"]?.DeepClone() });
                     return ActionOk;
                 case "Auth":
+                    // the session's code opens it; a wrong one is refused, and the last of ConfirmCodeTries (the kiosk shows 2, then 1 left) spends the session
+                    var preAuth = PreAuthOf(rq);
+                    int refused = Records.Count(r => (string)r["Kind"] == "AuthRefused" && r["Body"]["Session"]?.ToString() == rq["Session"]?.ToString());
+                    if (refused >= ConfirmCodeTries) return LimitInputOfConfirmCodeInvalid;
+                    if (preAuth == null || (string)preAuth["ConfirmationCode"] != rq["ConfirmationCode"]?.ToString())
+                    {
+                        Record("AuthRefused", new JsonObject { ["Session"] = rq["Session"]?.DeepClone(), ["ConfirmationCode"] = rq["ConfirmationCode"]?.DeepClone() });
+                        return refused + 1 >= ConfirmCodeTries ? LimitInputOfConfirmCodeInvalid : InvalidPassword;
+                    }
                     // the requisites the session's user saved (UserRequisite), less the deleted ones
                     a["Session"] = rq["Session"]?.DeepClone();
-                    string ident = Records.LastOrDefault(r => (string)r["Kind"] == "PreAuth" && r["Body"]["Session"]?.ToString() == rq["Session"]?.ToString())?["Body"]["Account"]?.ToString();
+                    string ident = preAuth["Account"]?.ToString();
                     var deleted = Records.Where(r => (string)r["Kind"] == "DeleteRequisites").SelectMany(r => (r["Body"]["RequisiteIds"] as JsonArray ?? new JsonArray()).Select(x => x?.ToString())).ToHashSet();
                     a["PersonalPayment"] = new JsonArray(Records.Where(r => (string)r["Kind"] == "UserRequisite" && ident != null && r["Body"]["Ident"]?.ToString() == ident)
                         .Select(r => r["Body"]["ChequeId"]?.ToString()).Where(id => !deleted.Contains(id)).Distinct().Select(id => (Id: id, Verify: Cheque(id))).Where(x => x.Verify != null)
@@ -296,6 +311,9 @@ namespace ProcessingServer
             if (command == "VerifyPackage") { a["Account"] = new JsonArray(known.DeepClone()); a["Items"] = new JsonArray(item.DeepClone()); }
             return ActionOk;
         }
+
+        // The PreAuth record of the request's Session (its phone and code).
+        JsonObject PreAuthOf(JsonObject rq) => Records.LastOrDefault(r => (string)r["Kind"] == "PreAuth" && r["Body"]["Session"]?.ToString() == rq["Session"]?.ToString())?["Body"] as JsonObject;
 
         JsonObject Cheque(string chequeId) => chequeId == null ? null : Records.LastOrDefault(r => (string)r["Kind"] == "Verify" && (string)r["Body"]["ChequeId"] == chequeId)?["Body"] as JsonObject;
 

@@ -133,7 +133,7 @@ namespace Terminal.Tests
             var session = PersonalPaymentLogic.GetPreAuthResult(380501234567).Session;
             PersonalPaymentLogic.Session = session;
             PersonalPaymentLogic.Ident = 380501234567;
-            var package = PersonalPaymentLogic.GetPayments(session, "1234");
+            var package = PersonalPaymentLogic.GetPayments(session, (string)_server.Records.Last(r => (string)r["Kind"] == "PreAuth" && r["Body"]["Session"]?.ToString() == session.ToString())["Body"]["ConfirmationCode"]);
             Assert.Equal((PaymentStatus.Success, session), (package.Result, package.Session));
             Assert.Equal((saved, "0501234567"), (package.PersonalPayment.Single().Id.ToString(), package.PersonalPayment.Single().Requisites.Single()));
             PersonalPaymentLogic.OpenSession(package);

@@ -35,14 +35,21 @@ namespace Terminal.Tests
 
         bool ServerGot(string kind, string field, string value) => _server.Records.Any(r => (string)r["Kind"] == kind && r["Body"][field]?.ToString() == value);
 
-        // Personal cabinet (AuthorizationAPI.PersonalCabinet): the phone gets a session, the code opens it.
+        // Personal cabinet (AuthorizationAPI.PersonalCabinet): the phone gets a session and a code (the stand-in records it);
+        // a wrong code is refused while tries are left (the kiosk shows 2, then 1), the third spends the session, the code opens it.
         [Fact]
-        public void PhoneLoginOpensThePersonalCabinet()
+        public void PhoneLoginOpensThePersonalCabinetOnlyWithTheSessionsCode()
         {
-            PreAuthResult session = PersonalPaymentLogic.GetPreAuthResult(380501234567);
-            Assert.Equal(PaymentStatus.Success, session.Result);
+            PreAuthResult spent = PersonalPaymentLogic.GetPreAuthResult(380501234567), session = PersonalPaymentLogic.GetPreAuthResult(380501234567);
+            Assert.Equal((PaymentStatus.Success, PaymentStatus.Success), (spent.Result, session.Result));
+            string Code(PreAuthResult s) => (string)_server.Records.Last(r => (string)r["Kind"] == "PreAuth" && r["Body"]["Session"]?.ToString() == s.Session.ToString())["Body"]["ConfirmationCode"];
+            string Wrong(PreAuthResult s) => Code(s) == "9999" ? "1234" : "9999";
+            // after three wrong codes the session's own code is refused too
+            Assert.Equal(new[] { PaymentStatus.InvalidPassword, PaymentStatus.InvalidPassword, PaymentStatus.LimitInputOfConfirmCodeInvalid, PaymentStatus.LimitInputOfConfirmCodeInvalid },
+                new[] { Wrong(spent), Wrong(spent), Wrong(spent), Code(spent) }.Select(code => PersonalPaymentLogic.GetPayments(spent.Session, code).Result));
 
-            PersonalPaymentPackage payments = PersonalPaymentLogic.GetPayments(session.Session, "1234");
+            Assert.Equal(PaymentStatus.InvalidPassword, PersonalPaymentLogic.GetPayments(session.Session, Wrong(session)).Result);
+            PersonalPaymentPackage payments = PersonalPaymentLogic.GetPayments(session.Session, Code(session));
             Assert.Equal(PaymentStatus.Success, payments.Result);
             PersonalPaymentLogic.OpenSession(payments);
             Assert.True(PersonalPaymentLogic.IsOpenedSession);
