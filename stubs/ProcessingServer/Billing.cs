@@ -246,12 +246,14 @@ namespace ProcessingServer
                     }
                     // the status: the payer confirms in the app on his phone, here a file virtualDiia beside the data file (taken);
                     // till then DataHasNotYetBeenEntered (the kiosk asks again), then data.json's Diia for the link's cheques
+                    // (the confirmation is recorded: a link with no cheque raises the point's next Verify)
                     var link = Records.LastOrDefault(r => (string)r["Kind"] == "DiiaLink" && r["Body"]["DiiaId"]?.ToString() == d.ToString())?["Body"];
                     if (link == null) return DataNotFound;
                     a["DiiaId"] = d;
                     string confirmed = Path.Combine(Dir, "virtualDiia");
                     if (!File.Exists(confirmed)) return DiiaPending;
                     File.Delete(confirmed);
+                    Record("DiiaConfirmed", new JsonObject { ["DiiaId"] = d, ["PointId"] = rq["PointId"]?.DeepClone(), ["Cheques"] = link["Cheques"]?.DeepClone() });
                     var diia = Data("Diia");
                     a["Description"] = diia?["Description"]?.DeepClone();
                     a["Cheques"] = new JsonArray((link["Cheques"] as JsonArray ?? new JsonArray()).Select(c => (JsonNode)new JsonObject { ["ChequeId"] = c?.DeepClone(),
@@ -282,13 +284,18 @@ namespace ProcessingServer
             var known = (Data("Accounts") as JsonArray)?.OfType<JsonObject>().FirstOrDefault(x => (long)x["ItemId"] == itemId && (string)x["Account"] == account);
             if (item == null || known == null) { a["AnswerMessage"] = "Рахунок не знайдено"; return ContractNotFound; }
             string chequeId = NewId().ToString();
-            Record("Verify", new JsonObject { ["ChequeId"] = chequeId, ["ItemId"] = itemId, ["Account"] = account, ["PointId"] = rq["PointId"]?.DeepClone() });
+            // a payer confirmed in Diia with no cheque (the account page): the point's last confirmation, not yet taken by a Verify
+            var diia = Records.LastOrDefault(r => (string)r["Kind"] == "DiiaConfirmed" && r["Body"]["PointId"]?.ToString() == rq["PointId"]?.ToString())?["Body"];
+            string diiaId = diia != null && diia["Cheques"] == null && !Records.Any(r => (string)r["Kind"] == "Verify" && r["Body"]["DiiaId"]?.ToString() == diia["DiiaId"]?.ToString())
+                ? diia["DiiaId"]?.ToString() : null;
+            Record("Verify", new JsonObject { ["ChequeId"] = chequeId, ["ItemId"] = itemId, ["Account"] = account, ["PointId"] = rq["PointId"]?.DeepClone(), ["DiiaId"] = diiaId });
             a["Status"] = ActionOk;
             a["ChequeId"] = chequeId;
             a["Display"] = new JsonObject { ["Name"] = known["Name"]?.DeepClone(), ["Debt"] = known["Debt"]?.DeepClone() };
+            if (diiaId != null) a["Display"]["MaxPayAmount"] = Data("Diia")?["MaxPayAmount"]?.DeepClone();   // data.json's Diia maximum
             a["Commissions"] = new JsonArray((Data("Commissions") as JsonArray ?? new JsonArray()).OfType<JsonObject>()
                 .Where(c => (long?)c["ItemId"] == itemId && (int?)c["CommissionType"] == 1).Select(c => (JsonNode)c.DeepClone()).ToArray());   // the Standard rules
-            a["NonAuthLimit"] = item["MaxAmount"]?.DeepClone();
+            a["NonAuthLimit"] = (item["NonAuthLimit"] ?? item["MaxAmount"])?.DeepClone();   // over it the payer confirms (the item's NonAuthLimit, else its maximum)
             // an account with PayerPhone and PushProvider is confirmed by a push of the payer's bank
             a["PayerPhone"] = known["PayerPhone"]?.DeepClone(); a["PushProvider"] = known["PushProvider"]?.DeepClone(); a["Auth"] = (bool?)known["Auth"] ?? false;   // Auth: the payer must confirm (CheckContract opens the push page only then)
             // the game and the questionnaire the item offers after payment

@@ -107,6 +107,24 @@ namespace Terminal.Tests
             Assert.Equal(100m, (decimal)paid["PayAmount"]);
         }
 
+        // Issue 22, 3 and 4: item 3's check gives data.json's non-auth limit below the item's maximum (CheckContract's "До"/"Більше");
+        // after a Diia link with no cheque (the account page) is confirmed, the next check carries data.json's Diia maximum
+        [Fact]
+        public void NonAuthLimitComesFromDataAndAccountPageDiiaRaisesTheMaximum()
+        {
+            var billing = new BillingProtocol();
+            var payment = new Payment { ItemId = 3, AdditionalIdents = new List<string> { "654321" } };
+            billing.CheckContract(payment, 0, null, 0, null, null, null);
+            Assert.Equal(1000m, payment.NonAuthLimit);
+            Assert.False(payment.DisplayData.ContainsKey("MaxPayAmount"));
+
+            var link = billing.GetDiiaLink(null);
+            File.WriteAllText(Path.Combine(_dir, "virtualDiia"), "");
+            billing.GetDiiaStatus(link.DiiaId);
+            billing.CheckContract(payment, 0, null, 0, null, null, null);
+            Assert.Equal("29999", payment.DisplayData["MaxPayAmount"]);
+        }
+
         [Fact]
         public void UnknownAccountIsNotFound()
         {
