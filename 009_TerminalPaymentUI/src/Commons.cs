@@ -3454,7 +3454,7 @@ namespace Terminal.Payment.UI
 			for (byte i = 0; i < 3; i++)
 			{
 				result = protocol.GetDiiaLink(chequeId);
-				if (result != null && result.Result == PaymentStatus.Accepted)
+				if (result != null && result.Result == PaymentStatus.OperationIsSuccess)
 				{
 					break;
 				}
@@ -3569,6 +3569,8 @@ namespace Terminal.Payment.UI
 				           {
 					           try
 					           {
+						           // the worker reads only while its page is current: wait for the page being switched to (the menu starts this in Initialize)
+						           InterfaceSettings.IsCurrentPageTheSame(InterfaceSettings.InitializingPage);
 						           switch (detailType)
 						           {
 							           case DetailType.MasterPass:
