@@ -382,6 +382,9 @@ namespace Terminal.Payment.API
             dic.Add("title", "~Збір даних");
             InterfaceSettings.SetCurentPage(InterfacePage.ProcessingOFun, dic);
             PersonalPaymentPackage result = PersonalPaymentLogic.GetPayments(PersonalPaymentLogic.Session, confirmationCode);
+            // The page switch runs on the next drawn frame and closes every message box
+            // (ScreenManager.ActivateScreenByName), so it must be done before the modals below open.
+            InterfaceSettings.IsCurrentPageTheSame(InterfacePage.ProcessingOFun);
             if (result == null)
             {
                 result = new PersonalPaymentPackage();
