@@ -13,7 +13,7 @@ namespace ProcessingServer
     {
         const int ActionOk = 10, DataIsActual = 11, AuthError = -95, UserAuthError = -96, ContractNotFound = -35,
             InvalidArgument = -93, UnknownError = -200, UnknownCommand = -100, DataNotFound = -50, PushConfirmed = -23, DiiaPending = -21;
-        const int InvalidPassword = -95, LimitInputOfConfirmCodeInvalid = -421, ConfirmCodeTries = 3;
+        const int LimitInputOfConfirmCodeInvalid = -421, ConfirmCodeTries = 3;
 
         // Loaders answered from one key of data.json: Command -> (data key, answer field, hashed)
         static readonly Dictionary<string, (string Key, string Field, bool Hashed)> Lists = new Dictionary<string, (string, string, bool)>
@@ -223,7 +223,7 @@ namespace ProcessingServer
                     if (preAuth == null || (string)preAuth["ConfirmationCode"] != rq["ConfirmationCode"]?.ToString())
                     {
                         Record("AuthRefused", new JsonObject { ["Session"] = rq["Session"]?.DeepClone(), ["ConfirmationCode"] = rq["ConfirmationCode"]?.DeepClone() });
-                        return refused + 1 >= ConfirmCodeTries ? LimitInputOfConfirmCodeInvalid : InvalidPassword;
+                        return refused + 1 >= ConfirmCodeTries ? LimitInputOfConfirmCodeInvalid : AuthError;   // the kiosk's InvalidPassword
                     }
                     // the requisites the session's user saved (UserRequisite), less the deleted ones
                     a["Session"] = rq["Session"]?.DeepClone();
