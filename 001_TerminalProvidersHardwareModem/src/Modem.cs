@@ -864,9 +864,8 @@ namespace Terminal.Providers.Hardware.Modem
 
             try
             {
-                // Group 23 does not exist in this pattern (it has groups 0 to 5), so the value is
-                // always empty, int.Parse throws and the method returns NotRegister.
-                int networkRegistration = int.Parse(groups[23].Value);
+                // Group 3 is the <stat> value of the +CREG reply, the registration status.
+                int networkRegistration = int.Parse(groups[3].Value);
                 return (NetworkRegistrationStatus)networkRegistration;
             }
             catch (Exception e)
