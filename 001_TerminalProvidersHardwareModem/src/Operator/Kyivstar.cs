@@ -48,7 +48,9 @@ namespace Terminal.Providers.Hardware.Modem.Operator
         public float ParceBalance(string msg)
         {
             byte Lenght = 0;
-            // Offset 49 is fixed, so a reply shorter than 49 characters makes Substring throw.
+            // Offset 49 is fixed, so a reply shorter than 49 characters returns 0 like a failed parse.
+            if (msg.Length < 49)
+                return 0;
             for (int i = 49; i < msg.Length; i++)
             {
                 char[] sim = msg.ToCharArray();
