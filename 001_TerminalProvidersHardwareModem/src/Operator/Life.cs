@@ -53,7 +53,9 @@ namespace Terminal.Providers.Hardware.Modem.Operator
                     break;
             }
             // For example, "12.5 UAH" from index 49 gives "12.5"; a reply shorter than 49
-            // characters throws here.
+            // characters yields 0.
+            if (msg.Length < 49)
+                return 0;
             string x = msg.Substring(49, Lenght);
             float y;
             // The result of TryParse is ignored, so unparsable text yields 0.
