@@ -277,7 +277,7 @@ namespace Terminal.Service.Loging
                     logMessage = logMessage.Substring(0, 32766);
                 }
 
-                EventLog eventLog = new EventLog("Application");
+                EventLog eventLog = new EventLog("Application", ".", "Application");
                 eventLog.WriteEntry(logMessage, logEntryType);
                 eventLog.Close();
             }
