@@ -230,7 +230,7 @@ namespace WatchDog
 											// Если за 5 попыток не получилось
 											Logs.Watchdog.Info("Старт Watchdog рекламного комплекса");
 											// Пробуем
-											if (Math.Abs(DateTime.Now.TimeOfDay.TotalSeconds - time) < 5000)
+											if (Math.Abs(DateTime.Now.TimeOfDay.TotalSeconds - time) < 5)
 											{
 												Thread.Sleep(3000);
 
