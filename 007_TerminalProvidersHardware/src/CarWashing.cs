@@ -175,6 +175,8 @@ namespace Terminal.Providers.Hardware
                 catch (Exception ex)
                 {
                     Logs.AppError.Error(ex.ToString());
+                    if (_port.IsOpen)
+                        _port.Close();
                     return EventType.Coffee_fatal_error;
                 }
             }
