@@ -123,7 +123,7 @@ namespace Terminal.Providers.Hardware.Coffee
                         continue;
 
                     // Each attempt overwrites _port. A port that opens but does not echo CMD_INIT
-                    // is not closed before the next one replaces it.
+                    // is closed before the next one replaces it.
                     _port = new SerialPort(p, 19200);
                     _port.WriteTimeout = 7000;
                     _port.ReadTimeout = 7000;
@@ -153,6 +153,7 @@ namespace Terminal.Providers.Hardware.Coffee
                         Port = p;
                         break;
                     }
+                    Dispose();
                 }
 
                 // Port keeps its earlier value across calls, so a second Find may pass this check
