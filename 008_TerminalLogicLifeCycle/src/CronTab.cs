@@ -34,6 +34,8 @@ namespace Terminal.Logic.LifeCycle
         
         private int _minute;
         
+        private int _statisticsRunning;
+        
         private BillingProtocol _protocolJson;
         
         private static CronTab _instance;
@@ -128,8 +130,10 @@ namespace Terminal.Logic.LifeCycle
                 // Counter starts at 1 on the first tick, so minute-zero residues fire only after a
                 // full period.
                 _minute++;
-                if (_minute % 60 == 5 && TotalStorage.Instance.ShowAdvertisingData.CountAllShows() > 0)
+                if (_minute % 60 == 5 && TotalStorage.Instance.ShowAdvertisingData.CountAllShows() > 0 && Interlocked.CompareExchange(ref _statisticsRunning, 1, 0) == 0)
                 {
+                    try
+                    {
                     if (ApplicationConfig.Instance.OtherSettings.DontSendReportStat)
                     {
                         TotalStorage.Instance.ShowAdvertisingData.Clean();
@@ -182,6 +186,11 @@ namespace Terminal.Logic.LifeCycle
                     // Runs after either branch so storage is compacted whether stats were sent or
                     // discarded.
                     TotalStorage.Instance.ShowAdvertisingData.Vacuum();
+                    }
+                    finally
+                    {
+                        Interlocked.Exchange(ref _statisticsRunning, 0);
+                    }
                 }
 
                 if (_minute % 10 == 0)
