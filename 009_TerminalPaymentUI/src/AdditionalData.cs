@@ -248,7 +248,7 @@ namespace Terminal.Payment.UI
                                 // InputField and the result slot again. A three-element tag marks
                                 // a part of a split field, and a two-element tag marks a plain
                                 // field.
-                                display.Tag = new[] {j, i, k};
+                                display.Tag = new int[] {j, i, k};
                                 // Saved parts are restored only when their count matches the
                                 // current number of fields. Otherwise every part is left empty, so
                                 // text never lands in the wrong box.
@@ -267,7 +267,7 @@ namespace Terminal.Payment.UI
                         {
                             var display = CreateDisplayWithTitle(widthSpace, height, 1130, heightDisplayWithTitle,
                                 "~~GottenInputFieldsName_" + _accounts[j].ID + "_" + inputFields[i].Order, order);
-                            display.Tag = new[] {j, i};
+                            display.Tag = new int[] {j, i};
                             height += heightDisplayWithTitle;
                             heightSummaryBlock += heightDisplayWithTitle;
                             // A gap goes only between fields, never after the last one in an
@@ -543,8 +543,9 @@ namespace Terminal.Payment.UI
             GlobalInputWithDisplay.ActivateFullKeyboard(x =>
                 {
                     string str = x.ToString(); 
-                    // Asterisks are stripped from the entered text before it is shown and stored.
-                    display.Text = str.Replace("*", "");
+                    // For fields without a mask, asterisks are stripped from the entered text before
+                    // it is shown and stored.
+                    display.Text = string.IsNullOrEmpty(mask) ? str.Replace("*", "") : str;
                     _syncDelegate = VerifyForNextStep;
                 }
                 , display.Text,
@@ -658,7 +659,7 @@ namespace Terminal.Payment.UI
                 Result[count].ID = acc.ID;
                 Result[count].Type = acc.Type;
                 Result[count].Cheques = acc.Condition?.Cheques;
-                Result[count].Accounts = new string[acc.AccountFields.Length];
+                Result[count].Accounts = new string[acc.AccountFields?.Length ?? 0];
             }
             
             foreach (MyControls.DisplayWithTitle display in _displays)
@@ -681,13 +682,13 @@ namespace Terminal.Payment.UI
 
             foreach (var additionalAccount in Result)
             {
-                // Accounts are merged by Type. An entry of the same Type is replaced, and a new
-                // Type is appended. Entries already in the payment for other Types are kept.
-                if (_result.All(x => x.Type != additionalAccount.Type))
+                // Accounts are merged by ID. An entry of the same ID is replaced, and a new ID is
+                // appended. Entries already in the payment for other IDs are kept.
+                if (_result.All(x => x.ID != additionalAccount.ID))
                     _result.Add(additionalAccount);
                 else
                 {
-                    int idx = _result.FindIndex(x => x.Type == additionalAccount.Type);
+                    int idx = _result.FindIndex(x => x.ID == additionalAccount.ID);
                     _result[idx] = additionalAccount;
                 }
             }
