@@ -105,7 +105,7 @@ namespace Terminal.Payment.UI {
 
                     var s = $"{ConvertToMegabytes(trafficForDay.Output)}\n{ConvertToMegabytes(trafficForDay.Input)}\n{ConvertToMegabytes(trafficForDay.Output + trafficForDay.Input)}";
                     labelTrafficDay.SetText(s);
-                    labelTrafficMonth.SetText(s);
+                    labelTrafficMonth.SetText($"{ConvertToMegabytes(trafficForMonth.Output)}\n{ConvertToMegabytes(trafficForMonth.Input)}\n{ConvertToMegabytes(trafficForMonth.Output + trafficForMonth.Input)}");
                 }, 15000);
             };
 
