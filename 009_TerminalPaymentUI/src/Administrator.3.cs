@@ -171,7 +171,7 @@ namespace Terminal.Payment.UI
         currentTemplate = template.Template.Where(x => !x.StartsWith("#", StringComparison.Ordinal)).ToArray();
       else
       {
-        currentTemplate = template.Template;
+        currentTemplate = template.Template.ToArray();
         // CoinsCount and CoinsSum are added only when coins are present, so on a coin-less receipt
         // these tags fall through to the template defaults.
         dictionaryTags.Add("CoinsCount", incassation.GetTotalCountCoins().ToString());
@@ -343,9 +343,9 @@ namespace Terminal.Payment.UI
           else
           {
             dicKeywords = ChequeCreator.GetKeyWords(sArr[1]);
-            isTag = false;
+            isTag = dicKeywords == null;
             gLine = sArr[1].Trim();
-            for (byte k = 0; k < dicKeywords.Length; k++)
+            for (byte k = 0; dicKeywords != null && k < dicKeywords.Length; k++)
             {
               if (dictionaryTags.ContainsKey(dicKeywords[k]) && !String.IsNullOrEmpty(dictionaryTags[dicKeywords[k]]))
               {
