@@ -337,18 +337,22 @@ namespace Terminal.Payment.UI
         private void FillCheque(string source)
         {
             var list = source.Split('\n');
-            _backGroundCheque.Clear();
+            var background = new ListBoxUniversal(853, 130, 400, 666, 18);
+            background.BackColor = Color.Transparent;
+            background.SeparatorColor = Color.Transparent;
+            background.Selectable = false;
+            _backGroundCheque = background;
             for (ushort count = 0; count < list.Length; count++)
             {
                 var incomeText = list.Length > count ? list[count] : string.Empty;
                 var label = new Label(0, -1, Color.Black, Fonts.OpenSans10);
                 label.SetText(incomeText);
-                _backGroundCheque.Add(label);
+                background.Add(label);
             }
             _actionChangeCheque = () =>
             {
                 _actionChangeCheque = null;
-                _cheque = _backGroundCheque;
+                _cheque = background;
             };
         }
 
@@ -402,7 +406,7 @@ namespace Terminal.Payment.UI
                 {
                     // When the item is found, the receipt is built locally; when it is not, the
                     // receipt is fetched from the server. With a known item and ChequesCount 0,
-                    // nothing is rebuilt and the previous receipt stays on screen.
+                    // an empty receipt is shown.
                     var item = ApplicationConfig.Instance.Dictionaries.GetItem(payment.ItemId);
                     if (item != null)
                     {
@@ -428,6 +432,8 @@ namespace Terminal.Payment.UI
                             var cheque = ChequeCreator.Instance.CreateChequeOrdinary(payment, ref error, "UA", out chequeAddition);
                             FillCheque(Commons.FormatCheque(cheque.Text));
                         }
+                        else
+                            FillCheque(string.Empty);
                     }
                     else
                         GetChequeFromServer(payment.Cheque);
@@ -493,6 +499,8 @@ namespace Terminal.Payment.UI
                                 out chequeAddition);
                             FillCheque(Commons.FormatCheque(cheque.Text));
                         }
+                        else
+                            FillCheque(string.Empty);
                     }
                     else
                         GetChequeFromServer(innerPayment.ChequeId);
