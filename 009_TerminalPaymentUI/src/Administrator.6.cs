@@ -84,6 +84,7 @@ namespace Terminal.Payment.UI
                     if (listBoxDisks.Items[index] is Label label && label.Tag is string dir)
                     {
                         Logs.Debug.Debug("index " + index + ". Dir " + dir);
+                        listBoxFiles.Clear();
 
                         foreach (var file in Directory.GetFiles(dir))
                         {
