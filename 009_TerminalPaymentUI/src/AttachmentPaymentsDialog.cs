@@ -240,7 +240,7 @@ namespace Terminal.Payment.UI
 
         /// <summary>
         /// Rebuilds every account's values from the displays and puts each one into the caller's
-        /// list, replacing any entry with the same Type or adding it if none matches.
+        /// list, replacing any entry with the same ID or adding it if none matches.
         /// </summary>
         public List<AdditionalAccountSend> GetData()
         {
@@ -254,7 +254,7 @@ namespace Terminal.Payment.UI
                 results[i].ID = account.ID;
                 results[i].Type = account.Type;
                 results[i].Cheques = account.Condition?.Cheques;
-                results[i].Accounts = new string[account.AccountFields.Length];
+                results[i].Accounts = new string[account.AccountFields?.Length ?? 0];
             }
 
             foreach (var display in _displays)
@@ -281,13 +281,13 @@ namespace Terminal.Payment.UI
 
             foreach (var additionalAccount in results)
             {
-                if (_result.All(x => x.Type != additionalAccount.Type))
+                if (_result.All(x => x.ID != additionalAccount.ID))
                 {
                     _result.Add(additionalAccount);
                     continue;
                 }
 
-                int index = _result.FindIndex(x => x.Type == additionalAccount.Type);
+                int index = _result.FindIndex(x => x.ID == additionalAccount.ID);
                 _result[index] = additionalAccount;
             }
 
@@ -408,8 +408,8 @@ namespace Terminal.Payment.UI
                 x =>
                 {
                     string text = x.ToString();
-                    // The "*" characters are removed from the typed text before it is stored.
-                    display.Text = text.Replace("*", "");
+                    // For fields without a mask, the "*" characters are removed from the typed text before it is stored.
+                    display.Text = string.IsNullOrEmpty(mask) ? text.Replace("*", "") : text;
                     _syncDelegate = VerifyForNextStep;
                 }
                 , display.Text, mask, title, keyboardType, TypingStyles.Normal, InputLang.OnlyNumeric, null, maxLen);
