@@ -228,8 +228,8 @@ namespace Terminal.Payment.UI
 
         /// <summary>
         /// Each account gets one entry, and within it one string per field; sub-field values are
-        /// joined with '§'. Entries replace existing items in the caller's list by Type, or are
-        /// appended when no item has that Type.
+        /// joined with '§'. Entries replace existing items in the caller's list by ID, or are
+        /// appended when no item has that ID.
         /// </summary>
         public List<AdditionalAccountSend> GetData()
         {
@@ -244,7 +244,7 @@ namespace Terminal.Payment.UI
                 result[i].Type = aa.Type;
                 result[i].Cheques = aa.Condition?.Cheques;
 
-                result[i].Accounts = new string[aa.AccountFields.Length];
+                result[i].Accounts = new string[aa.AccountFields?.Length ?? 0];
             }
 
             foreach (DisplayWithTitle item in _displays)
@@ -270,11 +270,11 @@ namespace Terminal.Payment.UI
             }
             foreach (AdditionalAccountSend additionalAccount in result)
             {
-                if (_result.All(x => x.Type != additionalAccount.Type))
+                if (_result.All(x => x.ID != additionalAccount.ID))
                     _result.Add(additionalAccount);
                 else
                 {
-                    var id = _result.FindIndex(x => x.Type == additionalAccount.Type);
+                    var id = _result.FindIndex(x => x.ID == additionalAccount.ID);
                     _result[id] = additionalAccount;
                 }
             }
@@ -363,10 +363,10 @@ namespace Terminal.Payment.UI
             GlobalInputWithDisplay.ActivateFullKeyboard(x =>
             {
                 string result = x.ToString();
-                // Asterisks are unfilled mask positions and are stripped from the displayed value.
-                // The check is scheduled for the next Draw instead of running inside the keyboard
-                // callback.
-                display.Text = result.Replace("*", "");
+                // Asterisks are unfilled mask positions and are kept in a masked value, so the check
+                // sees them; without a mask they are stripped. The check is scheduled for the next
+                // Draw instead of running inside the keyboard callback.
+                display.Text = string.IsNullOrEmpty(mask) ? result.Replace("*", "") : result;
                 _syncDelegate = VerifyForNextStep;
             },
             display.Text, mask, title, typeKeyboard, TypingStyles.Standart, InputLang.Ukrain, null, maxLen);
