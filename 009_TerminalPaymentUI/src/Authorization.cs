@@ -115,6 +115,8 @@ namespace Terminal.Payment.UI
 
             if (args.TryGetValue("mask", out var itmp))
                 _mask = (string)itmp;
+            else
+                _mask = null;
 
             _inputType = (InputType)args["inputType"];
 
