@@ -266,6 +266,8 @@ namespace Terminal.Payment.UI
                     while ((DateTime.Now - _startingDateForRequesting).TotalSeconds < 115)
                     {
                         sw.Start();
+                        try
+                        {
                         var provider = m_Bp.GetMonoPushStatus(PaymentProvider.CurrentPayment.Cheque);
                         switch (provider.Result)
                         {
@@ -292,6 +294,13 @@ namespace Terminal.Payment.UI
                                 return;
                             default:
                                 break;
+                        }
+                        }
+                        catch (ThreadAbortException) { throw; }
+                        catch (ThreadInterruptedException) { throw; }
+                        catch (Exception ex)
+                        {
+                            Logs.AppError.Warning(ex.ToString());
                         }
                         sw.Stop();
                         // Sleeps out the rest of the 5 s period; a request lasting 1.2 s is
@@ -433,7 +442,7 @@ namespace Terminal.Payment.UI
             // Without a valid provider, only the static content is drawn.
             if (_curentProvider == null) return;
 
-            GraphicInstance.SpriteBatch.Draw(_currentFrames[_animationIndex], _animationPosition, Color.White);
+            if (_currentFrames.Length > 0) GraphicInstance.SpriteBatch.Draw(_currentFrames[_animationIndex], _animationPosition, Color.White);
             GraphicInstance.SpriteBatch.Draw(LoaderTextureFont.Atlas, _circlePosition, _circleRectSource, _circleColor);
 
             // The cycle start restarts after each full cycle, so the frame index is
