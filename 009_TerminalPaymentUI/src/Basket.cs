@@ -293,9 +293,8 @@ namespace Terminal.Payment.UI
 
                             var sub = CreateSubtitution(payment);
 
-                            // The detail is built from PaymentProvider.Item, which is the provider
-                            // last selected, not necessarily the item of this payment.
-                            var detail = GetDetailForPanel(PaymentProvider.Item, payment.Requisites);
+                            // The detail is built from the item of this payment.
+                            var detail = GetDetailForPanel(ApplicationConfig.Instance.Dictionaries.GetItem(payment.ItemId), payment.Requisites);
 
                             p.UpdateButtonDetails(new[] { detail }, null, null, false);
                         }
@@ -570,13 +569,14 @@ namespace Terminal.Payment.UI
         {
             if (PaymentLogicBasket.IsOpenedBasket && PaymentLogicBasket.GetBasket().Nominals.Count == 0)
             {
-                // The last list item is skipped, per the original note that it is the wallet. The
-                // loop expects every other item to contain exactly one PaymentPanel child;
-                // otherwise panel is null and the cast throws. The counter is a ushort, so
-                // Items.Count - 1 on an empty list is -1 and the loop does not run.
+                // The last list item is skipped, per the original note that it is the wallet. Items
+                // that are not payment panels, such as group titles, are passed over. The counter
+                // is a ushort, so Items.Count - 1 on an empty list is -1 and the loop does not run.
                 for (ushort i = 0; i < _listBox.Items.Count - 1; i++) // все кроме кошелька
                 {
-                    var panel = (PaymentPanel)_listBox.Items[i].Controls.SingleOrDefault(x => x is PaymentPanel);
+                    var panel = _listBox.Items[i] as PaymentPanel;
+                    if (panel == null)
+                        continue;
                     var payment = ((Control) panel).Tag as IPayment;
                     payment.PaymentType = paymentType;
                     var amounts = payment.CalculateAmount();
@@ -737,6 +737,7 @@ namespace Terminal.Payment.UI
                         var response = processing.RunCheckPackage6(out var package6, cnt, 0, Commons.FundsType);
 
                         processIsRunning = false;
+                        isContinue = false;
 
                         if (response.Answer == CheckIdentAgregateAnswerType.OK)
                         {
@@ -1160,11 +1161,10 @@ namespace Terminal.Payment.UI
 
                                     for (int i = 0; i < _bundle.Payments.Length; i++)
                                     {
-                                        // A missing maximum stays 0 here, not 999999. The bundle's
-                                        // upper bound then adds only the commission-inclusive
-                                        // value of 0 for that payment.
+                                        // A missing maximum falls back to 999999, as on the other
+                                        // paths of this screen.
                                         decimal minPayAmount = 0;
-                                        decimal maxPayAmount = 0;
+                                        decimal maxPayAmount = new decimal(999999);
 
                                         var item = 
                                             ApplicationConfig.Instance.Dictionaries.GetItem(_bundle.Payments[i].ItemId);
@@ -1270,8 +1270,9 @@ namespace Terminal.Payment.UI
                                             // GetCommission works forward from an amount paid in
                                             // to what is credited. If that goes over the payment's
                                             // maximum, the payment is capped and only the paid-in
-                                            // cost of the maximum is taken from residue.
-                                            Commission commission3 = CommissionsLogic.Instance.GetCommission(residue, 
+                                            // cost of the maximum above its recommendation is taken
+                                            // from residue.
+                                            Commission commission3 = CommissionsLogic.Instance.GetCommission(residue + totalForPayments[i], 
                                                 PaymentLogicBasket.GetBasket().CreatedDT.TimeOfDay.Ticks);
 
                                             if (commission3.CurrentEnrolment > maxPayAmount)
@@ -1280,7 +1281,7 @@ namespace Terminal.Payment.UI
                                                     PaymentLogicBasket.GetBasket().CreatedDT.TimeOfDay.Ticks);
                                              
                                                 _bundle.Payments[i].DesiredAmount = maxPayAmount;
-                                                residue -= commission3.BringedAmount;
+                                                residue -= commission3.BringedAmount - totalForPayments[i];
                                             }
                                             else
                                             {
@@ -1316,10 +1317,10 @@ namespace Terminal.Payment.UI
                                                 else
                                                 {
                                                     // The last partly filled payment has its commission
-                                                    // computed from what is left, but its DesiredAmount
-                                                    // is not set on this path.
+                                                    // and DesiredAmount computed from what is left.
                                                     commission2 = CommissionsLogic.Instance.GetCommission(residue,
                                                         PaymentLogicBasket.GetBasket().CreatedDT.TimeOfDay.Ticks);
+                                                    _bundle.Payments[i].DesiredAmount = commission2.CurrentEnrolment;
                                                     residue = 0;
                                                 }
 
@@ -1330,10 +1331,10 @@ namespace Terminal.Payment.UI
 
                                     _bundle.DesiredAmount = _bundle.Payments.Sum(x => x.DesiredAmount);
 
-                                    // Both calculator fields show the amount paid in. Only the fee
-                                    // is derived.
+                                    // The total field shows the amount paid in, and the credited
+                                    // field that amount less the fee.
                                     _calculator.UpdateResult(enteredAmount.ToString(ApplicationConfig.Instance.Culture), 
-                                        enteredAmount.ToString(ApplicationConfig.Instance.Culture), fee.ToString(ApplicationConfig.Instance.Culture), false);
+                                        (enteredAmount - fee).ToString(ApplicationConfig.Instance.Culture), fee.ToString(ApplicationConfig.Instance.Culture), false);
                                 }
                             }
                             catch (ThreadInterruptedException)
@@ -2181,6 +2182,13 @@ namespace Terminal.Payment.UI
                 if (_calculator.TotalAmount.EndsWith(".0"))
                     _calculator.TotalAmount = _calculator.TotalAmount.Substring(0, _calculator.TotalAmount.Length - 2);
 
+                // A credited field still marked as pending is worked out again from the trimmed total.
+                if (_calculator.CreditedAmount == "*")
+                {
+                    ClickCalc(null, "redraw");
+                    _threadUpdateCalculatorDisplays?.Join();
+                }
+
                 Logs.Payments.Debug("Число total перед парсингом {0} в CloseCalc", _calculator.TotalAmount);
                 // The credited field is the one parsed and checked, even though the log shows the
                 // total field.
@@ -2652,16 +2660,16 @@ namespace Terminal.Payment.UI
 
                 Commons.TryAddToLang("~~ItemName_" + item.Id.ToString(), item.Names, false);
 
-                // The MaxPayAmount cap applies only when Display also has the ChequeId as a key.
-                // Otherwise the item maximum caps pay_amount, even when the item maximum is 0.
-                if (pack.Items[i].Display != null && pack.Items[i].Display.ContainsKey(pack.Items[i].ChequeId) &&
+                // The MaxPayAmount cap applies when Display has it.
+                // Otherwise the item maximum caps pay_amount when it is set.
+                if (pack.Items[i].Display != null &&
                     pack.Items[i].Display.ContainsKey("MaxPayAmount") && !string.IsNullOrEmpty(pack.Items[i].Display["MaxPayAmount"]))
                 {
                     if (decimal.Parse(pack.Items[i].Display["MaxPayAmount"], ApplicationConfig.Instance.Culture) <
                         decimal.Parse(pack.Items[i].Display["pay_amount"], ApplicationConfig.Instance.Culture))
                         pack.Items[i].Display["pay_amount"] = pack.Items[i].Display["MaxPayAmount"];
                 }
-                else if (decimal.Parse(pack.Items[i].Display["pay_amount"], ApplicationConfig.Instance.Culture) > item.MaxAmount)
+                else if (item.MaxAmount > 0 && pack.Items[i].Display != null && decimal.Parse(pack.Items[i].Display["pay_amount"], ApplicationConfig.Instance.Culture) > item.MaxAmount)
                     pack.Items[i].Display["pay_amount"] = item.MaxAmount.ToString(ApplicationConfig.Instance.Culture);
 
                 PaymentReduced payment = PaymentReduced.ConvertFromPartialPayment(pack.Items[i], ApplicationConfig.Instance.Culture);
@@ -2698,12 +2706,14 @@ namespace Terminal.Payment.UI
                     {
                         var list = new List<string>();
                         list.AddRange(pack.Account);
-                        // This expects DayMaxPayAmount in DisplayData whenever the text is
-                        // present; otherwise the indexer throws.
-                        list.Add(pack.Items[i].Display["text"].Replace("{DayMaxPayAmount}", payment.DisplayData["DayMaxPayAmount"]));
+                        // DayMaxPayAmount is substituted only when DisplayData has it.
+                        var dayMaxText = payment.DisplayData.TryGetValue("DayMaxPayAmount", out var dayMax)
+                                             ? pack.Items[i].Display["text"].Replace("{DayMaxPayAmount}", dayMax)
+                                             : pack.Items[i].Display["text"];
+                        list.Add(dayMaxText);
                         payment.Requisites = list.ToArray();
 
-                        reqs.Add(pack.Items[i].Display["text"].Replace("{DayMaxPayAmount}", payment.DisplayData["DayMaxPayAmount"]));
+                        reqs.Add(dayMaxText);
                     }
                     else
                         payment.Requisites = pack.Account;
