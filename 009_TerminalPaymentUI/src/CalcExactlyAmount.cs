@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 
@@ -150,13 +151,13 @@ namespace Terminal.Payment.UI
         internal static void SetAmount(PartialPayment payment)
         {
             // A per-cheque "MaxPayAmount" caps pay_amount. Without one, the item's MaxAmount caps
-            // it. The capped value is written back into payment.Display.
-            if (payment.Display != null && payment.Display.ContainsKey(payment.ChequeId) && payment.Display.ContainsKey("MaxPayAmount") && !String.IsNullOrEmpty(payment.Display["MaxPayAmount"]))
+            // it when it is set. The capped value is written back into payment.Display.
+            if (payment.Display != null && payment.Display.ContainsKey("MaxPayAmount") && !String.IsNullOrEmpty(payment.Display["MaxPayAmount"]))
             {
                 if (Decimal.Parse(Round(payment.Display["MaxPayAmount"]), ApplicationConfig.Instance.Culture) < Decimal.Parse(Round(payment.Display["pay_amount"]), ApplicationConfig.Instance.Culture))
                     payment.Display["pay_amount"] = payment.Display["MaxPayAmount"];
             }
-            else if (Decimal.Parse(Round(payment.Display["pay_amount"]), ApplicationConfig.Instance.Culture) > PaymentProvider.Item.MaxAmount)
+            else if (PaymentProvider.Item.MaxAmount > 0 && Decimal.Parse(Round(payment.Display["pay_amount"]), ApplicationConfig.Instance.Culture) > PaymentProvider.Item.MaxAmount)
                 payment.Display["pay_amount"] = PaymentProvider.Item.MaxAmount.ToString(ApplicationConfig.Instance.Culture);
 
             _creditedAmount = Round(payment.Display["pay_amount"]);
@@ -418,13 +419,14 @@ namespace Terminal.Payment.UI
                                     enteredAmount = decimal.Parse(updatedText, ApplicationConfig.Instance.Culture);//сумма введенная для зачисления
                                     // The limits for cash are worked out per payment as the cash
                                     // needed for its min and its max, then summed. A payment with
-                                    // no positive limit counts as 0 in that sum.
+                                    // no positive min counts as 0 and one with no positive max as
+                                    // 999999 in that sum.
                                     decimal totalMax = 0;
                                     decimal totalMin = 0;
                                     decimal[] arrayT = new decimal[bundle.Payments.Length];
                                     for (int i = 0; i < bundle.Payments.Length; i++)
                                     {
-                                        decimal min = 0, max = 0;
+                                        decimal min = 0, max = new decimal(999999);
                                         //заносим все минимальные и максимальные суммы доступные для каждой услуги
                                         Item itemForLimit = ApplicationConfig.Instance.Dictionaries.GetItem(bundle.Payments[i].ItemId);
                                         if (bundle.Payments[i].DisplayData != null && bundle.Payments[i].DisplayData.ContainsKey("MinPayAmount") && !String.IsNullOrEmpty(bundle.Payments[i].DisplayData["MinPayAmount"]))
@@ -472,8 +474,8 @@ namespace Terminal.Payment.UI
                                         // The surplus cash is spread from the last payment
                                         // backwards. The forward commission turns the cash into a
                                         // credited amount. If that exceeds the payment's max, the
-                                        // payment is capped and the cash spent on it is deducted
-                                        // from the residue.
+                                        // payment is capped and the cash spent on it beyond its
+                                        // recommended cost is deducted from the residue.
                                         int max1 = bundle.Payments.Length - 1;//счетчик - длинна массива переводов
                                         while (max1 >= 0)
                                         {
@@ -498,12 +500,12 @@ namespace Terminal.Payment.UI
                                                 else if (item.MaxAmount > 0)
                                                     currentMax = item.MaxAmount;
                                                 Decimal desired;//заносится сумма в комиссию
-                                                commission = CommissionsLogic.Instance.GetCommission(residue, PaymentLogicBasket.GetBasket().CreatedDT.TimeOfDay.Ticks);
+                                                commission = CommissionsLogic.Instance.GetCommission(residue + arrayT[max1], PaymentLogicBasket.GetBasket().CreatedDT.TimeOfDay.Ticks);
                                                 if (commission.CurrentEnrolment > currentMax)
                                                 {
                                                     commission = CommissionsLogic.Instance.GetCommissionReverse(currentMax, PaymentLogicBasket.GetBasket().CreatedDT.TimeOfDay.Ticks);
                                                     desired = currentMax;
-                                                    residue -= commission.BringedAmount;
+                                                    residue -= commission.BringedAmount - arrayT[max1];
                                                 }
                                                 else
                                                 {
@@ -540,15 +542,16 @@ namespace Terminal.Payment.UI
                                                 else
                                                 {
                                                     commission = CommissionsLogic.Instance.GetCommission(residue, PaymentLogicBasket.GetBasket().CreatedDT.TimeOfDay.Ticks);
+                                                    bundle.Payments[i].DesiredAmount = commission.CurrentEnrolment;
                                                     residue = 0;
                                                 }
                                                 fee += commission.CurrentAmount;
                                             }
                                         }
                                     }
-                                    // Cash is clamped to the bundle limits, and the clamped value
-                                    // is written to both the cash and credited displays.
-                                    _calculator.UpdateResult(enteredAmount.ToString(ApplicationConfig.Instance.Culture), enteredAmount.ToString(ApplicationConfig.Instance.Culture), fee.ToString(ApplicationConfig.Instance.Culture), false);
+                                    // Cash is clamped to the bundle limits. The clamped value goes
+                                    // to the cash display, and that value less the fee to the credited display.
+                                    _calculator.UpdateResult(enteredAmount.ToString(ApplicationConfig.Instance.Culture), (enteredAmount - fee).ToString(ApplicationConfig.Instance.Culture), fee.ToString(ApplicationConfig.Instance.Culture), false);
                                 }
                             }
                             catch (ThreadInterruptedException)
@@ -743,8 +746,11 @@ namespace Terminal.Payment.UI
 
                 Logs.Payments.Debug("Число total перед парсингом {0} в CloseCalc", _calculator.TotalAmount);
 
-                Decimal totalAmount = Decimal.Parse(_calculator.TotalAmount, ApplicationConfig.Instance.Culture);
-                Decimal amount = String.IsNullOrEmpty(_calculator.CreditedAmount) ? 0 : Decimal.Parse(_calculator.CreditedAmount, ApplicationConfig.Instance.Culture);
+                Decimal totalAmount;
+                Decimal amount = 0;
+                if (!Decimal.TryParse(_calculator.TotalAmount, NumberStyles.Number, ApplicationConfig.Instance.Culture, out totalAmount) ||
+                    (!String.IsNullOrEmpty(_calculator.CreditedAmount) && !Decimal.TryParse(_calculator.CreditedAmount, NumberStyles.Number, ApplicationConfig.Instance.Culture, out amount)))
+                    return;
 
                 // A zero total or a credited amount below the minimum keeps the calculator open
                 // and shows the range message. Stored amounts are set to "0" only if nothing was
@@ -854,7 +860,7 @@ namespace Terminal.Payment.UI
                     _minAllowedAmount = PaymentProvider.Item.MinAmount;
                 if (PaymentProvider.CurrentPayment.DisplayData != null && PaymentProvider.CurrentPayment.DisplayData.ContainsKey("MaxPayAmount") && !String.IsNullOrEmpty(PaymentProvider.CurrentPayment.DisplayData["MaxPayAmount"]))
                     _maxAllowedAmount = decimal.Parse(PaymentProvider.CurrentPayment.DisplayData["MaxPayAmount"], ApplicationConfig.Instance.Culture);
-                else
+                else if (PaymentProvider.Item.MaxAmount > 0)
                     _maxAllowedAmount = PaymentProvider.Item.MaxAmount;
             }
             else
