@@ -450,9 +450,10 @@ namespace Terminal.Payment.UI
                         }
                         else
                         {
-                            // Without MaxPayAmount the item maximum caps the amount. An amount
-                            // equal to the maximum also ends at the maximum.
-                            if (Decimal.Parse(PaymentProvider.CurrentPayment.DisplayData["pay_amount"],
+                            // Without MaxPayAmount the item maximum, when set, caps the amount.
+                            // An amount equal to the maximum also ends at the maximum.
+                            if (PaymentProvider.Item.MaxAmount == 0 ||
+                                Decimal.Parse(PaymentProvider.CurrentPayment.DisplayData["pay_amount"],
                                     ApplicationConfig.Instance.Culture) <
                                 PaymentProvider.Item.MaxAmount)
                             {
@@ -1628,10 +1629,10 @@ namespace Terminal.Payment.UI
                                 // have happened, which is the only way the block can have been
                                 // shown. Main is restored only if this thread itself showed or
                                 // armed the block.
-                                if (InterfaceSettings.CurentPage == InterfacePage.OutOfService && count > 9)
+                                if (count > 9)
                                 {
                                     InterfaceSettings.OnChangeScreen -= InterfaceSettings_OnChangeScreen;
-                                    if (showPreloader)
+                                    if (showPreloader && InterfaceSettings.CurentPage == InterfacePage.OutOfService)
                                         InterfaceSettings.SetCurentPage(InterfacePage.Main);
                                 }
                                 // Only a payment that carries a cheque ends the loop. A success
