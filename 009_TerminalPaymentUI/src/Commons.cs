@@ -1304,6 +1304,11 @@ namespace Terminal.Payment.UI
 					{
 						IsValidatorInitialized = true;
 						Equipment.Instance.Validator = validator;
+						validator.CasseteStatusChangedEvent += CasseteStatusChanged;
+						validator.ValidatorStatusChanged += ValidatorStatusChanged;
+						validator.ValidatorFailed += Validator_ValidatorFailed;
+						validator.ValidatorDidNotTurnOn += Validator_ValidatorDidNotTurnOn;
+						validator.SuspiciousOperation += Validator_SuspiciousOperation;
 						var resultAccepting = true;
 						ValidatorLastState lastState = null;
 						try
@@ -1447,8 +1452,7 @@ namespace Terminal.Payment.UI
 
 		/// <summary>
 		/// Adds a fraud code to the open basket, or else to the current payment, without
-		/// duplicates. The first call only creates an empty list and does not add the code, so a
-		/// code is recorded from the second call on.
+		/// duplicates. A missing list is created first.
 		/// </summary>
 		internal static void Validator_SuspiciousOperation(int fraud)
 		{
@@ -1459,7 +1463,7 @@ namespace Terminal.Payment.UI
 					var basket = PaymentLogicBasket.GetBasket();
 					if (basket.Fraud == null)
 						basket.Fraud = new List<int>();
-					else if (!basket.Fraud.Contains(fraud))
+					if (!basket.Fraud.Contains(fraud))
 						basket.Fraud.Add(fraud);
 					TotalStorage.Instance.PaymentsGroupData.Store(basket);
 				}
@@ -1467,7 +1471,7 @@ namespace Terminal.Payment.UI
 				{
 					if (PaymentProvider.CurrentPayment.Fraud == null)
 						PaymentProvider.CurrentPayment.Fraud = new List<int>(3);
-					else if (!PaymentProvider.CurrentPayment.Fraud.Contains(fraud))
+					if (!PaymentProvider.CurrentPayment.Fraud.Contains(fraud))
 					{
 						PaymentProvider.CurrentPayment.Fraud.Add(fraud);
 						TotalStorage.Instance.PaymentsData.Store(PaymentProvider.CurrentPayment);
@@ -2219,7 +2223,7 @@ namespace Terminal.Payment.UI
 					// Debug log names are expected to start with yyyyMMdd. Inserting "-" at 6 and
 					// then at 4 gives yyyy-MM-dd, for example "20240105" becomes "2024-01-05".
 					// Unparsable names and files older than 5 days are deleted.
-					if (!DateTime.TryParse(file.Name.Split('.')[0].Insert(6, "-").Insert(4, "-"),
+					if (file.Name.Split('.')[0].Length < 6 || !DateTime.TryParse(file.Name.Split('.')[0].Insert(6, "-").Insert(4, "-"),
 					                       out dateCreation) || DateTime.Now.AddDays(-5) > dateCreation)
 						File.Delete(file.FullName);
 				}
@@ -3883,7 +3887,8 @@ namespace Terminal.Payment.UI
 								var items = notification.CheckId.Split(',');
 								foreach (var iPayment in PaymentLogicBasket.GetBasket().Payments)
 								{
-									var item = (PaymentReduced) iPayment;
+									var item = iPayment as PaymentReduced;
+									if (item == null) continue;
 									if (items.Contains(item.ChequeId) && (!onConfirmation || item.PayAmount + item.CommissionAmount > 0))
 									{
 										isConfirmed = true;
