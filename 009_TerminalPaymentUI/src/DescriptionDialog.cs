@@ -59,8 +59,8 @@ namespace Terminal.Payment.UI
                 actionClose?.Invoke();
             };
 
-            // Picks the initial label set once; _labels stays null if the current language has no
-            // entry, and then no text is drawn.
+            // Picks the initial label set once; if the current language has no labels, the first
+            // language that has labels is used.
             Control_OnChangeLanguage(ControlUtils.GlobalLang);
 
 
@@ -124,18 +124,15 @@ namespace Terminal.Payment.UI
         }
         private void Control_OnChangeLanguage(string lang)
         {
-            if (_labelsForLang.ContainsKey(lang))
+            _labels = _labelsForLang.ContainsKey(lang) ? _labelsForLang[lang] : null;
+            // A missing or empty set for the current language falls back to the first language
+            // that has labels.
+            if (_labels == null || _labels.Count == 0)
             {
-                _labels = _labelsForLang[lang];
-                // An empty set for the current language falls back to the first language that has
-                // labels.
-                if (_labels == null || _labels.Count == 0)
-                {
-                    var labels = _labelsForLang.FirstOrDefault(x => x.Value != null && x.Value.Count > 0).Value;
-                    if (labels != null && labels.Count > 0)
-                        _labels = labels;
+                var labels = _labelsForLang.FirstOrDefault(x => x.Value != null && x.Value.Count > 0).Value;
+                if (labels != null && labels.Count > 0)
+                    _labels = labels;
 
-                }
             }
 
         }
