@@ -14,6 +14,7 @@ using Terminal.Logic.Payments;
 using Terminal.ManagerApplication;
 using Terminal.Mediator;
 using Terminal.Providers;
+using Terminal.Providers.Hardware.BillValidator.VirtualValidator;
 using Terminal.Providers.Network;
 using Terminal.Providers.Processing.Galmevo;
 using Terminal.Providers.Storage;
@@ -431,8 +432,9 @@ namespace Terminal.Payment.UI
                 }
                 catch (Exception) { }
 
+                // Only with the virtual validator, the V key fills in a test account.
                 var cr = Keyboard.GetState();
-                if (cr.IsKeyDown(Keys.V))
+                if (Equipment.Instance.Validator is VirtualValidator && cr.IsKeyDown(Keys.V))
                     _display.Text = "UA000000000000000000000000000";
             }
         }
