@@ -156,7 +156,10 @@ namespace Terminal.Payment.UI
 
                 // Starts a new row once the panels placed so far in the row reach 1120 px.
                 if (inRow * panelWidth >= 1120)
+                {
                     inRow = 0;
+                    i++;
+                }
 
                 if (inRow == 0)
                 {
@@ -669,18 +672,21 @@ namespace Terminal.Payment.UI
 
                 byte j = (byte)stag;
                 var inputField = PaymentProvider.Item.InputFields.ElementAt(j);
+                // A mask with hidden '?' slots shows '*' for typed characters, so its real text is
+                // taken from Details.
+                var value = !string.IsNullOrEmpty(inputField.Mask) && inputField.Mask.Contains('?') ? Commons.Details[j] : this._displays[i].Text;
 
                 string text;
                 if (inputField.IsRequired)
                 {
                     // A '*' left in a masked required field means a slot is still unfilled.
-                    if (!string.IsNullOrEmpty(inputField.Mask) && this._displays[i].Text.Contains("*"))
+                    if (!string.IsNullOrEmpty(inputField.Mask) && value.Contains("*"))
                     {
                         this._toolTip.Show(this._displays[i].Rect, "~Поле є обов'язковим", 6000);
                         return;
                     }
 
-                    if (inputField.MinLength > 0 && inputField.MinLength > this._displays[i].Text.Length)
+                    if (inputField.MinLength > 0 && inputField.MinLength > value.Length)
                     {
                         this._toolTip.Show(this._displays[i].Rect, "~Не менше {0} символів", 6000, inputField.MinLength);
                         return;
@@ -689,9 +695,9 @@ namespace Terminal.Payment.UI
                     // Only "(", ")" and "-" are stripped from masked text. Any other literal mask
                     // characters stay in the ident.
                     if (!string.IsNullOrEmpty(inputField.Mask))
-                        text = this._displays[i].Text.Replace("(", "").Replace(")", "").Replace("-", "");
+                        text = value.Replace("(", "").Replace(")", "").Replace("-", "");
                     else
-                        text = this._displays[i].Text;
+                        text = value;
 
                     PaymentProvider.CurrentPayment.AdditionalIdents.Add(text);
                 }
@@ -719,7 +725,7 @@ namespace Terminal.Payment.UI
 
                 // Details is indexed by display order, which matches field order because displays
                 // are added in that order.
-                Commons.Details[i] = this._displays[i].Text;
+                Commons.Details[i] = value;
             }
 
             PaymentProvider.CurrentPayment.Created = DateTime.Now;
