@@ -779,7 +779,11 @@ namespace Terminal.Payment.UI
                             {
                                 try // отправка снимка корзины в мультик рассылку
                                 {
-                                    ErrorTranslatorViaTelegram.Instance.OnBugReportHandler((byte) 2, JsonConvert.SerializeObject(PaymentLogicBasket.GetBasket()), ex.StackTrace, (uint) Guid.NewGuid().GetHashCode());
+                                    PaymentsInBasket snapshot = PaymentLogicBasket.GetBasket().Clone();
+                                    snapshot.Login = "******";
+                                    snapshot.Password = "******";
+                                    snapshot.ClientKey = string.Empty;
+                                    ErrorTranslatorViaTelegram.Instance.OnBugReportHandler((byte) 2, JsonConvert.SerializeObject(snapshot), ex.StackTrace, (uint) Guid.NewGuid().GetHashCode());
                                 }
                                 catch (Exception exep)
                                 {
@@ -1303,6 +1307,8 @@ namespace Terminal.Payment.UI
                         else
                             Logs.Payments.Info("Платеж не проведен");
 
+                        PaymentLogicBasket.GetBasket().IsDistributed = false;
+
                         if (InterfaceSettings.CurentPage != InterfacePage.EnterMoneyForBasket && string.IsNullOrEmpty(Commons.FundsType)) InterfaceSettings.SetCurentPage(InterfacePage.EnterMoneyForBasket);
                         if (Commons.FundsType == "e-money") Equipment.Instance.StopValidator();
                     }
@@ -1349,8 +1355,8 @@ namespace Terminal.Payment.UI
                         uint fiskId;
                         if (report != null && uint.TryParse(report.ChequeId, out fiskId))
                         {
-                            // For a bundle, each cheque gets the whole bundle's sum with fee.
-                            decimal[] dict = payment.CalculateAmount(true);
+                            // For a bundle, each cheque gets its own sum with fee.
+                            decimal[] dict = report.CalculateAmount(true);
                             decimal newSum = dict[0] + dict[1];
                             dictionaryForEMoney.Add(fiskId, (float)newSum);
                         }
