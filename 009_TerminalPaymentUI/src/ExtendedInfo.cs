@@ -261,10 +261,9 @@ namespace Terminal.Payment.UI
 
         private void Control_OnChangeLanguage(string lang)
         {
-            // If the language has no entry at all, _labels keeps the previous language's labels.
-            if(_labelsForLang.ContainsKey(lang))
+            // A language with no entry at all starts from an empty set and uses the fallback below.
             {
-                _labels = _labelsForLang[lang];
+                _labels = _labelsForLang.ContainsKey(lang) ? _labelsForLang[lang] : new List<Label>();
 
                 // Falls back to the first non-empty language in dictionary order. First throws
                 // when none exists, and that exception is only logged as a warning.
