@@ -100,7 +100,7 @@ namespace Terminal.Payment.UI
                         var targetFromTemplate = chequeTemplate.Targets.FirstOrDefault(x => x.Target == "Payer");
                         var defaultForPayer = chequeTemplate.Default.FirstOrDefault(x => x.Key == "Payer");
 
-                        var inputFields = item.InputFields.Where(x => x.Order >= 0).ToArray();
+                        var inputFields = item.InputFields.ToArray();
 
                         var components = new Dictionary<string, string>(12);
 
@@ -127,7 +127,7 @@ namespace Terminal.Payment.UI
                             if (inputFields.Length <= i || payment.AdditionalIdents.Count <= i)
                                 break;
 
-                            if (item.InputFields.ElementAt(i).Order == -1)
+                            if (inputFields[i].Order == -1)
                                 continue;
 
                             components.Add($"~~InputFieldsName_{payment.ItemId}_{inputFields[i].Order}", payment.AdditionalIdents[i]);
