@@ -411,6 +411,7 @@ namespace Terminal.Payment.UI
 			// counts every such hit and is used for ranking.
 			if (Words.Count > 1)
 			{
+				tag.Rate = 0;
 				foreach (string st in tag.Tags)
 				{
 					foreach (string word in Words)
