@@ -69,19 +69,18 @@ namespace Terminal.Payment.UI
         {
             if (_state == 1) FullKeyboard.Close(null);
             else if (_state == 2) GlobalNumpad.Close(null);
-            _state = 0;
         }
         public static void Reset()
         {
             if (_state == 1)
             {
-                _state = 0;
                 FullKeyboard.Reset();
+                _state = 0;
             }
             else if (_state == 2)
             {
-                _state = 0;
                 GlobalNumpad.Reset();
+                _state = 0;
             }
         }
         #endregion
@@ -313,12 +312,14 @@ namespace Terminal.Payment.UI
 
             private static void OnDisplayTextChanged(Control control)
             {
-                // Suggestions start only after more than two characters. In every other case Apply
-                // just follows whether any text is present.
+                // Suggestions start only after more than two characters. With a reference list,
+                // any text change turns Apply off until an item is picked; otherwise Apply just
+                // follows whether any text is present.
+                if (_dictionaryData != null) _buttonApply.Enabled = false;
                 if (_dictionaryData != null && _display.Text.Length > 2) UpdateListBox();
                 else
                 {
-                    _buttonApply.Enabled = !string.IsNullOrEmpty(_display.Text);
+                    _buttonApply.Enabled = _dictionaryData == null && !string.IsNullOrEmpty(_display.Text);
                     _panelWithList.Visibled = false;
                 }
             }
@@ -705,6 +706,7 @@ namespace Terminal.Payment.UI
                 {
                     case "reset":
                         display.Text = string.IsNullOrEmpty(inputField.Mask) ? "" : inputField.Mask.Replace('?', '*');
+                        _butApply.Enabled = string.IsNullOrEmpty(inputField.Mask) ? !string.IsNullOrEmpty(display.Text) : !display.Text.Contains('*');
                         return;
                     case "del":
                         if (!string.IsNullOrEmpty(inputField.Mask))
@@ -732,6 +734,7 @@ namespace Terminal.Payment.UI
                             }
                         }
                         else Control.FocusedTextEditor.Backspace();
+                        _butApply.Enabled = string.IsNullOrEmpty(inputField.Mask) ? !string.IsNullOrEmpty(display.Text) : !display.Text.Contains('*');
                         return;
                     default:
                         if (!string.IsNullOrEmpty(inputField.Mask))
