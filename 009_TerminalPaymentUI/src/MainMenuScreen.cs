@@ -2194,7 +2194,7 @@ namespace Terminal.Payment.UI
                     catch (Exception e)
                     {
                         Console.WriteLine(e);
-                        throw;
+                        Service.Loging.Logs.AppError.Warning(e.ToString());
                     }
                 });
 
