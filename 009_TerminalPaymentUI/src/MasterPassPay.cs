@@ -250,7 +250,7 @@ namespace Terminal.Payment.UI
             // to be created and placed first.
             _panelPermanentFee = PanelsHelper.CreatePanel("~КОМІСІЯ",
                 "~~feeRules",
-                PanelBackground.Dark, PanelIcon.Percent, Fonts.OpenSansBold16, Fonts.OpenSans12, 500, 810 - _panelInstruction.Rect.Y + _panelInstruction.Rect.Height + 30);
+                PanelBackground.Dark, PanelIcon.Percent, Fonts.OpenSansBold16, Fonts.OpenSans12, 500, 810 - (_panelInstruction.Rect.Y + _panelInstruction.Rect.Height + 30));
             _panelPermanentFee.SetPosition(30, _panelInstruction.Rect.Y + _panelInstruction.Rect.Height + 30);
             _panelPermanentFee.WithShadow = true;
 
