@@ -177,6 +177,8 @@ namespace Terminal.Payment.UI
                     {
                         stopwatch.Restart();
 
+                        try
+                        {
                         var responce = bankProtocol.GetMonoPushStatus(PaymentProvider.CurrentPayment.Cheque);
 
                         switch (responce.Result)
@@ -208,6 +210,12 @@ namespace Terminal.Payment.UI
                                 return;
                             default:
                                 break;
+                        }
+                        }
+                        catch (ThreadAbortException) { throw; }
+                        catch (Exception ex)
+                        {
+                            Logs.AppError.Warning(ex.ToString());
                         }
 
                         // Keeps polls at least five seconds apart: if a request took 1200 ms, the
