@@ -320,7 +320,7 @@ namespace Terminal.Payment.UI
 
         public override void SetPosition(int x, int y)
         {
-            this.Offset(Rect.X - x, Rect.Y - y);
+            this.Offset(x - Rect.X, y - Rect.Y);
         }
 
         /// <summary>
