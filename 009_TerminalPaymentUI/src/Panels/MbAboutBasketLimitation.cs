@@ -61,7 +61,7 @@ namespace Terminal.Payment.UI.Panels
                 var str = ControlHelper.TextBlockLeftAlign(s, 700, Fonts.OpenSansSemiBold26);
                 // Falls back to the smaller font at a wider 740 px wrap when the text is taller
                 // than the panel height minus space for the icon rows top and bottom.
-                if (_label.Font.MeasureString(str).Y > HEIGHT - (image1.Rect.Height + 60) * 2)
+                if (Fonts.OpenSansSemiBold26.MeasureString(str).Y > HEIGHT - (image1.Rect.Height + 60) * 2)
                 {
                     str = ControlHelper.TextBlockLeftAlign(s, 740, Fonts.OpenSansSemiBold18);
                     _label.Font = Fonts.OpenSansSemiBold18;
