@@ -305,8 +305,8 @@ namespace Terminal.Payment.UI.Panels
             _autoNext = autoNext;
 
             _mask = "38(***)***-**-**";
-            // When phoneNumbers is null or empty, _existPhoneNumberForPropose keeps its value from
-            // the last session.
+            // When phoneNumbers is null or empty, no number is proposed.
+            _existPhoneNumberForPropose = false;
             if (phoneNumbers != null && phoneNumbers.Any())
             {
                 if (!string.IsNullOrEmpty(phoneNumbers[0]))
@@ -768,7 +768,11 @@ namespace Terminal.Payment.UI.Panels
                     return false;
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                Logs.AppError.Warning(ex.ToString());
+                MessageBox.Show(SharedElements.MessageBoxTitle, "~Не вдалось з'єднатись з сервером.\nСпробуйте пізніше", MessageBoxButtons.OkOnly, null, 10000);
+            }
             finally
             {
                 if (!_isPasswordMode)
