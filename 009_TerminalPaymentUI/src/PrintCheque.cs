@@ -65,7 +65,7 @@ namespace Terminal.Payment.UI
         private readonly ButtonZoomable _buttonSendEmail;
         private readonly ButtonZoomable _buttonToHome;
         private ListBoxUniversal _cheque;
-        private readonly ListBoxUniversal _backGroundCheque;
+        private ListBoxUniversal _backGroundCheque;
         private readonly Rectangle _rectSourceTree;
         private readonly Rectangle[] _rectDestCheque;
         private readonly Vector2 _vectorDestTree;
@@ -296,6 +296,7 @@ namespace Terminal.Payment.UI
             catch (Exception ex)
             {
                 Logs.AppError.Error(ex.ToString());
+                _gameButtons.Clear();
             }
         }
 
@@ -832,7 +833,7 @@ namespace Terminal.Payment.UI
                 {
                     // The game needs more than 40 FPS. On a slower terminal it is not offered and
                     // the server is sent status 4.
-                    if (GraphicInstance.FPS > 40) _proposeGame = true;
+                    if (GraphicInstance.FPS > 40 && _gameButtons.ContainsKey(ControlUtils.GlobalLang)) _proposeGame = true;
                     else
                     {
                         _proposeGame = false;
@@ -901,7 +902,7 @@ namespace Terminal.Payment.UI
 
             if (Equipment.Instance.Printer != null)
             {
-                if (dictonaryItem.PrintCheque == 1)
+                if (dictonaryItem != null && dictonaryItem.PrintCheque == 1)
                 {
                     if (dictonaryItem.IsChequeRequired)
                     {
@@ -920,7 +921,7 @@ namespace Terminal.Payment.UI
                         if (chequesCount == 0) Logs.Debug.Debug($"ChequesCount елемента сервісу {dictonaryItem.Id} дорівнює {dictonaryItem.ChequesCount}");
                     }
                 }
-                else Logs.Debug.Debug($"PrintCheque елемента сервісу {dictonaryItem.Id} дорівнює {dictonaryItem.PrintCheque}");
+                else Logs.Debug.Debug($"PrintCheque елемента сервісу {dictonaryItem?.Id} дорівнює {dictonaryItem?.PrintCheque}");
             }
             else Logs.Debug.Debug($"Об'єкт принтера не створений");
 
@@ -1176,7 +1177,7 @@ namespace Terminal.Payment.UI
             // The visible list is swapped inside Draw rather than here. FillCheque also runs on
             // the timer thread, so deferring the assignment keeps _cheque from being replaced
             // while the render loop is drawing it.
-            _actionChangeCheque = () => { _actionChangeCheque = null; _cheque = _backGroundCheque; };
+            _actionChangeCheque = () => { _actionChangeCheque = null; var shown = _cheque; _cheque = _backGroundCheque; _backGroundCheque = shown; };
         }
         /// <summary>
         /// Активирует панель с полной клавиатурой для ввода ел. почты клиентом
