@@ -303,6 +303,7 @@ namespace Terminal.Payment.UI
       {
         case PaymentStatus.Success:
           _chequeText = responce.Cheque;
+          _image = null;
           if (responce.Targets != null && responce.Targets.Length > 0)
             for (byte i = 0; i < responce.Targets.Length; i++)
             {
@@ -420,7 +421,9 @@ namespace Terminal.Payment.UI
       _actionChangeCheque = () =>
       {
         _actionChangeCheque = null;
+        var shown = _cheque;
         _cheque = _backGroundCheque;
+        _backGroundCheque = shown;
       };
     }
     
