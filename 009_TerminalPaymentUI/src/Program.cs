@@ -203,7 +203,7 @@ namespace Terminal.Payment.UI
                     Thread.Sleep(11000);
                 }
 
-                if (newErr.Contains("Shader Compilation Failed") && Assembly.LoadFile("TerminalUI.exe").GetName().Version.ToString().StartsWith("7.1", StringComparison.InvariantCulture))
+                if (newErr.Contains("Shader Compilation Failed") && Assembly.LoadFile(Path.GetFullPath("TerminalUI.exe")).GetName().Version.ToString().StartsWith("7.1", StringComparison.InvariantCulture))
                 {
                     SystemCommand("mono", "7.1to7.0.exe", null, false, false, null, out string _, true);
                 }
@@ -351,7 +351,7 @@ namespace Terminal.Payment.UI
                 }
                 else
                 {
-                    version = Assembly.LoadFile("TerminalUI.exe").GetName().Version.ToString();
+                    version = Assembly.LoadFile(Path.GetFullPath("TerminalUI.exe")).GetName().Version.ToString();
                 }
             }
             catch (Exception e)
