@@ -141,7 +141,7 @@ namespace Terminal.Payment.UI
         /// <inheritdoc />
         public override void Draw()
         {
-            base.Draw(GraphicInstance.SpriteBatch);
+            Draw(GraphicInstance.SpriteBatch);
         }
 
         /// <inheritdoc />
@@ -193,6 +193,11 @@ namespace Terminal.Payment.UI
 
         private void SetImage()
         {
+            if (_qrCode != null)
+            {
+                _panel.Controls.Remove(_qrCode);
+                _qrCode = null;
+            }
             if (_qrcodeTexture != null)
             {
                 // The 15-pixel border of the generated bitmap is cropped; without instructions the
@@ -227,6 +232,7 @@ namespace Terminal.Payment.UI
                     using (MemoryStream stream = new MemoryStream())
                     {
                         qrCodeAsBitmap.Save(stream, ImageFormat.Png);
+                        stream.Position = 0;
                         texture2Dqrcode = Texture2D.FromStream(GraphicInstance.Device, stream);
                     }
                 }
