@@ -206,8 +206,8 @@ namespace Terminal.Payment.UI
                 var identsSb = new StringBuilder(300);
                 var amountSb = new StringBuilder(300);
                 var dateSb = new StringBuilder(300);
-                // The byte counter limits this loop to 255 rows; with more entries it never ends.
-                for (byte i = 0; i < waits.Length; i++)
+                // The int counter lets this loop cover any number of rows.
+                for (int i = 0; i < waits.Length; i++)
                 {
                     var item = ApplicationConfig.Instance.Dictionaries.GetItem(waits[i].ItemId);
                     if (item != null)
@@ -283,9 +283,9 @@ namespace Terminal.Payment.UI
                 var title4 = new Label(150, _rectRegion1Dest.Y + _rectRegion1Dest.Height + 80, Color.Black, Fonts.OpenSansSemiBold15);
                 var nominalsSb = new StringBuilder(50);
                 var dateSb = new StringBuilder(300);
-                // ElementAt re-walks the sequence on every call. The byte counter again limits the
-                // loop to 255 banknotes.
-                for (byte i = 0; i < banknoteCount; i++)
+                // ElementAt re-walks the sequence on every call. The int counter lets the loop
+                // cover any number of banknotes.
+                for (int i = 0; i < banknoteCount; i++)
                 {
                     nominalsSb.Append(nominals.ElementAt(i).Nominal);
                     dateSb.Append(nominals.ElementAt(i).Date.ToString("G"));
@@ -343,19 +343,19 @@ namespace Terminal.Payment.UI
                                     labels[i] = new Label(50 + i * 60, _rectRegion2Dest.Y + _rectRegion2Dest.Height + 50, Color.Black, Fonts.OpenSansSemiBold15);
                                 }
                                 var sb = new StringBuilder(50);
-                                // Server and local lists are paired by position after sorting by
-                                // nominal. This assumes both hold the same nominals in the same
-                                // order.
-                                for (byte i = 0; i < listClient.Count(); i++)
+                                // Server counts are matched to local nominals by value. A nominal
+                                // missing on the server counts as zero.
+                                for (int i = 0; i < listClient.Count(); i++)
                                 {
+                                    var serverCount = compareList.Where(x => x.Nominal == listClient.ElementAt(i).Nominal).Select(x => x.Count).FirstOrDefault();
                                     sb.Append(listClient.ElementAt(i).Nominal);
                                     sb.Append(Environment.NewLine);
-                                    sb.Append(compareList.ElementAt(i).Count);
+                                    sb.Append(serverCount);
                                     sb.Append(Environment.NewLine);
                                     sb.Append(listClient.ElementAt(i).Count);
                                     labels[i].SetText(sb.ToString());
                                     sb.Clear();
-                                    if (compareList.ElementAt(i).Count != listClient.ElementAt(i).Count)
+                                    if (serverCount != listClient.ElementAt(i).Count)
                                         labels[i].Color = Color.Red;
                                 }
 
