@@ -236,11 +236,11 @@ namespace Terminal.Payment.UI
                 GraphicInstance.SpriteBatch.Draw(_backGround, Vector2.Zero, Color.White);
             GraphicInstance.SpriteBatch.Draw(_currentTexture.Texture, _position, Color.White);
 
-            // Draw also drives slide changes; the task is started on each frame in which the slide
-            // is overdue, until NextSlide resets the start time, so several tasks can run for one
-            // change.
+            // Draw also drives slide changes; the start time is reset here before the task is
+            // started, so only one task runs for one change.
             if (GraphicInstance.TotalMilliseconds - _timeStartLastSlide > _slideDuration)
             {
+                _timeStartLastSlide = GraphicInstance.TotalMilliseconds;
                 string threadName = Thread.CurrentThread.Name;
                 Task.Run(() =>
                 {
@@ -257,12 +257,13 @@ namespace Terminal.Payment.UI
                         // The old start time is saved before it is reset, so the record covers the
                         // slide that was just shown.
                         DateTime tempStartShow = _startShow;
+                        TextureComplex shownTexture = _currentTexture;
                         NextSlide();
                         _startShow = DateTime.Now;
-                        // The check and the Id come from _currentTexture, which NextSlide has
-                        // already moved to the new slide.
-                        if (!_currentTexture.Name.StartsWith(@"fc_slide"))
-                            if (!TotalStorage.Instance.ScreenSaverData.Add(new AdvertisingShowsSchedule(tempStartShow.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), _currentTexture.Id)))
+                        // The check and the Id come from the slide saved before NextSlide, the one
+                        // that was just shown.
+                        if (!shownTexture.Name.StartsWith(@"fc_slide"))
+                            if (!TotalStorage.Instance.ScreenSaverData.Add(new AdvertisingShowsSchedule(tempStartShow.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), shownTexture.Id)))
                                 Logs.DataBase.Error("Не вставилась запись по рекламе");
                     }
                     catch (Exception exc)
