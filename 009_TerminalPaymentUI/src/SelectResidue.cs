@@ -671,9 +671,9 @@ namespace Terminal.Payment.UI
             this.controls.AddRange(this.servicesButtons);
             this.controls.Add(this.buttonPrint);
 
-            // The own-number button sits in servicesButtons already; adding it again here adds a
-            // second reference to the same button in the controls list.
-            if (!string.IsNullOrEmpty(foundMobileNumber))
+            // The own-number button usually sits in servicesButtons already; it is added here only
+            // when the controls list does not hold it yet.
+            if (!string.IsNullOrEmpty(foundMobileNumber) && !this.controls.Contains(this.payMyPhoneButton))
             {
                 this.controls.Add(this.payMyPhoneButton);
             }
@@ -729,6 +729,12 @@ namespace Terminal.Payment.UI
                     if (ushort.TryParse(control.Name, out ushort providerId))
                     {
                         PaymentProvider.Item = ApplicationConfig.Instance.Dictionaries.GetItem(providerId);
+                        if (PaymentProvider.Item == null)
+                        {
+                            foreach (Button button in this.servicesButtons)
+                                button.Enabled = true;
+                            break;
+                        }
                         PaymentProvider.CurrentPayment.ItemId = PaymentProvider.Item.Id;
                         PaymentProvider.CurrentPayment.Created = DateTime.Now;
                         if (PersonalPaymentLogic.IsOpenedSession)
