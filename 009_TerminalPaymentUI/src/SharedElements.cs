@@ -527,9 +527,12 @@ namespace Terminal.Payment.UI
                 pr = null;
             }
 
-            // A missing name is only logged; MeasureString still receives the null value on the
-            // next line.
-            if (string.IsNullOrEmpty(pr)) Logs.AppError.Warning("Нет названия елемента для {0} языка {1}", item.Id, ControlUtils.GlobalLang);
+            // A missing name is logged and measured as an empty string on the next line.
+            if (string.IsNullOrEmpty(pr))
+            {
+                Logs.AppError.Warning("Нет названия елемента для {0} языка {1}", item.Id, ControlUtils.GlobalLang);
+                pr = string.Empty;
+            }
             const string categoryLabel = "~~ItemNameForTitle";
             // Names up to 820 px fit the large font; longer names switch to the smaller font and,
             // when they contain dots, are split into one line per segment.
@@ -544,6 +547,7 @@ namespace Terminal.Payment.UI
                 if (item.Name(ControlUtils.GlobalLang).Contains("."))
                 {
                     font = Fonts.OpenSansBold20;
+                    ControlUtils.RemoveRecordByKey(categoryLabel);
                     foreach (string lang in ControlUtils.GetAllLanguages())
                     {
                         Localization localization = item.Names.FirstOrDefault(x => x.Language == lang);
@@ -561,9 +565,8 @@ namespace Terminal.Payment.UI
                             builder.Append(". ");
                             if (t < values.Length - 1) builder.Append("\n");
                         }
-                        // Removing the key inside the loop leaves only the record added for the
-                        // current language, and the final key holds just the last language.
-                        ControlUtils.RemoveRecordByKey(categoryLabel);
+                        // The key is removed once before the loop, so every language keeps its
+                        // record.
                         ControlUtils.AddRecordToLang(lang, categoryLabel, builder.ToString());
                     }
                 }
@@ -1126,6 +1129,7 @@ namespace Terminal.Payment.UI
                 using (var stream = new MemoryStream())
                 {
                     image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                    stream.Position = 0;
                     texture2D = Texture2D.FromStream(GraphicInstance.Device, stream);
                     Logs.Main.Debug("Создали текстуру для QR кода");
                 }
