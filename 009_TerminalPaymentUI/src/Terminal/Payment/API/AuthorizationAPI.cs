@@ -313,11 +313,16 @@ namespace Terminal.Payment.API
                         toHome = false;
 
                         #region Получение списка платежей
+                        actionCompleted.Reset();
                         if (!GetUserPayments(confirmationCode, count--, (isExit) =>
                         {
                             toHome = true;
+                            actionCompleted?.Set();
                         }))
                         {
+                            // A server error clears Session and shows an error page; its callback ends this wait.
+                            if (!toHome && PersonalPaymentLogic.Session == 0)
+                                actionCompleted.WaitOne();
                             // Не успешный запрос
                             // В случае нажатия кнопки "В начало"
                             if (toHome)
@@ -341,16 +346,15 @@ namespace Terminal.Payment.API
         }
 
         /// <summary>
-        /// Asks the server for a pre-auth session. It returns false only when there is no response
-        /// at all, and in that case an error page is shown whose callback later receives the user's
-        /// choice. Any response that is not Success still returns true without setting Session or
-        /// Ident, so the code screen is shown with the previous Session value.
+        /// Asks the server for a pre-auth session. It returns false when there is no response
+        /// or the response is not Success, and in that case an error page is shown whose callback
+        /// later receives the user's choice.
         /// </summary>
         private bool GetSession(ulong userNumber, Action<bool> action)
         {
             PreAuthResult result = new PreAuthResult();
             result = PersonalPaymentLogic.GetPreAuthResult(userNumber);
-            if (result == null)
+            if (result == null || result.Result != PaymentStatus.Success)
             {
                 PersonalPaymentLogic.Session = 0;
                 var dic = new Dictionary<string, object>(3);
@@ -678,9 +682,9 @@ namespace Terminal.Payment.API
                         dic.Add("useSmsButton", false);
                         dic.Add("automaticGoNext", false);
 
-                        // This subscribes with += and is not cleared on Cancel, so each pass adds
-                        // one more handler. The Next handler below clears the whole chain.
-                        Authorization.Instance.OnClickCancel += (bool userChoice) =>
+                        // Both handlers are replaced on every pass, and each one clears both
+                        // before it signals.
+                        Authorization.Instance.OnClickCancel = (bool userChoice) =>
                         {
                             if (userChoice)
                             {
@@ -692,6 +696,8 @@ namespace Terminal.Payment.API
                                 Logs.Payments.Info($"Клиент бездействовал");
                                 action = 0;
                             }
+                            Authorization.Instance.OnClickCancel = null;
+                            Authorization.Instance.OnClickNext = null;
                             actionCompleted.Set();
                         };
                         Authorization.Instance.OnClickNext = (string comf) =>
@@ -923,9 +929,8 @@ namespace Terminal.Payment.API
 
                 using (AutoResetEvent actionCompleted = new AutoResetEvent(false))
                 {
-                    // += is used, so the handler adds to any Cancel handler left from before. The
-                    // Next handler clears both.
-                    Authorization.Instance.OnClickCancel += (bool userChoice) =>
+                    // Both handlers are replaced, and each one clears both before it signals.
+                    Authorization.Instance.OnClickCancel = (bool userChoice) =>
                     {
                         if (userChoice)
                         {
@@ -937,6 +942,8 @@ namespace Terminal.Payment.API
                             Logs.Payments.Info($"Клиент бездействовал");
                             action = 0;
                         }
+                        Authorization.Instance.OnClickCancel = null;
+                        Authorization.Instance.OnClickNext = null;
                         actionCompleted.Set();
                     };
                     Authorization.Instance.OnClickNext = (string number) =>
