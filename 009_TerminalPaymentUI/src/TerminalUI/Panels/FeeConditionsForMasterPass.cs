@@ -58,6 +58,7 @@ namespace TerminalUI.Panels
             {
                 label.SetText("~КОМІСІЯ ПРИ БЕЗГОТІВКОВІЙ ОПЛАТІ ВІДСУТНЯ");
                 _controls.Add(label);
+                _butDecline = null;
 
                 // With no fee, the single OK button takes the slot the decline button uses
                 // otherwise.
