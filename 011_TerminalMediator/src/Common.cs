@@ -471,8 +471,8 @@ namespace Terminal.Mediator
                                                     // The receipt amount is a decimal string parsed in
                                                     // the configured culture and turned into minor
                                                     // units, so "123.45" becomes 12345. The product goes
-                                                    // through float before the uint cast.
-                                                    uint sum = (uint)(Convert.ToSingle(amount, ApplicationConfig.Instance.Culture) * 100);
+                                                    // through decimal before the uint cast.
+                                                    uint sum = (uint)(Convert.ToDecimal(amount, ApplicationConfig.Instance.Culture) * 100);
                                                     PosMerchant merchant = ApplicationConfig.Instance.PosMerchants.SingleOrDefault(x => x.Cliche == cliche);
                                                     if (merchant == null) Logs.PosTerminal.Debug($"Не найдент мерчант по клише {cliche}");
                                                     else
@@ -559,7 +559,7 @@ namespace Terminal.Mediator
                                 {
                                     uint amount = Convert.ToUInt32(day_data.Split(new[] { '^' })[1].Split(new[] { ';' })[1]);
                                     string print = operatingParameters.SingleOrDefault(x => x.StartsWith("print")).ToLower();
-                                    string[] s = print.Split('\n').SingleOrDefault(x => x.Contains("звіт")).Trim().Split(new[] { ' ' });
+                                    string[] s = print.Split('\n').SingleOrDefault(x => x.Contains("звiт:")).Trim().Split(new[] { ' ' });
                                     string report = string.Join(" ", s, s.Length - 2, 2);
                                     
                                     PosEncashment pos = logic.CurrentPosEncashment(pm.Mcc);
