@@ -90,12 +90,12 @@ namespace Terminal.Providers.Storage
 
         /// <summary>
         /// Returns the dictionaries whose ExpiredDate is before now; ids[i] goes with hashes[i].
-        /// The comparison is of text against SQLite datetime(), which is UTC, while ExpiredDate is
-        /// written in local time.
+        /// The comparison is of text against SQLite datetime('now', 'localtime'), matching
+        /// ExpiredDate, which is written in local time.
         /// </summary>
         public void GetObsoleteDictionaries(out uint[] ids, out string[] hashes)
         {
-            var dt = _databaseProvider.GetTable("SELECT Id, Hash FROM AdditionalDictionaryTitles WHERE datetime() > ExpiredDate");
+            var dt = _databaseProvider.GetTable("SELECT Id, Hash FROM AdditionalDictionaryTitles WHERE datetime('now', 'localtime') > ExpiredDate");
             List<uint> temp1 = new List<uint>();
             List<string> temp2 = new List<string>();
             foreach (DataRow record in dt.Rows)
