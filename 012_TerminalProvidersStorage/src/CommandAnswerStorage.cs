@@ -54,11 +54,14 @@ namespace Terminal.Providers.Storage
                     buffer.SetLength(0);
                     buffer.Seek(0, System.IO.SeekOrigin.Begin);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // One unreadable row deletes every answer in the table, while answers already
-                    // read stay in the returned list and loading carries on.
-                    RemoveAll();
+                    // An unreadable row is logged and deleted alone; the other answers stay in the
+                    // table and loading carries on.
+                    Logs.DataBase.Info("В таблице <Answer> не удалось прочитать ответ: {0}", ex.Message);
+                    Remove(Convert.ToUInt64(row["CommandId"]));
+                    buffer.SetLength(0);
+                    buffer.Seek(0, System.IO.SeekOrigin.Begin);
                 }
             }
             // The stream is not disposed if a row throws something other than what the loop
