@@ -70,8 +70,9 @@ namespace Terminal.Providers.Storage
 
         public void Remove(Hotlink data)
         {
-            // Passes the item Id, but Remove(long) matches it against the table row Id column.
-            Remove(data.Id);
+            // Matches the shortcut by its item Id and type, not by the table row Id column.
+            long result = this._databaseProvider.DeleteQuery("DELETE FROM Hotlinks WHERE ItemId = " + data.Id.ToString() + " AND Type = " + ((byte)data.Type).ToString());
+            Logs.DataBase.Info("Из таблицы <Hotlinks> удалено {0} записей по идентификатору {1}", result, data.Id);
         }
 
         public void Remove(long ident)
