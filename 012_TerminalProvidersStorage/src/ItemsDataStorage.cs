@@ -192,6 +192,8 @@ namespace Terminal.Providers.Storage
                 }
             }
 
+            if (newItems.Count == 0) return;
+
             try
             {
                 // If the truncate fails, the method returns and the old table is left as it was.
@@ -208,8 +210,7 @@ namespace Terminal.Providers.Storage
             List<string> paramNames = new List<string>(490);
             List<object> paramValues = new List<object>(490);
             sb.Append("INSERT INTO Items (Id, OperatorId, ServiceId, Status, Body) VALUES ");
-            // An empty input list throws here with IndexOutOfRange after the table has already
-            // been truncated.
+            // The list is never empty here, because an empty list returns before the truncate.
             sb.Append(items[0].ToValue(0));
             paramNames.Add("@param0");
             paramValues.Add(items[0].ToString());
@@ -303,10 +304,8 @@ namespace Terminal.Providers.Storage
         {
             object json = _databaseProvider.ScalarQuery(string.Format("SELECT Body FROM Items WHERE Id = {0}", ident));
             string body = null;
-            // Doubles every backslash and then turns the literal text \n into a real newline
-            // before deserializing. Load() does not do this, so the same row can be read
-            // differently by the two methods.
-            if (json != null) body = json.ToString().Replace(@"\", @"\\").Replace(@"\n", "\n");
+            // The stored JSON is deserialized as it is, the same way Load() reads it.
+            if (json != null) body = json.ToString();
             if (body == null)
             {
                 // A missing row is reported with an exception, not null. UpdateAllItems depends on
@@ -348,7 +347,7 @@ namespace Terminal.Providers.Storage
             // Returns the row with the highest Id, not the most recently inserted one.
             object json = _databaseProvider.ScalarQuery("SELECT Body FROM Items WHERE Id = (SELECT MAX (Id) FROM Items)");
             string body = null;
-            if (json != null) body = json.ToString().Replace(@"\", @"\\").Replace(@"\n", "\n");
+            if (json != null) body = json.ToString();
             if (body == null)
             {
                 throw new ObjectNotFoundException("Нет записей в таблице <Items>");
