@@ -12,6 +12,7 @@ namespace Terminal.Providers.Storage
     public partial class MoneyEncashmentStorage : IDataStorage<Incassation, ulong>
     {
         SQLiteDbProvider _databaseProvider;
+        static readonly object _getLastLock = new object();
 
         public MoneyEncashmentStorage(SQLiteDbProvider dbProvider)
         {
@@ -246,7 +247,9 @@ namespace Terminal.Providers.Storage
             // Only the first open row is used. Any further Status = 0 rows are ignored.
             foreach (DataRow row in table.Rows)
             {
-                data = JsonConvert.DeserializeObject<Incassation>(row["Body"].ToString());
+                // An unreadable body deletes its row and is handled as a Uid 0 row below.
+                try { data = JsonConvert.DeserializeObject<Incassation>(row["Body"].ToString()); }
+                catch (JsonException) { Remove(ulong.Parse(row["Uid"].ToString())); data = new Incassation(); break; }
                 data.Uid = ulong.Parse(row["Uid"].ToString());
                 data.Status = (IncassationStatus)int.Parse(row["Status"].ToString());
                 
@@ -327,8 +330,8 @@ namespace Terminal.Providers.Storage
         public Incassation GetLast()
         {
             Incassation data;
-            // The lock object is created anew on every call, so no two calls ever share it.
-            var o = new object();
+            // The lock object is shared by all calls, so only one call at a time checks or creates the collection.
+            var o = _getLastLock;
             lock(o)
             {
                 try
