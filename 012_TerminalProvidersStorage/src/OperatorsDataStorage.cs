@@ -90,6 +90,8 @@ namespace Terminal.Providers.Storage
                 }
             }
 
+            if (newOperators.Count == 0) return;
+
             try
             {
                 // A failed truncate leaves the old table in place and aborts the replace.
@@ -105,7 +107,7 @@ namespace Terminal.Providers.Storage
             List<string> paramNames = new List<string>(400);
             List<object> paramValues = new List<object>(400);
             sb.Append("INSERT INTO Operators (Id, SectionId, Status, Body) VALUES ");
-            // An empty array throws here after the table has already been emptied.
+            // The list is never empty here, since an empty one returns before the truncate.
             sb.Append(operators[0].ToValue(0));
             paramNames.Add("@param0");
             paramValues.Add(JsonConvert.SerializeObject(operators[0]));
