@@ -161,8 +161,8 @@ namespace Terminal.Providers.Storage
             var resultLastEncash = TotalStorage.Instance.MoneyEncashmentData.GetLast();
             // Only the newest payment for ItemId 1080 with status 21, outside any basket, is
             // taken. It must belong to the last encashment and be no older than two days. Dates
-            // are compared as text in the "yyyy-MM-dd HH:mm" format.
-            var queryLast = $@"SELECT * FROM Payments WHERE ItemId = 1080 AND IdGroup = 0 AND Status = 21 AND IncassationId = {resultLastEncash.Uid} AND (Date BETWEEN '{DateTime.Now.AddDays(-2).ToString("yyyy-MM-dd HH:mm")}' AND '{DateTime.Now.ToString("yyyy-MM-dd HH:mm")}') ORDER BY Date DESC LIMIT 1";
+            // are compared as text in the "yyyy-MM-dd HH:mm:ss" format.
+            var queryLast = $@"SELECT * FROM Payments WHERE ItemId = 1080 AND IdGroup = 0 AND Status = 21 AND IncassationId = {resultLastEncash.Uid} AND (Date BETWEEN '{DateTime.Now.AddDays(-2).ToString("yyyy-MM-dd HH:mm:ss")}' AND '{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}') ORDER BY Date DESC LIMIT 1";
             var resultLast = _databaseProvider.GetTable(queryLast);
             // If nothing matches, or the body cannot be read, an empty new Payment is returned
             // instead of null.
