@@ -20,6 +20,7 @@ namespace Terminal.Providers.Storage
     public class PosEncashmentStorage : IDataStorage<PosEncashment, ulong>
     {
         private SQLiteDbProvider _databaseProvider;
+        private static readonly object _getLastLocker = new object();
 
         public PosEncashmentStorage(SQLiteDbProvider dbProvider)
         {
@@ -315,7 +316,8 @@ namespace Terminal.Providers.Storage
                     throw new ObjectNotFoundException("Нет записей в таблице <PosEncashment> со статусом Current");
             }
                 
-            res = JsonConvert.DeserializeObject<PosEncashment>(dt.Rows[0][3].ToString());
+            try { res = JsonConvert.DeserializeObject<PosEncashment>(dt.Rows[0][3].ToString()); }
+            catch (JsonException) { res = null; }
             // A row whose JSON is unreadable or has Id 0 is deleted, and restoring is then tried
             // as above; the lookup by Id comes from column 0 when the body could not be parsed.
             if (res == null || res.Id == 0)
@@ -420,8 +422,8 @@ namespace Terminal.Providers.Storage
         public PosEncashment GetLast(byte mcc)
         {
 
-            // The lock object is made on each call, so no two calls ever share it.
-            object locker = new object();
+            // All calls share one lock object, so only one caller at a time checks and creates a collection.
+            object locker = _getLastLocker;
             lock (locker)
             {
 
