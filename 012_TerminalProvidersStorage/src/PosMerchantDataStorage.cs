@@ -71,6 +71,9 @@ namespace Terminal.Providers.Storage
                 return;
             }
 
+            if (merchants.Length == 0)
+                return;
+
             StringBuilder buf = new StringBuilder(10000);
             buf.Append("INSERT INTO PosMerchant (Cliche, Mcc) VALUES ");
             // ToValue supplies the literal row text. No parameters are bound, so the provider gets
