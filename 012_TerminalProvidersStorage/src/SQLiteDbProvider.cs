@@ -457,10 +457,10 @@ namespace Terminal.Providers.Storage
                 Unlock();
             }
 
-            // Relative to the current directory, and run after Unlock. Subdirectories are kept.
-            if (Directory.Exists("ReserveCopies"))
+            // Run after Unlock. Subdirectories are kept.
+            if (Directory.Exists(TotalStorage.Instance.WorkDir + "/ReserveCopies"))
             {
-                foreach (string file in Directory.GetFiles("ReserveCopies"))
+                foreach (string file in Directory.GetFiles(TotalStorage.Instance.WorkDir + "/ReserveCopies"))
                 {
                     File.Delete(file);
                 }
@@ -482,9 +482,8 @@ namespace Terminal.Providers.Storage
 
                 using (var cmd = connect.CreateCommand())
                 {
-                    // A byte counter wraps at 255, so arrays longer than 255 statements loop
-                    // forever. Each statement's failure is logged, and the rest still run.
-                    for (byte i = 0; i < sqls.Length; i++)
+                    // Each statement's failure is logged, and the rest still run.
+                    for (int i = 0; i < sqls.Length; i++)
                     {
                         cmd.CommandTimeout = 15000;
                         cmd.CommandText = sqls[i];
@@ -579,7 +578,7 @@ namespace Terminal.Providers.Storage
 
         private static string CreateLog(string sql, string[] parametresName, object[] parametresValue)
         {
-            for (byte i = 0; i < parametresName.Length; i++)
+            for (int i = 0; i < parametresName.Length; i++)
             {
                 if (parametresValue[i] is string)
                     sql = sql.Replace(parametresName[i], "'" + parametresValue[i] + "'");
