@@ -80,8 +80,9 @@ namespace Terminal.Providers.Storage
             }
             StringBuilder insertQuery = new StringBuilder(10000);
             insertQuery.Append("INSERT INTO Sections (Id, Status, Body) VALUES ");
-            // sections[0] is read unconditionally, so an empty array throws IndexOutOfRange, and
-            // it does so only after the table has already been emptied.
+            // An empty array leaves the table empty, since there are no rows to insert.
+            if (sections.Length == 0)
+                return;
             insertQuery.Append(sections[0].ToValue());
             for (int i = 1; i < sections.Length; i++)
             {
