@@ -92,6 +92,8 @@ namespace Terminal.Providers.Storage
             }
              
             
+            if (correctList.Count == 0)
+                return;
             try
             {
                 _databaseProvider.TruncateTable("Services");
@@ -105,13 +107,12 @@ namespace Terminal.Providers.Storage
             List<string> parameters = new List<string>(400);
             List<object> values = new List<object>(400);
             query.Append("INSERT INTO Services (Id, SectionId, OperatorId, Status, Body) VALUES ");
-            // The insert below reads the original services array, not correctList, so any
-            // replacement or removal made above does not reach the table. services[0] also throws
-            // when the array is empty, after the truncate has run.
-            query.Append(services[0].ToValue(0));
+            // The insert below reads correctList, so any replacement or removal made above
+            // reaches the table.
+            query.Append(correctList[0].ToValue(0));
             parameters.Add("@param0");
-            values.Add(JsonConvert.SerializeObject(services[0]));
-            for (int i = 1; i < services.Length; i++)
+            values.Add(JsonConvert.SerializeObject(correctList[0]));
+            for (int i = 1; i < correctList.Count; i++)
             {
                 // The statement is flushed every 490 rows to keep each INSERT and its parameter
                 // count bounded. Each row binds one "@param{i}". For example, rows 0–489 go in the
@@ -126,18 +127,18 @@ namespace Terminal.Providers.Storage
                     parameters.Clear();
                     values.Clear();
                     query.Append("INSERT INTO Services (Id, SectionId, OperatorId, Status, Body) VALUES ");
-                    query.Append(services[i].ToValue(i));
+                    query.Append(correctList[i].ToValue(i));
                     // Parameter names use the global index i, so they stay unique within each
                     // batch and line up with what ToValue(i) is expected to reference.
                     parameters.Add("@param" + i);
-                    values.Add(JsonConvert.SerializeObject(services[i]));
+                    values.Add(JsonConvert.SerializeObject(correctList[i]));
                 }
                 else
                 {
                     query.Append(",");
-                    query.Append(services[i].ToValue(i));
+                    query.Append(correctList[i].ToValue(i));
                     parameters.Add("@param" + i);
-                    values.Add(JsonConvert.SerializeObject(services[i]));
+                    values.Add(JsonConvert.SerializeObject(correctList[i]));
                 }
             }
             // Flushes the final partial batch. At least one row is always present because element
