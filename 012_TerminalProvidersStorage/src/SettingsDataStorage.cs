@@ -252,23 +252,24 @@ namespace Terminal.Providers.Storage
         {
             var sql = string.Format("DELETE FROM Settings WHERE `Key` = '{0}'", typeName?.Replace("'", "''"));
             var rowsUpdated = _databaseProvider.DeleteQuery(sql);
-            if (File.Exists("ReserveCopies/" + typeName)) File.Delete("ReserveCopies/" + typeName);
+            if (File.Exists(TotalStorage.Instance.WorkDir + "/ReserveCopies/" + typeName)) File.Delete(TotalStorage.Instance.WorkDir + "/ReserveCopies/" + typeName);
             if (rowsUpdated > 0)
                 Logs.DataBase.Info("Из таблицы <Settings> удалено {0}", typeName);
         }
 
         /// <summary>
-        /// Deletes every reserve copy in the relative ReserveCopies folder, including ones for keys
+        /// Deletes every reserve copy in the WorkDir/ReserveCopies folder, including ones for keys
         /// that were never stored.
         /// </summary>
         public void RemoveAll()
         {
             var query = "DELETE FROM Settings";
             _databaseProvider.DeleteQuery(query);
-            foreach (var file in Directory.GetFiles("ReserveCopies"))
-            {
-                File.Delete(file);
-            }
+            if (Directory.Exists(TotalStorage.Instance.WorkDir + "/ReserveCopies"))
+                foreach (var file in Directory.GetFiles(TotalStorage.Instance.WorkDir + "/ReserveCopies"))
+                {
+                    File.Delete(file);
+                }
             Logs.DataBase.Info("В таблице <Settings> удалены все строки");
         }
 
