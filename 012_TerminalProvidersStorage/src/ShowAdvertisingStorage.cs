@@ -138,7 +138,7 @@ namespace Terminal.Providers.Storage
         public void UpdateAllSlides(ScreenSaverSlide[] slides)
         {
             // If the truncate fails, the method returns and the existing slides are kept. An empty
-            // array throws at slides[0] after the truncate.
+            // array leaves the table empty after the truncate.
             try
             {
                 TruncateTable("Slides");
@@ -148,6 +148,8 @@ namespace Terminal.Providers.Storage
             {
                 return;
             }
+            if (slides.Length == 0)
+                return;
             StringBuilder insertQuery = new StringBuilder(10000);
             // The INSERT names no columns, so ToValue() must list values in the table's own column
             // order.
