@@ -77,9 +77,9 @@ namespace Terminal.Providers.Storage
         /// <param name="wishes"></param>
         public void UpdateAllWishes(Wish[] wishes)
         {
-            // A one-element array returns here before anything is touched, so the table keeps its
+            // An empty array returns here before anything is touched, so the table keeps its
             // old rows.
-            if (wishes.Length == 1)
+            if (wishes.Length == 0)
                 return;
             try
             {
