@@ -278,7 +278,7 @@ namespace MEI
                 Logs.BillValidator.Info("Driver started");
             }
 
-            while (_working)
+            while (_working && _thread == Thread.CurrentThread)
             {
                 try
                 {
@@ -760,7 +760,7 @@ namespace MEI
                     };
                     InvokeEvent(CassetteAttached, eventArgs);
                 }
-                else if (!bitArrays[2][0])
+                else if (!bitArrays[1][4] && !bitArrays[2][0])
                 {
                     var eventArgs = new AcceptorEventArgs
                     {
