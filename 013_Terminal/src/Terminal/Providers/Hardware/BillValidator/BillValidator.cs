@@ -589,7 +589,7 @@ namespace Terminal.Providers.Hardware.BillValidator
                     validator.StopWorkAtAll();
                     validator.Dispose();
                 }
-            } while (enabledPorts.Length > 1);
+            } while (false);
 
             Logs.BillValidator.Error("Валидатор не найден ни на одном порту");
             throw new DriveNotFoundException("Устройство валидатора не найдено");
