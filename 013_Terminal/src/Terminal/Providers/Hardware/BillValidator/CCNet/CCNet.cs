@@ -141,6 +141,7 @@ namespace Terminal.Providers.Hardware.BillValidator.CCNet
                 Logs.BillValidator.Debug("ConnectBillValidator 9600");
                 // Tries 9600 baud first, then 19200. BaudRate keeps whichever speed worked, for
                 // later reconnects.
+                _lastError = 0;
                 ConnectBillValidator(9600);
 
                 // ConnectBillValidator sets 100010 when the port cannot be opened.
@@ -331,7 +332,8 @@ namespace Terminal.Providers.Hardware.BillValidator.CCNet
                         // получаем таблицу с номиналами купюр,
                         // если валидатор не инициализировался и таблица не была получена
                         if (_nominals == null)
-                            GetBillTable();
+                            lock (_locker)
+                                GetBillTable();
 
 
                         var _logFile = new FileInfo(@"BillValidator.log");
@@ -420,6 +422,7 @@ namespace Terminal.Providers.Hardware.BillValidator.CCNet
                     try
                     {
                         Thread.Sleep(_MAX_TIME_FOR_STACKING);
+                        _lastError = 0;
                         ConnectBillValidator(BaudRate);
 
                         if (_lastError != 100010)
@@ -1599,7 +1602,7 @@ namespace Terminal.Providers.Hardware.BillValidator.CCNet
         private int CashCodeTable(byte code)
         {
             // An unknown code gives 0, which reaches the application as a zero-value note.
-            if (_nominals.ContainsKey(code))
+            if ((_nominals != null) && _nominals.ContainsKey(code))
                 return _nominals[code];
             else
                 return 0;
@@ -1647,6 +1650,7 @@ namespace Terminal.Providers.Hardware.BillValidator.CCNet
             Stopwatch sw = new Stopwatch();
             bool IsNoteIdentification = false;
             bool IsNoteEscrowed = false;
+            int escrowedBillValue = 0;
 
             while (true)
             {
@@ -1756,6 +1760,7 @@ namespace Terminal.Providers.Hardware.BillValidator.CCNet
                                     }
                                 }
                                 billValue = CashCodeTable(ByteResult[4]);
+                                escrowedBillValue = billValue;
                                 Logs.BillValidator.Payment("{0}\nПрием купюр: вставлена купюра номиналом {1}", ByteResult.ToArray().ToHexString(), billValue);
 
                                 // The note is stacked only when a validating handler exists,
@@ -1781,6 +1786,7 @@ namespace Terminal.Providers.Hardware.BillValidator.CCNet
                                     RejectingCause = null;
                                     sb.Clear();
                                     ReturningWaiting();
+                                    escrowedBillValue = 0;
                                 }
                                 else
                                 {
@@ -1834,6 +1840,7 @@ namespace Terminal.Providers.Hardware.BillValidator.CCNet
                                         }
                                     });
                                 if (!sb.ToString().EndsWith("F")) sb.Append("F");
+                                escrowedBillValue = 0;
 
                                 // BillStacking is called before the sequence check, so a stacked
                                 // note is credited even when its stages looked wrong.
@@ -1849,6 +1856,8 @@ namespace Terminal.Providers.Hardware.BillValidator.CCNet
                             {
                                 Logs.BillValidator.Payment("Возврат купюры: xxx");
                                 sb.Clear();
+                                billValue = escrowedBillValue;
+                                escrowedBillValue = 0;
                                 if (billValue > 50)
                                 {
                                     ClientMQ.AddCommandShutdown("застревания купюры номиналом " + billValue);
@@ -2123,7 +2132,9 @@ namespace Terminal.Providers.Hardware.BillValidator.CCNet
                 try
                 {
                     Thread.Sleep(500);
-                    var ByteResult = SendCommand(BillValidatorCommands.RESET, null, 2000);
+                    byte[] ByteResult;
+                    lock (_locker)
+                        ByteResult = SendCommand(BillValidatorCommands.RESET, null, 2000);
 
                     if (ByteResult[3] != 0x00)
                         Logs.BillValidator.Info("Не удалось сбросить купюроприемник");
