@@ -567,6 +567,7 @@ namespace Terminal.Providers.Hardware.BillValidator.ID003
 						// A jam stops the listener thread itself, not only receiving; Init has to
 						// be run again to restart polling.
 						validatorThreadStop = true;
+						validatorThread = null;
 						BillErrors?.Invoke(true);
 						return;
 					}
@@ -592,7 +593,7 @@ namespace Terminal.Providers.Hardware.BillValidator.ID003
 
 					byte[] statusPollResult = ProcessPollStatusCommand();
 					// возможен 21 - сигнал положительного решения
-					if (statusPollResult != null && statusPollResult[2] == Protocol.BillValid)
+					if (statusPollResult != null && statusPollResult.Length >= 3 && statusPollResult[2] == Protocol.BillValid)
 					{
 						Thread.Sleep(150);
 						CashMessage.SendOKConfirm(serialPort);
