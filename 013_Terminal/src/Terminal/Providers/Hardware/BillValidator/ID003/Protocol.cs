@@ -118,7 +118,7 @@ namespace Terminal.Providers.Hardware.BillValidator.ID003
 		/// <summary>
 		/// Выключен прием купюр
 		/// </summary>
-		public const int BillReceiveDisabled = 0x0A;
+		public const int BillReceiveDisabled = 0x1A;
 
 		/// <summary>
 		/// Кассета переполнена
