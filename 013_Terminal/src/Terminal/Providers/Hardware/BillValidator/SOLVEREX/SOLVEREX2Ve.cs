@@ -246,7 +246,7 @@ namespace Terminal.Providers.Hardware.BillValidator.SOLVEREX
 
             // Value 0 with RejectingCause tells the caller a note was returned. The cause is
             // cleared so it does not carry over to the next return.
-            this.BillValidating(BillAccept.Coin(0), RejectingCause);
+            this.BillValidating?.Invoke(BillAccept.Coin(0), RejectingCause);
             RejectingCause = null;
 
             this.Status.ChangeStatus(new ValidatorStatus(ValidatorStatusErrorRank.Info, 13, "Возврат купюры"));
