@@ -203,13 +203,16 @@ namespace Terminal.Provider.Hardware.Monitoring
                 }
             }
 
-            // The disk record object is reused for the motherboard. The disk report has already
-            // been sent or queued by this point, so a queued disk retry holds a reference to an
-            // object that now carries motherboard data.
-            objHard.Type = HardwareType.Motherboard;
-            objHard.Manufacturer = hardware.MB_Vendor;
-            objHard.Model = hardware.MB_Model;
-            objHard.Serial = hardware.MB_Serial;
+            // A separate record object is used for the motherboard, so a queued disk retry keeps
+            // its own disk data.
+            objHard = new HardwareInfo()
+            {
+                Date = objHard.Date,
+                Type = HardwareType.Motherboard,
+                Manufacturer = hardware.MB_Vendor,
+                Model = hardware.MB_Model,
+                Serial = hardware.MB_Serial
+            };
             TotalStorage.Instance.HardwareInfo.Store(objHard);
 
             if (!found)
