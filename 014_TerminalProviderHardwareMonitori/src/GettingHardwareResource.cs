@@ -20,7 +20,7 @@ namespace Terminal.Provider.Hardware.Monitoring
         }
 
         /// <summary>
-        /// The awk command prints the 6th and 7th columns of the "Mem" row in MiB. The first number
+        /// The awk command prints the 3rd and 7th columns of the "Mem" row in MiB. The first number
         /// parsed goes to UsedMemory and the second to FreeMemory. Values above 32767 do not fit in
         /// a short, fail to parse and are skipped, which shifts the assignment.
         /// </summary>
@@ -28,7 +28,7 @@ namespace Terminal.Provider.Hardware.Monitoring
         {
             bool free = false;
             string x;
-            Helper.SystemCommand("/bin/bash", "-c \"free -m | grep Mem | awk '{print $6}{print $7}'\"", null, true, false, (sender, e) =>
+            Helper.SystemCommand("/bin/bash", "-c \"free -m | grep Mem | awk '{print $3}{print $7}'\"", null, true, false, (sender, e) =>
             {
                 if (!string.IsNullOrEmpty(e.Data))
                 {
