@@ -117,9 +117,12 @@ namespace Terminal.Provider.Hardware.Monitoring
                 // already connected and the event may also be raised), so each call starts a
                 // thread; only the first past this check runs the startup, the rest return at
                 // once.
-                if (_isLoaded)
-                    return;
-                _isLoaded = true;
+                lock (_resetEvent)
+                {
+                    if (_isLoaded)
+                        return;
+                    _isLoaded = true;
+                }
 
                 TraceEvent.SendProcess("З'єднання з мережею інтернет активне");
 
