@@ -614,9 +614,9 @@ namespace Terminal.Providers
         public ulong Ident { get; set; }
         public ushort Count { get; set; }
         /// <summary>
-        /// Private, so the serializer skips it by default and RecipientInfoId never reaches the
-        /// JSON even when it is set.
+        /// Private, so it is marked for the serializer explicitly; it is omitted while null.
         /// </summary>
+        [JsonProperty]
         private Dictionary<string, object> OriginInfo { get; set; }
         public Identification Identification { get; set; }
         public string FundsType { get; set; }
