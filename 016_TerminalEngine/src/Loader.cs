@@ -827,7 +827,7 @@ namespace Terminal.Engine
                 }
                 if (recipient.Recipients != null && recipient.Recipients.Length != 0)
                 {
-                    List<RecipientData> recipients = new List<RecipientData>(ApplicationConfig.Instance.Dictionaries.Recipient.Recipients);
+                    List<RecipientData> recipients = new List<RecipientData>(ApplicationConfig.Instance.Dictionaries.Recipient.Recipients ?? new RecipientData[0]);
                     recipients.AddRange(recipient.Recipients);
                     ApplicationConfig.Instance.Dictionaries.Recipient.Recipients = recipients.ToArray();
                 }
