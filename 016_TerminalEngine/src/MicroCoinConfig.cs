@@ -82,9 +82,9 @@ namespace Terminal.Engine
 						if (ex is IOException)
 						{
 							Logs.CoinAcceptor.Error("Ошибка при старте монетоприемника, возможно отпадал порт" + ex.ToString(), Array.Empty<object>());
-							// The delegate is bound to the old device here, so the retry runs on
-							// that instance, not on the one SecondInit finds.
-							result = MicroCoinConfig.RestorationWorkCoinAcceptor(new Action(MicroCoinConfig._coinAcceptor.StartAccept));
+							// The delegate reads the field when it runs, so the retry runs on
+							// the device SecondInit finds.
+							result = MicroCoinConfig.RestorationWorkCoinAcceptor(delegate { MicroCoinConfig._coinAcceptor.StartAccept(); });
 						}
 						else
 						{
@@ -150,7 +150,7 @@ namespace Terminal.Engine
 				catch (Exception ex)
 				{
 					Logs.CoinAcceptor.Error("После повторной успешной инициализации не удалось восстоновить корректную работу монетоприемника: " + ex.ToString(), Array.Empty<object>());
-					MicroCoinConfig._coinAcceptor = null;
+					MicroCoinConfig.ReleaseCoinAcceptor();
 					return false;
 				}
 			}
@@ -163,7 +163,7 @@ namespace Terminal.Engine
 			try
 			{
 				// Cleared first so a failed search leaves no stale device behind.
-				MicroCoinConfig._coinAcceptor = null;
+				MicroCoinConfig.ReleaseCoinAcceptor();
 				Logs.CoinAcceptor.Error("Попытка повторной инициализации", Array.Empty<object>());
 				MicroCoinConfig._coinAcceptor = CoinAcceptor.Find(MicroCoinConfig._forbiddenPorts);
 				if (MicroCoinConfig._coinAcceptor != null)
@@ -179,6 +179,26 @@ namespace Terminal.Engine
 				result = false;
 			}
 			return result;
+		}
+
+		private static void ReleaseCoinAcceptor()
+		{
+			CoinAcceptor coinAcceptor = MicroCoinConfig._coinAcceptor;
+			MicroCoinConfig._coinAcceptor = null;
+			if (coinAcceptor == null)
+			{
+				return;
+			}
+			coinAcceptor.ErrorMessageAccepted -= MicroCoinConfig.Bv_ErrorMessageAccepted;
+			coinAcceptor.CoinAccepted -= MicroCoinConfig.Bv_NotesAccepted;
+			try
+			{
+				coinAcceptor.Dispose();
+			}
+			catch (Exception ex)
+			{
+				Logs.CoinAcceptor.Error(ex.ToString(), Array.Empty<object>());
+			}
 		}
 
 		/// <summary>
