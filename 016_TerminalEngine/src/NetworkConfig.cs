@@ -268,13 +268,17 @@ namespace Terminal.Engine
                 {
                     tmp = sm.ReadToEnd();
                 }
-                // An existing identical entry is not added again; if the file is empty the entry
-                // is also not added, and a missing file throws, which the callers log and report
+                // An existing identical entry is not added again; older entries for the same
+                // login are replaced, and a missing file throws, which the callers log and report
                 // as false.
-                if (!string.IsNullOrEmpty(tmp) && !tmp.Contains("\"" + login + "\" * \"" + password + "\""))
+                if (string.IsNullOrEmpty(tmp) || !tmp.Contains("\"" + login + "\" * \"" + password + "\""))
                 {
-                    using (StreamWriter sw = new StreamWriter("/etc/ppp/chap-secrets", true))
+                    using (StreamWriter sw = new StreamWriter("/etc/ppp/chap-secrets", false))
                     {
+                        if (tmp.Length > 0)
+                            foreach (string l in tmp.TrimEnd('\n').Split('\n'))
+                                if (!l.StartsWith("\"" + login + "\" * \""))
+                                    sw.WriteLine(l.TrimEnd('\r'));
                         sw.WriteLine("\"" + login + "\" * \"" + password + "\"");
                     }
                 }
