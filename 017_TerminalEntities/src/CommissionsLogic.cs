@@ -227,9 +227,9 @@ namespace Terminal.Entities
             lock (result)
             {
                 // The fee starts from Percent and AbsoluteAmount. For example, 1000 at 2% plus 5
-                // gives 25. The discount factor (100 - discount) / 100 scales both parts.
-                if (result.Percent > 0) result.CurrentAmount = amount * result.Percent / 100m * ((100 - discount) / 100);
-                if (result.AbsoluteAmount > 0) result.CurrentAmount += result.AbsoluteAmount * ((100 - discount) / 100);
+                // gives 25. The discount factor (100 - discount) / 100 is applied after rounding.
+                if (result.Percent > 0) result.CurrentAmount = amount * result.Percent / 100m;
+                if (result.AbsoluteAmount > 0) result.CurrentAmount += result.AbsoluteAmount;
                 // Max and Min clamping happens only when there is no discount, so a discounted fee
                 // can fall below MinAmount.
                 if (discount == 0)
@@ -260,7 +260,7 @@ namespace Terminal.Entities
                         result.CurrentAmount = intValue / 100m;
                     }
                 }
-                // The discount factor is applied again here, after rounding, so a rounded fee may
+                // The discount factor is applied here, after rounding, so a rounded fee may
                 // no longer sit on a Round multiple.
                 if (discount > 0) result.CurrentAmount *= ((100 - discount) / 100);
                 result.CurrentAmount = Math.Round(result.CurrentAmount, 2, MidpointRounding.AwayFromZero);
@@ -591,8 +591,8 @@ namespace Terminal.Entities
 
             lock (result)
             {
-                if (result.Percent > 0) result.CurrentAmount = enterredAmount * result.Percent / 100m * ((100 - discount) / 100);
-                if (result.AbsoluteAmount > 0) result.CurrentAmount += result.AbsoluteAmount * ((100 - discount) / 100);
+                if (result.Percent > 0) result.CurrentAmount = enterredAmount * result.Percent / 100m;
+                if (result.AbsoluteAmount > 0) result.CurrentAmount += result.AbsoluteAmount;
                 // Unlike the tariff path, Max and Min clamping here also applies when there is a
                 // discount.
                 if (result.MaxAmount > 0 && result.CurrentAmount > result.MaxAmount) result.CurrentAmount = result.MaxAmount;
@@ -615,7 +615,7 @@ namespace Terminal.Entities
                         result.CurrentAmount = intValue / 100m;
                     }
                 }
-                // The discount factor is applied a second time, after rounding, as in the tariff
+                // The discount factor is applied after rounding, as in the tariff
                 // path.
                 if (discount > 0) result.CurrentAmount *= ((100 - discount) / 100);
                 result.CurrentAmount = Math.Round(result.CurrentAmount, 2, MidpointRounding.AwayFromZero);
