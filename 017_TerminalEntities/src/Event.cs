@@ -103,7 +103,7 @@ namespace Terminal.Entities
                 id = Convert.ToUInt64(idString);
             }
             else
-                id = (uint)DateTime.Now.Subtract(new DateTime(2015, 1, 1)).TotalMilliseconds / 100 + (ulong)i;
+                id = (uint)(ulong)(DateTime.Now.Subtract(new DateTime(2015, 1, 1)).TotalMilliseconds / 100) + (ulong)i;
 
             // Without a point, the tick count is truncated to uint before the counter is added, so
             // this form wraps rather than grows without bound.
