@@ -2,7 +2,7 @@ using ProtoBuf;
 
 namespace Terminal.Entities
 {
-    [ProtoContract]
+    [ProtoContract(SkipConstructor = true)]
     public class FailedCheckContract
     {
         /// <summary>
