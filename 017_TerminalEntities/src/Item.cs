@@ -83,7 +83,7 @@ namespace Terminal.Entities
                     Names[x].Value = "";
             }
 
-            foreach (var item in InputFields)
+            foreach (var item in InputFields ?? Enumerable.Empty<InputField>())
             {
                 item.Check();
             }
