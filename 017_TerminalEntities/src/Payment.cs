@@ -90,7 +90,7 @@ namespace Terminal.Entities
 
         /// <summary>
         /// A cheque of "-1" counts as none. Without a cheque or extra idents, the hash comes from
-        /// the current time in whole seconds, so it differs between calls a second or more apart.
+        /// the creation time in whole seconds.
         /// </summary>
         public override int GetHashCode()
         {
@@ -99,7 +99,7 @@ namespace Terminal.Entities
             if (AdditionalIdents != null && AdditionalIdents.Count > 0)
                 return string.Join(";", AdditionalIdents).GetHashCode();
 
-            return ((long)(DateTime.Now - new DateTime(2016, 1, 1)).TotalSeconds).ToString().GetHashCode();
+            return ((long)(Created - new DateTime(2016, 1, 1)).TotalSeconds).ToString().GetHashCode();
         }
 
         public override string ToString()
