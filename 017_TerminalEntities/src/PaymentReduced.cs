@@ -286,6 +286,7 @@ namespace Terminal.Entities {
                     PayAmount += 0.01M;
                 }
                 TotalAmount += 0.01M;
+                amount -= 0.01M;
             }
             
             return result;
