@@ -233,10 +233,10 @@ namespace Terminal.Entities
 						  payment.PaymentType = Entities.PaymentType.Complex;
 						  paymentsBundle.Payments[ count ] = payment;
 
-						  // Display is dereferenced without a null check here, unlike DisplayData
-						  // above. The bundle's DesiredAmount is the sum of the parsed
-						  // "pay_amount" values only; items without one add 0.
-						  if ( item.Display.ContainsKey( "pay_amount" ) && !string.IsNullOrEmpty( item.Display[ "pay_amount" ] ) )
+						  // Display may be null here, as with DisplayData above. The bundle's
+						  // DesiredAmount is the sum of the parsed "pay_amount" values only;
+						  // items without one add 0.
+						  if ( item.Display != null && item.Display.ContainsKey( "pay_amount" ) && !string.IsNullOrEmpty( item.Display[ "pay_amount" ] ) )
 						  {
 								// The amount is parsed with the invariant culture so "12.50" reads
 								// the same on any terminal locale.
