@@ -263,7 +263,7 @@ namespace Terminal.Entities {
 					string themeFile = Path.GetFullPath(Path.Combine(themesDir, "theme" +
 					settings.OtherSettings.Background +
 					".bin"));
-					if (string.Equals(Path.GetDirectoryName(themeFile), themesDir, StringComparison.OrdinalIgnoreCase)) {
+					if (string.Equals(Path.GetDirectoryName(themeFile), themesDir, StringComparison.OrdinalIgnoreCase) && File.Exists(themeFile)) {
 						// Overwrites the active theme.bin, then deletes the cached screensaver
 						// background so it is not shown with the new theme.
 						File.Copy(themeFile, "theme.bin", true);
