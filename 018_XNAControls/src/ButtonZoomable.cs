@@ -150,7 +150,7 @@ namespace XNA.Controls
             PressedBackColor = Theme.Instance.GetPressedButtonBg(ButtonPurpose.MessageBox);
             _isPressed = false;
             _align = Align.Center;
-            ControlUtils.OnChangeLanguage += Control_OnChangeLanguage;
+            ControlUtils.SubscribeLanguageChange(this, (control, lang) => control.Control_OnChangeLanguage(lang));
             SecondaryFont = Fonts.OpenSans13;
             _text = "";
             _secondaryText = "";
@@ -320,11 +320,9 @@ namespace XNA.Controls
         public void SetImage(Image image, ImageAlign align)
         {
             _image = image;
-            // Text is placed before the image is moved; AlignTextToImage reads the image rect
-            // before its offset.
+            // Text is placed after the image is moved; AlignTextToImage reads the image rect
+            // after its offset.
             _imageAlign = align;
-            SetPosText();
-            AlignTextToImage();
             switch (align)
             {
                 case ImageAlign.Left:
@@ -336,6 +334,8 @@ namespace XNA.Controls
                     _image.Offset(Rect.X + (Rect.Width - _image.Rect.X*2 - _image.Rect.Width), Rect.Y);
                     break;
             }
+            SetPosText();
+            AlignTextToImage();
         }
 
         private void AlignTextToImage()
@@ -572,7 +572,9 @@ namespace XNA.Controls
             var zoomClone = new ButtonZoomable(Rect)
             {
                 Destinations = new Rectangle[_rectDests.Length],
-                _rectSources = new Rectangle[_rectDests.Length]
+                _rectSources = new Rectangle[_rectDests.Length],
+                _text = "",
+                _secondaryText = ""
             };
             for (byte i = 0; i < _rectDests.Length; i++)
             {
@@ -583,6 +585,7 @@ namespace XNA.Controls
             zoomClone._posSecondaryText = _posSecondaryText;
             zoomClone.UsualBackColor = UsualBackColor;
             zoomClone._withShadow = _withShadow;
+            zoomClone._rectsShadow = (Rectangle[]) _rectsShadow?.Clone();
             zoomClone.UsualTextColor = UsualTextColor;
             zoomClone.Font = Font;
             zoomClone.SecondaryFont = SecondaryFont;

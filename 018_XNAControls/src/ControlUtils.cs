@@ -85,6 +85,25 @@ namespace XNA.Controls
 
         public static event Action<string> OnChangeLanguage;
 
+        /// <summary>
+        /// Subscribes a control to OnChangeLanguage holding it only weakly, so the static event does
+        /// not keep it alive after it leaves the screen; the handler removes itself once the control
+        /// is gone. onChange gets the control as its argument and must not capture it.
+        /// </summary>
+        public static void SubscribeLanguageChange<T>(T control, Action<T, string> onChange) where T : class
+        {
+            WeakReference<T> weakControl = new WeakReference<T>(control);
+            Action<string> handler = null;
+            handler = lang =>
+            {
+                if (weakControl.TryGetTarget(out T target))
+                    onChange(target, lang);
+                else
+                    OnChangeLanguage -= handler;
+            };
+            OnChangeLanguage += handler;
+        }
+
         public static string GetTextForLangAndKey(string lang, string key)
         {
             if (lang == null)
