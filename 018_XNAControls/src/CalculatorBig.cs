@@ -59,7 +59,11 @@ namespace XNA.Controls
                 _textBoxTotalEnable = value;
                 // select credit area
                 if (!value)
+                {
+                    if (Control.FocusedTextEditor == this._displayTotal)
+                        Control.FocusedTextEditor = this._displayCredit;
                     HandleOnClickCredit(null);
+                }
             }
         }
 
@@ -206,6 +210,7 @@ namespace XNA.Controls
                     }
                     else {
                         Control.FocusedTextEditor = this._displayCredit;
+                        _displaySelected = _displayCredit;
                         SelectedDisplay = SelectedAmount.Credited;
                     }
                 }
