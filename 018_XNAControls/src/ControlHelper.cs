@@ -157,9 +157,9 @@ namespace XNA.Controls
                 if (!string.IsNullOrEmpty(text))
                     resultText.Append(text);
 
-                // Restores the source line breaks between paragraphs without doubling a break that
-                // wrapping already added.
-                if(i < lines.Length - 1 && (resultText.Length == 0 || resultText[resultText.Length - 1] != '\n'))
+                // Restores the source line breaks between paragraphs, empty lines included, without
+                // doubling a break that wrapping already added.
+                if(i < lines.Length - 1 && (lines[i].Length == 0 || resultText.Length == 0 || resultText[resultText.Length - 1] != '\n'))
                     resultText.Append('\n');
             }
            
