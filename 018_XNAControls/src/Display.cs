@@ -627,7 +627,7 @@ namespace XNA.Controls
 
         public override Control Clone()
         {
-            var display = new Display(Rect.X, Rect.Y, Rect.Width, Rect.Height);
+            var display = new Display(Rect.X, Rect.Y, Rect.Width, Rect.Height, MaxLength);
             display.Text = Text;
             display.BackColor = BackColor;
             display.TextColor = TextColor;
@@ -639,10 +639,11 @@ namespace XNA.Controls
             display.Visibled = Visibled;
 
             display._cursorPosition = _cursorPosition;
-            // The clone reuses the same clear button and destination rectangles, so offsetting
-            // either display moves them for both.
-            display._butClearAll = _butClearAll;
-            display._rectDestinations = _rectDestinations;
+            // The clone keeps its own clear button and a copy of the destination rectangles, so
+            // offsetting one display does not move the other.
+            display._butClearAll.SetPosition(_butClearAll.Rect.X, _butClearAll.Rect.Y);
+            display._rectDestinations = (Rectangle[]) _rectDestinations.Clone();
+            display._rectSource = _rectSource;
             display._posText = _posText;
             return display;
         }
