@@ -85,9 +85,9 @@ namespace XNA.Controls
             TitleColor = TextColor;
             // After a reset the base may re-lay out the field, so the caption is placed again.
             OnClickReset += new Action<Control>(control => RefreshPosTitle());
-            // The subscription to the static event is never removed, so the event keeps this
-            // control alive and updating after it leaves the screen.
-            ControlUtils.OnChangeLanguage += new Action<string>(Control_OnChangeLanguage);
+            // The static event holds this control only weakly, so it does not keep it alive
+            // after it leaves the screen.
+            ControlUtils.SubscribeLanguageChange(this, (control, lang) => control.Control_OnChangeLanguage(lang));
             TransparencyTitleText = 0.47f;
         }
 
