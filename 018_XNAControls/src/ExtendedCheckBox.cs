@@ -57,18 +57,18 @@ namespace XNA.Controls
             _rectSourceChecked = LoaderTextureFont.GetRectangle("CheckBoxFlag");
 
             _rectDestFrame = new Rectangle(x - 1, y - 1, _rectSourceBG.Width + 2, _rectSourceBG.Height + 2);
-            _rectClickable = new Rectangle(_rectDestFrame.X - 20, _rectDestFrame.Y - 20, _rectDestFrame.Right + 20, _rectDestFrame.Bottom + 20);
+            _rectClickable = new Rectangle(_rectDestFrame.X - 20, _rectDestFrame.Y - 20, _rectDestFrame.Width + 40, _rectDestFrame.Height + 40);
 
             Rect = new Rectangle(x, y, _rectSourceBG.Width, _rectSourceBG.Height);
 
 
             _vectorDist = new Vector2(x, y);
+            _alignTextToTop = alignTextToTop;
             Font = Fonts.OpenSans14;
             BackColor = XNA.Themes.Theme.Instance.BgColorCheckBox;
             CheckColor = XNA.Themes.Theme.Instance.CheckColorCheckBox;
             TextColor = XNA.Themes.Theme.Instance.TextColorCheckBox;
-            ControlUtils.OnChangeLanguage += Control_OnChangeLanguage;
-            _alignTextToTop = alignTextToTop;
+            ControlUtils.SubscribeLanguageChange(this, (control, lang) => control.Control_OnChangeLanguage(lang));
         }
 
         /// <summary>
