@@ -284,7 +284,7 @@ namespace XNA.Controls
             // Unlike its neighbours, this key forwards whatever it currently shows. That is
             // "ґ"/"Ґ" in Ukrainian letter mode and ";" otherwise, while its dictionary key stays
             // "ґ".
-            _generalButtons.Add("ґ", new KeyboardButton(86 + 5 * _btnWidth + 52 + 291, generalPositionY, _btnWidth, _btnHeight, (string text) => ButtonClick(text)) { Text = "ґ" });
+            _generalButtons.Add("ґ", new KeyboardButton(86 + 5 * _btnWidth + 52 + 291, generalPositionY, _btnWidth, _btnHeight, (string text) => ButtonClick(text)) { Text = ";" });
             _generalButtons.Add("language", new KeyboardButton(86 + 6 * _btnWidth + 52 + 291, generalPositionY, _btnWidth + 52, _btnHeight, (string text) => ButtonClick("language")) { Name = "lang" });
 
             // AddImage must run before the marker is added. SetCapsLockMarkerVisibled reaches the
