@@ -203,10 +203,14 @@ namespace XNA.Controls
             }
 
             // A removed selected row leaves nothing selected. A selection after the removed index
-            // keeps its old number.
+            // moves down by one so it stays on the same row.
             if (index == _selectedIndex)
             {
                 _selectedIndex = -1;
+            }
+            else if (index < _selectedIndex)
+            {
+                _selectedIndex--;
             }
             SetStep();
             MoveThumb(1);
@@ -234,6 +238,7 @@ namespace XNA.Controls
             else
             {
                 _pos = 0;
+                _quantityOutSide = 0;
                 _listShownItems.Clear();
                 for (int i = 0; i < Items.Count; i++)
                     _listShownItems.Add(i);
