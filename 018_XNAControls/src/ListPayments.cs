@@ -61,14 +61,14 @@ namespace XNA.Controls
         [MethodImpl(MethodImplOptions.Synchronized)]
         private void ScrollBar_OnValueChanged(float val)
         {
+            if (_listShownItems.Count == 0) return;
             if (val > 0.999f) Down();
             // Maps the thumb position 0..1 to the index of the first visible row, then steps one
             // row at a time until it matches. Each step moves every item by one row height.
             var a = (int)Math.Round(_quantityOutSide * val, MidpointRounding.AwayFromZero);
             while (true)
             {
-                // Throws if _listShownItems is empty, which happens after Clear when the scroll
-                // bar changes.
+                // _listShownItems is not empty here; an empty list returns above.
                 if (a > _listShownItems[0]) Down();
                 else if (a < _listShownItems[0]) Up();
                 else break;
@@ -131,6 +131,8 @@ namespace XNA.Controls
             _changing = true;
             Items.Clear();
             _listShownItems.Clear();
+            _pos = 0;
+            _quantityOutSide = 0;
             _changing = false;
         }
 
