@@ -56,10 +56,9 @@ namespace XNA.Controls
         public static void Show(string title, string text, MessageBoxButtons buttons, Action<byte> callback, int timeWaiting = 0)
         {
             var mb = new MessageBox(title, text, buttons, callback);
-            // The key is the number of milliseconds since the type was first used, cast to int;
-            // two calls in the same millisecond give the same key, TryAdd then fails and the
-            // second dialog is neither logged nor shown, and its callback never runs.
-            int key = (int)DateTime.Now.Subtract(_subtract).TotalMilliseconds;
+            // The key is the number of milliseconds since the type was first used, cast to int,
+            // raised past the last key handed out so two calls in the same millisecond differ.
+            int key = NewKey();
 
             if (_messageBoxes.TryAdd(key, mb))
             {
@@ -72,7 +71,7 @@ namespace XNA.Controls
         public static void Show(string title, string text, MessageBoxButtons buttons, Action<byte> callback, int timeWaiting = 0, params object[] parameters)
         {
             var mb = new MessageBox(title, text, buttons, callback, parameters);
-            int key = (int)DateTime.Now.Subtract(_subtract).TotalMilliseconds;
+            int key = NewKey();
 
             if (_messageBoxes.TryAdd(key, mb))
             {
@@ -85,7 +84,7 @@ namespace XNA.Controls
         public static void Show(string title, string text, string[] buttonsText, Action<byte> callback, int timeWaiting = 0)
         {
             var mb = new MessageBox(title, text, buttonsText, callback);
-            int key = (int)DateTime.Now.Subtract(_subtract).TotalMilliseconds;
+            int key = NewKey();
 
             if (_messageBoxes.TryAdd(key, mb))
             {
@@ -98,7 +97,7 @@ namespace XNA.Controls
         public static void Show(string title, string text, string[] buttonsText, Action<byte> callback, int timeWaiting = 0, params object[] parameters)
         {
             var mb = new MessageBox(title, text, buttonsText, callback, parameters);
-            int key = (int)DateTime.Now.Subtract(_subtract).TotalMilliseconds;
+            int key = NewKey();
 
             if (_messageBoxes.TryAdd(key, mb))
             {
@@ -110,7 +109,7 @@ namespace XNA.Controls
         public static bool ShowModal(string title, string text, MessageBoxButtons buttons, Action<byte> callback, int timeWaiting = 0)
         {
             var mb = new MessageBox(title, text, buttons, callback);
-            int key = (int)DateTime.Now.Subtract(_subtract).TotalMilliseconds;
+            int key = NewKey();
 
             if (_messageBoxes.TryAdd(key, mb))
             {
@@ -126,7 +125,7 @@ namespace XNA.Controls
         public static bool ShowModal(string title, string text, MessageBoxButtons buttons, Action<byte> callback, int timeWaiting = 0, params object[] parameters)
         {
             var mb = new MessageBox(title, text, buttons, callback, parameters);
-            int key = (int)DateTime.Now.Subtract(_subtract).TotalMilliseconds;
+            int key = NewKey();
 
             if (_messageBoxes.TryAdd(key, mb))
             {
@@ -140,7 +139,7 @@ namespace XNA.Controls
         public static void ShowModal(string title, string text, string[] buttonsText, Action<byte> callback, int timeWaiting = 0, params object[] parameters)
         {
             var mb = new MessageBox(title, text, buttonsText, callback, parameters);
-            int key = (int)DateTime.Now.Subtract(_subtract).TotalMilliseconds;
+            int key = NewKey();
 
             if (_messageBoxes.TryAdd(key, mb))
             {
@@ -152,7 +151,7 @@ namespace XNA.Controls
         public static void ShowModal(string title, string text, string[] buttonsText, Action<byte> callback, int timeWaiting = 0)
         {
             var mb = new MessageBox(title, text, buttonsText, callback);
-            int key = (int)DateTime.Now.Subtract(_subtract).TotalMilliseconds;
+            int key = NewKey();
 
             if (_messageBoxes.TryAdd(key, mb))
             {
@@ -181,6 +180,22 @@ namespace XNA.Controls
             {
                 WriteLog("Ви ще тут?", "", timer);
                 mb.Show(timer, key);
+            }
+        }
+
+        private static int _lastKey;
+
+        private static int NewKey()
+        {
+            lock (_lockingObject)
+            {
+                int key = (int)DateTime.Now.Subtract(_subtract).TotalMilliseconds;
+
+                if (key <= _lastKey)
+                    key = _lastKey + 1;
+
+                _lastKey = key;
+                return key;
             }
         }
 
@@ -220,12 +235,14 @@ namespace XNA.Controls
         }
 
         /// <summary>
-        /// Removes every box without setting any wait handle: callbacks do not run, modal callers
-        /// with no timeout stay blocked, and waiting tasks later try to remove keys that are
-        /// already gone.
+        /// Sets every box's wait handle and removes every box: callbacks do not run, waiting
+        /// callers and tasks resume, and the tasks later try to remove keys that are already gone.
         /// </summary>
         public static void CloseAll()
         {
+            foreach (var mb in _messageBoxes.Values)
+                mb._ewh.Set();
+
             _messageBoxes.Clear();
         }
 
