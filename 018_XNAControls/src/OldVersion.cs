@@ -88,9 +88,12 @@ namespace XNA.Controls
                 }
             }
 
-            // Moves the front asset to the back of the queue; this throws when no font was queued.
-            Asset asset = assets.Dequeue();
-            assets.Enqueue(asset);
+            // Moves the front asset to the back of the queue when the queue is not empty.
+            if (assets.Count > 0)
+            {
+                Asset asset = assets.Dequeue();
+                assets.Enqueue(asset);
+            }
 
             return fonts;
         }
