@@ -117,9 +117,9 @@ namespace XNA.Controls
                     // area where top corners would be.
                     _rectsDest[0].Height += (int)_radius;
                     _rectsDest[0].Y -= (int)_radius;
-                    // Source slices are narrowed to match the four destination parts; this
-                    // reassignment means Create can run correctly only once per panel.
-                    _rectsSource = new Rectangle[] { _rectsSource[3], _rectsSource[4], _rectsSource[5], _rectsSource[6] };
+                    // Source slices are narrowed once to match the four destination parts.
+                    if (_rectsSource.Length == 7)
+                        _rectsSource = new Rectangle[] { _rectsSource[3], _rectsSource[4], _rectsSource[5], _rectsSource[6] };
                     break;
                 case PanelType.FullRounded:
                     _partsCount = 7;
@@ -128,7 +128,8 @@ namespace XNA.Controls
                 case PanelType.Rectangle:
                     _partsCount = 1;
                     _rectsDest = new Rectangle[] { Rect };
-                    _rectsSource = new Rectangle[] { _rectsSource[3] };
+                    if (_rectsSource.Length == 7)
+                        _rectsSource = new Rectangle[] { _rectsSource[3] };
                     break;
                 case PanelType.ForPaymentList:
                     _partsCount = 4;
@@ -235,10 +236,10 @@ namespace XNA.Controls
             Panel p = new Panel();
             p.Rect = Rect;
             p._radius = _radius;
+            p._type = _type;
             p._rectsSource = _rectsSource;
-            // The shadow array is shared by reference, so moving the clone's shadow also moves the
-            // original's.
-            p._rectsShadow = _rectsShadow;
+            // The shadow array is copied, so each panel moves its own shadow.
+            p._rectsShadow = (Rectangle[])_rectsShadow.Clone();
             p._partsCount = _partsCount;
 
             p._rectsDest = new Rectangle[_partsCount];
@@ -250,9 +251,11 @@ namespace XNA.Controls
 
             for (byte i = 0; i < Controls.Count; i++)
             {
-                // The children themselves are shared, not cloned, so offsetting either panel moves
-                // them for both.
-                p.Controls.Add(Controls[i]);
+                // The children are cloned, so offsetting either panel moves only its own children.
+                // Add shifts a child by the panel's corner, so each clone is put back where its
+                // original is.
+                p.Controls.Add(Controls[i].Clone());
+                p.Controls[i].SetPosition(Controls[i].Rect.X, Controls[i].Rect.Y);
             }
 
             return p;
