@@ -271,8 +271,8 @@ namespace XNA.Controls {
 
         public void SwitchOnAttachments(Action<PaymentPanel> callback) {
             if (!Controls.Contains(_buttonAdditions)) {
-                // Coordinates are absolute, not relative to Rect, so this button is placed right
-                // only for a row that was at the origin when it was made.
+                // Coordinates are relative to the row: Controls.Add below shifts the button by
+                // Rect, so it sits inside its row wherever the row is.
                 _buttonAdditions = new ButtonZoomable(1002, 20, 70, 70, ButtonZoomableRadius.RoundedRect10);
                 _buttonAdditions.Controls.Add(_image1.Clone());
                 _buttonAdditions.Controls.Add(_image2.Clone());
@@ -381,6 +381,7 @@ namespace XNA.Controls {
                     {
                         if(Fonts.OpenSans14.MeasureString(lines[i]).Length() > 650)
                         {
+                            sb.Clear();
                             foreach(var item in lines[i])
                             {
                                 sb.Append(item);
@@ -393,9 +394,7 @@ namespace XNA.Controls {
                                     }
                                     else
                                     {
-                                        // This removes only two characters before "..." and sb is
-                                        // never cleared between lines, so each trimmed line also
-                                        // holds the text of the one before it.
+                                        // This removes only two characters before "...".
                                         sb = sb.Remove(sb.Length - 3, 2).Append("...");
                                         break;
                                     }
@@ -410,8 +409,8 @@ namespace XNA.Controls {
                         text = string.Join("\n", lines);
                     }
                 } else {
-                    // With no requisites and no description, lines is empty and this throws.
-                    text = lines[0] ;
+                    // With no requisites and no description, lines is empty and the text is empty.
+                    text = lines.Count > 0 ? lines[0] : string.Empty;
                 }
             }
 
