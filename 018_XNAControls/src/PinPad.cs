@@ -101,7 +101,7 @@ namespace XNA.Controls
         /// </summary>
         public void Show(string passwordConfig, int waitingTime)
         {
-            if (DateTime.Now.TimeOfDay.TotalSeconds - _lastTimeShowing > 60f)
+            if (DateTime.Now.Ticks / (double)TimeSpan.TicksPerSecond - _lastTimeShowing > 60f)
             {
                 _toDispose = false;
                 try
@@ -137,7 +137,7 @@ namespace XNA.Controls
 
                 _passwordConfig = passwordConfig;
                 _tryes = 0;
-                _lastTimeShowing = DateTime.Now.TimeOfDay.TotalSeconds;
+                _lastTimeShowing = DateTime.Now.Ticks / (double)TimeSpan.TicksPerSecond;
                 _stringBuilder = new StringBuilder(4);
 
                 _visibled = true;
@@ -228,7 +228,7 @@ namespace XNA.Controls
                                 if (_tryes > 2)
                                 {
                                     _erh.Set();
-                                    _lastTimeShowing = DateTime.Now.TimeOfDay.TotalSeconds;
+                                    _lastTimeShowing = DateTime.Now.Ticks / (double)TimeSpan.TicksPerSecond;
                                 }
                             }
                         }
@@ -251,7 +251,7 @@ namespace XNA.Controls
                 {
 					Thread.CurrentThread.SetName(threadName + "/t_72");
                     Thread.Sleep(2000);
-                    _lastTimeShowing = DateTime.Now.AddMinutes(-2).TimeOfDay.TotalSeconds;    //Установка времени для повторного отображения без ожидания
+                    _lastTimeShowing = DateTime.Now.AddMinutes(-2).Ticks / (double)TimeSpan.TicksPerSecond;    //Установка времени для повторного отображения без ожидания
                     OnAllowAccess?.Invoke();
                     _erh.Set();
                 }
