@@ -24,6 +24,7 @@ namespace XNA.Controls {
         private List<Control> _controls;
         private Image _image;
         private SpriteFont _textFont;
+        private int _showId;
 
         public static Popup Instance { get; }
 
@@ -71,12 +72,16 @@ namespace XNA.Controls {
             _step = -5;
             Visibled = true;
             var threadName = Thread.CurrentThread.Name;
+            var showId = ++_showId;
             // Each Show starts its own ten-second timer that calls Close.
             Task.Run(() => {
                 try {
                     Thread.CurrentThread.SetName(threadName + "/t_73");
                     Thread.Sleep(10000);
-                    Close();
+                    lock (this) {
+                        if (showId == _showId)
+                            Close();
+                    }
                 }
                 catch (Exception ex) {
                     Logs.AppError.Debug(ex.ToString());
