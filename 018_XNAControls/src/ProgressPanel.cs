@@ -38,7 +38,7 @@ namespace XNA.Controls {
             _rect = new Rectangle(x, y, 105, 70);
             // Called once here to lay out the amount row before any language change.
             OnChangedLanguage(ControlUtils.GlobalLang);
-            ControlUtils.OnChangeLanguage += OnChangedLanguage;
+            ControlUtils.SubscribeLanguageChange(this, (control, lang) => control.OnChangedLanguage(lang));
         }
 
         /// <summary>
@@ -152,6 +152,7 @@ namespace XNA.Controls {
                             for(byte i = (byte)(c + 1); i < strs.Length; i++) {
                                 if(str__.Length + strs[i].Length + 3 < 21) {
                                     str__ = str__ + " | " + strs[i];
+                                    c = i;
                                     if(str__.Length >= 21) {
                                         c = i;
                                         break;
@@ -247,6 +248,7 @@ namespace XNA.Controls {
             _progressBar.Offset(x, y);
             _panelDetails.Offset(x, y);
             _label1.Offset(x, y);
+            _labelItem.Offset(x, y);
             _labelsAmount[0].Offset(x, y);
             _labelsAmount[1].Offset(x, y);
             _labelsAmount[2].Offset(x, y);
