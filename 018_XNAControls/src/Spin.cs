@@ -158,7 +158,7 @@ namespace XNA.Controls
         }
 
         /// <summary>
-        /// Convert.ToUInt16 needs the whole text to be a plain number from 0 to 65535, or it
+        /// Convert.ToInt32 needs the text before the first space to be a plain integer, or it
         /// throws.
         /// </summary>
         private void Button_Click(Control command)
@@ -167,16 +167,16 @@ namespace XNA.Controls
             switch (command.Name)
             {
                 case "plus":
-                    res = Convert.ToUInt16(_displayCounter.Text);
+                    res = Convert.ToInt32(_displayCounter.Text.Split(' ')[0]);
                     // Increments only while below max, so max can be reached but never passed;
                     // minus works the same way against min.
                     if (res < _maxVal)
-                        _displayCounter.Text = (res+1).ToString();
+                        _displayCounter.Text = (res+1).ToString() + _displayCounter.Text.Substring(_displayCounter.Text.Split(' ')[0].Length);
                     break;
                 case "minus":
-                    res = Convert.ToUInt16(_displayCounter.Text);
+                    res = Convert.ToInt32(_displayCounter.Text.Split(' ')[0]);
                     if (res > _minVal)
-                        _displayCounter.Text = (res-1).ToString();
+                        _displayCounter.Text = (res-1).ToString() + _displayCounter.Text.Substring(_displayCounter.Text.Split(' ')[0].Length);
                     break;
             }
         }
