@@ -109,10 +109,11 @@ namespace XNA.Controls
             // Only the delay is cancellable, so Close or a new Show stops the auto-close but not a
             // fade-in already running. Deactivate starts after the fade-in plus the timer.
             _closingCancTokenSource = new CancellationTokenSource();
+            CancellationToken closingToken = _closingCancTokenSource.Token;
             Task.Run(new System.Action(Activate))
                 .ContinueWith(_ =>
-                Task.Delay(timer).ContinueWith(__ => Deactivate(),
-                _closingCancTokenSource.Token));
+                Task.Delay(timer).ContinueWith(__ => Deactivate(closingToken),
+                closingToken));
         }
 
         public void Close()
@@ -148,7 +149,7 @@ namespace XNA.Controls
             }
         }
 
-        private void Deactivate()
+        private void Deactivate(CancellationToken token)
         {
             try
             {
@@ -162,6 +163,8 @@ namespace XNA.Controls
                 {
                     for (short i = 252; i > 0; i -= 3)
                     {
+                        if (token.IsCancellationRequested)
+                            return;
                         _backgroundColorCalculated = new Color(BackgroundColor.R, BackgroundColor.G, BackgroundColor.B) * (i / 255f);
                         _textColorCalculated = new Color(TextColor.R, TextColor.G, TextColor.B) * (i / 255f);
                         Thread.Sleep(10);
@@ -171,6 +174,8 @@ namespace XNA.Controls
                 }
                 // Clears _text last, after the fade has finished, so Draw stops showing it only
                 // once the hint is invisible.
+                if (token.IsCancellationRequested)
+                    return;
                 Visibled = false;
                 _text = null;
             }
@@ -238,7 +243,9 @@ namespace XNA.Controls
             for (byte i = 0; i < LoaderTextureFont.RoundedRect313Radius10.Length; i++)
                 spriteBatch.Draw(LoaderTextureFont.Atlas, _rectDestinations[i], LoaderTextureFont.RoundedRect313Radius10[i], _backgroundColorCalculated);
             spriteBatch.Draw(LoaderTextureFont.Atlas, _arrowDestination, _arrowSource, _backgroundColorCalculated, 0, Vector2.Zero, 1f, _arrowEffects, 0f);
-            spriteBatch.DrawString(Font, _text, _textPosition, _textColorCalculated);
+            string text = _text;
+            if (text != null)
+                spriteBatch.DrawString(Font, text, _textPosition, _textColorCalculated);
         }
     }
 }
