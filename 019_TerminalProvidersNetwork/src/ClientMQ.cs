@@ -54,6 +54,7 @@ namespace Terminal.Providers.Network
             {
                 Logs.AMQ.Info("Вызов конструктора");
                 _telemetry = "";
+                _commandsFromServer = new List<uint>(5);
                 AsyncTcpClient.Instance.OnReceivedData += OnReceivedCommand;
                 string thname = Thread.CurrentThread.Name;
                 var t2 = new Thread(() =>
@@ -63,7 +64,6 @@ namespace Terminal.Providers.Network
                         Thread.CurrentThread.SetName(thname + "/t_39");
                         if (ApplicationConfig.Instance.Point != null && ApplicationConfig.Instance.Point.Id != 0)
                             AsyncTcpClient.Instance.ConnectInit();
-                        _commandsFromServer = new List<uint>(5);
                     }
                     catch (Exception e1)
                     {
@@ -85,7 +85,7 @@ namespace Terminal.Providers.Network
                     TotalStorage.Instance.SettingsData.Store(ns);
                 }
                 else
-                    _telemetry = ApplicationConfig.Instance.NetworkSettings.TelemetryTopic;
+                    _telemetry = ApplicationConfig.Instance.NetworkSettings?.TelemetryTopic ?? "TelemetryB";
                 _reconectTimer = new Timer(60000) { AutoReset = false };
                 _reconectTimer.Elapsed += Connect;
                 _deliveryCommandAnswer = new DeliveryCommandAnswerQueue(this, TotalStorage.Instance.CommandsAnswer);
@@ -93,9 +93,9 @@ namespace Terminal.Providers.Network
                 _commandProcessor = new CommandProcessor(this);
                 _reconectTimer.Start();
 
-                _pointId = (ushort)ApplicationConfig.Instance.Point.Id;
-                _memberId = (ushort)ApplicationConfig.Instance.Point.MemberId;
-                _pingInterval = (Byte)(ApplicationConfig.Instance.Point.PingInterval < 10
+                _pointId = (ushort)(ApplicationConfig.Instance.Point?.Id ?? 0);
+                _memberId = (ushort)(ApplicationConfig.Instance.Point?.MemberId ?? 0);
+                _pingInterval = (Byte)((ApplicationConfig.Instance.Point?.PingInterval ?? 0) < 10
                     ? 10
                     : ApplicationConfig.Instance.Point.PingInterval);
             }
