@@ -321,7 +321,11 @@ namespace Terminal.Providers.Network
                  Thread.Sleep(2000);
                  InterfaceSettings.SetCurentPage(InterfacePage.LockScreen, null);
              }
-             IsWork = false;
+             lock (_queue)
+             {
+                 IsWork = false;
+                 if (_queue.Count > 0) Start();
+             }
          }
     }
 }
