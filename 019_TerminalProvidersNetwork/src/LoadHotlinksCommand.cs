@@ -59,7 +59,10 @@ namespace Terminal.Providers.Network
 			}
 			var existAnimForPushLogin = false;
 			if (i == 3)
+			{
 				State = CommandState.Running;
+				return;
+			}
 			else if (hotlinks.Any())
 			{
 				// Stored hotlinks are fully replaced, and only when the server returned at least
