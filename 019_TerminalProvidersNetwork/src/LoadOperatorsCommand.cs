@@ -712,7 +712,11 @@ namespace Terminal.Providers.Network
                 break;
             }
             if (i == 3)
+            {
+                _builderMessage.Append(" хотлінк;");
+                _builderStatus.Append("6");
                 return false;
+            }
 
             var isTemplatesLoadingError = false;
             if (listHotlink.Length != 0)
@@ -847,9 +851,8 @@ namespace Terminal.Providers.Network
                     break;
                 }
             }
-            // data is set by the first call, so an unsuccessful or empty package after three tries
-            // still returns true and is not reported.
-            if (data == null)
+            // An unsuccessful or empty package after three tries is reported and returns false.
+            if (data == null || data.Result != PaymentStatus.Successfull || data.PaymentSystems.Length == 0)
             {
                 _builderMessage.Append(" довідник платіжних систем;");
                 _builderStatus.Append("2");
