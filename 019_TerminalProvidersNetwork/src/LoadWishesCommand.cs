@@ -28,6 +28,7 @@ namespace Terminal.Providers.Network
                 {
                     wishes = bp.LoadWishes(ref status, ref dictionariesHash);
                     if (status == PaymentStatus.Successful || wishes != null) break;
+                    tries++;
                 }
                 catch (ObjectNotFoundException)
                 {
