@@ -167,6 +167,10 @@ namespace Terminal.Providers.Network
                     TotalStorage.Instance.SettingsData
                         .Store(Service.Settings.ApplicationConfig.Instance.OtherSettings);
 
+                if (Service.Settings.ApplicationConfig.Instance.NfcReaderSettings != null)
+                    TotalStorage.Instance.SettingsData
+                        .Store(Service.Settings.ApplicationConfig.Instance.NfcReaderSettings);
+
                 if (Service.Settings.ApplicationConfig.Instance.PosSettings != null)
                     TotalStorage.Instance.SettingsData
                         .Store(Service.Settings.ApplicationConfig.Instance.PosSettings);
