@@ -269,12 +269,18 @@ namespace Terminal.Providers.Network
 
         /// <summary>
         /// Takes the part of the name before the first dot, "yyyyMMdd", and inserts dashes to get
-        /// "yyyy-MM-dd" for parsing. A stem shorter than six characters makes Insert throw, and the
-        /// outer catch then ends the whole run.
+        /// "yyyy-MM-dd" for parsing. A stem shorter than six characters is treated as having no
+        /// date.
         /// </summary>
         private static bool GetDate(string name, out DateTime date)
         {
-            return DateTime.TryParse(name.Split(new[] { '.' })[0].Insert(6, "-").Insert(4, "-"), out date);
+            var stem = name.Split(new[] { '.' })[0];
+            if (stem.Length < 6)
+            {
+                date = default(DateTime);
+                return false;
+            }
+            return DateTime.TryParse(stem.Insert(6, "-").Insert(4, "-"), out date);
         }
     }
 }
