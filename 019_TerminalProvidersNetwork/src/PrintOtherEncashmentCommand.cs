@@ -71,7 +71,8 @@ namespace Terminal.Providers.Network
                             break;
 
                         this.RuntimeMessage = "Статус завантаження: " + responce.Result;
-                        System.Threading.Thread.Sleep(5000);
+                        if (j < 4)
+                            System.Threading.Thread.Sleep(5000);
                     }
                     catch (Exception ex)
                     {
@@ -86,9 +87,9 @@ namespace Terminal.Providers.Network
                     }
                 }
 
-                // A non-Complete last response is still used below, and this path sets no
-                // RuntimeMessage.
-                if (responce == null)
+                // A non-Complete last response stops here with its status already in
+                // RuntimeMessage; a missing response sets no RuntimeMessage.
+                if (responce == null || responce.Result != PaymentStatus.Complete)
                     return;
 
 
@@ -121,10 +122,10 @@ namespace Terminal.Providers.Network
                 if (listTickets.Count != responce.Tickets.Length)
                 {
                     this.RuntimeMessage = "По деяким інкасаціям не вказані номера ПТКС. По них не були надруковані талони";
-                    return;
                 }
+                else
+                    this.RuntimeMessage = null;
 
-                this.RuntimeMessage = null;
                 // The event is static, so every subscriber gets the same array. If there are no
                 // subscribers, the state is still set to Complete.
                 OnRequestToPtintOtherIncass?.Invoke(listTickets.ToArray());
