@@ -178,9 +178,11 @@ namespace Terminal.Providers.Network
 
                                             process.WaitForExit(10000);
 
-                                            Logs.AMQ.Info("Статус патча {0}", process.ExitCode);
+                                            int exitCode = process.HasExited ? process.ExitCode : 0;
 
-                                            switch (process.ExitCode)
+                                            Logs.AMQ.Info("Статус патча {0}", exitCode);
+
+                                            switch (exitCode)
                                             {
                                                 case 0:
                                                     State = CommandState.NeedTryAgayn;
@@ -203,7 +205,7 @@ namespace Terminal.Providers.Network
                                             logText.Append('\t');
                                             logText.Append(nameArh);
 
-                                            if (process.ExitCode != 0)
+                                            if (exitCode != 0)
                                                 logText.Append(" successfully");
                                             else
                                                 logText.Append(" failed");
@@ -236,7 +238,7 @@ namespace Terminal.Providers.Network
 
                                             process.WaitForExit(10000);
 
-                                            if(process.ExitCode == 1)
+                                            if(process.HasExited && process.ExitCode == 1)
                                                 State = CommandState.Executed;
                                         }
                                     }
