@@ -16,11 +16,10 @@ namespace Terminal.Providers.Network
     sealed class  SocketClient : IDisposable
     {
         /// <summary>
-        /// These wait handles are static, so every SocketClient instance shares them; two clients
-        /// waiting at once can wake each other.
+        /// These wait handles belong to this SocketClient instance.
         /// </summary>
-        static AutoResetEvent autoConnectEvent = new AutoResetEvent(false);
-        static AutoResetEvent[] autoSendReceiveEvents = new AutoResetEvent[]
+        AutoResetEvent autoConnectEvent = new AutoResetEvent(false);
+        AutoResetEvent[] autoSendReceiveEvents = new AutoResetEvent[]
         {
             new AutoResetEvent(false),
             new AutoResetEvent(false)
@@ -50,7 +49,8 @@ namespace Terminal.Providers.Network
             connectArgs.RemoteEndPoint = this.hostEndPoint;
             connectArgs.Completed += new EventHandler<SocketAsyncEventArgs>(OnConnect);
 
-            _clientSocket.ConnectAsync(connectArgs);
+            if (!_clientSocket.ConnectAsync(connectArgs))
+                OnConnect(_clientSocket, connectArgs);
             // If the connect never completes, this waits forever; Dispose sets this event to
             // release the waiting thread.
             autoConnectEvent.WaitOne();
@@ -68,6 +68,9 @@ namespace Terminal.Providers.Network
 
         void OnConnect(object sender, SocketAsyncEventArgs e)
         {
+            // connected is assigned before the event is set, so Connect returns with this flag
+            // already reflecting the result.
+            connected = (e.SocketError == SocketError.Success);
             try
             {
             autoConnectEvent.Set();
@@ -77,9 +80,6 @@ namespace Terminal.Providers.Network
                 this.Dispose();
                 return;
             }
-            // connected is assigned only after the event is set, so Connect can return before this
-            // flag reflects the result. SendReceive reads the flag and can then see false.
-            connected = (e.SocketError == SocketError.Success);
         }
         private bool connected = false;
        
@@ -107,13 +107,15 @@ namespace Terminal.Providers.Network
                         byte[] receiveBuffer = new byte[1024];
                         e.SetBuffer(receiveBuffer, 0, receiveBuffer.Length);
                         e.Completed += new EventHandler<SocketAsyncEventArgs>(OnReceive);
-                        s.ReceiveAsync(e);
+                        if (!s.ReceiveAsync(e))
+                            OnReceive(s, e);
                     }
                 }
                 else
                 {
-                    // On a send error no receive is started, so only one of the two events is set,
-                    // and WaitAll in SendReceive does not return from this path.
+                    // On a send error no receive is started, so the receive slot is set here so that
+                    // WaitAll in SendReceive returns.
+                    autoSendReceiveEvents[SendOperation].Set();
                     this.ProcessError(e);
                 }
             }
@@ -157,7 +159,8 @@ namespace Terminal.Providers.Network
                 sendEventArg.UserToken = this._clientSocket;
                 sendEventArg.RemoteEndPoint = this.hostEndPoint;
                 sendEventArg.Completed += new EventHandler<SocketAsyncEventArgs>(this.OnSend);
-                this._clientSocket.SendAsync(sendEventArg);                
+                if (!this._clientSocket.SendAsync(sendEventArg))
+                    this.OnSend(this._clientSocket, sendEventArg);
                 // WaitAll needs both events; see OnSend and OnReceive for which callback sets
                 // which slot.
                 WaitHandle.WaitAll(autoSendReceiveEvents);
@@ -173,8 +176,7 @@ namespace Terminal.Providers.Network
         }
 
         /// <summary>
-        /// The events being closed are static, so after one client is disposed, any other instance
-        /// that uses them gets ObjectDisposedException.
+        /// The events being closed belong to this instance only.
         /// </summary>
         public void Dispose()
         {
