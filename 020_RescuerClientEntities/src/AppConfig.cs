@@ -211,11 +211,11 @@ namespace Rescuer.Client.Entities
             }
 
             // Try to get data from the reserve copy
-            if ((point == null || point.Id == 0) && File.Exists("ReserveCopies/Point"))
+            if ((point == null || point.Id == 0) && File.Exists(_workingDir + "/ReserveCopies/Point"))
             {
                 try
                 {
-                    json = Encoding.UTF8.GetString(Convert.FromBase64String(File.ReadAllText("ReserveCopies/Point")));
+                    json = Encoding.UTF8.GetString(Convert.FromBase64String(File.ReadAllText(_workingDir + "/ReserveCopies/Point")));
                     point = JsonConvert.DeserializeObject<Point>(json);
                 }
                 catch (JsonReaderException e)
