@@ -126,8 +126,8 @@ namespace Rescuer.Client.Entities
             string path = "/rescuerfiles/download", query = "?file_name=" + fileName + "&request_type=80",
                    newFileName;
 
-            // A HEAD request gives the server-side name and size first. -1 means 204 No Content,
-            // and the name slot then carries the message thrown below.
+            // A HEAD request gives the server-side name and size first. -1 means 204 No Content
+            // or a failed request, and the name slot then carries the message thrown below.
             var (value, fileLength) = CheckFile(path, query);
             newFileName = value;
             if (fileLength == -1)
@@ -341,7 +341,7 @@ namespace Rescuer.Client.Entities
             {
                  Logs.Warning("Getting info about file for request " + path + " is failed. " + Environment.NewLine +
                                      e);
-                return (e.Message, 0);
+                return (e.Message, -1);
             }
         }
 
