@@ -59,7 +59,7 @@ namespace Terminal.Providers.Hardware.Printer
                 }
 
                 // сохраняем строку в битовое изображение
-                Marshal.Copy(line, 0, (IntPtr)((Int32)bData.Scan0 + bData.Stride * y), line.Length);
+                Marshal.Copy(line, 0, IntPtr.Add(bData.Scan0, bData.Stride * y), line.Length);
             }
 
             bmp.UnlockBits(bData);
