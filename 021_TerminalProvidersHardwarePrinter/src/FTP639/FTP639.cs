@@ -254,15 +254,12 @@ namespace Terminal.Providers.Hardware.Printer.FTP639
                     WritePort(Commands.CutsPaper);
                     Thread.Sleep(CommandExecutionTimeout);
 
-                    // Only in PrintWithoutAllowing mode is the ticket dispensed and the wait
-                    // carried out; the normal mode checks the paper instead.
-                    if (Settings.PrintWithoutAllowing)
-                    {
-                        WritePort(Commands.Dispense);
-                        Thread.Sleep(CommandExecutionTimeout);
+                    // In both modes the ticket is dispensed and the wait carried out, before
+                    // the paper is checked.
+                    WritePort(Commands.Dispense);
+                    Thread.Sleep(CommandExecutionTimeout);
 
-                        WaitWhilePrinted(PrintWaitingTimeout);
-                    }
+                    WaitWhilePrinted(PrintWaitingTimeout);
 
                     status = Settings.PrintWithoutAllowing ? PrinterStatus.Success : GetPaperStatus();
                 }
