@@ -421,8 +421,8 @@ namespace Terminal.Providers.Hardware.Printer.Hwasung
             // Ждем выполнения команды
             Thread.Sleep(CommandExecutionTimeout);
 
-            // If the read returns no bytes, status[0] throws; here that exception propagates to
-            // the caller.
+            // If the read returns no bytes, polling continues until a reply arrives or maxTimeout
+            // has passed.
             var status = ReadPort();
             Logs.Printer.Debug(status.ToHexString());
 
@@ -432,7 +432,7 @@ namespace Terminal.Providers.Hardware.Printer.Hwasung
             {
                 // Bit 0x04 clear ends the wait; the loop polls every 100 ms until then or until
                 // maxTimeout has passed.
-                if ((status[0] & 0x04) == 0x00)
+                if (status.Length > 0 && (status[0] & 0x04) == 0x00)
                 {
                     //Ок, данные на принтер отправлены
                     break;
