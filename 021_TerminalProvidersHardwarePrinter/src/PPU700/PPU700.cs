@@ -213,6 +213,13 @@ namespace Terminal.Providers.Hardware.Printer.PPU700
         {
             try
             {       
+                if (!_portOpened)
+                {
+                    _portParameters = new SerialPortParameters(_port, _portSpeed, 500);
+                    CreateOpenedPort(_portParameters);
+                    _portOpened = true;
+                }
+
                 PrinterStatus status = GetStatus(true);
 
                 if (status != PrinterStatus.Success && status != PrinterStatus.PaperNearEnd)
