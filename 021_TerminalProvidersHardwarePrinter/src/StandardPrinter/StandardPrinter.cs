@@ -137,7 +137,11 @@ public class StandardPrinter : Printer
                     result = process.ExitCode == 0;
                 }
 
-                if (!result) Logs.Printer.Warning("PDF не створений");
+                if (!result)
+                {
+                    Logs.Printer.Warning("PDF не створений");
+                    return PrinterStatus.UnexpectedError;
+                }
                 else Helper.SystemCommand("lp", "cheque.pdf", null, true, false, RedirectGetTask, out _, true);
             }
 
