@@ -50,13 +50,17 @@ namespace Terminal.Providers.Hardware.Printer.TG1260
         {
             // Code C packs two decimal digits per byte, so "123456" becomes 12, 34, 56 with a
             // length byte of 3 + 2 = 5.
-            var result = new List<byte> {0x1D, 0x6B, 0x49, (byte) ((text.Length/2) + 2), 0x7B, 0x43};
+            var result = new List<byte> {0x1D, 0x6B, 0x49, (byte) ((text.Length/2) + 2 + (text.Length%2)*3), 0x7B, 0x43};
 
-            // With an odd length the last digit is dropped while the length byte still counts only
-            // full pairs; any non-digit pair makes Convert.ToByte throw.
+            // With an odd length the last digit is sent after a switch to code set B and counted
+            // in the length byte; any non-digit pair makes Convert.ToByte throw.
             for (int i = 0; i < (text.Length - 1); i += 2)
             {
                 result.Add(Convert.ToByte(text.Substring(i, 2)));
+            }
+            if (text.Length%2 == 1)
+            {
+                result.AddRange(new byte[] {0x7B, 0x42, (byte) text[text.Length - 1]});
             }
 
             return result.ToArray();
