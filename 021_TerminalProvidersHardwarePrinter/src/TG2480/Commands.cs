@@ -197,13 +197,20 @@ namespace Terminal.Providers.Hardware.Printer.TG2480
             commands.Add(29);
             commands.Add(107);
             commands.Add(73);
-            // The +2 accounts for the {123, 67} set C selector bytes that come before the data.
-            commands.Add((byte) (text.Length/2 + 2));
+            // The +2 accounts for the {123, 67} set C selector bytes that come before the data; an
+            // odd last digit is sent after a switch to set B, {123, 66}, and adds 3.
+            commands.Add((byte) (text.Length/2 + 2 + (text.Length%2)*3));
             commands.Add(123);
             commands.Add(67);
             for (var i = 0; i < text.Length - 1; i += 2)
             {
                 commands.Add(Convert.ToByte(text.Substring(i, 2)));
+            }
+            if (text.Length%2 == 1)
+            {
+                commands.Add(123);
+                commands.Add(66);
+                commands.Add((byte) text[text.Length - 1]);
             }
             return commands.ToArray();
         }
@@ -214,7 +221,7 @@ namespace Terminal.Providers.Hardware.Printer.TG2480
         /// </summary>
         internal static byte[] SetBarCodeHeight(byte height)
         {
-            return new byte[] {29, 72, height};
+            return new byte[] {29, 104, height};
         }
 
         /// <summary>
