@@ -67,9 +67,9 @@ namespace Terminal.Providers.Hardware.Printer.TPL825
          res.Add(107);
          res.Add(73);
          // Pairs of digits are packed into one byte each, so "123456" sends 12, 34 and 56 with a
-         // length of 5. With an odd length the last digit is dropped, and any pair that is not a
-         // number makes Convert.ToByte throw.
-         res.Add((byte)((text.Length / 2) + 2));
+         // length of 5. With an odd length the last digit is sent in code set B, and any pair that
+         // is not a number makes Convert.ToByte throw.
+         res.Add((byte)((text.Length / 2) + 2 + (text.Length % 2 == 1 ? 3 : 0)));
          res.Add(123);
          res.Add(67);
          List<byte> result = res;
@@ -77,17 +77,22 @@ namespace Terminal.Providers.Hardware.Printer.TPL825
          {
             result.Add(Convert.ToByte(text.Substring(i, 2)));
          }
+         if (text.Length % 2 == 1)
+         {
+            result.Add(123);
+            result.Add(66);
+            result.Add((byte)text[text.Length - 1]);
+         }
          return result.ToArray();
       }
 
       internal static byte[] SetBarCodeHeight(byte height)
       {
-         return new byte[] { 29, 72, height };
+         return new byte[] { 29, 104, height };
       }
 
       /// <summary>
-      /// This uses the same 29, 72 prefix as SetBarCodeHeight, so the position value is sent where
-      /// a height would go.
+      /// This sends the position value after the 29, 72 prefix.
       /// </summary>
       internal static byte[] SetBarCodeTextPosition(BarCodeTextPosition position)
       {
