@@ -66,7 +66,9 @@ namespace Terminal.Providers.Hardware.Printer.TPL825
             // expected.
             if (roolSensorStatus.Length != 1) return PrinterStatus.NoHardware;
             var status1 = Convert.ToString(roolSensorStatus[0], 2).PadLeft(8, '0');
-            var status2 = Convert.ToString(roolSensorStatus[1], 2).PadLeft(8, '0');
+            var status2 = roolSensorStatus.Length > 1
+                ? Convert.ToString(roolSensorStatus[1], 2).PadLeft(8, '0')
+                : "00000000";
             // The checks run in priority order: no paper comes before paper near end, and paper
             // near end comes before the error flags.
             if (status1[5] == '0') return PrinterStatus.NoPaper;
