@@ -153,10 +153,12 @@ namespace Terminal.Providers.Hardware.Printer.TUP900
             //Сначала отдаём приоритет сообщению "Открыта крышка",
             //при её снятии принтер самостоятельно перезагрузится:
             BitArray ba = new BitArray(new byte[] { response[2] });
-            // An open cover is only logged and does not stop the checks below, so the result comes
-            // from the later bytes.
+            // An open cover is logged and stops the checks below.
             if (ba[5])
+            {
                 Logs.Printer.Warning("Открыта крышка");
+                return PrinterStatus.PrinterOpenedCover;
+            }
 
             ba = new BitArray(new byte[] { response[3] });
             if (ba[5])
@@ -340,6 +342,7 @@ namespace Terminal.Providers.Hardware.Printer.TUP900
             catch (Exception e)
             {
                 Logs.Printer.Warning("При попытке печати: " + e);
+                throw;
             }
             finally
             {
