@@ -139,16 +139,23 @@ namespace Terminal.Providers.Hardware.Printer.VKP80
             result.Add(0x1D);
             result.Add(0x6B);
             result.Add(0x49);
-            result.Add((byte)(text.Length / 2 + 2));
+            result.Add((byte)(text.Length / 2 + 2 + (text.Length % 2) * 3));
             result.Add(0x7B);
             result.Add(0x43);
-            // The last character of an odd-length string is never sent.
+            // The last character of an odd-length string is sent in set B.
             for (var i = 0; i < text.Length - 1; i += 2)
             {
                 var s = text.Substring(i, 2);
                 // Each pair is parsed as decimal. A non-digit pair makes Convert.ToByte throw a
                 // FormatException.
                 result.Add(Convert.ToByte(s));
+            }
+
+            if (text.Length % 2 != 0)
+            {
+                result.Add(0x7B);
+                result.Add(0x42);
+                result.Add((byte)text[text.Length - 1]);
             }
 
             return result.ToArray();
