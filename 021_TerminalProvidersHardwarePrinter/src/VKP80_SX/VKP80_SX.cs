@@ -26,7 +26,7 @@ namespace Terminal.Providers.Hardware.Printer.VKP80_SX
             // Without stored port parameters there is no port to open.
             if (_portParameters == null)
                 return PrinterStatus.NoHardware;
-            var status = PrinterStatus.NoPaper;
+            var status = PrinterStatus.Success;
 
             lock (_printerOperations)
             {
