@@ -80,7 +80,13 @@ namespace Terminal.Config
                     }
                     catch (ThreadInterruptedException)
                     {
-                        if (cbUseMw.ForeColor == Color.Blue) AnimateButton();
+                        try
+                        {
+                            if (cbUseMw.ForeColor == Color.Blue) AnimateButton();
+                        }
+                        catch (Exception)
+                        {
+                        }
                     }
                     catch (Exception)
                     {
