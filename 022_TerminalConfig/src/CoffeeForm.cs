@@ -65,7 +65,13 @@ namespace Terminal.Config
                     Terminal.Service.Loging.Logs.AppError.Warning(ex.ToString());
                     return;
                 }
+                finally
+                {
+                    _searchingThread = null;
+                }
             });
+            if (IsDisposed)
+                return;
             timer1.Stop();
             Graphics graph = Graphics.FromHwnd(this.Handle);
             graph.FillRectangle(new SolidBrush(SystemColors.Control), _rect);
