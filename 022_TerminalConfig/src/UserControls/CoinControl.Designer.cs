@@ -298,6 +298,13 @@ namespace Terminal.Config.UserControls
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                MicroCoinConfig.ReceiveCoinEvent -= this.CoinAccept;
+                MicroCoinConfig.RejectCoinEvent -= this.RejectCoin;
+                MicroCoinConfig.ErrorCoinEvent -= this.ErrorCoin;
+            }
+
             if (disposing && (components != null))
             {
                 components.Dispose();
