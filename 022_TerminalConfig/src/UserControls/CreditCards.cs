@@ -87,14 +87,14 @@ namespace Terminal.Config.UserControls
             label2.Text = "";
             buttonFindNfcReader.Enabled = false;
 
-            // Dispose and the search run on a pool thread; FindNfcReader is async void, so its own
-            // errors never reach this catch.
+            // Dispose runs on a pool thread and the search is started back on the UI thread;
+            // FindNfcReader is async void, so its own errors never reach this catch.
             System.Threading.Tasks.Task.Run(() =>
             {
                 try
                 {
                     Acs122u.Instance.Dispose();
-                    FindNfcReader();
+                    this.BeginInvoke(new Action(FindNfcReader));
                 }
                 catch (Exception ex)
                 {
