@@ -902,7 +902,9 @@ namespace Terminal.Config.UserControls
                     {
                     }
                 }
+                rbTestingServer.CheckedChanged -= RbServer_CheckedChanged;
                 rbTestingServer.Checked = ApplicationConfig.Instance.NetworkSettings.UsedServer == ServerInterface.Testing ? true : false;
+                rbTestingServer.CheckedChanged += RbServer_CheckedChanged;
                 if (ApplicationConfig.Instance.NetworkSettings.Type == NetworkInterface.Modem)
                 {
                     rbModem.Checked = true;
@@ -1061,7 +1063,8 @@ namespace Terminal.Config.UserControls
             if (e.Data != null && e.Data.Length > 10)
             {
                 _isConnecting = false;
-                labelProcess.Text = e.Data;
+                string data = e.Data;
+                BeginInvoke((Action)(() => labelProcess.Text = data));
             }
         }
 
@@ -1228,7 +1231,7 @@ namespace Terminal.Config.UserControls
             TotalStorage.Instance.SettingsData.Store<NetworkSettings>(ApplicationConfig.Instance.NetworkSettings);
             Logs.Main.Info(ApplicationConfig.Instance.NetworkSettings.ToString());
 
-            // After saving, the drivers are disposed and the array slots set to null. Modems must
+            // After saving, the drivers are disposed and the array is dropped. Modems must
             // be searched again before further modem actions.
             if (_modems != null)
             {
@@ -1237,6 +1240,7 @@ namespace Terminal.Config.UserControls
                     _modems[i].Dispose();
                     _modems[i] = null;
                 }
+                _modems = null;
             }
             return true;
         }
