@@ -92,9 +92,9 @@ namespace Terminal.Providers.Hardware.PosTerminal
         {
             name = "no";
 
-            using (var context = ContextFactory.Instance.Establish(SCardScope.System))
+            try
             {
-                try
+                using (var context = ContextFactory.Instance.Establish(SCardScope.System))
                 {
                     var readerNames = context.GetReaders();
                     if (readerNames == null || readerNames.Length == 0 || readerNames[0] == null)
@@ -118,10 +118,10 @@ namespace Terminal.Providers.Hardware.PosTerminal
                         return true;
                     }
                 }
-                catch (Exception e)
-                {
-                    Logs.CardReader.Warning(e.ToString());
-                }
+            }
+            catch (Exception e)
+            {
+                Logs.CardReader.Warning(e.ToString());
             }
             return false;
         }
@@ -343,6 +343,7 @@ namespace Terminal.Providers.Hardware.PosTerminal
         public void BeginReadSportLife()
         {
             Logs.CardReader.Debug("Вызов функции считывания из " + Environment.StackTrace);
+            if (!_isReadingCreditCard && !_stop && _workingThread != null && _workingThread.IsAlive) return;
             _isReadingCreditCard = false;
             while (_workingThread != null && _workingThread.IsAlive)
             {
