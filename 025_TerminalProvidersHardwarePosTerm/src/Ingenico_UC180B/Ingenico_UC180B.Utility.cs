@@ -18,7 +18,7 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
             {
                 uint sum;
                 if (uint.TryParse(val, out sum))
-                    res = ((float)sum / 100) + " грн.";
+                    res = ((decimal)sum / 100) + " грн.";
                 else
                     res = val + " коп";
             }
