@@ -77,10 +77,10 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
                 {
                     base.GetBlockInfo(array2[i]);
                 }
-                // The XOR starts at index 3 and ignores the ACK offset. Without an ACK it covers
-                // exactly the body; with an ACK it starts one byte late.
+                // The XOR starts at index 3 plus the ACK offset, so it covers exactly the body
+                // with or without an ACK.
                 byte b = 0;
-                ushort num = 3;
+                ushort num = (ushort)(3 + ind);
                 while ((int)num < this._response.Length - 1)
                 {
                     b ^= this._response[(int)num];
