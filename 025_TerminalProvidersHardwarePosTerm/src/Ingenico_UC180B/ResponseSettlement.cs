@@ -73,13 +73,13 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
         {
             // ACK followed by EOT is a short reply without a body, and IsValid stays false. This
             // needs at least 2 bytes.
-            if (this._response[0] == 6 && this._response[1] == 4)
+            if (this._response.Length > 1 && this._response[0] == 6 && this._response[1] == 4)
             {
                 return;
             }
             // A missing STX returns silently here, unlike the confirm and void replies, which
             // throw.
-            if (this._response[index] != 2)
+            if (index >= this._response.Length || this._response[index] != 2)
             {
                 return;
             }
@@ -95,7 +95,7 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
                     this.GetBlockInfo(array2[i]);
                 }
                 byte b = 0;
-                ushort num = 3;
+                ushort num = (ushort)(index + 3);
                 while ((int)num < this._response.Length - 1)
                 {
                     b ^= this._response[(int)num];
