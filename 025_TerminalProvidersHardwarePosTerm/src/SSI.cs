@@ -481,8 +481,8 @@ namespace Terminal.Providers.Hardware.PosTerminal
         }
 
         /// <summary>
-        /// Reads one framed message. It waits until more than one byte is buffered, then reads
-        /// everything that is available in one pass. Timing out throws TimeoutException.
+        /// Reads one framed message. It waits until more than one byte is buffered, then keeps
+        /// reading until the frame ends with ETX and the LRC. Timing out throws TimeoutException.
         /// </summary>
         private List<byte> Read()
         {
@@ -492,17 +492,17 @@ namespace Terminal.Providers.Hardware.PosTerminal
             while (timeRemaining > 0)
             {
                 var bytes = _port.BytesToRead;
-                if (bytes > 1)
+                if (bytes > 1 || (bytes > 0 && buff.Count > 0))
                 {
                     for (short i = 0; i < bytes; i++)
                     {
                         var sread = _port.ReadByte();
                         buff.Add((byte)sread);
                     }
-                    Logs.PosTerminal.Info("{0} -> {1}", Address, buff.ToArray().ToHexString());
+                    Logs.PosTerminal.Info("{0} -> {1} bytes", Address, buff.Count);
                     // The last byte is the LRC, so ETX is expected second from the end. A message
-                    // that arrives in two parts, with only the first part read, fails this check
-                    // and throws instead of being read further.
+                    // that arrives in parts is read further until this check passes, and one
+                    // still incomplete at the timeout throws.
                     if (buff[buff.Count - 2] == 3)
                     {
                         // Unwrapping checks the frame and strips the framing before the ACK is
@@ -517,13 +517,16 @@ namespace Terminal.Providers.Hardware.PosTerminal
                         return buff;
                     }
 
-                    WriteLog("Unexpected package end");
-                    throw new Exception(string.Format("неожиданный конец пакета: {0}", buff[buff.Count - 2]));
                 }
                 Thread.Sleep(100);
                 timeRemaining -= 100;
             }
             
+            if (buff.Count > 1)
+            {
+                WriteLog("Unexpected package end");
+                throw new Exception(string.Format("неожиданный конец пакета: {0}", buff[buff.Count - 2]));
+            }
             WriteLog("Timeout exception");
             throw new TimeoutException("Timeout reading COM!");
         }
