@@ -192,15 +192,20 @@ namespace Terminal.Providers.Hardware.PosTerminal.VeriFone
             int responce;
             if (sessionOpened)
             {
-                _pos.SetParam(CommandWrapper.POS_AMOUNT, amount.ToString());
-                _pos.SetParam(CommandWrapper.POS_CURRENCY, currency);
-                _pos.SetParam(CommandWrapper.POS_PROFILE, profile);
+                try
+                {
+                    _pos.SetParam(CommandWrapper.POS_AMOUNT, amount.ToString());
+                    _pos.SetParam(CommandWrapper.POS_CURRENCY, currency);
+                    _pos.SetParam(CommandWrapper.POS_PROFILE, profile);
 
-                _pos.SendAction(CommandWrapper.ACTION_PAYMENT);
+                    _pos.SendAction(CommandWrapper.ACTION_PAYMENT);
 
-                success = ReadResponce(parametres, _timeout, true, out responce);
-
-                _pos.CloseSession();
+                    success = ReadResponce(parametres, _timeout, true, out responce);
+                }
+                finally
+                {
+                    _pos.CloseSession();
+                }
 
                 // Ambiguous outcome, neither confirmed, declined nor timed out, so the bank's
                 // actual result is looked up by the receipt id from the partial response.
@@ -337,11 +342,17 @@ namespace Terminal.Providers.Hardware.PosTerminal.VeriFone
             bool sessionOpened = OpenSession(logPath);
             if (sessionOpened)
             {
-                _pos.SetParam(CommandWrapper.POS_TRANS_ID, transId);
-                _pos.SendAction(CommandWrapper.ACTION_STATUS);
                 int responce;
-                success = ReadResponce(parametres, _timeout, false, out responce);
-                _pos.CloseSession();
+                try
+                {
+                    _pos.SetParam(CommandWrapper.POS_TRANS_ID, transId);
+                    _pos.SendAction(CommandWrapper.ACTION_STATUS);
+                    success = ReadResponce(parametres, _timeout, false, out responce);
+                }
+                finally
+                {
+                    _pos.CloseSession();
+                }
 
                 // Timeout is thrown so that Pay can retry the status query.
                 if (responce == CommandWrapper.RESP_TIMEOUT)
@@ -349,7 +360,7 @@ namespace Terminal.Providers.Hardware.PosTerminal.VeriFone
                 return success;
             }
             else
-                return success;
+                throw new TimeoutException();
         }
 
         /// <summary>
