@@ -64,7 +64,7 @@ namespace Updater
 
 						Logs.Updater.Debug("Код завершения setup.exe: " + process.ExitCode.ToString());
 
-						if (process.ExitCode == 0)
+						if (process.ExitCode != 0)
 						{
 							Logs.Updater.Warning("setup.exe выполнен с ошибкой. Отменяем обновление ПО");
 
