@@ -59,6 +59,26 @@ namespace Terminal.Tests
             Assert.True(File.Exists(Path.Combine(program, "setup.log")) && !File.Exists(Path.Combine(updates, "setup.sh")));
         }
 
+        // A package's setup.exe that ends with exit code 0 lets the update go on
+        [Fact]
+        public void UpdaterGoesOnAfterSetupExeSucceeds()
+        {
+            string build = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../work/Program"));
+            string root = Directory.CreateTempSubdirectory("updater").FullName;
+            string updates = Directory.CreateDirectory(Path.Combine(root, "Data/Updates")).FullName;
+            string program = Directory.CreateDirectory(Path.Combine(root, "Program")).FullName;
+            File.Copy(Path.Combine(build, "Updater.exe"), Path.Combine(updates, "Updater.exe"));
+            File.WriteAllText(Path.Combine(program, "settings.txt"), "old");
+            File.WriteAllText(Path.Combine(updates, "settings.txt"), "new");
+            File.WriteAllText(Path.Combine(root, "setup.cs"), "class Setup { static void Main() { } }");
+            Assert.True(Process.Start(new ProcessStartInfo("mcs", "-out:Data/Updates/setup.exe setup.cs") { WorkingDirectory = root }).WaitForExit(60000));
+
+            var p = Process.Start(new ProcessStartInfo("mono", "Updater.exe 1.2.3") { WorkingDirectory = updates });
+            Assert.True(p.WaitForExit(60000));
+
+            Assert.Equal("new", File.ReadAllText(Path.Combine(program, "settings.txt")));
+        }
+
         static string Sql(string sql)
         {
             var start = new ProcessStartInfo("sqlite3") { ArgumentList = { "../Data/Settings.sqlite", sql }, RedirectStandardOutput = true };
