@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 using Terminal.Entities;
 using Terminal.Providers.Storage;
 using Xunit;
@@ -95,6 +96,47 @@ namespace Terminal.Tests
             var read = Storage.PaymentsData.LoadByCheque("ST-501");
             Assert.Equal(PaymentStatus.ActionOk, read.Status);
             Assert.Equal(7, read.ItemId);
+        }
+
+        [Fact]
+        public void LastCashInPaymentOfTheCurrentMinuteIsOfferedForCancel()
+        {
+            var payment = new Entities.Payment { Id = 502, Cheque = "ST-502", ItemId = 1080, Status = PaymentStatus.TransactionAvailable, Created = DateTime.Now, IncassationUid = Storage.MoneyEncashmentData.GetLast().Uid };
+            Storage.PaymentsData.Store(payment);
+
+            Assert.Equal("ST-502", Storage.PaymentsData.GetCancelForLast().Cheque);
+        }
+
+        static SQLiteDbProvider ScratchDb(string name, string table)
+        {
+            var db = new SQLiteDbProvider("Uri=file:" + Path.Combine(ScratchWorkFolder.Init(), "Data", name + ".sqlite"));
+            db.UpdateDB(new[] { $"CREATE TABLE {table}" });
+            return db;
+        }
+
+        [Fact]
+        public void MoreThan255StatementsOrParametersDoNotHang()
+        {
+            var db = ScratchDb("many", "T (A TEXT UNIQUE)");
+            var names = Enumerable.Range(0, 300).Select(i => "@p" + i).ToArray();
+            // 300 statements in one call, then a batch of 300 rows that fails on a repeated key and is logged
+            Assert.True(Task.Run(() => db.UpdateDB(names.Select(x => $"INSERT INTO T VALUES('{x}')").ToArray())).Wait(60000));
+            Assert.Equal(300L, db.ScalarQuery("SELECT Count(*) FROM T"));
+            Assert.True(Task.Run(() => db.UpdateInsertQuery("INSERT INTO T VALUES(" + string.Join("),(", names) + ")", names, names.Select(x => (object)"same").ToArray())).Wait(60000));
+        }
+
+        [Fact]
+        public void OneWishIsStoredAndAnUnchangedAnswerKeepsIt()
+        {
+            var before = Storage.WishesData.Load().ToArray();
+            Storage.WishesData.UpdateAllWishes(new[] { new Wish { Id = 1, Text = "Гарного дня" } });
+            // the server's answer when its wishes did not change
+            Storage.WishesData.UpdateAllWishes(new Wish[0]);
+            var after = Storage.WishesData.Load().Select(x => x.Text).ToArray();
+            Sql("Dictionaries.sqlite", "DELETE FROM Wishes");
+            Storage.WishesData.UpdateAllWishes(before);
+
+            Assert.Equal(new[] { "Гарного дня" }, after);
         }
 
         [Fact]
