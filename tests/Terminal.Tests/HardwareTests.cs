@@ -241,6 +241,15 @@ namespace Terminal.Tests
             Assert.Null(found.Task.Result);
         }
 
+        // Commons.InitValidator searches the configured protocol on every enabled port and logs "not found"
+        [Fact]
+        public void ValidatorSearchOfOneProtocolOnSeveralPortsEndsWhenNoneIsThere()
+        {
+            var search = Task.Run(() => BillValidator.Find(new[] { "/dev/ttyNone1", "/dev/ttyNone2" }, typeof(CCNet)));
+            Assert.True(((IAsyncResult)search).AsyncWaitHandle.WaitOne(30000));
+            Assert.IsType<System.IO.DriveNotFoundException>(search.Exception?.InnerException);
+        }
+
         [Fact]
         public void CcTalkFrameSumsToZero()
         {
