@@ -133,6 +133,14 @@ namespace Terminal.Tests
             Assert.Equal(PaymentStatus.ErrorCheckIdentifierNotFound, e.Status);
         }
 
+        // BillingProtocol.CheckContractPackage sends the recipient the customer picked
+        [Fact]
+        public void PackageVerifyCarriesTheRecipientInfoId()
+        {
+            var request = new Terminal.Providers.RequestPackage6(1, new[] { "0501234567" }, 0, PaymentType.Complex, 0, null, 5);
+            Assert.Equal(5, (int?)JsonNode.Parse(request.ToString())["OriginInfo"]?["RecipientInfoId"]);
+        }
+
         [Fact]
         public void EncashmentIsSent()
         {
