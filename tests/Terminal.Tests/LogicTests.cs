@@ -49,6 +49,15 @@ namespace Terminal.Tests
         }
 
         [Fact]
+        public void DiscountTakesItsShareOfTheCommissionOnce()
+        {
+            // A 50% discount halves the flat 2 of the low range, forward as in reverse.
+            var forward = CommissionsLogic.Instance.GetCommission(Item, 50, Noon, PaymentType.Simple, false, null, 50);
+            var reverse = CommissionsLogic.Instance.GetCommissionReverse(Item, 49, Noon, PaymentType.Simple, false, null, 50);
+            Assert.Equal((1m, 1m), (forward.CurrentAmount, reverse.CurrentAmount));
+        }
+
+        [Fact]
         public void BasketMoneyGoesInOrderAndTheLastPaymentTakesTheRest()
         {
             PaymentReduced Wants(decimal sum) => new PaymentReduced { ItemId = Item, DesiredAmount = sum };
