@@ -76,6 +76,15 @@ namespace Terminal.Tests
         }
 
         [Fact]
+        public void ResidueTakesTheLastCentAndLeavesNothing()
+        {
+            var debt = new PaymentReduced { ItemId = Item, DesiredAmount = 50, PaymentType = PaymentType.Residue };
+            decimal inserted = 52.01m;
+            Assert.True(debt.DistributeMoney(ref inserted, false, 1));
+            Assert.Equal((52.01m, 0m), (debt.TotalAmount, inserted));
+        }
+
+        [Fact]
         public void StrongEncashmentListsTheWaitingPaymentsWithThoseOfWaitingBaskets()
         {
             ulong group = (ulong)DateTime.Now.Ticks;
