@@ -111,6 +111,40 @@ namespace Terminal.Tests
             Assert.NotNull(WaitFor(() => restarts > 0 ? "" : null, 30));
         }
 
+        // The loaders' give-up paths: the processing centre's address points where nothing listens
+        static void WithProcessingUnreachable(Action run)
+        {
+            _ = Server;
+            ApplicationConfig.Instance.IP["Billing1"] = new IP_address { Domain = "http://127.0.0.1:9/", Port = 9 };
+            try { run(); }
+            finally { StandInServer.PointKioskAt(); }
+        }
+
+        [Fact]
+        public void LoadWishesGivesUpWhenProcessingIsUnreachable()
+        {
+            var command = new LoadWishesCommand();
+            WithProcessingUnreachable(() => Assert.True(Task.Run(command.Execute).Wait(TimeSpan.FromSeconds(60))));
+            Assert.Equal(CommandState.Error, command.State);
+        }
+
+        [Fact]
+        public void LoadHotlinksKeepsTheStoredTemplatesWhenProcessingIsUnreachable()
+        {
+            _ = Server;
+            TotalStorage.Instance.TemplateData.Store(new TemplateGroup { TemplateId = 77, Image = "", Operators = new ushort[0], Items = new ushort[0] });
+            WithProcessingUnreachable(() => new LoadHotlinksCommand().Execute());
+            Assert.Contains(TotalStorage.Instance.TemplateData.Load(), t => t.TemplateId == 77);
+        }
+
+        [Fact]
+        public void LoadOperatorsFailsWhenTheHotlinksNeverArrive()
+        {
+            var command = new LoadOperatorsCommand { Params = new Dictionary<string, string> { ["types"] = "6" } };
+            WithProcessingUnreachable(command.Execute);
+            Assert.Equal(CommandState.Failed, command.State);
+        }
+
         [Fact]
         public void CommandPublishedOverMqIsParsedAndAnswered()
         {
