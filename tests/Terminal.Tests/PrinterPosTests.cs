@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.IO;
 using System.Threading.Tasks;
@@ -35,6 +36,59 @@ namespace Terminal.Tests
             Assert.Contains("amount^52300", result);
             Assert.Contains("receipt^" + receipt, result);
             Assert.False(File.Exists("virtualPay"));
+        }
+
+        // Ingenico's replies may come with an ACK before STX (06 02 00 LL body LRC); the LRC covers the body only,
+        // as in the requests the driver sends
+        [Theory]
+        [InlineData("ResponsePurchase", "RESP=PUR;RC=0000;INVOICE=5;")]
+        [InlineData("ResponseConfirm", "RESP=CON;RC=0000;")]
+        [InlineData("ResponseSettlement", "RESP=SET;DEBAMT=100;")]
+        public void IngenicoReplyAfterAnAckIsValid(string type, string body)
+        {
+            var bytes = System.Text.Encoding.ASCII.GetBytes(body);
+            byte lrc = 0;
+            foreach (var b in bytes) lrc ^= b;
+            var frame = new byte[] { 6, 2, 0, (byte)bytes.Length }.Concat(bytes).Append(lrc).ToArray();
+            var reply = System.Activator.CreateInstance(typeof(IPos).Assembly.GetType("Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B." + type),
+                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, null, new object[] { frame }, null);
+            Assert.True((bool)reply.GetType().GetMethod("IsValid").Invoke(reply, null));
+        }
+
+        private class Terminal9600 : Stubs.Devices.PtyDevice
+        {
+            protected override void Received(byte[] data) { }
+            public void Send(byte[] data) => Reply(data);
+        }
+
+        // At 9600 baud a long reply of the Konkord (SSI) terminal is still arriving when the driver first looks
+        [Fact]
+        public void SsiReadsAReplyThatArrivesInTwoParts()
+        {
+            using var device = new Terminal9600();
+            var ssi = new SSI();
+            void Set(string field, object value) => typeof(SSI).GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(ssi, value);
+            var port = new System.IO.Ports.SerialPort(device.SlavePath, 9600, System.IO.Ports.Parity.Even, 7, System.IO.Ports.StopBits.One);
+            port.Open();
+            Set("_port", port);
+            Set("_timeout", 5000);
+            Set("_logPath", Path.GetTempFileName());
+            Set("_encoding1251", System.Text.Encoding.GetEncoding(1251));
+            var body = System.Text.Encoding.ASCII.GetBytes("PUR11.0\u001c12500\u001c980");
+            byte lrc = 3;
+            foreach (var b in body) lrc ^= b;
+            var frame = new byte[] { 2 }.Concat(body).Concat(new byte[] { 3, lrc }).ToArray();
+            device.Send(frame.Take(6).ToArray());
+            Task.Delay(700).ContinueWith(_ => device.Send(frame.Skip(6).ToArray()));
+            try
+            {
+                var read = (List<byte>)typeof(SSI).GetMethod("Read", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(ssi, null);
+                Assert.Equal(body, read);
+            }
+            finally
+            {
+                port.Close();
+            }
         }
 
         // Needs a running cupsd with "FileDevice Yes" (see README): the test adds a queue whose device is a file
