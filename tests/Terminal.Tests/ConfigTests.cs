@@ -142,6 +142,24 @@ namespace Terminal.Tests
             Assert.Contains("DepositedSendSettings", task);
         }
 
+        // Settings saved with the testing server: loading them again keeps the tasks queued for the server
+        [Fact]
+        public void LoadingSettingsSavedWithTheTestingServerKeepsTheQueuedTasks()
+        {
+            var seed = Path.Combine(_program, "seed/NetworkSettings.json");
+            File.WriteAllText(seed, File.ReadAllText(seed).Replace("\"UsedServer\": 1", "\"UsedServer\": 2"));
+            StartLoaded();
+            Key("ctrl+s");
+            for (int i = 0; i < 60 && !_config.WaitForExit(1000); i++)
+                if (Find("Yes") is string yes)
+                    Run("xdotool", "mousemove", "--window", yes, "5", "5", "click", "1");
+            var queued = Sql("select count(*) from Task");
+            Assert.NotEqual("0", queued);
+
+            StartLoaded();
+            Assert.Equal(queued, Sql("select count(*) from Task"));
+        }
+
         // Needs a running cupsd with "FileDevice Yes" (see README): the test cheque goes to a queue with a file device
         [Fact]
         public void PrinterTabPrintsTheTestChequeThroughTheCupsDriver()
