@@ -125,6 +125,25 @@ namespace Terminal.Tests
             Assert.Equal((PaymentStatus.OperationIsSuccess, 1), (link.Result, _server.Records.Count(r => (string)r["Kind"] == "DiiaLink")));
         }
 
+        // The check screen shows the server's notifications (Commons.CheckNotifications): one for several cheques, while the
+        // open basket holds a bundle, is looked up among the basket's payments and taken, not stopped by the bundle
+        [Fact]
+        public void NotificationForSeveralChequesPassesOverABundleInTheBasket()
+        {
+            PaymentLogicBasket.OpenBasket();
+            try
+            {
+                PaymentLogicBasket.GetBasket().Payments = new IPayment[] { new PaymentsBundle(), new PaymentReduced { ChequeId = "5" } };
+                BillingProtocol.Notifications = new List<Notification> { new Notification { Page = InterfaceSettings.CurentPage, CheckId = "7,8", Message = "-" } };
+                Commons.CheckNotifications();
+                Assert.Empty(BillingProtocol.Notifications);
+            }
+            finally
+            {
+                PaymentLogicBasket.ResetBasket();
+            }
+        }
+
         // Administrator's payments list asks GetRemoteCheque for a local cheque: one checked but never paid must come
         // back as the "not found" it reads (IncorrectParameters: "Не вдалось отримати квитанцію"), not as a cheque to format
         [Fact]
