@@ -46,7 +46,7 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
                     base.GetBlockInfo(array2[i]);
                 }
                 byte b = 0;
-                ushort num = 3;
+                ushort num = (ushort)(ind + 3);
                 while ((int)num < this._response.Length - 1)
                 {
                     b ^= this._response[(int)num];
