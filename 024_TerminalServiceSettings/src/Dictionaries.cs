@@ -83,7 +83,7 @@ namespace Terminal.Service.Settings
 
         public RecipientData GetRecipient(int itemId)
         {
-            return Recipient.Recipients.SingleOrDefault(x => x.ItemId == itemId);
+            return Recipient.Recipients?.SingleOrDefault(x => x.ItemId == itemId);
         }
 
         public PaymentPurpose GetPaymentPurpose(int itemId)
