@@ -330,9 +330,9 @@ namespace Terminal.Mediator
                         else
                         {
                             keys = GetKeyWords(alter[1]);
-                            hasCompo = false;
+                            hasCompo = keys == null;
                             rec = alter[1].Trim();
-                            for (byte j = 0; j < keys.Length; j++)
+                            for (byte j = 0; keys != null && j < keys.Length; j++)
                             {
                                 if (components.ContainsKey(keys[j]) && !string.IsNullOrEmpty(components[keys[j]]))
                                 {
@@ -700,9 +700,9 @@ namespace Terminal.Mediator
                         else
                         {
                             keys = GetKeyWords(alter[1]);
-                            hasCompo = false;
+                            hasCompo = keys == null;
                             rec = alter[1].Trim();
-                            for (byte j = 0; j < keys.Length; j++)
+                            for (byte j = 0; keys != null && j < keys.Length; j++)
                             {
                                 if (components.ContainsKey(keys[j]) && !string.IsNullOrEmpty(components[keys[j]]))
                                 {
