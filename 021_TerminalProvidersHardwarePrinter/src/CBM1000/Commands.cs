@@ -20,14 +20,18 @@ static class Commands
         result.Add(0x1D);
         result.Add(0x6B);
         result.Add(0x49);
-        result.Add((byte)((barcode.Length / 2) + 2));
+        result.Add((byte)((barcode.Length / 2) + 2 + (barcode.Length % 2) * 3));
         result.Add(0x7B);
         result.Add(0x43);
-        // With an odd length the last digit is dropped; a non-digit pair makes Convert.ToByte
-        // throw.
+        // With an odd length the last digit is sent after a switch to code set B; a non-digit pair
+        // makes Convert.ToByte throw.
         for (var i = 0; i < barcode.Length - 1; i += 2)
         {
             result.Add(Convert.ToByte(barcode.Substring(i, 2)));
+        }
+        if (barcode.Length % 2 == 1)
+        {
+            result.AddRange([0x7B, 0x42, (byte)barcode[barcode.Length - 1]]);
         }
 
         return result.ToArray();
