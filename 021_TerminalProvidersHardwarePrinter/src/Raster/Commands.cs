@@ -91,16 +91,20 @@ namespace Terminal.Providers.Hardware.Printer.Raster
             data.Add(0x49);
             // For example, "123456" gives 6/2 + 2 = 5: the two bytes 0x7B 0x43 followed by 12, 34
             // and 56.
-            data.Add((byte)(barcode.Length/2 + 2));
+            data.Add((byte)(barcode.Length/2 + 2 + (barcode.Length%2)*3));
             data.Add(0x7B);
             data.Add(0x43);
-            // The last character of an odd-length string is never sent.
+            // The last character of an odd-length string is sent after a switch to set B.
             for (var i = 0; i < barcode.Length - 1; i += 2)
             {
                 var s = barcode.Substring(i, 2);
                 // Each pair is parsed as decimal. A non-digit pair makes Convert.ToByte throw a
                 // FormatException.
                 data.Add(Convert.ToByte(s));
+            }
+            if (barcode.Length%2 == 1)
+            {
+                data.AddRange(new byte[] { 0x7B, 0x42, (byte)barcode[barcode.Length - 1] });
             }
             return data.ToArray();
         }
