@@ -141,12 +141,16 @@ namespace Terminal.Providers.Hardware.Printer.FTP639
         internal static byte[] PrintBarCodeInCode128TypeC(string text)
         {
             // Pairs of decimal digits become single bytes, so "0099" gives 0, 99 and a length byte
-            // of 4. With an odd length the last digit is dropped.
-            var bytes = new List<byte> { 0x1d, 0x6b, 0x49, (byte)(text.Length / 2 + 2), 0x7b, 0x43 };
+            // of 4. With an odd length the last digit is sent after a switch to set B.
+            var bytes = new List<byte> { 0x1d, 0x6b, 0x49, (byte)(text.Length / 2 + 2 + (text.Length % 2) * 3), 0x7b, 0x43 };
             for (int i = 0; i < text.Length - 1; i += 2)
             {
                 // Each pair is parsed as a decimal byte; non-digit characters throw.
                 bytes.Add(System.Convert.ToByte(text.Substring(i, 2)));
+            }
+            if (text.Length % 2 == 1)
+            {
+                bytes.AddRange(new byte[] { 0x7b, 0x42, (byte)text[text.Length - 1] });
             }
             return bytes.ToArray();
         }
