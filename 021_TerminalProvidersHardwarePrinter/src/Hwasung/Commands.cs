@@ -209,15 +209,19 @@ namespace Terminal.Providers.Hardware.Printer.Hwasung
         internal static byte[] PrintBarCodeInCode128TypeC(string text)
         {
             // Digits are packed in pairs, so "123456" gives the bytes 12, 34, 56 and a length byte
-            // of 3 + 2 = 5. An odd-length string loses its final digit, yet it still counts in
-            // Length / 2.
-            var bytes = new List<byte> { 0x1d, 0x6b, 0x49, (byte)(text.Length / 2 + 2), 0x7b, 0x43 };
+            // of 3 + 2 = 5. An odd-length string sends its final digit after a switch to set B,
+            // which adds 3.
+            var bytes = new List<byte> { 0x1d, 0x6b, 0x49, (byte)(text.Length / 2 + 2 + (text.Length % 2) * 3), 0x7b, 0x43 };
             // Stops at Length - 1 so that Substring(i, 2) never runs past the end of the string.
             for (int i = 0; i < text.Length - 1; i += 2)
             {
                 // Convert.ToByte parses each pair as decimal, so every pair must be a digit pair
                 // from 00 to 99. Anything else throws FormatException or OverflowException.
                 bytes.Add(System.Convert.ToByte(text.Substring(i, 2)));
+            }
+            if (text.Length % 2 == 1)
+            {
+                bytes.AddRange(new byte[] { 0x7b, 0x42, (byte)text[text.Length - 1] });
             }
             return bytes.ToArray();
         }
