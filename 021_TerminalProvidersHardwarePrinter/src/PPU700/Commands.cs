@@ -33,17 +33,22 @@ namespace Terminal.Providers.Hardware.Printer.PPU700
             res.Add(29);
             res.Add(107);
             res.Add(73);
-            // The length byte counts the two set-select bytes plus one byte per digit pair.
-            res.Add((byte) (barcode.Length / 2 + 2));
+            // The length byte counts the two set-select bytes plus one byte per digit pair, and
+            // three more for an odd last digit.
+            res.Add((byte) (barcode.Length / 2 + 2 + (barcode.Length % 2) * 3));
 
             res.Add(123);
             res.Add(67);
             
-            // An odd trailing digit is dropped because the loop stops before the last single
-            // character. Convert.ToByte throws on non-digit pairs.
+            // The loop stops before an odd trailing digit, which is sent after it in set B ({B).
+            // Convert.ToByte throws on non-digit pairs.
             for (int i = 0; i < barcode.Length - 1; i += 2)
             {
                 res.Add(Convert.ToByte(barcode.Substring(i, 2)));
+            }
+            if (barcode.Length % 2 == 1)
+            {
+                res.AddRange(new byte[] {123, 66, (byte) barcode[barcode.Length - 1]});
             }
 
             return res.ToArray();
