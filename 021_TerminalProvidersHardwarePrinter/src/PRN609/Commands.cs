@@ -46,12 +46,19 @@ namespace Terminal.Providers.Hardware.Printer.PRN609
             commands.Add(0x1B);
             commands.Add(0x6B);
             commands.Add(0x48);
-            commands.Add((byte) (barcode.Length/2 + 1));
+            commands.Add((byte) (barcode.Length/2 + 1 + (barcode.Length%2)*2));
             commands.Add(0x69);
-            for (var i = 0; i < barcode.Length; i += 2)
+            for (var i = 0; i < barcode.Length - 1; i += 2)
             {
                 var real = barcode.Substring(i, 2);
                 commands.Add(Convert.ToByte(real));
+            }
+            // The data are Code 128 symbol values after Start C (0x69): an odd last digit follows
+            // Code B (100) as its set B value, the character - 32.
+            if (barcode.Length%2 == 1)
+            {
+                commands.Add(0x64);
+                commands.Add((byte) (barcode[barcode.Length - 1] - 32));
             }
 
             return commands.ToArray();
