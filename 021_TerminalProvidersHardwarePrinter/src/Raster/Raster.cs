@@ -192,7 +192,7 @@ namespace Terminal.Providers.Hardware.Printer.Raster
             DoCommand(Commands.SetBarCodeTextPosition(BarCodeTextPosition.Bellow));
             DoCommand(Commands.SetBarCodeHeight(50));
             DoCommand(Commands.SetBarCodeWidth(3));
-            // Only the digit pairs of value are encoded, so an odd trailing digit is dropped.
+            // Digit pairs of value are encoded in set C and an odd trailing digit in set B.
             DoCommand(Commands.PrintBarCodeInCode128TypeC(value));
             DoCommand(Commands.PrintAndLineFeed);
         }
