@@ -327,8 +327,8 @@ namespace Terminal.Providers.Hardware.Printer.FTP639
                     DoCommand(Commands.SetBarCodeWidth(barCodeWidth));
 
 
-                    // Each Barcode must be an even-length string of decimal digits, or the
-                    // conversion throws and the result is PrintError.
+                    // Each Barcode must be a string of decimal digits, or the conversion throws
+                    // and the result is PrintError.
                     foreach (OrderCheque cheque in orderCheques)
                     {
                         DoCommand(ConvertString(cheque.Text));
