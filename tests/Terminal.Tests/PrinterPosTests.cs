@@ -149,11 +149,11 @@ namespace Terminal.Tests
                 .Invoke(null, args);
 
         [Fact]
-        public void Code128SetCPacksDigitPairsAndDropsAnOddLastDigit()
+        public void Code128SetCPacksDigitPairsAndSendsAnOddLastDigitInSetB()
         {
             byte[] expected = { 0x1D, 0x6B, 0x49, 0x05, 0x7B, 0x43, 12, 34, 56 };
             Assert.Equal(expected, Command("CBM1000", "PrintBarCodeInCode128TypeC", "123456"));
-            Assert.Equal(expected, Command("CBM1000", "PrintBarCodeInCode128TypeC", "1234567"));
+            Assert.Equal(new byte[] { 0x1D, 0x6B, 0x49, 0x08, 0x7B, 0x43, 12, 34, 56, 0x7B, 0x42, (byte)'7' }, Command("CBM1000", "PrintBarCodeInCode128TypeC", "1234567"));
             Assert.Equal(new byte[] { 0x1B, 0x6B, 0x48, 0x04, 0x69, 12, 34, 56 }, Command("PRN609", "PrintBarCodeInCode128TypeC", "123456"));
         }
 
