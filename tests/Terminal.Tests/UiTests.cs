@@ -1,15 +1,22 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Xna.Framework.Graphics;
 using Terminal.Engine;
 using Terminal.Entities;
 using Terminal.Payment.UI;
 using Terminal.Provider.Hardware.Monitoring;
 using Terminal.Providers.Storage;
 using Terminal.Service.Settings;
+using XNA.Controls;
 using XNA.Themes;
 using Xunit;
+using Color = Microsoft.Xna.Framework.Color;
+using Rectangle = Microsoft.Xna.Framework.Rectangle;
+using Vector3 = Microsoft.Xna.Framework.Vector3;
 
 namespace Terminal.Tests
 {
@@ -93,6 +100,70 @@ namespace Terminal.Tests
             finally { InterfaceSettings.OnChangeScreen -= onChange; InterfaceSettings.CurentPage = InterfacePage.AppLoading; }
             Assert.Equal(new[] { InterfacePage.MainMenu }, pages);
             Assert.False(TotalStorage.Instance.SettingsData.Load<Point>().Locked);
+        }
+
+        // The controls take the kiosk's fonts and atlas, loaded into a window: a blank font and region stand for them.
+        static SpriteFont StandInFonts()
+        {
+            var font = new SpriteFont(null, new() { Rectangle.Empty }, new() { Rectangle.Empty }, new() { '*' }, 0, 0, new() { Vector3.Zero }, '*');
+            LoaderTextureFont.GetFonts().TryAdd("ComicSans", font);
+            ((Dictionary<string, Rectangle>)typeof(LoaderTextureFont).GetField("_rectangles", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).TryAdd("RoundedRect25", Rectangle.Empty);
+            return font;
+        }
+
+        // Texts laid out by TextBlockLeftAlign (message boxes, instructions) keep the empty line between paragraphs.
+        [Fact]
+        public void TextBlockKeepsTheEmptyLineBetweenParagraphs()
+        {
+            Assert.Equal("a\n\nb", ControlHelper.TextBlockLeftAlign("a\n\nb", 500, StandInFonts()));
+        }
+
+        // The basket's search moves the list's thumb to the top after the basket was emptied (Basket.OnSearch).
+        [Fact]
+        public void BasketListMovesItsThumbAfterClear()
+        {
+            StandInFonts();
+            var list = new ListPayments(30, 140, 1200, 200, 100);
+            for (int i = 0; i < 3; i++)
+                list.Add(new Label(0, 0, Color.White, Fonts.OpenSans12));
+            list.Clear();
+            list.MoveThumb(0);
+            Assert.Empty(list.Items);
+        }
+
+        // A screen change closes every message box (ScreenManager -> MessageBox.CloseAll): a caller waiting on a modal box
+        // without a timeout goes on.
+        [Fact]
+        public void CloseAllReleasesAModalMessageBox()
+        {
+            StandInFonts();
+            var modal = Task.Run(() => MessageBox.ShowModal("~Увага", "~Не завантажили довідник"));
+            Assert.True(SpinWait.SpinUntil(MessageBox.ExistsAny, 10000));
+            MessageBox.CloseAll();
+            Assert.True(modal.Wait(10000));
+        }
+
+        // The basket's rows (Basket.SwitchOnAttachments on a row already placed in the list): the attachments button is
+        // drawn and tapped inside its own row.
+        [Fact]
+        public void AttachmentsButtonSitsInsideAPlacedBasketRow()
+        {
+            StandInFonts();
+            var row = new PaymentPanel(0, 0, 1, null, null, 0, null, null, null, new[] { "0501234567" }, null, new short[0], PaymentPanelType.Alone, "1", false);
+            row.SetPosition(30, 340);
+            row.SwitchOnAttachments(_ => { });
+            var additions = (ButtonZoomable)typeof(PaymentPanel).GetField("_buttonAdditions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(row);
+            Assert.True(row.Rect.Contains(additions.Rect));
+        }
+
+        // The money page's payment rows (EnterMoneyForBasket): more than three short requisites are packed once, not repeated.
+        [Fact]
+        public void ProgressPanelPacksShortRequisitesOnce()
+        {
+            StandInFonts();
+            var panel = new ProgressPanel(50, 240, 100f) { Requisites = new[] { "a", "b", "c", "d", "e" } };
+            var details = (Label)typeof(ProgressPanel).GetField("_labelDetails", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(panel);
+            Assert.Equal("a | b | c | d | e", details.GetTextValue());
         }
     }
 }
