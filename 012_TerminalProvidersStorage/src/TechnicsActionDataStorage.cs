@@ -58,9 +58,9 @@ namespace Terminal.Providers.Storage
         
         public void UpdateAllTechnicalActions(TechnicsAction[] technicsActions)
         {
-            // A one-element array is ignored and leaves the stored actions unchanged; an empty
-            // array passes this check and fails at index 0 after the table is truncated.
-            if(technicsActions.Length == 1)
+            // An empty array returns here before anything is touched, so the stored actions are
+            // kept.
+            if(technicsActions.Length == 0)
                 return;
             // Если новые данные получены, то сбрасываем предыдущие
             try { _databaseProvider.TruncateTable("TechnicsAction");
