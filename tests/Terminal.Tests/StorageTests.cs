@@ -140,6 +140,18 @@ namespace Terminal.Tests
         }
 
         [Fact]
+        public void OneTechnicsActionFromTheServerIsStored()
+        {
+            var before = Storage.TechnicsActionData.Load().ToArray();
+            Storage.TechnicsActionData.UpdateAllTechnicalActions(new[] { new TechnicsAction { Id = 1, TechnicianAction = "Заміна паперу" } });
+            var after = Storage.TechnicsActionData.Load().Select(x => x.TechnicianAction).ToArray();
+            Sql("Settings.sqlite", "DELETE FROM TechnicsAction");
+            Storage.TechnicsActionData.UpdateAllTechnicalActions(before);
+
+            Assert.Equal(new[] { "Заміна паперу" }, after);
+        }
+
+        [Fact]
         public void DepositionTaskQueuedIsTakenBackAndRuns()
         {
             var task = DepositionTask.CreateObject<StorageTaskTarget>(new StorageTaskTarget(), "Send", new object[] { "queued" }, TaskType.Other, "storage-test");
