@@ -100,6 +100,8 @@ namespace Terminal.Providers.Storage
         /// <param name="commissionType">Тип комиссии</param>
         public void UpdateAllCommissions(Commission[] commissions, CommissionType commissionType)
         {
+            if (commissions.Length == 0)
+                return;
             try
             {
                 // If the old rules of this type cannot be deleted, the new ones are not written at
@@ -116,7 +118,7 @@ namespace Terminal.Providers.Storage
             // Starting at 10000 characters is only a starting size; the builder grows as needed.
             commandText.Capacity = 10000;
             commandText.Append("INSERT INTO Commissions (Id, ItemId, Body, Type) VALUES ");
-            // An empty array throws here, after the rules of this type have already been deleted.
+            // The array is never empty here, since an empty one returns before the delete.
             commandText.Append(commissions[0].ToValue());
             for (int i = 1; i < commissions.Length; i++)
             {
