@@ -31,8 +31,10 @@ namespace Terminal.Providers.Storage
 
         public void Store(Content[] content)
         {
-            // The table is cleared before content[0] is read, so an empty array clears Files
-            // before the indexing fails.
+            // An empty array returns here before the table is cleared, so the stored content is
+            // kept.
+            if (content.Length == 0)
+                return;
             this.RemoveAll();
             StringBuilder buf = new StringBuilder(1000);
             List<string> names = new List<string>(500);
