@@ -137,15 +137,18 @@ namespace Terminal.Providers.Storage
 
             _queue.Enqueue(item);
 
-            // _isWork is a plain field read and set without a lock, so two threads enqueueing at
-            // once can each start a worker.
-            if (!_isWork)
+            // _isWork is read and set under the queue lock, the one under which the worker clears
+            // it, so an item added as the worker ends still gets a worker.
+            lock (_queue)
             {
-                _isWork = true;
-                _workerThread = new Thread(Processor);
-                _workerThread.IsBackground = true;
-                _workerThread.Name = Thread.CurrentThread.Name + "/t_196";
-                _workerThread.Start();
+                if (!_isWork)
+                {
+                    _isWork = true;
+                    _workerThread = new Thread(Processor);
+                    _workerThread.IsBackground = true;
+                    _workerThread.Name = Thread.CurrentThread.Name + "/t_196";
+                    _workerThread.Start();
+                }
             }
         }
 
@@ -299,9 +302,21 @@ namespace Terminal.Providers.Storage
             {
                 Logs.AppError.Warning((e == null ? null : e.ToString()) + " " + this); 
             }
-            // Cleared on every exit path so that the next Enqueue or Start can launch a new
-            // worker.
-            _isWork = false;
+            // Cleared under the queue lock on every exit path so that the next Enqueue or Start
+            // can launch a new worker; an item added after the last check gets a new worker here
+            // unless Stop was asked for.
+            lock (_queue)
+            {
+                if (_isWork && !_queue.IsEmpty)
+                {
+                    _workerThread = new Thread(Processor);
+                    _workerThread.IsBackground = true;
+                    _workerThread.Name = Thread.CurrentThread.Name;
+                    _workerThread.Start();
+                }
+                else
+                    _isWork = false;
+            }
         }
     }
 }
