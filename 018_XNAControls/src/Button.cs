@@ -82,9 +82,9 @@ namespace XNA.Controls
             _isPressed = false;
             _autoPosY = true;
             _align = Align.Center;
-            // Subscribes to a static event, so the button stays referenced by ControlUtils for as
-            // long as that event is.
-            ControlUtils.OnChangeLanguage += Control_OnChangeLanguage;
+            // The static event holds the button only weakly, so it does not keep it alive after
+            // it leaves the screen.
+            ControlUtils.SubscribeLanguageChange(this, (control, lang) => control.Control_OnChangeLanguage(lang));
             _rectSource = region;
             _text = string.Empty;
         }
