@@ -32,7 +32,7 @@ namespace XNA.Controls
             MaxRect = Rect;
             Color = color;
             _font = font;
-            ControlUtils.OnChangeLanguage += lang => { if (_key.StartsWith("~", StringComparison.Ordinal)) Refresh(); };
+            ControlUtils.SubscribeLanguageChange(this, (label, lang) => { if (label._key.StartsWith("~", StringComparison.Ordinal)) label.Refresh(); });
         }
 
         public override SpriteFont Font
