@@ -118,9 +118,9 @@ namespace XNA.Controls
             _isPressed = false;
             _align = Align.Center;
             ImageColor = Color.White;
-            // The static event keeps a reference to this button for as long as the subscription
-            // stays.
-            ControlUtils.OnChangeLanguage += Control_OnChangeLanguage;
+            // The static event holds this button only weakly, so it does not keep it alive after
+            // it leaves the screen.
+            ControlUtils.SubscribeLanguageChange(this, (control, lang) => control.Control_OnChangeLanguage(lang));
         }
 
         protected SectionButton(Rectangle rect)
