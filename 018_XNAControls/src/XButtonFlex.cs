@@ -92,7 +92,7 @@ namespace XNA.Controls
             // against this.
             _lastPressed = DateTime.Now.Subtract(new DateTime(2010, 1,1)).TotalMilliseconds;
             Scale = 1f;
-            ControlUtils.OnChangeLanguage += Control_OnChangeLanguage;
+            ControlUtils.SubscribeLanguageChange(this, (control, lang) => control.Control_OnChangeLanguage(lang));
         }
 
         private bool TryLoadImage(string image)
