@@ -61,9 +61,9 @@ namespace XNA.Controls
             _scrollBar.OnValueChanged += UpdateTextureRects;
             _scrollBar.Visibled = false;
 
-            // Subscribes to a shared event and never unsubscribes, so the language handler keeps
-            // this control reachable.
-            ControlUtils.OnChangeLanguage += ListBoxTexture_OnChangeLanguage;
+            // The shared event holds this control only weakly, so the language handler does not
+            // keep it reachable.
+            ControlUtils.SubscribeLanguageChange(this, (control, lang) => control.ListBoxTexture_OnChangeLanguage(lang));
         }
 
         private void ListBoxTexture_OnChangeLanguage(string lang)
