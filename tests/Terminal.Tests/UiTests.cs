@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Xna.Framework.Graphics;
@@ -165,5 +166,21 @@ namespace Terminal.Tests
             var details = (Label)typeof(ProgressPanel).GetField("_labelDetails", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(panel);
             Assert.Equal("a | b | c | d | e", details.GetTextValue());
         }
+
+        // Fields built for a screen (EnterDataExtended, the attachment dialogs) are dropped with it: the language event
+        // does not keep a titled display and its clear button alive.
+        [Fact]
+        public void DroppedDisplayWithTitleIsFreed()
+        {
+            StandInFonts();
+            var display = DropDisplayWithTitle();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            Assert.False(display.IsAlive);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static WeakReference DropDisplayWithTitle() => new WeakReference(new DisplayWithTitle(30, 140, 600));
     }
 }
