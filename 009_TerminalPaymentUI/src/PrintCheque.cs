@@ -98,14 +98,14 @@ namespace Terminal.Payment.UI
         private uint _timeCounter;
         private readonly Dictionary<string, Image> _gameButtons;
 
-        private PrintCheque() : base((InterfacePage)3)
+        private PrintCheque() : base(InterfacePage.PrintCheque)
         {
             _builderCh = new List<string>(10);
-            _labelTitle = new Label(30, 119, Theme.Instance.GetLabelColor((LabelPurpose)15), Fonts.OpenSans20);
+            _labelTitle = new Label(30, 119, Theme.Instance.GetLabelColor(LabelPurpose.Title), Fonts.OpenSans20);
             _labelTitle.SetText("~ДРУК КВИТАНЦІЇ");
-            _labelTitle1 = new Label(37, 218, Theme.Instance.GetLabelColor((LabelPurpose)12), Fonts.OpenSansBold22);
-            _labelTitle2 = new Label(37, 260, Theme.Instance.GetLabelColor((LabelPurpose)15), Fonts.OpenSans16);
-            _labelQrInfo = new Label(512, 765, Theme.Instance.GetLabelColor((LabelPurpose)12), Fonts.OpenSans13);
+            _labelTitle1 = new Label(37, 218, Theme.Instance.GetLabelColor(LabelPurpose.Information), Fonts.OpenSansBold22);
+            _labelTitle2 = new Label(37, 260, Theme.Instance.GetLabelColor(LabelPurpose.Title), Fonts.OpenSans16);
+            _labelQrInfo = new Label(512, 765, Theme.Instance.GetLabelColor(LabelPurpose.Information), Fonts.OpenSans13);
             _labelQrInfo.SetText("~       Відскануйте QR код для\n         отримання квитанції");
             _cheque = new ListBoxUniversal(835, 218, 410, 576, 18)
             {
@@ -154,19 +154,19 @@ namespace Terminal.Payment.UI
                 _rectSourceTree = LoaderTextureFont.GetRectangle("Tree");
             }
             _controls = new List<Control>();
-            _labelAboutPrint = new Label(30, 770, Theme.Instance.GetLabelColor((LabelPurpose)12), Fonts.OpenSans16);
-            _labelCheckIds = new Label(37, 300, Theme.Instance.GetLabelColor((LabelPurpose)15), Fonts.OpenSans13);
+            _labelAboutPrint = new Label(30, 770, Theme.Instance.GetLabelColor(LabelPurpose.Information), Fonts.OpenSans16);
+            _labelCheckIds = new Label(37, 300, Theme.Instance.GetLabelColor(LabelPurpose.Title), Fonts.OpenSans13);
 
             var homeIcon = new Image(30, 30, textureAtlas: LoaderTextureFont.Atlas, rect: LoaderTextureFont.GetRectangle("IconHome"));
-            _buttonToHome = new ButtonZoomable(30, 860, 320, 90, (ButtonZoomableRadius)20)
+            _buttonToHome = new ButtonZoomable(30, 860, 320, 90, ButtonZoomableRadius.RoundedRect20)
             {
                 Unit = nameof(PrintCheque),
                 Name = "ToHome",
                 Font = Fonts.OpenSansBold18,
-                PressedBackColor = Theme.Instance.GetUsualButtonBg((ButtonPurpose)5),
-                UsualBackColor = Theme.Instance.GetUsualButtonBg((ButtonPurpose)5),
-                PressedTextColor = homeIcon.Color = Theme.Instance.GetUsualButtonText((ButtonPurpose)5),
-                UsualTextColor = Theme.Instance.GetUsualButtonText((ButtonPurpose)5),
+                PressedBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.Menu),
+                UsualBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.Menu),
+                PressedTextColor = homeIcon.Color = Theme.Instance.GetUsualButtonText(ButtonPurpose.Menu),
+                UsualTextColor = Theme.Instance.GetUsualButtonText(ButtonPurpose.Menu),
             };
             _buttonToHome.OnClickAsync += TryExit;
             _buttonToHome.SetText("~ЗАВЕРШИТИ ОПЕРАЦІЮ");
@@ -186,15 +186,15 @@ namespace Terminal.Payment.UI
             }
 
             var printerIcon = new Image(32, 35, textureAtlas: LoaderTextureFont.Atlas, rect: LoaderTextureFont.GetRectangle("IconPrinterSmall"));
-            _buttonPrint = new ButtonZoomable(posPrint, 860, 320, 90, (ButtonZoomableRadius)20)
+            _buttonPrint = new ButtonZoomable(posPrint, 860, 320, 90, ButtonZoomableRadius.RoundedRect20)
             {
                 Unit = nameof(PrintCheque),
                 Name = "Печать",
                 Font = Fonts.OpenSansBold18,
-                PressedBackColor = Theme.Instance.GetUsualButtonBg((ButtonPurpose)12),
-                UsualBackColor = Theme.Instance.GetUsualButtonBg((ButtonPurpose)12),
-                PressedTextColor = printerIcon.Color = Theme.Instance.GetUsualButtonText((ButtonPurpose)12),
-                UsualTextColor = Theme.Instance.GetUsualButtonText((ButtonPurpose)12)
+                PressedBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.PrintCheque),
+                UsualBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.PrintCheque),
+                PressedTextColor = printerIcon.Color = Theme.Instance.GetUsualButtonText(ButtonPurpose.PrintCheque),
+                UsualTextColor = Theme.Instance.GetUsualButtonText(ButtonPurpose.PrintCheque)
             };
             _buttonPrint.OnClickAsync += delegate(Control control) { Print(); };
             _buttonPrint.SetText("~ДРУКУВАТИ");
@@ -202,15 +202,15 @@ namespace Terminal.Payment.UI
             _buttonPrint.Controls.Add(printerIcon);
 
             var mailIcon = new Image(270, 33, textureAtlas: LoaderTextureFont.Atlas, rect: LoaderTextureFont.GetRectangle("IconMail"));
-            _buttonSendEmail = new ButtonZoomable(posEMail, 860, 320, 90, (ButtonZoomableRadius)20)
+            _buttonSendEmail = new ButtonZoomable(posEMail, 860, 320, 90, ButtonZoomableRadius.RoundedRect20)
             {
                 Unit = nameof(PrintCheque),
                 Name = "Отправ. на Email",
                 Font = Fonts.OpenSansBold18,
-                PressedBackColor = Theme.Instance.GetUsualButtonBg((ButtonPurpose)13),
-                UsualBackColor = Theme.Instance.GetUsualButtonBg((ButtonPurpose)13),
-                PressedTextColor = mailIcon.Color = Theme.Instance.GetUsualButtonText((ButtonPurpose)13),
-                UsualTextColor = Theme.Instance.GetUsualButtonText((ButtonPurpose)13)
+                PressedBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.SendEmail),
+                UsualBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.SendEmail),
+                PressedTextColor = mailIcon.Color = Theme.Instance.GetUsualButtonText(ButtonPurpose.SendEmail),
+                UsualTextColor = Theme.Instance.GetUsualButtonText(ButtonPurpose.SendEmail)
             };
             _buttonSendEmail.OnClickAsync += StartAdditionalPanel;
             _buttonSendEmail.SetText("~ВІДПРАВИТИ НА E-MAIL");
@@ -253,7 +253,7 @@ namespace Terminal.Payment.UI
                         {"cheques", _chequesId},
                         {"rating", _gameData}
                     };
-                    InterfaceSettings.SetCurentPage((InterfacePage)35, settings);
+                    InterfaceSettings.SetCurentPage(InterfacePage.GamePage, settings);
                 };
             }
             else
@@ -267,9 +267,9 @@ namespace Terminal.Payment.UI
             try
             {
                 //Panel to TextureCreator
-                var panel = new Panel(0, 0, 348, 80, (PanelType)2, (ButtonZoomableRadius)15)
+                var panel = new Panel(0, 0, 348, 80, PanelType.FullRounded, ButtonZoomableRadius.RoundedRect15)
                 {
-                    Color = Theme.Instance.GetUsualButtonBg((ButtonPurpose)3)
+                    Color = Theme.Instance.GetUsualButtonBg(ButtonPurpose.Forward)
                 };
 
                 foreach (string language in ControlUtils.GetAllLanguages())
@@ -284,7 +284,7 @@ namespace Terminal.Payment.UI
                     //Text
                     string str = ControlUtils.GetTextForLangAndKey(language, "~ГРАТИ!");
                     var size = Fonts.OpenSansBold18.MeasureString(str);
-                    textCreator.DrawString(str, Fonts.OpenSansBold18, Theme.Instance.GetUsualButtonText((ButtonPurpose)3),
+                    textCreator.DrawString(str, Fonts.OpenSansBold18, Theme.Instance.GetUsualButtonText(ButtonPurpose.Forward),
                         new Vector2((348f - size.X) / 2, (80f - size.Y) / 2));
                     _gameButtons.Add(language, new Image(20, 311, 348, 80, textCreator.GetCanvas(),
                         new Rectangle(0, 0, 348, 80)));
@@ -369,7 +369,7 @@ namespace Terminal.Payment.UI
                 if (Equipment.Instance.Printer == null)
                 {
                     Logs.Debug.Debug("Об'єкт принтера не створений");
-                    Commons.SendPrinterStatus((PrinterStatus) 306, "при друкуванні");
+                    Commons.SendPrinterStatus(PrinterStatus.UnexpectedError, "при друкуванні");
                     _buttonPrint.Enabled = false;
                 }
                 else Logs.Debug.Debug("Квитанції для друку відсутні");
@@ -1077,7 +1077,7 @@ namespace Terminal.Payment.UI
                             switch (status)
                             {
                                 case PrinterStatus.IsReady:
-                                    ClientMQ.Instance.Send((EventCreator)1, EventType.Printer_ReadyToPrint, null);
+                                    ClientMQ.Instance.Send(EventCreator.Application, EventType.Printer_ReadyToPrint, null);
                                     break;
                                 case PrinterStatus.WaitSideLoading:
                                     ClientMQ.Instance.Send(EventCreator.Printer, EventType.Printer_NoPaper, null);
@@ -1230,7 +1230,7 @@ namespace Terminal.Payment.UI
             message.Append(Environment.NewLine + Environment.NewLine);
             DepositedSending.Instance.SendEmail(address, cheque, message.ToString());
 
-            ClientMQ.Instance.Send((EventCreator)1, EventType.Printer_ChequeToEmail, null);
+            ClientMQ.Instance.Send(EventCreator.Application, EventType.Printer_ChequeToEmail, null);
 
             // The address is saved to the personal cabinet only when it differs from the one
             // stored there. This runs in the background so a slow network does not delay the
@@ -1305,7 +1305,7 @@ namespace Terminal.Payment.UI
                 }
             }
 
-            InterfaceSettings.SetCurentPage((InterfacePage)0, true);
+            InterfaceSettings.SetCurentPage(InterfacePage.MainMenuScreen, true);
         }
 
         private void SendGameStatus(int status)
