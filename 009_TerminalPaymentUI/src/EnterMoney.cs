@@ -125,7 +125,7 @@ namespace Terminal.Payment.UI
             _labelsAmount[2] = new Label(280, 15, Theme.Instance.GetLabelColor(LabelPurpose.CounterTitle), font);
             _labelsAmount[2].SetText("~грн.\n\nгрн.\n\nгрн.");
 
-            _panelTotal = new Panel(560, 493, 345, 320, PanelType.Solid, (ButtonZoomableRadius)15)
+            _panelTotal = new Panel(560, 493, 345, 320, PanelType.Solid, ButtonZoomableRadius.RoundedRect15)
             {
                 Color = new Color(0, 0, 0, 100)
             };
@@ -138,7 +138,7 @@ namespace Terminal.Payment.UI
             arrowDownGreen.Angle = 270f;
             arrowDownGreen.Color = Theme.Instance.GetUsualButtonText(ButtonPurpose.RedBig);
 
-            _buttonToHome = new ButtonZoomable(30, 860, 320, 90, (ButtonZoomableRadius)20)
+            _buttonToHome = new ButtonZoomable(30, 860, 320, 90, ButtonZoomableRadius.RoundedRect20)
             {
                 UsualBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.RedBig),
                 PressedBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.RedBig),
@@ -159,7 +159,7 @@ namespace Terminal.Payment.UI
             arrowUpGreen.Angle = 90f;
             arrowUpGreen.Color = Theme.Instance.GetUsualButtonText(ButtonPurpose.GreenBig);
 
-            _buttonToPay = new ButtonZoomable(930, 860, 320, 90, (ButtonZoomableRadius)20)
+            _buttonToPay = new ButtonZoomable(930, 860, 320, 90, ButtonZoomableRadius.RoundedRect20)
             {
                 UsualBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.GreenBig),
                 PressedBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.GreenBig),
@@ -175,7 +175,7 @@ namespace Terminal.Payment.UI
 
             Image img1 = new Image(10, 10, LoaderTextureFont.Atlas, LoaderTextureFont.GetRectangle(LoaderTextureFontElements.IconWallet));
             img1.Color = Theme.Instance.GetUsualButtonText(ButtonPurpose.GreenBig);
-            _buttonExactAmt = new ButtonZoomable(20, 210, 305, 90, (ButtonZoomableRadius)20)
+            _buttonExactAmt = new ButtonZoomable(20, 210, 305, 90, ButtonZoomableRadius.RoundedRect20)
             {
                 UsualBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.GreenBig),
                 PressedBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.GreenBig),
@@ -197,7 +197,7 @@ namespace Terminal.Payment.UI
 
             Image img2 = new Image(10, 19, LoaderTextureFont.Atlas, LoaderTextureFont.GetRectangle(LoaderTextureFontElements.IconBankingCard));
             img2.Color = Theme.Instance.GetUsualButtonText(ButtonPurpose.GreenBig);
-            _buttonPos = new ButtonZoomable(381, 860, 244, 90, (ButtonZoomableRadius)20)
+            _buttonPos = new ButtonZoomable(381, 860, 244, 90, ButtonZoomableRadius.RoundedRect20)
             {
                 UsualBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.GreenBig),
                 PressedBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.GreenBig),
@@ -214,7 +214,7 @@ namespace Terminal.Payment.UI
             _buttonPos.OnClickAsync += ButtonClick;
 
             Image img3 = new Image(19, 19, LoaderTextureFont.Atlas, LoaderTextureFont.GetRectangle(LoaderTextureFontElements.IconShoppingCartBig));
-            _buttonAddToBasket = new ButtonZoomable(655, 860, 244, 90, (ButtonZoomableRadius)20)
+            _buttonAddToBasket = new ButtonZoomable(655, 860, 244, 90, ButtonZoomableRadius.RoundedRect20)
             {
                 UsualBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.AddPayment),
                 PressedBackColor = Theme.Instance.GetPressedButtonBg(ButtonPurpose.AddPayment),
@@ -375,7 +375,7 @@ namespace Terminal.Payment.UI
                 // visit.
                 if (_buttonPos.Visibled)
                 {
-                    _buttonEMoney = new ButtonZoomable(654, 860, 244, 90, (ButtonZoomableRadius)20)
+                    _buttonEMoney = new ButtonZoomable(654, 860, 244, 90, ButtonZoomableRadius.RoundedRect20)
                     {
                         UsualBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.GreenBig),
                         PressedBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.GreenBig),
@@ -393,7 +393,7 @@ namespace Terminal.Payment.UI
                 }
                 else
                 {
-                    _buttonEMoney = new ButtonZoomable(480, 860, 320, 90, (ButtonZoomableRadius)20)
+                    _buttonEMoney = new ButtonZoomable(480, 860, 320, 90, ButtonZoomableRadius.RoundedRect20)
                     {
                         UsualBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.GreenBig),
                         PressedBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.GreenBig),
