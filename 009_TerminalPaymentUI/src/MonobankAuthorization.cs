@@ -57,32 +57,32 @@ namespace Terminal.Payment.UI
 
             _controls = new List<Control>();
 
-            this._labelTitle = new Label(30, 115, Theme.Instance.GetLabelColor((LabelPurpose)15), Fonts.OpenSansBold26);
+            this._labelTitle = new Label(30, 115, Theme.Instance.GetLabelColor(LabelPurpose.Title), Fonts.OpenSansBold26);
             this._labelTitle.SetText("~ПІДТВЕРДЖЕННЯ ПЛАТІЖНОЇ ОПЕРАЦІЇ");
 
-            this._label1 = new Label(0, 0, Theme.Instance.GetLabelColor((LabelPurpose)12), Fonts.OpenSansSemiBold28);
+            this._label1 = new Label(0, 0, Theme.Instance.GetLabelColor(LabelPurpose.Information), Fonts.OpenSansSemiBold28);
             this._label1.SetSpecialFormatter(SpecialFormatterLabel1);
             this._label1.SetText("~Відкрийте застосунок monobank та підтвердіть\nоперацію поповнення карти");
 
-            this._label2 = new Label(0, 0, Theme.Instance.GetLabelColor((LabelPurpose)6), Fonts.OpenSansSemiBold22);
+            this._label2 = new Label(0, 0, Theme.Instance.GetLabelColor(LabelPurpose.SupportPhoneNumbers), Fonts.OpenSansSemiBold22);
             this._label2.SetSpecialFormatter(SpecialFormatterLabel2);
             this._label2.SetText("~Очікуємо ваше підтвердження");
 
-            this._labelTimer = new Label(0, 0, Theme.Instance.GetLabelColor((LabelPurpose)12), Fonts.OpenSansBold43);
+            this._labelTimer = new Label(0, 0, Theme.Instance.GetLabelColor(LabelPurpose.Information), Fonts.OpenSansBold43);
             this._labelTimer.SetSpecialFormatter(SpecialFormatterLabelTimer);
 
             var arrow = SharedElements.Arrow;
             arrow.SetPosition(30, 30);
             arrow.Angle = 270f;
 
-            this._buttonToBack = new ButtonZoomable(30, 860, 320, 90, (ButtonZoomableRadius)20)
+            this._buttonToBack = new ButtonZoomable(30, 860, 320, 90, ButtonZoomableRadius.RoundedRect20)
             {
                 HoldTimeBeforeNext = true,
                 Unit = "MonobankAuth",
                 Name = "Back",
-                PressedBackColor = Theme.Instance.GetUsualButtonBg((ButtonPurpose)4),
-                UsualBackColor = Theme.Instance.GetUsualButtonBg((ButtonPurpose)4),
-                PressedTextColor = arrow.Color = Theme.Instance.GetUsualButtonText((ButtonPurpose)4),
+                PressedBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.Backward),
+                UsualBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.Backward),
+                PressedTextColor = arrow.Color = Theme.Instance.GetUsualButtonText(ButtonPurpose.Backward),
                 UsualTextColor = arrow.Color,
                 Font = Fonts.OpenSansBold18
             };
@@ -90,15 +90,15 @@ namespace Terminal.Payment.UI
             this._buttonToBack.Controls.Add(arrow);
             this._buttonToBack.OnClickSync += ButtonClick;
 
-            this._buttonToPay = new ButtonZoomable(930, 860, 320, 90, (ButtonZoomableRadius)20)
+            this._buttonToPay = new ButtonZoomable(930, 860, 320, 90, ButtonZoomableRadius.RoundedRect20)
             {
                 HoldTimeBeforeNext = true,
                 Unit = "MonobankAuth",
                 Name = "Pay",
-                PressedBackColor = Theme.Instance.GetUsualButtonBg((ButtonPurpose)3),
-                UsualBackColor = Theme.Instance.GetUsualButtonBg((ButtonPurpose)3),
-                PressedTextColor = Theme.Instance.GetUsualButtonText((ButtonPurpose)3),
-                UsualTextColor = Theme.Instance.GetUsualButtonText((ButtonPurpose)3),
+                PressedBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.Forward),
+                UsualBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.Forward),
+                PressedTextColor = Theme.Instance.GetUsualButtonText(ButtonPurpose.Forward),
+                UsualTextColor = Theme.Instance.GetUsualButtonText(ButtonPurpose.Forward),
                 Font = Fonts.OpenSansBold18
             };
             this._buttonToPay.SetText("~ОБРАТИ ІНШИЙ\nСПОСІБ");
