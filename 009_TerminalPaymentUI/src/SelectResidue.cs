@@ -289,20 +289,18 @@ namespace Terminal.Payment.UI
             this.labelResidueDescription = new Label(980, 119, (Color)Theme.Instance.GetLabelColor(LabelPurpose.BlackButtonInactive), Fonts.OpenSans22);
             this.labelMoney = new Label(1120, 119, (Color)Theme.Instance.GetLabelColor(LabelPurpose.BlackButtonInactive), Fonts.OpenSansBold22);
 
-            Vector2 vector2 = default(Vector2);
             ControlHelper.TextCentering(ControlUtils.GetTextForLangAndKey(
                ControlUtils.GlobalLang,
-               "~Платіж на вибраний сервіс доданий, але ще залишилися кошти.\nВиберіть ще сервіс для решти"), Fonts.OpenSans18, out vector2);
+               "~Платіж на вибраний сервіс доданий, але ще залишилися кошти.\nВиберіть ще сервіс для решти"), Fonts.OpenSans18, out var descriptionSize);
 
-            this.labelDescription = new Label((1280 - (int)vector2.X) / 2, 200,
+            this.labelDescription = new Label((1280 - (int)descriptionSize.X) / 2, 200,
                 (Color)Theme.Instance.GetLabelColor(LabelPurpose.BlackButtonInactive), Fonts.OpenSans18);
             // Re-centers the description on the 1280 px wide screen each time its text changes,
             // for example after a language switch.
             this.labelDescription.SetSpecialFormatter((arg) =>
             {
-                Vector2 vector22 = default(Vector2);
-                string result = ControlHelper.TextCentering(arg, Fonts.OpenSans18, out vector22);
-                this.labelDescription.SetPosition((1280 - (int)vector22.X) / 2, 200);
+                string result = ControlHelper.TextCentering(arg, Fonts.OpenSans18, out var textSize);
+                this.labelDescription.SetPosition((1280 - (int)textSize.X) / 2, 200);
                 return result;
             });
             this.labelDescription.SetText("~Платіж на вибраний сервіс доданий, але ще залишилися кошти.\nВиберіть ще сервіс для решти");
