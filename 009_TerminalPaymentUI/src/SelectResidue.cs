@@ -283,18 +283,18 @@ namespace Terminal.Payment.UI
             this.imageMasterCard = new Image(677, 564, LoaderTextureFont.Atlas, LoaderTextureFont.GetRectangle("IconMasterCard2"));
             this.imageVariousProvider = new Image(995, 565, LoaderTextureFont.Atlas, LoaderTextureFont.GetRectangle("IconOtherServices"));
 
-            this.labelTitle = new Label(30, 119, (Color)Theme.Instance.GetLabelColor(LabelPurpose.IconSeparator), Fonts.OpenSans20);
+            this.labelTitle = new Label(30, 119, Theme.Instance.GetLabelColor(LabelPurpose.IconSeparator), Fonts.OpenSans20);
             this.labelTitle.SetText("~Вибір сервісу для зарахування решти");
 
-            this.labelResidueDescription = new Label(980, 119, (Color)Theme.Instance.GetLabelColor(LabelPurpose.BlackButtonInactive), Fonts.OpenSans22);
-            this.labelMoney = new Label(1120, 119, (Color)Theme.Instance.GetLabelColor(LabelPurpose.BlackButtonInactive), Fonts.OpenSansBold22);
+            this.labelResidueDescription = new Label(980, 119, Theme.Instance.GetLabelColor(LabelPurpose.BlackButtonInactive), Fonts.OpenSans22);
+            this.labelMoney = new Label(1120, 119, Theme.Instance.GetLabelColor(LabelPurpose.BlackButtonInactive), Fonts.OpenSansBold22);
 
             ControlHelper.TextCentering(ControlUtils.GetTextForLangAndKey(
                ControlUtils.GlobalLang,
                "~Платіж на вибраний сервіс доданий, але ще залишилися кошти.\nВиберіть ще сервіс для решти"), Fonts.OpenSans18, out var descriptionSize);
 
             this.labelDescription = new Label((1280 - (int)descriptionSize.X) / 2, 200,
-                (Color)Theme.Instance.GetLabelColor(LabelPurpose.BlackButtonInactive), Fonts.OpenSans18);
+                Theme.Instance.GetLabelColor(LabelPurpose.BlackButtonInactive), Fonts.OpenSans18);
             // Re-centers the description on the 1280 px wide screen each time its text changes,
             // for example after a language switch.
             this.labelDescription.SetSpecialFormatter((arg) =>
@@ -305,7 +305,7 @@ namespace Terminal.Payment.UI
             });
             this.labelDescription.SetText("~Платіж на вибраний сервіс доданий, але ще залишилися кошти.\nВиберіть ще сервіс для решти");
 
-            this.labelNames = new Label(90, 470, (Color)Theme.Instance.GetLabelColor(LabelPurpose.BlackButtonInactive), Fonts.OpenSans16);
+            this.labelNames = new Label(90, 470, Theme.Instance.GetLabelColor(LabelPurpose.BlackButtonInactive), Fonts.OpenSans16);
             this.labelNames.SetText("~На мобільний телефон                       " +
                 "Переказ на будь-яку карту України                       Обрати будь-який сервіс");
             #endregion
