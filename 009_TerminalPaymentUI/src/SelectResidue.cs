@@ -185,7 +185,7 @@ namespace Terminal.Payment.UI
         /// <summary>
         ///     Опрация автоплатежа по моему номеру.
         /// </summary>
-        private Entities.Item item2931;
+        private Entities.Item myPhoneItem;
 
         /// <summary>
         ///     Область атласа для фона кнопки моего номера.
@@ -310,8 +310,8 @@ namespace Terminal.Payment.UI
                 "Переказ на будь-яку карту України                       Обрати будь-який сервіс");
             #endregion
 
-            this.item2931 = ApplicationConfig.Instance.Dictionaries.GetItem(2931);
-            if (this.item2931 != null)
+            this.myPhoneItem = ApplicationConfig.Instance.Dictionaries.GetItem(2931);
+            if (this.myPhoneItem != null)
             {
                 this.payMyPhoneButton = new Button(0, 0, BUTTON_W, BUTTON_H);
                 this.payMyPhoneButton.Name = "Мій номер";
@@ -474,8 +474,8 @@ namespace Terminal.Payment.UI
                 // residue as not enough.
                 if (payAmount <= 200
                     && !this.residueIsNotEnough
-                    && this.item2931 != null
-                    && payAmount >= this.item2931.MinAmount)
+                    && this.myPhoneItem != null
+                    && payAmount >= this.myPhoneItem.MinAmount)
                 {
                     // A payer identity on the basket takes priority over numbers typed into
                     // earlier payments.
