@@ -207,8 +207,7 @@ namespace Terminal.Payment.UI
                 {
                     _labelResult.SetSpecialFormatter((arg) =>
                     {
-                        Vector2 textSize = default;
-                        string text = ControlHelper.TextCentering(arg, _labelResult.Font, out textSize);
+                        string text = ControlHelper.TextCentering(arg, _labelResult.Font, out var textSize);
                         _labelResult.SetPosition((GraphicInstance.Window.Width - (int)textSize.X) / 2, 350);
                         return text;
                     });
@@ -266,8 +265,7 @@ namespace Terminal.Payment.UI
                     Logs.Payments.Info("Данному абоненту запрещено пополнять счет, но предлагается авторизоваться через \"Дія\"");
                     _labelResult.SetSpecialFormatter((arg) =>
                     {
-                        Vector2 textSize = default;
-                        string text = ControlHelper.TextCentering(arg, _labelResult.Font, out textSize);
+                        string text = ControlHelper.TextCentering(arg, _labelResult.Font, out var textSize);
                         _labelResult.SetPosition((GraphicInstance.Window.Width - (int)textSize.X) / 2, 350);
                         return text;
                     });

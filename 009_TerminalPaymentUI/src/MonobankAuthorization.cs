@@ -352,8 +352,7 @@ namespace Terminal.Payment.UI
 
         string SpecialFormatterLabel1(string s)
         {
-            Vector2 size = default;
-            var result = ControlHelper.TextCentering(s, _label1.Font, out size);
+            var result = ControlHelper.TextCentering(s, _label1.Font, out var size);
             // The label is centred on the 1280-pixel-wide screen using the measured width of the
             // wrapped text: a 600 px line starts at x = 340.
             _label1.SetPosition((1280 - (int)size.X) / 2, 220);

@@ -907,8 +907,7 @@ namespace Terminal.Payment.UI
                         if (l2.Rect.Width > widthPanel)
                         {
                             FontWrapper fw = ControlHelper.GetFontWrapper(l2.Font);
-                            SpriteFont newFont = null;
-                            ControlHelper.GetMatchedFont(l2.GetTextValue(), fw.Size, widthPanel, fw.Style, out newFont);
+                            ControlHelper.GetMatchedFont(l2.GetTextValue(), fw.Size, widthPanel, fw.Style, out var newFont);
                             l2.Font = newFont;
                         }
                         panel = new Label(0, l2.Rect.Y + l2.Rect.Height, Theme.Instance.GetLabelColor(LabelPurpose.LabelTextboxNormalText), Fonts.OpenSans15);
@@ -933,8 +932,7 @@ namespace Terminal.Payment.UI
                 if (l2.Rect.Width > widthPanel)
                 {
                     FontWrapper fw = ControlHelper.GetFontWrapper(l2.Font);
-                    SpriteFont newFont = null;
-                    ControlHelper.GetMatchedFont(l2.GetTextValue(), fw.Size, widthPanel, fw.Style, out newFont);
+                    ControlHelper.GetMatchedFont(l2.GetTextValue(), fw.Size, widthPanel, fw.Style, out var newFont);
                     l2.Font = newFont;
                 }
                 // The texture height covers l2, the extra info label if any, and the rendered
