@@ -725,7 +725,7 @@ namespace Terminal.Payment.UI
 							    clone.Login = "******";
 							    clone.Password = "******";
 							    clone.ClientKey = string.Empty;
-							    ErrorTranslatorViaTelegram.Instance.OnBugReportHandler((byte) 2,
+							    ErrorTranslatorViaTelegram.Instance.OnBugReportHandler((byte) Components.ManagerApp,
 							                                                           "Операция оплаты картой прервана по таймауту или по техническим проблемам",
 							                                                           clone.ToString(), (uint) Guid.NewGuid().GetHashCode());
 							    Thread.Sleep(1000);
@@ -783,7 +783,7 @@ namespace Terminal.Payment.UI
                                     snapshot.Login = "******";
                                     snapshot.Password = "******";
                                     snapshot.ClientKey = string.Empty;
-                                    ErrorTranslatorViaTelegram.Instance.OnBugReportHandler((byte) 2, JsonConvert.SerializeObject(snapshot), ex.StackTrace, (uint) Guid.NewGuid().GetHashCode());
+                                    ErrorTranslatorViaTelegram.Instance.OnBugReportHandler((byte) Components.ManagerApp, JsonConvert.SerializeObject(snapshot), ex.StackTrace, (uint) Guid.NewGuid().GetHashCode());
                                 }
                                 catch (Exception exep)
                                 {
