@@ -140,7 +140,7 @@ namespace Terminal.Payment.UI
                     }
                     // When the item's types contain 14, the cash display cannot be edited
                     // directly.
-                    _calculator.TextBoxTotalEnable = !PaymentProvider.Item.Types.Contains((short)14);
+                    _calculator.TextBoxTotalEnable = !PaymentProvider.Item.Types.Contains((short)ItemType.DisableTotalAmount);
                     _messageBoxText = "~Сума поповнення для даної послуги\nстановить від {0} до {1} грн.";
                 }
 

@@ -3415,7 +3415,7 @@ namespace Terminal.Payment.UI
 									var res = EventType.Coff_835;
 									try
 									{
-										if (item.Types.Contains((short)25))
+										if (item.Types.Contains((short)ItemType.Coffee))
 										{
 											res = Equipment.Instance.CoffeeCooker.CookCoffee(byte.Parse(hardwareTask.Commands[0], NumberStyles.Integer),
 											                                                 byte.Parse(hardwareTask.Commands[1],
