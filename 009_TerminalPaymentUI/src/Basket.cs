@@ -299,7 +299,7 @@ namespace Terminal.Payment.UI
                             p.UpdateButtonDetails(new[] { detail }, null, null, false);
                         }
 
-                        ((Control) p).Tag = payment;
+                        p.Tag = payment;
                     }
                 }
             }
@@ -577,7 +577,7 @@ namespace Terminal.Payment.UI
                     var panel = _listBox.Items[i] as PaymentPanel;
                     if (panel == null)
                         continue;
-                    var payment = ((Control) panel).Tag as IPayment;
+                    var payment = panel.Tag as IPayment;
                     payment.PaymentType = paymentType;
                     var amounts = payment.CalculateAmount();
 
@@ -2006,13 +2006,13 @@ namespace Terminal.Payment.UI
         {
             try
             {
-                var control = _listBox.Items.FirstOrDefault(x => x is PaymentPanel && ((Control)x).Tag is PaymentReduced);
+                var control = _listBox.Items.FirstOrDefault(x => x is PaymentPanel && x.Tag is PaymentReduced);
 
                 if (control == null)
                     return true;
 
                 var panel = control as PaymentPanel;
-                var itemId = (((Control)panel).Tag as PaymentReduced).ItemId;
+                var itemId = (panel.Tag as PaymentReduced).ItemId;
 
                 return ApplicationConfig.Instance.Dictionaries.GetItem(itemId).Mcc == ApplicationConfig.Instance.Dictionaries.GetItem(newPaymentItemId).Mcc;
             }
@@ -2032,7 +2032,7 @@ namespace Terminal.Payment.UI
         {
             try
             {
-                var controls = _listBox.Items.Where(x => x is PaymentPanel && ((Control)x).Tag is PaymentReduced).ToArray();
+                var controls = _listBox.Items.Where(x => x is PaymentPanel && x.Tag is PaymentReduced).ToArray();
                 var list = new List<string>(2);
 
                 foreach (var ctr in controls)
@@ -2047,7 +2047,7 @@ namespace Terminal.Payment.UI
                     if (item == null)
                         continue;
 
-                    var tag = ((Control)panel).Tag as PaymentReduced;
+                    var tag = panel.Tag as PaymentReduced;
 
                     if (tag != null)
                     {
@@ -2083,13 +2083,13 @@ namespace Terminal.Payment.UI
         {
             try
             {
-                var controls = _listBox.Items.Where(x => x is PaymentPanel && ((Control)x).Tag is PaymentReduced).ToArray();
+                var controls = _listBox.Items.Where(x => x is PaymentPanel && x.Tag is PaymentReduced).ToArray();
                 var list = new List<string>(controls.Length);
 
                 foreach (var ctr in controls)
                 {
                     var panel = ctr as PaymentPanel;
-                    var tag = ((Control)panel).Tag as PaymentReduced;
+                    var tag = panel.Tag as PaymentReduced;
 
                     if (tag != null)
                         if (tag.ChequeId != _editedChequeIdForPayment)
@@ -2118,13 +2118,13 @@ namespace Terminal.Payment.UI
         {
             try
             {
-                var controls = _listBox.Items.Where(x => x is PaymentPanel && ((Control)x).Tag is PaymentReduced).ToArray();
+                var controls = _listBox.Items.Where(x => x is PaymentPanel && x.Tag is PaymentReduced).ToArray();
                 var list = new List<PrePaymentData>(controls.Length);
 
                 foreach (var ctr in controls)
                 {
                     var panel = ctr as PaymentPanel;
-                    var tag = ((Control)panel).Tag as PaymentReduced;
+                    var tag = panel.Tag as PaymentReduced;
 
                     if (tag != null)
                         list.Add(new PrePaymentData(tag.ChequeId, tag.DesiredAmount));
@@ -2280,7 +2280,7 @@ namespace Terminal.Payment.UI
 
                     if (!string.IsNullOrEmpty(panel.DesiredAmount) && panel.DesiredAmount != "0")
                     {
-                        IPayment payment = ((Control) panel).Tag as IPayment;
+                        IPayment payment = panel.Tag as IPayment;
                         payment.DesiredAmount = decimal.Parse(panel.DesiredAmount, ApplicationConfig.Instance.Culture);
 
                         decimal[] amounts = null;
@@ -2994,7 +2994,7 @@ namespace Terminal.Payment.UI
             }
             else
             {
-                var item = ((Control)panel).Tag as PaymentsBundle;
+                var item = panel.Tag as PaymentsBundle;
                 if (!string.IsNullOrEmpty(item.Description))
                 {
                     Commons.CurentTime = 180;
@@ -3019,7 +3019,7 @@ namespace Terminal.Payment.UI
             if (_attachments is AttachmentPaymentsDialog)
                 payment.AdditionalAccounts = (_attachments as AttachmentPaymentsDialog).GetData();
 
-            ((Control)_activePanel).Tag = payment;
+            _activePanel.Tag = payment;
             _activePanel = null;
             _attachments = null;
         }
@@ -3077,18 +3077,18 @@ namespace Terminal.Payment.UI
 
             PaymentProvider.CurrentPayment.ItemId = panel.ItemId;
 
-            if (((Control) panel).Tag is PaymentReduced)
+            if (panel.Tag is PaymentReduced)
             {
-                PaymentReduced tag = ((Control) panel).Tag as PaymentReduced;
+                PaymentReduced tag = panel.Tag as PaymentReduced;
                 PaymentProvider.CurrentPayment.Cheque = tag.ChequeId;
 
                 CommissionsLogic.Instance.SetActualCommissions(PaymentLogic.GetPaymentType(), 
                     tag.Commissions, tag.AcquiringCommissions, Commons.IsEmoneyFundsType, PaymentProvider.CurrentPayment.ItemId);
                 _editedChequeIdForPayment = tag.ChequeId;
             }
-            else if(((Control) panel).Tag is PaymentsBundle)
+            else if(panel.Tag is PaymentsBundle)
             {
-                var temp = (((Control) panel).Tag as PaymentsBundle).ConvertToPayment(PaymentLogicBasket.GetBasket());
+                var temp = (panel.Tag as PaymentsBundle).ConvertToPayment(PaymentLogicBasket.GetBasket());
                 PaymentProvider.CurrentPayment.Cheque = temp.Cheque;
 
                 CommissionsLogic.Instance.SetActualCommissions(PaymentLogic.GetPaymentType(), 
@@ -3108,7 +3108,7 @@ namespace Terminal.Payment.UI
             {
                 // Any item that is not mobile-direct reaches this cast. A bundle panel gives null
                 // here.
-                PaymentReduced payment = ((Control)panel).Tag as PaymentReduced;
+                PaymentReduced payment = panel.Tag as PaymentReduced;
                 EnterData.Instance.SetPersonalPayment(payment.Requisites);
                 EnterData.Instance.SkipAndVariantsAccount = payment.ConvertToPayment(PaymentLogicBasket.GetBasket()).SkipAndVariantsAccount;
 
@@ -3125,9 +3125,9 @@ namespace Terminal.Payment.UI
         {
             _bundle = null;
 
-            if (((Control) panel).Tag is PaymentReduced)
+            if (panel.Tag is PaymentReduced)
             {
-                PaymentReduced payment = ((Control) panel).Tag as PaymentReduced;
+                PaymentReduced payment = panel.Tag as PaymentReduced;
 
                 Item item = ApplicationConfig.Instance.Dictionaries.GetItem(payment.ItemId);
                 // The set of item types is read before the fixed-amount check, so the calculator
@@ -3181,9 +3181,9 @@ namespace Terminal.Payment.UI
 
                 _calculator.Actived = true;
             }
-            else if (((Control) panel).Tag is PaymentsBundle)
+            else if (panel.Tag is PaymentsBundle)
             {
-                _bundle = ((Control) panel).Tag as PaymentsBundle;
+                _bundle = panel.Tag as PaymentsBundle;
                 PaymentReduced payment = _bundle.Payments[0];
                 Item item = ApplicationConfig.Instance.Dictionaries.GetItem(payment.ItemId);
                 _calculator.TextBoxTotalEnable = !item.Types.Contains((short)ItemType.DisableTotalAmount);
