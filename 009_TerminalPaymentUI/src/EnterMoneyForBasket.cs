@@ -661,20 +661,20 @@ namespace Terminal.Payment.UI
                         {
                             // Timeout and InvalidOperationException both mark the operation as
                             // failed with status -1. Any other exception goes to the outer catch.
-                            isSuccess = Commons.PayViaPos(neccessaryAmount, (Dictionary<string, object>) PaymentLogicBasket.GetBasket().POS, out check, _profile, _firstCheckId, _chequesId);
+                            isSuccess = Commons.PayViaPos(neccessaryAmount, PaymentLogicBasket.GetBasket().POS, out check, _profile, _firstCheckId, _chequesId);
                         }
                         catch (TimeoutException tex)
                         {
                             Logs.Payments.Warning("Оплата отменена по таймауту");
                             fail = true;
-                            ((Dictionary<string, object>) PaymentLogicBasket.GetBasket().POS).Add("OperationStatus", -1);
+                            PaymentLogicBasket.GetBasket().POS.Add("OperationStatus", -1);
 
                             ClientMQ.Instance.Send(EventCreator.Terminal, EventType.Qr266, tex.Message + " " + _firstCheckId + " group");
                         }
                         catch(InvalidOperationException ioe)
                         {
                             Logs.Payments.Warning("Оплата отменена по техническим проблемам");
-                            ((Dictionary<string, object>) PaymentLogicBasket.GetBasket().POS).Add("OperationStatus", -1);
+                            PaymentLogicBasket.GetBasket().POS.Add("OperationStatus", -1);
                             fail = true;
 
                             ClientMQ.Instance.Send(EventCreator.Terminal, EventType.Qr267, ioe.Message + " "  + _firstCheckId + " group");
@@ -686,7 +686,7 @@ namespace Terminal.Payment.UI
 
 							// сохраняем чек об оплате
 							PaymentLogicBasket.GetBasket().Receipt = check;
-							((Dictionary<string, object>) PaymentLogicBasket.GetBasket().POS)
+							PaymentLogicBasket.GetBasket().POS
 								.Add("OperationStatus", 0);
 
 							// добавляем деньги для подсчета сдачи

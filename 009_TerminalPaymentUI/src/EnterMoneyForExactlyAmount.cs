@@ -1285,14 +1285,14 @@ namespace Terminal.Payment.UI
                             Commons.CurentTime = 300;
 
                             status = Commons.PayViaPos(CalcExactlyAmount.TotalAmount,
-                                (Dictionary<string, object>) PaymentProvider.CurrentPayment.POS,
+                                PaymentProvider.CurrentPayment.POS,
                                 out receipt, _profile, PaymentProvider.CurrentPayment.Cheque,
                                 PaymentProvider.CurrentPayment.Cheque);
                         }
                         catch (TimeoutException e)
                         {
                             Logs.Payments.Warning("Оплата отменена по таймауту");
-                            ((Dictionary<string, object>) PaymentProvider.CurrentPayment.POS).Add("OperationStatus", -1);
+                            PaymentProvider.CurrentPayment.POS.Add("OperationStatus", -1);
                             posError = true;
                             ClientMQ.Instance.Send(EventCreator.Этот, EventType.PosPaymentFailed,
                                 $"{e.Message} {PaymentProvider.CurrentPayment.Cheque}");
@@ -1300,7 +1300,7 @@ namespace Terminal.Payment.UI
                         catch (InvalidOperationException e)
                         {
                             Logs.Payments.Warning("Оплата отменена по техническим проблемам");
-                            ((Dictionary<string, object>) PaymentProvider.CurrentPayment.POS).Add("OperationStatus", -1);
+                            PaymentProvider.CurrentPayment.POS.Add("OperationStatus", -1);
                             posError = true;
                             ClientMQ.Instance.Send(EventCreator.Этот, EventType.PosPaymentError,
                                 $"{e.Message} {PaymentProvider.CurrentPayment.Cheque}");
@@ -1318,7 +1318,7 @@ namespace Terminal.Payment.UI
                             Logs.Payments.Info("Формируем платеж");
 
                             // записать в платеж - о том, что оплата инетренет прошла
-                            ((Dictionary<string, object>) PaymentProvider.CurrentPayment.POS).Add("OperationStatus", 0);
+                            PaymentProvider.CurrentPayment.POS.Add("OperationStatus", 0);
                             PaymentProvider.CurrentPayment.Receipt = receipt;
                             if (CalcExactlyAmount.ForPayType != PayTypeInCalc.Pos)
                                 CalcExactlyAmount.ForPayType = PayTypeInCalc.Pos;
@@ -1353,7 +1353,7 @@ namespace Terminal.Payment.UI
                                     PaymentProvider.CurrentPayment.IncassationUid, PaymentProvider.CurrentPayment.PosEncashmentGuid,
                                     (ushort) PaymentProvider.CurrentPayment.RejectedNotes, PaymentProvider.CurrentPayment.Nominals, PaymentProvider.CurrentPayment.Type,
                                     PaymentProvider.CurrentPayment.Ident, PaymentProvider.CurrentPayment.AdditionalAccounts,
-                                    (Dictionary<string, object>) PaymentProvider.CurrentPayment.POS,
+                                    PaymentProvider.CurrentPayment.POS,
                                     PaymentProvider.CurrentPayment.MasterPassCardId, 0, PaymentProvider.CurrentPayment.Assistance);
                                 // The credentials are masked before the package is turned into
                                 // text for the bug report.
