@@ -1287,7 +1287,7 @@ namespace Terminal.Payment.UI
                 if (!string.IsNullOrEmpty(_currentInputField.Mask))
                     maxLength = (byte)_currentInputField.Mask.Length;
                 else
-                    maxLength = (ushort)_currentInputField.MaxLength;
+                    maxLength = _currentInputField.MaxLength;
 
                 _buttonToPay.Enabled = !_currentInputField.IsRequired;
 
@@ -1399,13 +1399,13 @@ namespace Terminal.Payment.UI
                                 InterfaceSettings.SetCurentPage(InterfacePage.Menu, null);
                             }
                             else
-                                UseDictionary(additionalDictionary, (ushort)maxLength);
+                                UseDictionary(additionalDictionary, maxLength);
                         });
                     }
                     else
                     {
                         var additionalDictionary = TotalStorage.Instance.AdditionalDictionariesData.GetDictionary(_currentInputField.Dictionary.DictionaryId);
-                        UseDictionary(additionalDictionary, (ushort)maxLength);
+                        UseDictionary(additionalDictionary, maxLength);
                     }
                 }
             }

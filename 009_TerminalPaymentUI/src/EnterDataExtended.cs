@@ -198,7 +198,7 @@ namespace Terminal.Payment.UI
 
                 // MaxLength is copied only when MinLength is positive. A field with MinLength 0
                 // keeps the control's default maximum.
-                if (item.MinLength > 0) field.MaxLength = (ushort)item.MaxLength;
+                if (item.MinLength > 0) field.MaxLength = item.MaxLength;
 
                 var langKey = $"~~InputFieldsName_{PaymentProvider.Item.Id}_{item.Order}";
                 Commons.TryAddToLang(langKey, item.FieldNames);
