@@ -104,7 +104,7 @@ namespace Terminal.Payment.UI
         {
             // The validator backdrop is split into the seven rounded-rectangle pieces that Draw
             // renders in its loop, so the split and the loop count must stay in step.
-            _rectValidatorDest = ControlHelper.SpliteRect313Destination(new Rectangle(935, 493, 310, 100), (ushort)20);
+            _rectValidatorDest = ControlHelper.SpliteRect313Destination(new Rectangle(935, 493, 310, 100), 20);
             _rectSourceValidator = LoaderTextureFont.GetRectangle(LoaderTextureFontElements.ValidatorAcceptor);
             _rectSourceNote = LoaderTextureFont.GetRectangle(LoaderTextureFontElements.Note);
             _vectorValidator = new Vector2(955, 533);

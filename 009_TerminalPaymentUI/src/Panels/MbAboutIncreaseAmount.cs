@@ -71,7 +71,7 @@ namespace Terminal.Payment.UI.Panels
             };
             // The clone keeps the red alert icon, and only its position changes; it sits beside
             // the rejected-banknote note and is shown or hidden together with it.
-            _image2 = (Image)((Control)image).Clone();
+            _image2 = (Image)image.Clone();
             _image2.SetPosition(35, 428);
 
             _label = new Label(80, 30, Theme.Instance.GetLabelColor(LabelPurpose.Primary3), Fonts.OpenSansSemiBold22);
