@@ -461,24 +461,24 @@ namespace Terminal.Payment.UI
             private static void Sort(DictionaryRecord[] tags)
             {
                 string val = _display.Text;
-                string item1 = null;
-                string item2 = null;
+                string previousMatch = null;
+                string match = null;
                 while (true)
                 {
-                    bool flag = false;
+                    bool swapped = false;
                     for (int i = 1; i < tags.Length; i++)
                     {
-                        int num1 = tags[i - 1].MinIndexOf(val, out item1);
-                        int num2 = tags[i].MinIndexOf(val, out item2);
-                        if (num1 > num2 || (num1 == num2 && string.CompareOrdinal(item2, item1) < 0))
+                        int previousPosition = tags[i - 1].MinIndexOf(val, out previousMatch);
+                        int position = tags[i].MinIndexOf(val, out match);
+                        if (previousPosition > position || (previousPosition == position && string.CompareOrdinal(match, previousMatch) < 0))
                         {
                             DictionaryRecord temp = tags[i - 1];
                             tags[i - 1] = tags[i];
                             tags[i] = temp;
-                            flag = true;
+                            swapped = true;
                         }
                     }
-                    if (!flag) break;
+                    if (!swapped) break;
                 }
             }
             #endregion
