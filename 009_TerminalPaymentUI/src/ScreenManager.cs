@@ -17,6 +17,7 @@ using Terminal.Mediator;
 using Terminal.Payment.UI.Panels;
 using Terminal.Providers;
 using Terminal.Providers.Hardware;
+using Terminal.Providers.Hardware.BillValidator;
 using Terminal.Providers.Network;
 using Terminal.Providers.Processing.Galmevo;
 using Terminal.Providers.Storage;
@@ -191,7 +192,7 @@ namespace Terminal.Payment.UI
 
                 // The full-cassette check applies only to the first switch after AppLoading. Later
                 // returns to the menu rely on the cassette check above.
-                if ((int)Commons.LastValidatorStatus == 205 && ActiveScreen is AppLoading && Equipment.Instance.PosTerminal == null) {
+                if (Commons.LastValidatorStatus == CasseteStatus.Full && ActiveScreen is AppLoading && Equipment.Instance.PosTerminal == null) {
                     var dict = new Dictionary<string, object>(1) {
                         {"privateDescription", "Касета валідатора переповнена"}
                     };
