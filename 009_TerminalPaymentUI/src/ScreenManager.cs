@@ -164,7 +164,7 @@ namespace Terminal.Payment.UI
                 // Main menu is refused when the cassette status is not 212 or the validator is
                 // flagged bad, but only if no notes sit in an open basket and there is no POS
                 // terminal. A card-only terminal keeps working without the validator.
-                if (((Equipment.Instance.Validator != null && (int)Equipment.Instance.Validator.GetCassetteStatus() != 212) || Commons.IsBadStatusValidator) &&
+                if (((Equipment.Instance.Validator != null && Equipment.Instance.Validator.GetCassetteStatus() != CasseteStatus.InPosition) || Commons.IsBadStatusValidator) &&
                     (!PaymentLogicBasket.IsOpenedBasket || PaymentLogicBasket.GetBasket().Nominals.Count == 0) &&
                     Equipment.Instance.PosTerminal == null) {
                     Logs.BillValidator.Debug("Об'єкт валідатора створений: " + (Equipment.Instance.Validator != null ? "ТАК" : "НІ"));
@@ -317,7 +317,7 @@ namespace Terminal.Payment.UI
                     VerifyBalance.FinanceBlocked = false;
                     ApplicationConfig.Instance.Point.Locked = false;
                     TotalStorage.Instance.SettingsData.Store(ApplicationConfig.Instance.Point);
-                    if (Commons.IsBadStatusValidator || (Equipment.Instance.Validator != null && (int)Equipment.Instance.Validator.GetCassetteStatus() != 212))
+                    if (Commons.IsBadStatusValidator || (Equipment.Instance.Validator != null && Equipment.Instance.Validator.GetCassetteStatus() != CasseteStatus.InPosition))
                         InterfaceSettings.SetCurentPage(ApplicationConfig.Instance.OtherSettings.UseStrongIncass ? InterfacePage.StartMaintenanceCassette : InterfacePage.IncasseteValidator, null);
                     else InterfaceSettings.SetCurentPage(InterfacePage.MainMenu, null);
                     break;
