@@ -48,9 +48,9 @@ namespace Terminal.Logic.LifeCycle
         
         private Func<int> _getFreeSpace;
         
-        private Action _sendEvent1502;
+        private Action _sendHardwareResources;
         
-        private Action _sendEvent838;
+        private Action _sendCoffeeTemperature;
         
         public event Action<float, float> OnChangeResolution;
         
@@ -99,11 +99,11 @@ namespace Terminal.Logic.LifeCycle
         /// Callbacks must be given here before the timer starts; until then free-space checks are
         /// skipped.
         /// </summary>
-        public void Start(Func<int> getFreeSpace, Action sendEvent1502, Action sendEvent838)
+        public void Start(Func<int> getFreeSpace, Action sendHardwareResources, Action sendCoffeeTemperature)
         {
             _getFreeSpace = getFreeSpace;
-            _sendEvent1502 = sendEvent1502;
-            _sendEvent838 = sendEvent838;
+            _sendHardwareResources = sendHardwareResources;
+            _sendCoffeeTemperature = sendCoffeeTemperature;
             _timerStat.Start();
         }
         
@@ -260,7 +260,7 @@ namespace Terminal.Logic.LifeCycle
                 if (_minute % 5 == 2)
                     new Thread(delegate ()
                     {
-                        _sendEvent838?.Invoke();
+                        _sendCoffeeTemperature?.Invoke();
                     })
                     { IsBackground = true, Name = Thread.CurrentThread.Name + "/t_158" }.Start();
 
@@ -296,7 +296,7 @@ namespace Terminal.Logic.LifeCycle
                     {
                         try
                         {
-                            _sendEvent1502?.Invoke();
+                            _sendHardwareResources?.Invoke();
                         }
                         catch (Exception exc)
                         {
