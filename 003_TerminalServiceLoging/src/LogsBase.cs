@@ -248,7 +248,7 @@ namespace Terminal.Service.Loging
         /// Writes the raw formatted text, with no timestamp or newline, to BillValidator.log
         /// relative to the working directory. The key is not used, and any error is swallowed.
         /// </summary>
-        public override void DebugRepeating(object blabla, string message, params object[] formatArgs)
+        public override void DebugRepeating(object repeatingMessageIndex, string message, params object[] formatArgs)
         {
             lock (_locking)
             {
@@ -461,13 +461,13 @@ namespace Terminal.Service.Loging
 
             // Throws if the source has no newline, because IndexOf returns -1. The result keeps
             // the leading newline.
-            string firstLine = source.Substring(source.IndexOf(Environment.NewLine, StringComparison.Ordinal));
+            string trace = source.Substring(source.IndexOf(Environment.NewLine, StringComparison.Ordinal));
 
             var matches = new int[excludeFromStackTrace.Length];
 
             for (var i = 0; i < excludeFromStackTrace.Length; i++)
             {
-                matches[i] = firstLine.IndexOf(excludeFromStackTrace[i], StringComparison.Ordinal);
+                matches[i] = trace.IndexOf(excludeFromStackTrace[i], StringComparison.Ordinal);
             }
 
             // Takes the first positive index as the starting candidate. If neither prefix is
@@ -484,9 +484,9 @@ namespace Terminal.Service.Loging
             }
 
             if (match > 0)
-                firstLine = firstLine.Substring(0, match);
+                trace = trace.Substring(0, match);
 
-            return firstLine;
+            return trace;
         }
     }
 }
