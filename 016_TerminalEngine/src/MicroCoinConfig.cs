@@ -48,9 +48,9 @@ namespace Terminal.Engine
 				}
 				result = MicroCoinConfig._coinAcceptor;
 			}
-			catch (Exception obj)
+			catch (Exception ex)
 			{
-				Logs.CoinAcceptor.Error(obj.ToString(), Array.Empty<object>());
+				Logs.CoinAcceptor.Error(ex.ToString());
 				result = null;
 			}
 			return result;
@@ -71,17 +71,17 @@ namespace Terminal.Engine
 					try
 					{
 						MicroCoinConfig._coinAcceptor.StartAccept();
-						Logs.CoinAcceptor.Info("Старт приема монет успешно", Array.Empty<object>());
+						Logs.CoinAcceptor.Info("Старт приема монет успешно");
 						result = true;
 					}
 					catch (Exception ex)
 					{
-						Logs.CoinAcceptor.Error(ex.ToString(), Array.Empty<object>());
+						Logs.CoinAcceptor.Error(ex.ToString());
 						// Only an IOException triggers rediscovery and one retry of StartAccept;
 						// other errors just return false.
 						if (ex is IOException)
 						{
-							Logs.CoinAcceptor.Error("Ошибка при старте монетоприемника, возможно отпадал порт" + ex.ToString(), Array.Empty<object>());
+							Logs.CoinAcceptor.Error("Ошибка при старте монетоприемника, возможно отпадал порт" + ex.ToString());
 							// The delegate reads the field when it runs, so the retry runs on
 							// the device SecondInit finds.
 							result = MicroCoinConfig.RestorationWorkCoinAcceptor(delegate { MicroCoinConfig._coinAcceptor.StartAccept(); });
@@ -93,9 +93,9 @@ namespace Terminal.Engine
 					}
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				Logs.CoinAcceptor.Error("Ошибка монетоприемника: " + ex2.ToString(), Array.Empty<object>());
+				Logs.CoinAcceptor.Error("Ошибка монетоприемника: " + ex.ToString());
 				result = false;
 			}
 			return result;
@@ -111,16 +111,16 @@ namespace Terminal.Engine
 				if (MicroCoinConfig._coinAcceptor != null)
 				{
 					MicroCoinConfig._coinAcceptor.StopAccept();
-					Logs.CoinAcceptor.Info("Остановка приема монет", Array.Empty<object>());
+					Logs.CoinAcceptor.Info("Остановка приема монет");
 					return true;
 				}
 			}
 			catch (Exception ex)
 			{
-				Logs.CoinAcceptor.Error("Ошибка монетоприемника: " + ex.ToString(), Array.Empty<object>());
+				Logs.CoinAcceptor.Error("Ошибка монетоприемника: " + ex.ToString());
 				if (ex is IOException)
 				{
-					Logs.CoinAcceptor.Error("Ошибка при остановки монетоприемника, возможно отпадал порт" + ex.ToString(), Array.Empty<object>());
+					Logs.CoinAcceptor.Error("Ошибка при остановки монетоприемника, возможно отпадал порт" + ex.ToString());
 					// Passing null only reinitialises the device; no stop is sent to the new
 					// instance.
 					return MicroCoinConfig.RestorationWorkCoinAcceptor(null);
@@ -144,12 +144,12 @@ namespace Terminal.Engine
 					{
 						coinStartStop();
 					}
-					Logs.CoinAcceptor.Info("Попытка восстонавления работы монетопримника прошла успешно", Array.Empty<object>());
+					Logs.CoinAcceptor.Info("Попытка восстонавления работы монетопримника прошла успешно");
 					return true;
 				}
 				catch (Exception ex)
 				{
-					Logs.CoinAcceptor.Error("После повторной успешной инициализации не удалось восстоновить корректную работу монетоприемника: " + ex.ToString(), Array.Empty<object>());
+					Logs.CoinAcceptor.Error("После повторной успешной инициализации не удалось восстоновить корректную работу монетоприемника: " + ex.ToString());
 					MicroCoinConfig.ReleaseCoinAcceptor();
 					return false;
 				}
@@ -164,7 +164,7 @@ namespace Terminal.Engine
 			{
 				// Cleared first so a failed search leaves no stale device behind.
 				MicroCoinConfig.ReleaseCoinAcceptor();
-				Logs.CoinAcceptor.Error("Попытка повторной инициализации", Array.Empty<object>());
+				Logs.CoinAcceptor.Error("Попытка повторной инициализации");
 				MicroCoinConfig._coinAcceptor = CoinAcceptor.Find(MicroCoinConfig._forbiddenPorts);
 				if (MicroCoinConfig._coinAcceptor != null)
 				{
@@ -175,7 +175,7 @@ namespace Terminal.Engine
 			}
 			catch (Exception ex)
 			{
-				Logs.CoinAcceptor.Error("Повторная попытка инициализации прошла неуспешно. Проверьте работоспособность монетоприемника: " + ex.ToString(), Array.Empty<object>());
+				Logs.CoinAcceptor.Error("Повторная попытка инициализации прошла неуспешно. Проверьте работоспособность монетоприемника: " + ex.ToString());
 				result = false;
 			}
 			return result;
@@ -197,7 +197,7 @@ namespace Terminal.Engine
 			}
 			catch (Exception ex)
 			{
-				Logs.CoinAcceptor.Error(ex.ToString(), Array.Empty<object>());
+				Logs.CoinAcceptor.Error(ex.ToString());
 			}
 		}
 
@@ -210,11 +210,11 @@ namespace Terminal.Engine
 			byte coinCode = e.CoinCode;
 			string coinName = e.CoinName;
 			// The device reports minor units; 500 becomes 5.00.
-			decimal obj = e.CoinValue / 100m;
-			Logs.CoinAcceptor.Info(string.Format("Byte code: {0} -- {1} -- {2}", coinCode, coinName, obj), Array.Empty<object>());
+			decimal coinValue = e.CoinValue / 100m;
+			Logs.CoinAcceptor.Info(string.Format("Byte code: {0} -- {1} -- {2}", coinCode, coinName, coinValue));
 			if (MicroCoinConfig.ReceiveCoinEvent != null)
 			{
-				MicroCoinConfig.ReceiveCoinEvent(obj, MoneyType.Coin);
+				MicroCoinConfig.ReceiveCoinEvent(coinValue, MoneyType.Coin);
 			}
 		}
 
@@ -228,18 +228,14 @@ namespace Terminal.Engine
 				{
 					MicroCoinConfig.RejectCoinEvent(null, MoneyType.Coin);
 				}
-				Logs.CoinAcceptor.Info(e.ErrorMessage, Array.Empty<object>());
+				Logs.CoinAcceptor.Info(e.ErrorMessage);
 				return;
 			}
 			if (MicroCoinConfig.ErrorCoinEvent != null)
 			{
 				MicroCoinConfig.ErrorCoinEvent(e.ErrorByte, e.ErrorMessage);
 			}
-			Logs.CoinAcceptor.Info("byte:{0}; message: {1}", new object[]
-			{
-				e.ErrorByte,
-				e.ErrorMessage
-			});
+			Logs.CoinAcceptor.Info("byte:{0}; message: {1}", e.ErrorByte, e.ErrorMessage);
 		}
 
 		public static event Action<decimal, MoneyType> ReceiveCoinEvent;
