@@ -43,8 +43,8 @@ namespace Terminal.Engine
 				MicroCoinConfig._coinAcceptor = CoinAcceptor.Find(forbiddenPorts);
 				if (MicroCoinConfig._coinAcceptor != null)
 				{
-					MicroCoinConfig._coinAcceptor.ErrorMessageAccepted += MicroCoinConfig.Bv_ErrorMessageAccepted;
-					MicroCoinConfig._coinAcceptor.CoinAccepted += MicroCoinConfig.Bv_NotesAccepted;
+					MicroCoinConfig._coinAcceptor.ErrorMessageAccepted += MicroCoinConfig.CoinAcceptor_ErrorMessageAccepted;
+					MicroCoinConfig._coinAcceptor.CoinAccepted += MicroCoinConfig.CoinAcceptor_CoinAccepted;
 				}
 				result = MicroCoinConfig._coinAcceptor;
 			}
@@ -168,8 +168,8 @@ namespace Terminal.Engine
 				MicroCoinConfig._coinAcceptor = CoinAcceptor.Find(MicroCoinConfig._forbiddenPorts);
 				if (MicroCoinConfig._coinAcceptor != null)
 				{
-					MicroCoinConfig._coinAcceptor.ErrorMessageAccepted += MicroCoinConfig.Bv_ErrorMessageAccepted;
-					MicroCoinConfig._coinAcceptor.CoinAccepted += MicroCoinConfig.Bv_NotesAccepted;
+					MicroCoinConfig._coinAcceptor.ErrorMessageAccepted += MicroCoinConfig.CoinAcceptor_ErrorMessageAccepted;
+					MicroCoinConfig._coinAcceptor.CoinAccepted += MicroCoinConfig.CoinAcceptor_CoinAccepted;
 					result = true;
 				}
 			}
@@ -189,8 +189,8 @@ namespace Terminal.Engine
 			{
 				return;
 			}
-			coinAcceptor.ErrorMessageAccepted -= MicroCoinConfig.Bv_ErrorMessageAccepted;
-			coinAcceptor.CoinAccepted -= MicroCoinConfig.Bv_NotesAccepted;
+			coinAcceptor.ErrorMessageAccepted -= MicroCoinConfig.CoinAcceptor_ErrorMessageAccepted;
+			coinAcceptor.CoinAccepted -= MicroCoinConfig.CoinAcceptor_CoinAccepted;
 			try
 			{
 				coinAcceptor.Dispose();
@@ -205,7 +205,7 @@ namespace Terminal.Engine
 		/// Synchronized keeps coin events from concurrent device callbacks in order.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.Synchronized)]
-		private static void Bv_NotesAccepted(object sender, CoinAcceptorCoinEventArgs e)
+		private static void CoinAcceptor_CoinAccepted(object sender, CoinAcceptorCoinEventArgs e)
 		{
 			byte coinCode = e.CoinCode;
 			string coinName = e.CoinName;
@@ -219,7 +219,7 @@ namespace Terminal.Engine
 		}
 
 		[MethodImpl(MethodImplOptions.Synchronized)]
-		private static void Bv_ErrorMessageAccepted(object sender, CoinAcceptorErrorEventArgs e)
+		private static void CoinAcceptor_ErrorMessageAccepted(object sender, CoinAcceptorErrorEventArgs e)
 		{
 			// Error byte 1 is treated as a rejected coin, not a device fault.
 			if (e.ErrorByte == 1)
