@@ -14,7 +14,7 @@ namespace Terminal.Providers
         {
             string str = "";
             for (int index = 0; index < bytes.Length; ++index)
-                str += string.Format("{0:x2}", (object)bytes[index]);
+                str += string.Format("{0:x2}", bytes[index]);
             return str;
         }
 
@@ -44,42 +44,42 @@ namespace Terminal.Providers
         {
             // Unsigned arithmetic: an array shorter than two bytes wraps this count to a huge
             // value, and the loop then reads past the end and throws.
-            uint num1 = (uint)data.Length - 2U;
-            uint num2 = 0U;
-            uint index1 = 0U;
+            uint remaining = (uint)data.Length - 2U;
+            uint crc = 0U;
+            uint position = 0U;
             // Bits are consumed least-significant first, a reflected CRC-16 with zero initial
             // value and no final XOR.
-            while (num1-- > 0U)
+            while (remaining-- > 0U)
             {
-                uint num3 = (uint)data[(int)index1];
-                ++index1;
-                for (int index2 = 0; index2 < 8; ++index2)
+                uint current = data[position];
+                ++position;
+                for (int bit = 0; bit < 8; ++bit)
                 {
-                    if (((num2 ^ num3) & 1U) != 0U)
+                    if (((crc ^ current) & 1U) != 0U)
                     {
-                        num2 >>= 1;
-                        num2 ^= 33800U;
+                        crc >>= 1;
+                        crc ^= 33800U;
                     }
                     else
-                        num2 >>= 1;
-                    num3 >>= 1;
+                        crc >>= 1;
+                    current >>= 1;
                 }
             }
-            byte num4;
-            byte num5 = 0;
-            if (num2 < 256U)
+            byte low;
+            byte high = 0;
+            if (crc < 256U)
             {
-                num4 = (byte)num2;
+                low = (byte)crc;
             }
             else
             {
                 // The two branches give the same result; for a CRC of 0x1234, the low byte is 0x34
                 // and the high byte is 0x12.
-                num5 = (byte)((ulong)num2 / 256UL);
-                num4 = (byte)((ulong)num2 - (ulong)num5 * 256UL);
+                high = (byte)(crc / 256U);
+                low = (byte)(crc - high * 256U);
             }
-            data[data.Length - 2] = num4;
-            data[data.Length - 1] = num5;
+            data[data.Length - 2] = low;
+            data[data.Length - 1] = high;
         }
     }
 }
