@@ -199,27 +199,27 @@ namespace Terminal.Providers.Hardware
                 byte[] buffer = new byte[resp.Length];
 
 
-                SerialPort port2 = null;
+                SerialPort serialPort = null;
 
                 try
                 {
                     // The line is 9600 baud, 7 data bits, even parity and one stop bit. This
                     // differs from the 8N1 defaults in SerialPortParameters.
-                    port2 = new SerialPort(port, 9600,Parity.Even,7,StopBits.One);
-                    port2.DtrEnable = true;
-                    port2.ReadTimeout = 2000;
-                    port2.WriteTimeout = 2000;
+                    serialPort = new SerialPort(port, 9600,Parity.Even,7,StopBits.One);
+                    serialPort.DtrEnable = true;
+                    serialPort.ReadTimeout = 2000;
+                    serialPort.WriteTimeout = 2000;
 
-                    port2.Open();
+                    serialPort.Open();
                     /* Команда запроса: 3A F7 03 19 F5 00 01 F7 0D 0A(номер блока 01, номер команды 19 )
                      Ответ: 3A F7 03 02 00 00 04 0D 0A*/
 
 
                     Logs.Washing.Info(ByteArrayToString(req, "ttyUSB " + port + " -> "));
 
-                    port2.Write(req, 0, req.Length);
+                    serialPort.Write(req, 0, req.Length);
                     // A short read leaves zeros in buffer, and the comparison below then fails.
-                    port2.Read(buffer, 0, resp.Length);
+                    serialPort.Read(buffer, 0, resp.Length);
 
                     Logs.Washing.Info(ByteArrayToString(buffer, "ttyUSB " + port + " <- "));
 
@@ -235,24 +235,24 @@ namespace Terminal.Providers.Hardware
 
                         LastWashingQuantity = 0;
 
-                        _port = port2;
+                        _port = serialPort;
                         // The port is kept for StartWash but closed here, since StartWash opens it
                         // again itself.
                         _port.Close();
                     }
                     else
-                        port2.Dispose();
+                        serialPort.Dispose();
                 }
                 catch (Exception ex)
                 {
 
 
                     Logs.AppError.Warning(ex.ToString());
-                    if (port2 != null)
+                    if (serialPort != null)
                     {
                         try
                         {
-                            port2.Dispose();
+                            serialPort.Dispose();
                         }
                         catch (Exception iex)
                         {
