@@ -202,12 +202,12 @@ namespace Terminal.Providers.Hardware.Coffee
             {
                 //сахар
 
-                byte[] retVal = new byte[1];
-                retVal[0] = sugarSize;
+                byte[] command = new byte[1];
+                command[0] = sugarSize;
                 byte[] ans = null;
                 try
                 {
-                    ans = Write(retVal);
+                    ans = Write(command);
                 }
                 catch (Exception ex)
                 {
@@ -218,13 +218,13 @@ namespace Terminal.Providers.Hardware.Coffee
 
                 Thread.Sleep(1000);
 
-                if (ans.Length == 1 && ans[0] == retVal[0])
+                if (ans.Length == 1 && ans[0] == command[0])
                 {
 
-                    retVal[0] = coffeType;
+                    command[0] = coffeType;
                     try
                     {
-                        ans = Write(retVal);
+                        ans = Write(command);
                     }
                     catch (Exception ex)
                     {
@@ -232,7 +232,7 @@ namespace Terminal.Providers.Hardware.Coffee
                         Logs.AppError.Warning(ex.ToString());
                         return EventType.Coffee_Status_OTHER_ERROR;
                     }
-                    if (ans.Length == 1 && ans[0] == retVal[0])
+                    if (ans.Length == 1 && ans[0] == command[0])
                     {
                         Thread.Sleep(3000);
                         status = GetStatus(ignoreIsBusy: true);
@@ -365,13 +365,13 @@ namespace Terminal.Providers.Hardware.Coffee
             try
             {
                 Logs.Coffee.Info("Опрашиваем температуру");
-                byte[] retVal = new byte[1];
-                retVal[0] = CommandsHelper.CMD_TEMPERATURE;
+                byte[] command = new byte[1];
+                command[0] = CommandsHelper.CMD_TEMPERATURE;
 
                 byte[] ans = null;
                 try
                 {
-                    ans = Write(retVal);
+                    ans = Write(command);
                 }
                 catch (Exception ex)
                 {
