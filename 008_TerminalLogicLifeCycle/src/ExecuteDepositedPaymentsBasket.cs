@@ -122,9 +122,9 @@ namespace Terminal.Logic.LifeCycle
                         // Members carrying neither a pay nor a commission amount have their cheque
                         // ids collected and reported in one event, joined with " | ".
                         if (basket.Payments[i].PayAmount == 0 && basket.Payments[i].CommissionAmount == 0)
-                            cheques.Add((basket.Payments[i] as PaymentReduced).ChequeId);
+                            cheques.Add(reduced.ChequeId);
 
-                        pay = (basket.Payments[i] as PaymentReduced).ConvertToPayment(basket);
+                        pay = reduced.ConvertToPayment(basket);
                     }
                     else
                         pay = (basket.Payments[i] as PaymentsBundle).ConvertToPayment(basket);
