@@ -122,11 +122,11 @@ namespace Terminal.Logic.Payments
                 beginingProgressBar = 0;
                 // The inserted total is spent payment by payment. The progress bar starts at the
                 // first payment that is not fully covered.
-                decimal resSum = _totalAmount, сommissionSum = 0, payingSum = 0;
+                decimal resSum = _totalAmount, commissionSum = 0, payingSum = 0;
                 for (int i = 0; i < _basket.Payments.Length; i++)
                 {
                     decimal[] curCommission = _basket.Payments[i].CalculateAmount(ref resSum, false, _basket.Discount); //вернет пополнение и комиссию на первый платеж
-                    сommissionSum += curCommission[0];
+                    commissionSum += curCommission[0];
                     payingSum = curCommission[0];
                     // A payment is not fully covered when its share is below the desired amount.
                     // Later payments get nothing, so the loop stops there.
@@ -143,7 +143,7 @@ namespace Terminal.Logic.Payments
                 // Returns, in order: total inserted, sum of the payment shares, total minus those
                 // shares, amount still needed (negative when overpaid), and the share of the last
                 // payment computed.
-                return new[] { _totalAmount, сommissionSum, _totalAmount - сommissionSum, NeccessaryAmount - _totalAmount, payingSum };
+                return new[] { _totalAmount, commissionSum, _totalAmount - commissionSum, NeccessaryAmount - _totalAmount, payingSum };
             }
         }
 
@@ -157,7 +157,7 @@ namespace Terminal.Logic.Payments
             var discountForBasket = ApplicationConfig.Instance.PaySettings.DiscountForBasket;
             for (byte i = 0; i < 3; i++)
             {
-                if (basket.Payments[i].PaymentType != PaymentType.СellCharging) //В первых трех только не отменные
+                if (basket.Payments[i].PaymentType != PaymentType.CellCharging) //В первых трех только не отменные
                 {
                     totalAmount -= basket.Payments[i].CommissionAmount * (100m - discountForBasket) / 100;
                     totalAmount -= basket.Payments[i].PayAmount;//и перевод
@@ -336,7 +336,7 @@ namespace Terminal.Logic.Payments
             {
                 paymentsAllAmount += basket.Nominals[i].Nominal;
             }
-            if (basket.Discount == 0 && ApplicationConfig.Instance.PaySettings.DiscountForBasket > 0 && basket.Payments.Count(x => x.PaymentType != PaymentType.СellCharging) > 2 && CheckAmountForDiscount(basket, _totalAmount))
+            if (basket.Discount == 0 && ApplicationConfig.Instance.PaySettings.DiscountForBasket > 0 && basket.Payments.Count(x => x.PaymentType != PaymentType.CellCharging) > 2 && CheckAmountForDiscount(basket, _totalAmount))
             {
                 basket.Discount = ApplicationConfig.Instance.PaySettings.DiscountForBasket;
                 Logs.Payments.Info("Включили скидку {0}%", basket.Discount);
@@ -483,7 +483,7 @@ namespace Terminal.Logic.Payments
             if (pr.Requisites.Length == 0)
                 pr.Requisites = new string[1];
             pr.DesiredAmount = Residue;
-            pr.PaymentType = PaymentType.СellCharging;
+            pr.PaymentType = PaymentType.CellCharging;
             if (_basket.Payments[0] is PaymentReduced)
                 pr.Requisites[0] = (_basket.Payments[0] as PaymentReduced).ChequeId;
             else pr.Requisites[0] = (_basket.Payments[0] as PaymentsBundle).Payments[0].ChequeId;
@@ -510,7 +510,7 @@ namespace Terminal.Logic.Payments
                 pr.DesiredAmount = commission.CurrentEnrolment;
                 pr.CommissionAmount = commission.CurrentAmount;
                 pr.GroupId = _basket.PackageId;
-                pr.PaymentType = PaymentType.СellCharging;
+                pr.PaymentType = PaymentType.CellCharging;
                 pr.TotalAmount = Residue;
 
                 // The removed change payment is cut from the group and zeroed before being stored
@@ -551,7 +551,7 @@ namespace Terminal.Logic.Payments
                 prCancel.DesiredAmount = commission.CurrentEnrolment;
                 prCancel.CommissionAmount = commission.CurrentAmount;//если возникает ошибка при проведении платежа, то уходит в касу комиссия, но мы ее закинули когда вносили деньги, поэтому убираем чтобы ее вычли из DesiredAmount
                 prCancel.TotalAmount = commission.CurrentEnrolment + commission.CurrentAmount;
-                prCancel.PaymentType = PaymentType.СellCharging;
+                prCancel.PaymentType = PaymentType.CellCharging;
 
                 TotalStorage.Instance.PaymentsData.Store(prCurrent.ConvertToPayment(_basket), 0);
                 TotalStorage.Instance.PaymentsData.Store(prCancel.ConvertToPayment(_basket), 0);

@@ -80,6 +80,6 @@ namespace Terminal.Entities
         PersonalCabinetMobile = 33,
         SimpleVariables = 34,
         СardTransferTax = 35,
-        СellCharging = 36,
+        CellCharging = 36,
     }
 }

@@ -650,7 +650,7 @@ namespace Terminal.Providers.Hardware.BillValidator.ID003
 
 				//Проверка результата операции
 				//0 - байт адреса, 1 - байт длины, 2 - байт ответа
-				if (identificationData[2] == Protocol.СommandDeny || identificationData.Length < 39)
+				if (identificationData[2] == Protocol.CommandDeny || identificationData.Length < 39)
 				{
 					Logs.BillValidator.Warning("Инициализация: Получен неверный ответ на команду \"Идентификация\" (Identification 0x88)");
 					_lastState = EventType.InitBillValidatorUnexpectedAnswer;

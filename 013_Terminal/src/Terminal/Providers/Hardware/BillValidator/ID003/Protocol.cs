@@ -163,7 +163,7 @@ namespace Terminal.Providers.Hardware.BillValidator.ID003
 		/// <summary>
 		/// Команда отклонена
 		/// </summary>
-		public const int СommandDeny = 0x4B;
+		public const int CommandDeny = 0x4B;
 
 		/// <summary>
 		/// Отсутствует связь
