@@ -520,7 +520,7 @@ namespace Terminal.Logic.Payments
                 prCurrent.CommissionAmount = 0;
                 prCurrent.DesiredAmount = prCurrent.PayAmount = 0;
                 prCurrent.Requisites[0] = string.Empty;//сохраняем удаленный платеж заново
-                Payment prDeleted = (prCurrent as PaymentReduced).ConvertToPayment(_basket);
+                Payment prDeleted = prCurrent.ConvertToPayment(_basket);
                 prDeleted.Status = PaymentStatus.Cancel;
                 TotalStorage.Instance.PaymentsData.Store(prDeleted, 0);
                 Payment pr2 = pr.ConvertToPayment(_basket);
