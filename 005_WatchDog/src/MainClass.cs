@@ -266,7 +266,7 @@ namespace WatchDog
 					{
 						att = element.Attributes().SingleOrDefault(x => x.Name == "value");
 						// Only a parseable IP starts the mount task.
-						if (att != null && !string.IsNullOrEmpty(att.Value) && IPAddress.TryParse(att.Value, out IPAddress ipAdrVerFw))
+						if (att != null && !string.IsNullOrEmpty(att.Value) && IPAddress.TryParse(att.Value, out IPAddress secondUnitIp))
 						{
 							var oldName = Thread.CurrentThread.Name;
 							Task.Run(() =>
@@ -274,17 +274,17 @@ namespace WatchDog
 								try
 								{
 									Thread.CurrentThread.SetName(oldName + "/t_47");
-									var pier = new Ping();
+									var ping = new Ping();
 									// Up to 10 attempts with a 1 s ping timeout and 30 s between
 									// failed pings. A failed mount after a successful ping retries
 									// immediately.
 									for (byte i = 0; i < 10; i++)
 									{
-										var reply = pier.Send(att.Value, 1000);
+										var reply = ping.Send(att.Value, 1000);
 										if (reply.Status == IPStatus.Success)
 										{
 											Logs.Watchdog.Info("Второй системник пингуется");
-											int exitCode = Mono.Unix.Native.Stdlib.system("mount -t cifs  -o user=root,password=PASSWORD_PLACEHOLDER //" + ipAdrVerFw.ToString() + "/db  /root/Data/Remote");
+											int exitCode = Mono.Unix.Native.Stdlib.system("mount -t cifs  -o user=root,password=PASSWORD_PLACEHOLDER //" + secondUnitIp.ToString() + "/db  /root/Data/Remote");
 											if (exitCode == 0)
 											{
 												Logs.Watchdog.Info("Второй системник примонтировали успешно");
@@ -353,7 +353,7 @@ namespace WatchDog
 						RunConfig();	
 					}
 
-                    long elapsedMs;
+                    long elapsedSeconds;
                     try
                     {
                         
@@ -380,10 +380,10 @@ namespace WatchDog
 					// Whole seconds by integer division: a 5.9 s run gives 5 and counts as a
 					// failed start. The stopwatch was restarted before any configurator run in
 					// this pass, so that time is included.
-					elapsedMs = Math.Abs(stopWatch.ElapsedMilliseconds / 1_000);
+					elapsedSeconds = Math.Abs(stopWatch.ElapsedMilliseconds / 1_000);
 
 					// Если платежная программа активна больше 5 секунд, устанавливаем счетчик попыток запуска в 0
-                    if (elapsedMs > 5)
+                    if (elapsedSeconds > 5)
 					{
 						i = 0;
 						if (exitCode == 40)
@@ -556,7 +556,7 @@ namespace WatchDog
                                     Logs.Watchdog.Info("Было изменено соединение с {0} на {1}", netType, cur);
                                     netType = cur;
                                     intTraffAccounting.Reset();
-                                    if (netType == NetworkTypeInterface.Lan || netType == default(NetworkTypeInterface) || netType == NetworkTypeInterface.WiFi || netType == NetworkTypeInterface.PPPoE)
+                                    if (netType == NetworkTypeInterface.Lan || netType == NetworkTypeInterface.None || netType == NetworkTypeInterface.WiFi || netType == NetworkTypeInterface.PPPoE)
                                     {
                                         Logs.Watchdog.Warning("Учет трафика производится только для модема и HiLink");
                                     }
