@@ -32,7 +32,7 @@ namespace WatchDog
 			Helper.SystemCommand("sqlite3", arguments, 
 				workingDir: dbDir, 
 				redirectOutput: true, 
-				eventHandlerOutputData: (sender2, args) => 
+				eventHandlerOutputData: (sender, args) => 
 				{
 					// sqlite3 prints one line per row, and only the last non-empty line is kept.
 					if (!string.IsNullOrEmpty(args.Data))

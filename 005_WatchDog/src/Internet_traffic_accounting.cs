@@ -15,7 +15,7 @@ namespace WatchDog
     {
         #region Константы
         private const string SQLITE = "sqlite3";
-        private const string WORKDIR = "../Data/Settings.sqlite";
+        private const string DATABASE = "../Data/Settings.sqlite";
         #endregion
 
         #region Поля
@@ -140,10 +140,8 @@ namespace WatchDog
 
             // Traffics.Input holds received bytes and Output holds sent bytes, so the argument
             // order is swapped relative to the parameters.
-            string cmd = $" {WORKDIR} \"insert into Traffics (Input, Output, Date) values({received}, {sent}, '{date}');\"";
-            string text = SQLITE + cmd;
-
-            return Helper.SyscallSystem(text);
+            string cmd = $" {DATABASE} \"insert into Traffics (Input, Output, Date) values({received}, {sent}, '{date}');\"";
+            return Helper.SyscallSystem(SQLITE + cmd);
         }
 
         /// <summary>
@@ -158,10 +156,8 @@ namespace WatchDog
 
             // The update targets the row in _lastId; with _lastId of 0 it matches no row but still
             // returns the exit code of the sqlite3 call.
-            string cmd = $" {WORKDIR} \"update Traffics set Input = {received}, Output = {sent}, Date = '{date}' where Id = {_lastId}\"";
-            string text = SQLITE + cmd;
-
-            return Helper.SyscallSystem(text);
+            string cmd = $" {DATABASE} \"update Traffics set Input = {received}, Output = {sent}, Date = '{date}' where Id = {_lastId}\"";
+            return Helper.SyscallSystem(SQLITE + cmd);
         }
 
         /// <summary>
@@ -176,8 +172,8 @@ namespace WatchDog
                 string[] pathWD = Assembly.GetExecutingAssembly().Location.Split('/');
                 string currentDirectory = String.Join("/", pathWD, 0, pathWD.Length - 1);
 
-                string cmd = $" {WORKDIR} \"SELECT Max(Id) FROM Traffics;\"";
-                Helper.SystemCommand(SQLITE, cmd, currentDirectory, true, false, (sender2, args) =>
+                string cmd = $" {DATABASE} \"SELECT Max(Id) FROM Traffics;\"";
+                Helper.SystemCommand(SQLITE, cmd, currentDirectory, true, false, (sender, args) =>
                 { 
                     // The last non-empty output line wins; with an empty table sqlite3 prints an
                     // empty line, result stays empty and GetLastId returns 0.
@@ -335,8 +331,8 @@ namespace WatchDog
             string table = "Traffics";
             string result = string.Empty;
 
-            string cmd = $" {WORKDIR} \"SELECT name FROM sqlite_master WHERE type='table' AND name='Traffics';\"";
-            Helper.SystemCommand(SQLITE, cmd, _curentDir, true, false, (sender2, args) =>
+            string cmd = $" {DATABASE} \"SELECT name FROM sqlite_master WHERE type='table' AND name='Traffics';\"";
+            Helper.SystemCommand(SQLITE, cmd, _curentDir, true, false, (sender, args) =>
             {
                 if (!String.IsNullOrEmpty(args.Data))
                     result = args.Data;
