@@ -256,8 +256,8 @@ namespace Terminal.ManagerApplication
                     // unparsable RTC value skips the check without any error.
                     if (_isAfricaBamako)
                     {
-                        if (DateTime.TryParse(_rtcTime, out DateTime dd))
-                            if ((dd - DateTime.Now).Duration() > TimeSpan.FromMinutes(1))
+                        if (DateTime.TryParse(_rtcTime, out DateTime rtcTime))
+                            if ((rtcTime - DateTime.Now).Duration() > TimeSpan.FromMinutes(1))
                             {
                                 // Drift over one minute before a power-off triggers a reboot
                                 // instead, because a wrong BIOS clock would make the scheduled
@@ -354,7 +354,7 @@ namespace Terminal.ManagerApplication
                         Logs.AppError.Warning(ex.ToString());
                     }
                     Logs.BillValidator.Info("Вызвали USB вачдог для купюроприемника");
-                    System.Threading.Thread.Sleep((int)ApplicationConfig.Instance.OtherSettings.ModemWatchdogManager.Duration);
+                    System.Threading.Thread.Sleep(ApplicationConfig.Instance.OtherSettings.ModemWatchdogManager.Duration);
                 }
             }
         }

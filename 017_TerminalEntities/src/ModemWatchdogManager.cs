@@ -20,7 +20,7 @@ namespace Terminal.Entities
     public override string ToString()
     {
       // UsingMoment is labelled TimeUsing in this text.
-      return string.Format("[ModemWatchdogManager: WT={0}, Duration={1}, TimeUsing={2}]", (object) this.WT, (object) this.Duration, (object) this.UsingMoment);
+      return string.Format("[ModemWatchdogManager: WT={0}, Duration={1}, TimeUsing={2}]", this.WT, this.Duration, this.UsingMoment);
     }
   }
 }
