@@ -49,7 +49,7 @@ namespace Terminal.Entities
     /// </summary>
     public override string ToString()
     {
-      return JsonConvert.SerializeObject((object) this);
+      return JsonConvert.SerializeObject(this);
     }
   }
 }

@@ -24,7 +24,7 @@ namespace Terminal.Entities
     public string ToValue()
     {
       string image = this.Image == null ? null : this.Image.Replace("'", "''");
-      return string.Format("({0}, {1}, '{2}')", (object) this.Id, (object) this.Order, (object) image);
+      return string.Format("({0}, {1}, '{2}')", this.Id, this.Order, image);
     }
   }
 }
