@@ -36,12 +36,12 @@ namespace Terminal.Entities
     {
       if (this.Text == null || this.Text.Length == 0)
         return "";
-      Localization localization = ((IEnumerable<Localization>) this.Text).SingleOrDefault<Localization>((Func<Localization, bool>) (x => x.Language == lang));
+      Localization localization = this.Text.SingleOrDefault(x => x.Language == lang);
       if (localization == null || string.IsNullOrEmpty(localization.Value))
       {
-        localization = ((IEnumerable<Localization>) this.Text).SingleOrDefault<Localization>((Func<Localization, bool>) (x => x.Language == "UA"));
+        localization = this.Text.SingleOrDefault(x => x.Language == "UA");
         if (localization == null || string.IsNullOrEmpty(localization.Value))
-          localization = ((IEnumerable<Localization>) this.Text).SingleOrDefault<Localization>((Func<Localization, bool>) (x => x.Language == "RU"));
+          localization = this.Text.SingleOrDefault(x => x.Language == "RU");
       }
       return localization == null ? "" : localization.Value;
     }
@@ -53,7 +53,7 @@ namespace Terminal.Entities
     {
       if (string.IsNullOrEmpty(lang))
         return string.Empty;
-      Localization localization = ((IEnumerable<Localization>) this.PageName).SingleOrDefault<Localization>((Func<Localization, bool>) (x => x.Language == lang));
+      Localization localization = this.PageName.SingleOrDefault(x => x.Language == lang);
       if (localization == null || string.IsNullOrEmpty(localization.Value))
         return string.Empty;
       return localization.Value;
@@ -67,7 +67,7 @@ namespace Terminal.Entities
     {
       foreach (AdditionalAccount additionalAccount in additions)
       {
-        if (mainList.All<AdditionalAccount>((Func<AdditionalAccount, bool>) (x => x.Type != additionalAccount.Type)))
+        if (mainList.All(x => x.Type != additionalAccount.Type))
         {
           // A Counter page without a display condition defaults to "beforeFundsInput"; this
           // changes the passed object.

@@ -17,18 +17,18 @@ namespace Terminal.Entities
     public int MinIndexOf(string keyWord, out string key)
     {
       key = null;
-      int num = 1000;
+      int minIndex = 1000;
       for (int index = 0; index < this.Values.Length; ++index)
       {
         int startIndex = this.Values[index].Value.IndexOf(keyWord, StringComparison.InvariantCultureIgnoreCase);
         // Strict less-than keeps the first value on ties.
-        if (startIndex >= 0 && startIndex < num)
+        if (startIndex >= 0 && startIndex < minIndex)
         {
-          num = startIndex;
+          minIndex = startIndex;
           key = this.Values[index].Value;
         }
       }
-      return num;
+      return minIndex;
     }
   }
 }
