@@ -154,7 +154,7 @@ namespace Terminal.Entities
 		  /// </summary>
 		  public PaymentType PaymentType
 		  {
-				get { return (PaymentType) ( Payments.Length > 0 ? Payments[ 0 ].PaymentType : 0 ); }
+				get { return Payments.Length > 0 ? Payments[ 0 ].PaymentType : PaymentType.Simple; }
 				set
 				{
 					 for ( short i = 0; i < Payments.Length; i++ )
