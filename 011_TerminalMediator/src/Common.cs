@@ -1427,26 +1427,26 @@ namespace Terminal.Mediator
 
             QRCodeGenerator generator = new QRCodeGenerator();
             // ECC level L gives the smallest code for a given URL.
-            QRCodeData com2q = generator.CreateQrCode(b, QRCodeGenerator.ECCLevel.L);
+            QRCodeData qrData = generator.CreateQrCode(b, QRCodeGenerator.ECCLevel.L);
 #if NET
             // На .NET 10 (Linux) в QRCoder нет QRCode (только Windows): та же картинка через BMP
-            Bitmap com2o = new Bitmap(new MemoryStream(new BitmapByteQRCode(com2q).GetGraphic(blockSize)));
+            Bitmap rendered = new Bitmap(new MemoryStream(new BitmapByteQRCode(qrData).GetGraphic(blockSize)));
 #else
-            QRCode com2 = new QRCode(com2q);
-            Bitmap com2o = com2.GetGraphic(blockSize);
+            QRCode qrCode = new QRCode(qrData);
+            Bitmap rendered = qrCode.GetGraphic(blockSize);
 #endif
             // The square side is the rendered width rounded down to a multiple of 8, so a
             // 203-pixel render gives 200. The offset on the next line is then (200 - 203) / 2,
             // which is -1 in integer division, so the code is drawn one pixel up and left and its
             // far edge is cropped. When the width is already a multiple of 8 the offset is 0 and
             // the image is copied unchanged.
-            int size = com2o.Width / 8 * 8;
-            Bitmap com = new Bitmap(size, size);
-            Graphics g1 = Graphics.FromImage(com);
-            g1.DrawImage(com2o, (size - com2o.Width) / 2, (size - com2o.Width) / 2);
-            com2o.Dispose();
-            g1.Dispose();
-            return com;
+            int size = rendered.Width / 8 * 8;
+            Bitmap square = new Bitmap(size, size);
+            Graphics graphics = Graphics.FromImage(square);
+            graphics.DrawImage(rendered, (size - rendered.Width) / 2, (size - rendered.Width) / 2);
+            rendered.Dispose();
+            graphics.Dispose();
+            return square;
         }
     }
 }
