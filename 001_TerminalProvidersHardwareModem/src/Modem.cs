@@ -942,19 +942,19 @@ namespace Terminal.Providers.Hardware.Modem
                     Thread.Sleep(1000);
                 }
 
-                var aa1 = new List<string>();
+                var orderedPorts = new List<string>();
                 // On Linux, USB serial ports come first so plugged-in modems are found before the
                 // built-in ports.
-                aa1.AddRange(ports.Where(x => x.Contains("USB")).OrderBy(x => x));
-                aa1.AddRange(ports.Where(x => !x.Contains("USB")));
+                orderedPorts.AddRange(ports.Where(x => x.Contains("USB")).OrderBy(x => x));
+                orderedPorts.AddRange(ports.Where(x => !x.Contains("USB")));
 
-                if (File.Exists("/dev/ttyACM0") && !aa1.Contains("/dev/ttyACM0")) aa1.Add("/dev/ttyACM0");
+                if (File.Exists("/dev/ttyACM0") && !orderedPorts.Contains("/dev/ttyACM0")) orderedPorts.Add("/dev/ttyACM0");
 
-                if (File.Exists("/dev/ttyACM1") && !aa1.Contains("/dev/ttyACM1")) aa1.Add("/dev/ttyACM1");
+                if (File.Exists("/dev/ttyACM1") && !orderedPorts.Contains("/dev/ttyACM1")) orderedPorts.Add("/dev/ttyACM1");
 
-                if (File.Exists("/dev/ttyACM2") && !aa1.Contains("/dev/ttyACM2")) aa1.Add("/dev/ttyACM2");
+                if (File.Exists("/dev/ttyACM2") && !orderedPorts.Contains("/dev/ttyACM2")) orderedPorts.Add("/dev/ttyACM2");
 
-                ports = aa1.ToArray();
+                ports = orderedPorts.ToArray();
             }
 
             ModemLog.Info("Порты  - {0}", string.Join(";", ports));
