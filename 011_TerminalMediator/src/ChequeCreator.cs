@@ -105,12 +105,12 @@ namespace Terminal.Mediator
                 };
 
                 // Добавляем ключи по умолчанию
-                var keyss = GetKeyWords(string.Join("\n", template.Template));
-                if (keyss != null)
-                    for (var i = 0; i < keyss.Length; i++)
+                var templateKeys = GetKeyWords(string.Join("\n", template.Template));
+                if (templateKeys != null)
+                    for (var i = 0; i < templateKeys.Length; i++)
                     {
-                        if (!components.ContainsKey(keyss[i]))
-                            components.Add(keyss[i], string.Empty);
+                        if (!components.ContainsKey(templateKeys[i]))
+                            components.Add(templateKeys[i], string.Empty);
                     }
 
                 var cheque = new StringBuilder(1000);
@@ -186,23 +186,23 @@ namespace Terminal.Mediator
                         {
                             if (payment.POS != null && payment.POS.Count > 0)
                             {
-                                var defaults1 = template.Default.FirstOrDefault(x => x.Key == key && x.Type == "Pos");
-                                components[key] = defaults1 != null ? defaults1.Value : " ";
+                                var paymentTypeDefault = template.Default.FirstOrDefault(x => x.Key == key && x.Type == "Pos");
+                                components[key] = paymentTypeDefault != null ? paymentTypeDefault.Value : " ";
                             }
                             else if (payment.MasterPassCardId > 0)
                             {
-                                var defaults1 = template.Default.FirstOrDefault(x => x.Key == key && x.Type == "MasterPass");
-                                components[key] = defaults1 != null ? defaults1.Value : " ";
+                                var paymentTypeDefault = template.Default.FirstOrDefault(x => x.Key == key && x.Type == "MasterPass");
+                                components[key] = paymentTypeDefault != null ? paymentTypeDefault.Value : " ";
                             }
                             else if (payment.EMoneyPaymentId > 0)
                             {
-                                var defaults1 = template.Default.FirstOrDefault(x => x.Key == key && x.Type == "EMoney");
-                                components[key] = defaults1 != null ? defaults1.Value : " ";
+                                var paymentTypeDefault = template.Default.FirstOrDefault(x => x.Key == key && x.Type == "EMoney");
+                                components[key] = paymentTypeDefault != null ? paymentTypeDefault.Value : " ";
                             }
                             else
                             {
-                                var defaults1 = template.Default.FirstOrDefault(x => x.Key == key && x.Type == "Cash");
-                                components[key] = defaults1 != null ? defaults1.Value : " ";
+                                var paymentTypeDefault = template.Default.FirstOrDefault(x => x.Key == key && x.Type == "Cash");
+                                components[key] = paymentTypeDefault != null ? paymentTypeDefault.Value : " ";
                             }
                         }
 
@@ -220,10 +220,10 @@ namespace Terminal.Mediator
                                     continue;
                                 }
                             }
-                            if (payment.POS != null && payment.POS.TryGetValue("Card", out var value1))
+                            if (payment.POS != null && payment.POS.TryGetValue("Card", out var card))
                                 components[key]
                                     = PayerProcessingViaTargetInTemplate(targetFromTemplate, components,
-                                        value1.ToString());
+                                        card.ToString());
                             else if (!string.IsNullOrEmpty(payer))
                                 components[key]
                                     = PayerProcessingViaTargetInTemplate(targetFromTemplate, components, payer);
@@ -479,12 +479,12 @@ namespace Terminal.Mediator
                 };
 
                 // Добавляем ключи по умолчанию
-                var keyss = GetKeyWords(string.Join("\n", template.Template));
-                if (keyss != null)
-                    for (var i = 0; i < keyss.Length; i++)
+                var templateKeys = GetKeyWords(string.Join("\n", template.Template));
+                if (templateKeys != null)
+                    for (var i = 0; i < templateKeys.Length; i++)
                     {
-                        if (!components.ContainsKey(keyss[i]))
-                            components.Add(keyss[i], string.Empty);
+                        if (!components.ContainsKey(templateKeys[i]))
+                            components.Add(templateKeys[i], string.Empty);
                     }
 
                 var cheque = new StringBuilder(1000);
@@ -560,18 +560,18 @@ namespace Terminal.Mediator
                         {
                             if (payment.POS != null && payment.POS.Count > 0)
                             {
-                                var defaults1 = template.Default.FirstOrDefault(x => x.Key == key && x.Type == "Pos");
-                                components[key] = defaults1 != null ? defaults1.Value : " ";
+                                var paymentTypeDefault = template.Default.FirstOrDefault(x => x.Key == key && x.Type == "Pos");
+                                components[key] = paymentTypeDefault != null ? paymentTypeDefault.Value : " ";
                             }
                             else if (payment.EMoneyPaymentId > 0)
                             {
-                                var defaults1 = template.Default.FirstOrDefault(x => x.Key == key && x.Type == "EMoney");
-                                components[key] = defaults1 != null ? defaults1.Value : " ";
+                                var paymentTypeDefault = template.Default.FirstOrDefault(x => x.Key == key && x.Type == "EMoney");
+                                components[key] = paymentTypeDefault != null ? paymentTypeDefault.Value : " ";
                             }
                             else
                             {
-                                var defaults1 = template.Default.FirstOrDefault(x => x.Key == key && x.Type == "Cash");
-                                components[key] = defaults1 != null ? defaults1.Value : " ";
+                                var paymentTypeDefault = template.Default.FirstOrDefault(x => x.Key == key && x.Type == "Cash");
+                                components[key] = paymentTypeDefault != null ? paymentTypeDefault.Value : " ";
                             }
                         }
                             break;
@@ -589,10 +589,10 @@ namespace Terminal.Mediator
                                 }
                             }
 
-                            if (basket.POS != null && basket.POS.TryGetValue("Card", out var value1))
+                            if (basket.POS != null && basket.POS.TryGetValue("Card", out var card))
                                 components[key]
                                     = PayerProcessingViaTargetInTemplate(targetFromTemplate, components,
-                                        value1.ToString());
+                                        card.ToString());
                             else if (!string.IsNullOrEmpty(payer))
                                 components[key]
                                     = PayerProcessingViaTargetInTemplate(targetFromTemplate, components, payer);
