@@ -37,12 +37,12 @@ namespace Terminal.Providers
                     // example, {5: 10.5, 0: 3, 7: 0} yields one cheque, 5 paying 10.5.
                     if (item.Key > 0 && item.Value > 0f)
                     {
-                        Cheque item2 = new Cheque
+                        Cheque cheque = new Cheque
                         {
                             ChequeId = item.Key,
                             Amount = item.Value
                         };
-                        list.Add(item2);
+                        list.Add(cheque);
                     }
                 }
                 // When every entry is filtered out, null is stored instead of an empty array, so

@@ -17,13 +17,13 @@ namespace Terminal.Entities {
 		/// Serial are printed, but BaudRate and CheckAccepting are not.
 		/// </summary>
 		public override string ToString() {
-			string tmp1 = "null";
+			string blocked = "null";
 			if (BlockedBanknote != null)
-				tmp1 = string.Join(", ", BlockedBanknote);
-			string tmp2 = "null";
+				blocked = string.Join(", ", BlockedBanknote);
+			string blockedAfterLimit = "null";
 			if (BlockedBanknoteAfterLimit != null)
-				tmp2 = string.Join(", ", BlockedBanknoteAfterLimit);
-			return string.Format("[ValidatorSettings: Port={0}, Protocol={1}, Serial={2}, ReturnBanknotes={3}, BlockedBanknote={4}, ReturnBanknotesAfterLimit={5}, BlockedBanknoteAfterLimit={6}, Limit={7}]", Port, Protocol, Serial, ReturnBanknotes, tmp1, ReturnBanknotesAfterLimit, tmp2, Limit);
+				blockedAfterLimit = string.Join(", ", BlockedBanknoteAfterLimit);
+			return string.Format("[ValidatorSettings: Port={0}, Protocol={1}, Serial={2}, ReturnBanknotes={3}, BlockedBanknote={4}, ReturnBanknotesAfterLimit={5}, BlockedBanknoteAfterLimit={6}, Limit={7}]", Port, Protocol, Serial, ReturnBanknotes, blocked, ReturnBanknotesAfterLimit, blockedAfterLimit, Limit);
 		}
 	}
 }
