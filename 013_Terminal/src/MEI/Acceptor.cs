@@ -788,12 +788,12 @@ namespace MEI
             {
                 throw new NoResponseException("Response too short");
             }
-            var package2 = new Package();
-            package2.FromRawBytes(response);
+            var responsePackage = new Package();
+            responsePackage.FromRawBytes(response);
             if (DebugLog)
             {
                 var strRequest = package.DataToString();
-                var strResponse = package2.DataToString();
+                var strResponse = responsePackage.DataToString();
                 if ((strResponse == _lastRecievedByteString) && (strRequest == _lastSendedByteString))
                     _equalRequestsCount++;
                 else
@@ -804,10 +804,10 @@ namespace MEI
                     _lastRecievedByteString = strResponse;
                     _lastSendedByteString = strRequest;
                     Logs.BillValidator.Debug("SEND: " + package);
-                    Logs.BillValidator.Debug("RESP: " + package2);
+                    Logs.BillValidator.Debug("RESP: " + responsePackage);
                 }
             }
-            return CheckAcceptorResponse(package2.Data);
+            return CheckAcceptorResponse(responsePackage.Data);
         }
 
         private void SendPollMessage()
