@@ -259,15 +259,15 @@ namespace Terminal.Providers.Hardware.Modem
                         // failed open falls through to return false.
                         case "e372":
                             //сервисный порт, скорость 115200, 8N1, с флагами DTR/RTS
-                            SerialPortParameters p0 = new SerialPortParameters(usbPorts[0], 115200, 1000);
-                            portName = p0.PortName;
+                            SerialPortParameters parameters = new SerialPortParameters(usbPorts[0], 115200, 1000);
+                            portName = parameters.PortName;
                             _port = new SerialPort(
-                                p0.PortName, p0.BaudRate, Parity.None,
+                                parameters.PortName, parameters.BaudRate, Parity.None,
                                 8, StopBits.One)
                             {
-                                ReadTimeout = p0.ReadTimeout,
-                                WriteTimeout = p0.WriteTimeout,
-                                Handshake = p0.Shake,
+                                ReadTimeout = parameters.ReadTimeout,
+                                WriteTimeout = parameters.WriteTimeout,
+                                Handshake = parameters.Shake,
                                 DtrEnable = true,
                                 RtsEnable = true
                             }
