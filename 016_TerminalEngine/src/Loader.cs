@@ -682,7 +682,7 @@ namespace Terminal.Engine
             // stored.
             ApplicationConfig.Instance.DictHash.WishesHash = null;
             PaymentStatus info = default(PaymentStatus);
-            string hash = default(string);
+            string hash = null;
             for (byte i = 0; i < 3; i++)
             {
                 wishes = _paymentProtocolJson.LoadWishes(ref info, ref hash);
@@ -705,7 +705,7 @@ namespace Terminal.Engine
         /// </summary>
         public bool LoadPosMerchant(out PosMerchant[] posMerchants)
         {
-            int secondsMinTimeOut = default(int);
+            int secondsMinTimeOut = 0;
             for (byte i = 0; i < 3; i++)
             {
                 try

@@ -138,7 +138,7 @@ namespace Terminal.Entities {
         /// Sums only the face values of the notes in Nominals; an empty list gives 0.
         /// </summary>
         public decimal GetTotalAmountOfNotes() {
-            var sum = default(decimal);
+            var sum = 0m;
             foreach (var nom in Nominals) {
                 sum += nom.Nominal;
             }
