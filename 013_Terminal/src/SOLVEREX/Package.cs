@@ -105,12 +105,11 @@ namespace SOLVEREX
 
         public byte[] GetRawBytes()
         {
-            var t = new List<byte>();
-            t.Add(0x02); //SYNC
-            t.Add(0x00);
-            t.Add(0x00); //ADDRESS + LENGTH
-            t.Add(GetLengthToByte());
-            var res = t;
+            var res = new List<byte>();
+            res.Add(0x02); //SYNC
+            res.Add(0x00);
+            res.Add(0x00); //ADDRESS + LENGTH
+            res.Add(GetLengthToByte());
             res.AddRange(_data);
             var checkSum = CalcCheckSum(res);
             res.AddRange(checkSum);
