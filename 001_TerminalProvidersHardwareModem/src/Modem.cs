@@ -322,7 +322,7 @@ namespace Terminal.Providers.Hardware.Modem
                     else
                     {
                         string[] aa = answer.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
-                        var z = false;
+                        var found = false;
                         // The loop index is a byte, so a reply of more than 255 lines would wrap
                         // and never end; real Version replies are far shorter.
                         for (byte i = 0; i < aa.Length; i++)
@@ -334,12 +334,12 @@ namespace Terminal.Providers.Hardware.Modem
                                 // line, so any suffix after it is kept, for example "INTU:
                                 // E352Bu-1" gives "E352Bu-1".
                                 _modelName = manufacturer + " " + aa[i].Substring(x);
-                                z = true;
+                                found = true;
                                 break;
                             }
                         }
 
-                        if (!z) _modelName = manufacturer + " " + model;
+                        if (!found) _modelName = manufacturer + " " + model;
                     }
                 }
                 else _modelName = manufacturer + " " + model;
