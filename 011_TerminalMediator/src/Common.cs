@@ -158,7 +158,7 @@ namespace Terminal.Mediator
                 bool error = false;
             try
             {
-                Helper.SystemCommand("xrandr", null, null, true, false, (sender1, args) =>
+                Helper.SystemCommand("xrandr", null, null, true, false, (sender, args) =>
                 {
                     if (!String.IsNullOrWhiteSpace(args.Data) && !error)
                     {
@@ -1101,9 +1101,9 @@ namespace Terminal.Mediator
                 Thread.Sleep(5000);
                 // The arguments include a pipe. Whether grep applies depends on how SystemCommand
                 // runs them, and the callback checks for the full TRIM phrase either way.
-                Helper.SystemCommand("hdparm", "-I /dev/sda | grep 'TRIM supported'", null, true, false, (sender1, args1) =>
+                Helper.SystemCommand("hdparm", "-I /dev/sda | grep 'TRIM supported'", null, true, false, (sender, args) =>
                 {
-                    if (!String.IsNullOrWhiteSpace(args1.Data) && args1.Data.ToLower().Contains("data set management trim supported"))
+                    if (!String.IsNullOrWhiteSpace(args.Data) && args.Data.ToLower().Contains("data set management trim supported"))
                     {
                         trimIsSupported = true;
                     }
