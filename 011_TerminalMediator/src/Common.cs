@@ -609,15 +609,15 @@ namespace Terminal.Mediator
                                     // A closed day that has an amount but no "report" entry throws
                                     // here. The outer handler turns that into "error|".
                                     string report = operatingParameters.SingleOrDefault(x => x.StartsWith("report", StringComparison.InvariantCultureIgnoreCase)).Split('^')[1];
-                                    PosMerchant pos = ApplicationConfig.Instance.PosMerchants.SingleOrDefault(x => x.Cliche == profile);
-                                    if (pos == null)
+                                    PosMerchant merchant = ApplicationConfig.Instance.PosMerchants.SingleOrDefault(x => x.Cliche == profile);
+                                    if (merchant == null)
                                     {
                                         ErrorTranslatorViaTelegram.Instance.OnBugReportHandler(2, $"Не найден mcc для клише {profile}", string.Empty, (uint)Guid.NewGuid().GetHashCode());
                                         result = $"error|{profile}";
                                         return result;
                                     }
-                                    PosEncashment encashment = logic.CurrentPosEncashment(pos.Mcc);
-                                    if (PaymentLogic.SendPosEncashment(pos.Mcc, amount, report) == PaymentStatus.Executed)
+                                    PosEncashment encashment = logic.CurrentPosEncashment(merchant.Mcc);
+                                    if (PaymentLogic.SendPosEncashment(merchant.Mcc, amount, report) == PaymentStatus.Executed)
                                         Logs.PosTerminal.Info($"Отправили инкасацию для клише {profile}");
                                     else
                                     {
