@@ -898,16 +898,16 @@ namespace Terminal.Mediator
                     {
                         return "success|Деньги списались и платеж пытается провестись";
                     }
-                    bool discountGetted = false;
+                    bool statusReceived = false;
                     try
                     {
-                        discountGetted = GetPosOperationStatus(parametres, receipt);
+                        statusReceived = GetPosOperationStatus(parametres, receipt);
                     }
                     catch (TimeoutException)
                     {
                         return "error|Не удалось получить статус. Попробуйте позже";
                     }
-                    if (discountGetted)
+                    if (statusReceived)
                     {
                         basket.POS = new Dictionary<string, object>();
                         decimal amount = ParsePosResponce(parametres, basket.POS);
@@ -941,16 +941,16 @@ namespace Terminal.Mediator
                         if (pay.Status == PaymentStatus.Depositing || pay.Status == PaymentStatus.Redepositing)
                             return "success|Деньги списались и платеж пытается провестись";
                     }
-                    bool discountGetted = false;
+                    bool statusReceived = false;
                     try
                     {
-                        discountGetted = GetPosOperationStatus(parametres, receipt);
+                        statusReceived = GetPosOperationStatus(parametres, receipt);
                     }
                     catch (TimeoutException)
                     {
                         return "error|Не удалось получить статус. Попробуйте позже";
                     }
-                    if (discountGetted)
+                    if (statusReceived)
                     {
                         pay.POS = new Dictionary<string, object>();
                         decimal amount = ParsePosResponce(parametres, pay.POS);
