@@ -1191,9 +1191,9 @@ namespace Terminal.Mediator
             }
         }
 
-        void CronTab_Instance_OnChangeResolution(float arg1, float arg2)
+        void CronTab_Instance_OnChangeResolution(float scaleX, float scaleY)
         {
-            ResolutionScale = new [] { arg1, arg2 };
+            ResolutionScale = new [] { scaleX, scaleY };
         }
 
         public static void UpdateClientKey()
@@ -1301,27 +1301,27 @@ namespace Terminal.Mediator
         public string[] CreateSubtitution(int itemId, string[] details)
         {
             string[] needSubtituteDetais = null;
-            Item file = ApplicationConfig.Instance.Dictionaries.GetItem(itemId);
-            if (file == null)
+            Item item = ApplicationConfig.Instance.Dictionaries.GetItem(itemId);
+            if (item == null)
             {
                 Providers.Network.NetworkCommons.SendBug(new NullReferenceException("Item " + itemId + " відсутній на терміналі"), true);
                 return details;
             }
             // Masking applies only when some field mask has '?'. Otherwise the method returns
             // null, not the input.
-            if (file.InputFields.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.Mask) && x.Mask.Contains('?')) != null)
+            if (item.InputFields.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.Mask) && x.Mask.Contains('?')) != null)
             {
                 needSubtituteDetais = new string[details.Length];
                 StringBuilder sb = new StringBuilder(20);
-                for (byte i = 0; i < file.InputFields.Count(); i++)
+                for (byte i = 0; i < item.InputFields.Count(); i++)
                 {
-                    if (!string.IsNullOrEmpty(file.InputFields.ElementAt(i).Mask))
+                    if (!string.IsNullOrEmpty(item.InputFields.ElementAt(i).Mask))
                     {
                         // Dashes and brackets are stripped so mask positions match the raw detail
                         // characters. For example, mask "??-12" becomes "??12", and detail "ab12"
                         // becomes "**12". Each detail must be at least as long as its stripped
                         // mask.
-                        string mask = file.InputFields.ElementAt(i).Mask.Replace("-", "").Replace("(", "").Replace(")", "");
+                        string mask = item.InputFields.ElementAt(i).Mask.Replace("-", "").Replace("(", "").Replace(")", "");
                         for (byte j = 0; j < mask.Length; j++)
                         {
                             sb.Append(mask[j] == '?' ? '*' : details[i][j]);
