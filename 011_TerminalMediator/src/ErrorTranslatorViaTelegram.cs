@@ -73,9 +73,9 @@ namespace Terminal.Mediator
         /// Runs on every connection state change; only Success triggers a resend of the deposited
         /// reports.
         /// </summary>
-        private void SupportConnection_OnInternetConnection(ConnectionStates obj)
+        private void SupportConnection_OnInternetConnection(ConnectionStates state)
         {
-            if (obj == ConnectionStates.Success) // Если есть инет пытаемся отправить
+            if (state == ConnectionStates.Success) // Если есть инет пытаемся отправить
             {
                 var threadName = Thread.CurrentThread.Name;
                 // Resending runs on a pool thread so the event raiser is not blocked by network
