@@ -294,7 +294,7 @@ namespace Terminal.Provider.Hardware.Monitoring
             }
             catch (Exception e)
             {
-                Logs.AppError.Warning(e.ToString(), new object[] { });
+                Logs.AppError.Warning(e.ToString());
             }
         }
 
