@@ -499,9 +499,9 @@ namespace Terminal.Provider.Hardware.Monitoring
 
             }
             _callBackProgress(8);
-            string comment;
-            string detailedComment;
-            string result;
+            string causeUa;
+            string causeRu;
+            string causeEn;
             // проверка существует ли словарь комиссий стандартных
             if (CommissionsLogic.Instance.Tarifs.FirstOrDefault(x => x.CommissionType == CommissionType.Standart) == null || (entryQuantity.CommissionStandartQuantity > CommissionsLogic.Instance.Tarifs.Count(x => x.CommissionType == CommissionType.Standart)))
             {
@@ -509,7 +509,7 @@ namespace Terminal.Provider.Hardware.Monitoring
                     Thread.Sleep(10000);
                 needSleep = false;
                 TraceEvent.SendProcess("Немає в БД довідника зі стандартних комісій. Завантажуємо його з сервера");
-                if (Loader.Instance.LoadCommission(CommissionType.Standart, out comment, out detailedComment, out result, out Task loadCommissionStandartTask))
+                if (Loader.Instance.LoadCommission(CommissionType.Standart, out causeUa, out causeRu, out causeEn, out Task loadCommissionStandartTask))
                 {
                     TraceEvent.SendProcess("Завантажили довідник зі стандартних комісій");
                     if (loadCommissionStandartTask != null)
@@ -518,8 +518,8 @@ namespace Terminal.Provider.Hardware.Monitoring
                 else
                 {
                     TraceEvent.SendProcess("Не завантажили довідник зі стандартних комісій");
-                    if (!String.IsNullOrEmpty(comment))
-                        TraceEvent.SendProcess(comment);
+                    if (!String.IsNullOrEmpty(causeUa))
+                        TraceEvent.SendProcess(causeUa);
                     _callbackErrorCause("Не завантажили довідник зі стандартних комісій");
                 }
             }
@@ -530,7 +530,7 @@ namespace Terminal.Provider.Hardware.Monitoring
                     Thread.Sleep(10000);
                 needSleep = false;
                 TraceEvent.SendProcess("Немає в БД довідника з комісій для персонального кабінету. Завантажуємо його з сервера");
-                if (Loader.Instance.LoadCommission(CommissionType.PersonalCommission, out comment, out detailedComment, out result, out Task loadCommissionPersonalCabinetTask))
+                if (Loader.Instance.LoadCommission(CommissionType.PersonalCommission, out causeUa, out causeRu, out causeEn, out Task loadCommissionPersonalCabinetTask))
                 {
                     TraceEvent.SendProcess("Завантажили довідник з комісій для персонального кабінету");
                     if (loadCommissionPersonalCabinetTask != null)
@@ -539,8 +539,8 @@ namespace Terminal.Provider.Hardware.Monitoring
                 else
                 {
                     TraceEvent.SendProcess("Не завантажили довідник з комісій для персонального кабінету");
-                    if (!String.IsNullOrEmpty(comment))
-                        TraceEvent.SendProcess(comment);
+                    if (!String.IsNullOrEmpty(causeUa))
+                        TraceEvent.SendProcess(causeUa);
                     _callbackErrorCause("Не завантажили довідник з комісій\nдля персонального кабінету");
                 }
             }
@@ -551,7 +551,7 @@ namespace Terminal.Provider.Hardware.Monitoring
                     Thread.Sleep(10000);
                 needSleep = false;
                 TraceEvent.SendProcess("Немає в БД довідника з комісій для безготівкової оплати. Завантажуємо його з сервера");
-                if (Loader.Instance.LoadCommission(CommissionType.Emoney, out comment, out detailedComment, out result, out Task loadCommissionEmoneyTask))
+                if (Loader.Instance.LoadCommission(CommissionType.Emoney, out causeUa, out causeRu, out causeEn, out Task loadCommissionEmoneyTask))
                 {
                     TraceEvent.SendProcess("Завантажили довідник з комісій для безготівкової оплати");
                     if (loadCommissionEmoneyTask != null)
@@ -560,8 +560,8 @@ namespace Terminal.Provider.Hardware.Monitoring
                 else
                 {
                     TraceEvent.SendProcess("Не завантажили довідник з комісій для безготівкової оплати");
-                    if (!String.IsNullOrEmpty(comment))
-                        TraceEvent.SendProcess(comment);
+                    if (!String.IsNullOrEmpty(causeUa))
+                        TraceEvent.SendProcess(causeUa);
                     _callbackErrorCause("Не завантажили довідник з комісій\nдля безготівкової оплати");
                 }
             }
@@ -572,7 +572,7 @@ namespace Terminal.Provider.Hardware.Monitoring
                     Thread.Sleep(10000);
                 needSleep = false;
                 TraceEvent.SendProcess("Немає в БД довідника з комісій на решту. Завантажуємо його з сервера");
-                if (Loader.Instance.LoadCommission(CommissionType.Residue, out comment, out detailedComment, out result, out Task loadCommissionResidueTask))
+                if (Loader.Instance.LoadCommission(CommissionType.Residue, out causeUa, out causeRu, out causeEn, out Task loadCommissionResidueTask))
                 {
                     TraceEvent.SendProcess("Завантажили довідник з комісій на решту");
                     if (loadCommissionResidueTask != null)
@@ -581,8 +581,8 @@ namespace Terminal.Provider.Hardware.Monitoring
                 else
                 {
                     TraceEvent.SendProcess("Не завантажили довідник з комісій на решту");
-                    if (!String.IsNullOrEmpty(comment))
-                        TraceEvent.SendProcess(comment);
+                    if (!String.IsNullOrEmpty(causeUa))
+                        TraceEvent.SendProcess(causeUa);
                     _callbackErrorCause("Не завантажили довідник з комісій на решту");
                 }
             }
