@@ -101,7 +101,7 @@ namespace Terminal.Service.Settings
             Logs.Main.Info("Удаляем элементы сервисов, которые содержат тип 24 " + Environment.StackTrace);
             // Items must be filtered first, because the service check below counts the items that
             // remain.
-            Dictionary.Items = Dictionary.Items.Where(x => !x.Types.Contains((short)24)).ToArray();
+            Dictionary.Items = Dictionary.Items.Where(x => !x.Types.Contains((short)ItemType.NotShown)).ToArray();
             foreach (var service in Dictionary.Services)
             {
                 // Services left with no items get id 0 so the next line drops them; services must
