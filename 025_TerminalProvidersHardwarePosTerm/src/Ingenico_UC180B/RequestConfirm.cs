@@ -23,15 +23,15 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
 
         protected override void FormParketData()
         {
-            string text = Enum.GetName(typeof(TegRequest), TegRequest.REQ);
-            string text2 = Enum.GetName(typeof(TegRequest), TegRequest.INVOICE);
+            string reqTag = Enum.GetName(typeof(TegRequest), TegRequest.REQ);
+            string invoiceTag = Enum.GetName(typeof(TegRequest), TegRequest.INVOICE);
             this._parketData = string.Concat(new string[]
             {
-                text,
+                reqTag,
                 "=",
                 this._typeOper,
                 ";",
-                text2,
+                invoiceTag,
                 "=",
                 this._invoice,
                 ";"

@@ -30,29 +30,29 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
 
         protected override void FormParketData()
         {
-            string text = Enum.GetName(typeof(TegRequest), TegRequest.REQ);
-            string text2 = Enum.GetName(typeof(TegRequest), TegRequest.AMOUNT);
-            string text3 = Enum.GetName(typeof(TegRequest), TegRequest.MID);
+            string reqTag = Enum.GetName(typeof(TegRequest), TegRequest.REQ);
+            string amountTag = Enum.GetName(typeof(TegRequest), TegRequest.AMOUNT);
+            string midTag = Enum.GetName(typeof(TegRequest), TegRequest.MID);
             // SERVID is added only when it is non-empty, so the terminal never receives an empty
             // SERVID field.
             if (!string.IsNullOrEmpty(this._servid))
             {
-                string text4 = Enum.GetName(typeof(TegRequest), TegRequest.SERVID);
+                string servidTag = Enum.GetName(typeof(TegRequest), TegRequest.SERVID);
                 this._parketData = string.Concat(new string[]
                 {
-                    text,
+                    reqTag,
                     "=",
                     this._typeOper,
                     ";",
-                    text2,
+                    amountTag,
                     "=",
                     this._amount,
                     ";",
-                    text3,
+                    midTag,
                     "=",
                     this._merchID,
                     ";",
-                    text4,
+                    servidTag,
                     "=",
                     this._servid,
                     ";"
@@ -61,15 +61,15 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
             }
             this._parketData = string.Concat(new string[]
             {
-                text,
+                reqTag,
                 "=",
                 this._typeOper,
                 ";",
-                text2,
+                amountTag,
                 "=",
                 this._amount,
                 ";",
-                text3,
+                midTag,
                 "=",
                 this._merchID,
                 ";"

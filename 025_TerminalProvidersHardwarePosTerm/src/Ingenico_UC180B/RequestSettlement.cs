@@ -23,15 +23,15 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
 
         protected override void FormParketData()
         {
-            string text = Enum.GetName(typeof(TegRequest), TegRequest.REQ);
-            string text2 = Enum.GetName(typeof(TegRequest), TegRequest.MID);
+            string reqTag = Enum.GetName(typeof(TegRequest), TegRequest.REQ);
+            string midTag = Enum.GetName(typeof(TegRequest), TegRequest.MID);
             this._parketData = string.Concat(new string[]
             {
-                text,
+                reqTag,
                 "=",
                 this._typeOper,
                 ";",
-                text2,
+                midTag,
                 "=",
                 this._merchant,
                 ";"
