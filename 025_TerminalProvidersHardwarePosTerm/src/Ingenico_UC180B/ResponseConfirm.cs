@@ -19,7 +19,7 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
             }
             this._isValid = false;
             // Skips one leading ACK, so STX is expected at 0 or 1.
-            int ind = (int)((this._response[0] == 6) ? 1 : 0);
+            int ind = (this._response[0] == 6) ? 1 : 0;
             this.Analysis(ind);
         }
 
@@ -30,26 +30,24 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
 
         /// <summary>
         /// Trims trailing bytes after the last ";" and anything before "RESP". A body without ";"
-        /// leaves num at -1, so Substring(0,0) returns empty.
+        /// leaves lastSemicolon at -1, so Substring(0,0) returns empty.
         /// </summary>
         public override string ToString()
         {
-            string text = this._strBody;
+            string body = this._strBody;
             try
             {
-                int num = text.LastIndexOf(';');
-                if (num != text.Length - 1)
+                int lastSemicolon = body.LastIndexOf(';');
+                if (lastSemicolon != body.Length - 1)
                 {
-                    string text2 = text.Substring(0, num + 1);
-                    text = text2;
+                    body = body.Substring(0, lastSemicolon + 1);
                 }
-                if (text.Contains("RESP"))
+                if (body.Contains("RESP"))
                 {
-                    int num2 = text.IndexOf("RESP");
-                    if (num2 != 0 && num2 > 0)
+                    int respIndex = body.IndexOf("RESP");
+                    if (respIndex != 0 && respIndex > 0)
                     {
-                        string text2 = text.Substring(num2);
-                        text = text2;
+                        body = body.Substring(respIndex);
                     }
                 }
             }
@@ -57,7 +55,7 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
             {
             }
             // Overwrites _strBody, so repeated calls work on the already-trimmed text.
-            this._strBody = text;
+            this._strBody = body;
             return this._strBody;
         }
 
@@ -69,24 +67,23 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
             }
             this._body = base.GetByteTelo();
             this._strBody = base.ConversionToString(this._body);
-            string[] array = base.GetBlocksFromTelo(this._strBody);
-            if (array.Length != 0)
+            string[] blocks = base.GetBlocksFromTelo(this._strBody);
+            if (blocks.Length != 0)
             {
-                string[] array2 = array;
-                for (int i = 0; i < array2.Length; i++)
+                for (int i = 0; i < blocks.Length; i++)
                 {
-                    base.GetBlockInfo(array2[i]);
+                    base.GetBlockInfo(blocks[i]);
                 }
                 // The XOR starts at index 3 plus the ACK offset, so it covers exactly the body
                 // with or without an ACK.
-                byte b = 0;
-                ushort num = (ushort)(3 + ind);
-                while ((int)num < this._response.Length - 1)
+                byte lrc = 0;
+                ushort pos = (ushort)(3 + ind);
+                while (pos < this._response.Length - 1)
                 {
-                    b ^= this._response[(int)num];
-                    num += 1;
+                    lrc ^= this._response[pos];
+                    pos += 1;
                 }
-                this._isValid = (b == this._response[this._response.Length - 1]);
+                this._isValid = (lrc == this._response[this._response.Length - 1]);
             }
         }
     }

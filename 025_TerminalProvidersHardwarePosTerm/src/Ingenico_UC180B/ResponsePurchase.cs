@@ -29,7 +29,7 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
             }
             if (response.Length > 1)
             {
-                int index = (int)((this._response[0] == 6) ? 1 : 0);
+                int index = (this._response[0] == 6) ? 1 : 0;
                 this.Analysation(index);
             }
         }
@@ -54,22 +54,21 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
                     {
                         this._body = base.GetByteTelo();
                         this._strBody = base.ConversionToString(this._body);
-                        string[] array = base.GetBlocksFromTelo(this._strBody);
-                        if (array.Length != 0)
+                        string[] blocks = base.GetBlocksFromTelo(this._strBody);
+                        if (blocks.Length != 0)
                         {
-                            string[] array2 = array;
-                            for (int i = 0; i < array2.Length; i++)
+                            for (int i = 0; i < blocks.Length; i++)
                             {
-                                base.GetBlockInfo(array2[i]);
+                                base.GetBlockInfo(blocks[i]);
                             }
-                            byte b = 0;
-                            ushort num = (ushort)(index + 3);
-                            while ((int)num < this._response.Length - 1)
+                            byte lrc = 0;
+                            ushort pos = (ushort)(index + 3);
+                            while (pos < this._response.Length - 1)
                             {
-                                b ^= this._response[(int)num];
-                                num += 1;
+                                lrc ^= this._response[pos];
+                                pos += 1;
                             }
-                            this._isValid = (b == this._response[this._response.Length - 1]);
+                            this._isValid = (lrc == this._response[this._response.Length - 1]);
                         }
                     }
                     else if (this._response[index] == 21)
@@ -92,29 +91,27 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
 
         public override string ToString()
         {
-            string text = this._strBody;
+            string body = this._strBody;
             try
             {
-                int num = text.LastIndexOf(';');
-                if (num != text.Length - 1)
+                int lastSemicolon = body.LastIndexOf(';');
+                if (lastSemicolon != body.Length - 1)
                 {
-                    string text2 = text.Substring(0, num + 1);
-                    text = text2;
+                    body = body.Substring(0, lastSemicolon + 1);
                 }
-                if (text.Contains("RESP"))
+                if (body.Contains("RESP"))
                 {
-                    int num2 = text.IndexOf("RESP");
-                    if (num2 != 0 && num2 > 0)
+                    int respIndex = body.IndexOf("RESP");
+                    if (respIndex != 0 && respIndex > 0)
                     {
-                        string text2 = text.Substring(num2);
-                        text = text2;
+                        body = body.Substring(respIndex);
                     }
                 }
             }
             catch (Exception)
             {
             }
-            this._strBody = text;
+            this._strBody = body;
             return this._strBody;
         }
     }

@@ -32,7 +32,7 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
                 throw new BPOSProtocolException("Переданый пустые значения");
             }
             this._isValid = false;
-            int index = (int)((this._response[0] == 6) ? 1 : 0);
+            int index = (this._response[0] == 6) ? 1 : 0;
             this.Analysis(index);
         }
 
@@ -43,29 +43,27 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
 
         public override string ToString()
         {
-            string text = this._strBody;
+            string body = this._strBody;
             try
             {
-                int num = text.LastIndexOf(';');
-                if (num != text.Length - 1)
+                int lastSemicolon = body.LastIndexOf(';');
+                if (lastSemicolon != body.Length - 1)
                 {
-                    string text2 = text.Substring(0, num + 1);
-                    text = text2;
+                    body = body.Substring(0, lastSemicolon + 1);
                 }
-                if (text.Contains("RESP"))
+                if (body.Contains("RESP"))
                 {
-                    int num2 = text.IndexOf("RESP");
-                    if (num2 != 0 && num2 > 0)
+                    int respIndex = body.IndexOf("RESP");
+                    if (respIndex != 0 && respIndex > 0)
                     {
-                        string text2 = text.Substring(num2);
-                        text = text2;
+                        body = body.Substring(respIndex);
                     }
                 }
             }
             catch (Exception)
             {
             }
-            this._strBody = text;
+            this._strBody = body;
             return this._strBody;
         }
 
@@ -85,23 +83,22 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
             }
             this._body = base.GetByteTelo();
             this._strBody = base.ConversionToString(this._body);
-            string[] array = base.GetBlocksFromTelo(this._strBody);
-            if (array.Length != 0)
+            string[] blocks = base.GetBlocksFromTelo(this._strBody);
+            if (blocks.Length != 0)
             {
-                string[] array2 = array;
-                for (int i = 0; i < array2.Length; i++)
+                for (int i = 0; i < blocks.Length; i++)
                 {
                     // Calls the override on purpose, so this reply's own tag set applies.
-                    this.GetBlockInfo(array2[i]);
+                    this.GetBlockInfo(blocks[i]);
                 }
-                byte b = 0;
-                ushort num = (ushort)(index + 3);
-                while ((int)num < this._response.Length - 1)
+                byte lrc = 0;
+                ushort pos = (ushort)(index + 3);
+                while (pos < this._response.Length - 1)
                 {
-                    b ^= this._response[(int)num];
-                    num += 1;
+                    lrc ^= this._response[pos];
+                    pos += 1;
                 }
-                this._isValid = (b == this._response[this._response.Length - 1]);
+                this._isValid = (lrc == this._response[this._response.Length - 1]);
             }
         }
 
@@ -113,62 +110,62 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
         {
             try
             {
-                string teg = base.GetTegFromBlock(block);
-                string chislo = base.GetValueFromBlock(block);
-                TagResponse teg2;
-                if (Enum.TryParse<TagResponse>(teg, true, out teg2))
+                string tagName = base.GetTegFromBlock(block);
+                string value = base.GetValueFromBlock(block);
+                TagResponse tag;
+                if (Enum.TryParse<TagResponse>(tagName, true, out tag))
                 {
-                    switch (teg2)
+                    switch (tag)
                     {
                         case TagResponse.RESP:
-                            this._resp = chislo;
+                            this._resp = value;
                             break;
                         case TagResponse.MID:
-                            this._mid = base.ConvertToInt(chislo);
+                            this._mid = base.ConvertToInt(value);
                             if (this._mid == -1)
                             {
-                                chislo = "0";
+                                value = "0";
                             }
                             break;
                         case TagResponse.TID:
-                            chislo = (this._tid = ((!string.IsNullOrEmpty(chislo)) ? chislo : "NULL"));
+                            value = (this._tid = ((!string.IsNullOrEmpty(value)) ? value : "NULL"));
                             break;
                         case TagResponse.BATCH:
-                            this._batch = base.ConvertToInt(chislo);
+                            this._batch = base.ConvertToInt(value);
                             break;
                         case TagResponse.RC:
-                            this._rc = base.ConvertToInt(chislo);
+                            this._rc = base.ConvertToInt(value);
                             break;
                         case TagResponse.TXNNUM:
-                            this._txnnum = base.ConvertToInt(chislo);
+                            this._txnnum = base.ConvertToInt(value);
                             break;
                         case TagResponse.CRDNUM:
-                            this._crdnum = base.ConvertToInt(chislo);
+                            this._crdnum = base.ConvertToInt(value);
                             break;
                         case TagResponse.CRDAMT:
-                            this._crdamt = base.ConvertToInt(chislo);
+                            this._crdamt = base.ConvertToInt(value);
                             break;
                         case TagResponse.CANNUM:
-                            this._cannum = base.ConvertToInt(chislo);
+                            this._cannum = base.ConvertToInt(value);
                             break;
                         case TagResponse.CANAMT:
-                            this._canamt = base.ConvertToInt(chislo);
+                            this._canamt = base.ConvertToInt(value);
                             break;
                         case TagResponse.DEBNUM:
-                            this._debnum = base.ConvertToInt(chislo);
+                            this._debnum = base.ConvertToInt(value);
                             break;
                         case TagResponse.DEBAMT:
-                            this._debamt = base.ConvertToInt(chislo);
+                            this._debamt = base.ConvertToInt(value);
                             break;
                         case TagResponse.RRN:
-                            this._rrn = chislo;
+                            this._rrn = value;
                             break;
                         default:
                             // A known tag with no case here is rejected and not stored.
                             throw new BPOSProtocolException("Неизвестный тег согласно протоколу");
                     }
                     // Add throws on a duplicate tag. The catch logs it and keeps the first value.
-                    this._dictionaryResponse.Add(teg2, chislo);
+                    this._dictionaryResponse.Add(tag, value);
                 }
             }
             catch (Exception error)

@@ -18,7 +18,7 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
             this._isValid = false;
             if (response.Length > 1)
             {
-                int ind = (int)((this._response[0] == 6) ? 1 : 0);
+                int ind = (this._response[0] == 6) ? 1 : 0;
                 this.Analysis(ind);
             }
         }
@@ -37,22 +37,21 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
             }
             this._body = base.GetByteTelo();
             this._strBody = base.ConversionToString(this._body);
-            string[] array = base.GetBlocksFromTelo(this._strBody);
-            if (array.Length != 0)
+            string[] blocks = base.GetBlocksFromTelo(this._strBody);
+            if (blocks.Length != 0)
             {
-                string[] array2 = array;
-                for (int i = 0; i < array2.Length; i++)
+                for (int i = 0; i < blocks.Length; i++)
                 {
-                    base.GetBlockInfo(array2[i]);
+                    base.GetBlockInfo(blocks[i]);
                 }
-                byte b = 0;
-                ushort num = (ushort)(ind + 3);
-                while ((int)num < this._response.Length - 1)
+                byte lrc = 0;
+                ushort pos = (ushort)(ind + 3);
+                while (pos < this._response.Length - 1)
                 {
-                    b ^= this._response[(int)num];
-                    num += 1;
+                    lrc ^= this._response[pos];
+                    pos += 1;
                 }
-                this._isValid = (b == this._response[this._response.Length - 1]);
+                this._isValid = (lrc == this._response[this._response.Length - 1]);
             }
         }
 
@@ -62,53 +61,51 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
         /// </summary>
         protected override byte[] GetByteTelo()
         {
-            byte[] array = new byte[this._countLiquidBytes];
+            byte[] resp = new byte[this._countLiquidBytes];
             for (int i = 0; i < this._countLiquidBytes; i++)
             {
-                array[i] = this._response[i];
+                resp[i] = this._response[i];
             }
             if (this._countLiquidBytes > 5)
             {
-                byte[] array2 = new byte[this._countLiquidBytes - 3];
-                int num = 0;
+                byte[] body = new byte[this._countLiquidBytes - 3];
+                int bodyIndex = 0;
                 for (int i = 0; i < this._countLiquidBytes; i++)
                 {
                     if (i < 0 || i >= 3)
                     {
-                        array2[num] = array[i];
-                        num++;
+                        body[bodyIndex] = resp[i];
+                        bodyIndex++;
                     }
                 }
-                return array2;
+                return body;
             }
-            return array;
+            return resp;
         }
 
         public override string ToString()
         {
-            string text = this._strBody;
+            string body = this._strBody;
             try
             {
-                int num = text.LastIndexOf(';');
-                if (num != text.Length - 1)
+                int lastSemicolon = body.LastIndexOf(';');
+                if (lastSemicolon != body.Length - 1)
                 {
-                    string text2 = text.Substring(0, num + 1);
-                    text = text2;
+                    body = body.Substring(0, lastSemicolon + 1);
                 }
-                if (text.Contains("RESP"))
+                if (body.Contains("RESP"))
                 {
-                    int num2 = text.IndexOf("RESP");
-                    if (num2 != 0 && num2 > 0)
+                    int respIndex = body.IndexOf("RESP");
+                    if (respIndex != 0 && respIndex > 0)
                     {
-                        string text2 = text.Substring(num2);
-                        text = text2;
+                        body = body.Substring(respIndex);
                     }
                 }
             }
             catch (Exception)
             {
             }
-            this._strBody = text;
+            this._strBody = body;
             return this._strBody;
         }
 
