@@ -113,12 +113,12 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
 
             // Fewer than 3 bytes makes this size negative and throws.
             byte[] body = new byte[_countLiquidBytes - 3];
-            int num = 0;
+            int bodyIndex = 0;
             for (int i = 0; i < _countLiquidBytes; i++)
             {
                 if (i >= 0 && i <= 2) continue;
-                body[num] = resp[i];
-                num++;
+                body[bodyIndex] = resp[i];
+                bodyIndex++;
             }
 
             return body;
@@ -220,14 +220,14 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
         {
             try
             {
-                int chislo = GetChisloFromStringIndex(dateTime, 0, 2);
-                int num2 = GetChisloFromStringIndex(dateTime, 2, 2);
-                int num3 = GetChisloFromStringIndex(dateTime, 4, 2);
-                int num4 = GetChisloFromStringIndex(dateTime, 6, 2);
-                int num5 = GetChisloFromStringIndex(dateTime, 8, 2);
-                int num6 = GetChisloFromStringIndex(dateTime, 10, 2);
-                chislo += 2000;
-                DateTime result = new DateTime(chislo, num2, num3, num4, num5, num6);
+                int year = GetChisloFromStringIndex(dateTime, 0, 2);
+                int month = GetChisloFromStringIndex(dateTime, 2, 2);
+                int day = GetChisloFromStringIndex(dateTime, 4, 2);
+                int hour = GetChisloFromStringIndex(dateTime, 6, 2);
+                int minute = GetChisloFromStringIndex(dateTime, 8, 2);
+                int second = GetChisloFromStringIndex(dateTime, 10, 2);
+                year += 2000;
+                DateTime result = new DateTime(year, month, day, hour, minute, second);
                 return result;
             }
             catch (Exception)
@@ -246,81 +246,81 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
         {
             try
             {
-                string teg = GetTegFromBlock(block);
-                string chislo = GetValueFromBlock(block);
-                TagResponse teg2;
-                if (Enum.TryParse(teg, true, out teg2))
+                string tagName = GetTegFromBlock(block);
+                string value = GetValueFromBlock(block);
+                TagResponse tag;
+                if (Enum.TryParse(tagName, true, out tag))
                 {
-                    switch (teg2)
+                    switch (tag)
                     {
                         case TagResponse.RESP:
-                            _resp = chislo;
+                            _resp = value;
                             break;
                         case TagResponse.MID:
-                            _mid = ConvertToInt(chislo);
-                            if (_mid == -1) chislo = "0";
+                            _mid = ConvertToInt(value);
+                            if (_mid == -1) value = "0";
                             break;
                         case TagResponse.RC:
-                            _rc = ConvertToInt(chislo);
+                            _rc = ConvertToInt(value);
                             break;
                         case TagResponse.AMOUNT:
-                            int result = ConvertToInt(chislo);
+                            int result = ConvertToInt(value);
                             // Negative or unparsable amounts are clamped to 0 before the uint
                             // cast.
                             _amountCop = (uint)((result >= 0) ? result : 0);
-                            if (_amountCop == 0) chislo = "0";
+                            if (_amountCop == 0) value = "0";
                             break;
                         case TagResponse.TID:
-                            chislo = (_tid = ((!string.IsNullOrEmpty(chislo)) ? chislo : "NULL"));
+                            value = (_tid = ((!string.IsNullOrEmpty(value)) ? value : "NULL"));
                             break;
                         case TagResponse.PAN:
-                            chislo = (_pan = ((!string.IsNullOrEmpty(chislo)) ? chislo : "NULL"));
+                            value = (_pan = ((!string.IsNullOrEmpty(value)) ? value : "NULL"));
                             break;
                         case TagResponse.DATETIM:
-                            _datetim = GetDateTimeFromString(chislo);
+                            _datetim = GetDateTimeFromString(value);
                             // Stored back in 14-digit form with a four-digit year, unlike the
                             // 12-digit input.
-                            chislo = _datetim.ToString("yyyyMMddHHmmss");
+                            value = _datetim.ToString("yyyyMMddHHmmss");
                             break;
                         case TagResponse.EAID:
-                            chislo = (_eaid = ((!string.IsNullOrEmpty(chislo)) ? chislo : "NULL"));
+                            value = (_eaid = ((!string.IsNullOrEmpty(value)) ? value : "NULL"));
                             break;
                         case TagResponse.AUTH:
-                            chislo = (_auth = ((!string.IsNullOrEmpty(chislo)) ? chislo : "NULL"));
+                            value = (_auth = ((!string.IsNullOrEmpty(value)) ? value : "NULL"));
                             break;
                         case TagResponse.SIGN:
-                            _sign = ConvertToInt(chislo);
-                            if (_sign == -1) chislo = "0";
+                            _sign = ConvertToInt(value);
+                            if (_sign == -1) value = "0";
                             break;
                         case TagResponse.INVOICE:
-                            _invoic = ConvertToInt(chislo);
-                            if (_invoic == -1) chislo = "0";
+                            _invoic = ConvertToInt(value);
+                            if (_invoic == -1) value = "0";
                             break;
                         case TagResponse.BATCH:
-                            _batch = ConvertToInt(chislo);
+                            _batch = ConvertToInt(value);
                             if (_batch == -1)
                             {
-                                chislo = "0";
+                                value = "0";
                             }
                             break;
                         case TagResponse.CARDTYPE:
-                            chislo = (_cardtype = ((!string.IsNullOrEmpty(chislo)) ? chislo : "NULL"));
+                            value = (_cardtype = ((!string.IsNullOrEmpty(value)) ? value : "NULL"));
                             break;
                         case TagResponse.HOLDER:
-                            chislo = (_holder = ((!string.IsNullOrEmpty(chislo)) ? chislo : "NULL"));
+                            value = (_holder = ((!string.IsNullOrEmpty(value)) ? value : "NULL"));
                             break;
                         case TagResponse.EXP:
-                            _exp = ConvertToInt(chislo);
+                            _exp = ConvertToInt(value);
                             break;
                         case TagResponse.RRN:
-                            _rrn = chislo;
+                            _rrn = value;
                             break;
                         default:
-                            Logs.PosTerminal.Info("Неизвестный тег {0}", chislo);
+                            Logs.PosTerminal.Info("Неизвестный тег {0}", value);
                             break;
                     }
-                    if (_dictionaryResponse.ContainsKey(teg2)) _dictionaryResponse[teg2] = chislo;
-                    else _dictionaryResponse.Add(teg2, chislo);
+                    if (_dictionaryResponse.ContainsKey(tag)) _dictionaryResponse[tag] = value;
+                    else _dictionaryResponse.Add(tag, value);
                 }
             }
             catch (Exception error)
