@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
+using Terminal.Providers.Hardware.PosTerminal.External;
 
 namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
 {
@@ -15,10 +16,9 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
 
         public override byte[] GetRequestByte()
         {
-            byte b = 6;
             return new byte[]
             {
-                b
+                Packet.ACK
             };
         }
 

@@ -17,10 +17,9 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
         /// </summary>
         public override byte[] GetRequestByte()
         {
-            byte b = 4;
             return new byte[]
             {
-                b
+                (byte)ConstantByte.EOT
             };
         }
 
