@@ -47,16 +47,16 @@ namespace Terminal.Providers.Hardware.PosTerminal.Ingenico_UC180B
 
             if (dictionary.ContainsKey(TagResponse.DEBAMT) && dictionary[TagResponse.DEBAMT] != "0")
             {
-                uint test;
+                uint amount;
                 // uint addition is unchecked by default, so a sum above uint.MaxValue would wrap
                 // around silently.
-                if (uint.TryParse(dictionary[TagResponse.DEBAMT], out test)) returnedValue += test;
+                if (uint.TryParse(dictionary[TagResponse.DEBAMT], out amount)) returnedValue += amount;
             }
 
             if (dictionary.ContainsKey(TagResponse.CRDAMT) && dictionary[TagResponse.CRDAMT] != "0")
             {
-                uint test;
-                if (uint.TryParse(dictionary[TagResponse.CRDAMT], out test)) returnedValue += test;
+                uint amount;
+                if (uint.TryParse(dictionary[TagResponse.CRDAMT], out amount)) returnedValue += amount;
             }
 
             parametres.Add(@"report^0");
