@@ -103,7 +103,7 @@ namespace Terminal.Providers.Network
                 case ResponseType.Success:
                     // Value comes back untyped, so it is turned back into JSON text and parsed
                     // again as a Version.
-                    return JsonConvert.DeserializeObject<Terminal.Entities.Version>(((object)response.Value).ToString());
+                    return JsonConvert.DeserializeObject<Terminal.Entities.Version>(response.Value.ToString());
                 case ResponseType.Error:
                     throw new Exception("Не удалось получить данные");
                 case ResponseType.NotNecessaryUpdate:
