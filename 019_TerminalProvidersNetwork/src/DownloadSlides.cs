@@ -17,11 +17,11 @@ namespace Terminal.Providers.Network
         public static void Run(ulong commandId = 0)
         {
             _commandId = commandId;
-            bool flag = true;
-            while (flag)
+            bool retry = true;
+            while (retry)
             {
 
-                flag = false;
+                retry = false;
                 string[] filesSS = TotalStorage.Instance.ShowAdvertisingData.GetSlides().ToArray(); // получили файлы для загрузки
 
                 List<string> files = Directory.GetFiles(ApplicationConfig.Instance.SsDir).ToList(); // уже имеющиеся файлы
@@ -44,11 +44,11 @@ namespace Terminal.Providers.Network
                         if (percent == 100)
                             files.Add(file);
                         else if (percent >= 0)
-                            flag = true;
+                            retry = true;
                     }
                 }
 
-                if (flag == true)
+                if (retry == true)
                     Thread.Sleep(60000);
             }
         }

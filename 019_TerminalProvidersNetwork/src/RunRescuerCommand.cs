@@ -45,9 +45,9 @@ namespace Terminal.Providers.Network
             Logs.Rescuer.Info("Attempt to run Rescuer.Client via Command");
 
             //Проверим жив ли рятивник
-            var flag = this.CheckProcess("Rescuer.Client");
+            var isRunning = this.CheckProcess("Rescuer.Client");
             // An already running process counts as success, so nothing is started twice.
-            if (flag)
+            if (isRunning)
             {
                 Logs.Rescuer.Info("Rescuer is already run");
                 this.State = CommandState.Complete;
@@ -62,10 +62,10 @@ namespace Terminal.Providers.Network
             Thread.Sleep(5000);
 
             //Проверить не умер ли через 5 секунд
-            flag = this.CheckProcess("Rescuer.Client");
+            isRunning = this.CheckProcess("Rescuer.Client");
             // A process still present after the wait counts as started. On failure State is left
             // unchanged and only a warning is logged.
-            if (flag)
+            if (isRunning)
             {
                 this.State = CommandState.Complete;
                 this.RuntimeMessage = "Запустили ряти";
