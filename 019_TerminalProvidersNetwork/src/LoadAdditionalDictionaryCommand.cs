@@ -16,7 +16,7 @@ namespace Terminal.Providers.Network
         public uint CommandId { get; set; }
         public CommandState State { get; set; }
         public bool NeedLockScreen { get; }
-        public byte CommandType => 29;
+        public byte CommandType => (byte)Providers.Network.CommandType.LoadAdditionalDictionary;
 
         public void Execute()
         {

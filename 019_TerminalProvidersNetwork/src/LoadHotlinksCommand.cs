@@ -30,7 +30,7 @@ namespace Terminal.Providers.Network
 		public bool NeedLockScreen { get; }
 		public bool NeedRestart { get; set; }
 		public bool NeedReboot { get; set; }
-		public byte CommandType { get { return 6; } }
+		public byte CommandType { get { return (byte)Providers.Network.CommandType.LoadHotlinks; } }
 
 		#endregion
 

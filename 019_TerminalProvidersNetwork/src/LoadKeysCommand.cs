@@ -24,7 +24,7 @@ namespace Terminal.Providers.Network
 		public bool NeedLockScreen { get; }
 		public bool NeedRestart { get; set; }
 		public bool NeedReboot { get; set; }
-		public byte CommandType { get { return 22; } }
+		public byte CommandType { get { return (byte)Providers.Network.CommandType.LoadKeys; } }
 
 		#endregion
 

@@ -43,6 +43,6 @@ namespace Terminal.Providers.Network
         public int Tryes { get; set; }
         public bool NeedRestart { get; set; }
         public bool NeedReboot { get; set; }
-        public byte CommandType => 30;
+        public byte CommandType => (byte)Providers.Network.CommandType.LoadPaymentsSystems;
     }
 }

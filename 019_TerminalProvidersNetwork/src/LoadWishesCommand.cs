@@ -13,7 +13,7 @@ namespace Terminal.Providers.Network
         public uint CommandId { get; set; }
         public CommandState State { get; set; }
         public bool NeedLockScreen { get; }
-        public byte CommandType => 28;
+        public byte CommandType => (byte)Providers.Network.CommandType.LoadWishes;
 
         public void Execute()
         {

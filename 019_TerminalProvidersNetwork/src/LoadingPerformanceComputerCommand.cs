@@ -25,7 +25,7 @@ namespace Terminal.Providers.Network
 		public bool NeedLockScreen { get; }
 		public bool NeedRestart { get; set; }
 		public bool NeedReboot { get; set; }
-		public byte CommandType { get { return 16; } }
+		public byte CommandType { get { return (byte)Providers.Network.CommandType.LoadingPerformanceComputer; } }
 		#endregion
 		/// <summary>
 		/// Метод исполнения команды

@@ -72,7 +72,7 @@ namespace Terminal.Providers.Network
 
 		public bool NeedReboot { get; set; }
 
-		public byte CommandType => 40;
+		public byte CommandType => (byte)Providers.Network.CommandType.SynchronizeTime;
 	}
 
     [Serializable]
@@ -84,7 +84,7 @@ namespace Terminal.Providers.Network
 
         public bool NeedLockScreen {get;}
 
-        public byte CommandType => 31;
+        public byte CommandType => (byte)Providers.Network.CommandType.LoadSettings;
 
         public void Execute()
         {
@@ -203,7 +203,7 @@ namespace Terminal.Providers.Network
         public uint CommandId { get; set; }
         public CommandState State { get; set; }
         public bool NeedLockScreen { get; }
-        public byte CommandType => 41;
+        public byte CommandType => (byte)Providers.Network.CommandType.Advertising;
 
         public void Execute()
         {
@@ -685,7 +685,7 @@ namespace Terminal.Providers.Network
 
         public bool NeedLockScreen { get; }
 
-        public byte CommandType => 42;
+        public byte CommandType => (byte)Providers.Network.CommandType.UploadSettings;
 
         /// <summary>
         /// Subscribers receive false from both Execute and CallOnlyCreateTask.

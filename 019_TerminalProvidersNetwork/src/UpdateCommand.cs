@@ -230,6 +230,6 @@ namespace Terminal.Providers.Network
         public bool NeedLockScreen { get; }
         public bool NeedRestart { get; set; }
         public bool NeedReboot { get; set; }
-        public byte CommandType => 13;
+        public byte CommandType => (byte)Providers.Network.CommandType.Update;
     }
 }

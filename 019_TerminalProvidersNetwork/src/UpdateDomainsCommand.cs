@@ -27,6 +27,6 @@ namespace Terminal.Providers.Network
         public bool NeedRestart { get; set; }
         public bool NeedReboot { get; set; }
 
-        public byte CommandType => 24;
+        public byte CommandType => (byte)Providers.Network.CommandType.UpdateDomains;
     }
 }

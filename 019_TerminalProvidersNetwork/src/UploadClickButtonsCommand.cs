@@ -17,7 +17,7 @@ namespace Terminal.Providers.Network
         public uint CommandId { get; set; }
         public bool NeedLockScreen { get; }
         public CommandState State { get; set; }
-        public byte CommandType => 15;
+        public byte CommandType => (byte)Providers.Network.CommandType.UploadClickButtons;
 
         public void Execute()
         {

@@ -14,7 +14,7 @@ namespace Terminal.Providers.Network
         public uint CommandId { get; set; }
         public CommandState State { get; set; }
         public bool NeedLockScreen { get; }
-        public byte CommandType => 18;
+        public byte CommandType => (byte)Providers.Network.CommandType.UploadFile;
         public TimeSpan Timeout => TimeSpan.FromSeconds(300);
         public string RuntimeMessage { get; set; }
         public Dictionary<string, string> Params { get; set; }

@@ -25,7 +25,7 @@ namespace Terminal.Providers.Network
         public uint  CommandId { get; set; }
         public CommandState State { get; set; }
         public bool NeedLockScreen { get; }
-        public byte CommandType => 12;
+        public byte CommandType => (byte)Providers.Network.CommandType.UploadLogs;
         public Dictionary<string, string> Params { get; set; }
 
         public void Execute()
