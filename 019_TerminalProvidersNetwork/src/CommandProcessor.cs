@@ -45,17 +45,17 @@ namespace Terminal.Providers.Network
         public void Enqueue(CommandExecuter executer)
         {
             _parser = new Parser();            
-            ICommand temp = _parser.Parse(executer);
+            ICommand command = _parser.Parse(executer);
             // When the command is a RebootCommand, ForcedReboot is scheduled here and again inside
             // Enqueue(ICommand), so two delayed reboot tasks start.
-            if (temp is RebootCommand) ForcedReboot();
+            if (command is RebootCommand) ForcedReboot();
 
-            if (temp!=null)
+            if (command!=null)
             {
                 // The server is told the command is Processing before it is queued. When parsing
                 // fails, a Failed answer is sent only if the parser kept the executer.
-                _sender.SendCommandAnswer(new CommandAnswer() { CommandId = temp.CommandId, Message = "", State = CommandState.Processing, Type = ((CommandType)temp.CommandType).ToString() });
-                 this.Enqueue(temp);
+                _sender.SendCommandAnswer(new CommandAnswer() { CommandId = command.CommandId, Message = "", State = CommandState.Processing, Type = ((CommandType)command.CommandType).ToString() });
+                 this.Enqueue(command);
             }
             else
             {
@@ -269,9 +269,9 @@ namespace Terminal.Providers.Network
                      // overriding whatever state the command set.
                      _sender.SendCommandAnswer(new CommandAnswer() { CommandId = command.CommandId, Message = (command.RuntimeMessage == null) ? "" : command.RuntimeMessage, State = abort?CommandState.Abort:command.State, Type = ((CommandType)command.CommandType).ToString() });
                      if (command.NeedLockScreen) {
-                         // Type 13 gets a 20 second pause after a screen-locking command, before
+                         // An Update (type 13) gets a 20 second pause after a screen-locking command, before
                          // the next step.
-                         if(command.CommandType==13)
+                         if(command.CommandType==(byte)CommandType.Update)
                          Thread.Sleep(20000);
                      }                        
                      if (command.NeedReboot)
