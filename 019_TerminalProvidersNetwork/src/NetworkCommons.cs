@@ -163,10 +163,10 @@ namespace Terminal.Providers.Network
                     // itself.
                     var del = directoryInfo.GetDirectories().Where(x =>
                         !x.Name.StartsWith(startWith, StringComparison.InvariantCultureIgnoreCase) || x.Name == currentVersion);
-                    foreach (var systemFile in del)
+                    foreach (var versionDir in del)
                     {
                         Thread.Sleep(100);
-                        systemFile.Delete(true);
+                        versionDir.Delete(true);
                         numberVersion++;
                     }
 
@@ -175,10 +175,10 @@ namespace Terminal.Providers.Network
                     del = directoryInfo.GetDirectories().Where(x => x.Name.StartsWith(startWith, StringComparison.InvariantCultureIgnoreCase))
                     .OrderByDescending(x => x.CreationTime).Skip(2);
 
-                    foreach (var systemFile in del)
+                    foreach (var versionDir in del)
                     {
                         Thread.Sleep(100);
-                        systemFile.Delete(true);
+                        versionDir.Delete(true);
                         numberVersion++;
                     }
 

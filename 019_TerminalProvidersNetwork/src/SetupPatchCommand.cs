@@ -35,10 +35,10 @@ namespace Terminal.Providers.Network
                 Directory.CreateDirectory(patchDir);
             else
             {
-                foreach (var dir in Directory.GetFiles(patchDir))
+                foreach (var file in Directory.GetFiles(patchDir))
                 {
-                    if (!dir.EndsWith(nameArh, StringComparison.Ordinal))
-                        File.Delete(dir);
+                    if (!file.EndsWith(nameArh, StringComparison.Ordinal))
+                        File.Delete(file);
                 }
             }
 
