@@ -339,7 +339,7 @@ namespace Terminal.Providers.Network
         public long DownloadFile(string destDirectory, string fileName, bool asBase64, DownloadFileType fileType)
         {
             string request;
-            if (fileType == default(DownloadFileType))
+            if (fileType == DownloadFileType.Patch)
                 request = asBase64 ? "/updater/patch-base64" : "/updater/patch";
             else
                 request = asBase64 ? "/download/file-base64" : "/download/file";
