@@ -72,8 +72,8 @@ namespace Rescuer.Client.Entities
         {
             ping = 0;
             loss = 0;
-            long pig = 0;
-            byte lss = 0;
+            long parsedPing = 0;
+            byte parsedLoss = 0;
             var success = false;
             using (var proc = new Process())
             {
@@ -96,7 +96,7 @@ namespace Rescuer.Client.Entities
                         // the wait running until another line or the timeout.
                         if (!string.IsNullOrEmpty(e.Data) && e.Data.Contains("time"))
                         {
-                            if (!TryParcePing(e.Data, out pig, out lss))
+                            if (!TryParcePing(e.Data, out parsedPing, out parsedLoss))
                             {
                                 Logs.Error("It is failed to parse native ping output: " + e.Data);
                                 success = false;
@@ -132,8 +132,8 @@ namespace Rescuer.Client.Entities
 
             if (success)
             {
-                ping = pig;
-                loss = lss;
+                ping = parsedPing;
+                loss = parsedLoss;
             }
 
             return success;
@@ -192,9 +192,9 @@ namespace Rescuer.Client.Entities
         /// </summary>
         public static Process SystemCommand(string command, string arguments, string workingDirectory, bool waitForExit, bool readFromStandardOutput, DataReceivedEventHandler standardOutput, out string result, bool needDispose)
         {
-            Process proc2 = null;
+            Process startedProcess = null;
             result = string.Empty;
-            Process result2;
+            Process returnedProcess;
             try
             {
                 var process = new Process();
@@ -241,7 +241,7 @@ namespace Rescuer.Client.Entities
                 else if (standardOutput != null)
                     process.BeginOutputReadLine();
 
-                proc2 = process;
+                startedProcess = process;
 
                 if (waitForExit)
                 {
@@ -261,15 +261,15 @@ namespace Rescuer.Client.Entities
                 if (needDispose)
                 {
                     process.Dispose();
-                    result2 = null;
+                    returnedProcess = null;
                 }
                 else
-                    result2 = proc2;
+                    returnedProcess = startedProcess;
             }
             catch (ThreadAbortException exception)
             {
                 Logs.Warning("{0} при выполнении bash/sh команды {1} {2}", exception.Message, command, arguments);
-                result2 = null;
+                returnedProcess = null;
             }
             catch (Exception ex)
             {
@@ -277,10 +277,10 @@ namespace Rescuer.Client.Entities
                 // process, if any, is returned undisposed.
                 Logs.Warning("Ошибка {0} выполнения bash/sh команды {1} {2}", ex.ToString(), command, arguments);
                 result = ex.ToString();
-                result2 = proc2;
+                returnedProcess = startedProcess;
             }
 
-            return result2;
+            return returnedProcess;
         }
 
         /// <summary>
@@ -296,9 +296,9 @@ namespace Rescuer.Client.Entities
                 {
                     await Task.Delay(30000);
 
-                    var notDelay = !PingNative("8.8.8.8", 4, out _, out _) && !PingNative("1.1.1.1", 4, out _, out _) && !await PingAlternative();
+                    var unreachable = !PingNative("8.8.8.8", 4, out _, out _) && !PingNative("1.1.1.1", 4, out _, out _) && !await PingAlternative();
 
-                    if (notDelay)
+                    if (unreachable)
                     {
                         counter++;
                         switch (AppConfig.NetworkSettings.Type)
