@@ -27,8 +27,8 @@ namespace Terminal.Config
     {
         #region Fields
         private delegate void Delegate1(TypeLoading typeLoading, object value);
-        private delegate void Delegate2(string text, int pos);
-        private Delegate2 LoadingProgress;
+        private delegate void LoadingProgressHandler(string text, int pos);
+        private LoadingProgressHandler LoadingProgress;
         private BillValidator _billValidator;
         private bool _posWasUsed;
         #endregion
@@ -46,9 +46,9 @@ namespace Terminal.Config
             // runs.
             if (NeedAutorize)
             {
-                var test = new Enter();
+                var login = new Enter();
 
-                if (test.ShowDialog() != DialogResult.OK)
+                if (login.ShowDialog() != DialogResult.OK)
                 {
                     Close();
                     Dispose();
