@@ -246,7 +246,7 @@ namespace Terminal.Config
                     byte countDisplays = 0;
 
                     Helper.SystemCommand("xrandr", null, null, true, false,
-                        (DataReceivedEventHandler) ((sender2, args) =>
+                        (sender2, args) =>
                         {
                             if (string.IsNullOrEmpty(args.Data)) return;
 
@@ -258,7 +258,7 @@ namespace Terminal.Config
                             }
 
                             data.Add(args.Data);
-                        }), out _, true);
+                        }, out _, true);
 
                     switch (countDisplays)
                     {
