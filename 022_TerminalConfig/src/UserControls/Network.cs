@@ -120,9 +120,9 @@ namespace Terminal.Config.UserControls
                                 // 36 is the size of the request buffer sent below. A reply
                                 // carrying all 36 bytes gives 0 and shows no loss line, and a
                                 // reply of 18 bytes gives 18.
-                                int tmp = 100 * (36 - reply.Buffer.Length) / 100;
-                                if (tmp > 0)
-                                    Invoke(invoker, 2, $"Состояние интер.: ВКЛ. Время: {reply.RoundtripTime} мс\nПотери: {tmp} %", "");
+                                int loss = 100 * (36 - reply.Buffer.Length) / 100;
+                                if (loss > 0)
+                                    Invoke(invoker, 2, $"Состояние интер.: ВКЛ. Время: {reply.RoundtripTime} мс\nПотери: {loss} %", "");
                                 else
                                     Invoke(invoker, 2, $"Состояние интер.: ВКЛ. Время: {reply.RoundtripTime} мс", "");
                                 Invoke(invoker, 3, false, false);
