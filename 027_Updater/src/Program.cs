@@ -23,8 +23,8 @@ namespace Updater
 
 				string path = Assembly.GetEntryAssembly().Location;
 
-				var array = path.Split(Path.DirectorySeparatorChar);
-				var currentDir = new DirectoryInfo(string.Join(Path.DirectorySeparatorChar.ToString(), array, 0, array.Length - 1));
+				var parts = path.Split(Path.DirectorySeparatorChar);
+				var currentDir = new DirectoryInfo(string.Join(Path.DirectorySeparatorChar.ToString(), parts, 0, parts.Length - 1));
 
 
 				if (!Directory.Exists("../BackUp/"))
@@ -39,7 +39,7 @@ namespace Updater
 
 				// количество файлов в папке
 				Logs.Updater.Info("В наличии {0} файлов", currentDir.GetFiles().Length);
-				FileInfo version = null;
+				FileInfo watchDog = null;
 
 				Console.WriteLine("currentDir: " + currentDir.FullName);
 				Console.WriteLine("pathProgram: " + pathProgram);
@@ -109,7 +109,7 @@ namespace Updater
 				{
 					if (file.Name == "WatchDog.exe")
 					{
-						version = file;
+						watchDog = file;
 						continue;
 					}
 
@@ -130,17 +130,17 @@ namespace Updater
 						}
 				}
 
-				if (version != null)
+				if (watchDog != null)
 				{
-					if (File.Exists(pathProgram + version.Name))
+					if (File.Exists(pathProgram + watchDog.Name))
 					{
-						version.Replace(pathProgram + version.Name, backUpDir + version.Name, true);
-						Logs.Updater.Info("Заменили файл {0}", (pathProgram + version.Name));
+						watchDog.Replace(pathProgram + watchDog.Name, backUpDir + watchDog.Name, true);
+						Logs.Updater.Info("Заменили файл {0}", (pathProgram + watchDog.Name));
 					}
 					else
 					{
-						version.MoveTo(pathProgram + version.Name);
-						Logs.Updater.Info("Переместили файл {0}", (pathProgram + version.Name));
+						watchDog.MoveTo(pathProgram + watchDog.Name);
+						Logs.Updater.Info("Переместили файл {0}", (pathProgram + watchDog.Name));
 					}
 				}
 
