@@ -78,9 +78,8 @@ namespace Terminal.Providers.Hardware.Printer
         {
             StringFormat sFormat = new StringFormat();
             sFormat.Alignment = alignment;
-            StringFormat strFormat = sFormat;
 
-            graphics.DrawString(drawString, new Font(_fonName, fontSize), Brushes.White, layotRect, strFormat);
+            graphics.DrawString(drawString, new Font(_fonName, fontSize), Brushes.White, layotRect, sFormat);
         }
 
 
