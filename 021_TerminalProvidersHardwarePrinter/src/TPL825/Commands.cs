@@ -55,9 +55,8 @@ namespace Terminal.Providers.Hardware.Printer.TPL825
          res.Add(123);
          res.Add(66);
 
-         List<byte> result = res;
-         result.AddRange(textBytes);
-         return result.ToArray();
+         res.AddRange(textBytes);
+         return res.ToArray();
       }
 
       internal static byte[] PrintBarCodeInCode128TypeC(string text)
@@ -72,18 +71,17 @@ namespace Terminal.Providers.Hardware.Printer.TPL825
          res.Add((byte)((text.Length / 2) + 2 + (text.Length % 2 == 1 ? 3 : 0)));
          res.Add(123);
          res.Add(67);
-         List<byte> result = res;
          for (int i = 0; i < text.Length - 1; i += 2)
          {
-            result.Add(Convert.ToByte(text.Substring(i, 2)));
+            res.Add(Convert.ToByte(text.Substring(i, 2)));
          }
          if (text.Length % 2 == 1)
          {
-            result.Add(123);
-            result.Add(66);
-            result.Add((byte)text[text.Length - 1]);
+            res.Add(123);
+            res.Add(66);
+            res.Add((byte)text[text.Length - 1]);
          }
-         return result.ToArray();
+         return res.ToArray();
       }
 
       internal static byte[] SetBarCodeHeight(byte height)
