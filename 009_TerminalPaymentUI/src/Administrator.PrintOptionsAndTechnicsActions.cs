@@ -134,7 +134,7 @@ namespace Terminal.Payment.UI {
 									ClientMQ.Instance.Send(EventCreator.Hal, EventType.Error, "при друкуванні");
 									break;
 								case PrinterStatus.IsReady:
-									ClientMQ.Instance.Send(EventCreator.Info, EventType.PayoutFundsOverflow, null);
+									ClientMQ.Instance.Send(EventCreator.Info, EventType.PrinterSuccess, null);
 									break;
 								default:
 									ClientMQ.Instance.Send(EventCreator.Hal, (EventType)result, null);

@@ -342,7 +342,6 @@ namespace Terminal.Entities
 		  Pr_304 = PrinterPaperNearEnd,
 		  Pr_306 = PrinterUnexpectedError,
 		  Printer_ReadyToPrint = PrinterSuccess,
-		  PayoutFundsOverflow = PrinterSuccess,
 		  Printer_NoPaper = PrinterNoPaper,
 		  PrinterStatusOutOfPaper = PrinterNoPaper,
 		  Printer_NoSerial = PrinterInitError,
