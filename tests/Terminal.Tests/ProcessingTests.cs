@@ -107,7 +107,7 @@ namespace Terminal.Tests
             Assert.Equal(100m, (decimal)paid["PayAmount"]);
         }
 
-        // Issue 22, 3 and 4: item 3's check gives data.json's non-auth limit below the item's maximum (CheckContract's "До"/"Більше");
+        // Item 3's check gives data.json's non-auth limit below the item's maximum (CheckContract's "До"/"Більше");
         // after a Diia link with no cheque (the account page) is confirmed, the next check carries data.json's Diia maximum
         [Fact]
         public void NonAuthLimitComesFromDataAndAccountPageDiiaRaisesTheMaximum()
