@@ -67,8 +67,8 @@ namespace Terminal.Payment.UI {
             // with different wording.
             labelStateConnectionValue.SetText(SupportConnection.State == ConnectionStates.Connected ? "    ПІД'ЄДНАНО" : "    ВІД'ЄДНАНО");
 
-            var cclabelStateConnection = new Label(30, 12, _textColor, Fonts.OpenSans15);
-            cclabelStateConnection.SetText("Стан підключення:");
+            var labelStateConnection = new Label(30, 12, _textColor, Fonts.OpenSans15);
+            labelStateConnection.SetText("Стан підключення:");
 
             var labelTrafficNames = new Label(50, 70, _titleColor, Fonts.OpenSans14) {LineSpacing = 1.5};
             labelTrafficNames.SetText("Трафік                  День                    Місяць\nВідправлено\nОтримано\nВсього");
@@ -109,7 +109,7 @@ namespace Terminal.Payment.UI {
                 }, 15000);
             };
 
-            panel1_1.Controls.Add(cclabelStateConnection);
+            panel1_1.Controls.Add(labelStateConnection);
             panel1_1.Controls.Add(labelStateConnectionValue);
             panel1_1.Controls.Add(labelTrafficNames);
             panel1_1.Controls.Add(labelTrafficDay);
@@ -174,32 +174,32 @@ namespace Terminal.Payment.UI {
             panel2_1.Controls.Add(planeEditBanknote);
             panel2_1.Controls.Add(buttonEditBanknote);
 
-            var labelPrinterPath = new Label(30, 12, _textColor, Fonts.OpenSans15);
-            labelPrinterPath.SetText("Стан принтера:");
-            var labelPrinterPathValue = new Label(200, 12, _textColor, Fonts.OpenSansSemiBold15);
+            var labelPrinterState = new Label(30, 12, _textColor, Fonts.OpenSans15);
+            labelPrinterState.SetText("Стан принтера:");
+            var labelPrinterStateValue = new Label(200, 12, _textColor, Fonts.OpenSansSemiBold15);
             // This default stays when there is no printer, or when GetStatus returns a value that
             // none of the cases below handle.
-            labelPrinterPathValue.SetText("    НЕ ІНІЦІЙОВАНИЙ");
+            labelPrinterStateValue.SetText("    НЕ ІНІЦІЙОВАНИЙ");
             if (Equipment.Instance.Printer != null) {
                 var status = Equipment.Instance.Printer.GetStatus();
                 switch (status) {
                     case Providers.Hardware.Printer.PrinterStatus.PrinterFault:
-                        labelPrinterPathValue.SetText("ВІДСУТНІЙ ПАПІР");
+                        labelPrinterStateValue.SetText("ВІДСУТНІЙ ПАПІР");
                         break;
                     case Providers.Hardware.Printer.PrinterStatus.PrinterOffline:
-                        labelPrinterPathValue.SetText("ВІДСУТНІЙ");
+                        labelPrinterStateValue.SetText("ВІДСУТНІЙ");
                         break;
                     case Providers.Hardware.Printer.PrinterStatus.Ok:
-                        labelPrinterPathValue.SetText("ВІДМІННИЙ");
+                        labelPrinterStateValue.SetText("ВІДМІННИЙ");
                         break;
                     case Providers.Hardware.Printer.PrinterStatus.PrinterOutOfPaper:
-                        labelPrinterPathValue.SetText("ЗАКІНЧУЄТЬСЯ ПАПІР");
+                        labelPrinterStateValue.SetText("ЗАКІНЧУЄТЬСЯ ПАПІР");
                         break;
                     case Providers.Hardware.Printer.PrinterStatus.PrinterUnknownStatus:
-                        labelPrinterPathValue.SetText("НЕВІДОМА ПОМИЛКА");
+                        labelPrinterStateValue.SetText("НЕВІДОМА ПОМИЛКА");
                         break;
                     case Providers.Hardware.Printer.PrinterStatus.PrinterError:
-                        labelPrinterPathValue.SetText("ПОМИЛКА ДРУКУ");
+                        labelPrinterStateValue.SetText("ПОМИЛКА ДРУКУ");
                         break;
                 }
             }
@@ -232,8 +232,8 @@ namespace Terminal.Payment.UI {
                 ClientMQ.Instance.Send(EventCreator.Application, EventType.RefreshPrintStatistics, null);
             };
 
-            panel3_1.Controls.Add(labelPrinterPath);
-            panel3_1.Controls.Add(labelPrinterPathValue);
+            panel3_1.Controls.Add(labelPrinterState);
+            panel3_1.Controls.Add(labelPrinterStateValue);
             panel3_1.Controls.Add(labelCountCheque);
             panel3_1.Controls.Add(labelCountChequeValue);
             panel3_1.Controls.Add(imagePrinter);
@@ -336,15 +336,15 @@ namespace Terminal.Payment.UI {
 
             // One local is reused for both rotated captions, one beside the list and one beside
             // the result area.
-            var panel1 = new Label(10, 340, Color.White, Fonts.OpenSansBold18);
-            panel1.SetText("ДАТИ ІНКАСАЦІЙ");
-            panel1.Angle = 270;
+            var caption = new Label(10, 340, Color.White, Fonts.OpenSansBold18);
+            caption.SetText("ДАТИ ІНКАСАЦІЙ");
+            caption.Angle = 270;
             _panel1 = new Panel(30, 130, 1220, 450, PanelType.Shadow) {Color = new Color(0, 0, 0, 40), WithShadow = true};
-            _panel1.Controls.Add(panel1);
-            panel1 = new Label(630, 380, Color.White, Fonts.OpenSansBold18);
-            panel1.SetText("РЕЗУЛЬТАТ ІНКАСАЦІЇ");
-            panel1.Angle = 270;
-            _panel1.Controls.Add(panel1);
+            _panel1.Controls.Add(caption);
+            caption = new Label(630, 380, Color.White, Fonts.OpenSansBold18);
+            caption.SetText("РЕЗУЛЬТАТ ІНКАСАЦІЇ");
+            caption.Angle = 270;
+            _panel1.Controls.Add(caption);
             var panel4 = new Panel(60, 20, 530, 410, PanelType.Shadow) {Color = new Color(0, 0, 0, 40)};
             var listBox = new ListBoxUniversal(20, 0, 490, 410, 41) {BackColor = Color.Transparent, SeparatorColor = _titleColor * 0.4f};
             listBox.IndexOnChanged += ListBoxIncassations_OnCnahgeSelectedItem;
