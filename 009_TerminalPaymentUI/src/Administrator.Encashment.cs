@@ -161,13 +161,13 @@ namespace Terminal.Payment.UI
     )
     {
       Dictionary<string, string> dictionaryTags = new Dictionary<string, string>(40);
-      // The name says 2000 bills, but the query finds any coin nominal with a positive count; a
-      // non-null result only means coins are present.
-      Incassation.MoneyNominalForEncashment nominal2000Bills =
+      // The query finds any coin nominal with a positive count; a non-null result only means
+      // coins are present.
+      Incassation.MoneyNominalForEncashment countedCoin =
         incassation.Nominals.FirstOrDefault(x => x.Type == MoneyType.Coin && x.Count > 0);
       string[] currentTemplate;
 
-      if (nominal2000Bills == null)
+      if (countedCoin == null)
         currentTemplate = template.Template.Where(x => !x.StartsWith("#", StringComparison.Ordinal)).ToArray();
       else
       {
