@@ -372,7 +372,7 @@ namespace Terminal.Payment.UI
             else if (_selectedPaymentFilter == 1)
                 selectorPayments = _payments.Where(x => x.Status == PaymentStatus.Empty && x.ItemId != 1080 && x.GroupId == 0);
             else if (_selectedPaymentFilter == 2)
-                selectorPayments = _payments.Where(x => (int)x.Status == -340 || (int)x.Status == -349);
+                selectorPayments = _payments.Where(x => x.Status == PaymentStatus.TransactionReadyToPay || x.Status == PaymentStatus.TransactionHaveMoney);
             else
                 selectorPayments = _payments.Where(x => x.GroupId != 0);
 
@@ -622,11 +622,11 @@ namespace Terminal.Payment.UI
         }
 
         /// <summary>
-        /// "Queue": payments whose raw status is -340 or -349.
+        /// "Queue": payments whose status is TransactionReadyToPay or TransactionHaveMoney.
         /// </summary>
         private void SelectReadyToPayPayments()
         {
-            var selectorPayments = _payments.Where(x => (int)x.Status == -340 || (int)x.Status == -349);
+            var selectorPayments = _payments.Where(x => x.Status == PaymentStatus.TransactionReadyToPay || x.Status == PaymentStatus.TransactionHaveMoney);
             _listBox1.Clear();
             foreach (var selectorPayment in selectorPayments)
             {
