@@ -428,8 +428,8 @@ namespace Terminal.Payment.UI
                                     //остаетс прежний phaym.POS
                                 }
                             }
-                            var error = string.Empty;
-                            var cheque = ChequeCreator.Instance.CreateChequeOrdinary(payment, ref error, "UA", out chequeAddition);
+                            var wish = string.Empty;
+                            var cheque = ChequeCreator.Instance.CreateChequeOrdinary(payment, ref wish, "UA", out chequeAddition);
                             FillCheque(Commons.FormatCheque(cheque.Text));
                         }
                         else
@@ -485,7 +485,7 @@ namespace Terminal.Payment.UI
                                     }
                                     break;
                             }
-                            var error = string.Empty;
+                            var wish = string.Empty;
                             var cheque = ChequeCreator.Instance.CreateChequeForBasket(
                                 innerPayment,
                                 new PaymentsInBasket(321)
@@ -494,7 +494,7 @@ namespace Terminal.Payment.UI
                                     ConfirmCode =  payment.ConfirmCode
                                 },
                                 payment.Created,
-                                ref error,
+                                ref wish,
                                 "UA",
                                 out chequeAddition);
                             FillCheque(Commons.FormatCheque(cheque.Text));

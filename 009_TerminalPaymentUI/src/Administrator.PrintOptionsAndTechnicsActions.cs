@@ -73,7 +73,7 @@ namespace Terminal.Payment.UI {
 				if (_cheque != null) {
 					if (_cheque.Items.Count > 0) {
 						try {
-							string summsText;
+							string wish;
 							string fullChequeText;
 							var sb = new StringBuilder();
 							// A receipt already received from the server is printed as is,
@@ -94,10 +94,10 @@ namespace Terminal.Payment.UI {
 								// Items configured for zero copies are never reprinted from here.
 								if (item == null || item.ChequesCount == 0)
 									return;
-								summsText = string.Empty;
+								wish = string.Empty;
 
 								if (ApplicationConfig.Instance.Dictionaries.GetItem(payment.ItemId) != null)
-									fullChequeText = ChequeCreator.Instance.CreateChequeOrdinary(payment, ref summsText, "UA", out string _).Text;
+									fullChequeText = ChequeCreator.Instance.CreateChequeOrdinary(payment, ref wish, "UA", out string _).Text;
 								else
 									return;
 
