@@ -33,13 +33,13 @@ namespace Terminal.Payment.UI
             Panel panelFlash = new Panel(30, 130, 1220, 352, PanelType.RoundedRectangle);
             panelFlash.Color = new Color(0, 0, 0, 40);
             panelFlash.WithShadow = true;
-            Label labelInstruction = new Label(10, 290, _textColor, Fonts.OpenSansBold18)
+            Label labelListCaptions = new Label(10, 290, _textColor, Fonts.OpenSansBold18)
             {
                 Angle = 270
             };
-            labelInstruction.SetText(
+            labelListCaptions.SetText(
                 "ДИСКИ І РОЗДІЛИ\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n  СПИСОК ФАЙЛІВ");
-            panelFlash.Controls.Add(labelInstruction);
+            panelFlash.Controls.Add(labelListCaptions);
             Panel panelDisks = new Panel(60, 20, 450, 312, PanelType.RoundedRectangle);
             panelDisks.Color = new Color(0, 0, 0, 40);
             ListBoxUniversal listBoxDisks = new ListBoxUniversal(15, 0, 420, 312, 52);
@@ -309,13 +309,13 @@ namespace Terminal.Payment.UI
                     Preloader.Instance.Close(false);
                 }
             };
-            Panel panelInstOauth = new Panel(580, 512, 670, 300, PanelType.RoundedRectangle);
-            panelInstOauth.Color = new Color(0, 0, 0, 40);
-            panelInstOauth.WithShadow = true;
+            Panel panelInstruction = new Panel(580, 512, 670, 300, PanelType.RoundedRectangle);
+            panelInstruction.Color = new Color(0, 0, 0, 40);
+            panelInstruction.WithShadow = true;
             panelFlash.Controls.Add(panelDisks);
             panelFlash.Controls.Add(panelFiles);
-            Label labelInstructionOauth = new Label(15, 10, _textColor, Fonts.OpenSans11);
-            labelInstructionOauth.SetText(
+            Label labelInstruction = new Label(15, 10, _textColor, Fonts.OpenSans11);
+            labelInstruction.SetText(
                 "ІНСТРУКЦІЯ\n" +
                 "1.Під'єднайте з'ємний носій, зачекайте 5 секунд та натисніть кнопку \"ПЕРЕЧИТАТИ\".\n" +
                 "    В списку \"ДИСКИ І РОЗДІЛИ\" виберіть потрібний розділ, якщо їх більше одного.\n" +
@@ -328,10 +328,10 @@ namespace Terminal.Payment.UI
                 "    Для копіювання логів натисніть кнопку \"ЗАБРАТИ ЛОГИ\" і чекайте завершення.\n" +
                 "4.Після копіювання логів натисніть кнопку \"ДЕМОНТУВАТИ\" і тільки тоді вилучайте\n"
                 + "    з'ємний носій.");
-            panelInstOauth.Controls.Add(labelInstructionOauth);
+            panelInstruction.Controls.Add(labelInstruction);
             _controls.Add(panelFlash);
             _controls.Add(panelButtons);
-            _controls.Add(panelInstOauth);
+            _controls.Add(panelInstruction);
         }
 
         private Label[] ScanStorages()
