@@ -87,14 +87,14 @@ namespace Terminal.Payment.UI
                             .Append(ApplicationConfig.Instance.Point.Version).ToString();
                         var fileinfo = ServiceServer.Instance.CheckFile(servicename, infoservice);
                         string ver = fileinfo.Item1;
-                        long id = fileinfo.Item2;
+                        long size = fileinfo.Item2;
                         // CheckFile reports through Item2: 0 means the server could not be
                         // reached, -1 means no newer version, and any other value is the size in
                         // bytes.
-                        if (id == 0) Popup.Instance.Show("Не вдалося підключитись до сервера");
+                        if (size == 0) Popup.Instance.Show("Не вдалося підключитись до сервера");
                         else
                         {
-                            if (id == -1) Popup.Instance.Show("У вас встановлена остання версія");
+                            if (size == -1) Popup.Instance.Show("У вас встановлена остання версія");
                             else
                             {
                                 butVerSoft[0].SetText("ВСТАНОВИТИ");
@@ -102,7 +102,7 @@ namespace Terminal.Payment.UI
                                 // version string with fewer than four parts throws here.
                                 ver = String.Join(".", ver.Split('.'), 0, 4);
                                 Popup.Instance.Show("Доступна версія " + ver + ", загальний розмір " +
-                                                    ((float) id / 1024 / 1024).ToCurrencyString() +
+                                                    ((float) size / 1024 / 1024).ToCurrencyString() +
                                                     " Mб. Для встановлення натисніть кнопку 'Встановити'");
                             }
                         }
