@@ -82,11 +82,11 @@ namespace Terminal.Payment.UI
             {
                 // Copies the loop variable so each tab handler captures its own index rather than
                 // the shared counter.
-                var i1 = i;
+                var tabIndex = i;
                 // Tabs are laid out 114 px apart starting at x=240, so tab 6 sits at 240 + 684 =
                 // 924.
                 _tabButton[i] = new ButtonZoomable(240 + 114 * i, 29, 111, 36, ButtonZoomableRadius.Black5) { Unit = "AdminTab", Font = Fonts.OpenSansSemiBold10, UsualBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.Information), UsualTextColor = Theme.Instance.GetUsualButtonText(ButtonPurpose.Information) };
-                _tabButton[i].OnClickAsync += a => TabClick(i1);
+                _tabButton[i].OnClickAsync += a => TabClick(tabIndex);
             }
             _tabButton[0].SetText("ВІДОМОСТІ");
             _tabButton[1].SetText("ІНКАСАЦІЇ");
@@ -173,27 +173,27 @@ namespace Terminal.Payment.UI
 
             _buttonToHome = new ButtonZoomable(237, 415, 320, 90, ButtonZoomableRadius.Black20);
             _buttonToHome.Name = "Додому";
-            Image image4 = new Image(30, 30, LoaderTextureFont.Atlas, LoaderTextureFont.GetRectangle("IconHome"));
+            Image imageHome = new Image(30, 30, LoaderTextureFont.Atlas, LoaderTextureFont.GetRectangle("IconHome"));
             _buttonToHome.Unit = "Administrator";
             _buttonToHome.SetText("ДОДОМУ");
             _buttonToHome.Font = Fonts.OpenSansSemiBold19;
-            _buttonToHome.PressedTextColor = _buttonToHome.UsualTextColor = image4.Color = Theme.Instance.GetUsualButtonText(ButtonPurpose.BackButton);
+            _buttonToHome.PressedTextColor = _buttonToHome.UsualTextColor = imageHome.Color = Theme.Instance.GetUsualButtonText(ButtonPurpose.BackButton);
             _buttonToHome.PressedBackColor = _buttonToHome.UsualBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.BackButton);
-            _buttonToHome.Controls.Add(image4);
+            _buttonToHome.Controls.Add(imageHome);
             _buttonToHome.OnClickAsync += ToHome;
 
 
             _buttonToEnter = new ButtonZoomable(721, 415, 320, 90, ButtonZoomableRadius.Black20);
             _buttonToEnter.Name = "Войти";
-            Image image1 = SharedElements.Arrow;
-            image1.SetPosition(258, 30);
-            image1.Angle = 90;
+            Image imageArrow = SharedElements.Arrow;
+            imageArrow.SetPosition(258, 30);
+            imageArrow.Angle = 90;
             _buttonToEnter.Unit = "Administrator";
             _buttonToEnter.SetText("УВІЙТИ");
             _buttonToEnter.Font = Fonts.OpenSansSemiBold22;
-            _buttonToEnter.UsualTextColor = image1.Color = Theme.Instance.GetUsualButtonText(ButtonPurpose.Cashier);
+            _buttonToEnter.UsualTextColor = imageArrow.Color = Theme.Instance.GetUsualButtonText(ButtonPurpose.Cashier);
             _buttonToEnter.PressedBackColor = _buttonToEnter.UsualBackColor = Theme.Instance.GetUsualButtonBg(ButtonPurpose.Cashier);
-            _buttonToEnter.Controls.Add(image1);
+            _buttonToEnter.Controls.Add(imageArrow);
             _buttonToEnter.OnClickAsync += Authorization;
 
             #endregion
