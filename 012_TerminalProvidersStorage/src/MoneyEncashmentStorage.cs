@@ -331,8 +331,7 @@ namespace Terminal.Providers.Storage
         {
             Incassation data;
             // The lock object is shared by all calls, so only one call at a time checks or creates the collection.
-            var o = _getLastLock;
-            lock(o)
+            lock(_getLastLock)
             {
                 try
                 {
