@@ -77,9 +77,9 @@ namespace Terminal.Providers.Storage
                         {
                             try
                             {
-                                using (StreamReader sw = new StreamReader(TotalStorage.Instance.WorkDir + "/ReserveCopies/Incassation"))
+                                using (StreamReader sr = new StreamReader(TotalStorage.Instance.WorkDir + "/ReserveCopies/Incassation"))
                                 {
-                                    filestr = sw.ReadLine();
+                                    filestr = sr.ReadLine();
                                 }
 
                                 inc = JsonConvert.DeserializeObject<Incassation>(filestr);
@@ -96,9 +96,9 @@ namespace Terminal.Providers.Storage
                         {
                             try
                             {
-                                using (StreamReader sw = new StreamReader(TotalStorage.Instance.WorkDir + "/ReserveCopies/ReadyIncassation"))
+                                using (StreamReader sr = new StreamReader(TotalStorage.Instance.WorkDir + "/ReserveCopies/ReadyIncassation"))
                                 {
-                                    filestr = sw.ReadLine();
+                                    filestr = sr.ReadLine();
                                 }
 
                                 inc = JsonConvert.DeserializeObject<Incassation>(filestr);
@@ -117,9 +117,9 @@ namespace Terminal.Providers.Storage
                         {
                             try
                             {
-                                using (StreamReader sw = new StreamReader(TotalStorage.Instance.WorkDir + "/ReserveCopies/Incassation"))
+                                using (StreamReader sr = new StreamReader(TotalStorage.Instance.WorkDir + "/ReserveCopies/Incassation"))
                                 {
-                                    filestr = sw.ReadLine();
+                                    filestr = sr.ReadLine();
                                 }
 
                                 inc = JsonConvert.DeserializeObject<Incassation>(filestr);
@@ -195,9 +195,9 @@ namespace Terminal.Providers.Storage
                 {
                     try
                     {
-                        using (StreamReader sw = new StreamReader(TotalStorage.Instance.WorkDir + "/ReserveCopies/Incassation"))
+                        using (StreamReader sr = new StreamReader(TotalStorage.Instance.WorkDir + "/ReserveCopies/Incassation"))
                         {
-                            bodystr = sw.ReadLine();
+                            bodystr = sr.ReadLine();
                             Logs.DataBase.Info("Была востановлена инкассация");
                         }
 
@@ -270,9 +270,9 @@ namespace Terminal.Providers.Storage
                 {
                     try
                     {
-                        using (StreamReader sw = new StreamReader(TotalStorage.Instance.WorkDir + "/ReserveCopies/Incassation"))
+                        using (StreamReader sr = new StreamReader(TotalStorage.Instance.WorkDir + "/ReserveCopies/Incassation"))
                         {
-                            bodystr = sw.ReadLine();
+                            bodystr = sr.ReadLine();
                             Logs.DataBase.Info("Была востановлена инкассация");
                         }
 
