@@ -187,9 +187,9 @@ namespace Terminal.Providers.Storage
                     // Инициализация БД Рекламы на случай, если таковая есть в архиве (если не было выполенно обновление ПО)
                     if (!File.Exists(Directory.GetParent(WorkDir).FullName + "/Data/Remote/Advertising2.sqlite") || new FileInfo(Directory.GetParent(WorkDir).FullName + "/Data/Remote/Advertising2.sqlite").Length < 100)
                         File.Copy(WorkDir + @"/Advertising2.sqlite", Directory.GetParent(WorkDir).FullName + "/Data/Remote/Advertising2.sqlite", true);
-                    var _databaseAdvertising = new SQLiteDbProvider("Uri=file:" + Directory.GetParent(WorkDir).FullName + @"/Data/Remote/Advertising2.sqlite; Pooling=true; Max Pool Size=30");
+                    var databaseAdvertising = new SQLiteDbProvider("Uri=file:" + Directory.GetParent(WorkDir).FullName + @"/Data/Remote/Advertising2.sqlite; Pooling=true; Max Pool Size=30");
                     // On failure AdvertisingData stays null while startup continues.
-                    AdvertisingData = new AdvertisingDataStorage(_databaseAdvertising);
+                    AdvertisingData = new AdvertisingDataStorage(databaseAdvertising);
                 }
                 catch (Exception e)
                 {
