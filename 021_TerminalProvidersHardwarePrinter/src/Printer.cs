@@ -1059,7 +1059,6 @@ namespace Terminal.Providers.Hardware.Printer
 		                i--;
 		            }
 		        }
-		        string format;
 		        Helper.SystemCommand(
 				        @"/bin/bash",
 				        @"-c ""dmesg | grep tty""", 
@@ -1067,10 +1066,10 @@ namespace Terminal.Providers.Hardware.Printer
 				        true, 
 				        false, 
 				        GetPorts, 
-				        out format,
+				        out _,
 				        true
 		        );
-                Helper.SystemCommand(@"sh", @"get_gts_port.sh", null, true, false, GetGT, out format, true);
+                Helper.SystemCommand(@"sh", @"get_gts_port.sh", null, true, false, GetGT, out _, true);
 
             }
 			// Получаем все доступные драйвера
