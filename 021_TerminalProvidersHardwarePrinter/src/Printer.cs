@@ -1149,20 +1149,20 @@ namespace Terminal.Providers.Hardware.Printer
 
                         OnChangeIteration?.Invoke(TypeAction.DriverChange, i);
 
-                        int[] v1 = tmp.GetSupportPortSpeeds();
+                        int[] speeds = tmp.GetSupportPortSpeeds();
                         tmp.Dispose();
 
-                        OnChangeIteration?.Invoke(TypeAction.SpeedChange, v1);
+                        OnChangeIteration?.Invoke(TypeAction.SpeedChange, speeds);
 
-                        for (byte p = 0; p < v1.Length; p++)
+                        for (byte p = 0; p < speeds.Length; p++)
                         {
                             tmp = (Printer)Activator.CreateInstance(drivers[i]);
-                            OnChangeIteration?.Invoke(TypeAction.ProgressNext, string.Format("Порт - {0}, Принтер - {1}, Скорость порта - {2}", ports[j], tmp.GetPrinterName(), v1[p].ToString()));
+                            OnChangeIteration?.Invoke(TypeAction.ProgressNext, string.Format("Порт - {0}, Принтер - {1}, Скорость порта - {2}", ports[j], tmp.GetPrinterName(), speeds[p].ToString()));
                             OnChangeIteration?.Invoke(TypeAction.SpeedIteration, p);
-                            Logs.Printer.Info("Попытка определить принтер {0} на порту {1} скорость {2}", tmp.GetPrinterName(), ports[j], v1[p]);
+                            Logs.Printer.Info("Попытка определить принтер {0} на порту {1} скорость {2}", tmp.GetPrinterName(), ports[j], speeds[p]);
                             try
                             {
-                                var status = tmp.Init(ports[j], FontSize.Font9x17, v1[p]);
+                                var status = tmp.Init(ports[j], FontSize.Font9x17, speeds[p]);
                                 // Any status other than these three errors, including paper
                                 // warnings, counts as the printer being found.
                                 if (status != PrinterStatus.NoHardware
@@ -1177,7 +1177,7 @@ namespace Terminal.Providers.Hardware.Printer
                             }
                             catch (NotSupportedException ex)
                             {
-                                Logs.Printer.Warning("Неудача определить принтер {0} на порту {1} скорость {2} - {3} ", drivers[i].Name, ports[j], v1[p], ex.Message);
+                                Logs.Printer.Warning("Неудача определить принтер {0} на порту {1} скорость {2} - {3} ", drivers[i].Name, ports[j], speeds[p], ex.Message);
                                 try
                                 {
                                     tmp.Dispose();
@@ -1191,7 +1191,7 @@ namespace Terminal.Providers.Hardware.Printer
                             }
                             catch (Exception ex)
                             {
-                                Logs.Printer.Warning("Неудача определить принтер {0} на порту {1} скорость {2} - {3} ", drivers[i].Name, ports[j], v1[p], ex.Message);
+                                Logs.Printer.Warning("Неудача определить принтер {0} на порту {1} скорость {2} - {3} ", drivers[i].Name, ports[j], speeds[p], ex.Message);
                                 try
                                 {
                                     tmp.Dispose();
@@ -1228,13 +1228,13 @@ namespace Terminal.Providers.Hardware.Printer
 
                     OnChangeIteration?.Invoke(TypeAction.DriverChange, i);
 		            Printer tmp = (Printer) Activator.CreateInstance(drivers[i]);
-		            int[] v1 = tmp.GetSupportPortSpeeds();
+		            int[] speeds = tmp.GetSupportPortSpeeds();
 		            tmp.Dispose();
 
 		            for (byte j = 0; j < ports.Count; j++)
 		            {
 		                OnChangeIteration?.Invoke(TypeAction.PortIteration, j);
-		                OnChangeIteration?.Invoke(TypeAction.SpeedChange, v1);
+		                OnChangeIteration?.Invoke(TypeAction.SpeedChange, speeds);
 
                         // Порт занят сенсорным экраном - пропускаем
                         if (ports[j] == _general_touch_port)
@@ -1242,15 +1242,15 @@ namespace Terminal.Providers.Hardware.Printer
 		                    continue;
 		                }
 
-                        for (byte p = 0; p < v1.Length; p++)
+                        for (byte p = 0; p < speeds.Length; p++)
                         {
                             tmp = (Printer)Activator.CreateInstance(drivers[i]);
-                            OnChangeIteration?.Invoke(TypeAction.ProgressNext, string.Format("Порт - {0}, Принтер - {1}, Скорость порта - {2}", ports[j], tmp.GetPrinterName(), v1[p].ToString()));
+                            OnChangeIteration?.Invoke(TypeAction.ProgressNext, string.Format("Порт - {0}, Принтер - {1}, Скорость порта - {2}", ports[j], tmp.GetPrinterName(), speeds[p].ToString()));
                             OnChangeIteration?.Invoke(TypeAction.SpeedIteration, p);
-                            Logs.Printer.Info("Попытка определить принтер {0} на порту {1} скорость {2}", tmp.GetPrinterName(), ports[j], v1[p]);
+                            Logs.Printer.Info("Попытка определить принтер {0} на порту {1} скорость {2}", tmp.GetPrinterName(), ports[j], speeds[p]);
                             try
                             {
-                                var status = tmp.Init(ports[j], FontSize.Font9x17, v1[p]);
+                                var status = tmp.Init(ports[j], FontSize.Font9x17, speeds[p]);
                                 if (status != PrinterStatus.NoHardware
                                     && status != PrinterStatus.InitError
                                     && status != PrinterStatus.UnexpectedError)
@@ -1263,7 +1263,7 @@ namespace Terminal.Providers.Hardware.Printer
                             }
                             catch (NotSupportedException ex)
                             {
-                                Logs.Printer.Warning("Неудача определить принтер {0} на порту {1} скорость {2} - {3} ", drivers[i].Name, ports[j], v1[p], ex.Message);
+                                Logs.Printer.Warning("Неудача определить принтер {0} на порту {1} скорость {2} - {3} ", drivers[i].Name, ports[j], speeds[p], ex.Message);
                                 try
                                 {
                                     tmp.Dispose();
@@ -1275,7 +1275,7 @@ namespace Terminal.Providers.Hardware.Printer
                             }
                             catch (Exception ex)
                             {
-                                Logs.Printer.Warning("Неудача определить принтер {0} на порту {1} скорость {2} - {3} ", drivers[i].Name, ports[j], v1[p], ex.Message);
+                                Logs.Printer.Warning("Неудача определить принтер {0} на порту {1} скорость {2} - {3} ", drivers[i].Name, ports[j], speeds[p], ex.Message);
                                 try
                                 {
                                     tmp.Dispose();
