@@ -679,12 +679,11 @@ namespace Terminal.Providers.Hardware.Printer
 		protected virtual string Translite(string original)
 		{
 			StringBuilder sb = new StringBuilder(1000);
-			string s = original;
 
-			for (int i = 0; i < s.Length; i++)
+			for (int i = 0; i < original.Length; i++)
 			{
-				char mySubstring = s[i];
-				switch (mySubstring)
+				char letter = original[i];
+				switch (letter)
 				{
 					case 'А':
 						sb.Append('A');
@@ -873,7 +872,7 @@ namespace Terminal.Providers.Hardware.Printer
 						sb.Append("ya");
 						break;
 					default:
-						sb.Append(mySubstring);
+						sb.Append(letter);
 						break;
 				}
 			}
