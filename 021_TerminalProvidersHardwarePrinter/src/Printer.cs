@@ -912,13 +912,13 @@ namespace Terminal.Providers.Hardware.Printer
         /// <returns>Перекодированный текст</returns>
         protected string ConvertToEng(string text)
         {
-			string _printerName = GetPrinterName();
+			string printerName = GetPrinterName();
 			// These printers get the text unchanged; all others have four characters by code
 			// number replaced with Latin or Cyrillic letters before the 866 encoding.
-			if (_printerName == "Fujitsu FTP639_80" ||
-				_printerName == "Raster" ||
-				_printerName == "Eclipse" 
-				|| _printerName == "Star Micronics TUP900")
+			if (printerName == "Fujitsu FTP639_80" ||
+				printerName == "Raster" ||
+				printerName == "Eclipse" 
+				|| printerName == "Star Micronics TUP900")
             {
                 return text;
             }
