@@ -1353,10 +1353,10 @@ namespace Terminal.Providers.Hardware.Printer
 					// 60 characters measuring 600 px against 572 usable px split at 57. The second
 					// half is not measured again, so it can still be wider than the line.
 					int indSplit = (int)(sb.ToString().Length * (DotsPerLine - 4) / width);
-				    string str1 = sb.ToString().Substring(0, indSplit);
-				    string str2 = sb.ToString().Substring(indSplit);
-                    lines.Add(str1);
-					lines.Add(str2);
+				    string firstPart = sb.ToString().Substring(0, indSplit);
+				    string secondPart = sb.ToString().Substring(indSplit);
+                    lines.Add(firstPart);
+					lines.Add(secondPart);
 				}
 				else
 					lines.Add(sb.ToString());
