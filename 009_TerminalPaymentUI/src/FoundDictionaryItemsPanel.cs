@@ -28,7 +28,7 @@ namespace Terminal.Payment.UI
 			this.Rect=new Rectangle(0,185,1280,250);
 			// Both arrow buttons share the OffsetList handler, which tells them apart by the
 			// control it receives.
-			_previousListButton=new ButtonZoomable(25,185,90,250,ButtonZoomableRadius.Сircle)
+			_previousListButton=new ButtonZoomable(25,185,90,250,ButtonZoomableRadius.Circle)
 			{
 				Unit="Панель знайдених елементів",
 				Name="Попередній список",
@@ -37,7 +37,7 @@ namespace Terminal.Payment.UI
 				PressedBackColor=Theme.Instance.GetUsualButtonBg(ButtonPurpose.SearchPanelControl)
 			};
 			_previousListButton.OnClickSync+=OffsetList;
-		    _nextListButton=new ButtonZoomable(1165,185,90,250,ButtonZoomableRadius.Сircle)
+		    _nextListButton=new ButtonZoomable(1165,185,90,250,ButtonZoomableRadius.Circle)
 			{
 				Unit="Панель знайдених елементів",
 				Name="Наступний список",

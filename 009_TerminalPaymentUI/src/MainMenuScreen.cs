@@ -738,7 +738,7 @@ namespace Terminal.Payment.UI
                         case PaymentType.CardTransfer:
                             PaymentProvider.CurrentPayment.Type = PaymentType.Cash;
                             break;
-                        case PaymentType.СardTransferTax:
+                        case PaymentType.CardTransferTax:
                             PaymentProvider.CurrentPayment.Type = PaymentType.CashTax;
                             break;
                         case PaymentType.BillingPaymentLk:

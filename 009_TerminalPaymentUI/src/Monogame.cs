@@ -395,7 +395,7 @@ namespace Terminal.Payment.UI
 				ScreenManager.AddScreen(InterfacePage.Offline, Offline.Instance);
 				ScreenManager.AddScreen(InterfacePage.Basket_6, Basket.Instance);
 				ScreenManager.AddScreen(InterfacePage.EnterMoneyForBasket, EnterMoneyForBasket.Instance);
-				ScreenManager.AddScreen(InterfacePage.СhoicePerson, FindOperator.Instance);
+				ScreenManager.AddScreen(InterfacePage.ChoicePerson, FindOperator.Instance);
 				// This page reuses the Offline screen instance.
 				ScreenManager.AddScreen(InterfacePage.ChoicePaymentMethodPersonServices, Offline.Instance);
 				ScreenManager.AddScreen(InterfacePage.PrintChequeExtended, ExtendedInfo.Instance);
@@ -491,7 +491,7 @@ namespace Terminal.Payment.UI
 				Panels.PayerAuthorization.Instance.ClickInControl();
 				Panels.MbAboutChargingAmount.Instance.ClickInControl();
 			}
-			else if (Preloader.Instance.Visibled == false || InterfaceSettings.CurentPage == InterfacePage.СhoicePerson)
+			else if (Preloader.Instance.Visibled == false || InterfaceSettings.CurentPage == InterfacePage.ChoicePerson)
 				ScreenManager.Update(gameTime);
 			base.Update(gameTime);
 		}

@@ -100,7 +100,7 @@ namespace Terminal.Providers.Storage
                     case EventType.ValidateBanknote2004:
                     case EventType.PayQrExpired2008:
                     case EventType.PrinterIsNotPrinting2505:
-                    case EventType.СardreaderKomplektIsOut2601:
+                    case EventType.CardreaderKomplektIsOut2601:
                     case EventType.CardreaderWasteboxIsFull2602:
                         {
                             sql = string.Format("INSERT INTO Event (Id, Body) VALUES({0}, @param1)", eventStruct.ID);

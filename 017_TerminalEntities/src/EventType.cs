@@ -711,7 +711,7 @@ namespace Terminal.Entities
 		  FailCheckContract2056 = 2056,
 		  ModemState2501 = 2501,
 		  PrinterIsNotPrinting2505 = 2505,
-		  СardreaderKomplektIsOut2601 = 2601,
+		  CardreaderKomplektIsOut2601 = 2601,
 		  CardreaderWasteboxIsFull2602 = 2602,
 		  SoftwareTerminalChanged3102 = 3102,
 		  SoftwareAgentChanged3103 = 3103,

@@ -222,7 +222,7 @@ namespace Terminal.Entities
         Programming = Administrator,
         ProcessSettings = Administrator,
         RegisterCard = Administrator,
-        СhoicePerson = FindOperator,
+        ChoicePerson = FindOperator,
         Search = FindOperator,
         SearchOrder = FindOperator,
         FindingServices = FindOperator,

@@ -79,7 +79,7 @@ namespace Terminal.Entities
         PersonalAdvancePayment = 32,
         PersonalCabinetMobile = 33,
         SimpleVariables = 34,
-        СardTransferTax = 35,
+        CardTransferTax = 35,
         CellCharging = 36,
     }
 }

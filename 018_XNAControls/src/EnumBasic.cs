@@ -119,6 +119,6 @@ namespace XNA.Controls
         medium = RoundedRect15,
         small = RoundedRect5,
         xLarge = RoundedRect30,
-        Сircle = RoundedRect30
+        Circle = RoundedRect30
     }
 }
