@@ -2867,29 +2867,29 @@ namespace Terminal.Payment.UI
 
 				AddImg(list, imagesFromDir, "mobile");
 				AddImg(list, imagesFromDir, "anypay");
-				for (short i = 0; i < ApplicationConfig.Instance.Hotlinks1.Items.Count(); i++)
+				for (short i = 0; i < ApplicationConfig.Instance.Hotlinks.Items.Count(); i++)
 				{
-					var img = ApplicationConfig.Instance.Hotlinks1.Items.ElementAt(i).Image;
+					var img = ApplicationConfig.Instance.Hotlinks.Items.ElementAt(i).Image;
 					if (!string.IsNullOrEmpty(img))
 					{
 						AddImg(list, imagesFromDir, img);
 						continue;
 					}
 
-					switch (ApplicationConfig.Instance.Hotlinks1.Items.ElementAt(i).Type)
+					switch (ApplicationConfig.Instance.Hotlinks.Items.ElementAt(i).Type)
 					{
 						case HotlinkType.Item:
-							var item = ApplicationConfig.Instance.Dictionaries.GetItem((int) ApplicationConfig.Instance.Hotlinks1.Items.ElementAt(i).Id);
+							var item = ApplicationConfig.Instance.Dictionaries.GetItem((int) ApplicationConfig.Instance.Hotlinks.Items.ElementAt(i).Id);
 							if (item != null)
 								AddImg(list, imagesFromDir, item.Image);
 							break;
 						case HotlinkType.Operator:
-							var op = ApplicationConfig.Instance.Dictionaries.Dictionary.Operators.SingleOrDefault(x => x.Id == ApplicationConfig.Instance.Hotlinks1.Items.ElementAt(i).Id);
+							var op = ApplicationConfig.Instance.Dictionaries.Dictionary.Operators.SingleOrDefault(x => x.Id == ApplicationConfig.Instance.Hotlinks.Items.ElementAt(i).Id);
 							if (op != null)
 								AddImg(list, imagesFromDir, op.Image);
 							break;
 						case HotlinkType.Service:
-							var serv = ApplicationConfig.Instance.Dictionaries.Dictionary.Services.SingleOrDefault(x => x.Id == ApplicationConfig.Instance.Hotlinks1.Items.ElementAt(i).Id);
+							var serv = ApplicationConfig.Instance.Dictionaries.Dictionary.Services.SingleOrDefault(x => x.Id == ApplicationConfig.Instance.Hotlinks.Items.ElementAt(i).Id);
 							if(serv != null)
 								AddImg(list, imagesFromDir, serv.Image);
 							break;

@@ -1078,7 +1078,7 @@ namespace Terminal.Payment.UI
         {
             // Builds the hotlink tiles once at construction. The first 10 go in two columns from x
             // 452 and the rest in two columns from x 856; i = 11 gives x 1058, y 200.
-            var hotlinks = Service.Settings.ApplicationConfig.Instance.Hotlinks1.Items.ToList();
+            var hotlinks = Service.Settings.ApplicationConfig.Instance.Hotlinks.Items.ToList();
             List<Control> items = new List<Control>(20);
             List<string> activeHotlinks = new List<string>();
 

@@ -467,7 +467,7 @@ namespace Terminal.Provider.Hardware.Monitoring
 
             // Fewer than 16 shortcut entries leads to deleting both shortcuts and templates before
             // reloading, so a failed load leaves both empty.
-            if (ApplicationConfig.Instance.Hotlinks1.Items.Count() < 16)
+            if (ApplicationConfig.Instance.Hotlinks.Items.Count() < 16)
             {
                 if (needSleep && ApplicationConfig.Instance.NetworkSettings.Type == NetworkInterface.WiFi)
                     Thread.Sleep(10000);

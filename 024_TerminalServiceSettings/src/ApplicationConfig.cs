@@ -39,7 +39,7 @@ namespace Terminal.Service.Settings
 
         public Dictionaries Dictionaries { get; private set; }
 
-        public Hotlinks Hotlinks1 { get; set; }
+        public Hotlinks Hotlinks { get; set; }
 
         public PaySettings PaySettings { get; set; }
 
@@ -421,7 +421,7 @@ namespace Terminal.Service.Settings
             Logs.Main.Debug("Инициализируем справочник хотлинков");
             Hotlink[] hotlinks = TotalStorage.Instance.HotlinkData.Load().ToArray();
 
-            this.Hotlinks1 = new Hotlinks(hotlinks);
+            this.Hotlinks = new Hotlinks(hotlinks);
         }
 
         private void LoadCommissions()
@@ -611,9 +611,9 @@ namespace Terminal.Service.Settings
             List<String> lstImages = new List<string>();
             lstImages.Add("mobile");
             lstImages.Add("anypay");
-            for (Int16 j = 0; j < Hotlinks1.Items.Count(); j++)
+            for (Int16 j = 0; j < Hotlinks.Items.Count(); j++)
             {
-                String image = Hotlinks1.Items.ElementAt(j).Image;
+                String image = Hotlinks.Items.ElementAt(j).Image;
 
                 if (!String.IsNullOrEmpty(image))
                 {
