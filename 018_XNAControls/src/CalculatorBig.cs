@@ -14,8 +14,10 @@ namespace XNA.Controls
     {
         Credited = 0,
         Total,
-        CreditedAmount = Credited,
-        TotalAmount = Total
+        // The screens name the amount that is worked out: the total while the credited display
+        // is typed into, the credited amount while the total is.
+        CreditedAmount = Total,
+        TotalAmount = Credited
     }
 
     /// <summary>
