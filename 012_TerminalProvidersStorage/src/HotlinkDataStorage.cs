@@ -71,7 +71,8 @@ namespace Terminal.Providers.Storage
         public void Remove(Hotlink data)
         {
             // Matches the shortcut by its item Id and type, not by the table row Id column.
-            long result = this._databaseProvider.DeleteQuery("DELETE FROM Hotlinks WHERE ItemId = " + data.Id.ToString() + " AND Type = " + ((byte)data.Type).ToString());
+            long result = this._databaseProvider.UpdateInsert("DELETE FROM Hotlinks WHERE ItemId = @ItemId AND Type = @Type",
+                new SqliteParameter("@ItemId", data.Id), new SqliteParameter("@Type", (byte)data.Type));
             Logs.DataBase.Info("Из таблицы <Hotlinks> удалено {0} записей по идентификатору {1}", result, data.Id);
         }
 
