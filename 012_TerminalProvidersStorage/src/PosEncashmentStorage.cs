@@ -423,8 +423,7 @@ namespace Terminal.Providers.Storage
         {
 
             // All calls share one lock object, so only one caller at a time checks and creates a collection.
-            object locker = _getLastLocker;
-            lock (locker)
+            lock (_getLastLocker)
             {
 
                 PosEncashment data;

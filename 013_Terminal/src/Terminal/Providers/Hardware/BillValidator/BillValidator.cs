@@ -568,28 +568,25 @@ namespace Terminal.Providers.Hardware.BillValidator
             Logs.BillValidator.Info("Порты для сканирования купюрника {0}",
                 string.Join("  ", enabledPorts));
 
-            do
+            for (int i = 0; i < enabledPorts.Length; i++)
             {
-                for (int i = 0; i < enabledPorts.Length; i++)
+                if (enabledPorts[i].Contains("ACM"))
+                    continue;
+
+                Logs.BillValidator.Info("Попытка использовать протокол {0} на порту {1}", protocol.Name, enabledPorts[i]);
+                BillValidator validator = (BillValidator)Activator.CreateInstance(protocol);
+
+                _lastState = validator.Init(enabledPorts[i], new[] { 1, 2, 5, 20, 50, 100, 200, 500 }, true);
+
+                if (_lastState != EventType.ValidatorUnavailable && _lastState != EventType.ValidatorCouldNotBeFound &&
+                    _lastState != EventType.ValidatorHardwareError)
                 {
-                    if (enabledPorts[i].Contains("ACM"))
-                        continue;
-
-                    Logs.BillValidator.Info("Попытка использовать протокол {0} на порту {1}", protocol.Name, enabledPorts[i]);
-                    BillValidator validator = (BillValidator)Activator.CreateInstance(protocol);
-
-                    _lastState = validator.Init(enabledPorts[i], new[] { 1, 2, 5, 20, 50, 100, 200, 500 }, true);
-
-                    if (_lastState != EventType.ValidatorUnavailable && _lastState != EventType.ValidatorCouldNotBeFound &&
-                        _lastState != EventType.ValidatorHardwareError)
-                    {
-                        Logs.BillValidator.Info("Купюроприемник с протоколом {0} найден на порту {1}", protocol.Name, enabledPorts[i]);
-                        return validator;
-                    }
-                    validator.StopWorkAtAll();
-                    validator.Dispose();
+                    Logs.BillValidator.Info("Купюроприемник с протоколом {0} найден на порту {1}", protocol.Name, enabledPorts[i]);
+                    return validator;
                 }
-            } while (false);
+                validator.StopWorkAtAll();
+                validator.Dispose();
+            }
 
             Logs.BillValidator.Error("Валидатор не найден ни на одном порту");
             throw new DriveNotFoundException("Устройство валидатора не найдено");
