@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Terminal.Engine;
@@ -16,8 +15,6 @@ using Terminal.Providers;
 using Terminal.Providers.Processing;
 using Terminal.Providers.Processing.Galmevo;
 using Terminal.Service.Settings;
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
 using XNA.Controls;
 using Xunit;
 
@@ -117,9 +114,8 @@ namespace Terminal.Tests
         [Fact]
         public void DiiaButtonAsksForOneLink()
         {
-            // the preloader it shows takes the kiosk's fonts and atlas, loaded into a window: a blank font and region stand for them
-            LoaderTextureFont.GetFonts().TryAdd("ComicSans", new SpriteFont(null, new() { Rectangle.Empty }, new() { Rectangle.Empty }, new() { '*' }, 0, 0, new() { Vector3.Zero }, '*'));
-            ((Dictionary<string, Rectangle>)typeof(LoaderTextureFont).GetField("_rectangles", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).TryAdd("RoundedRect25", Rectangle.Empty);
+            // the preloader it shows takes the kiosk's fonts and atlas
+            UiTests.StandInFonts();
             var (_, logic) = Check("0501234567");
             var link = Commons.GetDiiaLink(new[] { Convert.ToUInt32(logic.GetCurrentPayment().Cheque) });
             Assert.Equal((PaymentStatus.OperationIsSuccess, 1), (link.Result, _server.Records.Count(r => (string)r["Kind"] == "DiiaLink")));

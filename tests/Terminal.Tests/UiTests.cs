@@ -104,7 +104,7 @@ namespace Terminal.Tests
         }
 
         // The controls take the kiosk's fonts and atlas, loaded into a window: a blank font and region stand for them.
-        static SpriteFont StandInFonts()
+        internal static SpriteFont StandInFonts()
         {
             var font = new SpriteFont(null, new() { Rectangle.Empty }, new() { Rectangle.Empty }, new() { '*' }, 0, 0, new() { Vector3.Zero }, '*');
             LoaderTextureFont.GetFonts().TryAdd("ComicSans", font);

@@ -38,20 +38,13 @@ namespace Terminal.Tests
         [Fact]
         public void UpdaterMovesThePackageIntoProgramWithBackup()
         {
-            string build = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../work/Program"));
-            string root = Directory.CreateTempSubdirectory("updater").FullName;
-            string updates = Directory.CreateDirectory(Path.Combine(root, "Data/Updates")).FullName;
-            string program = Directory.CreateDirectory(Path.Combine(root, "Program")).FullName;
-            File.Copy(Path.Combine(build, "Updater.exe"), Path.Combine(updates, "Updater.exe"));
-            File.WriteAllText(Path.Combine(program, "settings.txt"), "old");
-            File.WriteAllText(Path.Combine(updates, "settings.txt"), "new");
+            var (root, updates, program) = UpdatePackage();
             Directory.CreateDirectory(Path.Combine(updates, "Content"));
             File.WriteAllText(Path.Combine(updates, "Content/theme.json"), "{}");
             File.WriteAllText(Path.Combine(updates, "setup.sh"), "echo ran > ../../Program/setup.log");
 
             // Program holds no WatchDog.exe, so the restart step starts nothing (CI runs as root)
-            var p = Process.Start(new ProcessStartInfo("mono", "Updater.exe 1.2.3") { WorkingDirectory = updates });
-            Assert.True(p.WaitForExit(60000));
+            RunUpdater(updates);
 
             Assert.Equal("new", File.ReadAllText(Path.Combine(program, "settings.txt")));
             Assert.Equal("old", File.ReadAllText(Path.Combine(root, "Data/BackUp/1.2.3/settings.txt")));
@@ -63,6 +56,18 @@ namespace Terminal.Tests
         [Fact]
         public void UpdaterGoesOnAfterSetupExeSucceeds()
         {
+            var (root, updates, program) = UpdatePackage();
+            File.WriteAllText(Path.Combine(root, "setup.cs"), "class Setup { static void Main() { } }");
+            Assert.True(Process.Start(new ProcessStartInfo("mcs", "-out:Data/Updates/setup.exe setup.cs") { WorkingDirectory = root }).WaitForExit(60000));
+
+            RunUpdater(updates);
+
+            Assert.Equal("new", File.ReadAllText(Path.Combine(program, "settings.txt")));
+        }
+
+        // A scratch Data/Updates beside Program: the built Updater.exe and a settings.txt, "new" in the package and "old" installed
+        static (string root, string updates, string program) UpdatePackage()
+        {
             string build = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../work/Program"));
             string root = Directory.CreateTempSubdirectory("updater").FullName;
             string updates = Directory.CreateDirectory(Path.Combine(root, "Data/Updates")).FullName;
@@ -70,13 +75,13 @@ namespace Terminal.Tests
             File.Copy(Path.Combine(build, "Updater.exe"), Path.Combine(updates, "Updater.exe"));
             File.WriteAllText(Path.Combine(program, "settings.txt"), "old");
             File.WriteAllText(Path.Combine(updates, "settings.txt"), "new");
-            File.WriteAllText(Path.Combine(root, "setup.cs"), "class Setup { static void Main() { } }");
-            Assert.True(Process.Start(new ProcessStartInfo("mcs", "-out:Data/Updates/setup.exe setup.cs") { WorkingDirectory = root }).WaitForExit(60000));
+            return (root, updates, program);
+        }
 
+        static void RunUpdater(string updates)
+        {
             var p = Process.Start(new ProcessStartInfo("mono", "Updater.exe 1.2.3") { WorkingDirectory = updates });
             Assert.True(p.WaitForExit(60000));
-
-            Assert.Equal("new", File.ReadAllText(Path.Combine(program, "settings.txt")));
         }
 
         static string Sql(string sql)
