@@ -192,44 +192,28 @@ namespace XNA.Controls
                         }
 						else
 						{
-                            StringBuilder stringBuilder = new StringBuilder(4);
-                            string time = DateTime.Now.TimeOfDay.ToString("c");
-                            stringBuilder.Append(time[0]);
-                            stringBuilder.Append(time[3]);
-                            stringBuilder.Append(time[1]);
-                            stringBuilder.Append(time[4]);
-
-                            if (_stringBuilder.ToString() == stringBuilder.ToString())
+                            _label.SetText("~Не вірно!");
+                            CenteringLabel();
+                            Task.Run(() =>
                             {
-                                _label.SetText("~Доступ дозволено");
-                                CenteringLabel();
-                                AccessAllowed();
-                            }
-                            else
-                            {
-                                _label.SetText("~Не вірно!");
-                                CenteringLabel();
-                                Task.Run(() =>
+                                try
                                 {
-                                    try
-                                    {
-                                        Thread.CurrentThread.SetName(threadName + "/t_71");
-                                        Thread.Sleep(2000);
-                                        _label.SetText(string.Empty);
-                                        _stringBuilder.Clear();
-                                    }
-                                    catch (Exception e)
-                                    {
-                                        Logs.AppError.Warning(e.ToString());
-                                    }
-                                });
-
-                                _tryes++;
-                                if (_tryes > 2)
-                                {
-                                    _erh.Set();
-                                    _lastTimeShowing = DateTime.Now.Ticks / (double)TimeSpan.TicksPerSecond;
+                                    Thread.CurrentThread.SetName(threadName + "/t_71");
+                                    Thread.Sleep(2000);
+                                    _label.SetText(string.Empty);
+                                    _stringBuilder.Clear();
                                 }
+                                catch (Exception e)
+                                {
+                                    Logs.AppError.Warning(e.ToString());
+                                }
+                            });
+
+                            _tryes++;
+                            if (_tryes > 2)
+                            {
+                                _erh.Set();
+                                _lastTimeShowing = DateTime.Now.Ticks / (double)TimeSpan.TicksPerSecond;
                             }
                         }
                     }

@@ -182,5 +182,32 @@ namespace Terminal.Tests
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         static WeakReference DropDisplayWithTitle() => new WeakReference(new DisplayWithTitle(30, 140, 600));
+
+        // The configurator's PIN pad (AppLoading, Offline): the current hour and minute digits are a wrong entry like
+        // any other; only the point's PIN opens the menu.
+        [Fact]
+        public void PinPadOpensOnlyForTheConfiguredPin()
+        {
+            StandInFonts();
+            var pad = PinPad.Instance;
+            var press = typeof(PinPad).GetMethod("ClickOnNumPad", BindingFlags.NonPublic | BindingFlags.Instance);
+            var label = typeof(PinPad).GetField("_label", BindingFlags.NonPublic | BindingFlags.Instance);
+            bool allowed = false;
+            Action allow = () => allowed = true;
+            pad.OnAllowAccess += allow;
+            try
+            {
+                pad.Show("9876", 30000);
+                string time = DateTime.Now.TimeOfDay.ToString("c");
+                foreach (char digit in new[] { time[0], time[3], time[1], time[4] })
+                    press.Invoke(pad, new object[] { "Numpad", digit.ToString() });
+                Assert.True(SpinWait.SpinUntil(() => ((Label)label.GetValue(pad)).GetTextValue() == "", 10000));
+                Assert.False(allowed);
+                foreach (char digit in "9876")
+                    press.Invoke(pad, new object[] { "Numpad", digit.ToString() });
+                Assert.True(SpinWait.SpinUntil(() => allowed, 10000));
+            }
+            finally { pad.OnAllowAccess -= allow; }
+        }
     }
 }
