@@ -461,11 +461,10 @@ namespace XNA.Controls
                 n._buttons[i].FocusedText = _buttons[i].FocusedText;
                 n._buttons[i].TextColor = _buttons[i].TextColor;
                 n._buttons[i].Font = _buttons[i].Font;
-                // The pop-up buttons are shared with the original rather than rebuilt, and the
-                // clone's own OnClick subscribers are replaced by the original's.
-                n._buttonsAdditionalSymbols = _buttonsAdditionalSymbols;
             }
 
+            // The clone keeps the pop-up buttons its constructor built; its OnClick subscribers
+            // are replaced by the original's.
             n.OnClick = OnClick;
             n.Visibled = Visibled;
 

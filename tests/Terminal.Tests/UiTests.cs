@@ -209,5 +209,19 @@ namespace Terminal.Tests
             }
             finally { pad.OnAllowAccess -= allow; }
         }
+
+        // A keypad with extra symbols (the entry screens' fields) cloned and moved: the clone's pop-up moves with it,
+        // the original's stays by the original.
+        [Fact]
+        public void ClonedNumPadMovesOnlyItsOwnSymbolPopup()
+        {
+            StandInFonts();
+            var pad = new NumPad(765, 355, false, new[] { "+", "-" });
+            var clone = (NumPad)pad.Clone();
+            clone.SetPosition(20, 140);
+            var popup = typeof(NumPad).GetField("_buttonsAdditionalSymbols", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.Equal(765 - 192, ((Button[])popup.GetValue(pad))[0].Rect.X);
+            Assert.Equal(20 - 192, ((Button[])popup.GetValue(clone))[0].Rect.X);
+        }
     }
 }
