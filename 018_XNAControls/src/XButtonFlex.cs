@@ -60,9 +60,9 @@ namespace XNA.Controls
             _x = x;
             _y = y;
 
-            // The image name must contain "(WxH)"; otherwise this throws before the null-or-empty
-            // check below, so that check never guards it.
-            var parts = image.Split(new char[] { '(' })[1].Split(new char[] { ')' })[0].Split(new char[] { 'x' });
+            // The size comes from "(WxH)" in the image name; a name without it (plain text or
+            // null) takes a single 192 x 128 tile.
+            var parts = (image != null && image.Contains('(') ? image : "(192x128)").Split(new char[] { '(' })[1].Split(new char[] { ')' })[0].Split(new char[] { 'x' });
             _width = Convert.ToInt32(parts[0]);
             // Shrinks by 14 px for each 192 px step beyond the first: 384 gives 384 - (2-1)*14 =
             // 370; 192 stays 192.

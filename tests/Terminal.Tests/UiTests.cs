@@ -223,5 +223,15 @@ namespace Terminal.Tests
             Assert.Equal(765 - 192, ((Button[])popup.GetValue(pad))[0].Rect.X);
             Assert.Equal(20 - 192, ((Button[])popup.GetValue(clone))[0].Rect.X);
         }
+
+        // A main-menu hotlink tile whose image name holds no size (MainMenuScreen.CreateHotlinks) is built as one tile.
+        [Fact]
+        public void HotlinkTileWithoutASizeInItsNameIsBuilt()
+        {
+            StandInFonts();
+            LoaderTextureFont._delegatesForLoadingMissingLogo ??= new();   // the loader's list of logos still to come
+            var tile = new XButtonFlex(452, 200, "item 7", "7", "unknownHotlink", null);
+            Assert.Equal(new Rectangle(452, 200, 192, 128), tile.Rect);
+        }
     }
 }
