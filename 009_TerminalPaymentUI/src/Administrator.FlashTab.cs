@@ -389,28 +389,25 @@ namespace Terminal.Payment.UI
                     Label labelName = new Label(0, 10, _textColor, Fonts.OpenSans16);
                     if (result.BlockDevices[i].MountPoint == null)
                     {
-                        if (Environment.UserName != "destructor")
+                        if (!Directory.Exists("/mnt/flash" + ++ind))
                         {
-                            if (!Directory.Exists("/mnt/flash" + ++ind))
+                            try
                             {
-                                try
-                                {
-                                    Directory.CreateDirectory("/mnt/flash" + ind);
-                                }
-                                catch (Exception e)
-                                {
-                                    Logs.AppError.Warning(e.Message);
-                                }
+                                Directory.CreateDirectory("/mnt/flash" + ind);
                             }
+                            catch (Exception e)
+                            {
+                                Logs.AppError.Warning(e.Message);
+                            }
+                        }
 
-                            if (Helper.SyscallSystem("mount " +
-                                                  result.BlockDevices[i].Name + " /mnt/flash" + ind) == 0)
-                            {
-                                result.BlockDevices[i].MountPoint = "/mnt/flash" + ind;
-                                labelName.SetText("flash" + ind);
-                                labelName.Tag = result.BlockDevices[i].MountPoint;
-                                labels.Add(labelName);
-                            }
+                        if (Helper.SyscallSystem("mount " +
+                                              result.BlockDevices[i].Name + " /mnt/flash" + ind) == 0)
+                        {
+                            result.BlockDevices[i].MountPoint = "/mnt/flash" + ind;
+                            labelName.SetText("flash" + ind);
+                            labelName.Tag = result.BlockDevices[i].MountPoint;
+                            labels.Add(labelName);
                         }
                     }
                     else if (result.BlockDevices[i].MountPoint.Length > 1 &&

@@ -587,11 +587,7 @@ namespace Terminal.Payment.UI
             {
                 try
                 {
-                    // Under the user name "destructor" the billing check is skipped and an empty
-                    // User is used.
-                    if (Environment.UserName != "destructor")
-                        _user = billing.CashierAuth(user);
-                    else _user = new User();
+                    _user = billing.CashierAuth(user);
 
                     // The login is saved to settings only when it changed, so repeated logins do
                     // not rewrite storage.
