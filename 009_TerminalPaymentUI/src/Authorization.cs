@@ -191,7 +191,7 @@ namespace Terminal.Payment.UI
                 _buttonHome.SetPosition(30, 484);
                 _buttonNext.SetPosition(930, 484);
 
-                _display.Text = _mask;
+                _display = new Display(30, 220, 1220, 100) { Font = Fonts.OpenSansBold39, Text = _mask };
             }
 
             try

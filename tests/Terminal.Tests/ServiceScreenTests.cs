@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using Terminal.Entities;
 using Terminal.Logic.Payments;
 using Terminal.Mediator;
+using Terminal.Payment.UI;
 using Terminal.Providers.Processing.Galmevo;
 using Terminal.Service.Settings;
 using Xunit;
@@ -105,6 +107,16 @@ namespace Terminal.Tests
         {
             var refused = Assert.ThrowsAny<Exception>(() => new BillingProtocol().CashierAuth(new User { Login = "cashier", Password = "0000" }));
             Assert.Equal("authError", refused.Message);
+        }
+
+        // The page that asks for a field after payment (AuthorizationAPI) takes the field's keyboard type: with the
+        // letter keyboard (InputType.Eng) it opens with its own display, not the numeric one.
+        [Fact]
+        public void AuthorizationPageOpensWithTheLetterKeyboard()
+        {
+            UiTests.StandInFonts();
+            var args = new Dictionary<string, object> { ["inputType"] = InputType.Eng, ["title"] = "Рахунок", ["automaticGoNext"] = false, ["useSmsButton"] = false };
+            Assert.True(Authorization.Instance.Initialize(args));
         }
 
         // Game page: GameController starts the game from <work>/Game under Mono (here the stand-in of stubs/Game); the
