@@ -132,10 +132,6 @@ namespace Terminal.Payment.UI
                 {
                     try
                     {
-                        // Commission data is wiped before the version checks, so it is already
-                        // cleared even when the encashment check below aborts the rollback or the
-                        // rollback later fails.
-                        TotalStorage.Instance.CommissionData.RemoveAll();
                         string name = (listBoxVersions.SelectedItem as Label).GetTextValue();
                         // The third dot-separated part of the backup folder name is read as a
                         // number, so "a.b.3.d" counts as old; names with fewer than three parts or
@@ -200,6 +196,9 @@ namespace Terminal.Payment.UI
                                 File.Copy(ApplicationConfig.Instance.WorkDir +"/" + info.Name, ApplicationConfig.Instance.WorkDir + "/../Data/" + info.Name);
                             }
                         }
+                        // Commission data is wiped only once the files are swapped, so a refused or
+                        // failed rollback keeps it.
+                        TotalStorage.Instance.CommissionData.RemoveAll();
                         Popup.Instance.Show("Версія змінена. Перезапустіть програму, щоб зміни вступили в силу");
                         // The rollback button stays disabled for this screen so a second rollback
                         // cannot run before the restart.
