@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Terminal.Engine;
@@ -11,6 +12,7 @@ using Terminal.Entities;
 using Terminal.Logic.Payments;
 using Terminal.Mediator;
 using Terminal.Payment.UI;
+using Terminal.Payment.UI.Panels;
 using Terminal.Providers;
 using Terminal.Providers.Processing;
 using Terminal.Providers.Processing.Galmevo;
@@ -119,6 +121,20 @@ namespace Terminal.Tests
             var (_, logic) = Check("0501234567");
             var link = Commons.GetDiiaLink(new[] { Convert.ToUInt32(logic.GetCurrentPayment().Cheque) });
             Assert.Equal((PaymentStatus.OperationIsSuccess, 1), (link.Result, _server.Records.Count(r => (string)r["Kind"] == "DiiaLink")));
+        }
+
+        // The title's info button opens the terms (PanelTermsOfServices.Show): terms of one page offer no Next, which
+        // would step past the last page
+        [Fact]
+        public void SinglePageTermsOfferNoNextPage()
+        {
+            UiTests.StandInFonts();
+            ApplicationConfig.Instance.Point.AddInfo = null;
+            var terms = PanelTermsOfServices.Instance;
+            terms.OfferPages = new[] { new OfferPage { Labels = new OfferLabel[0] } };
+            terms.Show();
+            var next = (ButtonZoomable)typeof(PanelTermsOfServices).GetField("_butNext", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(terms);
+            Assert.False(next.Visibled);
         }
 
         // The check screen shows the server's notifications (Commons.CheckNotifications): one for several cheques, while the

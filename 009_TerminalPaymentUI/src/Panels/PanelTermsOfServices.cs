@@ -237,6 +237,8 @@ namespace Terminal.Payment.UI.Panels
             // array.
             if (_offerPages != null && _offerPages.Any())
             {
+                // Next is offered only when a page follows, also on the first opening.
+                _butNext.Visibled = _page < _pages;
                 CollectPage();
                 Visibled = true;
             }
