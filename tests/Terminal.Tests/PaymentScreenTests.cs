@@ -137,6 +137,27 @@ namespace Terminal.Tests
             Assert.False(next.Visibled);
         }
 
+        // The title panel (TitlePanel) of a terminal with no processing call-centre number: a closed basket still clears
+        // the chosen funds type
+        [Fact]
+        public void ClosedBasketClearsTheFundsTypeWithoutACallCentreNumber()
+        {
+            UiTests.StandInFonts();
+            ApplicationConfig.Instance.Point.ProcessingCallcenter = null;
+            Activator.CreateInstance(typeof(TerminalUI.Panels.TitlePanel), true);
+            Commons.FundsType = "cash";
+            PaymentLogicBasket.OpenBasket();
+            try
+            {
+                PaymentLogicBasket.CloseBasket();
+                Assert.Null(Commons.FundsType);
+            }
+            finally
+            {
+                PaymentLogicBasket.ResetBasket();
+            }
+        }
+
         // The check screen shows the server's notifications (Commons.CheckNotifications): one for several cheques, while the
         // open basket holds a bundle, is looked up among the basket's payments and taken, not stopped by the bundle
         [Fact]

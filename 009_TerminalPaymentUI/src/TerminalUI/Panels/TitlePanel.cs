@@ -302,9 +302,9 @@ namespace TerminalUI.Panels
                     _label1 = new Label((int)Fonts.OpenSansBold12.MeasureString(multipleContacts[0] + "   ").X, 984, Theme.Instance.GetLabelColor(LabelPurpose.CallCenter), Fonts.OpenSans12);
                     _label1.SetText("~або");
                 }
-				// These subscriptions are made only when a processing call-centre number is
-				// configured. Without one, download progress and basket closing are not tracked
-				// here.
+			}
+				// Download progress and basket closing are tracked whether or not a processing
+				// call-centre number is configured.
 				ServiceServer.CommonDownloadProcess += DownloadingProcess;
 
 
@@ -321,7 +321,6 @@ namespace TerminalUI.Panels
 					});
 					Commons.FundsType = null;
 				};
-			}
 			
 
 			_labelCompanyUrl = new Label(960, 984, Theme.Instance.GetLabelColor(LabelPurpose.Link), Fonts.OpenSansBold12);
