@@ -1337,7 +1337,9 @@ namespace Terminal.Payment.UI
 
                                         _qrPanel = SharedElements.CreateQrCodePanel(diiaLink.Description);
                                         // Closing the QR panel interrupts the polling thread (Thread.Abort
-                                        // throws on .NET); the exception in its wait is caught below.
+                                        // throws on .NET); the exception in its wait is caught below. The
+                                        // task clears thread when it ends, so a pool thread that has moved
+                                        // on is not interrupted.
                                         _qrPanel.OnClosed += () =>
                                         {
                                             if (thread != null && thread.IsAlive)
@@ -1388,6 +1390,7 @@ namespace Terminal.Payment.UI
                                     {
                                         Logs.AppError.Warning(Ex.ToString());
                                     }
+                                    thread = null;
                                 });
                             }
                             //если получили обычное сообщение

@@ -403,8 +403,8 @@ namespace Terminal.Payment.UI
                                 _qrPanel.OnClosed += () =>
                                 {
                                     // Closing the panel ends the polling in its wait (Thread.Abort
-                                    // throws on .NET); the IsAlive check keeps the interrupt to a
-                                    // thread that is still polling.
+                                    // throws on .NET); the poll clears thread when it ends, so a
+                                    // pool thread that has moved on is not interrupted.
                                     if (thread is not null && thread.IsAlive)
                                         thread.Interrupt();
                                     // After the panel closes the active session falls back to a 45
@@ -527,6 +527,7 @@ namespace Terminal.Payment.UI
                                     {
                                         Logs.AppError.Warning(ex.ToString());
                                     }
+                                    thread = null;
                                 });
                             }
                     }
