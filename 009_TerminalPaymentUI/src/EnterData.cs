@@ -2088,7 +2088,8 @@ namespace Terminal.Payment.UI
 
                             Thread thread = null;
                             _qrPanel = SharedElements.CreateQrCodePanel(diyaData.Description);
-                            // closing the panel ends the polling in its wait (Thread.Abort throws on .NET)
+                            // closing the panel ends the polling in its wait (Thread.Abort throws on .NET); the
+                            // poll clears thread when it ends, so a pool thread that has moved on is not interrupted
                             _qrPanel.OnClosed += () =>
                             {
                                 if (thread != null && thread.IsAlive)
@@ -2121,6 +2122,7 @@ namespace Terminal.Payment.UI
                                 {
                                     Logs.AppError.Warning(ex.ToString());
                                 }
+                                thread = null;
                             });
                         }
                         else if (diyaData != null && !string.IsNullOrEmpty(diyaData.Description))
