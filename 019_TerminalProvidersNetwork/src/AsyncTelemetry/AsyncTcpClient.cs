@@ -479,6 +479,9 @@ namespace Terminal.Providers.Network.AsyncTelemetry
                 lock (_lockingObj)
                 {
                     _lastCurentMessageId = id;
+                    // Clears any earlier signal before the frame goes out, so that only an ack
+                    // for this send can release the wait, however soon it arrives.
+                    _resetEventHandler.Reset();
                 }
             }
             List<byte> listBytes = new List<byte>();
@@ -538,9 +541,6 @@ namespace Terminal.Providers.Network.AsyncTelemetry
             {
                 if (id != default(ulong))
                 {
-                    // Clears any earlier signal so that only an ack arriving after this send can
-                    // release the wait.
-                    _resetEventHandler.Reset();
                     Logs.AMQ.Debug($"Очікуємо підтвердження про отримання події сервером");
                     bool result = _resetEventHandler.WaitOne(45000);
                     if (!result)
