@@ -161,6 +161,22 @@ namespace Terminal.Tests
             }, 150));
         }
 
+        [Fact]
+        public void UploadLogsFailsWhenTheServerAnswersWithAnError()
+        {
+            _ = Server;
+            string logs = Path.Combine(ApplicationConfig.Instance.WorkDir, "Logs", "NetTest");
+            Directory.CreateDirectory(logs);
+            File.WriteAllText(Path.Combine(logs, DateTime.Now.ToString("yyyyMMdd") + ".log"), "[10:00:00] лог терміналу\n", Encoding.GetEncoding(1251));
+            string day = DateTime.Now.ToString("yyyy-MM-dd");
+            var command = new UploadLogsCommand { Params = new Dictionary<string, string> { ["type"] = "NetTest", ["from"] = day, ["to"] = day } };
+            // Nothing listens there: SendDataToServer answers with an Error response
+            ApplicationConfig.Instance.IP["HttpUpdater"] = new IP_address { Domain = "http://127.0.0.1:9", Port = 9 };
+            try { command.Execute(); }
+            finally { StandInServer.PointKioskAt(); }
+            Assert.Equal(CommandState.Error, command.State);
+        }
+
         // The connection report (CON_SUCCESS) and the interface statistics take the active interface's IPv4 address
         [Fact]
         public void ActiveInternetInterfaceGivesItsIPv4Address()
