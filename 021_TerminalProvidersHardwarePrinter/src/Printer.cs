@@ -998,9 +998,9 @@ namespace Terminal.Providers.Hardware.Printer
 		}
 
 		/// <summary>
-		/// Reads dmesg output line by line and adds each ttyS or ttyD name, up to the next space,
-		/// as a /dev path. Names with ':' or ending in '.' are skipped, and so are names already
-		/// listed.
+		/// Reads dmesg output line by line and adds each ttyS or ttyD name, up to the next space or
+		/// the line's end, as a /dev path. Names with ':' or ending in '.' are skipped, and so are
+		/// names already listed.
 		/// </summary>
 		private static void GetPorts(object sender, System.Diagnostics.DataReceivedEventArgs e)
 		{
@@ -1009,7 +1009,7 @@ namespace Terminal.Providers.Hardware.Printer
 				int indexOfPortBegin = e.Data.IndexOf("ttyS");
 				string fromPort = e.Data.Substring(indexOfPortBegin);
 				indexOfPortBegin = fromPort.IndexOf(' ');
-				fromPort = fromPort.Substring(0, indexOfPortBegin);
+				if (indexOfPortBegin >= 0) fromPort = fromPort.Substring(0, indexOfPortBegin);
 				if (!ports.Contains("/dev/" + fromPort) && !fromPort.Contains(":")
 				    && !fromPort.EndsWith(".")) ports.Add("/dev/" + fromPort);
 			}
@@ -1018,7 +1018,7 @@ namespace Terminal.Providers.Hardware.Printer
 				int indexOfPortBegin = e.Data.IndexOf("ttyD");
 				string fromPort = e.Data.Substring(indexOfPortBegin);
 				indexOfPortBegin = fromPort.IndexOf(' ');
-				fromPort = fromPort.Substring(0, indexOfPortBegin);
+				if (indexOfPortBegin >= 0) fromPort = fromPort.Substring(0, indexOfPortBegin);
 				if (!ports.Contains("/dev/" + fromPort) && !fromPort.Contains(":")
 				    && !fromPort.EndsWith(".")) ports.Add("/dev/" + fromPort);
 			}

@@ -164,6 +164,19 @@ namespace Terminal.Tests
             Assert.Equal(new byte[] { 0x27, 0x6E + 0x64 }, Command("PRN609", "SetMaxSpeed", (byte)0x10));
         }
 
+        // The port search reads the serial names from dmesg's lines, one line a call
+        [Fact]
+        public void DmesgLineEndingWithThePortNameGivesThatPort()
+        {
+            const System.Reflection.BindingFlags hidden = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
+            var ports = new List<string>();
+            typeof(Printer).GetField("ports", hidden).SetValue(null, ports);
+            var line = typeof(System.Diagnostics.DataReceivedEventArgs).GetConstructors(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)[0]
+                .Invoke(new object[] { "[    1.204512] 00:05: registered ttyS1" });
+            typeof(Printer).GetMethod("GetPorts", hidden).Invoke(null, new[] { null, line });
+            Assert.Equal(new[] { "/dev/ttyS1" }, ports);
+        }
+
         [Fact]
         public void ClubCardUidIsReadThroughAcs122u()
         {
