@@ -77,16 +77,18 @@ namespace Terminal.Config.UserControls
 
     private void CheckTwoPrintModesSupport()
     {
-      // The previous printer is disposed before the probe instance replaces it in Equipment, so
-      // only one instance holds the port.
-      Equipment.Instance.Printer?.Dispose();
       var protocol = this.listBoxProtocol.SelectedItem.ToString();
+      // A printer of this protocol already in Equipment (one found or initialised) is kept. Any
+      // other is disposed before the probe instance replaces it in Equipment, so only one
+      // instance holds the port.
+      var kept = Equipment.Instance.Printer?.GetType().Name == protocol;
+      if (!kept) Equipment.Instance.Printer?.Dispose();
       // Printer types are found by the convention Namespace.Protocol.Protocol. A list name with no
       // such class returns null, and the UI is left unchanged.
       var printerType = Assembly.GetAssembly(typeof(Terminal.Providers.Hardware.Printer.Printer)).GetType("Terminal.Providers.Hardware.Printer." + protocol + "." + protocol);
       if (printerType == null)
         return;
-      Printer printer = (Terminal.Providers.Hardware.Printer.Printer)Activator.CreateInstance(printerType);
+      Printer printer = kept ? Equipment.Instance.Printer : (Terminal.Providers.Hardware.Printer.Printer)Activator.CreateInstance(printerType);
 
       // The text/graphic choice is shown only when the printer supports both modes.
       this.groupBox3.Visible = printer.SupportedPrintModes.HasFlag(PrintMode.Text | PrintMode.Graphic);
