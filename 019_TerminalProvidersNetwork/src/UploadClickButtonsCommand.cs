@@ -47,8 +47,9 @@ namespace Terminal.Providers.Network
                                 
                 try
                 {
-                    ServiceServer.Instance.SendDataToServer(postData, UploadDataType.Clicks);
-                    State = CommandState.DoneSuccessful;
+                    var response = ServiceServer.Instance.SendDataToServer(postData, UploadDataType.Clicks);
+                    if (response.Type == ResponseType.Successfully) State = CommandState.DoneSuccessful;
+                    else { State = CommandState.Error; RuntimeMessage = response.Value?.ToString(); }
                 }
                 catch (Exception e)
                 {
