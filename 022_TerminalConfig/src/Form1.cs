@@ -1007,7 +1007,7 @@ namespace Terminal.Config
                         }
                         break;
                 }
-                validator1.ResultInitDevice(false);
+                validator1.ResultInitDevice(Equipment.Instance.Validator == _billValidator);
             }
             else
             {

@@ -247,9 +247,9 @@ namespace Terminal.Config.UserControls
         public void ResultInitDevice(bool result)
         {
             if (result)
-                labelState.Text = "Состояние: купюроприемник не инициализировался. Сделайте поиск вручную";
-            else
                 labelState.Text = "Состояние: купюроприемник инициализировался";
+            else
+                labelState.Text = "Состояние: купюроприемник не инициализировался. Сделайте поиск вручную";
         }
 
         void cbReturnBanknote_CheckedChanged(object sender, EventArgs e)
