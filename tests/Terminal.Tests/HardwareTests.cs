@@ -134,6 +134,35 @@ namespace Terminal.Tests
             });
         }
 
+        // A SOLVEREX acceptor (frames 02 00 00 LEN data SUM16) that echoes each command and polls as idling
+        private class SolverexAcceptor : PtyDevice
+        {
+            protected override void Received(byte[] data)
+            {
+                var reply = new System.Collections.Generic.List<byte> { 2, 0, 0, 0, data[4] };
+                if (data[4] == 0xCC)
+                    reply.AddRange(new byte[] { 0, 1, 0, 0, 0 });
+                reply[3] = (byte)(reply.Count + 2);
+                int sum = -System.Linq.Enumerable.Sum(reply, b => b) & 0xFFFF;
+                reply.Add((byte)(sum >> 8));
+                reply.Add((byte)sum);
+                Reply(reply.ToArray());
+            }
+        }
+
+        // The driver's own Init, on the stand-in's pty path (the public Init takes only ports SerialPort.GetPortNames
+        // lists); its polling thread is stopped afterwards so it does not reopen a later stand-in's pty
+        [Fact]
+        public void SolverexValidatorThatConnectsInitialisesAsNormal()
+        {
+            using var device = new SolverexAcceptor();
+            using var validator = new Terminal.Providers.Hardware.BillValidator.SOLVEREX.SOLVEREX2Ve();
+            typeof(BillValidator).GetField("billPort", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(validator, device.SlavePath);
+            var result = typeof(BillValidator).GetMethod("Init", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(validator, new object[] { false });
+            ((global::SOLVEREX.Acceptor)validator.GetType().GetField("_acceptor", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(validator)).Interrupt();
+            Assert.Equal(Terminal.Entities.EventType.V_201, result);
+        }
+
         [Fact]
         public void CassetteStatusIsReportedOnlyWhenItChanges()
         {

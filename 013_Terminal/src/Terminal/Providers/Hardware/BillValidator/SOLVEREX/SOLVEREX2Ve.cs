@@ -366,8 +366,8 @@ namespace Terminal.Providers.Hardware.BillValidator.SOLVEREX
 
             this._connected = true;
 
-            // Connected sets the result that Init returns from HW_BRK_VALIDATOR to HW_ERROR_TYPE.
-            _lastState = EventType.HW_ERROR_TYPE;
+            // Connected sets the result that Init returns to HW_BRK_VALIDATOR, the normal state.
+            _lastState = EventType.HW_BRK_VALIDATOR;
         }
 
         private void OnAcceptor_CommunicationTimeout(Object sender, AcceptorEventArgs e)
