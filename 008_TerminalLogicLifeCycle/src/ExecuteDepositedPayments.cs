@@ -89,13 +89,10 @@ namespace Terminal.Logic.LifeCycle
             {
                 case PaymentStatus.Error:
                 case PaymentStatus.Cheat:
-                case PaymentStatus.Confirmed:
-                case PaymentStatus.DublicatedOrder:
                 case PaymentStatus.NoProviderResponce:
                 case PaymentStatus.NoDealerResponce:
                 case PaymentStatus.ProtocolObsolete:
                 case PaymentStatus.LongProviderWork:
-                    // Note that Confirmed is also treated as a failure and retried.
                     result = PaymentStatus.Error;
                     break;
                 // Connectivity and server-side failures leave result as Unknown, so the item is

@@ -127,6 +127,35 @@ namespace Terminal.Tests
         }
 
         [Fact]
+        public void DepositedPaymentTheServerConfirmsIsNotSentAgain()
+        {
+            var payment = Checked(50).GetCurrentPayment();
+            // A processing centre that answers the payment Confirmed, on a free port.
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            using var confirming = new System.Net.HttpListener();
+            confirming.Prefixes.Add($"http://127.0.0.1:{port}/");
+            confirming.Start();
+            var body = System.Text.Encoding.UTF8.GetBytes($"{{\"Result\": {(int)PaymentStatus.ActionOk}, \"Status\": {(int)PaymentStatus.Confirmed}}}");
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                // Every request, as the queues of earlier tests may send theirs here too.
+                while (confirming.IsListening)
+                {
+                    var context = confirming.GetContext();
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+            PointAt(port);
+
+            Assert.Equal(QueueItemState.Processed, Run(ExecuteDepositedPayments.Instance, "DoWork", payment));
+            Assert.Equal(PaymentStatus.Confirmed, TotalStorage.Instance.PaymentsData.LoadByCheque(payment.Cheque).Status);
+        }
+
+        [Fact]
         public void PersonalCabinetListIsLoadedAndItsPaymentPaidInTheSession()
         {
             // A checked account the user saved is listed in the session PreAuth opens for the phone.
