@@ -76,6 +76,14 @@ namespace Terminal.Tests
         }
 
         [Fact]
+        public void BundleCommissionIsForItsDesiredAmountBeforeTheMoneyIsIn()
+        {
+            // Nothing distributed yet: crediting 200 takes the upper range's 3.
+            var bundle = new PaymentsBundle { Payments = new[] { new PaymentReduced { ItemId = Item, DesiredAmount = 200 } } };
+            Assert.Equal(3m, bundle.GetCommisionAmountForDesiredAmount());
+        }
+
+        [Fact]
         public void ResidueTakesTheLastCentAndLeavesNothing()
         {
             var debt = new PaymentReduced { ItemId = Item, DesiredAmount = 50, PaymentType = PaymentType.Residue };
