@@ -968,9 +968,9 @@ namespace Terminal.Mediator
                             if (item == null)
                                 Logs.Payments.Debug($"Item не найден");
                                 
-                            // If the item is missing, the debug line is logged and this
-                            // dereference then throws.
-                            logic.AddMoney(amount, item.Mcc, needPay);
+                            // If the item is missing, the debug line is logged and the money
+                            // goes to the POS encashment of MCC 0.
+                            logic.AddMoney(amount, item?.Mcc ?? 0, needPay);
 
                             // проводим платеж по счету
                             PaymentAgregateAnswer answer = logic.Pay();

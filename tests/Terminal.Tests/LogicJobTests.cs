@@ -155,6 +155,36 @@ namespace Terminal.Tests
             Assert.Equal(PaymentStatus.Confirmed, TotalStorage.Instance.PaymentsData.LoadByCheque(payment.Cheque).Status);
         }
 
+        // A bank terminal whose operation status reports a debit of 50.
+        public class DebitedPos : System.Reflection.DispatchProxy
+        {
+            protected override object Invoke(System.Reflection.MethodInfo method, object[] args)
+            {
+                if (method.Name == "GetOperationStatus") ((System.Collections.Generic.List<string>)args[0]).Add("amount^5000");
+                return method.Name == "get_Address" ? "pos" : (object)true;
+            }
+        }
+
+        [Fact]
+        public void PosDebitForAPaymentWhoseItemLeftTheDictionaryIsPaid()
+        {
+            var cheque = Checked(0).GetCurrentPayment().Cheque;
+            ApplicationConfig.Instance.Dictionaries.Dictionary.Items = ApplicationConfig.Instance.Dictionaries.Dictionary.Items.Where(i => i.Id != 1).ToArray();
+            var terminal = typeof(Equipment).GetProperty(nameof(Equipment.PosTerminal));
+            var before = Equipment.Instance.PosTerminal;
+            terminal.SetValue(Equipment.Instance, System.Reflection.DispatchProxy.Create<Providers.Hardware.PosTerminal.IPos, DebitedPos>());
+            try
+            {
+                var common = (Common)Activator.CreateInstance(typeof(Common), true);
+                Assert.Equal("success|Платеж отправлен", Run(common, "GetOperationStatusCommand_OnExecuted", "1", cheque, true));
+                Assert.True(ServerPaid(cheque));
+            }
+            finally
+            {
+                terminal.SetValue(Equipment.Instance, before);
+            }
+        }
+
         [Fact]
         public void PersonalCabinetListIsLoadedAndItsPaymentPaidInTheSession()
         {
