@@ -308,9 +308,9 @@ namespace Terminal.Entities
 				decimal c = 0;
 				for ( short i = 0; i < Payments.Length; i++ )
 				{
-					 // The commission is computed from each payment's DesiredAmount, with 0 passed as
-					 // the final argument.
-					 var customCommission = CommissionsLogic.Instance.GetCommissionReverse( Payments[ i ].ItemId, Payments[ i ].DesiredAmount, Payments[ i ].Time.TimeOfDay.Ticks, Payments[ i ].PaymentType, emoney, Payments[ i ].AcquiringCommissions, 0 );
+					 // The commission is computed from each payment's DesiredAmount, with its card
+					 // commissions for emoney and its own otherwise, and 0 passed as the final argument.
+					 var customCommission = CommissionsLogic.Instance.GetCommissionReverse( Payments[ i ].ItemId, Payments[ i ].DesiredAmount, Payments[ i ].Time.TimeOfDay.Ticks, Payments[ i ].PaymentType, emoney, emoney ? Payments[ i ].AcquiringCommissions : Payments[ i ].Commissions, 0 );
 					 c += customCommission.CurrentAmount;
 				}
 

@@ -81,6 +81,9 @@ namespace Terminal.Tests
             // Nothing distributed yet: crediting 200 takes the upper range's 3.
             var bundle = new PaymentsBundle { Payments = new[] { new PaymentReduced { ItemId = Item, DesiredAmount = 200 } } };
             Assert.Equal(3m, bundle.GetCommisionAmountForDesiredAmount());
+            // The item's card commissions count for emoney alone: cash keeps the range's 3.
+            bundle.Payments[0].AcquiringCommissions = new[] { new Commission { AbsoluteAmount = 10 } };
+            Assert.Equal((3m, 10m), (bundle.GetCommisionAmountForDesiredAmount(), bundle.GetCommisionAmountForDesiredAmount(true)));
         }
 
         [Fact]
