@@ -42,8 +42,12 @@ namespace Terminal.Tests
                 try
                 {
                     if (unshare(0x20000) != 0 || mount(null, "/", null, 0x4000 | 0x40000, IntPtr.Zero) != 0 ||
-                        mount(device.SlavePath, "/dev/ttyS0", null, 0x1000, IntPtr.Zero) != 0)
+                        device != null && mount(device.SlavePath, "/dev/ttyS0", null, 0x1000, IntPtr.Zero) != 0 ||
+                        mount("tmpfs", "/sys/class/tty", "tmpfs", 0, IntPtr.Zero) != 0)
                         throw new InvalidOperationException("mount namespace: errno " + Marshal.GetLastWin32Error());
+                    // GetPortNames lists ttyS0 only when its device has an id, which kernels with serial-base ports do not give
+                    System.IO.Directory.CreateDirectory("/sys/class/tty/ttyS0/device");
+                    System.IO.File.WriteAllText("/sys/class/tty/ttyS0/device/id", "PNP0501");
                     job();
                 }
                 catch (Exception e) { error = e; }
@@ -57,7 +61,7 @@ namespace Terminal.Tests
         // As the kiosk does it: Commons.InitValidator creates the validator its settings name, EnterMoney starts
         // intake through Equipment and is credited through BillValidatorConfig's events
         [Fact]
-        public void ConfiguredVirtualValidatorIsStartedAndCreditsANoteThroughBillValidatorConfig()
+        public void ConfiguredVirtualValidatorIsStartedAndCreditsANoteThroughBillValidatorConfig() => OnTtyS0(null, () =>
         {
             ScratchWorkFolder.Init();
             ApplicationConfig.Instance.Init();
@@ -91,7 +95,7 @@ namespace Terminal.Tests
                 BillValidatorConfig.DefinedBanknote -= escrow;
                 Equipment.Instance.StopValidator();
             }
-        }
+        });
 
         [Fact]
         public void CcNetValidatorStacksANote()
