@@ -188,8 +188,8 @@ namespace Terminal.Logic.LifeCycle
                     }
                 }
                 basket.Payments[1].TotalAmount = paymentWithExactlyAmount.TotalAmount;
-                // The PackageId is read here before GeneratePackageId runs, so GroupId gets the
-                // value from before generation.
+                // The PackageId is read here before GeneratePackageId runs; GeneratePackageId then
+                // gives every payment of the basket the new id as its GroupId.
                 basket.Payments[1].GroupId = basket.PackageId;
                 basket.Payments[0].TotalAmount = paymentWithExactlyAmount.TotalAmount;
                 basket.Payments[0].GroupId = basket.PackageId;
