@@ -303,24 +303,24 @@ namespace TerminalUI.Panels
                     _label1.SetText("~або");
                 }
 			}
-				// Download progress and basket closing are tracked whether or not a processing
-				// call-centre number is configured.
-				ServiceServer.CommonDownloadProcess += DownloadingProcess;
+			// Download progress and basket closing are tracked whether or not a processing
+			// call-centre number is configured.
+			ServiceServer.CommonDownloadProcess += DownloadingProcess;
 
 
-				// When the basket closes, the cart button is disabled and re-enabled 3 s later on
-				// a pool thread. Leftover-change display and the counter are hidden, and the funds
-				// type is cleared.
-				PaymentLogicBasket.BasketClosed += () =>
+			// When the basket closes, the cart button is disabled and re-enabled 3 s later on
+			// a pool thread. Leftover-change display and the counter are hidden, and the funds
+			// type is cleared.
+			PaymentLogicBasket.BasketClosed += () =>
+			{
+				_butShoppingCart.Enabled = _bag.Visibled = _indexUpper.Visibled = false;
+				Task.Run(() =>
 				{
-					_butShoppingCart.Enabled = _bag.Visibled = _indexUpper.Visibled = false;
-					Task.Run(() =>
-					{
-						Thread.Sleep(3000);
-						_butShoppingCart.Enabled = true;
-					});
-					Commons.FundsType = null;
-				};
+					Thread.Sleep(3000);
+					_butShoppingCart.Enabled = true;
+				});
+				Commons.FundsType = null;
+			};
 			
 
 			_labelCompanyUrl = new Label(960, 984, Theme.Instance.GetLabelColor(LabelPurpose.Link), Fonts.OpenSansBold12);
