@@ -35,7 +35,7 @@ namespace Terminal.Payment.UI.Panels
         internal OfferPage[] OfferPages
         {
             // Assigning pages re-runs the append, so each assignment adds the location page again
-            // onto the given array; the page count fixed at construction is not recomputed.
+            // onto the given array.
             get => _offerPages;
             set
             {
