@@ -963,9 +963,10 @@ namespace Terminal.Payment.UI
             PrinterStatus status = PrinterStatus.IsReady;
             while (tickets.Any())
             {
+                Cheque cheque = null;
                 try
                 {
-                    var cheque = tickets.Dequeue();
+                    cheque = tickets.Dequeue();
                     status = Equipment.Instance.Printer.PrintReceipt(cheque);
                     // IsReady, WaitSideLoading and NoSerial all count as a successful print. Any
                     // other status stops the run, leaving the remaining cheques queued.
@@ -986,6 +987,11 @@ namespace Terminal.Payment.UI
                 catch (Exception ex)
                 {
                     NetworkCommons.SendBug(ex);
+                    // A cheque whose print threw is kept and the run stops as on a failed status,
+                    // so the printer is re-initialised and the cheque printed again.
+                    tickets.Enqueue(cheque);
+                    status = PrinterStatus.PrintError;
+                    break;
                 }
             }
 

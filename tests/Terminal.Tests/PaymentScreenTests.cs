@@ -83,6 +83,35 @@ namespace Terminal.Tests
             Assert.Contains($"Сума: {49m:0.00} грн", cheque.Text);
         }
 
+        // The result page prints its queued cheques (PrintCheque.TryPrint): a cheque whose print throws stays queued and
+        // the run is no success, so Print re-initialises the printer and prints it again
+        [Fact]
+        public void QueuedChequeWhosePrintThrowsStaysQueued()
+        {
+            UiTests.StandInFonts();
+            var tickets = new Queue<Entities.Cheque>(new[] { new Entities.Cheque { Text = "1" } });
+            var printer = Equipment.Instance.Printer;
+            Equipment.Instance.Printer = new ThrowingPrinter();
+            try
+            {
+                var status = typeof(PrintCheque).GetMethod("TryPrint", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { tickets });
+                Assert.Equal((1, Terminal.Providers.Hardware.Printer.PrinterStatus.PrintError), (tickets.Count, status));
+            }
+            finally
+            {
+                Equipment.Instance.Printer = printer;
+            }
+        }
+
+        class ThrowingPrinter : Terminal.Providers.Hardware.Printer.Printer
+        {
+            public override PrintMode SupportedPrintModes => PrintMode.Text;
+            public override string GetPrinterName() => "";
+            public override Terminal.Providers.Hardware.Printer.PrinterStatus GetStatus() => default;
+            protected override Terminal.Providers.Hardware.Printer.PrinterStatus InitPrinter(string portName) => default;
+            protected override Terminal.Providers.Hardware.Printer.PrinterStatus Print(Entities.Cheque cheque) => throw new IOException("port closed");
+        }
+
         // Job 7, bank push: an account that asks the payer's confirmation carries his phone and bank (CheckContract opens
         // BankAuthorization), and the bank's answer NoFed is what BankAuthorization takes as confirmed
         [Fact]
