@@ -876,9 +876,9 @@ namespace Terminal.Payment.UI
                         min = decimal.Parse(bundle.Payments[i].DisplayData["MinPayAmount"], ApplicationConfig.Instance.Culture);
                     else
                         min = item.MinAmount;
-                    // Min aggregation. A smaller min replaces the running value, a larger one is
-                    // added to it. For example, mins 10, 5, 20 give 10, then 5, then 25.
-                    if (i == 0 || _minAllowedAmount > min)
+                    // The minima are added up as the maxima below, since each payment needs its
+                    // own. For example, mins 10, 5, 20 give 35.
+                    if (i == 0)
                         _minAllowedAmount = min;
                     else
                         _minAllowedAmount += min;

@@ -112,6 +112,25 @@ namespace Terminal.Tests
             protected override Terminal.Providers.Hardware.Printer.PrinterStatus Print(Entities.Cheque cheque) => throw new IOException("port closed");
         }
 
+        // The calculator of an exact-amount bundle (CalcExactlyAmount.MakeLimitAmount) asks at least the payments' minimums
+        // added up, as its maximum and its cash limits are
+        [Fact]
+        public void BundleCalculatorMinimumIsThePaymentsMinimumsAddedUp()
+        {
+            UiTests.StandInFonts();
+            Func<string, PaymentReduced> part = min => new PaymentReduced { ItemId = 1, DisplayData = new Dictionary<string, string> { ["MinPayAmount"] = min } };
+            PaymentProvider.CurrentPayment = new Entities.Payment { PaymentsBundle = new PaymentsBundle { Payments = new[] { part("10"), part("5"), part("20") } } };
+            try
+            {
+                typeof(CalcExactlyAmount).GetMethod("MakeLimitAmount", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                Assert.Equal(35m, typeof(CalcExactlyAmount).GetField("_minAllowedAmount", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+            }
+            finally
+            {
+                PaymentProvider.CurrentPayment = null;
+            }
+        }
+
         // Job 7, bank push: an account that asks the payer's confirmation carries his phone and bank (CheckContract opens
         // BankAuthorization), and the bank's answer NoFed is what BankAuthorization takes as confirmed
         [Fact]
