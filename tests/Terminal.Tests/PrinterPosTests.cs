@@ -177,6 +177,28 @@ namespace Terminal.Tests
             Assert.Equal(new[] { "/dev/ttyS1" }, ports);
         }
 
+        // A printer on a pseudo-terminal: a chunk holding a command it knows gets that command's reply
+        private class PtyPrinter : Stubs.Devices.PtyDevice
+        {
+            private readonly (byte[] Command, byte[] Reply)[] _replies;
+            public PtyPrinter(params (byte[], byte[])[] replies) => _replies = replies;
+            protected override void Received(byte[] data)
+            {
+                foreach (var (command, reply) in _replies)
+                    if (System.BitConverter.ToString(data).Contains(System.BitConverter.ToString(command))) Reply(reply);
+            }
+        }
+
+        // The VKP80 closes its port after each init, so a second init (a search or re-init) must open it again
+        [Fact]
+        public void Vkp80FoundAtInitIsFoundAgainAtTheNextInit()
+        {
+            using var device = new PtyPrinter((new byte[] { 0x1D, 0x49, 0x01 }, new byte[] { 0x5D }), (new byte[] { 0x10, 0x04, 0x14 }, new byte[] { 0x10, 0x0F, 0, 0, 0, 0 }));
+            var printer = new Terminal.Providers.Hardware.Printer.VKP80.VKP80();
+            Assert.Equal(PrinterStatus.Success, printer.Init(device.SlavePath, FontSize.Small, 115200));
+            Assert.Equal(PrinterStatus.Success, printer.Init(device.SlavePath, FontSize.Small, 115200));
+        }
+
         [Fact]
         public void ClubCardUidIsReadThroughAcs122u()
         {

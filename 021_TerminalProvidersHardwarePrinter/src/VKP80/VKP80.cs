@@ -197,13 +197,13 @@ namespace Terminal.Providers.Hardware.Printer.VKP80
 
             try
             {
-                // Existing parameters are reused. The port is created only when the parameters are
-                // null, and any failure below sets them back to null.
+                // Existing parameters are reused; they are created only when null, and any failure
+                // below sets them back to null. The port is opened each time, as finally closes it.
                 if (_portParameters == null)
                 {
                     _portParameters = new SerialPortParameters(portName, _portSpeed);
-                    CreateOpenedPort(_portParameters);
                 }
+                CreateOpenedPort(_portParameters);
 
                 // This is set before GetStatus runs, so GetStatus uses the port already open here
                 // and does not close it.
