@@ -1618,25 +1618,28 @@ namespace Terminal.Providers.Hardware.Printer
         /// <param name="msg">Данные</param>
         protected void WritePort(Byte[] msg)
 		{
-			// A serial write runs synchronously with the port's WriteTimeout. A USB write gets a
-			// thread limited to 5 s, and a hung write is aborted (on .NET 10 left to end on its own)
-			// and logged instead of thrown, so the caller cannot tell that the data was lost.
+			// A serial write runs synchronously with the port's WriteTimeout. A USB write is flushed
+			// to the device on a thread limited to 5 s, and a hung write is aborted (on .NET 10 left
+			// to end on its own); a failed or hung USB write is logged and thrown, as a serial one is.
 			switch (_currentPortType)
 			{
 				case PortType.Serial:
 					_serialPort.Write(msg, 0, msg.Length);
 					break;
 				case PortType.USB:
+					Exception error = null;
 					var th = new Thread(new ThreadStart(() =>
 					{
 						try
 						{
 							_usbPort.Write(msg, 0, msg.Length);
+							_usbPort.Flush();
 						}
 						catch (ThreadAbortException) { }
 						catch (Exception e)
 						{
 							Logs.Printer.Warning(e.ToString());
+							error = e;
 						}
 					}))
 					{
@@ -1651,7 +1654,10 @@ namespace Terminal.Providers.Hardware.Printer
 #endif
 						Logs.Printer.Warning(
 							"Порт завис при спробі записати команду [" + msg.ToHexString(0, 200) + "]");
+						throw new TimeoutException("Порт завис при спробі записати команду");
 					}
+					if (error != null)
+						throw error;
 					break;
 			}
 			if (!DontWriteLog)

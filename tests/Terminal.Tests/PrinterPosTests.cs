@@ -199,6 +199,27 @@ namespace Terminal.Tests
             Assert.Equal(PrinterStatus.Success, printer.Init(device.SlavePath, FontSize.Small, 115200));
         }
 
+        // A USB printer node whose writes fail (here /dev/full, under a name the driver takes for USB): the receipt is
+        // not printed
+        [Fact]
+        public void ReceiptWhoseUsbWriteFailsIsAPrintError()
+        {
+            ScratchWorkFolder.Init(); // PrintReceipt counts a printed cheque in TotalStorage
+            var port = Path.Combine(Directory.CreateTempSubdirectory("kiosk-usb").FullName, "usblp0");
+            File.CreateSymbolicLink(port, "/dev/full");
+            var printer = new Terminal.Providers.Hardware.Printer.PPU700.PPU700();
+            printer.Settings.PrintWithoutAllowing = true;
+            Assert.Equal(PrinterStatus.Success, printer.Init(port, FontSize.Small, 0));
+            try
+            {
+                Assert.Equal(PrinterStatus.PrintError, printer.PrintReceipt(new Cheque { Text = "Оплата мобільного зв'язку\nСума: 50.00 грн" }));
+            }
+            finally
+            {
+                printer.Dispose();
+            }
+        }
+
         [Fact]
         public void ClubCardUidIsReadThroughAcs122u()
         {
