@@ -199,6 +199,24 @@ namespace Terminal.Tests
             Assert.Equal(PrinterStatus.Success, printer.Init(device.SlavePath, FontSize.Small, 115200));
         }
 
+        // An order cheque read from XML without the Barcode attribute has a null barcode: its slip prints without one
+        [Fact]
+        public void Ppu700PrintsAnOrderChequeWithoutBarcode()
+        {
+            using var device = new PtyPrinter((new byte[] { 0x10, 0x04, 0x02 }, new byte[] { 0 }), (new byte[] { 0x10, 0x04, 0x04 }, new byte[] { 0 }));
+            var printer = new Terminal.Providers.Hardware.Printer.PPU700.PPU700();
+            Assert.Equal(PrinterStatus.Success, printer.Init(device.SlavePath, FontSize.Small, 115200));
+            var order = (OrderCheque)new System.Xml.Serialization.XmlSerializer(typeof(OrderCheque)).Deserialize(new StringReader("<OrderCheque text=\"Замовлення 17\" />"));
+            try
+            {
+                Assert.Equal(PrinterStatus.Success, printer.PrintBarCodeReceipt(new List<OrderCheque> { order }, "Дякуємо", 2, 50, 0));
+            }
+            finally
+            {
+                printer.Dispose();
+            }
+        }
+
         // A USB printer node whose writes fail (here /dev/full, under a name the driver takes for USB): the receipt is
         // not printed
         [Fact]

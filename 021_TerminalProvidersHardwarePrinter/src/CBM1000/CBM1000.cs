@@ -220,7 +220,8 @@ public class CBM1000 : Printer, IBarCodePrinter
             {
                 DoCommand(ConvertString(orderCheque.Text));
                 DoCommand(Commands.PrintAndLineFeed);
-                DoCommand(Commands.PrintBarCodeInCode128TypeC(orderCheque.Barcode));
+                if (!string.IsNullOrEmpty(orderCheque.Barcode))
+                    DoCommand(Commands.PrintBarCodeInCode128TypeC(orderCheque.Barcode));
                 DoCommand(Commands.PrintAndLineFeed);
             }
 

@@ -327,14 +327,15 @@ namespace Terminal.Providers.Hardware.Printer.FTP639
                     DoCommand(Commands.SetBarCodeWidth(barCodeWidth));
 
 
-                    // Each Barcode must be a string of decimal digits, or the conversion throws
-                    // and the result is PrintError.
+                    // A non-empty Barcode must be a string of decimal digits, or the conversion
+                    // throws and the result is PrintError.
                     foreach (OrderCheque cheque in orderCheques)
                     {
                         DoCommand(ConvertString(cheque.Text));
                         DoCommand(Commands.PrintAndLineFeed);
 
-                        DoCommand(Commands.PrintBarCodeInCode128TypeC(cheque.Barcode));
+                        if (!string.IsNullOrEmpty(cheque.Barcode))
+                            DoCommand(Commands.PrintBarCodeInCode128TypeC(cheque.Barcode));
                         DoCommand(Commands.PrintAndLineFeed);
                     }
 

@@ -346,14 +346,15 @@ namespace Terminal.Providers.Hardware.Printer.Hwasung
                     DoCommand(Commands.SetBarCodeWidth(barCodeWidth));
 
 
-                    // Each order prints its text and then its barcode; Barcode must be a string of
-                    // decimal digits, as PrintBarCodeInCode128TypeC requires.
+                    // Each order prints its text and then its barcode, if it has one; Barcode must
+                    // be a string of decimal digits, as PrintBarCodeInCode128TypeC requires.
                     foreach (OrderCheque cheque in orderCheques)
                     {
                         DoCommand(ConvertString(cheque.Text));
                         DoCommand(Commands.PrintAndLineFeed);
 
-                        DoCommand(Commands.PrintBarCodeInCode128TypeC(cheque.Barcode));
+                        if (!string.IsNullOrEmpty(cheque.Barcode))
+                            DoCommand(Commands.PrintBarCodeInCode128TypeC(cheque.Barcode));
                         DoCommand(Commands.PrintAndLineFeed);
                     }
 

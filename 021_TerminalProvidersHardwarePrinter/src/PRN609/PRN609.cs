@@ -244,7 +244,8 @@ namespace Terminal.Providers.Hardware.Printer.PRN609
                         WritePort(ConvertString(orderCheque.Text));
                         WritePort(Commands.LineFeed);
                 
-                        WritePort(Commands.PrintBarCodeInCode128TypeC(orderCheque.Barcode));
+                        if (!string.IsNullOrEmpty(orderCheque.Barcode))
+                            WritePort(Commands.PrintBarCodeInCode128TypeC(orderCheque.Barcode));
                         WritePort(Commands.LineFeed);
                     }
                     

@@ -217,13 +217,15 @@ namespace Terminal.Providers.Hardware.Printer.Raster
                 DoCommand(Commands.SetBarCodeHeight(barCodeHeight));
                 DoCommand(Commands.SetBarCodeWidth(barCodeWidth));
 
-                // Each slip is its text, a line feed, a Code128 C barcode and another line feed.
+                // Each slip is its text, a line feed, its Code128 C barcode (if it has one) and
+                // another line feed.
                 // An empty list prints only the receipt.
                 foreach (var orderCheque in orderCheques)
                 {
                     DoCommand(ConvertString(orderCheque.Text));
                     DoCommand(Commands.PrintAndLineFeed);
-                    DoCommand(Commands.PrintBarCodeInCode128TypeC(orderCheque.Barcode));
+                    if (!string.IsNullOrEmpty(orderCheque.Barcode))
+                        DoCommand(Commands.PrintBarCodeInCode128TypeC(orderCheque.Barcode));
                     DoCommand(Commands.PrintAndLineFeed);
                 }
 

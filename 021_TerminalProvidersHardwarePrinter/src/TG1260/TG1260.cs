@@ -345,7 +345,8 @@ namespace Terminal.Providers.Hardware.Printer.TG1260
                     {
                         DoCommand(ConvertString(orderCheque.Text));
                         DoCommand(Commands.PrintAndLineFeed);
-                        DoCommand(Commands.PrintBarCodeInCode128TypeC(orderCheque.Barcode));
+                        if (!string.IsNullOrEmpty(orderCheque.Barcode))
+                            DoCommand(Commands.PrintBarCodeInCode128TypeC(orderCheque.Barcode));
                         DoCommand(Commands.PrintAndLineFeed);
                     }
 

@@ -325,7 +325,8 @@ namespace Terminal.Providers.Hardware.Printer.TG2480
                     {
                         DoCommand(ConvertString(cheque.Text), 100);
                         DoCommand(Commands.PrintAndLineFeed, 100);
-                        DoCommand(Commands.PrintBarCodeInCode128TypeC(cheque.Barcode), 100);
+                        if (!string.IsNullOrEmpty(cheque.Barcode))
+                            DoCommand(Commands.PrintBarCodeInCode128TypeC(cheque.Barcode), 100);
                         DoCommand(Commands.PrintAndLineFeed, 100);
                     }
                     DoCommand(ConvertString(PrepareString(receipt)), 100);

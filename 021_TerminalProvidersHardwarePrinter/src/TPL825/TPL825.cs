@@ -311,7 +311,8 @@ namespace Terminal.Providers.Hardware.Printer.TPL825
                     {
                         DoCommand(ConvertString(cheque.Text));
                         DoCommand(Commands.PrintAndLineFeed);
-                        DoCommand(Commands.PrintBarCodeInCode128TypeC(cheque.Barcode));
+                        if (!string.IsNullOrEmpty(cheque.Barcode))
+                            DoCommand(Commands.PrintBarCodeInCode128TypeC(cheque.Barcode));
                         DoCommand(Commands.PrintAndLineFeed);
                     }
 

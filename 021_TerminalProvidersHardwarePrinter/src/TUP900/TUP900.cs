@@ -381,7 +381,8 @@ namespace Terminal.Providers.Hardware.Printer.TUP900
                     WritePort(Commands.LineFeed);
                     WritePort(Commands.LineFeed);
                     WritePort(Commands.LineFeed);
-                    WritePort(Commands.PrintBarCodeInCode128TypeC(orderCheque.Barcode));
+                    if (!string.IsNullOrEmpty(orderCheque.Barcode))
+                        WritePort(Commands.PrintBarCodeInCode128TypeC(orderCheque.Barcode));
 
 
                     // BuildCommand("I") produces the same bytes as Commands.Print and ends each
