@@ -177,6 +177,67 @@ namespace Terminal.Tests
             Assert.Equal(new[] { "/dev/ttyS1" }, ports);
         }
 
+        // A printer on a pseudo-terminal: a chunk holding a command it knows gets that command's reply
+        private class PtyPrinter : Stubs.Devices.PtyDevice
+        {
+            private readonly (byte[] Command, byte[] Reply)[] _replies;
+            public PtyPrinter(params (byte[], byte[])[] replies) => _replies = replies;
+            protected override void Received(byte[] data)
+            {
+                foreach (var (command, reply) in _replies)
+                    if (System.BitConverter.ToString(data).Contains(System.BitConverter.ToString(command))) Reply(reply);
+            }
+        }
+
+        // The VKP80 closes its port after each init, so a second init (a search or re-init) must open it again
+        [Fact]
+        public void Vkp80FoundAtInitIsFoundAgainAtTheNextInit()
+        {
+            using var device = new PtyPrinter((new byte[] { 0x1D, 0x49, 0x01 }, new byte[] { 0x5D }), (new byte[] { 0x10, 0x04, 0x14 }, new byte[] { 0x10, 0x0F, 0, 0, 0, 0 }));
+            var printer = new Terminal.Providers.Hardware.Printer.VKP80.VKP80();
+            Assert.Equal(PrinterStatus.Success, printer.Init(device.SlavePath, FontSize.Small, 115200));
+            Assert.Equal(PrinterStatus.Success, printer.Init(device.SlavePath, FontSize.Small, 115200));
+        }
+
+        // An order cheque read from XML without the Barcode attribute has a null barcode: its slip prints without one
+        [Fact]
+        public void Ppu700PrintsAnOrderChequeWithoutBarcode()
+        {
+            using var device = new PtyPrinter((new byte[] { 0x10, 0x04, 0x02 }, new byte[] { 0 }), (new byte[] { 0x10, 0x04, 0x04 }, new byte[] { 0 }));
+            var printer = new Terminal.Providers.Hardware.Printer.PPU700.PPU700();
+            Assert.Equal(PrinterStatus.Success, printer.Init(device.SlavePath, FontSize.Small, 115200));
+            var order = (OrderCheque)new System.Xml.Serialization.XmlSerializer(typeof(OrderCheque)).Deserialize(new StringReader("<OrderCheque text=\"Замовлення 17\" />"));
+            try
+            {
+                Assert.Equal(PrinterStatus.Success, printer.PrintBarCodeReceipt(new List<OrderCheque> { order }, "Дякуємо", 2, 50, 0));
+            }
+            finally
+            {
+                printer.Dispose();
+            }
+        }
+
+        // A USB printer node whose writes fail (here /dev/full, under a name the driver takes for USB): the receipt is
+        // not printed
+        [Fact]
+        public void ReceiptWhoseUsbWriteFailsIsAPrintError()
+        {
+            ScratchWorkFolder.Init(); // PrintReceipt counts a printed cheque in TotalStorage
+            var port = Path.Combine(Directory.CreateTempSubdirectory("kiosk-usb").FullName, "usblp0");
+            File.CreateSymbolicLink(port, "/dev/full");
+            var printer = new Terminal.Providers.Hardware.Printer.PPU700.PPU700();
+            printer.Settings.PrintWithoutAllowing = true;
+            Assert.Equal(PrinterStatus.Success, printer.Init(port, FontSize.Small, 0));
+            try
+            {
+                Assert.Equal(PrinterStatus.PrintError, printer.PrintReceipt(new Cheque { Text = "Оплата мобільного зв'язку\nСума: 50.00 грн" }));
+            }
+            finally
+            {
+                printer.Dispose();
+            }
+        }
+
         [Fact]
         public void ClubCardUidIsReadThroughAcs122u()
         {
