@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
@@ -197,6 +200,34 @@ namespace Terminal.Tests
 
             Assert.True(AsyncTcpClient.Instance.Send(frame, ev.ID));
             Assert.Contains(server.Events, e => e.ID == ev.ID && e.Type == EventType.Ping);
+        }
+
+        // A telemetry client of its own (not the kiosk's singleton), its private fields set as a connect sets them
+        static AsyncTcpClient TelemetryClient(params (string Field, object Value)[] fields)
+        {
+            var client = (AsyncTcpClient)Activator.CreateInstance(typeof(AsyncTcpClient), true);
+            foreach (var (field, value) in fields)
+                typeof(AsyncTcpClient).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(client, value);
+            return client;
+        }
+
+        [Fact]
+        public void SendThatCompletesLaterIsReportedSent()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { SendBufferSize = 4096 };
+            socket.Connect(listener.LocalEndpoint);
+            var client = TelemetryClient(("_socket", socket));
+            using var peer = listener.AcceptSocket();
+            // The peer reads slowly, so each frame waits for room in the buffers and its send completes on another thread
+            new Thread(() => { var b = new byte[4096]; try { while (peer.Receive(b) > 0) Thread.Sleep(1); } catch (Exception) { } }) { IsBackground = true }.Start();
+            try
+            {
+                for (int i = 0; i < 20; i++)
+                    Assert.True(client.Send(new byte[60000 + i]));
+            }
+            finally { client.Dispose(); listener.Stop(); }
         }
 
         [Fact]

@@ -495,7 +495,7 @@ namespace Terminal.Providers.Network.AsyncTelemetry
 
             try
             {
-                var result = _socket.BeginSend(buff, 0, buff.Length, SocketFlags.None, SendCallback, null);
+                var result = _socket.BeginSend(buff, 0, buff.Length, SocketFlags.None, null, null);
                 if (result == null)
                     return false;
                 if (result.CompletedSynchronously)
@@ -515,6 +515,7 @@ namespace Terminal.Providers.Network.AsyncTelemetry
                         return false;
                     }
                     Logs.AMQ.Debug($"Пакет відправився асинхронно");
+                    SendCallback(result);
                 }
             }
             catch (SocketException e)
