@@ -279,8 +279,8 @@ namespace Terminal.Providers.Network.AsyncTelemetry
         }
         /// <summary>
         /// Clears any partly received frame and, on .NET Framework, aborts the threads blocked in Send
-        /// or Receive so that they do not keep using the closed socket (on .NET Send's waits end by
-        /// their 45 second limits or Connect's release).
+        /// or Receive (other than the calling one) so that they do not keep using the closed socket (on
+        /// .NET Send's waits end by their 45 second limits or Connect's release).
         /// </summary>
         private void Disconnect()
         {
@@ -296,8 +296,8 @@ namespace Terminal.Providers.Network.AsyncTelemetry
 #if NETFRAMEWORK
             try
             {
-                if (_sendingThread != null && _sendingThread.IsAlive) _sendingThread.Abort();
-                if (_receivingThread != null && _receivingThread.IsAlive) _receivingThread.Abort();
+                if (_sendingThread != null && _sendingThread != Thread.CurrentThread && _sendingThread.IsAlive) _sendingThread.Abort();
+                if (_receivingThread != null && _receivingThread != Thread.CurrentThread && _receivingThread.IsAlive) _receivingThread.Abort();
             }
             catch (Exception) { }
 #endif
