@@ -230,6 +230,24 @@ namespace Terminal.Tests
             finally { client.Dispose(); listener.Stop(); }
         }
 
+        // After ten failed connects the client resolves its domain again; a resolve that gives nothing keeps the addresses it had
+        [Fact]
+        public void TelemetryReconnectKeepsItsAddressesWhenTheDomainNoLongerResolves()
+        {
+            _ = Server;
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var client = TelemetryClient(("_addresses", new[] { IPAddress.Loopback }), ("_port", ((IPEndPoint)listener.LocalEndpoint).Port),
+                ("_remoteEP", listener.LocalEndpoint), ("_unSuccessfullyConnectedCounter", (byte)11));
+            ApplicationConfig.Instance.IP["Monitor1"] = new IP_address { Domain = "monitor.invalid", Port = 1 };
+            try
+            {
+                Task.Run(() => typeof(AsyncTcpClient).GetMethod("Connect", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(client, null));
+                Assert.NotNull(WaitFor(() => client.Connected ? "" : null, 30));
+            }
+            finally { StandInServer.PointKioskAt(); client.Dispose(); listener.Stop(); }
+        }
+
         [Fact]
         public void UpdatePackageOfferedByServerIsDownloadedAndUnpacked()
         {

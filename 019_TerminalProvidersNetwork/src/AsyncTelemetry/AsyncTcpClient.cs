@@ -142,7 +142,9 @@ namespace Terminal.Providers.Network.AsyncTelemetry
                     if (_unSuccessfullyConnectedCounter > 10)
                     {
                         Logs.AMQ.Info($"Обновляем адреса серверов");
-                        _addresses = Helper.ResolveDomain(ApplicationConfig.Instance.IP["Monitor1"].Domain);
+                        var addresses = Helper.ResolveDomain(ApplicationConfig.Instance.IP["Monitor1"].Domain);
+                        if (addresses.Any())
+                            _addresses = addresses;
                         _ipCounter = -1;
                         _unSuccessfullyConnectedCounter = 0;
                     }
