@@ -142,7 +142,9 @@ namespace Terminal.Providers.Network.AsyncTelemetry
                     if (_unSuccessfullyConnectedCounter > 10)
                     {
                         Logs.AMQ.Info($"Обновляем адреса серверов");
-                        _addresses = Helper.ResolveDomain(ApplicationConfig.Instance.IP["Monitor1"].Domain);
+                        var addresses = Helper.ResolveDomain(ApplicationConfig.Instance.IP["Monitor1"].Domain);
+                        if (addresses.Any())
+                            _addresses = addresses;
                         _ipCounter = -1;
                         _unSuccessfullyConnectedCounter = 0;
                     }
@@ -279,8 +281,8 @@ namespace Terminal.Providers.Network.AsyncTelemetry
         }
         /// <summary>
         /// Clears any partly received frame and, on .NET Framework, aborts the threads blocked in Send
-        /// or Receive so that they do not keep using the closed socket (on .NET Send's waits end by
-        /// their 45 second limits or Connect's release).
+        /// or Receive (other than the calling one) so that they do not keep using the closed socket (on
+        /// .NET Send's waits end by their 45 second limits or Connect's release).
         /// </summary>
         private void Disconnect()
         {
@@ -296,8 +298,8 @@ namespace Terminal.Providers.Network.AsyncTelemetry
 #if NETFRAMEWORK
             try
             {
-                if (_sendingThread != null && _sendingThread.IsAlive) _sendingThread.Abort();
-                if (_receivingThread != null && _receivingThread.IsAlive) _receivingThread.Abort();
+                if (_sendingThread != null && _sendingThread != Thread.CurrentThread && _sendingThread.IsAlive) _sendingThread.Abort();
+                if (_receivingThread != null && _receivingThread != Thread.CurrentThread && _receivingThread.IsAlive) _receivingThread.Abort();
             }
             catch (Exception) { }
 #endif
@@ -495,7 +497,7 @@ namespace Terminal.Providers.Network.AsyncTelemetry
 
             try
             {
-                var result = _socket.BeginSend(buff, 0, buff.Length, SocketFlags.None, SendCallback, null);
+                var result = _socket.BeginSend(buff, 0, buff.Length, SocketFlags.None, null, null);
                 if (result == null)
                     return false;
                 if (result.CompletedSynchronously)
@@ -515,6 +517,7 @@ namespace Terminal.Providers.Network.AsyncTelemetry
                         return false;
                     }
                     Logs.AMQ.Debug($"Пакет відправився асинхронно");
+                    SendCallback(result);
                 }
             }
             catch (SocketException e)
