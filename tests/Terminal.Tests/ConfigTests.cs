@@ -160,6 +160,29 @@ namespace Terminal.Tests
             Assert.Equal(queued, Sql("select count(*) from Task"));
         }
 
+        // The stored line width (33) is saved back as it was when the printer page takes the settings on opening (loading
+        // had no port for them) with the driver flag or a protocol
+        [Theory]
+        [InlineData("StandardPrinter", "")]
+        [InlineData("VKP80", "")]
+        public void SavingThePrinterPageKeepsTheStoredLineWidth(string name, string port)
+        {
+            var seed = Path.Combine(_program, "seed/PrinterSettings.json");
+            File.WriteAllText(seed, File.ReadAllText(seed).Replace("StandardPrinter", name).Replace("/dev/usb/lp0", port).Replace("\"MaxLetterInLine\": 40", "\"MaxLetterInLine\": 33"));
+            Environment.SetEnvironmentVariable("CUPS_SERVER", "/nonexistent"); // only the configurator's start takes it
+            Start("ok nodebug");
+            Environment.SetEnvironmentVariable("CUPS_SERVER", null);
+            Wait("ГОТОВО");
+            Click("OK");
+            Run("xdotool", "mousemove", "--window", Wait("Ход загрузки"), "50", "50", "click", "1");
+            Key("F5");
+            Key("ctrl+s");
+            for (int i = 0; i < 60 && !_config.WaitForExit(1000); i++)
+                if (Find("Yes") is string yes)
+                    Run("xdotool", "mousemove", "--window", yes, "5", "5", "click", "1");
+            Assert.Contains("\"MaxLetterInLine\":33", Sql("select Value from Settings where Key = 'PrinterSettings'"));
+        }
+
         // Needs a running cupsd with "FileDevice Yes" (see README): the test cheque goes to a queue with a file device
         [Fact]
         public void PrinterTabPrintsTheTestChequeThroughTheCupsDriver()

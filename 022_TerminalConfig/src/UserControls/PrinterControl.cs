@@ -146,8 +146,6 @@ namespace Terminal.Config.UserControls
           this.listBoxCodePage.SelectedItem = _printerSettings.PrintSettings.Encoding.ToString();
         if (_printerSettings.PrintSettings.BlanksCount > 0)
           this.spinOffsetText.Value = _printerSettings.PrintSettings.BlanksCount;
-        if (_printerSettings.PrintSettings.MaxLetterInLine > 0)
-          this.spinCharsPerLine.Value = _printerSettings.PrintSettings.MaxLetterInLine;
         this.cbForcePrint.Checked = _printerSettings.PrintSettings.PrintWithoutAllowing;
         if (_printerSettings.PrintSettings.VerticalIndention > 0)
           this.spinEmptyLines.Value = _printerSettings.PrintSettings.VerticalIndention;
@@ -165,6 +163,9 @@ namespace Terminal.Config.UserControls
           if (_printerSettings.SpeedPort > 0)
             this.listBoxSpeed.SelectedItem = _printerSettings.SpeedPort.ToString();
         }
+        // Set after the driver flag and the protocol, whose change handlers reset the line width.
+        if (_printerSettings.PrintSettings.MaxLetterInLine > 0)
+          this.spinCharsPerLine.Value = _printerSettings.PrintSettings.MaxLetterInLine;
       }
       GetPorts();
     }
