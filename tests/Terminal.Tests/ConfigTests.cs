@@ -160,9 +160,11 @@ namespace Terminal.Tests
             Assert.Equal(queued, Sql("select count(*) from Task"));
         }
 
-        // The stored line width (33) is saved back as it was when the printer page takes the settings on opening (loading
-        // had no port for them) with the driver flag or a protocol
+        // The stored line width (33) is saved back as it was, whether the printer page takes the settings at the end of
+        // loading (with the driver flag: no CUPS for this start, so the driver printer does not come up) or on opening
+        // (loading had no port for them) with the driver flag or a protocol
         [Theory]
+        [InlineData("StandardPrinter", "/dev/usb/lp0")]
         [InlineData("StandardPrinter", "")]
         [InlineData("VKP80", "")]
         public void SavingThePrinterPageKeepsTheStoredLineWidth(string name, string port)

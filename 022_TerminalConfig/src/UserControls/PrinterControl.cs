@@ -541,8 +541,8 @@ namespace Terminal.Config.UserControls
     }
 
     /// <summary>
-    /// The protocol is selected first because its change handler resets the line width. The stored
-    /// width then overrides it, with 0 becoming 40.
+    /// The protocol and the driver flag are set before the line width because their change handlers
+    /// reset it. The stored width then overrides it, with 0 becoming 40.
     /// </summary>
     public void FillSettings(PrinterSettings settings)
     {
@@ -550,11 +550,11 @@ namespace Terminal.Config.UserControls
       _printerSettings = settings;
       spinEmptyLines.Value = _printerSettings.PrintSettings.VerticalIndention;
       spinOffsetText.Value = _printerSettings.PrintSettings.BlanksCount;
-      spinCharsPerLine.Value = _printerSettings.PrintSettings.MaxLetterInLine == 0 ? 40 : _printerSettings.PrintSettings.MaxLetterInLine;
       listBoxPort.SelectedItem = settings.Port;
       listBoxSpeed.SelectedItem = settings.SpeedPort.ToString();
       cbForcePrint.Checked = _printerSettings.PrintSettings.PrintWithoutAllowing;
       cbUseDriver.Checked = settings.Name == "StandardPrinter";
+      spinCharsPerLine.Value = _printerSettings.PrintSettings.MaxLetterInLine == 0 ? 40 : _printerSettings.PrintSettings.MaxLetterInLine;
       rbGraphicMode.Checked = _printerSettings.PrintSettings.PrintMode == PrintMode.Graphic;
       // Setting an item that is not in the list is tolerated; the code page then stays as it was.
       try
