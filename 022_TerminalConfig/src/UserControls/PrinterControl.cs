@@ -385,6 +385,7 @@ namespace Terminal.Config.UserControls
             this.labelState.Text = "Состояние: инициализация";
 
             Equipment.Instance.Printer?.Dispose();
+            Equipment.Instance.Printer = null;
 
             string printerName = this.listBoxProtocol.SelectedItem.ToString();
             Type printerType = Assembly.GetAssembly(typeof(Printer)).GetType("Terminal.Providers.Hardware.Printer." + printerName + "." + printerName);
@@ -396,8 +397,8 @@ namespace Terminal.Config.UserControls
               int speed = Convert.ToInt32(this.listBoxSpeed.SelectedItem);
               PrinterStatus printerState = printer.Init(port, FontSize.Small, speed);
               // Only the states Normal, NoSheet and SheetEnds count as initialised. Any other
-              // state, or an exception, leaves Equipment's printer unset after the old one was
-              // disposed.
+              // state, or an exception, disposes the new printer and leaves Equipment's printer
+              // unset after the old one was disposed.
               bool set = true;
               switch (printerState)
               {
@@ -416,9 +417,11 @@ namespace Terminal.Config.UserControls
                   break;
               }
               if (set) Equipment.Instance.Printer = printer;
+              else printer.Dispose();
             }
             catch (Exception)
             {
+              printer.Dispose();
               this.labelState.Text = "Соcтояние: не инициализирован";
               return;
             }
