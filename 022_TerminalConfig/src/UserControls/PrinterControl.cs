@@ -389,6 +389,12 @@ namespace Terminal.Config.UserControls
 
             string printerName = this.listBoxProtocol.SelectedItem.ToString();
             Type printerType = Assembly.GetAssembly(typeof(Printer)).GetType("Terminal.Providers.Hardware.Printer." + printerName + "." + printerName);
+            if (printerType == null)
+            {
+              Logs.Printer.Error("Тип принтера " + printerName + " не определился");
+              this.labelState.Text = "Соcтояние: не инициализирован";
+              return;
+            }
             printer = (Printer)Activator.CreateInstance(printerType);
             printer.Settings.PrintWithoutAllowing = this.cbForcePrint.Checked;
             string port = this.listBoxPort.SelectedItem.ToString();
