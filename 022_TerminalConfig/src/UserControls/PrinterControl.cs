@@ -318,7 +318,8 @@ namespace Terminal.Config.UserControls
             }
 
             // Force-print mode creates and initialises a fresh printer on every print, because
-            // there is no earlier Init step to reuse.
+            // there is no earlier Init step to reuse. The previous one is disposed first, so it
+            // does not keep the port.
             if (this.cbForcePrint.Checked)
             {
               if (this.listBoxProtocol.SelectedIndex == -1 || this.listBoxPort.SelectedIndex == -1 || this.listBoxSpeed.SelectedIndex == -1)
@@ -337,6 +338,8 @@ namespace Terminal.Config.UserControls
                 return;
               }
 
+              Equipment.Instance.Printer?.Dispose();
+              Equipment.Instance.Printer = null;
               printer = (Printer)Activator.CreateInstance(printerType);
               printer.Settings.PrintWithoutAllowing = this.cbForcePrint.Checked;
               try
@@ -345,6 +348,7 @@ namespace Terminal.Config.UserControls
               }
               catch (Exception)
               {
+                printer.Dispose();
                 this.labelState.Text = "Соcтояние: ошибка";
                 return;
               }
