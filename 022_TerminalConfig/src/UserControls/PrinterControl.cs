@@ -146,8 +146,6 @@ namespace Terminal.Config.UserControls
           this.listBoxCodePage.SelectedItem = _printerSettings.PrintSettings.Encoding.ToString();
         if (_printerSettings.PrintSettings.BlanksCount > 0)
           this.spinOffsetText.Value = _printerSettings.PrintSettings.BlanksCount;
-        if (_printerSettings.PrintSettings.MaxLetterInLine > 0)
-          this.spinCharsPerLine.Value = _printerSettings.PrintSettings.MaxLetterInLine;
         this.cbForcePrint.Checked = _printerSettings.PrintSettings.PrintWithoutAllowing;
         if (_printerSettings.PrintSettings.VerticalIndention > 0)
           this.spinEmptyLines.Value = _printerSettings.PrintSettings.VerticalIndention;
@@ -165,6 +163,9 @@ namespace Terminal.Config.UserControls
           if (_printerSettings.SpeedPort > 0)
             this.listBoxSpeed.SelectedItem = _printerSettings.SpeedPort.ToString();
         }
+        // Set after the driver flag and the protocol, whose change handlers reset the line width.
+        if (_printerSettings.PrintSettings.MaxLetterInLine > 0)
+          this.spinCharsPerLine.Value = _printerSettings.PrintSettings.MaxLetterInLine;
       }
       GetPorts();
     }
@@ -317,7 +318,8 @@ namespace Terminal.Config.UserControls
             }
 
             // Force-print mode creates and initialises a fresh printer on every print, because
-            // there is no earlier Init step to reuse.
+            // there is no earlier Init step to reuse. The previous one is disposed first, so it
+            // does not keep the port.
             if (this.cbForcePrint.Checked)
             {
               if (this.listBoxProtocol.SelectedIndex == -1 || this.listBoxPort.SelectedIndex == -1 || this.listBoxSpeed.SelectedIndex == -1)
@@ -336,6 +338,8 @@ namespace Terminal.Config.UserControls
                 return;
               }
 
+              Equipment.Instance.Printer?.Dispose();
+              Equipment.Instance.Printer = null;
               printer = (Printer)Activator.CreateInstance(printerType);
               printer.Settings.PrintWithoutAllowing = this.cbForcePrint.Checked;
               try
@@ -344,6 +348,7 @@ namespace Terminal.Config.UserControls
               }
               catch (Exception)
               {
+                printer.Dispose();
                 this.labelState.Text = "Соcтояние: ошибка";
                 return;
               }
@@ -384,9 +389,16 @@ namespace Terminal.Config.UserControls
             this.labelState.Text = "Состояние: инициализация";
 
             Equipment.Instance.Printer?.Dispose();
+            Equipment.Instance.Printer = null;
 
             string printerName = this.listBoxProtocol.SelectedItem.ToString();
             Type printerType = Assembly.GetAssembly(typeof(Printer)).GetType("Terminal.Providers.Hardware.Printer." + printerName + "." + printerName);
+            if (printerType == null)
+            {
+              Logs.Printer.Error("Тип принтера " + printerName + " не определился");
+              this.labelState.Text = "Соcтояние: не инициализирован";
+              return;
+            }
             printer = (Printer)Activator.CreateInstance(printerType);
             printer.Settings.PrintWithoutAllowing = this.cbForcePrint.Checked;
             string port = this.listBoxPort.SelectedItem.ToString();
@@ -395,8 +407,8 @@ namespace Terminal.Config.UserControls
               int speed = Convert.ToInt32(this.listBoxSpeed.SelectedItem);
               PrinterStatus printerState = printer.Init(port, FontSize.Small, speed);
               // Only the states Normal, NoSheet and SheetEnds count as initialised. Any other
-              // state, or an exception, leaves Equipment's printer unset after the old one was
-              // disposed.
+              // state, or an exception, disposes the new printer and leaves Equipment's printer
+              // unset after the old one was disposed.
               bool set = true;
               switch (printerState)
               {
@@ -415,9 +427,11 @@ namespace Terminal.Config.UserControls
                   break;
               }
               if (set) Equipment.Instance.Printer = printer;
+              else printer.Dispose();
             }
             catch (Exception)
             {
+              printer.Dispose();
               this.labelState.Text = "Соcтояние: не инициализирован";
               return;
             }
@@ -540,8 +554,8 @@ namespace Terminal.Config.UserControls
     }
 
     /// <summary>
-    /// The protocol is selected first because its change handler resets the line width. The stored
-    /// width then overrides it, with 0 becoming 40.
+    /// The protocol and the driver flag are set before the line width because their change handlers
+    /// reset it. The stored width then overrides it, with 0 becoming 40.
     /// </summary>
     public void FillSettings(PrinterSettings settings)
     {
@@ -549,11 +563,11 @@ namespace Terminal.Config.UserControls
       _printerSettings = settings;
       spinEmptyLines.Value = _printerSettings.PrintSettings.VerticalIndention;
       spinOffsetText.Value = _printerSettings.PrintSettings.BlanksCount;
-      spinCharsPerLine.Value = _printerSettings.PrintSettings.MaxLetterInLine == 0 ? 40 : _printerSettings.PrintSettings.MaxLetterInLine;
       listBoxPort.SelectedItem = settings.Port;
       listBoxSpeed.SelectedItem = settings.SpeedPort.ToString();
       cbForcePrint.Checked = _printerSettings.PrintSettings.PrintWithoutAllowing;
       cbUseDriver.Checked = settings.Name == "StandardPrinter";
+      spinCharsPerLine.Value = _printerSettings.PrintSettings.MaxLetterInLine == 0 ? 40 : _printerSettings.PrintSettings.MaxLetterInLine;
       rbGraphicMode.Checked = _printerSettings.PrintSettings.PrintMode == PrintMode.Graphic;
       // Setting an item that is not in the list is tolerated; the code page then stays as it was.
       try
