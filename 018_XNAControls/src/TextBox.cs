@@ -138,6 +138,12 @@ namespace XNA.Controls
 
 		public override void Draw(SpriteBatch spriteBatch)
 		{
+			// _rectDest and RoundedRect313Radius10 hold the seven pieces in the same order.
+			for (byte i = 0; i < 7; i++)
+			{
+				spriteBatch.Draw(LoaderTextureFont.Atlas, _rectDest[i], LoaderTextureFont.RoundedRect313Radius10[i], BackColor);
+			}
+
 			if (AllowAnimation && IsFocused && Enabled)
 			{
 				if (_clock == 4294967294)
@@ -151,12 +157,6 @@ namespace XNA.Controls
 			else
 				if (!string.IsNullOrEmpty(_text))
 				spriteBatch.DrawString(Font, _text, _vectorText, TextColor);
-
-			// _rectDest and RoundedRect313Radius10 hold the seven pieces in the same order.
-			for (byte i = 0; i < 7; i++)
-			{
-				spriteBatch.Draw(LoaderTextureFont.Atlas, _rectDest[i], LoaderTextureFont.RoundedRect313Radius10[i], BackColor);
-			}
 
 			if (!Enabled)
 			{
