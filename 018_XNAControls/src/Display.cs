@@ -14,6 +14,10 @@ namespace XNA.Controls
     public partial class Display : Control, ITextEditor
     {
         protected string _text;
+        /// <summary>
+        /// The text as drawn: _text with the line break RefreshPosText inserts when it wraps.
+        /// </summary>
+        private string _textDrawn;
         protected Vector2 _posText;
         /// <summary>
         /// Static, so every Display shares one cursor rectangle and the last one to refresh its
@@ -276,15 +280,14 @@ namespace XNA.Controls
 
             lock (_lockingObject)
             {
-                // The stored text may now contain the inserted newline; it is removed again on the
-                // next call before fitting.
-                _text = textCopy;
+                // Only the drawn copy takes the inserted newline; _text stays as typed.
+                _textDrawn = textCopy;
                 _fontUsed = fontUsed;
 
-                float widthText = _fontUsed.MeasureString(_text).X;
+                float widthText = _fontUsed.MeasureString(_textDrawn).X;
                 // An empty string is measured as "A" so the vertical centre has a real line
                 // height.
-                int posY = (int) (Rect.Height - _fontUsed.MeasureString(String.IsNullOrEmpty(_text) ? "A" : _text).Y) / 2 + Rect.Y;
+                int posY = (int) (Rect.Height - _fontUsed.MeasureString(String.IsNullOrEmpty(_textDrawn) ? "A" : _textDrawn).Y) / 2 + Rect.Y;
 
                 int deltaShift;
                 switch (_textAlign)
@@ -414,8 +417,7 @@ namespace XNA.Controls
                     _text = _text.Substring(0, _text.Length - 1);
                 }
 
-                // A trailing "\n" left by a wrapped line is also removed, so one Backspace can
-                // remove two characters.
+                // A trailing "\n" is also removed, so one Backspace can remove two characters.
                 if (_text.EndsWith("\n"))
                     _text = _text.Substring(0, _text.Length - 1);
 
@@ -600,7 +602,7 @@ namespace XNA.Controls
                 if (!String.IsNullOrEmpty(_mask))
                     spriteBatch.DrawString(_fontUsed, _mask, _posText, TextColor);
                 else
-                    spriteBatch.DrawString(_fontUsed, Text, _posText, TextColor);
+                    spriteBatch.DrawString(_fontUsed, _textDrawn, _posText, TextColor);
             }
 
             // The cursor blinks on and off every 333 milliseconds.

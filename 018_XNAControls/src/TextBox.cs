@@ -85,7 +85,8 @@ namespace XNA.Controls
 
         public string Text
 		{
-			get { return _text; }
+			// A fixed-size box keeps its text wrapped, each break in place of a space the value had.
+			get { return _fixedSize ? _text.Replace('\n', ' ') : _text; }
 			set
 			{
 				if (_fixedSize)

@@ -119,6 +119,21 @@ namespace Terminal.Tests
             Assert.Equal("a\n\nb", ControlHelper.TextBlockLeftAlign("a\n\nb", 500, StandInFonts()));
         }
 
+        // A field too narrow for its text draws it on two lines (the account entry's Display, the technics comment's
+        // fixed-size TextBox), and gives back the text as typed: the account number sent, the comment reported.
+        [Fact]
+        public void WrappedTextIsReadBackAsTyped()
+        {
+            StandInFonts();
+            var wide = new SpriteFont(null, new() { Rectangle.Empty }, new() { Rectangle.Empty }, new() { '*' }, 0, 0, new() { new Vector3(0, 10, 0) }, '*');
+            if (LoaderTextureFont.GetFonts().TryAdd("Wide10", wide))   // a sized font that Display fits its text with
+                ControlHelper.CreateFontWrapperList();
+            var display = new Display(30, 360, 200) { Font = wide, Text = "UA213223130000026007233566001" };
+            var comment = new TextBox(550, 2, 200, 58, wide) { FixedSize = true, Text = "replaced the fuse and cleaned the validator" };
+            Assert.Equal("UA213223130000026007233566001", display.Text);
+            Assert.Equal("replaced the fuse and cleaned the validator", comment.Text);
+        }
+
         // The basket's search moves the list's thumb to the top after the basket was emptied (Basket.OnSearch).
         [Fact]
         public void BasketListMovesItsThumbAfterClear()
