@@ -85,7 +85,8 @@ namespace XNA.Controls
 
         public string Text
 		{
-			get { return _text; }
+			// A fixed-size box keeps its text wrapped, each break in place of a space the value had.
+			get { return _fixedSize ? _text.Replace('\n', ' ') : _text; }
 			set
 			{
 				if (_fixedSize)
@@ -138,6 +139,12 @@ namespace XNA.Controls
 
 		public override void Draw(SpriteBatch spriteBatch)
 		{
+			// _rectDest and RoundedRect313Radius10 hold the seven pieces in the same order.
+			for (byte i = 0; i < 7; i++)
+			{
+				spriteBatch.Draw(LoaderTextureFont.Atlas, _rectDest[i], LoaderTextureFont.RoundedRect313Radius10[i], BackColor);
+			}
+
 			if (AllowAnimation && IsFocused && Enabled)
 			{
 				if (_clock == 4294967294)
@@ -151,12 +158,6 @@ namespace XNA.Controls
 			else
 				if (!string.IsNullOrEmpty(_text))
 				spriteBatch.DrawString(Font, _text, _vectorText, TextColor);
-
-			// _rectDest and RoundedRect313Radius10 hold the seven pieces in the same order.
-			for (byte i = 0; i < 7; i++)
-			{
-				spriteBatch.Draw(LoaderTextureFont.Atlas, _rectDest[i], LoaderTextureFont.RoundedRect313Radius10[i], BackColor);
-			}
 
 			if (!Enabled)
 			{
