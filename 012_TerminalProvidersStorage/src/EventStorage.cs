@@ -186,13 +186,15 @@ namespace Terminal.Providers.Storage
                     case EventType.HardwareChanged3501:
                     case EventType.HardwareReportSent3502:
                         {
-                            // When no row of this type exists yet, the loop finds nothing and the
-                            // event is not stored at all.
+                            // When no row of this type exists yet, the event is inserted as a new
+                            // row.
+                            bool isStored = false;
                             Event[] events = Load().ToArray();
                             for (int i = 0; i < events.Length; i++)
                             {
                                 if (events[i].Type == eventStruct.Type)
                                 {
+                                    isStored = true;
                                     sql = string.Format("UPDATE Event SET Body = @param1 WHERE Id = {0}", events[i].ID);
                                     SqliteParameter parameter = new SqliteParameter("@param1", value);
 
@@ -201,6 +203,13 @@ namespace Terminal.Providers.Storage
                                         Logs.DataBase.Info("В таблице <Event> изменена строка с идентификатором {0}, {1}", events[i].ID, events[i].Type);
                                     break;
                                 }
+                            }
+                            if (!isStored)
+                            {
+                                sql = "INSERT INTO Event (Id, Body) VALUES(@param0, @param1)";
+                                long result = _databaseProvider.UpdateInsert(sql, new SqliteParameter("@param0", eventStruct.ID), new SqliteParameter("@param1", value));
+                                if (result > 0)
+                                    Logs.DataBase.Info("В таблицу <Event> вставлена строка с идентификатором {0} {1}", eventStruct.ID, eventStruct.Type);
                             }
                         }
                         break;

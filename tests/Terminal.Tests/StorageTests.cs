@@ -177,6 +177,14 @@ namespace Terminal.Tests
         }
 
         [Fact]
+        public void FirstEventOfASingleRowTypeIsStored()
+        {
+            Storage.EventsData.Store(new Event { ID = 9003, Type = EventType.ModemState2501, Date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Value = "online" });
+
+            Assert.Equal(9003UL, Storage.EventsData.Load().Single(x => x.Type == EventType.ModemState2501).ID);
+        }
+
+        [Fact]
         public void MissingShowsTableIsRecreatedFromTheTemplate()
         {
             Sql("Advertising.sqlite", "DROP TABLE Shows");
