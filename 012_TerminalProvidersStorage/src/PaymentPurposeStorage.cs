@@ -69,22 +69,15 @@ namespace Terminal.Providers.Storage
         /// <param name="paymentPurposes"></param>
         public void UpdateAllPurposes(PaymentPurpose[] paymentPurposes)
         {
-            // An empty list returns before the truncate, so the table keeps its current rows
+            // An empty list returns before the delete, so the table keeps its current rows
             // rather than being cleared.
             if (paymentPurposes.Length == 0) return;
 
-            // The truncate comes before any insert. If it throws, the method returns and the old
-            // rows stay; if a later batch fails, the table is left holding only the batches sent
-            // before it.
-            try
-            {
-                _databaseProvider.TruncateTable("PaymentsPurpose");
-                Logs.DataBase.Info("Сброшена таблица <PaymentsPurpose>");
-            }
-            catch (Exception)
-            {
-                return; //ничего не делаем, чтоб остались старые значения из базы
-            }
+            // The delete comes before any insert, and it and every batch run in one transaction:
+            // if any of them fails, none takes effect and the old rows stay.
+            var queries = new List<string> { "DELETE FROM PaymentsPurpose" };
+            var queriesNames = new List<string[]> { new string[0] };
+            var queriesValues = new List<object[]> { new object[0] };
 
             // Each batch is one multi-row INSERT. ToValue(i) must write placeholders named
             // @param{i}Ua and @param{i}Ru so they match the names added below.
@@ -105,9 +98,10 @@ namespace Terminal.Providers.Storage
                 // batches cover 0..489, 490..979 and 980..999, giving 490, 490 and 20 rows.
                 if (i % 490 == 0)
                 {
-                    //каждые 490 строк отправляем накопленный пакет в базу
-                    var num = _databaseProvider.UpdateInsertQuery(query.ToString(), parameterNames.ToArray(), parameterValues.ToArray());
-                    if(num > 0) Logs.DataBase.Info("В таблицу <PaymentsPurpose> вставлено строк {0}", num);
+                    //каждые 490 строк откладываем накопленный пакет для транзакции
+                    queries.Add(query.ToString());
+                    queriesNames.Add(parameterNames.ToArray());
+                    queriesValues.Add(parameterValues.ToArray());
 
                     //начинаем новый пакет
                     query.Clear();
@@ -133,8 +127,11 @@ namespace Terminal.Providers.Storage
             }
 
             //количество вставляемых строчек в транзакции
-            var num2 = _databaseProvider.UpdateInsertQuery(query.ToString(), parameterNames.ToArray(), parameterValues.ToArray());
-            if (num2 > 0) Logs.DataBase.Info("В таблицу <PaymentsPurpose> вставлено строк {0}", num2);
+            queries.Add(query.ToString());
+            queriesNames.Add(parameterNames.ToArray());
+            queriesValues.Add(parameterValues.ToArray());
+            if (_databaseProvider.UpdateInsertInTransaction(queries.ToArray(), queriesNames, queriesValues))
+                Logs.DataBase.Info("Заменена таблица <PaymentsPurpose>, вставлено строк {0}", paymentPurposes.Length);
         }
 
         /// <summary>

@@ -576,6 +576,48 @@ namespace Terminal.Providers.Storage
             }
         }
 
+        /// <summary>
+        /// Runs the statements in one transaction, each with its own parameters, and returns whether
+        /// all of them ran. The connection keeps SQLite's rollback journal (SetPragma is not
+        /// called), so a failed statement leaves the tables as they were before the first one.
+        /// </summary>
+        public bool UpdateInsertInTransaction(string[] sqls, List<string[]> parametresName, List<object[]> parametresValue)
+        {
+            SqliteConnection connect = null;
+            try
+            {
+                Lock();
+
+                connect = OpenConnection();
+                using (var transaction = connect.BeginTransaction())
+                using (var cmd = connect.CreateCommand())
+                {
+                    cmd.CommandTimeout = 15000;
+                    for (var i = 0; i < sqls.Length; i++)
+                    {
+                        cmd.CommandText = sqls[i];
+                        cmd.Parameters.Clear();
+                        for (var j = 0; j < parametresName[i].Length; j++)
+                            cmd.Parameters.Add(new SqliteParameter(parametresName[i][j], parametresValue[i][j]));
+                        cmd.ExecuteNonQuery();
+                    }
+                    transaction.Commit();
+                }
+                return true;
+            }
+            catch (Exception e)
+            {
+                ErrorWork(e, string.Join(";", sqls));
+                return false;
+            }
+            finally
+            {
+                connect?.Close();
+
+                Unlock();
+            }
+        }
+
         private static string CreateLog(string sql, string[] parametresName, object[] parametresValue)
         {
             for (int i = 0; i < parametresName.Length; i++)

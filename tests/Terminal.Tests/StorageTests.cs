@@ -185,6 +185,16 @@ namespace Terminal.Tests
         }
 
         [Fact]
+        public void PaymentPurposesKeepTheirOldRowsWhenABatchOfTheNewOnesFails()
+        {
+            Storage.PaymentPurposeData.UpdateAllPurposes(new[] { new PaymentPurpose(1, "назначение", "призначення") });
+            // 491 purposes: the second batch repeats an ItemId of the first
+            Storage.PaymentPurposeData.UpdateAllPurposes(Enumerable.Range(0, 491).Select(i => new PaymentPurpose(i % 490, "ru", "ua")).ToArray());
+
+            Assert.Equal(new[] { "призначення" }, Storage.PaymentPurposeData.Load().Select(x => x.Ua).ToArray());
+        }
+
+        [Fact]
         public void MissingShowsTableIsRecreatedFromTheTemplate()
         {
             Sql("Advertising.sqlite", "DROP TABLE Shows");
