@@ -372,8 +372,8 @@ namespace Terminal.Service.Loging
     public static class Logs
     {
         /// <summary>
-        /// Creates every log instance once, on first access to Logs. RfidReader and Void are not
-        /// set here and stay null.
+        /// Creates every log instance once, on first access to Logs. Void is not set here and stays
+        /// null.
         /// </summary>
         static Logs()
         {
@@ -381,6 +381,7 @@ namespace Terminal.Service.Loging
             BillValidator = new StandardLog(LogType.ValidatorPort);
             Printer = new StandardLog(LogType.Printer);
             CardReader = new StandardLog(LogType.CardReaders);
+            RfidReader = new StandardLog(LogType.RFIDReaders);
             Washing = new StandardLog(LogType.Washing);
             BarcodeScanner = new StandardLog(LogType.BarCodeScanners);
             CardDispenser = new StandardLog(LogType.CardDispensers);

@@ -24,6 +24,16 @@ namespace Terminal.Tests
         }
 
         [Fact]
+        public void RfidReaderLogLineLandsInItsOwnFolder()
+        {
+            string marker = Guid.NewGuid().ToString("N");
+            Logs.RfidReader.Info("Картка {0}", marker);
+
+            string file = Path.Combine(LogTypeDirectory.GetFullDirectory(LogType.RFIDReaders), DateTime.Now.ToString("yyyyMMdd") + ".log");
+            Assert.Contains(marker, File.ReadAllText(file));
+        }
+
+        [Fact]
         public void ApplicationConfigInitLoadsTheSeededSettingsAndAddresses()
         {
             // The test runs in its output folder as a program runs in its own (Data is its sibling); TotalStorage
