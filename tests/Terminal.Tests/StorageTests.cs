@@ -177,6 +177,24 @@ namespace Terminal.Tests
         }
 
         [Fact]
+        public void FirstEventOfASingleRowTypeIsStored()
+        {
+            Storage.EventsData.Store(new Event { ID = 9003, Type = EventType.ModemState2501, Date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Value = "online" });
+
+            Assert.Equal(9003UL, Storage.EventsData.Load().Single(x => x.Type == EventType.ModemState2501).ID);
+        }
+
+        [Fact]
+        public void PaymentPurposesKeepTheirOldRowsWhenABatchOfTheNewOnesFails()
+        {
+            Storage.PaymentPurposeData.UpdateAllPurposes(new[] { new PaymentPurpose(1, "назначение", "призначення") });
+            // 491 purposes: the second batch repeats an ItemId of the first
+            Storage.PaymentPurposeData.UpdateAllPurposes(Enumerable.Range(0, 491).Select(i => new PaymentPurpose(i % 490, "ru", "ua")).ToArray());
+
+            Assert.Equal(new[] { "призначення" }, Storage.PaymentPurposeData.Load().Select(x => x.Ua).ToArray());
+        }
+
+        [Fact]
         public void MissingShowsTableIsRecreatedFromTheTemplate()
         {
             Sql("Advertising.sqlite", "DROP TABLE Shows");
