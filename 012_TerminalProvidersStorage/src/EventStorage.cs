@@ -187,7 +187,7 @@ namespace Terminal.Providers.Storage
                     case EventType.HardwareReportSent3502:
                         {
                             // When no row of this type exists yet, the event is inserted as a new
-                            // row.
+                            // row, as other types are.
                             bool isStored = false;
                             Event[] events = Load().ToArray();
                             for (int i = 0; i < events.Length; i++)
@@ -205,12 +205,7 @@ namespace Terminal.Providers.Storage
                                 }
                             }
                             if (!isStored)
-                            {
-                                sql = "INSERT INTO Event (Id, Body) VALUES(@param0, @param1)";
-                                long result = _databaseProvider.UpdateInsert(sql, new SqliteParameter("@param0", eventStruct.ID), new SqliteParameter("@param1", value));
-                                if (result > 0)
-                                    Logs.DataBase.Info("В таблицу <Event> вставлена строка с идентификатором {0} {1}", eventStruct.ID, eventStruct.Type);
-                            }
+                                goto default;
                         }
                         break;
                     default:
